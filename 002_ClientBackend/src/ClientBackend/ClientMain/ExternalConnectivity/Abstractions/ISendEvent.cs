@@ -1,0 +1,33 @@
+using Eldatix.Mitedor.BrameNia.ClientBackend.MachineControl;
+using Eldatix.Mitedor.BrameNia.ClientBackend.PerformanceOptimization;
+using Eldatix.Mitedor.BrameNia.ClientBackend.ToolMonitoring;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
+
+public interface ISendEvent : ICanSetServiceEnabled
+{
+    [PointOfInterestRecording("d8232201-febe-4dc1-a20a-b7ae9275fa98")]
+    SendEventFunction LoadOutsideOfLimit { get; }
+    SendEventFunction VibrationOutsideOfLimit { get; }
+    SendEventFunction DeflectionOutsideOfLimit { get; }
+    SendEventFunction TemperatureOutsideOfLimit { get; }
+    SendEventFunction SupplyVoltageLow { get; }
+    SendEventFunction SystemUnavailable { get; }
+    SendEventFunction ClearAlarms { get; }
+
+    IReadOnlyList<SendEventFunction> GetAll()
+    {
+        var type = GetType();
+        
+        return type
+            .GetProperties()
+            .Where(p => p.PropertyType == typeof(SendEventFunction))
+            .Select(p => p.GetValue(this))
+            .OfType<SendEventFunction>()
+            .ToList()
+            .AsReadOnly();
+    }
+}

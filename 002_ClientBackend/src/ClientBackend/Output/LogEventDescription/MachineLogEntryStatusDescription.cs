@@ -1,0 +1,36 @@
+using System.Diagnostics.CodeAnalysis;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Extensions;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Localization;
+using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
+using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging;
+using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.MachineIntegration;
+
+namespace Eldatix.Mitedor.BrameNia.ClientBackend.Status
+{
+    internal class MachineLogEntryStatusDescription : StatusDescription
+    {
+        public LogEntry MachineLogEntry { get; }
+
+        public void Update()
+        {
+            var actionId = ActionId.Get(MachineLogEntry.ActionType, MachineLogEntry.ActionClass);
+
+            if (KnownActions.KnownActionsMetadata.TryGetValue(actionId, out var md))
+            {
+                Message = new StatusMessage(md.LogEntryText(MachineLogEntry),
+                                            MachineLogEntry.ActionValue,
+                                            MachineLogEntry.Unit ?? string.Empty);
+                return;
+            }
+
+            var unknownMessage = MachineLogEntry.ActionClass switch
+            {
+                ActionClass.NotAcknowledged => KeyPhrase.LogEventDescription_UnknownUnacknowledgedActionReceived,
+                ActionClass.Acknowledged => KeyPhrase.LogEventDescription_UnknownAcknowledgedActionReceived,
+                _ => string.Empty
+            };
+
+            Message = new StatusMessage(unknownMessage);
+        }
+    }
+}

@@ -1,0 +1,373 @@
+using Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin;
+using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
+using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
+using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.MachineIntegration;
+using Eldatix.Mitedor.BrameNia.Machine.MazakApiAdapter;
+using Eldatix.Mitedor.Common.Logging;
+using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Threading.Tasks;
+
+namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
+{
+    public class RenvivanService 
+    {
+        readonly RenvivanPlayground renvivanPlayground = new RenvivanPlayground();
+        readonly IExternalConnectivity externalConnectivity;     
+        readonly IMachineManagerCpc1 machineManager;
+        readonly ICurrentToolService currentToolService;
+        readonly IDataModelRecorderService recorderService;
+        readonly DigitalTwinModule digitalTwin;
+
+        public double toolOffsetU = 0, toolOffsetW = 0, workPieceOffsetU = 0, workPieceOffsetW = 0;
+        public double workPartDiameter = 0, workPartLength = 0;
+        public string ComponentID;
+        public string OperationID;
+        public int? PresetID;
+        public int PartNumber;
+        public int insertNo;
+        public int materialNo;
+        public double probingPosition = 0, probingDiameter = 0;
+        public bool IsPositionRecieved = false, IsDiameterRecieved = false;
+
+        public RenvivanService(IExternalConnectivity externalConnectivity, ICurrentToolService currentToolService, IDataModelRecorderService recorderService)
+        {
+            this.externalConnectivity = externalConnectivity; 
+            this.currentToolService = currentToolService;
+            this.recorderService = recorderService;
+            this.machineManager = externalConnectivity.ExternalServices.OfType<IMachineManagerCpc1>().First();                   
+            digitalTwin = new DigitalTwinModule(machineManager, currentToolService, recorderService);
+
+            AddRenvivanActions();
+            RenvivanActions.IsComTestEnabled = true;
+        }
+
+        public void SubscribeRenvivanActions()
+        {
+            var startstoprecordingSubscription = machineManager
+            .ActionReceived((int)RenvivanActions.RenvivanActionsValue.StartStopRecording, ActionClass.Acknowledged)
+            .Subscribe(HandleStartStopRecording);
+
+            var ComponentIdSubscription = machineManager
+                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.ComponentID, ActionClass.Acknowledged)
+                .Subscribe(OnComponentIDReceived);
+
+            var OperationIdSubscription = machineManager
+                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.OperationID, ActionClass.Acknowledged)
+                .Subscribe(OnOperationIDReceived);
+
+            var PresetIDSubscription = machineManager
+                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.PresetID, ActionClass.Acknowledged)
+                .Subscribe(r => PresetID = r.ActionValue);
+
+            var ComTestSubscription = machineManager
+                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.Comtest, ActionClass.Acknowledged)
+                .Subscribe(r => RenvivanActions.Comtest(r, machineManager));
+
+            var ProbeSubscription = machineManager
+                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.ProbingToolPositionAndWear, ActionClass.Acknowledged)
+                .Subscribe(r => RenvivanActions.ProbeAsyncV3(r.Deferral, machineManager, currentToolService.CurrentTool.ConnectedTool));
+
+            var startstopOperationSubscription = machineManager
+            .ActionReceived((int)RenvivanActions.RenvivanActionsValue.StartStopOperation, ActionClass.Acknowledged)
+            .Subscribe(r => RenvivanActions.OnStartStopOperation(r, digitalTwin));
+
+            var startstopDigitalActionSubscription = machineManager
+                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.StartStopDigitalTwinProcessTracking, ActionClass.Acknowledged)
+                .Subscribe(r => RenvivanActions.OnStartStopDigitalTwin(r, digitalTwin));
+
+            var Deflectioncompensation = machineManager
+                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.DeflectionCompensation, ActionClass.Acknowledged)
+                .Subscribe(r => RenvivanActions.DeflectionCompensation(r, currentToolService.CurrentTool.ConnectedTool, renvivanPlayground));
+
+            foreach (var request in RenvivanActions.MiscellaneousActionsList)
+            {
+                machineManager
+               .ActionReceived(request, ActionClass.Acknowledged)
+               .Subscribe(r => OnMiscellaneousActions(r));
+            }
+
+            machineManager.SetActionValueValidator((int)RenvivanActions.RenvivanActionsValue.DeflectionCallibration, ActionClass.Acknowledged,
+               RenvivanActions.DeflectionCalibrationValidator);
+
+            var deflectionCalibrationSubscription = machineManager
+              .ActionReceived((int)RenvivanActions.RenvivanActionsValue.DeflectionCallibration, ActionClass.Acknowledged)
+              .Subscribe(r => RenvivanActions.DeflectionCalibration(r, machineManager, currentToolService.CurrentTool.ConnectedTool, renvivanPlayground));
+        }        
+
+        private void OnComponentIDReceived(MachineRequest r)
+        {
+            ComponentID = r.ActionValue.ToString();
+        }
+
+        private void OnOperationIDReceived(MachineRequest r)
+        {
+            OperationID = r.ActionValue.ToString();
+        }
+
+        private async void HandleStartStopRecording(MachineRequest r)
+        {
+            var req = r.ActionValue;
+            if (Log.CheckLogLevel(LogLevel.Debug))
+            {
+                Log.Write(LogLevel.Debug, "Start/stop recording action received: {0}", req);
+            }
+
+            if (req > 0)
+            {
+                await StartRecordingAsync();
+            }
+            else
+            {
+                await StopRecordingAsync();
+            }
+        }
+
+        public Task StartRecordingAsync()
+        {
+            return recorderService.StartRecordingAsync(currentToolService.CurrentTool, "39ff70e3-2a5d-401c-b695-dbf450909640");
+        }
+            
+        async Task<BrameNiaDataModel> StopRecordingAsync()
+        {
+            ProcessMetadata Process = recorderService.GetProcessMetadata();
+            AddRenvivanDataToRecording(Process);
+            return await recorderService.StopRecordingAsync(null);
+        }
+
+        void AddRenvivanDataToRecording(ProcessMetadata process) {
+            if (process == null) {
+                return;
+            }
+            process.CustomFields.Add("ComponentID", ComponentID);
+            process.CustomFields.Add("OperationID", OperationID);
+            process.CustomFields.Add("PartNumber", PartNumber.ToString());
+            process.CustomFields.Add("insertNo", insertNo.ToString(CultureInfo.InvariantCulture));
+            process.CustomFields.Add("workPartDiameter", workPartDiameter.ToString(CultureInfo.InvariantCulture));
+            process.CustomFields.Add("workPartLength", workPartLength.ToString(CultureInfo.InvariantCulture));
+            process.CustomFields.Add("materialNo", materialNo.ToString(CultureInfo.InvariantCulture));
+            process.CustomFields.Add("toolOffsetU", toolOffsetU.ToString(CultureInfo.InvariantCulture));
+            process.CustomFields.Add("toolOffsetW", toolOffsetW.ToString(CultureInfo.InvariantCulture));
+            process.CustomFields.Add("workPieceOffsetU", workPieceOffsetU.ToString(CultureInfo.InvariantCulture));
+            process.CustomFields.Add("workPieceOffsetW", workPieceOffsetW.ToString(CultureInfo.InvariantCulture));
+        }
+
+        public void OnMiscellaneousActions(MachineRequest request, DigitalTwinModule digitalTwinModule = null)
+  
+        {
+            var actionType = request.ActionType;
+            var request1 = request.ActionValue;
+            switch (actionType)
+            {
+                case (int)RenvivanActions.RenvivanActionsValue.ToolOffsetW:
+                    toolOffsetW = (double)request1 / 1000;
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "Tool Offset W received");
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.ToolOffsetU:
+                    toolOffsetU = (double)request1 / 1000;
+                    if(digitalTwinModule?.componentTwin != null)
+                    {
+                        int count = digitalTwinModule.componentTwin.machineOperations.Count;
+                        if (count > 0)
+                        {
+                            double W = digitalTwinModule.componentTwin.machineOperations[count - 1].ToolOffset.Item1;
+                            digitalTwinModule.componentTwin.machineOperations[count - 1].ToolOffset = new Tuple<double, double>(W, toolOffsetU);
+                        }
+                    }                
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "Tool Offset U received, toolOffsetU: {0}", toolOffsetU);
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.WorkPieceOffsetU:
+                    workPieceOffsetU = (double)request1 / 1000;
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "Work Piece Offset U received, {0}", workPieceOffsetU);
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.WorkPieceOffsetW:
+                    workPieceOffsetW = (double)request1 / 1000;
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "Work Piece Offset W received");
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.PartDiameter:
+                    workPartDiameter = (double)request1 / 1000;
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "Component innner diameter received");
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.PartLength:
+                    workPartLength = (double)request1 / 1000;
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "Component Length received");
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.OperationID:
+                    OperationID = request1.ToString();
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "Operation ID received");
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.ComponentID:
+                    ComponentID = request1.ToString();
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "Component ID received");
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.InsertPosition:
+                    insertNo = request1;
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "Insert ID received");
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.PartMaterial:
+                    materialNo = request1;
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "Material ID received");
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.TwinDiameterRequest:
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "Twin Dia Request received");
+                    }
+                    var position = request1;
+                    Task.Run(() => SendTwinDiameter(position, digitalTwinModule));
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.PartNumber:
+                    PartNumber = request1;
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "Component ID received");
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.NewPart:
+                    if (digitalTwinModule == null)
+                    {
+                        return;
+                    }
+                    if (digitalTwinModule.componentTwin == null)
+                    {
+                        var material = digitalTwinModule.LoadMaterial(materialNo);
+                        var length = workPartLength / 1000;
+                        digitalTwinModule.NewPart(ComponentID, PartNumber.ToString(), material, workPartDiameter, workPartLength, length);
+
+                    }
+                    else if (digitalTwinModule.componentTwin.ComponentName != ComponentID || (digitalTwinModule.componentTwin.ComponentName == ComponentID &&
+                       digitalTwinModule.componentTwin.PartNo != PartNumber.ToString()))
+                    {
+                        var material = digitalTwinModule.LoadMaterial(materialNo);
+                        var length = workPartLength / 1000;
+                        digitalTwinModule.NewPart(ComponentID, PartNumber.ToString(), material, workPartDiameter, workPartLength, length);
+                    }
+
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "NewPartCreated");
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.NewOperation:
+                    if (digitalTwinModule?.componentTwin != null && digitalTwinModule.componentTwin.machineOperations.Count == 0)
+                    {
+                        var toolOffset = new Tuple<double, double>(toolOffsetW, toolOffsetU);
+                        var workPieceOffset = new Tuple<double, double>(workPieceOffsetW, workPieceOffsetU);
+                        var cuttingInsert = digitalTwinModule.LoadInsert(insertNo);
+                        digitalTwinModule.NewOperation(OperationID, toolOffset, workPieceOffset, cuttingInsert);
+                    }
+
+                    if (digitalTwinModule?.componentTwin != null &&
+                        (digitalTwinModule.componentTwin.machineOperations[digitalTwinModule.componentTwin.machineOperations.Count - 1].Name != OperationID))
+                    {
+                        var toolOffset = new Tuple<double, double>(toolOffsetW, toolOffsetU);
+                        var workPieceOffset = new Tuple<double, double>(workPieceOffsetW, workPieceOffsetU);
+                        var cuttingInsert = digitalTwinModule.LoadInsert(insertNo);
+                        digitalTwinModule.NewOperation(OperationID, toolOffset, workPieceOffset, cuttingInsert);
+                    }           
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    {
+                        Log.Write(LogLevel.Debug, "NewOperationCreated");
+                    }
+                    break;
+                case (int)RenvivanActions.RenvivanActionsValue.MeasuredDiameterPosition:
+                case (int)RenvivanActions.RenvivanActionsValue.MeasuredDiameter:
+                    if (actionType == (int)RenvivanActions.RenvivanActionsValue.MeasuredDiameterPosition)
+                    {
+                        probingPosition = (double)request1 / 1000;
+                        IsPositionRecieved = true;
+                    }
+                    if (actionType == (int)RenvivanActions.RenvivanActionsValue.MeasuredDiameter)
+                    {
+                        probingDiameter = (double)request1 / 1000;
+                        IsDiameterRecieved = true;
+                    }
+
+                    if (digitalTwinModule?.componentTwin != null && digitalTwinModule.componentTwin.machineOperations.Count > 0 && IsPositionRecieved && IsDiameterRecieved)
+                    {
+                        digitalTwinModule.componentTwin.machineOperations[digitalTwinModule.componentTwin.machineOperations.Count - 1].probingProfile.Add(
+                            new Tuple<double, double>(probingPosition, probingDiameter));
+                        digitalTwinModule.SaveOperation();
+                        if (Log.CheckLogLevel(LogLevel.Debug))
+                        {
+                            Log.Write(LogLevel.Debug, "Measured Diameter received");
+                        }
+                        IsPositionRecieved = IsDiameterRecieved = false;
+                    }
+                    break;
+            }
+        }
+
+        private void SendTwinDiameter(int zPos, DigitalTwinModule digitalTwinModule)
+        {
+            var dia = 0;
+
+            if (digitalTwinModule?.componentTwin != null && digitalTwinModule.componentTwin.machineOperations.Count > 0)
+            {
+                dia = (int)Math.Round(digitalTwinModule.componentTwin.machineOperations[digitalTwinModule.componentTwin.machineOperations.Count - 1].TwinDiameter(zPos) * 1000);
+            }
+
+            machineManager.SendActionAsync((int)RenvivanActions.RenvivanActionsValue.TwinDiameterRequest,
+                (int)dia, ActionClass.Acknowledged,secure:false,async:true);
+            if (Log.CheckLogLevel(LogLevel.Debug))
+            {
+                Log.Write(LogLevel.Debug, "Twin Diameter sent");
+            }
+        }
+
+        private void AddRenvivanActions()
+        {
+            /* ComTest */
+            var action = 0x55555555;
+            KnownActions.KnownActionsMetadata.TryAdd(ActionId.Get(action, ActionClass.Acknowledged),
+                new ActionMetadata("ComTest", "desc", "renvivan", (logEntry => { return "ComTest"; }), action, ActionClass.Acknowledged,
+                    ActionDirection.ToMachine, true));
+
+            action = 0x4000087E;
+            KnownActions.KnownActionsMetadata.TryAdd(ActionId.Get(action, ActionClass.Acknowledged),
+                new ActionMetadata("Set Result", "Send a value to the machine", "renvivan", (logEntry => { return "Set Result"; }), action, ActionClass.Acknowledged,
+                ActionDirection.ToMachine, true, int.MaxValue, int.MinValue));
+
+            action = 0x20000863;
+            KnownActions.KnownActionsMetadata.TryAdd(ActionId.Get(action, ActionClass.Acknowledged),
+                new ActionMetadata("Tool offset U axis", "Send tool offset in μm", "renvivan", (logEntry => { return "Tool offset U axis"; }), action, ActionClass.Acknowledged,
+                     ActionDirection.FromMachine, true, int.MaxValue, int.MinValue));
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Monitoring;
+
+public enum Edge
+{
+    Rising,
+    Falling
+}

@@ -1,0 +1,7 @@
+namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.Pms;
+
+enum AxisMode
+{
+    Linear,
+    Rotational
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace Eldatix.Mitedor.BrameNia.ClientBackend
+{
+public class BrameNiaBackendProvider : IBrameNiaBackendProvider
+{
+        public IEnumerable<IBrameNiaBackend> BrameNiaBackends => brameNiaBackends;
+
+        private readonly List<IBrameNiaBackend> brameNiaBackends = new();
+
+
+        public BrameNiaBackendProvider(IDeviceWatcherProvider deviceWatcherProvider,
+                IServiceProvider serviceProvider)
+        {
+                var backendType = typeof(IBrameNiaBackend);
+                var backends = AppDomain.CurrentDomain.GetAssemblies()
+                        .SelectMany(a => a.GetTypes())
+                        .Where(t => t.IsInterface
+                                    && backendType.IsAssignableFrom(t)
+                                    && !t.IsGenericType
+                                    && t != backendType)
+                        .Select(serviceProvider.GetService)
+                        .Where(s => s is IBrameNiaBackend)
+                        .Cast<IBrameNiaBackend>();
+
+                this.brameNiaBackends.AddRange(backends);
+
+                deviceWatcherProvider.RefreshDeviceList();
+        }
+}
+}

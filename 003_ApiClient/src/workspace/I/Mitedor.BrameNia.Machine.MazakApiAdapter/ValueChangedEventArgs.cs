@@ -1,0 +1,15 @@
+using System;
+
+namespace BrameNia.Machine.MazakApiAdapter;
+
+public class ValueChangedEventArgs<T> : EventArgs
+{
+    public T OldValue { get; }
+    public T NewValue { get; }
+
+    public ValueChangedEventArgs(T oldValue, T newValue)
+    {
+        this.OldValue = oldValue;
+        this.NewValue = newValue;
+    }
+}

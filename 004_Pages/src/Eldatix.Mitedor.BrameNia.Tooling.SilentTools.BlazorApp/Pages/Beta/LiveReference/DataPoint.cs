@@ -1,0 +1,3 @@
+namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Beta.LiveReference;
+
+public readonly record struct DataPoint<T>(double TimestampSeconds, T Value);

@@ -1,0 +1,8 @@
+namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass.Data
+{
+    public enum LengthUnitType
+    {
+        metric,
+        imperial
+    }
+}

@@ -1,0 +1,8 @@
+namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
+{
+    public enum ServerStatus
+    {
+        NotRunning,
+        Running
+    }
+}

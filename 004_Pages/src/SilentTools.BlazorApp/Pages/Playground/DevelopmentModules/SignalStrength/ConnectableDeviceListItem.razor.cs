@@ -1,0 +1,41 @@
+using Microsoft.AspNetCore.Components;
+
+namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playground.DevelopmentModules.SignalStrength;
+
+public partial class ConnectableDeviceListItem : Eldatix.Mitedor.BrameNia.Blazor.Components.SubscribingComponent
+{
+    private double signalStrengthValue;
+
+    [Parameter]
+    public Eldatix.Mitedor.Common.Communication.ConnectableDevice Device { get; set; }
+
+    private bool IsEnabled {
+        get; set;
+    }
+
+    protected override void OnParametersSet() {
+        base.OnParametersSet();
+
+        if (Device is not null) {
+            IsEnabled = true;
+            signalStrengthValue = (Device as Eldatix.Mitedor.Common.Communication.RadioConnectableDevice)?.SignalStrength ?? 0;
+            Device.InformationUpdated += Device_InformationUpdated;
+        } else {
+            IsEnabled = false;
+            signalStrengthValue = 0;
+        }
+    }
+
+    private void Device_InformationUpdated(object sender, Eldatix.Mitedor.Common.Communication.InformationUpdatedEventArgs e) {
+        signalStrengthValue = (Device as Eldatix.Mitedor.Common.Communication.RadioConnectableDevice)?.SignalStrength ?? 0;
+        InvokeAsyncWithCulture(StateHasChanged);
+    }
+
+    public override void Dispose() {
+        if (Device is not null) {
+            Device.InformationUpdated -= Device_InformationUpdated;
+        }
+
+        base.Dispose();
+    }
+}

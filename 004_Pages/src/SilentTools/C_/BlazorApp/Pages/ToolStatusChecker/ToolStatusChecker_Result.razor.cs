@@ -1,0 +1,179 @@
+using Microsoft.AspNetCore.Components;
+using Eldatix.Mitedor.Common.Logging;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
+using Eldatix.Mitedor.BrameNia.Blazor.Components;
+using Eldatix.Mitedor.BrameNia.Blazor.Components.Markdown;
+using Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs;
+using Eldatix.Mitedor.BrameNia.ClientBackend;
+using Eldatix.Mitedor.Common;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGraph;
+
+namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolStatusChecker;
+
+public partial class ToolStatusCheckerPage_Result : SubscribingComponent
+{
+    [Inject] public ToolCheckModule ToolCheck { get; set; }
+    [Inject] public ICurrentToolService CurrentToolService { get; set; }
+    [Inject] public INotificationService NotificationService { get; set; }
+    [Parameter] public ToolStatusMeasurement Reference { get; set; }
+    [Parameter] public ToolStatusMeasurement SelectedComparisonMeasurement { get; set; }
+    [Parameter] public bool IsGraphsActive { get; set; }
+    [Parameter] public bool IsVerboseModeActive { get; set; }
+
+    protected override Task OnAfterRenderAsync(bool firstRender)
+    {
+        if (firstRender)
+        {
+            if (ToolCheck != null)
+            {
+                if (ToolCheck.SelectedComparisonMeasurement != null && ToolCheck.CurrentMeasurement != null)
+                {
+                    Reference = ToolCheck.CurrentMeasurement;
+                    SelectedComparisonMeasurement = ToolCheck.SelectedComparisonMeasurement;
+                    _ = CompareReferenceWithSelected();
+                }
+            }
+        }
+
+        return base.OnAfterRenderAsync(firstRender);
+    }
+
+    protected override async Task OnParametersSetAsync()
+    {
+        if (Reference != null && SelectedComparisonMeasurement != null)
+        {
+            await CompareReferenceWithSelected();
+        }
+        await base.OnParametersSetAsync();
+    }
+
+    private double? ResultX { get; set; }
+
+    private double? ResultY { get; set; }
+
+    private double minHz
+    {
+        get => ToolCheckSettings.FrequencyLow;
+        set
+        {
+            ToolCheckSettings.FrequencyLow = value;
+        }
+    }
+
+    private double maxHz
+    {
+        get => ToolCheckSettings.FrequencyHigh;
+        set
+        {
+            ToolCheckSettings.FrequencyHigh = value;
+        }
+    }
+
+    private async Task CompareReferenceWithSelected()
+    {
+        if (Reference != null && SelectedComparisonMeasurement != null)
+        {
+            await Compare(Reference, SelectedComparisonMeasurement);
+        }
+    }
+    
+    private async Task Compare(ToolStatusMeasurement reference, ToolStatusMeasurement comparison)
+    {
+        if (reference != null && comparison != null)
+        {
+            (double resultX, double resultY) = reference.CalculateDeviationValue(comparison);
+            ResultX = resultX;
+            ResultY = resultY;
+
+            if (IsGraphsActive)
+            {
+                CalculateComparison(reference, comparison);
+            }
+
+            await InvokeAsyncWithCulture(StateHasChanged);
+            
+            Log.Write(LogLevel.Debug, "Tool check deviation: {0}, {1}", resultX, resultY);
+        }
+    }
+
+    private List<Partition> PartitionListX { get; set; }
+    private List<Partition> PartitionListY { get; set; }
+
+    private readonly DataseriesMetadata[] dataSeriesMetadataAverageX =
+    [
+        new() { Name = "Fft Left",  Color = "#236CB8" },
+        new() { Name = "Fft Right", Color = "#036f03" },
+    ];
+    
+    private readonly DataseriesMetadata[] dataSeriesMetadataAverageY =
+    [
+        new() { Name = "Fft Left",  Color = "#b82369" },
+        new() { Name = "Fft Right", Color = "#58b69a" },
+    ];
+
+    public override void Dispose()
+    {
+        if (ToolCheck != null)
+        {
+            ToolCheck?.DisposeCurrentMeasurement();
+            ToolCheck?.ResetReference();
+            ToolCheck?.StopToolCheckAsync();
+        }
+
+        base.Dispose();
+    }
+
+    public ResampledLineData CompareFftAverageX { get; set; }
+    public ResampledLineData CompareFftAverageY { get; set; }
+
+    public ResampledLineData CompareDataAverageX { get; set; }
+    public ResampledLineData CompareDataAverageY { get; set; }
+    
+    private void CalculateComparison(ToolStatusMeasurement Left, ToolStatusMeasurement Right)
+    {
+        (double[] fftLeftFrequency, double[] fftLeftAmplitudeX, double[] fftLeftAmplitudeY) = Left.FFTMedian().CropFFT(Left.FrequencyLow, Left.FrequencyHigh);
+        (double[] fftRightFrequency, double[] fftRightAmplitudeX, double[] fftRightAmplitudeY) = Right.FFTMedian().CropFFT(Right.FrequencyLow, Right.FrequencyHigh);
+        
+        ResampledPoint[] resampleCompareFftAverageX = new ResampledPoint[fftLeftFrequency.Length];
+        ResampledPoint[] resampleCompareFftAverageY = new ResampledPoint[fftRightFrequency.Length];
+        
+        for (int i = 0; i < resampleCompareFftAverageX.Length; i++)
+        {
+            resampleCompareFftAverageX[i] = new(TimeSpan.FromSeconds(fftLeftFrequency[i]), 2);
+            resampleCompareFftAverageY[i] = new(TimeSpan.FromSeconds(fftRightFrequency[i]), 2);
+            
+            resampleCompareFftAverageX[i].Data[0] = fftLeftAmplitudeX[i];
+            resampleCompareFftAverageX[i].Data[1] = fftRightAmplitudeX[i];
+            
+            resampleCompareFftAverageY[i].Data[0] = fftLeftAmplitudeY[i];
+            resampleCompareFftAverageY[i].Data[1] = fftRightAmplitudeY[i];
+        }
+        
+        CompareFftAverageX = new(resampleCompareFftAverageX, dataSeriesMetadataAverageX);
+        CompareFftAverageY = new(resampleCompareFftAverageY, dataSeriesMetadataAverageY);
+
+        
+        var dataLeft = Left.ImpulseMedian();
+        var dataRight = Right.ImpulseMedian();
+
+        ResampledPoint[] resampleCompareDataAverageX = new ResampledPoint[dataLeft.Item1.Length];
+        ResampledPoint[] resampleCompareDataAverageY = new ResampledPoint[dataRight.Item1.Length];
+
+        for (int i = 0; i < resampleCompareDataAverageX.Length; i++)
+        {
+            resampleCompareDataAverageX[i] = new(TimeSpan.FromSeconds(dataLeft.Item1[i]), 2);
+            resampleCompareDataAverageY[i] = new(TimeSpan.FromSeconds(dataRight.Item1[i]), 2);
+             
+            resampleCompareDataAverageX[i].Data[0] = dataLeft.Item2[i];
+            resampleCompareDataAverageX[i].Data[1] = dataRight.Item2[i];
+             
+            resampleCompareDataAverageY[i].Data[0] = dataLeft.Item3[i];
+            resampleCompareDataAverageY[i].Data[1] = dataRight.Item3[i];
+        }
+         
+        CompareDataAverageX = new(resampleCompareDataAverageX, dataSeriesMetadataAverageX);
+        CompareDataAverageY = new(resampleCompareDataAverageY, dataSeriesMetadataAverageY);
+    }
+}

@@ -1,0 +1,24 @@
+using Microsoft.AspNetCore.Components;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass.Data;
+using System.Globalization;
+
+
+namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass
+{
+    public partial class NPass_ToleranceSelector : ComponentBase
+    {
+        [Parameter, EditorRequired]
+        public NPassSetup Setup { get; set; }
+
+        [Parameter]
+        public string CssClass { get; set; }
+
+        string GetTargetDiameter => Setup.TargetDiameter.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        void SetTargetDiameter(string value)
+        {
+
+            Setup.TargetDiameter = double.Parse(value, CultureInfo.InvariantCulture);
+        }
+        
+    }
+}

@@ -1,0 +1,8 @@
+namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
+{
+  public enum ClockType
+  {
+    Timespan,
+    DateTime
+  }
+}

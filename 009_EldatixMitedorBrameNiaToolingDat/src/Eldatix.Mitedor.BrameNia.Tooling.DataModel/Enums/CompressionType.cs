@@ -1,0 +1,8 @@
+namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
+{
+  internal enum CompressionAlgorithm
+  {
+    Brotli,
+    Deflate
+  }
+}

@@ -1,0 +1,9 @@
+namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
+{
+  public enum DataModelSaveResult
+  {
+    Ok,
+    FileNameNotSet,
+    Error
+  }
+}

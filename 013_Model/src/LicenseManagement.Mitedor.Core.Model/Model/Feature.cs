@@ -1,0 +1,7 @@
+namespace RALBETO.LicenseManagement.Mitedor.Core.Model
+{
+	public class Feature
+	{
+		public string FeatureName { get; set; }
+	}
+}

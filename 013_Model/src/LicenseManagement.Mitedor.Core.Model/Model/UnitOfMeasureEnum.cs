@@ -1,0 +1,7 @@
+namespace RALBETO.LicenseManagement.Mitedor.Core.Model
+{
+	public enum UnitOfMeasureEnum
+	{
+		Hours = 1
+	}
+}

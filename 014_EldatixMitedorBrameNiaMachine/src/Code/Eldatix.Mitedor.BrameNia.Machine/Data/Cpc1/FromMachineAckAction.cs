@@ -1,0 +1,13 @@
+namespace Eldatix.Mitedor.BrameNia.Machine.Data.Cpc1
+{
+    public class FromMachineAckAction
+    {
+        public int Index { get; set; }
+
+        public string Name { get; set; }
+
+        public int ActionType { get; set; }
+
+        public int ActionValue { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+namespace Eldatix.Mitedor.BrameNia.Machine.Data.Cpc2;
+
+public class FromMachineActualSpeed
+{
+    public int Index { get; set; }
+
+    public string Name { get; set; }
+
+    public string PhysicalName { get; set; }
+
+    public int RawValue { get; set; }
+
+    public double Value { get; set; }
+}

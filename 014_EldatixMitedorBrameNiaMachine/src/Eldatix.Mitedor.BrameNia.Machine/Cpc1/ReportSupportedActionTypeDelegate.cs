@@ -1,0 +1,4 @@
+namespace Eldatix.Mitedor.BrameNia.Machine.Cpc1
+{
+    public delegate void ReportSupportedActionTypeDelegate();
+}

@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using Eldatix.Mitedor.Common.Extensions;
+
+namespace Eldatix.Mitedor.Common.Processing.Arithmetic
+{
+    /// <summary>
+    /// Connects a number of inputs and multiplies all of them together to the output.
+    /// </summary>
+    public class MultiplyMulti : MultiInputSingleOutputProcessingUnit<double, double>
+    {
+        /// <summary>
+        /// Sets up the pipeline for multiplying many double inputs.
+        /// </summary>
+        /// <param name="inputs">The double inputs to multiply.</param>
+        /// <param name="waitForAll"></param>
+        /// <exception cref="ArgumentException"></exception>
+        public MultiplyMulti(bool waitForAll = false, params ISingleDataSource<double>[] inputs) : base(waitForAll)
+        {
+            if (inputs == null || inputs.Length == 0)
+            {
+                throw new ArgumentException($"{nameof(inputs)} length cannot be zero.");
+            }
+
+            InputTypes = new Type[inputs.Length];
+            InputTypes.Populate(typeof(double));
+
+            _inputUnits = new List<ISingleDataSource<double>>(inputs.Length);
+
+            foreach (var input in inputs)
+            {
+                AddInput(input);
+            }
+        }
+
+        /// <inheritdoc/>
+        protected override void Init(params object[] initParameters)
+        {
+            OutputTypes = new[] { typeof(double) };
+
+            AddOutput(new LazyDataSource<double>(Process));
+        }
+
+        /// <summary>
+        /// Multiplies all <see cref="MultiInputSingleOutputProcessingUnit{TInput,TOutput}._inputUnits"/> inputs together
+        /// </summary>
+        /// <returns></returns>
+        protected virtual double Process()
+        {
+            var value = 1d;
+            foreach (var inputUnit in _inputUnits)
+            {
+                value *= inputUnit.Output;
+            }
+            return value;
+        }
+    }
+}

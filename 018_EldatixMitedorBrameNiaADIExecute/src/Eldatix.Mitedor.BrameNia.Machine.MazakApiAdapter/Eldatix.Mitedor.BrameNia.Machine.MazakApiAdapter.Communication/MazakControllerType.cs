@@ -1,0 +1,7 @@
+namespace Eldatix.Mitedor.BrameNia.Machine.MazakApiAdapter.Communication;
+
+public enum MazakControllerType
+{
+    Smooth,
+    Matrix,
+}

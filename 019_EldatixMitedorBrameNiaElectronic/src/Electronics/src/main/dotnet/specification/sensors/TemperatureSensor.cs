@@ -1,0 +1,10 @@
+namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors
+{
+  public enum TemperatureSensorPosition
+    {
+        Unknown,
+        PcbSurface,
+        External,
+        Battery
+    }
+}

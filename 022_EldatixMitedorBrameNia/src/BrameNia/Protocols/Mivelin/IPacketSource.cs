@@ -1,0 +1,9 @@
+using System;
+
+namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
+{
+    public interface IPacketSource
+    {
+        event EventHandler<PacketReceivedEventArgs> PacketReceived;
+    }
+}
