@@ -38,11 +38,11 @@ public class BlobFile
             }
             catch (Exception e)
             {
-                if (Log.CheckLogLevel(LogLevel.Fatal))
+                if (Log.CheckLogLevel(LogLevel.Error))
                 {
-                    Log.Write(LogLevel.Fatal, "Could not find type when reading blob from file: {0}", Metadata.BlobSpecificationClassName);
-                    Log.Write(LogLevel.Fatal, "EXCEPTION: {0}", e.Message);
-                    Log.Write(LogLevel.Fatal, "STACKTRACE: {0}", e.StackTrace);
+                    Log.Write(LogLevel.Error, "Could not find type when reading blob from file: {0}", Metadata.BlobSpecificationClassName);
+                    Log.Write(LogLevel.Error, "EXCEPTION: {0}", e.Message);
+                    Log.Write(LogLevel.Error, "STACKTRACE: {0}", e.StackTrace);
                 }
             }
         }

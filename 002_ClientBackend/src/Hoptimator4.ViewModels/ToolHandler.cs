@@ -155,9 +155,9 @@ public class ToolHandler<T, TTool, TInformation>
                         //We keep the information and remove the device property from the tool
                         //representation. The device is saved in database via information
                         toolRepresentation.Device = null;
-                        if (Log.CheckLogLevel(LogLevel.VerboseInformation))
+                        if (Log.CheckLogLevel(LogLevel.Verbose))
                         {
-                            Log.Write(LogLevel.VerboseInformation,
+                            Log.Write(LogLevel.Verbose,
                                 "Updated ToolRepresentation from ConnectableDevice: {0} ({1}). Set device to " +
                                 "null",
                                 connectableDevice.Name, connectableDevice.Id);
@@ -189,9 +189,9 @@ public class ToolHandler<T, TTool, TInformation>
             if (_tools.TryGetValue(connectableDevice.Id, out var toolRepresentation))
             {
                 toolRepresentation.Device = connectableDevice;
-                if (Log.CheckLogLevel(LogLevel.DebugDetailed))
+                if (Log.CheckLogLevel(LogLevel.Verbose))
                 {
-                    Log.Write(LogLevel.DebugDetailed,
+                    Log.Write(LogLevel.Verbose,
                         "Updated ToolRepresentation from ConnectableDevice: {0} ({1})",
                         connectableDevice.Name,
                         connectableDevice.Id);
@@ -200,9 +200,9 @@ public class ToolHandler<T, TTool, TInformation>
                 if (NameFilters.Count != 0 &&
                     !NameFilters.Any(n => connectableDevice.Name?.StartsWith(n) ?? false) &&
                     _tools.TryRemove(connectableDevice.Id, out var removedTool) &&
-                    Log.CheckLogLevel(LogLevel.VerboseInformation))
+                    Log.CheckLogLevel(LogLevel.Verbose))
                 {
-                    Log.Write(LogLevel.VerboseInformation,
+                    Log.Write(LogLevel.Verbose,
                         "Removed tool representation because of name change: {0}",
                         removedTool.Name);
                 }
@@ -211,9 +211,9 @@ public class ToolHandler<T, TTool, TInformation>
             {
                 var newTool = CreateToolRepresentation(connectableDevice);
                 if (_tools.TryAdd(connectableDevice.Id, newTool) &&
-                    Log.CheckLogLevel(LogLevel.VerboseInformation))
+                    Log.CheckLogLevel(LogLevel.Verbose))
                 {
-                    Log.Write(LogLevel.VerboseInformation,
+                    Log.Write(LogLevel.Verbose,
                         "Added ToolRepresentation from ConnectableDevice: {0} ({1})",
                         connectableDevice.Name, connectableDevice.Id);
                 }

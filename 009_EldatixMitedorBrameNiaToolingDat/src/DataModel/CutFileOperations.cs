@@ -449,9 +449,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
             {
                 if (imageDescription.ImageId == null)
                 {
-                    if (Log.CheckLogLevel(LogLevel.Info))
+                    if (Log.CheckLogLevel(LogLevel.Information))
                     {
-                        Log.Write(LogLevel.Info, "An ImageDescription in file {0} was missing ImageId", dataModel.ShortFileName);
+                        Log.Write(LogLevel.Information, "An ImageDescription in file {0} was missing ImageId", dataModel.ShortFileName);
                     }
 
                     continue;
@@ -599,9 +599,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
                                         var samplesInStreamLong = ((long)(memoryStream.Length / (Marshal.SizeOf<long>() + (bufferSize * Marshal.SizeOf(itemType))))) * bufferSize;
                                         if (samplesInStreamLong != dataDescription.NumberOfSamples.GetValueOrDefault())
                                         {
-                                            if (Log.CheckLogLevel(LogLevel.Info))
+                                            if (Log.CheckLogLevel(LogLevel.Information))
                                             {
-                                                Log.Write(LogLevel.Info, "Number of samples mismatch in stream, series {0}. Found: {1}, expected: {2}", dataDescription.DataSeriesId.GetValueOrDefault().ToString(), samplesInStreamLong, dataDescription.NumberOfSamples.GetValueOrDefault());
+                                                Log.Write(LogLevel.Information, "Number of samples mismatch in stream, series {0}. Found: {1}, expected: {2}", dataDescription.DataSeriesId.GetValueOrDefault().ToString(), samplesInStreamLong, dataDescription.NumberOfSamples.GetValueOrDefault());
                                             }
                                         }
 
@@ -624,9 +624,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
                                             }
                                         }
 
-                                        if (missingDatapointCount > 0 && Log.CheckLogLevel(LogLevel.Info))
+                                        if (missingDatapointCount > 0 && Log.CheckLogLevel(LogLevel.Information))
                                         {
-                                            Log.Write(LogLevel.Info, "Missing {1} datapoint(s) while reading series {0}", dataDescription.DataSeriesId.GetValueOrDefault().ToString(), missingDatapointCount);
+                                            Log.Write(LogLevel.Information, "Missing {1} datapoint(s) while reading series {0}", dataDescription.DataSeriesId.GetValueOrDefault().ToString(), missingDatapointCount);
                                         }
                                     }
                                     catch (InvalidDataException e)

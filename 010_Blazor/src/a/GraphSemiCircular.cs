@@ -376,16 +376,16 @@ public class GraphSemiCircular : SubscribingComponent, IAsyncDisposable
             }
             catch (JSDisconnectedException ex)
             {
-                if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Info))
+                if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Information))
                 {
-                    Common.Logging.Log.Write(Common.Logging.LogLevel.Info, "JSDisconnectedException during DisposeAsync: {0}", ex.Message);
+                    Common.Logging.Log.Write(Common.Logging.LogLevel.Information, "JSDisconnectedException during DisposeAsync: {0}", ex.Message);
                 }
             }
             catch (JSException ex)
             {
-                if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Info))
+                if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Information))
                 {
-                    Common.Logging.Log.Write(Common.Logging.LogLevel.Info, "JSException during DisposeAsync: {0}", ex.Message);
+                    Common.Logging.Log.Write(Common.Logging.LogLevel.Information, "JSException during DisposeAsync: {0}", ex.Message);
                 }
             }
         }

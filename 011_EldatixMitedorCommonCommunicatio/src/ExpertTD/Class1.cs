@@ -92,15 +92,15 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
         var device = await BluetoothLEDevice.FromIdAsync(Id);
         if (device == null)
         {
-            if (Log.CheckLogLevel(LogLevel.Notice))
-                Log.Write(LogLevel.Notice, "Pairing failed, could not get BluetoothLEDevice from id: {0}", Id);
+            if (Log.CheckLogLevel(LogLevel.Information))
+                Log.Write(LogLevel.Information, "Pairing failed, could not get BluetoothLEDevice from id: {0}", Id);
             return;
         }
 
         UpdateDeviceInformation(device.DeviceInformation);
 
-        if (Log.CheckLogLevel(LogLevel.Notice))
-            Log.Write(LogLevel.Notice, "Pairing with: {0} ({1}). Got {2} pinCodes as parm", Name, Id, pinCodes?.Length ?? 0);
+        if (Log.CheckLogLevel(LogLevel.Information))
+            Log.Write(LogLevel.Information, "Pairing with: {0} ({1}). Got {2} pinCodes as parm", Name, Id, pinCodes?.Length ?? 0);
 
         int _pinCodeIndex = 0;
 
@@ -130,11 +130,11 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
         {
             cancellationToken.ThrowIfCancellationRequested();
             var pairResult = await device.DeviceInformation.Pairing.Custom.PairAsync(kinds, DevicePairingProtectionLevel.EncryptionAndAuthentication);
-            if (Log.CheckLogLevel(LogLevel.Info))
-                Log.Write(LogLevel.Info, "Pairing result: {0} - _pinCodeIndex:{1}", pairResult.Status, _pinCodeIndex);
+            if (Log.CheckLogLevel(LogLevel.Information))
+                Log.Write(LogLevel.Information, "Pairing result: {0} - _pinCodeIndex:{1}", pairResult.Status, _pinCodeIndex);
 
-            if (Log.CheckLogLevel(LogLevel.Info))
-                Log.Write(LogLevel.Info, "Was secure connection used for pairing: {0}", device.WasSecureConnectionUsedForPairing);
+            if (Log.CheckLogLevel(LogLevel.Information))
+                Log.Write(LogLevel.Information, "Was secure connection used for pairing: {0}", device.WasSecureConnectionUsedForPairing);
 
             // It seems to help to set "good" pairing with the ProtectionLevel = Encryption or EncryptionAndAuthentication. 
             //false is with IsPaired, NOT Recommended by Microsoft. Setting to "true" should be MORE "Secure"
@@ -150,8 +150,8 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
 
         device.DeviceInformation.Pairing.Custom.PairingRequested -= PairingHandler;
 
-        if (Log.CheckLogLevel(LogLevel.Info))
-            Log.Write(LogLevel.Info, "IsPaired: {0}", IsPaired);
+        if (Log.CheckLogLevel(LogLevel.Information))
+            Log.Write(LogLevel.Information, "IsPaired: {0}", IsPaired);
 
         cancellationToken.ThrowIfCancellationRequested();
         await DisposeBleDeviceAsync(device);
@@ -161,8 +161,8 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
             switch (args.PairingKind)
             {
                 case DevicePairingKinds.ConfirmOnly:
-                    if (Log.CheckLogLevel(LogLevel.Info))
-                        Log.Write(LogLevel.Info, "Pairing without pin, Confirm Only");
+                    if (Log.CheckLogLevel(LogLevel.Information))
+                        Log.Write(LogLevel.Information, "Pairing without pin, Confirm Only");
                     Windows.Foundation.Deferral? deferral = args.GetDeferral();
                     args.Accept();
                     deferral.Complete();
@@ -170,8 +170,8 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
 
                 case DevicePairingKinds.ProvidePin:
                     Windows.Foundation.Deferral? deferral2 = args.GetDeferral();
-                    if (Log.CheckLogLevel(LogLevel.Info))
-                        Log.Write(LogLevel.Info, "Try pairing with pin code #{0}", _pinCodeIndex);
+                    if (Log.CheckLogLevel(LogLevel.Information))
+                        Log.Write(LogLevel.Information, "Try pairing with pin code #{0}", _pinCodeIndex);
                     args.Accept(pinCodes[_pinCodeIndex]);
                     deferral2.Complete();
                     break;
@@ -185,16 +185,16 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
     /// </summary>
     public async Task UnpairAsync()
     {
-        if (Log.CheckLogLevel(LogLevel.Info))
-            Log.Write(LogLevel.Info, "Unpairing Bluetooth LE device with id: {0}", Id);
+        if (Log.CheckLogLevel(LogLevel.Information))
+            Log.Write(LogLevel.Information, "Unpairing Bluetooth LE device with id: {0}", Id);
 
         try
         {
             var device = await BluetoothLEDevice.FromIdAsync(Id);
             if (device == null)
             {
-                if (Log.CheckLogLevel(LogLevel.Notice))
-                    Log.Write(LogLevel.Notice, "Unpairing failed, could not get BluetoothLEDevice from id: {0}", Id);
+                if (Log.CheckLogLevel(LogLevel.Information))
+                    Log.Write(LogLevel.Information, "Unpairing failed, could not get BluetoothLEDevice from id: {0}", Id);
                 return;
             }
 
@@ -208,8 +208,8 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
                     break;
             }
 
-            if (Log.CheckLogLevel(LogLevel.Info))
-                Log.Write(LogLevel.Info, "Unpairing result: {0}, IsPaired: {1}", unpairResult.Status, IsPaired);
+            if (Log.CheckLogLevel(LogLevel.Information))
+                Log.Write(LogLevel.Information, "Unpairing result: {0}, IsPaired: {1}", unpairResult.Status, IsPaired);
         }
         catch (ArgumentException ex)
         {
@@ -314,8 +314,8 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
                 {
                     InputStream = streamsResult.InputStream;
                     OutputStream = streamsResult.OutputStream;
-                    if (Log.CheckLogLevel(LogLevel.Info))
-                        Log.Write(LogLevel.Info, "Created stream from service: {0}", service.Uuid);
+                    if (Log.CheckLogLevel(LogLevel.Information))
+                        Log.Write(LogLevel.Information, "Created stream from service: {0}", service.Uuid);
                 }
             }
         }
@@ -338,8 +338,8 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
 
     private async void Device_ConnectionStatusChanged(BluetoothLEDevice sender, object args)
     {
-        if (Log.CheckLogLevel(LogLevel.Info))
-            Log.Write(LogLevel.Info, "Connect status changed: {0}", sender.ConnectionStatus);
+        if (Log.CheckLogLevel(LogLevel.Information))
+            Log.Write(LogLevel.Information, "Connect status changed: {0}", sender.ConnectionStatus);
 
         if (sender.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
         {
@@ -435,8 +435,8 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
 
         bluetoothLeDevice.Dispose();
 
-        if (Log.CheckLogLevel(LogLevel.Info))
-            Log.Write(LogLevel.Info, "Disposed Bluetooth LE device {0} ({1})", Name, Id);
+        if (Log.CheckLogLevel(LogLevel.Information))
+            Log.Write(LogLevel.Information, "Disposed Bluetooth LE device {0} ({1})", Name, Id);
     }
 
     protected override void UpdateImplementation(ConnectableDevice connectableDevice)

@@ -366,12 +366,12 @@ public class SensorModule : ISensorModule
                                 information.FirmwareVersion.BuildTime = firmwareBuildTimeParsed.Add(firmwareBuildOffsetParsed);
                             }
                             
-                            if (Log.CheckLogLevel(LogLevel.Notice))
+                            if (Log.CheckLogLevel(LogLevel.Information))
                             {
-                                Log.Write(LogLevel.Notice, "{0}: Read information from Sensor module {0}:", NetworkAddress);
-                                Log.Write(LogLevel.Notice, "{0}: GUID: {1}", NetworkAddress, information.GUID);
-                                Log.Write(LogLevel.Notice, "{0}: Hardware version: {1}", NetworkAddress, information.HardwareVersion);
-                                Log.Write(LogLevel.Notice, "{0}: Firmware version: {1}_{2}", NetworkAddress, major, minor);
+                                Log.Write(LogLevel.Information, "{0}: Read information from Sensor module {0}:", NetworkAddress);
+                                Log.Write(LogLevel.Information, "{0}: GUID: {1}", NetworkAddress, information.GUID);
+                                Log.Write(LogLevel.Information, "{0}: Hardware version: {1}", NetworkAddress, information.HardwareVersion);
+                                Log.Write(LogLevel.Information, "{0}: Firmware version: {1}_{2}", NetworkAddress, major, minor);
                             }
 
                             requestId = binaryReader.ReadUInt16();
@@ -554,9 +554,9 @@ public class SensorModule : ISensorModule
                                 Log.Write(LogLevel.Debug, deferredbytes.ToOutputString());
                             }
 
-                            if (Log.CheckLogLevel(LogLevel.Notice))
+                            if (Log.CheckLogLevel(LogLevel.Information))
                             {
-                                Log.Write(LogLevel.Notice, "CRC mismatch notification from {0}: {1}", packet.Header.Source, notificationData);
+                                Log.Write(LogLevel.Information, "CRC mismatch notification from {0}: {1}", packet.Header.Source, notificationData);
                             }
                         }
                         break;

@@ -330,9 +330,9 @@ public class NetworkClient
 							Log.Write(LogLevel.Debug, "Ping response from {0}: {1}ms, PingID:{2}", e.Packet.Header.Source, time.TotalMilliseconds.ToString("F3"), pingRequestId);
 						}
 
-						if (Log.CheckLogLevel(LogLevel.Statistics))
+						if (Log.CheckLogLevel(LogLevel.Debug))
 						{
-							Log.Write(LogLevel.Statistics, $"{e.Packet.Header.Source};{time.TotalMilliseconds:F3}");
+							Log.Write(LogLevel.Debug, $"{e.Packet.Header.Source};{time.TotalMilliseconds:F3}");
 						}
 
 						if (newDeviceOnThisDevice)

@@ -50,9 +50,9 @@ public class BlobReader : BinaryReader
 						blobEntry.Read(this);
 						return true;
 					}
-					else if (Log.CheckLogLevel(LogLevel.Warn))
+					else if (Log.CheckLogLevel(LogLevel.Warning))
 					{
-						Log.Write( LogLevel.Warn, "Could not find blob id while reading blobentry: {0}", blobId);
+						Log.Write( LogLevel.Warning, "Could not find blob id while reading blobentry: {0}", blobId);
 					}
 				}
 			}

@@ -248,7 +248,7 @@ public class ConfigurationImportService: IConfigurationImportService
                     Log.AddLogWriter(new StreamLogWriter(dev.DebugLogLevel.Value, logFileStream));
                     Log.Write(LogLevel.Information, "Added session only log writer with log level {0} from config file", dev.DebugLogLevel.Value);
                 }
-                else if (oldLogLevel != dev.DebugLogLevel && dev.DebugLogLevel > LogLevel.None)
+                else if (oldLogLevel != dev.DebugLogLevel && dev.DebugLogLevel > LogLevel.Disabled)
                 {
                     var logFileStream = File.Open(storagePathProvider.GetPathForFile($"BlazorAppWPF_FromConfig_{DateTime.Now:yyyyMMdd_HHmmss}.log", "logs"), FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
                     Log.AddLogWriter(new StreamLogWriter(dev.DebugLogLevel.Value, logFileStream));

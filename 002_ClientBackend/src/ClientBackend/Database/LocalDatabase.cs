@@ -23,9 +23,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
             }
             catch (Exception ex)
             {
-                if (Log.CheckLogLevel(LogLevel.Fatal))
+                if (Log.CheckLogLevel(LogLevel.Error))
                 {
-                    Log.Write(LogLevel.Fatal, $"Error Insert DB: {ex.Message}");
+                    Log.Write(LogLevel.Error, $"Error Insert DB: {ex.Message}");
                 }
 
                 return false;

@@ -300,9 +300,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
                                                                           params DataSourceDescriptionBundle[]
                                                                               specificRecordingValues)
         {
-            if (Log.CheckLogLevel(LogLevel.Default))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Default,
+                Log.Write(LogLevel.Information,
                           "Start recording {0}",
                           tool?.Name);
             }
@@ -399,9 +399,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
             specificRecordingValuesList.AddRange(externalServiceRecorderService.AvailableRecordingValues);
             externalServiceRecorderService.AddExternalServiceMetadata(dataModel);
 
-            if (Log.CheckLogLevel(LogLevel.Notification))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Notification, "Before {0}.{1}", "DataModelRecorder", "StartRecordAsync");
+                Log.Write(LogLevel.Information, "Before {0}.{1}", "DataModelRecorder", "StartRecordAsync");
             }
 
             await recorder.StartRecordAsync(storagePathProvider.GetFolderPath(storagePathProvider.TempPath,
@@ -410,9 +410,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
                                             dataModel,
                                             specificRecordingValuesList.ToArray());
 
-            if (Log.CheckLogLevel(LogLevel.Notification))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Notification, "After {0}.{1}", "DataModelRecorder", "StartRecordAsync");
+                Log.Write(LogLevel.Information, "After {0}.{1}", "DataModelRecorder", "StartRecordAsync");
             }
         }
 
@@ -455,16 +455,16 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
                                                                 bool isInputRequired = true,
                                                                 bool requestConfirmation = false)
         {
-            if (Log.CheckLogLevel(LogLevel.Default))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Default, "Stop recording");
+                Log.Write(LogLevel.Information, "Stop recording");
             }
 
             if (!IsRecording)
             {
-                if (Log.CheckLogLevel(LogLevel.Notification))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Notification, "Tried stop recording, but {0} is already set to false", "IsRecording");
+                    Log.Write(LogLevel.Information, "Tried stop recording, but {0} is already set to false", "IsRecording");
                 }
 
                 return null;
@@ -525,9 +525,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
 
                     var datamodelSaveResult = await dataModel.SaveAsync();
 
-                    if (Log.CheckLogLevel(LogLevel.Notification))
+                    if (Log.CheckLogLevel(LogLevel.Information))
                     {
-                        Log.Write(LogLevel.Notification, "Saved metadata to cut file: {0}", datamodelSaveResult);
+                        Log.Write(LogLevel.Information, "Saved metadata to cut file: {0}", datamodelSaveResult);
                     }
 
                     if (recordDatabase != null)
@@ -535,9 +535,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
                         await recordDatabase.UpsertDataModelAsync(dataModel);
                     }
 
-                    if (Log.CheckLogLevel(LogLevel.Notification))
+                    if (Log.CheckLogLevel(LogLevel.Information))
                     {
-                        Log.Write(LogLevel.Notification, "Update record database finished");
+                        Log.Write(LogLevel.Information, "Update record database finished");
                     }
                 }
 
@@ -558,9 +558,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
         {
             if (!IsRecording)
             {
-                if (Log.CheckLogLevel(LogLevel.Notification))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Notification, "Tried stop recording, but {0} is already set to false", "IsRecording");
+                    Log.Write(LogLevel.Information, "Tried stop recording, but {0} is already set to false", "IsRecording");
                 }
 
                 return null;
@@ -599,16 +599,16 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
             statusItem.NotificationsClear();
             statusItem.DescriptionsClear();
 
-            if (Log.CheckLogLevel(LogLevel.Notification))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Notification, "Before stop recording (recorder)");
+                Log.Write(LogLevel.Information, "Before stop recording (recorder)");
             }
 
             await recorder.StopRecordAsync(PostProcessDataModelAsync);
 
-            if (Log.CheckLogLevel(LogLevel.Notification))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Notification, "After stop recording (recorder)");
+                Log.Write(LogLevel.Information, "After stop recording (recorder)");
             }
 
             var targetFilePath = storagePathProvider.GetPathForFile(currentFileName + ".cut", DataSubFolder);
@@ -624,9 +624,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
 
             var saveResult = await dataModel.SaveAsync();
 
-            if (Log.CheckLogLevel(LogLevel.Notification))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Notification, "Saved metadata to cut file: {0}", saveResult);
+                Log.Write(LogLevel.Information, "Saved metadata to cut file: {0}", saveResult);
             }
 
             if (recordDatabase != null)
@@ -634,9 +634,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
                 await recordDatabase.UpsertDataModelAsync(dataModel);
             }
 
-            if (Log.CheckLogLevel(LogLevel.Notification))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Notification, "Update record database finished");
+                Log.Write(LogLevel.Information, "Update record database finished");
             }
 
             var result = dataModel;
@@ -715,9 +715,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
         {
             dataModel.Process.EndTime = DateTime.UtcNow;
 
-            if (Log.CheckLogLevel(LogLevel.Notification))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Notification, "Post process data model start");
+                Log.Write(LogLevel.Information, "Post process data model start");
             }
             
             // Wait for the tool to complete it's postprocessing if any (e.g for DSI)
@@ -725,9 +725,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
             {
                 await CurrentRecordingTool.PostRecordingJobAsync(dataModel);
                 
-                if (Log.CheckLogLevel(LogLevel.Notification))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Notification, "Post process data model finished");
+                    Log.Write(LogLevel.Information, "Post process data model finished");
                 }
             }
         }
@@ -736,9 +736,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
         {
             dataModel?.PointsOfInterests.Add(pointOfInterest);
 
-            if (Log.CheckLogLevel(LogLevel.Notification))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Notification, "Added point of interest to datamodel ({0}): {1}", dataModel?.Name, pointOfInterest.TypeId);
+                Log.Write(LogLevel.Information, "Added point of interest to datamodel ({0}): {1}", dataModel?.Name, pointOfInterest.TypeId);
             }
         }
 

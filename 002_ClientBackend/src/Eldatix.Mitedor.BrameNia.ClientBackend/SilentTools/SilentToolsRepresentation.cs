@@ -706,7 +706,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
         {
             if( StreamingData == null )
             {
-                if( Log.CheckLogLevel( LogLevel.Normal ) ) { Log.Write( LogLevel.Normal, "Cannot subscribe data as streaming data is null!" ); }
+                if( Log.CheckLogLevel( LogLevel.Information ) ) { Log.Write( LogLevel.Information, "Cannot subscribe data as streaming data is null!" ); }
 
                 return;
             }

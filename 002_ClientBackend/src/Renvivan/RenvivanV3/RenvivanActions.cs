@@ -139,9 +139,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
                 renvivanPlayground.StopDeflectionCompensationAsync();
             }
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Start/stop deflection compensation action received: {0}", request.ActionValue);
+                Log.Write(LogLevel.Information, "Start/stop deflection compensation action received: {0}", request.ActionValue);
             }
         }
 
@@ -156,9 +156,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
                 digitalTwinModule.IsDigitalTwinEnabled = false;
             }
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Start/stop digitaltwin action received: {0}", request.ActionValue);
+                Log.Write(LogLevel.Information, "Start/stop digitaltwin action received: {0}", request.ActionValue);
             }
         }
 
@@ -173,9 +173,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
                 digitalTwinModule.IsOperationEnabled = false;
             }
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Start/stop machine operation action received: {0}", request.ActionValue);
+                Log.Write(LogLevel.Information, "Start/stop machine operation action received: {0}", request.ActionValue);
             }
         }
 
@@ -206,9 +206,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
             var loadSource = silentTool.Processing.Load.OutputLoad;
             var deflectionSource = silentTool.Processing.Deflection.OutputDeflection;
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Probe - start.");
+                Log.Write(LogLevel.Information, "Probe - start.");
             }
             var commonAppSettings = silentTool.GetCommonAppSettings();
             float maxLoad = commonAppSettings.LoadMaximum ?? 7000;
@@ -228,9 +228,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
             deferral.Dispose();
 
             // Pressing block - wait for enough pressure:
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Probe - waiting for target force ({0} N)", ProbeTargetForce);
+                Log.Write(LogLevel.Information, "Probe - waiting for target force ({0} N)", ProbeTargetForce);
             }
             AsyncManualResetEvent forceResetEvent = new AsyncManualResetEvent();
             IDisposable forceSourceSubscriptions = loadSource.Subscribe(
@@ -244,9 +244,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
                 );
             await forceResetEvent.WaitAsync();
             forceSourceSubscriptions.Dispose();
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Probe - target force reached. Notifying machine...");
+                Log.Write(LogLevel.Information, "Probe - target force reached. Notifying machine...");
             }
             await machineManager.SendActionAsync(StopProbeMovementActionType, 0, ActionClass.Acknowledged, throwIfFailed: true);
             await Task.Delay(200); // Give a little time for the machine to stop before measuring the final deflection and calculating the X workpiece offset from the deflection
@@ -255,9 +255,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
             averageFinalDeflection = await deflectionSource.Take(10).Average().FirstAsync();
             int offsetXMicrons = (int)Math.Round((averageFinalDeflection - averageDeflection) * 1000);
             await machineManager.SendActionAsync(SetResultActionType, offsetXMicrons, ActionClass.Acknowledged, throwIfFailed: true);
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Probe - finished.");
+                Log.Write(LogLevel.Information, "Probe - finished.");
             }
         }
 
@@ -271,16 +271,16 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
             int actionValue = request.ActionValue;
 
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "DeflectionCalibrationAsync, actionValue: {0} - step {1}", actionValue, _deflectionCalibrationStep);
+                Log.Write(LogLevel.Information, "DeflectionCalibrationAsync, actionValue: {0} - step {1}", actionValue, _deflectionCalibrationStep);
             }
             if (_deflectionCalibrationStep == 0)
             {
                 // First step, create calibrator and add reference step
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "Starting deflection calibration");
+                    Log.Write(LogLevel.Information, "Starting deflection calibration");
                 }
                 calibrator = silentTool.StartDeflectionCalibration(1024, 800, 0.993);
                 silentTool.Processing?.Load?.PreProcessing?.ResetOffsets(false);
@@ -290,9 +290,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
             else if (actionValue < 0)
             {
                 // Last step, calculate results and save to tool
-                if (Log.CheckLogLevel(LogLevel.Notice))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Notice, "Deflection calibration done, calculating result");
+                    Log.Write(LogLevel.Information, "Deflection calibration done, calculating result");
                 }
                 if (calibrator.CalculateResultsAsync())
                 {
@@ -304,9 +304,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
             {
                 // Saving and moving steps
                 double uPosition = await GetUPositionAsync(machineManager, 10);
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "Adding measurement step {0:F3}", uPosition);
+                    Log.Write(LogLevel.Information, "Adding measurement step {0:F3}", uPosition);
                 }
                 await calibrator.AddMeasureStepAsync(uPosition);
                 _deflectionCalibrationStep++;
@@ -318,9 +318,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
 
         public static bool DeflectionCalibrationValidator(int value)
         {
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "DeflectionCalibrationValidator, value: {0}", value);
+                Log.Write(LogLevel.Information, "DeflectionCalibrationValidator, value: {0}", value);
             }
 
             if (value > 0 && value != _deflectionCalibrationStep)

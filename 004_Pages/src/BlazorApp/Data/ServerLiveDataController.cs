@@ -252,9 +252,9 @@ internal class ServerLiveDataController : IDisposable
         }
         else
         {
-            if (Log.CheckLogLevel(LogLevel.WARNING))
+            if (Log.CheckLogLevel(LogLevel.Warning))
             {
-                Log.Write(LogLevel.WARNING, $"ToolRepresentation is not  SilentTools- or JalvonoRepresentation");
+                Log.Write(LogLevel.Warning, $"ToolRepresentation is not  SilentTools- or JalvonoRepresentation");
             }
 
             return;
@@ -297,9 +297,9 @@ internal class ServerLiveDataController : IDisposable
         }
         catch (Exception ex)
         {
-            if (Log.CheckLogLevel(LogLevel.WARNING))
+            if (Log.CheckLogLevel(LogLevel.Warning))
             {
-                Log.Write(LogLevel.WARNING, $"Failed to request worker disposal: {ex.Message}");
+                Log.Write(LogLevel.Warning, $"Failed to request worker disposal: {ex.Message}");
             }
         }
 
@@ -321,16 +321,16 @@ internal class ServerLiveDataController : IDisposable
 
         if (this.tool == null)
         {
-            if (Log.CheckLogLevel(LogLevel.WARNING))
-                Log.Write(LogLevel.WARNING, $"{nameof(ServerLiveDataController)} Subscribe: No tool connected");
+            if (Log.CheckLogLevel(LogLevel.Warning))
+                Log.Write(LogLevel.Warning, $"{nameof(ServerLiveDataController)} Subscribe: No tool connected");
 
             return;
         }
 
         if (this.tool.State != ToolRepresentationState.Connected)
         {
-            if (Log.CheckLogLevel(LogLevel.WARNING))
-                Log.Write(LogLevel.WARNING,
+            if (Log.CheckLogLevel(LogLevel.Warning))
+                Log.Write(LogLevel.Warning,
                     $"{nameof(ServerLiveDataController)} Subscribe: Connected tool not ready");
             return;
         }
@@ -339,9 +339,9 @@ internal class ServerLiveDataController : IDisposable
 
         this.stopwatch = new System.Diagnostics.Stopwatch();
         this.stopwatch.Start();
-        if (Log.CheckLogLevel(LogLevel.DEBUG))
+        if (Log.CheckLogLevel(LogLevel.Debug))
         {
-            Log.Write(LogLevel.DEBUG, $"Subscribing data on LiveDataJSHandler");
+            Log.Write(LogLevel.Debug, $"Subscribing data on LiveDataJSHandler");
         }
 
         StartResampling(this.tool);

@@ -43,8 +43,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
             // For an offline installs (deployment)
             string offlineInstaller = Path.Combine(dir, "Dependencies", "ftdi", filename);
 
-            if (Log.CheckLogLevel(LogLevel.Info))
-                Log.Write(LogLevel.Info, $"Ftdi: looking for offline installer for architecture {platform} in {offlineInstaller}.");
+            if (Log.CheckLogLevel(LogLevel.Information))
+                Log.Write(LogLevel.Information, $"Ftdi: looking for offline installer for architecture {platform} in {offlineInstaller}.");
 
             if (File.Exists(offlineInstaller))
             {
@@ -61,8 +61,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
                 throw new ArgumentException("File path cannot be empty.", nameof(filePath));
             }
 
-            if (Log.CheckLogLevel(LogLevel.Info))
-                Log.Write(LogLevel.Info, "Ftdi: running installer from {0}.", filePath);
+            if (Log.CheckLogLevel(LogLevel.Information))
+                Log.Write(LogLevel.Information, "Ftdi: running installer from {0}.", filePath);
 
             Process process = new Process();
             process.StartInfo.FileName = filePath;

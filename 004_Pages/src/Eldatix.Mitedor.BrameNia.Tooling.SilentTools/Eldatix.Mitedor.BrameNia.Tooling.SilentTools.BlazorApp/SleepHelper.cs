@@ -51,8 +51,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
                 throw new ArgumentNullException(nameof(generateNewState));
 
             EXECUTION_STATE newState = generateNewState(currentState);
-            if (Log.CheckLogLevel(LogLevel.Info))
-                Log.Write(LogLevel.Info, "Setting execution state. Current: {0} Target: {1}", currentState, newState);
+            if (Log.CheckLogLevel(LogLevel.Information))
+                Log.Write(LogLevel.Information, "Setting execution state. Current: {0} Target: {1}", currentState, newState);
             if (SetThreadExecutionState(newState) == currentState)
                 currentState = newState;
         }

@@ -169,7 +169,7 @@ public class ForceMeasurement : SubscribingComponent
     {
         if (this.Tool!.State == ToolRepresentationState.Connected && this.Tool.StreamingData == null)
         {
-            Log.Write(LogLevel.Crash, "No streaming data for connected tool");
+            Log.Write(LogLevel.Error, "No streaming data for connected tool");
             return;
         }
 

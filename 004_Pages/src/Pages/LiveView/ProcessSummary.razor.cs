@@ -104,8 +104,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView
             {
                 if (previousStreamingData != default)
                 {
-                    if (Log.CheckLogLevel(LogLevel.Diagnostics))
-                        Log.Write(LogLevel.Diagnostics, $"{nameof(ProcessSummary)} OnParametersSet - Unsubscribing from previous {nameof(StreamingData)}");
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                        Log.Write(LogLevel.Debug, $"{nameof(ProcessSummary)} OnParametersSet - Unsubscribing from previous {nameof(StreamingData)}");
                     UnsubscribeData();
                 }
                 SubscribeData();
@@ -113,8 +113,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView
             }
             else
             {
-                if (Log.CheckLogLevel(LogLevel.Detailed))
-                    Log.Write(LogLevel.Detailed, $"{nameof(ProcessSummary)} OnParametersSet - {nameof(StreamingData)} ==   {nameof(previousStreamingData)}");
+                if (Log.CheckLogLevel(LogLevel.Debug))
+                    Log.Write(LogLevel.Debug, $"{nameof(ProcessSummary)} OnParametersSet - {nameof(StreamingData)} ==   {nameof(previousStreamingData)}");
             }
         }
 
@@ -127,8 +127,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView
                 return;
             }
 
-            if (Log.CheckLogLevel(LogLevel.Diagnostics))
-                Log.Write(LogLevel.Diagnostics, $"{nameof(ProcessSummary)} Subscribing data");
+            if (Log.CheckLogLevel(LogLevel.Debug))
+                Log.Write(LogLevel.Debug, $"{nameof(ProcessSummary)} Subscribing data");
             StreamingData.CurrentCutTime.Subscribe(CurrentCutTime_OnNext, CancelSubscriptionToken);
             StreamingData.InsertAccumulatedCutTime.Subscribe(InsertAccumulatedCutTime_OnNext, CancelSubscriptionToken);
             StreamingData.InsertCutCount.Subscribe(InsertCutCount_OnNext, CancelSubscriptionToken);

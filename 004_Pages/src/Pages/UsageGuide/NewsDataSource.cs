@@ -36,9 +36,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data
 
         public NewsFeedDataSource(IStoragePathProvider storagePathProvider)
         {
-            if (Log.CheckLogLevel(LogLevel.Info) == true)
+            if (Log.CheckLogLevel(LogLevel.Information) == true)
             {
-                Log.Write(LogLevel.Info, "** NewsFeedDataSource constructor says hello **");
+                Log.Write(LogLevel.Information, "** NewsFeedDataSource constructor says hello **");
             }
 
             _cachePath = storagePathProvider.BasePath;
@@ -66,9 +66,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data
 
             ReadArticleCache();
             HasArticles = Articles.Count > 0;
-            if (Log.CheckLogLevel(LogLevel.Info) == true)
+            if (Log.CheckLogLevel(LogLevel.Information) == true)
             {
-                Log.Write(LogLevel.Info, $"NEWS Read {Articles.Count} articles from cache.");
+                Log.Write(LogLevel.Information, $"NEWS Read {Articles.Count} articles from cache.");
             }
             FeedUpdated?.Invoke();
             if (await UpdateArticlesAsync() == true)
@@ -177,9 +177,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data
                 }
 
                 string? uriString = FeedUri?.Segments.Last();
-                if (Log.CheckLogLevel(LogLevel.Info) == true)
+                if (Log.CheckLogLevel(LogLevel.Information) == true)
                 {
-                    Log.Write(LogLevel.Info, $"NEWS Retrieved {articles.Count} articles from {uriString}");
+                    Log.Write(LogLevel.Information, $"NEWS Retrieved {articles.Count} articles from {uriString}");
                 }
             }
             catch (HttpRequestException exception)

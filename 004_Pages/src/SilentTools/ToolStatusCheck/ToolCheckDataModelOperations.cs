@@ -66,20 +66,20 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             double[] averages = dcEndValues.Select(buffer => buffer.AverageFallback()).ToArray();
             double[] standardDeviations = dcEndValues.Select(buffer => buffer.GetStandardDeviation(buffer.Count())).ToArray();
 
-            if (Log.CheckLogLevel(LogLevel.DEBUG))
+            if (Log.CheckLogLevel(LogLevel.Debug))
             {
-                Log.Write(LogLevel.DEBUG, "DC levels from file: X: {0}, Y: {1}", averages[0], averages[1]);
+                Log.Write(LogLevel.Debug, "DC levels from file: X: {0}, Y: {1}", averages[0], averages[1]);
             }
-            if (Log.CheckLogLevel(LogLevel.DEBUG))
+            if (Log.CheckLogLevel(LogLevel.Debug))
             {
-                Log.Write(LogLevel.DEBUG, "Standard deviations from file: X: {0}, Y: {1}", standardDeviations[0], standardDeviations[1]);
+                Log.Write(LogLevel.Debug, "Standard deviations from file: X: {0}, Y: {1}", standardDeviations[0], standardDeviations[1]);
             }
 
             var tempTriggerLevel = 8 * Math.Sqrt(Math.Pow(standardDeviations[0], 2) + Math.Pow(standardDeviations[1], 2));
 
-            if (Log.CheckLogLevel(LogLevel.DEBUG))
+            if (Log.CheckLogLevel(LogLevel.Debug))
             {
-                Log.Write(LogLevel.DEBUG, "Calculated trigger level from file: {0}", tempTriggerLevel);
+                Log.Write(LogLevel.Debug, "Calculated trigger level from file: {0}", tempTriggerLevel);
             }
 
             var subXSource = new SubtractConstant(sourceX, averages[0]);
@@ -118,9 +118,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
                 {
                     bufferX.Trigger();
                     bufferY.Trigger();
-                    if (Log.CheckLogLevel(LogLevel.DEBUG))
+                    if (Log.CheckLogLevel(LogLevel.Debug))
                     {
-                        Log.Write(LogLevel.DEBUG, "Trigger with index: X: {0}, Y: {1}", bufferX.Index, bufferY.Index);
+                        Log.Write(LogLevel.Debug, "Trigger with index: X: {0}, Y: {1}", bufferX.Index, bufferY.Index);
                     }
                 }
             }));
@@ -184,9 +184,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
                 if (0 == first && Math.Abs(inputArray[i]) > TriggerLevel)
                 {
                     first = inputArray[i] / Math.Abs(inputArray[i]);
-                    if (Log.CheckLogLevel(LogLevel.ALL))
+                    if (Log.CheckLogLevel(LogLevel.Trace))
                     {
-                        Log.Write(LogLevel.ALL, "Found first above threshold: {0}", first);
+                        Log.Write(LogLevel.Trace, "Found first above threshold: {0}", first);
                     }
                     break;
                 }

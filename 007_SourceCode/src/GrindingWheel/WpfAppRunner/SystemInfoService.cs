@@ -110,7 +110,7 @@ namespace WpfAppRunner
             }
             catch (Exception ex)
             {
-                Eldatix.Mitedor.Common.Logging.Log.Write(Eldatix.Mitedor.Common.Logging.LogLevel.Failure, "Failed to save system ID: {0}", ex);
+                Eldatix.Mitedor.Common.Logging.Log.Write(Eldatix.Mitedor.Common.Logging.LogLevel.Error, "Failed to save system ID: {0}", ex);
                 return false;
             }
         }

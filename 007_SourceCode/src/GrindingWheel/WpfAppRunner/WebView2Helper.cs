@@ -25,16 +25,16 @@ namespace WpfAppRunner
         {
             if (!forceOffline)
             {
-                if (Log.CheckLogLevel(LogLevel.Info))
-                    Log.Write(LogLevel.Info, $"WebView2Helper: downloading online installer from {evergreenBootstrapperUrl}.");
+                if (Log.CheckLogLevel(LogLevel.Information))
+                    Log.Write(LogLevel.Information, $"WebView2Helper: downloading online installer from {evergreenBootstrapperUrl}.");
 
                 var pathEvergreenBootstrapperExe = await DownloadFileAsync(evergreenBootstrapperUrl);
                 if(!string.IsNullOrEmpty(pathEvergreenBootstrapperExe))
                 {
                     var executedSuccessfully = await TryRunInstallerAsync(pathEvergreenBootstrapperExe, "/silent", "/install");
 
-                    if (Log.CheckLogLevel(LogLevel.Info))
-                        Log.Write(LogLevel.Info, "WebView2Helper: deleting {0}.", pathEvergreenBootstrapperExe);
+                    if (Log.CheckLogLevel(LogLevel.Information))
+                        Log.Write(LogLevel.Information, "WebView2Helper: deleting {0}.", pathEvergreenBootstrapperExe);
                     var storageFile = await StorageFile.GetFileFromPathAsync(pathEvergreenBootstrapperExe);
                     await storageFile.DeleteAsync(StorageDeleteOption.PermanentDelete);
 
@@ -56,8 +56,8 @@ namespace WpfAppRunner
             var pathLocalDepsDir = Path.Combine(executingProcessPath, "Dependencies",
             $"{webView2InstallerName}{architecture}.exe");
 
-            if (Log.CheckLogLevel(LogLevel.Info))
-                Log.Write(LogLevel.Info, $"WebView2Helper: looking for offline installer for architecture {architecture} in {pathLocalDepsDir}.");
+            if (Log.CheckLogLevel(LogLevel.Information))
+                Log.Write(LogLevel.Information, $"WebView2Helper: looking for offline installer for architecture {architecture} in {pathLocalDepsDir}.");
 
             if (File.Exists(pathLocalDepsDir))
                 await TryRunInstallerAsync(pathLocalDepsDir, "/silent", "/install");
@@ -124,8 +124,8 @@ namespace WpfAppRunner
             if (string.IsNullOrEmpty(filePath))
                 throw new ArgumentException("File path cannot be empty.", nameof(filePath));
            
-            if (Log.CheckLogLevel(LogLevel.Info))
-                Log.Write(LogLevel.Info, "WebView2Helper: running installer from {0}.", filePath);
+            if (Log.CheckLogLevel(LogLevel.Information))
+                Log.Write(LogLevel.Information, "WebView2Helper: running installer from {0}.", filePath);
 
             Process process = new Process();
             process.StartInfo.FileName = filePath;
@@ -146,8 +146,8 @@ namespace WpfAppRunner
             }
             catch (System.ComponentModel.Win32Exception)
             {
-                if (Log.CheckLogLevel(LogLevel.Failure))
-                    Log.Write(LogLevel.Info, "WebView2Helper: an error occured when trying to run {0}.", filePath);
+                if (Log.CheckLogLevel(LogLevel.Error))
+                    Log.Write(LogLevel.Information, "WebView2Helper: an error occured when trying to run {0}.", filePath);
 
                 return false;
             }

@@ -44,9 +44,9 @@ namespace WpfAppRunner
         void Application_Startup(object sender, StartupEventArgs e)
         {
             Log.AddLogWriter(new MemoryRawLogWriter(LogLevel.Debug));
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Starting WPF with arguments: {0}", e.Args.ItemsToString(" "));
+                Log.Write(LogLevel.Information, "Starting WPF with arguments: {0}", e.Args.ItemsToString(" "));
             }
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             TaskScheduler.UnobservedTaskException += (s, ex) =>
@@ -64,9 +64,9 @@ namespace WpfAppRunner
             // check if application instance is already running
             if (!isFirstInstance)
             {
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "App already running");
+                    Log.Write(LogLevel.Information, "App already running");
                 }
                 using (var namedPipeClient = new NamedPipeClientStream(".", "BrameNiaConnectedInstance", PipeDirection.Out, PipeOptions.None, System.Security.Principal.TokenImpersonationLevel.Impersonation))
                 {
@@ -74,16 +74,16 @@ namespace WpfAppRunner
                     // application is already running - open cut file from this instance
                     if (e.Args.Length > 0)
                     {
-                        if (Log.CheckLogLevel(LogLevel.Info))
+                        if (Log.CheckLogLevel(LogLevel.Information))
                         {
-                            Log.Write(LogLevel.Info, "Sending arguments to already running app");
+                            Log.Write(LogLevel.Information, "Sending arguments to already running app");
                         }
                         Serializer.SerializeWithLengthPrefix(namedPipeClient, new InterProcessMessage { OpenDataModelFilePath = e.Args[0] }, PrefixStyle.Base128);
                         namedPipeClient.Flush();
                     }
-                    if (Log.CheckLogLevel(LogLevel.Info))
+                    if (Log.CheckLogLevel(LogLevel.Information))
                     {
-                        Log.Write(LogLevel.Info, "Exiting new instance");
+                        Log.Write(LogLevel.Information, "Exiting new instance");
                     }
                     // close app instance
                     Environment.Exit(0);

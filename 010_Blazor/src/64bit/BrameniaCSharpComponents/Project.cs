@@ -8,9 +8,9 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.JSInvokable
         [JSInvokable]
         public static void JSLog_Critical(string text)
         {
-            if (Log.CheckLogLevel(LogLevel.Critical))
+            if (Log.CheckLogLevel(LogLevel.Error))
             {
-                Log.Write(LogLevel.Critical, text);
+                Log.Write(LogLevel.Error, text);
             }
         }
         [JSInvokable]
@@ -32,9 +32,9 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.JSInvokable
         [JSInvokable]
         public static void JSLog_Info(string text)
         {
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, text);
+                Log.Write(LogLevel.Information, text);
             }
         }
         [JSInvokable]

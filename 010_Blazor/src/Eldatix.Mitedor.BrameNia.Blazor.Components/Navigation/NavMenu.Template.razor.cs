@@ -230,9 +230,9 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Navigation
         // This corresponds to the location change in NavigationManager from anywhere in the code
         private void NavigationManager_LocationChanged(object sender, LocationChangedEventArgs e)
         {
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Navigation manager changed location: {0}", e.Location);
+                Log.Write(LogLevel.Information, "Navigation manager changed location: {0}", e.Location);
             }
             
             CreateMenuItemLists();

@@ -145,7 +145,7 @@ public class BluetoothLEDeviceWatcher : DeviceWatcher
         var servicecount = eventArgs.Advertisement.ServiceUuids.Count;
         var manf = eventArgs.Advertisement.ManufacturerData.Count;
         var datasec = eventArgs.Advertisement.DataSections;
-        Log.Write(LogLevel.Info, "{0}  BT: {1}", name, boardval.ToOutputString());
+        Log.Write(LogLevel.Information, "{0}  BT: {1}", name, boardval.ToOutputString());
     }
     
     protected override void StartImplemented()

@@ -43,7 +43,7 @@ internal class CharacteristicStream : Stream
         this.characteristic = characteristic;
         maxPduSize = characteristic.Service.Session.MaxPduSize;
         
-        Log.Write(LogLevel.Info, "Created characteristic stream. Characteristic: {0}, CanRead: {1}, CanWrite: {2}, MaxPduSize: {3}", characteristic.Uuid, canRead, canWrite, maxPduSize);
+        Log.Write(LogLevel.Information, "Created characteristic stream. Characteristic: {0}, CanRead: {1}, CanWrite: {2}, MaxPduSize: {3}", characteristic.Uuid, canRead, canWrite, maxPduSize);
         
         /*
 		 * Changes to the PDU size may happen without warning, for example a BLE 4.1 configuration
@@ -65,7 +65,7 @@ internal class CharacteristicStream : Stream
 
     private void Session_MaxPduSizeChanged(GattSession sender, object args)
     {
-        Log.Write(LogLevel.Info, "MaxPduSize changed. Characteristic: {0}, MaxPduSize: {1} (was {2})", characteristic.Uuid, sender.MaxPduSize, maxPduSize);
+        Log.Write(LogLevel.Information, "MaxPduSize changed. Characteristic: {0}, MaxPduSize: {1} (was {2})", characteristic.Uuid, sender.MaxPduSize, maxPduSize);
 
         // Store the new MaxPduSize when the session value is changed.
         maxPduSize = sender.MaxPduSize;

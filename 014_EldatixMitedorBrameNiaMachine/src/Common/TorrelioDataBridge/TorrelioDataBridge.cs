@@ -110,9 +110,9 @@ namespace Eldatix.Mitedor.BrameNia.Machine
 		{
 			DateTime currentTime = PreciseDateTime.UtcNow;
 
-			if (Log.CheckLogLevel(LogLevel.SuperDebug))
+			if (Log.CheckLogLevel(LogLevel.Verbose))
 			{
-				Log.Write(LogLevel.SuperDebug, "TorrelioDataBridge data received {0}", e.Item2);
+				Log.Write(LogLevel.Verbose, "TorrelioDataBridge data received {0}", e.Item2);
 			}
 
 			var isDataValid = e.Item3;
@@ -124,53 +124,53 @@ namespace Eldatix.Mitedor.BrameNia.Machine
 
 		private void DataStreamer_NetworkResetReceived(object sender, ResetEventArgs e)
 		{
-			if (Log.CheckLogLevel(LogLevel.SuperDebug))
+			if (Log.CheckLogLevel(LogLevel.Verbose))
 			{
-				Log.Write(LogLevel.SuperDebug, $"TorrelioDataBridge: network reset received. Type of reset: {e.TypeOfReset}.");
+				Log.Write(LogLevel.Verbose, $"TorrelioDataBridge: network reset received. Type of reset: {e.TypeOfReset}.");
 			}
 		}
 
 		private void DataStreamer_NetworkResetRequestReceived(object sender, ResetRequestEventArgs e)
 		{
-			if (Log.CheckLogLevel(LogLevel.SuperDebug))
+			if (Log.CheckLogLevel(LogLevel.Verbose))
 			{
-				Log.Write(LogLevel.SuperDebug, $"TorrelioDataBridge: network reset request received. Type of reset: {e.TypeOfReset}.");
+				Log.Write(LogLevel.Verbose, $"TorrelioDataBridge: network reset request received. Type of reset: {e.TypeOfReset}.");
 			}
 		}
 
 		private void DataStreamer_ProcessDataSizeRequest(object sender, ProcessDataSizesEventArgs e)
 		{
-			if (Log.CheckLogLevel(LogLevel.SuperDebug))
+			if (Log.CheckLogLevel(LogLevel.Verbose))
 			{
-				Log.Write(LogLevel.SuperDebug, $"TorrelioDataBridge: process data size request received.");
+				Log.Write(LogLevel.Verbose, $"TorrelioDataBridge: process data size request received.");
 			}
 
-			if (Log.CheckLogLevel(LogLevel.SuperDebug))
+			if (Log.CheckLogLevel(LogLevel.Verbose))
 			{
-				Log.Write(LogLevel.SuperDebug, $"Configured from bridge process data size: {e.ReceiveProcessDataSize} bytes.");
+				Log.Write(LogLevel.Verbose, $"Configured from bridge process data size: {e.ReceiveProcessDataSize} bytes.");
 			}
 
-			if (Log.CheckLogLevel(LogLevel.SuperDebug))
+			if (Log.CheckLogLevel(LogLevel.Verbose))
 			{
-				Log.Write(LogLevel.SuperDebug, $"Configured to bridge process data size: {e.TransmitProcessDataSize} bytes.");
+				Log.Write(LogLevel.Verbose, $"Configured to bridge process data size: {e.TransmitProcessDataSize} bytes.");
 			}
 
 			// Apply current process data sizes.
 			if (e.ReceiveProcessDataSize != FromBridgeProcessDataSize)
 			{
 				e.ReceiveProcessDataSize = FromBridgeProcessDataSize;
-				if (Log.CheckLogLevel(LogLevel.SuperDebug))
+				if (Log.CheckLogLevel(LogLevel.Verbose))
 				{
-					Log.Write(LogLevel.SuperDebug, $"Changed from bridge process data size. New value: {FromBridgeProcessDataSize} bytes.");
+					Log.Write(LogLevel.Verbose, $"Changed from bridge process data size. New value: {FromBridgeProcessDataSize} bytes.");
 				}
 			}
 
 			if (e.TransmitProcessDataSize != ToBridgeProcessDataSize)
 			{
 				e.TransmitProcessDataSize = ToBridgeProcessDataSize;
-				if (Log.CheckLogLevel(LogLevel.SuperDebug))
+				if (Log.CheckLogLevel(LogLevel.Verbose))
 				{
-					Log.Write(LogLevel.SuperDebug, $"Changed to bridge process data size. New value: {ToBridgeProcessDataSize} bytes.");
+					Log.Write(LogLevel.Verbose, $"Changed to bridge process data size. New value: {ToBridgeProcessDataSize} bytes.");
 				}
 			}
 		}

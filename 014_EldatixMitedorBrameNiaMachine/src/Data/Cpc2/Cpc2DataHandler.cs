@@ -398,9 +398,9 @@ public class Cpc2DataHandler : IDisposable
 
         if (alarmSuspension != null && !isProgramRunning)
         {
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, $"Alarm for channel {channelIndex} suppressed due to recent alarm clearance.");
+                Log.Write(LogLevel.Information, $"Alarm for channel {channelIndex} suppressed due to recent alarm clearance.");
             }
             return;
         }
@@ -425,9 +425,9 @@ public class Cpc2DataHandler : IDisposable
         {
             WriteValueToOutputPacket(alarmInformation, channelConfiguration.ToMachineOffset + 2);
         }
-        else if (Log.CheckLogLevel(LogLevel.Info))
+        else if (Log.CheckLogLevel(LogLevel.Information))
         {
-            Log.Write(LogLevel.Info, "Alarm suppressed as severity is not higher than active alarm.");
+            Log.Write(LogLevel.Information, "Alarm suppressed as severity is not higher than active alarm.");
         }
 
         SendOutputPacket();
@@ -504,10 +504,10 @@ public class Cpc2DataHandler : IDisposable
         if (!supportedActions.TryGetValue(actionType, out var action))
         {
             action = new Cpc2Action(actionType, validator);
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
                 var hasValidator = validator == null ? "not set" : "set";
-                Log.Write(LogLevel.Info, "ActionType: {0} - validator {1}", actionType, hasValidator);
+                Log.Write(LogLevel.Information, "ActionType: {0} - validator {1}", actionType, hasValidator);
             }
             supportedActions[actionType] = action;
         }
@@ -537,7 +537,7 @@ public class Cpc2DataHandler : IDisposable
             return;
         }
 
-        Log.Write(LogLevel.Info, "Action type {0} is supported, has {1} subscribers.", actionRequest.ActionType, supportedActions[actionRequest.ActionType].ActionSubject.Count);
+        Log.Write(LogLevel.Information, "Action type {0} is supported, has {1} subscribers.", actionRequest.ActionType, supportedActions[actionRequest.ActionType].ActionSubject.Count);
 
         if (supportedActions[actionRequest.ActionType].ActionSubject.Count == 0)
         {
@@ -563,9 +563,9 @@ public class Cpc2DataHandler : IDisposable
             return;
         }
 
-        if (Log.CheckLogLevel(LogLevel.Info))
+        if (Log.CheckLogLevel(LogLevel.Information))
         {
-            Log.Write(LogLevel.Info, $"Received action request: ActionType={actionRequest.ActionType}, ChannelIndex={actionRequest.Channel}, Value={actionRequest.Value}");
+            Log.Write(LogLevel.Information, $"Received action request: ActionType={actionRequest.ActionType}, ChannelIndex={actionRequest.Channel}, Value={actionRequest.Value}");
         }
         SendActionAcknowledgement(actionRequest.Channel, (ushort)actionRequest.ActionType);
     }

@@ -47,7 +47,7 @@ public class StreamLogWriter : LogWriter
             TaskCreationOptions.LongRunning
         );
             
-        Write(LogLevel.SystemInfo, "Log initialized with level: {0,10} - {1} -", CurrentLogLevel, DateTime.Now.ToString("yyyy-MM-dd"));
+        Write(LogLevel.Always, "Log initialized with level: {0,10} - {1} -", CurrentLogLevel, DateTime.Now.ToString("yyyy-MM-dd"));
     }
 
     protected override void WriteRaw(string text) => _writeQueue.Add(text);
@@ -56,7 +56,7 @@ public class StreamLogWriter : LogWriter
     {
         if (CurrentLogLevel != LogLevel.Disabled)
         {
-            Write(LogLevel.SystemInfo, "Log stopped normally");
+            Write(LogLevel.Always, "Log stopped normally");
             ChangeLogLevel(LogLevel.Disabled);
             _writeQueue.CompleteAdding();
             _writeTask?.Wait();
@@ -65,6 +65,6 @@ public class StreamLogWriter : LogWriter
 
     protected override void ChangeLogLevelPost(LogLevel oldLogLevel, LogLevel newLogLevel)
     {
-        Write(LogLevel.SystemInfo, "Log level changed from {0} to: {1}", oldLogLevel, CurrentLogLevel);
+        Write(LogLevel.Always, "Log level changed from {0} to: {1}", oldLogLevel, CurrentLogLevel);
     }
 }

@@ -53,7 +53,7 @@ public class BrameNiaNetworkClient : NetworkClient
     /// </summary>
     public async Task<bool> InitializeAsync()
     {
-        if (Log.CheckLogLevel(LogLevel.Info)) Log.Write(LogLevel.Info, "Initializing {0} ({1})", nameof(BrameNiaNetworkClient), Name);
+        if (Log.CheckLogLevel(LogLevel.Information)) Log.Write(LogLevel.Information, "Initializing {0} ({1})", nameof(BrameNiaNetworkClient), Name);
 
         if (IsAddressProvider)
         {
@@ -115,7 +115,7 @@ public class BrameNiaNetworkClient : NetworkClient
         }
 
         var initializationSuccess = ConnectedSensorModules.Count > 0;
-        if (initializationSuccess && Log.CheckLogLevel(LogLevel.Info)) Log.Write(LogLevel.Info, "Successfully initialized {0} ({1})", nameof(BrameNiaNetworkClient), Name);
+        if (initializationSuccess && Log.CheckLogLevel(LogLevel.Information)) Log.Write(LogLevel.Information, "Successfully initialized {0} ({1})", nameof(BrameNiaNetworkClient), Name);
         return !NetworkNodeTreeDictionary.IsEmpty;
     }
 

@@ -244,11 +244,11 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                 BaseSensorModule.HandleResponse(packet, packetId, unknownCommand, unknownCommand);
             }
 
-            if (Log.CheckLogLevel(LogLevel.Notice))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Notice, "Unknown command received from address {0}: {1:X2} - {2:X2} - {3}", BaseSensorModule.NetworkAddress, 
+                Log.Write(LogLevel.Information, "Unknown command received from address {0}: {1:X2} - {2:X2} - {3}", BaseSensorModule.NetworkAddress, 
                     command, unknownCommand, data.ToOutputString(true, " "));
-                Log.Write(LogLevel.Notice, "Data bytes: {0}", packet.Data.ToOutputString(true, " "));
+                Log.Write(LogLevel.Information, "Data bytes: {0}", packet.Data.ToOutputString(true, " "));
             }
         }
         #endregion
@@ -310,9 +310,9 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
         {
             progress.Report(0);
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, $"Start {nameof(UpdateFirmwareToBundledAsync)} on sensor module {this.BaseSensorModule.Name} ({BaseSensorModule.NetworkAddress})");
+                Log.Write(LogLevel.Information, $"Start {nameof(UpdateFirmwareToBundledAsync)} on sensor module {this.BaseSensorModule.Name} ({BaseSensorModule.NetworkAddress})");
             }
 
             if (BaseSensorModule.Information.DeviceType != null && FirmwareHandler.TryGetLatestBinary(BaseSensorModule.Information.DeviceType, out var binStream))

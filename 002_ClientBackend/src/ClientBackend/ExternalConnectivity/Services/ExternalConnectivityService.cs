@@ -103,9 +103,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services
                 TimeSpan watchdogInterval = settingsManager.GetSettings<ExternalConnectivitySettings>().ExternalServiceWatchdogInterval;
                 watchdogTimer = new Timer(WatchdogTimerCallback, state: null, dueTime: watchdogInterval, period: watchdogInterval);
                 IsWatchdogRunning = true;
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "External service watchdog started.");
+                    Log.Write(LogLevel.Information, "External service watchdog started.");
                 }
             }
             else
@@ -124,9 +124,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services
                 watchdogTimer.Dispose();
                 watchdogTimer = null;
                 IsWatchdogRunning = false;
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "External service watchdog stopped.");
+                    Log.Write(LogLevel.Information, "External service watchdog stopped.");
                 }
             }
             else
@@ -147,9 +147,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services
                     service.ShouldBeConnected &&
                     service.ConnectionStatus != ExternalServiceStatus.Connected)
                 {
-                    if (Log.CheckLogLevel(LogLevel.Info))
+                    if (Log.CheckLogLevel(LogLevel.Information))
                     {
-                        Log.Write(LogLevel.Info, "Trying to reconnect external service {0} ({1})", service.Name, service.Id);
+                        Log.Write(LogLevel.Information, "Trying to reconnect external service {0} ({1})", service.Name, service.Id);
                     }
 
                     try
@@ -284,9 +284,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services
                 {
                     if (settings.ServiceConfigs.ContainsKey(service.Id.ToString()))
                     {
-                        if (Log.CheckLogLevel(LogLevel.Info))
+                        if (Log.CheckLogLevel(LogLevel.Information))
                         {
-                            Log.Write(LogLevel.Info, "Added existing external service of type {0} with name \"{1}\" ({2})",
+                            Log.Write(LogLevel.Information, "Added existing external service of type {0} with name \"{1}\" ({2})",
                                 serviceTypeDictionary[service.ServiceType].Name, service.Name, service.Id);
                         }
                     }
@@ -301,9 +301,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services
                         settings.ServiceConfigs[service.Id.ToString()] = config;
                         settingsManager.SaveSettings(settings);
 
-                        if (Log.CheckLogLevel(LogLevel.Info))
+                        if (Log.CheckLogLevel(LogLevel.Information))
                         {
-                            Log.Write(LogLevel.Info, "Added new external service of type {0} with name \"{1}\" ({2})",
+                            Log.Write(LogLevel.Information, "Added new external service of type {0} with name \"{1}\" ({2})",
                                 serviceTypeDictionary[service.ServiceType].Name, service.Name, service.Id);
                         }
                     }
@@ -393,9 +393,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services
                         Directory.Delete(serviceDirectory, recursive: true);
                     }
 
-                    if (Log.CheckLogLevel(LogLevel.Info))
+                    if (Log.CheckLogLevel(LogLevel.Information))
                     {
-                        Log.Write(LogLevel.Info, "Removed external service of type {0} with name \"{1}\" ({2}). Result: {3}",
+                        Log.Write(LogLevel.Information, "Removed external service of type {0} with name \"{1}\" ({2}). Result: {3}",
                             serviceTypeDictionary[service.ServiceType].Name, service.Name, service.Id, removed);
                     }
                 }

@@ -529,18 +529,18 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                             {
                                 // Invalid data bridge, see if we can ask the user for another action or just switch to invalid data bridge.
                                 Status = MachineStatus.NotResponding;
-                                if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                                if (Log.CheckLogLevel(LogLevel.Trace))
                                 {
-                                    Log.Write(LogLevel.VeryVerbose, "No response from data bridge ({0}).", Id);
+                                    Log.Write(LogLevel.Trace, "No response from data bridge ({0}).", Id);
                                 }
                                 continue;
                             }
                         }
                         catch (OperationCanceledException)
                         {
-                            if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                            if (Log.CheckLogLevel(LogLevel.Trace))
                             {
-                                Log.Write(LogLevel.VeryVerbose, "Connection to data bridge cancelled ({0}).", Id);
+                                Log.Write(LogLevel.Trace, "Connection to data bridge cancelled ({0}).", Id);
                             }
                             Status = MachineStatus.Disconnected;
                             retryConnecting = false;
@@ -553,9 +553,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                         {
                             if (newStatus == DataBridgeStatus.Operational)
                             {
-                                if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                                if (Log.CheckLogLevel(LogLevel.Trace))
                                 {
-                                    Log.Write(LogLevel.VeryVerbose, "Data bridge operational ({0}).", Id);
+                                    Log.Write(LogLevel.Trace, "Data bridge operational ({0}).", Id);
                                 }
 
                                 // Release the semaphore to prevent unnecessary delay.
@@ -660,9 +660,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                                     {
                                         // Invalid data bridge.
                                         Status = MachineStatus.NotResponding;
-                                        if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                                        if (Log.CheckLogLevel(LogLevel.Trace))
                                         {
-                                            Log.Write(LogLevel.VeryVerbose, "Waiting for Data bridge to become operational timed out ({0}).", Id);
+                                            Log.Write(LogLevel.Trace, "Waiting for Data bridge to become operational timed out ({0}).", Id);
                                         }
 
                                         // We have tried with the data bridge - and should stop here and try again.
@@ -679,9 +679,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                                 cancelOnTimeOutTokenSource = null;
                             }
 
-                            if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                            if (Log.CheckLogLevel(LogLevel.Trace))
                             {
-                                Log.Write(LogLevel.VeryVerbose, "First call to TryValidateFirstPacket ({0}).", Id);
+                                Log.Write(LogLevel.Trace, "First call to TryValidateFirstPacket ({0}).", Id);
                             }
 
                             try
@@ -708,9 +708,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                                 // Let's try making an extra attempt to get a valid packet if we have received a packet but got invalid results.
                                 for (int extraConnectingAttempt = 0; extraConnectingAttempt < maxAttempts; extraConnectingAttempt++)
                                 {
-                                    if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                                    if (Log.CheckLogLevel(LogLevel.Trace))
                                     {
-                                        Log.Write(LogLevel.VeryVerbose, "Extra attempt {0}/{1} calling TryValidateFirstPacket ({2})", extraConnectingAttempt + 1, maxAttempts, Id);
+                                        Log.Write(LogLevel.Trace, "Extra attempt {0}/{1} calling TryValidateFirstPacket ({2})", extraConnectingAttempt + 1, maxAttempts, Id);
                                     }
                                     // Wait until we have received a valid packet.
                                     validationResult = await TryValidateFirstPacketAsync(cancellationToken);
@@ -751,9 +751,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                 // Check if we have an invalid configuration
                 if (Status == MachineStatus.InvalidConfiguration)
                 {
-                    if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                    if (Log.CheckLogLevel(LogLevel.Trace))
                     {
-                        Log.Write(LogLevel.VeryVerbose, "Notifying InvalidConfiguration, will not try again ({0}).", Id);
+                        Log.Write(LogLevel.Trace, "Notifying InvalidConfiguration, will not try again ({0}).", Id);
                     }
                     _notificationService?.Notify(
                                     this,
@@ -764,9 +764,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                 // We have no connection, ask the user whether to try again.
                 else if (retryConnecting && Status < MachineStatus.Connecting)
                 {
-                    if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                    if (Log.CheckLogLevel(LogLevel.Trace))
                     {
-                        Log.Write(LogLevel.VeryVerbose, "Notifying Unable to connect, ask user for try again or not ({0}).", Id);
+                        Log.Write(LogLevel.Trace, "Notifying Unable to connect, ask user for try again or not ({0}).", Id);
                     }
                     if (_notificationService == null)
                     {
@@ -966,9 +966,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                     // Default to 1.0 if parsing fails
                     if (version == null)
                     {
-                        if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                        if (Log.CheckLogLevel(LogLevel.Trace))
                         {
-                            Log.Write(LogLevel.VeryVerbose,
+                            Log.Write(LogLevel.Trace,
                                 "Unable to parse interface version from configuration ({0}).", Id);
                         }
                         version = new SemanticVersion(1, 0, 0);
@@ -998,9 +998,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                 IPAddress[] ipAddresses = await Dns.GetHostAddressesAsync(hostameSplit[0], cancellationToken);
                 if (ipAddresses == null || ipAddresses.Length < 1)
                 {
-                    if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                    if (Log.CheckLogLevel(LogLevel.Trace))
                     {
-                        Log.Write(LogLevel.VeryVerbose, "Unable to get IP address for host name {0} ({1}).", hostname, Id);
+                        Log.Write(LogLevel.Trace, "Unable to get IP address for host name {0} ({1}).", hostname, Id);
                     }
                     // No valid address found - return false to try again.
                     return false;
@@ -1013,9 +1013,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                     // Default to 1.0 if parsing fails
                     if (version == null)
                     {
-                        if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                        if (Log.CheckLogLevel(LogLevel.Trace))
                         {
-                            Log.Write(LogLevel.VeryVerbose,
+                            Log.Write(LogLevel.Trace,
                                 "Unable to parse interface version from configuration ({0}).", Id);
                         }
                         version = new SemanticVersion(1, 0, 0);
@@ -1036,9 +1036,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
 
                     if (ipAddresses == null || ipAddresses.Length < 1)
                     {
-                        if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                        if (Log.CheckLogLevel(LogLevel.Trace))
                         {
-                            Log.Write(LogLevel.VeryVerbose, "Unable to get IP address for host name {0} ({1}).", hostname, Id);
+                            Log.Write(LogLevel.Trace, "Unable to get IP address for host name {0} ({1}).", hostname, Id);
                         }
                         // No valid address found - return false to try again.
                         return false;
@@ -1052,9 +1052,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                         TransferProtocol = TORRELIO.AnybusNetBridge.ProcessDataTransferProtocol.UDP,
                         ReceiveFilterDivisor = 1
                     };
-                    if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                    if (Log.CheckLogLevel(LogLevel.Trace))
                     {
-                        Log.Write(LogLevel.VeryVerbose, "Starting TORRELIO bridge ({0}).", Id);
+                        Log.Write(LogLevel.Trace, "Starting TORRELIO bridge ({0}).", Id);
                     }
 
                     // We wrap the start method in a task to allow more control.
@@ -1074,9 +1074,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
 
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                    if (Log.CheckLogLevel(LogLevel.Trace))
                     {
-                        Log.Write(LogLevel.VeryVerbose, "TORRELIO bridge started, status: {0} ({1}).", dataBridge.Status, Id);
+                        Log.Write(LogLevel.Trace, "TORRELIO bridge started, status: {0} ({1}).", dataBridge.Status, Id);
                     }
 
                     // Check if the bridge has been started (initializing or operating) - and assign to the field.
@@ -1098,9 +1098,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                         Log.Write(LogLevel.Error, "Unable to connect to data bridge at address {0}. ({1})", hostname, Id);
                     }
 
-                    if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                    if (Log.CheckLogLevel(LogLevel.Trace))
                     {
-                        Log.Write(LogLevel.VeryVerbose, "Exception: {0}.", ex.Message);
+                        Log.Write(LogLevel.Trace, "Exception: {0}.", ex.Message);
                     }
                 }
 
@@ -1119,9 +1119,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
 
                 _ = Task.Run(async () => await ConnectAsync());
 
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "Connection to TORRELIO bridge was lost, reconnecting failed ({0}).", Id);
+                    Log.Write(LogLevel.Information, "Connection to TORRELIO bridge was lost, reconnecting failed ({0}).", Id);
                 }
 
                 _notificationService?.Notify(
@@ -1155,9 +1155,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                 // Subscribing to the data received event...
                 _machine.DataReceived += Machine_FirstDataReceived;
 
-                if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                if (Log.CheckLogLevel(LogLevel.Trace))
                 {
-                    Log.Write(LogLevel.VeryVerbose, "Starting attempt {0} to wait for a valid data packet from machine interface ({1}).", attempts++, Id);
+                    Log.Write(LogLevel.Trace, "Starting attempt {0} to wait for a valid data packet from machine interface ({1}).", attempts++, Id);
                 }
 
                 // Create two tasks - one for waiting for the wait event and second for cancellation.
@@ -1185,9 +1185,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                     // Check who cancelled the operation.
                     if (cancelTask.IsCanceled)
                     {
-                        if (Log.CheckLogLevel(LogLevel.Info))
+                        if (Log.CheckLogLevel(LogLevel.Information))
                         {
-                            Log.Write(LogLevel.Info, "Connection to machine was cancelled ({0}).", Id);
+                            Log.Write(LogLevel.Information, "Connection to machine was cancelled ({0}).", Id);
                         }
 
                         // Pass the OperationCanceledException through if we got a cancel request via the cancellation token.
@@ -1211,9 +1211,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                 {
                     // We need more patience...
                     validationResult = MachinePacketValidationResult.NotReceived;
-                    if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                    if (Log.CheckLogLevel(LogLevel.Trace))
                     {
-                        Log.Write(LogLevel.VeryVerbose, "Event for data received triggered, but data content was null ({0}).", Id);
+                        Log.Write(LogLevel.Trace, "Event for data received triggered, but data content was null ({0}).", Id);
                     }
                     continue;
                 }
@@ -1400,9 +1400,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
 
             Logger?.LogActionRequestAsync(e.ActionRequest, actionClass, ActionDirection.FromMachine, unit);
 
-            if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+            if (Log.CheckLogLevel(LogLevel.Trace))
             {
-                Log.Write(LogLevel.VeryVerbose, "From machine ({0}), action type:  0x{1} ({2}), value: {3}", Id, e.ActionRequest.ActionType.ToString("X"), e.ActionRequest.ActionType, e.ActionRequest.ActionValue);
+                Log.Write(LogLevel.Trace, "From machine ({0}), action type:  0x{1} ({2}), value: {3}", Id, e.ActionRequest.ActionType.ToString("X"), e.ActionRequest.ActionType, e.ActionRequest.ActionValue);
             }
 
             _ActionHandler.HandleActionRequest(e, _MachineResetSource.Token);
@@ -1502,9 +1502,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
 
         private async Task ReadyToMachineOnNextAsync(MachineRequest mr)
         {
-            if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+            if (Log.CheckLogLevel(LogLevel.Trace))
             {
-                Log.Write(LogLevel.VeryVerbose, "ReadyToMachineOnNextAsync ");
+                Log.Write(LogLevel.Trace, "ReadyToMachineOnNextAsync ");
             }
 
             ReceiveActionData<Unit, bool> actionData = new ReceiveActionData<Unit, bool>(Unit.Default, ActionChannelIndex, DateTime.UtcNow, mr.CancellationToken);
@@ -1517,9 +1517,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                 var result = await actionData.Tasks.WhenAll().ConfigureAwait(false);
                 actionData.Tasks.Clear();
 
-                if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                if (Log.CheckLogLevel(LogLevel.Trace))
                 {
-                    Log.Write(LogLevel.VeryVerbose, "ReadyToMachine all actionData tasks done, result.Length: {0}", result.Length);
+                    Log.Write(LogLevel.Trace, "ReadyToMachine all actionData tasks done, result.Length: {0}", result.Length);
                 }
 
                 if (result.Length > 0
@@ -1533,9 +1533,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                 {
                     await Task.Delay(TimeSpan.FromSeconds(5), mr.CancellationToken);
 
-                    if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                    if (Log.CheckLogLevel(LogLevel.Trace))
                     {
-                        Log.Write(LogLevel.VeryVerbose, "ReadyToMachine waited 5 s, new attempt.");
+                        Log.Write(LogLevel.Trace, "ReadyToMachine waited 5 s, new attempt.");
                     }
                 }
                 catch (TaskCanceledException)
@@ -1851,9 +1851,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                         "Unable to parse machine configuration.");
                 }
 
-                if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                if (Log.CheckLogLevel(LogLevel.Trace))
                 {
-                    Log.Write(LogLevel.VeryVerbose,
+                    Log.Write(LogLevel.Trace,
                         "Exception: {0}.", ex.Message);
                 }
 
@@ -1906,9 +1906,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                         configurationPath);
                 }
 
-                if (Log.CheckLogLevel(LogLevel.VeryVerbose))
+                if (Log.CheckLogLevel(LogLevel.Trace))
                 {
-                    Log.Write(LogLevel.VeryVerbose,
+                    Log.Write(LogLevel.Trace,
                         "Exception: {0}.", ex.Message);
                 }
             }
@@ -2099,9 +2099,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
         {
             if (settingsManager.CheckIfSettingsExist<MachineSettings>())
             {
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "Migrating CPC1 configuration from old setup.");
+                    Log.Write(LogLevel.Information, "Migrating CPC1 configuration from old setup.");
                 }
 
                 MachineSettings currentSettings = settingsManager.GetSettings<MachineSettings>();
@@ -2199,9 +2199,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
 
                 settingsManager.RemoveSettings<MachineSettings>();
 
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "Successfully migrated CPC1 config");
+                    Log.Write(LogLevel.Information, "Successfully migrated CPC1 config");
                 }
             }
         }
@@ -2261,9 +2261,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
         {
             if (value is null)
             {
-                if (Log.CheckLogLevel(LogLevel.Spam))
+                if (Log.CheckLogLevel(LogLevel.Trace))
                 {
-                    Log.Write(LogLevel.Spam, "No temperature value to send on aux channel CPC1");
+                    Log.Write(LogLevel.Trace, "No temperature value to send on aux channel CPC1");
                 }
                 return;
             }
@@ -2273,9 +2273,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             double sendValue = Math.Round(value.Value, 1);
 
             ToMachineDataUpdateResult result = SetAux(auxChannelIndex, sendValue);
-            if (Log.CheckLogLevel(LogLevel.Spam))
+            if (Log.CheckLogLevel(LogLevel.Trace))
             {
-                Log.Write(LogLevel.Spam, "Sending temperature on aux channel {0} with value {1}, result: {2}", auxChannelIndex, sendValue, result);
+                Log.Write(LogLevel.Trace, "Sending temperature on aux channel {0} with value {1}, result: {2}", auxChannelIndex, sendValue, result);
             }
         }
 
@@ -2286,9 +2286,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
         {
             if (value is null)
             {
-                if (Log.CheckLogLevel(LogLevel.Spam))
+                if (Log.CheckLogLevel(LogLevel.Trace))
                 {
-                    Log.Write(LogLevel.Spam, $"No vibration value to send on aux channel CPC1");
+                    Log.Write(LogLevel.Trace, $"No vibration value to send on aux channel CPC1");
                 }
                 return;
             }
@@ -2299,9 +2299,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             sendValue = NumberOperations.SetBetween(sendValue, 0, 100);
 
             ToMachineDataUpdateResult result = SetAux(auxChannelIndex, sendValue);
-            if (Log.CheckLogLevel(LogLevel.Spam))
+            if (Log.CheckLogLevel(LogLevel.Trace))
             {
-                Log.Write(LogLevel.Spam, "Sending vibration on aux channel {0} with value {1}, result: {2}", auxChannelIndex, sendValue, result);
+                Log.Write(LogLevel.Trace, "Sending vibration on aux channel {0} with value {1}, result: {2}", auxChannelIndex, sendValue, result);
             }
         }
 
@@ -2312,9 +2312,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
         {
             if (value is null)
             {
-                if (Log.CheckLogLevel(LogLevel.Spam))
+                if (Log.CheckLogLevel(LogLevel.Trace))
                 {
-                    Log.Write(LogLevel.Spam, "No surface finish value to send on aux channel CPC1");
+                    Log.Write(LogLevel.Trace, "No surface finish value to send on aux channel CPC1");
                 }
                 return;
             }
@@ -2325,9 +2325,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             sendValue = NumberOperations.SetBetween(sendValue, 0, 100);
 
             ToMachineDataUpdateResult result = SetAux(auxChannelIndex, sendValue);
-            if (Log.CheckLogLevel(LogLevel.Spam))
+            if (Log.CheckLogLevel(LogLevel.Trace))
             {
-                Log.Write(LogLevel.Spam, "Sending surface finish on aux channel {0} with value {1}, result: {2}", auxChannelIndex, sendValue, result);
+                Log.Write(LogLevel.Trace, "Sending surface finish on aux channel {0} with value {1}, result: {2}", auxChannelIndex, sendValue, result);
             }
         }
 
@@ -2338,9 +2338,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
         {
             if (value is null)
             {
-                if (Log.CheckLogLevel(LogLevel.Spam))
+                if (Log.CheckLogLevel(LogLevel.Trace))
                 {
-                    Log.Write(LogLevel.Spam, "No load value to send on aux channel CPC1");
+                    Log.Write(LogLevel.Trace, "No load value to send on aux channel CPC1");
                 }
                 return;
             }
@@ -2350,9 +2350,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             double sendValue = Math.Round(value.Value * 100.0, 1);
 
             ToMachineDataUpdateResult result = SetAux(auxChannelIndex, sendValue);
-            if (Log.CheckLogLevel(LogLevel.Spam))
+            if (Log.CheckLogLevel(LogLevel.Trace))
             {
-                Log.Write(LogLevel.Spam, "Sending load on aux channel {0} with value {1}, result: {2}", auxChannelIndex, sendValue, result);
+                Log.Write(LogLevel.Trace, "Sending load on aux channel {0} with value {1}, result: {2}", auxChannelIndex, sendValue, result);
             }
         }
 
@@ -2372,9 +2372,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
 
             ToMachineDataUpdateResult result = SetAux(auxChannelIndex, sendValue);
 
-            if (Log.CheckLogLevel(LogLevel.Spam))
+            if (Log.CheckLogLevel(LogLevel.Trace))
             {
-                Log.Write(LogLevel.Spam, "Sending tool connected and ready status on aux channel {0} with value {1}, result: {2}", auxChannelIndex, sendValue, result);
+                Log.Write(LogLevel.Trace, "Sending tool connected and ready status on aux channel {0} with value {1}, result: {2}", auxChannelIndex, sendValue, result);
             }
         }
         #endregion

@@ -261,8 +261,8 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 				ConnectionStatus = ExternalServiceStatus.Error;
 			}
 		} catch (MqttCommunicationException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
-				Log.Write(LogLevel.Warn, "Failed to create MQTT client: {0}", e.Message);
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
+				Log.Write(LogLevel.Warning, "Failed to create MQTT client: {0}", e.Message);
 			}
 
 			ConnectionStatus = ExternalServiceStatus.Error;
@@ -270,8 +270,8 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 	}
 
 	async Task MqttClient_DisconnectedAsync(MqttClientDisconnectedEventArgs arg) {
-		if (Log.CheckLogLevel(LogLevel.Warn)) {
-			Log.Write(LogLevel.Warn, "MQTT client disconnected unexpectedly: {0}", arg.Reason);
+		if (Log.CheckLogLevel(LogLevel.Warning)) {
+			Log.Write(LogLevel.Warning, "MQTT client disconnected unexpectedly: {0}", arg.Reason);
 		}
 
 		await DisconnectAsync();
@@ -318,8 +318,8 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 			try {
 				await mqttClient.DisconnectAsync(mqttClientDisconnectOptions, CancellationToken.None);
 			} catch (MqttClientNotConnectedException e) {
-				if (Log.CheckLogLevel(LogLevel.Warn)) {
-					Log.Write(LogLevel.Warn, "Failed to disconnect MQTT client: {0}", e.Message);
+				if (Log.CheckLogLevel(LogLevel.Warning)) {
+					Log.Write(LogLevel.Warning, "Failed to disconnect MQTT client: {0}", e.Message);
 				}
 			}
 		}
@@ -400,8 +400,8 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 			hfData = JsonSerializer.Deserialize<BfcHighFrequencyData>(stringPayload);
 			return true;
 		} catch (Exception ex) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
-				Log.Write(LogLevel.Warn, "Failed to deserialize HF data message: {0}", ex.Message);
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
+				Log.Write(LogLevel.Warning, "Failed to deserialize HF data message: {0}", ex.Message);
 			}
 
 			hfData = new();
@@ -465,8 +465,8 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 			lfData = JsonSerializer.Deserialize<BfcLowFrequencyData>(stringPayload);
 			return true;
 		} catch (Exception ex) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
-				Log.Write(LogLevel.Warn, "Failed to deserialize LF data message: {0}", ex.Message);
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
+				Log.Write(LogLevel.Warning, "Failed to deserialize LF data message: {0}", ex.Message);
 			}
 
 			lfData = new();
@@ -566,8 +566,8 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 			if (!subscriptions.Contains(topic)) {
 				subscriptions.Add(topic);
 			}
-		} else if (Log.CheckLogLevel(LogLevel.Warn)) {
-			Log.Write(LogLevel.Warn, "Failed to subscribe to MQTT topic: {0}", topic);
+		} else if (Log.CheckLogLevel(LogLevel.Warning)) {
+			Log.Write(LogLevel.Warning, "Failed to subscribe to MQTT topic: {0}", topic);
 		}
 	}
 
@@ -735,17 +735,17 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 				CancellationToken.None
 			);
 		} catch (MqttClientNotConnectedException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
 				Log.Write(
-					LogLevel.Warn,
+					LogLevel.Warning,
 					"Failed to send temperature to MQTT client: {0}",
 					e.Message
 				);
 			}
 		} catch (MqttCommunicationException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
 				Log.Write(
-					LogLevel.Warn,
+					LogLevel.Warning,
 					"Failed to send temperature to MQTT client: {0}",
 					e.Message
 				);
@@ -767,12 +767,12 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 				CancellationToken.None
 			);
 		} catch (MqttClientNotConnectedException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
-				Log.Write(LogLevel.Warn, "Failed to send load to MQTT client: {0}", e.Message);
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
+				Log.Write(LogLevel.Warning, "Failed to send load to MQTT client: {0}", e.Message);
 			}
 		} catch (MqttCommunicationException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
-				Log.Write(LogLevel.Warn, "Failed to send load to MQTT client: {0}", e.Message);
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
+				Log.Write(LogLevel.Warning, "Failed to send load to MQTT client: {0}", e.Message);
 			}
 		}
 	}
@@ -791,15 +791,15 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 				CancellationToken.None
 			);
 		} catch (MqttClientNotConnectedException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
 				Log.Write(
-					LogLevel.Warn, "Failed to send deflection to MQTT client: {0}", e.Message
+					LogLevel.Warning, "Failed to send deflection to MQTT client: {0}", e.Message
 				);
 			}
 		} catch (MqttCommunicationException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
 				Log.Write(
-					LogLevel.Warn, "Failed to send deflection to MQTT client: {0}", e.Message
+					LogLevel.Warning, "Failed to send deflection to MQTT client: {0}", e.Message
 				);
 			}
 		}
@@ -819,12 +819,12 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 					.Build(),
 				CancellationToken.None);
 		} catch (MqttClientNotConnectedException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
-				Log.Write(LogLevel.Warn, "Failed to send surface finish to MQTT client: {0}", e.Message);
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
+				Log.Write(LogLevel.Warning, "Failed to send surface finish to MQTT client: {0}", e.Message);
 			}
 		} catch (MqttCommunicationException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
-				Log.Write(LogLevel.Warn, "Failed to send surface finish to MQTT client: {0}", e.Message);
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
+				Log.Write(LogLevel.Warning, "Failed to send surface finish to MQTT client: {0}", e.Message);
 			}
 		}
 	}
@@ -843,12 +843,12 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 					.Build(),
 				CancellationToken.None);
 		} catch (MqttClientNotConnectedException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
-				Log.Write(LogLevel.Warn, "Failed to send vibration to MQTT client: {0}", e.Message);
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
+				Log.Write(LogLevel.Warning, "Failed to send vibration to MQTT client: {0}", e.Message);
 			}
 		} catch (MqttCommunicationException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
-				Log.Write(LogLevel.Warn, "Failed to send vibration to MQTT client: {0}", e.Message);
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
+				Log.Write(LogLevel.Warning, "Failed to send vibration to MQTT client: {0}", e.Message);
 			}
 		}
 	}
@@ -867,14 +867,14 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 					.Build(),
 				CancellationToken.None);
 		} catch (MqttClientNotConnectedException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
 				Log.Write(
-					LogLevel.Warn, "Failed to send tool level angle to MQTT client: {0}", e.Message
+					LogLevel.Warning, "Failed to send tool level angle to MQTT client: {0}", e.Message
 				);
 			}
 		} catch (MqttCommunicationException e) {
-			if (Log.CheckLogLevel(LogLevel.Warn)) {
-				Log.Write(LogLevel.Warn, "Failed to send tool level angle to MQTT client: {0}", e.Message);
+			if (Log.CheckLogLevel(LogLevel.Warning)) {
+				Log.Write(LogLevel.Warning, "Failed to send tool level angle to MQTT client: {0}", e.Message);
 			}
 		}
 	}

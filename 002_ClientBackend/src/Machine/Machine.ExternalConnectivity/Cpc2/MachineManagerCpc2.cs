@@ -264,7 +264,7 @@ public class MachineManagerCpc2 :
                 mcConfig = machineConfig;
                 if (string.IsNullOrEmpty(mcConfig.ConfigurationXmlFilePath))
                 {
-                    Log.Write(LogLevel.Info, "No path set for BrameNia Connected configuration file.");
+                    Log.Write(LogLevel.Information, "No path set for BrameNia Connected configuration file.");
                     return;
                 }
 
@@ -735,9 +735,9 @@ public class MachineManagerCpc2 :
             {
                 //CPC2 Only takes integer value for battery level
                 var value1 = (short)Math.Round(retValues[0].Value.GetValueOrDefault(), 0);
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "** Battery level: {0}", value1);
+                    Log.Write(LogLevel.Information, "** Battery level: {0}", value1);
                 }
 
                 cpcDataHandler?.SendActionReturnValue(request, (ushort)value1);
@@ -844,9 +844,9 @@ public class MachineManagerCpc2 :
 
     private void Status_OnNext(FromMachineChannelStatus status, int channel)
     {
-        if (Log.CheckLogLevel(LogLevel.Info))
+        if (Log.CheckLogLevel(LogLevel.Information))
         {
-            Log.Write(LogLevel.Info, "Status_OnNext channel: {0}", channel);
+            Log.Write(LogLevel.Information, "Status_OnNext channel: {0}", channel);
         }
         programRunning.AddData(new ReceiveActionData<bool?>(status.HasFlag(FromMachineChannelStatus.ProgramRunning), channel, DateTime.UtcNow));
 
@@ -1308,9 +1308,9 @@ public class MachineManagerCpc2 :
 
                     if (cancelTask.IsCanceled)
                     {
-                        if (Log.CheckLogLevel(LogLevel.Info))
+                        if (Log.CheckLogLevel(LogLevel.Information))
                         {
-                            Log.Write(LogLevel.Info, "Connection to machine was cancelled ({0}).", Id);
+                            Log.Write(LogLevel.Information, "Connection to machine was cancelled ({0}).", Id);
                         }
 
                         cancellationToken.ThrowIfCancellationRequested();
@@ -1350,9 +1350,9 @@ public class MachineManagerCpc2 :
                     {
                         result = MachinePacketValidationResult.InvalidMachineId;
 
-                        if (Log.CheckLogLevel(LogLevel.Warn))
+                        if (Log.CheckLogLevel(LogLevel.Warning))
                         {
-                            Log.Write(LogLevel.Warn,
+                            Log.Write(LogLevel.Warning,
                                 "The machine ID from the machine ({0}) does not match the configuration file ({1}) ({2})",
                                 _firstData.MachineId, machineConfiguration.MachineMetaData.MachineId, Id);
                         }
@@ -1361,9 +1361,9 @@ public class MachineManagerCpc2 :
                     {
                         result = MachinePacketValidationResult.InvalidManufacturerId;
 
-                        if (Log.CheckLogLevel(LogLevel.Warn))
+                        if (Log.CheckLogLevel(LogLevel.Warning))
                         {
-                            Log.Write(LogLevel.Warn,
+                            Log.Write(LogLevel.Warning,
                                 "The manufacturer ID from the machine ({0}) does not match the configuration file ({1}) ({2})",
                                 _firstData.ManufacturerId, machineConfiguration.MachineMetaData.ManufacturerId, Id);
                         }
@@ -1434,9 +1434,9 @@ public class MachineManagerCpc2 :
 
         if (channelIndex < 0 || channelIndex >= machineConfiguration.SignalLayout.MachineChannelConfigurations.Count)
         {
-            if (Log.CheckLogLevel(LogLevel.Warn))
+            if (Log.CheckLogLevel(LogLevel.Warning))
             {
-                Log.Write(LogLevel.Warn, "Channel index {0} is out of range for sending LoadOutsideOfLimit event ({1}).", channelIndex, Id);
+                Log.Write(LogLevel.Warning, "Channel index {0} is out of range for sending LoadOutsideOfLimit event ({1}).", channelIndex, Id);
 
             }
 
@@ -1462,9 +1462,9 @@ public class MachineManagerCpc2 :
 
         if (channelIndex < 0 || channelIndex >= machineConfiguration.SignalLayout.MachineChannelConfigurations.Count)
         {
-            if (Log.CheckLogLevel(LogLevel.Warn))
+            if (Log.CheckLogLevel(LogLevel.Warning))
             {
-                Log.Write(LogLevel.Warn, "Channel index {0} is out of range for sending LoadOutsideOfLimit event ({1}).", channelIndex, Id);
+                Log.Write(LogLevel.Warning, "Channel index {0} is out of range for sending LoadOutsideOfLimit event ({1}).", channelIndex, Id);
 
             }
 

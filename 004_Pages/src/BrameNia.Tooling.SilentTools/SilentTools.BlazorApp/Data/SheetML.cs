@@ -446,8 +446,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data
                 {
                     if (i == 99)
                     {
-                        if (Log.CheckLogLevel(LogLevel.Critical))
-                            Log.Write(LogLevel.Critical, "MachineLog Export failed: " + e.Message);
+                        if (Log.CheckLogLevel(LogLevel.Error))
+                            Log.Write(LogLevel.Error, "MachineLog Export failed: " + e.Message);
                         return false;
                     }
                     else

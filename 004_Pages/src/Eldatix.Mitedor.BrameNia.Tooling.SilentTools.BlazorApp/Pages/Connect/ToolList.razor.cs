@@ -106,14 +106,14 @@ public class ToolList : SubscribingComponent
             }
             catch (OperationCanceledException)
             {
-                if (Log.CheckLogLevel(LogLevel.INFO))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.INFO, $"ToolList: ConnectAsync was cancelled!");
+                    Log.Write(LogLevel.Information, $"ToolList: ConnectAsync was cancelled!");
                 }
             }
-            if (Log.CheckLogLevel(LogLevel.INFO))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.INFO, "Connect function finished: {0}", tool.State);
+                Log.Write(LogLevel.Information, "Connect function finished: {0}", tool.State);
             }
         }
         else if (tool.State is < ToolRepresentationState.CONNECTED and not ToolRepresentationState.UNSUPPORTED)

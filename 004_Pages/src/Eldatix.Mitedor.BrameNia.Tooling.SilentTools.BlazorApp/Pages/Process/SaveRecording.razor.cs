@@ -355,16 +355,16 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Process
 
             OpenInputAndGetDeferral(eventArgs);
 
-            if (Log.CheckLogLevel(LogLevel.Detail))
+            if (Log.CheckLogLevel(LogLevel.Debug))
             {
-                Log.Write(LogLevel.Detail, $"Post process data model wait for deferrals start connection {connectionId}");
+                Log.Write(LogLevel.Debug, $"Post process data model wait for deferrals start connection {connectionId}");
             }
             
             await eventArgs.WaitForDeferralsAsync();
 
-            if (Log.CheckLogLevel(LogLevel.Detail))
+            if (Log.CheckLogLevel(LogLevel.Debug))
             {
-                Log.Write(LogLevel.Detail, "Post process data model wait for deferrals finish");
+                Log.Write(LogLevel.Debug, "Post process data model wait for deferrals finish");
             }
 
 
@@ -390,15 +390,15 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Process
             else
             {
                 DataModelSaveResult result = await CutFileOperations.SaveAsync(dataModel, null);
-                if (Log.CheckLogLevel(LogLevel.Detail))
+                if (Log.CheckLogLevel(LogLevel.Debug))
                 {
-                    Log.Write(LogLevel.Detail, $"Saved metadata to cut file: {result}");
+                    Log.Write(LogLevel.Debug, $"Saved metadata to cut file: {result}");
                 }
 
                 await PendingRecordings.UpsertDatabaseAsync(dataModel);
-                if (Log.CheckLogLevel(LogLevel.Detail))
+                if (Log.CheckLogLevel(LogLevel.Debug))
                 {
-                    Log.Write(LogLevel.Detail, "Update record database finished");
+                    Log.Write(LogLevel.Debug, "Update record database finished");
                 }
             }
         }

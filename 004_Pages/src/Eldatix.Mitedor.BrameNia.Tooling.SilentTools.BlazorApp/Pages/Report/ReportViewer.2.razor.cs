@@ -55,7 +55,7 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
                 }
                 catch (Exception ex)
                 {
-                    Log.Write(LogLevel.E, "ReportViewer Could not import file: {0}", ex.Message);
+                    Log.Write(LogLevel.Error, "ReportViewer Could not import file: {0}", ex.Message);
                     loading = false;
                     return;
                 }
@@ -193,8 +193,8 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
                 }
                 catch (Exception ex)
                 {
-                    if (Log.CheckLogLevel(LogLevel.E))
-                        Log.Write(LogLevel.E, "Failed to update graph: {0}", ex.Message);
+                    if (Log.CheckLogLevel(LogLevel.Error))
+                        Log.Write(LogLevel.Error, "Failed to update graph: {0}", ex.Message);
 
                     NotificationService.Notify(this, "Error", "Failed to load graph data", null, default);
                 }

@@ -451,12 +451,12 @@ public partial class LiveView_InnerDiameter : SubscribingComponent, IDisposable
             var toolState = CurrentTool.State;
             if(silentTools.StreamingData is null)
             {
-                if (Log.CheckLogLevel(LogLevel.INFORMATION))
-                    Log.Write(LogLevel.INFORMATION, "Live View Subscribe: No streaming data for connected tool");
+                if (Log.CheckLogLevel(LogLevel.Information))
+                    Log.Write(LogLevel.Information, "Live View Subscribe: No streaming data for connected tool");
                 return;
             }
-            if(Log.CheckLogLevel(LogLevel.DEBUG))
-                Log.Write(LogLevel.DEBUG, "Subscribing data on live view.");
+            if(Log.CheckLogLevel(LogLevel.Debug))
+                Log.Write(LogLevel.Debug, "Subscribing data on live view.");
 
             if (!silentTools.Features.Contains(AppFeature.Load))
                 NoLoadCssClass = " no-load";

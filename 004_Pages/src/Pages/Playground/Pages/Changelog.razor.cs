@@ -57,9 +57,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
                             }
                             catch (Exception ex)
                             {
-                                if (Log.CheckLogLevel(LogLevel.Warn))
+                                if (Log.CheckLogLevel(LogLevel.Warning))
                                 {
-                                    Log.Write(LogLevel.Warn, "Failed to fetch or parse markdown: {0}", new object[]
+                                    Log.Write(LogLevel.Warning, "Failed to fetch or parse markdown: {0}", new object[]
                                     {
                                         ex.Message
                                     });

@@ -80,7 +80,7 @@ public partial class EliminateBacklash : SubscribingComponent
         if (Tool.State != ToolRepresentationState.Connected ||
         streamingData is null)
         {
-            Log.Write(LogLevel.WARNING, "No streaming data for connected tool");
+            Log.Write(LogLevel.Warning, "No streaming data for connected tool");
             return;
         }
 

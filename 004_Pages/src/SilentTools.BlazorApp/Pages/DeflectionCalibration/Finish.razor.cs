@@ -211,7 +211,7 @@ public partial class Finish : SubscribingComponent
 
                 if (!await Calibrator.TrySaveAsync(stBackend.FileStorageBasePath, stBackend.SystemId))
                 {
-                    Log.Write(LogLevel.WARNING, "Could not save new calibration values to tool");
+                    Log.Write(LogLevel.Warning, "Could not save new calibration values to tool");
                 }
 
                 await FinishEvent.InvokeAsync();

@@ -333,10 +333,10 @@ public class ConfigurationExportImport
                     }
                     catch
                     {
-                        if (Log.CheckLogLevel(LogLevel.Info))
+                        if (Log.CheckLogLevel(LogLevel.Information))
                         {
-                            Log.Write(LogLevel.Info, "Importing CPC1 config file: could not parse id as guid: {0}", id);
-                            Log.Write(LogLevel.Info, "- xml path in settings might be wrong if export was made from another machine or user.");
+                            Log.Write(LogLevel.Information, "Importing CPC1 config file: could not parse id as guid: {0}", id);
+                            Log.Write(LogLevel.Information, "- xml path in settings might be wrong if export was made from another machine or user.");
                         }
                     }
                 }

@@ -37,8 +37,8 @@ public class FromMachineData
 
     public static FromMachineData Create(DateTime timestamp, byte[] data, IMachineConfiguration machineConfiguration, ref int? axisModeValue)
     {
-        if (Log.CheckLogLevel(LogLevel.TraceContent))
-            Log.Write(LogLevel.TraceContent, "FromMachineData.Create(): {0}", axisModeValue);
+        if (Log.CheckLogLevel(LogLevel.Trace))
+            Log.Write(LogLevel.Trace, "FromMachineData.Create(): {0}", axisModeValue);
         ArgumentNullException.ThrowIfNull(data);
         ArgumentNullException.ThrowIfNull(machineConfiguration);
 

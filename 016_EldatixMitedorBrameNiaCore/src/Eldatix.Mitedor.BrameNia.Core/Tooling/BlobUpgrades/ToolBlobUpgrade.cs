@@ -45,10 +45,10 @@ public static class ToolBlobUpgrade
                 encryptionKeyInput).ConfigureAwait(false);
 
             var blobLengthAfterUpgrade = sensorModule.Blob.GetBlobLength();
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
                 // ReSharper disable once TemplateIsNotCompileTimeConstantProblem
-                Log.Write(LogLevel.Info,
+                Log.Write(LogLevel.Information,
                     $"Upgraded blob on {{0}} ({{1}}) ({{2}}->{{3}}): old size: {{4}}, new size: {{5}}",
                     sensorModule.NetworkAddress, sensorModule.Name, oldVersion,
                     sensorModule.Blob.Container.Version.Value, blobLengthBeforeUpgrade, blobLengthAfterUpgrade);

@@ -185,9 +185,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Calibration
             }
             catch (Exception e)
             {
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "ForceCalibration delete tempFiles: {0}", e.Message);
+                    Log.Write(LogLevel.Information, "ForceCalibration delete tempFiles: {0}", e.Message);
                 }
             }
         }

@@ -28,7 +28,7 @@ public class DebugLogWriter : LogWriter
             return $"{DateTime.Now:HH:mm:ss.fff} L{(int) logLevel} ({Environment.CurrentManagedThreadId,2}) | {callerNamespace,-24} | {text}";
         }
 
-        var outputHeader = $"{DateTime.Now:HH:mm:ss.fff} {(logLevel == LogLevel.Critical ? "Error" : logLevel.ToString())}: {Environment.CurrentManagedThreadId} : ";
+        var outputHeader = $"{DateTime.Now:HH:mm:ss.fff} {(logLevel == LogLevel.Error ? "Error" : logLevel.ToString())}: {Environment.CurrentManagedThreadId} : ";
         return $"{outputHeader,-30} {text}";
     }
 }

@@ -397,21 +397,21 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Box3
                 #region Notifications
                 case (ushort)Box3Notification.DeviceDisconnected:
                     if (Log.CheckLogLevel(LogLevel.Debug)) Log.Write(LogLevel.Debug, "Device disconnected");
-                    if (Log.CheckLogLevel(LogLevel.Info)) Log.Write(LogLevel.Info, strInformation);
+                    if (Log.CheckLogLevel(LogLevel.Information)) Log.Write(LogLevel.Information, strInformation);
                     break;
                 case (ushort)Box3Notification.DeviceConnectionRestored:
                     if (Log.CheckLogLevel(LogLevel.Debug)) Log.Write(LogLevel.Debug, "Device reconnected");
-                    if (Log.CheckLogLevel(LogLevel.Info)) Log.Write(LogLevel.Info, strInformation);
+                    if (Log.CheckLogLevel(LogLevel.Information)) Log.Write(LogLevel.Information, strInformation);
                     await BaseSensorModule.UpdateConnectedDevicesAsync();
                     break;
                 case (ushort)Box3Notification.NewDeviceConnected:
                     if (Log.CheckLogLevel(LogLevel.Debug)) Log.Write(LogLevel.Debug, "New device connected");
-                    if (Log.CheckLogLevel(LogLevel.Info)) Log.Write(LogLevel.Info, strInformation);
+                    if (Log.CheckLogLevel(LogLevel.Information)) Log.Write(LogLevel.Information, strInformation);
                     await BaseSensorModule.UpdateConnectedDevicesAsync();
                     break;
                 #endregion
                 default:
-                    if (Log.CheckLogLevel(LogLevel.Info)) Log.Write(LogLevel.Info, $"Unknown notification ID: {notificationId}, {strInformation}");
+                    if (Log.CheckLogLevel(LogLevel.Information)) Log.Write(LogLevel.Information, $"Unknown notification ID: {notificationId}, {strInformation}");
                     break;
             }
             if (Log.CheckLogLevel(LogLevel.Trace))

@@ -129,8 +129,8 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                         _isReceivingResetEvent.Wait();
                         _isReceivingResetEvent.Release();
 
-                        if (Log.CheckLogLevel(LogLevel.All))
-                            Log.Write(LogLevel.All, "Waiting for start bytes");
+                        if (Log.CheckLogLevel(LogLevel.Trace))
+                            Log.Write(LogLevel.Trace, "Waiting for start bytes");
 
                         while (waitingForStartPacket)
                         {
@@ -151,8 +151,8 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
 
                                     resetStartBytesCounter = 0;
 
-                                    if (Log.CheckLogLevel(LogLevel.All))
-                                        Log.Write(LogLevel.All, "Received start bytes pattern");
+                                    if (Log.CheckLogLevel(LogLevel.Trace))
+                                        Log.Write(LogLevel.Trace, "Received start bytes pattern");
                                 }
                             }
                             else if (readByte == Packet.PacketPrefixPattern[0])
@@ -160,8 +160,8 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                             else
                             {
                                 receivePacketCounter = 0;
-                                if (Log.CheckLogLevel(LogLevel.All))
-                                    Log.Write(LogLevel.All, "Reset start bytes counter. Number of bytes: {0}", ++resetStartBytesCounter);
+                                if (Log.CheckLogLevel(LogLevel.Trace))
+                                    Log.Write(LogLevel.Trace, "Reset start bytes counter. Number of bytes: {0}", ++resetStartBytesCounter);
                             }
                         }
 
@@ -242,8 +242,8 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
             {
                 try
                 {
-                    if (Log.CheckLogLevel(LogLevel.Diagnostic))
-                        Log.Write(LogLevel.Diagnostic, "Start handle packet loop");
+                    if (Log.CheckLogLevel(LogLevel.Debug))
+                        Log.Write(LogLevel.Debug, "Start handle packet loop");
 
                     handleTaskHasStartedResetEventSlim.Release();
 
@@ -251,9 +251,9 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                     DateTime lastLogTime = DateTime.UtcNow;
                     await foreach (Packet incomingPacket in _incomingPackets?.Reader.ReadAllAsync(_receiveTaskCancellationTokenSource.Token) ?? AsyncEnumerable.Empty<Packet>())
                     {
-                        if (Log.CheckLogLevel(LogLevel.All) && DateTime.UtcNow - lastLogTime > TimeSpan.FromSeconds(10))
+                        if (Log.CheckLogLevel(LogLevel.Trace) && DateTime.UtcNow - lastLogTime > TimeSpan.FromSeconds(10))
                         {
-                            Log.Write(LogLevel.All, "Incoming packet queue: {0}", _incomingPackets.Reader.Count);
+                            Log.Write(LogLevel.Trace, "Incoming packet queue: {0}", _incomingPackets.Reader.Count);
                             lastLogTime = DateTime.UtcNow;
                         }
 
@@ -328,11 +328,11 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                             if (Log.CheckLogLevel(LogLevel.Warning))
                                 Log.Write(LogLevel.Warning, "Packet CRC mismatch");
 
-                            if (Log.CheckLogLevel(LogLevel.Diagnostic))
-                                Log.Write(LogLevel.Diagnostic, "Header: {0}", incomingPacket.Header.ToString());
+                            if (Log.CheckLogLevel(LogLevel.Debug))
+                                Log.Write(LogLevel.Debug, "Header: {0}", incomingPacket.Header.ToString());
 
-                            if (Log.CheckLogLevel(LogLevel.Diagnostic))
-                                Log.Write(LogLevel.Diagnostic, "Data:\n{0}\n", incomingPacket.Data.ToOutputString(true));
+                            if (Log.CheckLogLevel(LogLevel.Debug))
+                                Log.Write(LogLevel.Debug, "Data:\n{0}\n", incomingPacket.Data.ToOutputString(true));
                         }
                     }
 
@@ -376,8 +376,8 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
 
             _sendQueueTask = Task.Factory.StartNew(async () =>
             {
-                if (Log.CheckLogLevel(LogLevel.Diagnostic))
-                    Log.Write(LogLevel.Diagnostic, "Start outgoing packets loop");
+                if (Log.CheckLogLevel(LogLevel.Debug))
+                    Log.Write(LogLevel.Debug, "Start outgoing packets loop");
 
                 sendQueueTaskHasStartedResetEventSlim.Release();
                 try
@@ -453,8 +453,8 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                 if(shouldBeDiscarded && Statistics.NetworkNodesStatistics.TryGetValue(packet.Header.Destination, out PacketStatistics stats))
                     stats.IncrementPacketsSentDiscarded();
 
-                if(shouldBeDiscarded && Log.CheckLogLevel(LogLevel.All))
-                    Log.Write(LogLevel.All, "Cannot send more packets. Outgoing queue full or complete?.");
+                if(shouldBeDiscarded && Log.CheckLogLevel(LogLevel.Trace))
+                    Log.Write(LogLevel.Trace, "Cannot send more packets. Outgoing queue full or complete?.");
             }
         }
 

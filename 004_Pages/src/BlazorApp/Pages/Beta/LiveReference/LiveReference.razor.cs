@@ -91,15 +91,15 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                 IJSObjectReference module = await JS.InvokeAsync<IJSObjectReference>("import", ModulePath);
                 _jsModule = module;
             } catch (Exception ex) {
-                if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                    Log.Write(LogLevel.ErrorMessage, "[LiveReference] Failed to import JS module: " + ex.Message);
+                if (Log.CheckLogLevel(LogLevel.Error)) {
+                    Log.Write(LogLevel.Error, "[LiveReference] Failed to import JS module: " + ex.Message);
                 }
                 return;
             }
 
             if (_jsModule == null) {
-                if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                    Log.Write(LogLevel.ErrorMessage, "[LiveReference] Failed to import JS module");
+                if (Log.CheckLogLevel(LogLevel.Error)) {
+                    Log.Write(LogLevel.Error, "[LiveReference] Failed to import JS module");
                 }
                 return;
             }
@@ -162,8 +162,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                         batch.RefStds,
                         batch.ZScores);
 
-                    if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-                        Log.Write(LogLevel.DebugMessage, $"[LiveReference] Loaded {batch.Timestamps.Length} initial data points for {config.DataTypeId}");
+                    if (Log.CheckLogLevel(LogLevel.Debug)) {
+                        Log.Write(LogLevel.Debug, $"[LiveReference] Loaded {batch.Timestamps.Length} initial data points for {config.DataTypeId}");
                     }
                 }
             }
@@ -178,19 +178,19 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                 double trackingStartTime = DataService.TrackingStartTime;
                 await _jsModule.InvokeVoidAsync("TimeManager.startTracking", trackingStartTime);
 
-                if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-                    Log.Write(LogLevel.DebugMessage, $"[LiveReference] Restored tracking state at {trackingStartTime:F2}s");
+                if (Log.CheckLogLevel(LogLevel.Debug)) {
+                    Log.Write(LogLevel.Debug, $"[LiveReference] Restored tracking state at {trackingStartTime:F2}s");
                 }
             }
 
             _isInitialized = true;
 
-            if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-                Log.Write(LogLevel.DebugMessage, "[LiveReference] Component initialized with isolated JS module");
+            if (Log.CheckLogLevel(LogLevel.Debug)) {
+                Log.Write(LogLevel.Debug, "[LiveReference] Component initialized with isolated JS module");
             }
         } catch (Exception ex) {
-            if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                Log.Write(LogLevel.ErrorMessage, "[LiveReference] Initialization error: " + ex.Message);
+            if (Log.CheckLogLevel(LogLevel.Error)) {
+                Log.Write(LogLevel.Error, "[LiveReference] Initialization error: " + ex.Message);
             }
         } finally {
             _isBootstrappingJs = false;
@@ -215,8 +215,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                 e.RefStd,
                 e.ZScore);
         } catch (Exception ex) {
-            if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-                Log.Write(LogLevel.DebugMessage, "[LiveReference] Data append error: " + ex.Message);
+            if (Log.CheckLogLevel(LogLevel.Debug)) {
+                Log.Write(LogLevel.Debug, "[LiveReference] Data append error: " + ex.Message);
             }
         }
     }
@@ -257,8 +257,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
     protected void ToggleAutoTrackOnInCut() {
         AutoTrackOnInCut = !AutoTrackOnInCut;
         StateHasChanged();
-        if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-            Log.Write(LogLevel.DebugMessage, $"[LiveReference] Auto-track on InCut {(AutoTrackOnInCut ? "enabled" : "disabled")}");
+        if (Log.CheckLogLevel(LogLevel.Debug)) {
+            Log.Write(LogLevel.Debug, $"[LiveReference] Auto-track on InCut {(AutoTrackOnInCut ? "enabled" : "disabled")}");
         }
     }
 
@@ -271,8 +271,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                     await _jsModule.InvokeVoidAsync("UIState.updateSettings", _uiSettings);
                 }
             } catch (Exception ex) {
-                if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                    Log.Write(LogLevel.ErrorMessage, "[LiveReference] Failed to change settings: " + ex.Message);
+                if (Log.CheckLogLevel(LogLevel.Error)) {
+                    Log.Write(LogLevel.Error, "[LiveReference] Failed to change settings: " + ex.Message);
                 }
             }
         }
@@ -297,12 +297,12 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                 await _jsModule.InvokeVoidAsync("TimeManager.syncTrackingState");
                 await InvokeAsyncWithCulture(StateHasChanged);
 
-                if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-                    Log.Write(LogLevel.DebugMessage, $"[LiveReference] Tracking started at {startTime:F2}s");
+                if (Log.CheckLogLevel(LogLevel.Debug)) {
+                    Log.Write(LogLevel.Debug, $"[LiveReference] Tracking started at {startTime:F2}s");
                 }
             } catch (Exception ex) {
-                if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                    Log.Write(LogLevel.ErrorMessage, "[LiveReference] Start tracking error: " + ex.Message);
+                if (Log.CheckLogLevel(LogLevel.Error)) {
+                    Log.Write(LogLevel.Error, "[LiveReference] Start tracking error: " + ex.Message);
                 }
             }
         }
@@ -315,12 +315,12 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                 await _jsModule.InvokeVoidAsync("TimeManager.stopTracking");
                 await _jsModule.InvokeVoidAsync("TimeManager.syncTrackingState");
                 await InvokeAsyncWithCulture(StateHasChanged);
-                if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-                    Log.Write(LogLevel.DebugMessage, "[LiveReference] Tracking stopped");
+                if (Log.CheckLogLevel(LogLevel.Debug)) {
+                    Log.Write(LogLevel.Debug, "[LiveReference] Tracking stopped");
                 }
             } catch (Exception ex) {
-                if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                    Log.Write(LogLevel.ErrorMessage, "[LiveReference] Stop tracking error: " + ex.Message);
+                if (Log.CheckLogLevel(LogLevel.Error)) {
+                    Log.Write(LogLevel.Error, "[LiveReference] Stop tracking error: " + ex.Message);
                 }
             }
         }
@@ -390,8 +390,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
     }
 
     private void OnInCutAutoTracking(object? sender, InCutAutoStartTrackingEventArgs e) {
-        if (Log.CheckLogLevel(LogLevel.Info)) {
-            Log.Write(LogLevel.Info, $"[LiveReference] Auto-starting tracking on InCut at {e.TimestampSeconds:F2}s");
+        if (Log.CheckLogLevel(LogLevel.Information)) {
+            Log.Write(LogLevel.Information, $"[LiveReference] Auto-starting tracking on InCut at {e.TimestampSeconds:F2}s");
         }
 
         StartTracking();
@@ -407,12 +407,12 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
             await _jsModule.InvokeVoidAsync("TimeManager.syncTrackingState");
             await InvokeAsyncWithCulture(StateHasChanged);
 
-            if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-                Log.Write(LogLevel.DebugMessage, "[LiveReference] Tracking auto-stopped - reference data exhausted");
+            if (Log.CheckLogLevel(LogLevel.Debug)) {
+                Log.Write(LogLevel.Debug, "[LiveReference] Tracking auto-stopped - reference data exhausted");
             }
         } catch (Exception ex) {
-            if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                Log.Write(LogLevel.ErrorMessage, "[LiveReference] Tracking auto-stop error: " + ex.Message);
+            if (Log.CheckLogLevel(LogLevel.Error)) {
+                Log.Write(LogLevel.Error, "[LiveReference] Tracking auto-stop error: " + ex.Message);
             }
         }
     }
@@ -442,8 +442,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                 _isInitialized = false;
             }
         } catch (Exception ex) {
-            if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                Log.Write(LogLevel.ErrorMessage, "[LiveReference] Tool change handling error: " + ex.Message);
+            if (Log.CheckLogLevel(LogLevel.Error)) {
+                Log.Write(LogLevel.Error, "[LiveReference] Tool change handling error: " + ex.Message);
             }
         }
 
@@ -470,8 +470,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
 
                     await InitializeClientAsync();
                 } catch (Exception ex) {
-                    if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                        Log.Write(LogLevel.ErrorMessage, "[LiveReference] Reconnect handling error: " + ex.Message);
+                    if (Log.CheckLogLevel(LogLevel.Error)) {
+                        Log.Write(LogLevel.Error, "[LiveReference] Reconnect handling error: " + ex.Message);
                     }
                 }
             });
@@ -493,8 +493,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
 
     private async Task LoadAndDisplayReferenceDataAsync(RecordingIndex recording) {
         if (_jsModule == null) {
-            if (Log.CheckLogLevel(LogLevel.WarnMessage)) {
-                Log.Write(LogLevel.WarnMessage, "[LiveReference] Cannot load reference data - JS module not initialized");
+            if (Log.CheckLogLevel(LogLevel.Warning)) {
+                Log.Write(LogLevel.Warning, "[LiveReference] Cannot load reference data - JS module not initialized");
             }
             return;
         }
@@ -507,8 +507,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                 requestedDataTypeIds);
 
             if (results.Count == 0) {
-                if (Log.CheckLogLevel(LogLevel.WarnMessage)) {
-                    Log.Write(LogLevel.WarnMessage, "[LiveReference] No reference data could be loaded");
+                if (Log.CheckLogLevel(LogLevel.Warning)) {
+                    Log.Write(LogLevel.Warning, "[LiveReference] No reference data could be loaded");
                 }
                 return;
             }
@@ -517,12 +517,12 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
 
             await SendReferenceDataToJSAsync(results);
 
-            if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-                Log.Write(LogLevel.DebugMessage, $"[LiveReference] Successfully loaded reference data for {results.Count} configurations");
+            if (Log.CheckLogLevel(LogLevel.Debug)) {
+                Log.Write(LogLevel.Debug, $"[LiveReference] Successfully loaded reference data for {results.Count} configurations");
             }
         } catch (Exception ex) {
-            if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                Log.Write(LogLevel.ErrorMessage, "[LiveReference] Error loading reference data: " + ex.Message);
+            if (Log.CheckLogLevel(LogLevel.Error)) {
+                Log.Write(LogLevel.Error, "[LiveReference] Error loading reference data: " + ex.Message);
             }
         }
     }
@@ -542,8 +542,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                         result.FirstInCutTimestamp
                     );
                 } catch (Exception ex) {
-                    if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                        Log.Write(LogLevel.ErrorMessage, "[LiveReference] Error sending reference data to JS for " + result.DataTypeId + ": " + ex.Message);
+                    if (Log.CheckLogLevel(LogLevel.Error)) {
+                        Log.Write(LogLevel.Error, "[LiveReference] Error sending reference data to JS for " + result.DataTypeId + ": " + ex.Message);
                     }
                 }
         }
@@ -560,8 +560,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
             try {
                 await _jsModule.InvokeVoidAsync("UIState.set", "autoScale", enabled);
             } catch (Exception ex) {
-                if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                    Log.Write(LogLevel.ErrorMessage, "[LiveReference] Failed to set auto scale: " + ex.Message);
+                if (Log.CheckLogLevel(LogLevel.Error)) {
+                    Log.Write(LogLevel.Error, "[LiveReference] Failed to set auto scale: " + ex.Message);
                 }
             }
         }
@@ -578,12 +578,12 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
             dotNetReference ??= DotNetObjectReference.Create(this);
             await _jsModule.InvokeVoidAsync("registerCallbacks", dotNetReference);
 
-            if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-                Log.Write(LogLevel.DebugMessage, "[LiveReference] Subscribed to live state changes");
+            if (Log.CheckLogLevel(LogLevel.Debug)) {
+                Log.Write(LogLevel.Debug, "[LiveReference] Subscribed to live state changes");
             }
         } catch (Exception ex) {
-            if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                Log.Write(LogLevel.ErrorMessage, "[LiveReference] Failed to subscribe to live state changes: " + ex.Message);
+            if (Log.CheckLogLevel(LogLevel.Error)) {
+                Log.Write(LogLevel.Error, "[LiveReference] Failed to subscribe to live state changes: " + ex.Message);
             }
         }
     }
@@ -596,28 +596,28 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
         try {
             await _jsModule.InvokeVoidAsync("TimeManager.goLive");
 
-            if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-                Log.Write(LogLevel.DebugMessage, "[LiveReference] Go live triggered");
+            if (Log.CheckLogLevel(LogLevel.Debug)) {
+                Log.Write(LogLevel.Debug, "[LiveReference] Go live triggered");
             }
         } catch (Exception ex) {
-            if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                Log.Write(LogLevel.ErrorMessage, "[LiveReference] Failed to go live: " + ex.Message);
+            if (Log.CheckLogLevel(LogLevel.Error)) {
+                Log.Write(LogLevel.Error, "[LiveReference] Failed to go live: " + ex.Message);
             }
         }
     }
 
     [JSInvokable]
     public void OnLiveStateChanged(bool isLive) {
-        if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-            Log.Write(LogLevel.DebugMessage, $"[LiveReference] OnLiveStateChanged called, isLive = {isLive}");
+        if (Log.CheckLogLevel(LogLevel.Debug)) {
+            Log.Write(LogLevel.Debug, $"[LiveReference] OnLiveStateChanged called, isLive = {isLive}");
         }
 
         if (IsLive != isLive) {
             IsLive = isLive;
             InvokeAsyncWithCulture(StateHasChanged);
 
-            if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-                Log.Write(LogLevel.DebugMessage, $"[LiveReference] Live state changed to {isLive}");
+            if (Log.CheckLogLevel(LogLevel.Debug)) {
+                Log.Write(LogLevel.Debug, $"[LiveReference] Live state changed to {isLive}");
             }
         }
     }
@@ -642,8 +642,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                 await _jsModule.InvokeVoidAsync("ReferenceDataManager.reset");
                 await InvokeAsyncWithCulture(StateHasChanged);
             } catch (Exception ex) {
-                if (Log.CheckLogLevel(LogLevel.ErrorMessage)) {
-                    Log.Write(LogLevel.ErrorMessage, "[LiveReference] Reset reference error: " + ex.Message);
+                if (Log.CheckLogLevel(LogLevel.Error)) {
+                    Log.Write(LogLevel.Error, "[LiveReference] Reset reference error: " + ex.Message);
                 }
             }
         }
@@ -673,8 +673,8 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
             }
         }
 
-        if (Log.CheckLogLevel(LogLevel.DebugMessage)) {
-            Log.Write(LogLevel.DebugMessage, "[LiveReference] Component disposed, data service continues streaming");
+        if (Log.CheckLogLevel(LogLevel.Debug)) {
+            Log.Write(LogLevel.Debug, "[LiveReference] Component disposed, data service continues streaming");
         }
 
         base.Dispose();

@@ -33,7 +33,7 @@ internal sealed class ReferenceDataLoader : IReferenceDataLoader
 
         if (dataTypeIdList.Count == 0)
         {
-            Log.Write(LogLevel.Status, "No data type IDs provided for reference data loading");
+            Log.Write(LogLevel.Information, "No data type IDs provided for reference data loading");
             return new List<ReferenceDataResult>();
         }
 
@@ -118,7 +118,7 @@ internal sealed class ReferenceDataLoader : IReferenceDataLoader
         {
             if (dataModel.PointsOfInterests == null || !dataModel.PointsOfInterests.Any())
             {
-                Log.Write(LogLevel.Status, "No points of interest available, using timestamp 0");
+                Log.Write(LogLevel.Information, "No points of interest available, using timestamp 0");
                 return 0;
             }
 
@@ -132,7 +132,7 @@ internal sealed class ReferenceDataLoader : IReferenceDataLoader
         }
         catch (Exception ex)
         {
-            Log.Write(LogLevel.Status, $"Failed to find InCut POI, using 0: {ex.Message}");
+            Log.Write(LogLevel.Information, $"Failed to find InCut POI, using 0: {ex.Message}");
             return 0;
         }
     }
@@ -150,13 +150,13 @@ internal sealed class ReferenceDataLoader : IReferenceDataLoader
         // Get the Mean/Std description pair for this DataTypeId
         if (!dataDescriptionsByTypeId.TryGetValue(dataTypeId, out var descriptionPair))
         {
-            Log.Write(LogLevel.Status, $"No data descriptions found for DataTypeId '{dataTypeId}'");
+            Log.Write(LogLevel.Information, $"No data descriptions found for DataTypeId '{dataTypeId}'");
             return null;
         }
 
         if (descriptionPair.Mean == null || descriptionPair.Std == null)
         {
-            Log.Write(LogLevel.Status, $"Missing Mean or Std description for DataTypeId '{dataTypeId}'");
+            Log.Write(LogLevel.Information, $"Missing Mean or Std description for DataTypeId '{dataTypeId}'");
             return null;
         }
 
@@ -167,7 +167,7 @@ internal sealed class ReferenceDataLoader : IReferenceDataLoader
 
         if (meanData == null || stdData == null)
         {
-            Log.Write(LogLevel.Status, $"Null data series returned for DataTypeId '{dataTypeId}'");
+            Log.Write(LogLevel.Information, $"Null data series returned for DataTypeId '{dataTypeId}'");
             return null;
         }
 
@@ -180,7 +180,7 @@ internal sealed class ReferenceDataLoader : IReferenceDataLoader
 
         if (timestamps.Length == 0)
         {
-            Log.Write(LogLevel.Status, $"No data points found for DataTypeId '{dataTypeId}'");
+            Log.Write(LogLevel.Information, $"No data points found for DataTypeId '{dataTypeId}'");
             return null;
         }
 

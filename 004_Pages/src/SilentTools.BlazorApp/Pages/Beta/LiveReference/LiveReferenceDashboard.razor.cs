@@ -233,9 +233,9 @@ public partial class LiveReferenceDashboard
 
         if (!stRep.Features.Contains(AppFeature.Base))
         {
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, @"Live View page not subscribing as no base license was found.");
+                Log.Write(LogLevel.Information, @"Live View page not subscribing as no base license was found.");
             }
 
             return;
@@ -243,9 +243,9 @@ public partial class LiveReferenceDashboard
 
         if (stRep.StreamingData is null)
         {
-            if (Log.CheckLogLevel(LogLevel.Warn))
+            if (Log.CheckLogLevel(LogLevel.Warning))
             {
-                Log.Write(LogLevel.Warn, @"Live View Subscribe: No streaming data for connected tool");
+                Log.Write(LogLevel.Warning, @"Live View Subscribe: No streaming data for connected tool");
             }
             return;
         }

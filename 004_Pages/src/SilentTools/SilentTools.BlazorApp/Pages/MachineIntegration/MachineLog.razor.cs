@@ -255,9 +255,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.MachineIn
 
     public void DropLog()
     {
-      if (Log.CheckLogLevel(LogLevel.Info))
+      if (Log.CheckLogLevel(LogLevel.Information))
       {
-        Log.Write(LogLevel.Info, $"DELETE MachineLog");
+        Log.Write(LogLevel.Information, $"DELETE MachineLog");
       }
       machineEventLogger?.Clear();
     }

@@ -34,16 +34,16 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
 
         public OnlineLicenseManager(string customerNumber, string salesAreaId, string AppMaterialId, string ClientId, string ClientSecret, string licenseFolder)
         {
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Creating {0} with parameters (omitting {1}):", nameof(OnlineLicenseManager), nameof(ClientSecret));
-                Log.Write(LogLevel.Info, "\t- {0}: {1}", nameof(customerNumber), customerNumber);
-                Log.Write(LogLevel.Info, "\t- {0}: {1}", nameof(salesAreaId), salesAreaId);
-                Log.Write(LogLevel.Info, "\t- {0}: {1}", nameof(AppMaterialId), AppMaterialId);
-                Log.Write(LogLevel.Info, "\t- {0}: {1}", nameof(ClientId), ClientId);
-                Log.Write(LogLevel.Info, "{0}: {1}", nameof(LoginServerAddress), LoginServerAddress);
-                Log.Write(LogLevel.Info, "{0}: {1}", nameof(LicenseServerAddress), LicenseServerAddress);
-                Log.Write(LogLevel.Info, "{0}:{1}{2}", nameof(VerificationPublicKey), Environment.NewLine, VerificationPublicKey);
+                Log.Write(LogLevel.Information, "Creating {0} with parameters (omitting {1}):", nameof(OnlineLicenseManager), nameof(ClientSecret));
+                Log.Write(LogLevel.Information, "\t- {0}: {1}", nameof(customerNumber), customerNumber);
+                Log.Write(LogLevel.Information, "\t- {0}: {1}", nameof(salesAreaId), salesAreaId);
+                Log.Write(LogLevel.Information, "\t- {0}: {1}", nameof(AppMaterialId), AppMaterialId);
+                Log.Write(LogLevel.Information, "\t- {0}: {1}", nameof(ClientId), ClientId);
+                Log.Write(LogLevel.Information, "{0}: {1}", nameof(LoginServerAddress), LoginServerAddress);
+                Log.Write(LogLevel.Information, "{0}: {1}", nameof(LicenseServerAddress), LicenseServerAddress);
+                Log.Write(LogLevel.Information, "{0}:{1}{2}", nameof(VerificationPublicKey), Environment.NewLine, VerificationPublicKey);
             }
 
             _customerNumber = customerNumber;
@@ -58,18 +58,18 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
 
         public void SetTestDefaults()
         {
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "----------------------------------- Start {0}", nameof(SetTestDefaults));
+                Log.Write(LogLevel.Information, "----------------------------------- Start {0}", nameof(SetTestDefaults));
             }
 
             LoginServerAddress = OnlineLicenseManagerDefaults.TestLoginServerAddress;
             LicenseServerAddress = OnlineLicenseManagerDefaults.TestLicenseServerAddress;
             VerificationPublicKey = OnlineLicenseManagerDefaults.TestPublicKey;
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "--!--!--!--!--!--!--!--!--!--!--!-- End {0}", nameof(SetTestDefaults));
+                Log.Write(LogLevel.Information, "--!--!--!--!--!--!--!--!--!--!--!-- End {0}", nameof(SetTestDefaults));
             }
         }
 
@@ -115,17 +115,17 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
 
         public async Task<TokenResponse> GetLicenseServerTokenAsync()
         {
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "----------------------------------- Start {0}", nameof(GetLicenseServerTokenAsync));
+                Log.Write(LogLevel.Information, "----------------------------------- Start {0}", nameof(GetLicenseServerTokenAsync));
             }
 
             var httpClient = new HttpClient();
             var discovery = await httpClient.GetDiscoveryDocumentAsync(LoginServerAddress).ConfigureAwait(false);
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "{0} using {1}: {2}", nameof(HttpClientDiscoveryExtensions.GetDiscoveryDocumentAsync), nameof(LoginServerAddress), LoginServerAddress);
+                Log.Write(LogLevel.Information, "{0} using {1}: {2}", nameof(HttpClientDiscoveryExtensions.GetDiscoveryDocumentAsync), nameof(LoginServerAddress), LoginServerAddress);
             }
 
             if (Log.CheckLogLevel(LogLevel.Trace))
@@ -198,9 +198,9 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
                 Log.Write(LogLevel.Trace, "\t- {0}: {1}", nameof(discovery.UserInfoEndpoint), discovery.UserInfoEndpoint);
             }
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "{0} returns with: IsError: {1}, TokenEndpoint: {2}", nameof(HttpClientDiscoveryExtensions.GetDiscoveryDocumentAsync), discovery.IsError, discovery.TokenEndpoint);
+                Log.Write(LogLevel.Information, "{0} returns with: IsError: {1}, TokenEndpoint: {2}", nameof(HttpClientDiscoveryExtensions.GetDiscoveryDocumentAsync), discovery.IsError, discovery.TokenEndpoint);
             }
 
             var response = await httpClient.RequestClientCredentialsTokenAsync(new ClientCredentialsTokenRequest
@@ -211,9 +211,9 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
                 Scope = "license:read"
             }).ConfigureAwait(false);
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "{0} with: ClientId: {1}, TokenEndpoint: {2}", nameof(HttpClientTokenRequestExtensions.RequestClientCredentialsTokenAsync), _clientId, discovery.TokenEndpoint);
+                Log.Write(LogLevel.Information, "{0} with: ClientId: {1}, TokenEndpoint: {2}", nameof(HttpClientTokenRequestExtensions.RequestClientCredentialsTokenAsync), _clientId, discovery.TokenEndpoint);
             }
 
             if (Log.CheckLogLevel(LogLevel.Trace))
@@ -263,9 +263,9 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
 
         public async Task<HttpResponseMessage> GetLicenseAsync(TokenResponse token, string serialNumber)
         {
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "----------------------------------- Start {0}({1}, {2})", nameof(GetLicenseAsync), nameof(token), nameof(serialNumber));
+                Log.Write(LogLevel.Information, "----------------------------------- Start {0}({1}, {2})", nameof(GetLicenseAsync), nameof(token), nameof(serialNumber));
             }
 
             var client = new HttpClient(new DelegatingHandlerToken(token))
@@ -295,9 +295,9 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
 
             var query = $"activatedfeatures/salesorgs/{WebUtility.UrlEncode(_salesAreaId)}/customers/{WebUtility.UrlEncode(_customerNumber)}/activations/{WebUtility.UrlEncode(serialNumber)}";
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Url: {0}", query);
+                Log.Write(LogLevel.Information, "Url: {0}", query);
             }
 
             var response = await client.GetAsync(query, CancellationToken.None).ConfigureAwait(false);
@@ -329,9 +329,9 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
                 }
             }
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "{0}.{1} returns with StatusCode: {2}", nameof(HttpClient), nameof(client.GetAsync), response.StatusCode);
+                Log.Write(LogLevel.Information, "{0}.{1} returns with StatusCode: {2}", nameof(HttpClient), nameof(client.GetAsync), response.StatusCode);
             }
 
             if (Log.CheckLogLevel(LogLevel.Debug))
@@ -374,9 +374,9 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
 
         public async Task<OnlineLicenseResponse> GetOnlineLicenseAsync(string serialNumber)
         {
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "----------------------------------- Start {0}({1})", nameof(GetLicenseAsync), nameof(serialNumber));
+                Log.Write(LogLevel.Information, "----------------------------------- Start {0}({1})", nameof(GetLicenseAsync), nameof(serialNumber));
             }
 
             if (new List<string>() { _customerNumber, _salesAreaId, _clientId, _clientSecret }
@@ -389,45 +389,45 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
 
             if (token.AccessToken == null)
             {
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "AccessToken is null");
-                    Log.Write(LogLevel.Info, "{0}: {1}", nameof(token.IsError), token.IsError);
-                    Log.Write(LogLevel.Info, "{0}: {1}", nameof(token.Error), token.Error);
-                    Log.Write(LogLevel.Info, "{0}: {1}", nameof(token.ErrorDescription), token.ErrorDescription);
-                    Log.Write(LogLevel.Info, "{0}: {1}", nameof(token.ErrorType), token.ErrorType);
-                    Log.Write(LogLevel.Info, "{0}: {1}", nameof(token.Exception), token.Exception);
-                    Log.Write(LogLevel.Info, "{0}: {1} ({2})", nameof(token.HttpStatusCode), token.HttpStatusCode, (int)token.HttpStatusCode);
-                    Log.Write(LogLevel.Info, "{0}: {1}", nameof(token.HttpErrorReason), token.HttpErrorReason);
-                    Log.Write(LogLevel.Info, "{0}:", nameof(token.HttpResponse));
-                    Log.Write(LogLevel.Info, "\t- {0}: {1}", nameof(token.HttpResponse.StatusCode), token.HttpResponse.StatusCode);
-                    Log.Write(LogLevel.Info, "\t- {0}: {1}", nameof(token.HttpResponse.Version), token.HttpResponse.Version);
-                    Log.Write(LogLevel.Info, "\t- {0}: {1}", nameof(token.HttpResponse.ReasonPhrase), token.HttpResponse.ReasonPhrase);
-                    Log.Write(LogLevel.Info, "\t- {0}:", nameof(token.HttpResponse.Headers));
+                    Log.Write(LogLevel.Information, "AccessToken is null");
+                    Log.Write(LogLevel.Information, "{0}: {1}", nameof(token.IsError), token.IsError);
+                    Log.Write(LogLevel.Information, "{0}: {1}", nameof(token.Error), token.Error);
+                    Log.Write(LogLevel.Information, "{0}: {1}", nameof(token.ErrorDescription), token.ErrorDescription);
+                    Log.Write(LogLevel.Information, "{0}: {1}", nameof(token.ErrorType), token.ErrorType);
+                    Log.Write(LogLevel.Information, "{0}: {1}", nameof(token.Exception), token.Exception);
+                    Log.Write(LogLevel.Information, "{0}: {1} ({2})", nameof(token.HttpStatusCode), token.HttpStatusCode, (int)token.HttpStatusCode);
+                    Log.Write(LogLevel.Information, "{0}: {1}", nameof(token.HttpErrorReason), token.HttpErrorReason);
+                    Log.Write(LogLevel.Information, "{0}:", nameof(token.HttpResponse));
+                    Log.Write(LogLevel.Information, "\t- {0}: {1}", nameof(token.HttpResponse.StatusCode), token.HttpResponse.StatusCode);
+                    Log.Write(LogLevel.Information, "\t- {0}: {1}", nameof(token.HttpResponse.Version), token.HttpResponse.Version);
+                    Log.Write(LogLevel.Information, "\t- {0}: {1}", nameof(token.HttpResponse.ReasonPhrase), token.HttpResponse.ReasonPhrase);
+                    Log.Write(LogLevel.Information, "\t- {0}:", nameof(token.HttpResponse.Headers));
 
                     foreach (var responseHeader in token.HttpResponse.Headers)
                     {
-                        Log.Write(LogLevel.Info, "\t\t\t- {0}: {1}", responseHeader.Key, string.Concat(responseHeader.Value.Select(v => v + ", ")));
+                        Log.Write(LogLevel.Information, "\t\t\t- {0}: {1}", responseHeader.Key, string.Concat(responseHeader.Value.Select(v => v + ", ")));
                     }
 
-                    Log.Write(LogLevel.Info, "\t- {0}: {1}", nameof(token.HttpResponse.Content), await token.HttpResponse.Content.ReadAsStringAsync());
-                    Log.Write(LogLevel.Info, "\t- {0}:", nameof(token.HttpResponse.RequestMessage));
-                    Log.Write(LogLevel.Info, "\t\t- {0}: {1}", nameof(token.HttpResponse.RequestMessage.RequestUri), token.HttpResponse.RequestMessage.RequestUri);
-                    Log.Write(LogLevel.Info, "\t\t- {0}: {1}", nameof(token.HttpResponse.RequestMessage.Method), token.HttpResponse.RequestMessage.Method);
-                    Log.Write(LogLevel.Info, "\t\t- {0}: {1}", nameof(token.HttpResponse.RequestMessage.Version), token.HttpResponse.RequestMessage.Version);
-                    Log.Write(LogLevel.Info, "\t\t- {0}: {1}", nameof(token.HttpResponse.RequestMessage.Content), Regex.Replace(await token.HttpResponse.RequestMessage.Content.ReadAsStringAsync(), "client_secret=([^&]*)", "client_secret=*****"));
-                    Log.Write(LogLevel.Info, "\t\t- {0}:", nameof(token.HttpResponse.RequestMessage.Headers));
+                    Log.Write(LogLevel.Information, "\t- {0}: {1}", nameof(token.HttpResponse.Content), await token.HttpResponse.Content.ReadAsStringAsync());
+                    Log.Write(LogLevel.Information, "\t- {0}:", nameof(token.HttpResponse.RequestMessage));
+                    Log.Write(LogLevel.Information, "\t\t- {0}: {1}", nameof(token.HttpResponse.RequestMessage.RequestUri), token.HttpResponse.RequestMessage.RequestUri);
+                    Log.Write(LogLevel.Information, "\t\t- {0}: {1}", nameof(token.HttpResponse.RequestMessage.Method), token.HttpResponse.RequestMessage.Method);
+                    Log.Write(LogLevel.Information, "\t\t- {0}: {1}", nameof(token.HttpResponse.RequestMessage.Version), token.HttpResponse.RequestMessage.Version);
+                    Log.Write(LogLevel.Information, "\t\t- {0}: {1}", nameof(token.HttpResponse.RequestMessage.Content), Regex.Replace(await token.HttpResponse.RequestMessage.Content.ReadAsStringAsync(), "client_secret=([^&]*)", "client_secret=*****"));
+                    Log.Write(LogLevel.Information, "\t\t- {0}:", nameof(token.HttpResponse.RequestMessage.Headers));
 
                     foreach (var requestHeader in token.HttpResponse.RequestMessage.Headers)
                     {
-                        Log.Write(LogLevel.Info, "\t\t\t- {0}: {1}", requestHeader.Key, string.Concat(requestHeader.Value.Select(v => v + ", ")));
+                        Log.Write(LogLevel.Information, "\t\t\t- {0}: {1}", requestHeader.Key, string.Concat(requestHeader.Value.Select(v => v + ", ")));
                     }
 
-                    Log.Write(LogLevel.Info, "{0}: {1}", nameof(token.TokenType), token.TokenType);
-                    Log.Write(LogLevel.Info, "{0}: {1}", nameof(token.IdentityToken), token.IdentityToken);
-                    Log.Write(LogLevel.Info, "{0}: {1}", nameof(token.Scope), token.Scope);
-                    Log.Write(LogLevel.Info, "{0}: {1}", nameof(token.AccessToken), token.AccessToken);
-                    Log.Write(LogLevel.Info, "{0}: {1}", nameof(token.ExpiresIn), token.ExpiresIn);
+                    Log.Write(LogLevel.Information, "{0}: {1}", nameof(token.TokenType), token.TokenType);
+                    Log.Write(LogLevel.Information, "{0}: {1}", nameof(token.IdentityToken), token.IdentityToken);
+                    Log.Write(LogLevel.Information, "{0}: {1}", nameof(token.Scope), token.Scope);
+                    Log.Write(LogLevel.Information, "{0}: {1}", nameof(token.AccessToken), token.AccessToken);
+                    Log.Write(LogLevel.Information, "{0}: {1}", nameof(token.ExpiresIn), token.ExpiresIn);
                 }
 
                 if (token.Error == "invalid_client" && token.HttpErrorReason == "Bad Request")
@@ -456,9 +456,9 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
                 return new OnlineLicenseResponse(OnlineLicenseResponseStatus.ServerError, token.ErrorDescription);
             }
 
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Got access token successfully");
+                Log.Write(LogLevel.Information, "Got access token successfully");
             }
 
             var response = await GetLicenseAsync(token, serialNumber);
@@ -479,9 +479,9 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
             {
                 licenseResponseModel = JsonSerializer.Deserialize<SepLicenseResponseModel>(content);
 
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "Successfully deserialized license response model.");
+                    Log.Write(LogLevel.Information, "Successfully deserialized license response model.");
                 }
             }
             catch (Exception)
@@ -497,14 +497,14 @@ namespace Eldatix.Mitedor.BrameNia.Licensing.Online
             {
                 File.WriteAllText(Path.Combine(_licenseFolder, serialNumber), content);
 
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "Successfully verified signature.");
+                    Log.Write(LogLevel.Information, "Successfully verified signature.");
                 }
 
-                if (Log.CheckLogLevel(LogLevel.Notice))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Notice, "Retireve license success!");
+                    Log.Write(LogLevel.Information, "Retireve license success!");
                 }
 
                 if (Log.CheckLogLevel(LogLevel.Debug))

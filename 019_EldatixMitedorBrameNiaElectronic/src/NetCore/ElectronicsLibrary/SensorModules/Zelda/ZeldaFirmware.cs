@@ -264,18 +264,18 @@ public class ZeldaSensor
         switch ((ZeldaNotification)notificationId)
         {
             case ZeldaNotification.DeviceDisconnected:
-                if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Info)) Common.Logging.Log.Write(Common.Logging.LogLevel.Info, "Device disconnected");
+                if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Information)) Common.Logging.Log.Write(Common.Logging.LogLevel.Information, "Device disconnected");
                 if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Debug)) Common.Logging.Log.Write(Common.Logging.LogLevel.Debug, notification);
                 break;
 
             case ZeldaNotification.DeviceConnectionRestored:
-                if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Info)) Common.Logging.Log.Write(Common.Logging.LogLevel.Info, "Device reconnected");
+                if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Information)) Common.Logging.Log.Write(Common.Logging.LogLevel.Information, "Device reconnected");
                 if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Debug)) Common.Logging.Log.Write(Common.Logging.LogLevel.Debug, notification);
                 await BaseSensorModule.UpdateConnectedDevicesAsync();
                 break;
 
             case ZeldaNotification.NewDeviceConnected:
-                if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Info)) Common.Logging.Log.Write(Common.Logging.LogLevel.Info, "New device connected");
+                if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Information)) Common.Logging.Log.Write(Common.Logging.LogLevel.Information, "New device connected");
                 if (Common.Logging.Log.CheckLogLevel(Common.Logging.LogLevel.Debug)) Common.Logging.Log.Write(Common.Logging.LogLevel.Debug, notification);
                 await BaseSensorModule.UpdateConnectedDevicesAsync();
                 break;

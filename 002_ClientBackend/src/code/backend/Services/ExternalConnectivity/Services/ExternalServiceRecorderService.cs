@@ -454,9 +454,9 @@ public class ExternalServiceRecorderService: IDisposable
         {
             if (disposing)
             {
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "Disposing ExternalServiceRecorderService");
+                    Log.Write(LogLevel.Information, "Disposing ExternalServiceRecorderService");
                 }
 
                 recordingSubscriptions?.Dispose();

@@ -80,8 +80,8 @@ public class MachineManagerCpc1ConfigModel: ConfigModelBase
             }
             catch (Exception ex)
             {
-                if (Log.CheckLogLevel(LogLevel.WARNING))
-                    Log.Write(LogLevel.WARNING, "Could not delete file: " + ex.Message);
+                if (Log.CheckLogLevel(LogLevel.Warning))
+                    Log.Write(LogLevel.Warning, "Could not delete file: " + ex.Message);
             }
         }
 

@@ -126,9 +126,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolStatu
                 IsFinishedLoading = true;
                 await InvokeAsyncWithCulture(StateHasChanged);
 
-                if (Log.CheckLogLevel(LogLevel.Development))
+                if (Log.CheckLogLevel(LogLevel.Debug))
                 {
-                    Log.Write(LogLevel.Development, "Tool check deviation: {0}, {1}", DeviationX, DeviationY);
+                    Log.Write(LogLevel.Debug, "Tool check deviation: {0}, {1}", DeviationX, DeviationY);
                 }
             }
         }

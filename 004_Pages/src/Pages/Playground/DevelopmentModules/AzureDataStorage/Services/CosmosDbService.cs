@@ -55,8 +55,8 @@ internal sealed class CosmosDbService : ICosmosDbService, IDisposable
  // Use AzureAuthenticationService's credential for consistent authentication
  _client = new CosmosClient(settings.CosmosDbEndpoint!, azureAuthenticationService.Credential, clientOptions);
 
- if (CheckLogLevel(Common.Logging.LogLevel.Info))
- Write(Common.Logging.LogLevel.Info, $"CosmosDbService initialized for {settings.CosmosDbDatabaseName}/{settings.CosmosDbContainerName}");
+ if (CheckLogLevel(Common.Logging.LogLevel.Information))
+ Write(Common.Logging.LogLevel.Information, $"CosmosDbService initialized for {settings.CosmosDbDatabaseName}/{settings.CosmosDbContainerName}");
  }
 
  /// <summary>
@@ -92,8 +92,8 @@ internal sealed class CosmosDbService : ICosmosDbService, IDisposable
  this._container = containerResponse.Container;
  _initialized = true;
 
- if (CheckLogLevel(Common.Logging.LogLevel.Info))
- Write(Common.Logging.LogLevel.Info, $"Cosmos DB container {configuration.CosmosDbContainerName} is ready");
+ if (CheckLogLevel(Common.Logging.LogLevel.Information))
+ Write(Common.Logging.LogLevel.Information, $"Cosmos DB container {configuration.CosmosDbContainerName} is ready");
  }
  catch (Exception ex)
  {
@@ -177,8 +177,8 @@ internal sealed class CosmosDbService : ICosmosDbService, IDisposable
  new PartitionKey(toolName),
  cancellationToken: cancellationToken).ConfigureAwait(false);
 
- if (CheckLogLevel(Common.Logging.LogLevel.Info))
- Write(Common.Logging.LogLevel.Info, $"Deleted recording {id} from tool {toolName}");
+ if (CheckLogLevel(Common.Logging.LogLevel.Information))
+ Write(Common.Logging.LogLevel.Information, $"Deleted recording {id} from tool {toolName}");
 
  return true;
  }
@@ -367,8 +367,8 @@ internal sealed class CosmosDbService : ICosmosDbService, IDisposable
  }
  }
 
- if (CheckLogLevel(Common.Logging.LogLevel.Info))
- Write(Common.Logging.LogLevel.Info, $"Batch upsert completed: {successCount} succeeded, {failures.Count} failed");
+ if (CheckLogLevel(Common.Logging.LogLevel.Information))
+ Write(Common.Logging.LogLevel.Information, $"Batch upsert completed: {successCount} succeeded, {failures.Count} failed");
 
  return (successCount, failures);
  }
@@ -399,8 +399,8 @@ internal sealed class CosmosDbService : ICosmosDbService, IDisposable
  }
  }
 
- if (CheckLogLevel(Common.Logging.LogLevel.Info))
- Write(Common.Logging.LogLevel.Info, $"Batch delete completed: {successCount} succeeded, {failures.Count} failed");
+ if (CheckLogLevel(Common.Logging.LogLevel.Information))
+ Write(Common.Logging.LogLevel.Information, $"Batch delete completed: {successCount} succeeded, {failures.Count} failed");
 
  return (successCount, failures);
  }

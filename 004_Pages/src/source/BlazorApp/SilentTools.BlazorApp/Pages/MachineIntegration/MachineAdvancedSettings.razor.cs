@@ -324,7 +324,7 @@ public class MachineAdvancedSettings : SubscribingComponent
     {
         base.OnInitialized();
 
-        Log.Write(LogLevel.Development, nameof(MachineAdvancedSettings) + " OnInitialized");
+        Log.Write(LogLevel.Debug, nameof(MachineAdvancedSettings) + " OnInitialized");
 
         var filePath = string.Empty;
 

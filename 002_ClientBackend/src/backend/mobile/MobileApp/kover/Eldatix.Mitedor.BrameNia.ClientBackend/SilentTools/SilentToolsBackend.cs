@@ -102,25 +102,25 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
                 return;
             }
 
-            Log.Write(LogLevel.Info, "GetBatteryLevel action received.");
+            Log.Write(LogLevel.Information, "GetBatteryLevel action received.");
 
             _ = data.ChannelIndex;
 
             // Check if we have a monitored tool and streaming data
             if (_monitoredTool == null || _monitoredTool.StreamingData == null)
             {
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "GetBatteryLevel action received but no monitored tool or streaming data available.");
+                    Log.Write(LogLevel.Information, "GetBatteryLevel action received but no monitored tool or streaming data available.");
                 }
                 return;
             }
 
             if (_monitoredTool.State != ToolRepresentationState.Ready)
             {
-                if (Log.CheckLogLevel(LogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Info, "GetBatteryLevel action received but tool state is not ready: {0}", _monitoredTool.State);
+                    Log.Write(LogLevel.Information, "GetBatteryLevel action received but tool state is not ready: {0}", _monitoredTool.State);
                 }
                 return;
             }
@@ -139,9 +139,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
             }
 
             // Log battery percentage information if info level is enabled
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Battery percentage: {0:F2}", batteryStatus);
+                Log.Write(LogLevel.Information, "Battery percentage: {0:F2}", batteryStatus);
             }
 
             // Return the battery percentage value
@@ -180,16 +180,16 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
 
         private async void HandleStartRecording(string presetId)
         {
-            if (Log.CheckLogLevel(LogLevel.Info))
+            if (Log.CheckLogLevel(LogLevel.Information))
             {
-                Log.Write(LogLevel.Info, "Start recording action received: {0}", presetId);
+                Log.Write(LogLevel.Information, "Start recording action received: {0}", presetId);
             }
 
             if (CurrentToolService.CurrentTool == null || CurrentToolService.CurrentTool.State != ToolRepresentationState.Ready)
             {
-                if (Log.CheckLogLevel(LogLevel.Notice))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Notice, "Start recording action ignored as current tool is null or state not ready.");
+                    Log.Write(LogLevel.Information, "Start recording action ignored as current tool is null or state not ready.");
                 }
                 return;
             }

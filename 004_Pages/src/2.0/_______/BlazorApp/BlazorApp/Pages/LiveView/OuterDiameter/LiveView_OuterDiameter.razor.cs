@@ -399,9 +399,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
             {
                 if (!silentToolsRepresentation.Features.Contains(AppFeature.LiveView))
                 {
-                    if (Log.CheckLogLevel(Common.Logging.LogLevel.AppInfo))
+                    if (Log.CheckLogLevel(Common.Logging.LogLevel.Information))
                     {
-                        Log.Write(Common.Logging.LogLevel.AppInfo, "Live View page not subscribing as no base license was found.");
+                        Log.Write(Common.Logging.LogLevel.Information, "Live View page not subscribing as no base license was found.");
                     }
                     return;
                 }
