@@ -1,3 +1,4 @@
+using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.BrameNia.Machine.MazakApiAdapter.Communication;
 using System;
 using System.Linq;

@@ -1,6 +1,6 @@
 using System;
 
-namespace BrameNia.Machine.MazakApiAdapter;
+namespace Eldatix.Mitedor.Common;
 
 public class ValueChangedEventArgs<T> : EventArgs
 {
