@@ -7,7 +7,6 @@ using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
 using System.Reactive;
 using System.Reactive.Subjects;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.SilentToolsPlus;
-using Eldatix.Mitedor.BrameNia.Licensing.Products;
 using static Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.MessagingServer;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -13,7 +13,6 @@ using Microsoft.AspNetCore.Components.Web;
 using System.Text.Json;
 using Eldatix.Mitedor.Common;
 using Microsoft.Graph.Models;
-using Eldatix.Mitedor.BrameNia.Licensing.Entities;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
 using Eldatix.Mitedor.Common.Logging;
 using Microsoft.AspNetCore.Http.Features;
