@@ -8,6 +8,7 @@ namespace TORRELIO.AnybusNetBridge
     using System.Net.Sockets;
     using System.Reflection;
     using System.Security.Cryptography;
+    using Abcc.Host.application;
     using Abcc.Host.bridge;
     using Abcc.Host.enums;
     using Abcc.Host.events;
@@ -211,7 +212,7 @@ namespace TORRELIO.AnybusNetBridge
                     {
                         case BridgeStatus.Connected:
                             this.abccBridge.StateLedInstance.SetLedColor(Communication.LedColor.Green);
-                            this.abccBridge.StateLedInstance.SetLedFrequency(Communication.LedFrequency.FastBlinking);
+                            this.abccBridge.StateLedInstance.SetLedFrequency(Communication.LedFrequency.Blinking);
                             break;
 
                         case BridgeStatus.PreOperational:
@@ -221,12 +222,12 @@ namespace TORRELIO.AnybusNetBridge
 
                         case BridgeStatus.Operational:
                             this.abccBridge.StateLedInstance.SetLedColor(Communication.LedColor.Green);
-                            this.abccBridge.StateLedInstance.SetLedFrequency(Communication.LedFrequency.On);
+                            this.abccBridge.StateLedInstance.SetLedFrequency(Communication.LedFrequency.Solid);
                             break;
 
                         case BridgeStatus.Error:
                             this.abccBridge.StateLedInstance.SetLedColor(Communication.LedColor.Green);
-                            this.abccBridge.StateLedInstance.SetLedFrequency(Communication.LedFrequency.FastBlinking);
+                            this.abccBridge.StateLedInstance.SetLedFrequency(Communication.LedFrequency.Blinking);
                             break;
 
                         case BridgeStatus.Disconnected:
@@ -685,7 +686,7 @@ namespace TORRELIO.AnybusNetBridge
         #region Helper methods
         private void AbccBridge_HeartbeatAcknowledged(object sender, Abcc.Host.bridge.HeartbeatAcknowledgedEventArgs e)
         {
-            this.OnHeartbeatAcknowledged(new HeartbeatAcknowledgedEventArgs(e.SendTime, e.SendTime.Add(e.ElapsedTime)));
+            this.OnHeartbeatAcknowledged(new HeartbeatAcknowledgedEventArgs(e.SendTime, e.ElapsedTime));
         }
 
         private void AbccBridge_CommunicationError(object sender, Common.ExceptionEventArgs e)

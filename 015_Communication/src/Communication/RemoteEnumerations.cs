@@ -138,5 +138,20 @@ namespace TORRELIO.AnybusNetBridge.Communication
         /// Triple flash.
         /// </summary>
         TripleFlash = 0x04,
+
+        /// <summary>
+        /// Blinking slowly.
+        /// </summary>
+        SlowBlinking = 0x05,
+
+        /// <summary>
+        /// Flickering.
+        /// </summary>
+        Flicker = 0x06,
+
+        /// <summary>
+        /// Not lighted.
+        /// </summary>
+        Off = 0x07,
     }
 }

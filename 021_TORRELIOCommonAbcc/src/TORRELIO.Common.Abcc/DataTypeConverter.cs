@@ -6,7 +6,7 @@ namespace TORRELIO.Common.Abcc;
 /// <summary>
 /// Converts .NET values to their fieldbus byte representation (and vice versa).
 /// </summary>
-public class DataTypeConverter
+public static class DataTypeConverter
 {
 	private static readonly Lazy<Encoding> stringEncoding = new Lazy<Encoding>(() => Encoding.GetEncoding("ISO-8859-1"));
 
@@ -48,7 +48,7 @@ public class DataTypeConverter
 	/// <summary>
 	/// Returns the number of bytes the type is comprised of on the fieldbus.
 	/// </summary>
-	public static int GetFieldbusSizeOfType(Type type)
+	public static int GetFieldbusSizeOfType(this Type type)
 	{
 		if (IsSupportedType(type) == false)
 			throw new ArgumentException(nameof(type));
@@ -74,7 +74,7 @@ public class DataTypeConverter
 	/// - For scalar values the enumeration is expected to contain a single value.
 	/// - For array values multiple values may be contained.
 	/// </returns>
-	public static IEnumerable<byte> ConvertToBytes(object abccValue, bool toLittleEndian)
+	public static IEnumerable<byte> ConvertToBytes(this object abccValue, bool toLittleEndian)
 	{
 		ArgumentNullException.ThrowIfNull(abccValue);
 
@@ -330,7 +330,7 @@ public class DataTypeConverter
 	/// For multi-byte value types the result depends on the CPU architecture.
 	/// </summary>
 	/// <param name="isLittleEndian">Whether or not the value is little endian or not.</param>
-	public static object ConvertFromBytes(IList<byte> value, Type type, bool isLittleEndian)
+	public static object ConvertFromBytes(this IList<byte> value, Type type, bool isLittleEndian)
 	{
 		ArgumentNullException.ThrowIfNull(value);
 		ArgumentNullException.ThrowIfNull(type);
@@ -344,7 +344,7 @@ public class DataTypeConverter
 			throw new ArgumentException("The number of bytes does not match the type.");
 		}
 
-		return ConvertFromBytes(value.AsReadOnly(), type, isLittleEndian);
+		return ConvertFromBytes((IReadOnlyList<byte>)value.AsReadOnly(), type, isLittleEndian);
 	}
 
 	/// <summary>
@@ -353,7 +353,7 @@ public class DataTypeConverter
 	/// For multi-byte value types the result depends on the CPU architecture.
 	/// </summary>
 	/// <param name="isLittleEndian">Whether or not the value is little endian or not.</param>
-	public static object ConvertFromBytes(IReadOnlyList<byte> value, Type type, bool isLittleEndian)
+	public static object ConvertFromBytes(this IReadOnlyList<byte> value, Type type, bool isLittleEndian)
 	{
 		ArgumentNullException.ThrowIfNull(value);
 		ArgumentNullException.ThrowIfNull(type);

@@ -5,7 +5,9 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using TORRELIO.Abcc.Host.application;
 using TORRELIO.Abcc.Host.applicationdata;
+using TORRELIO.Abcc.Host.bridge;
 using TORRELIO.AnybusNetBridge.Communication;
 using TORRELIO.Common;
 using TORRELIO.Common.Abcc;
@@ -129,7 +131,7 @@ namespace TORRELIO.AnybusNetBridge
 					{
 						case BridgeStatus.Connected:
 							abccBridge.StateLedInstance.SetLedColor(LedColor.Green);
-							abccBridge.StateLedInstance.SetLedFrequency(LedFrequency.On);
+							abccBridge.StateLedInstance.SetLedFrequency(LedFrequency.Solid);
 							break;
 						case BridgeStatus.PreOperational:
 							abccBridge.StateLedInstance.SetLedColor(LedColor.Green);
@@ -141,7 +143,7 @@ namespace TORRELIO.AnybusNetBridge
 							break;
 						case BridgeStatus.Error:
 							abccBridge.StateLedInstance.SetLedColor(LedColor.Green);
-							abccBridge.StateLedInstance.SetLedFrequency(LedFrequency.On);
+							abccBridge.StateLedInstance.SetLedFrequency(LedFrequency.Solid);
 							break;
 						case BridgeStatus.Disconnected:
 							break;
@@ -1324,7 +1326,7 @@ namespace TORRELIO.AnybusNetBridge
 		#region Event handling
 		private void abccBridge_HeartbeatAcknowledged(Object sender, Abcc.Host.bridge.HeartbeatAcknowledgedEventArgs e)
 		{
-			this.OnHeartbeatAcknowledged(new HeartbeatAcknowledgedEventArgs(e.SendTime, e.SendTime.Add(e.ElapsedTime)));
+			this.OnHeartbeatAcknowledged(new HeartbeatAcknowledgedEventArgs(e.SendTime, e.ElapsedTime));
 		}
 		private void abccBridge_CommunicationError(Object sender, TORRELIO.Common.ExceptionEventArgs e)
 		{
@@ -1535,7 +1537,7 @@ namespace TORRELIO.AnybusNetBridge
 		{
 			switch (networkType)
 			{
-				case Abcc.Host.network.NetworkType.EthernetIp:
+				case Abcc.Host.network.NetworkType.EtherNetIP:
 					return false;
 				default:
 					return true;

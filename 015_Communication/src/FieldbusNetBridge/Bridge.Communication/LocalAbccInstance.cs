@@ -63,20 +63,20 @@ namespace TORRELIO.AnybusNetBridge.Communication
 			}
 
 			byte? errorCode = null;
-			switch ((ReceivableCommand)command.CommandCode)
+			switch (command.CommandCode)
 			{
-				case ReceivableCommand.Set:
+				case CommandMessageStandardCommand.SetAttribute:
 					{
 						switch (command.Attribute)
 						{
 							case InstanceAttributeAbccState:
 								if (command.DataSize < 1)
 								{
-									errorCode = (byte)(ErrorCode.AttributeTooFewDataBytes);
+									errorCode = (byte)(CommandMessageStandardErrorCode.NotEnoughData);
 								}
 								else if (command.DataSize > 1)
 								{
-									errorCode = (byte)(ErrorCode.AttributeTooManyDataBytes);
+									errorCode = (byte)(CommandMessageStandardErrorCode.TooMuchData);
 								}
 								else
 								{
@@ -85,14 +85,14 @@ namespace TORRELIO.AnybusNetBridge.Communication
 
 								break;
 							default:
-								errorCode = (byte)(ErrorCode.AttributeNotSupported);
+								errorCode = (byte)(CommandMessageStandardErrorCode.UnsupportedAttribute);
 								break;
 						}
 
 						break;
 					}
 				default:
-					errorCode = (byte)(ErrorCode.InvalidCommand);
+					errorCode = (byte)(CommandMessageStandardErrorCode.UnsupportedCommand);
 					break;
 			}
 

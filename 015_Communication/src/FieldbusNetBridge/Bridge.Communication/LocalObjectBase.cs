@@ -81,7 +81,7 @@ namespace TORRELIO.AnybusNetBridge.Communication
 			{
 				bool isError = false;
 				byte errorCode;
-				if (command.CommandCode == (byte)ReceivableCommand.Get)
+				if (command.CommandCode == CommandMessageStandardCommand.GetAttribute)
 				{
 					switch (command.Attribute)
 					{
@@ -93,7 +93,7 @@ namespace TORRELIO.AnybusNetBridge.Communication
 							break;
 						default:
 							isError = true;
-							errorCode = (byte)(ErrorCode.AttributeNotSupported);
+							errorCode = (byte)(CommandMessageStandardErrorCode.UnsupportedAttribute);
 
 							break;
 					}
@@ -101,7 +101,7 @@ namespace TORRELIO.AnybusNetBridge.Communication
 				else
 				{
 					isError = true;
-					errorCode = (byte)(ErrorCode.InvalidCommand);
+					errorCode = (byte)(CommandMessageStandardErrorCode.UnsupportedCommand);
 				}
 
 				// this is basically the same as what the instance will return
@@ -121,7 +121,7 @@ namespace TORRELIO.AnybusNetBridge.Communication
 					CommandMessage noInstance = (CommandMessage)command.Clone();
 					noInstance.IsRequest = false;
 					noInstance.IsError = true;
-					noInstance.MessageData.Add((byte)ErrorCode.InvalidInstance);
+					noInstance.MessageData.Add((byte)CommandMessageStandardErrorCode.UnsupportedInstance);
 
 					return noInstance;
 				}

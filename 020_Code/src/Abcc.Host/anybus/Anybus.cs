@@ -10,7 +10,7 @@ namespace TORRELIO.Abcc.Host.anybus
     {
         public static readonly byte ObjectId = 1;
 
-        private Anybus(Abcc abcc) : base(ObjectId, abcc)
+        private Anybus(Abcc.Host.abcc.Abcc abcc) : base(ObjectId, abcc)
         {
         }
 
@@ -18,7 +18,7 @@ namespace TORRELIO.Abcc.Host.anybus
         /// Instantiate the ABCC object.
         /// </summary>
         /// <param name="abcc">The connection.</param>
-        public static Anybus NewInstance(Abcc abcc)
+        public static Anybus NewInstance(Abcc.Host.abcc.Abcc abcc)
         {
             if (abcc == null)
             {

@@ -23,6 +23,18 @@ namespace TORRELIO.Abcc.Host.message
             get { return this.extendedObjectSpecificErrorInfo; }
         }
 
+        /// <summary>
+        /// Initializes a new instance for an error response of the ABCC.
+        /// </summary>
+        /// <param name="errorCode">The error code, the first data byte of the error response.</param>
+        /// <param name="extendedObjectSpecificErrorInfo">The further data bytes of an object specific error, or <c>null</c>.</param>
+        public ErrorResponseException(Byte errorCode, IEnumerable<Byte> extendedObjectSpecificErrorInfo)
+            : base(String.Format("The ABCC answered with error 0x{0:X2} ({1}).", errorCode, enums.ErrorCode.TryGetById(errorCode) is { } code ? (String)code : "unknown error"))
+        {
+            this.ErrorCode = errorCode;
+            this.extendedObjectSpecificErrorInfo = extendedObjectSpecificErrorInfo ?? Enumerable.Empty<Byte>();
+        }
+
         protected ErrorResponseException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
             if (info == null)

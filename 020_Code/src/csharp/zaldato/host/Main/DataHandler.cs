@@ -210,14 +210,14 @@ namespace TORRELIO.Abcc.Host.abcc
 
                 switch (builder.GetTransferProtocol())
                 {
-                    case IODataChannelTransferProtocol.UDP:
+                    case IODataChannelTransferProtocol.Udp:
                         udpClient = new UdpClient(new IPEndPoint(localAddress, localPort));
                         dataSocket = udpClient.Client;
                         connectProcessDataChannel = () => {
                             udpClient.Connect(new IPEndPoint(remoteAddress, remotePort));
                         };
                         break;
-                    case IODataChannelTransferProtocol.TCP:
+                    case IODataChannelTransferProtocol.Tcp:
                         tcpClient = new TcpClient {
                             NoDelay = /* Nagle's algorithm off */ true
                         };
