@@ -1,7 +1,6 @@
 using System;
 
 using TORRELIO.Abcc.Host.enums;
-using TORRELIO.Abcc.Host.exceptions;
 using TORRELIO.Abcc.Host.local;
 using TORRELIO.Abcc.Host.message;
 using TORRELIO.Common.Abcc;
