@@ -4,6 +4,8 @@ using System.Linq;
 
 namespace Eldatix.Mitedor.Common.IsoTolerance
 {
+    using Math = System.Math;
+
     public static class IsoTolerance
     {
         #region Opt 2 - N.O.M.D.

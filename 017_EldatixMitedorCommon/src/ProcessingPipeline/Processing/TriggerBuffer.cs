@@ -106,9 +106,9 @@ public class TriggerBuffer<T> : Buffer<T>
             if (numberOfSamples >= PostTriggerSampleCount)
             {
                 IsTriggered = false;
-                if (Log.CheckLogLevel(LogLevel.Verbose4))
+                if (Log.CheckLogLevel(LogLevel.Trace))
                 {
-                    Log.Write(LogLevel.Verbose4, "Reached number of samples post trigger: {0}", numberOfSamples);
+                    Log.Write(LogLevel.Trace, "Reached number of samples post trigger: {0}", numberOfSamples);
                 }
                 base.Input_Invalidated(sender, args);
             }

@@ -2,6 +2,8 @@ using System;
 
 namespace Eldatix.Mitedor.Common.Processing
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Computes the length of a 2D-vector by using the input as the resulting vectors x and y components.
     /// </summary>

@@ -3,6 +3,8 @@ using System;
 
 namespace Eldatix.Mitedor.Common.Processing
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Calculates the length of a 3D-vector.
     /// </summary>

@@ -5,6 +5,8 @@ using System.Collections.Generic;
 
 namespace Eldatix.Mitedor.Common.Processing.Arithmetic
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Sets up and connects _n_ inputs for a linear combination, where _n_ = number of inputs in the processing unit.
     /// </summary>

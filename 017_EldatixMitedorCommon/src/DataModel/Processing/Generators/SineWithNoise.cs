@@ -3,6 +3,8 @@ using System.Threading;
 
 namespace Eldatix.Mitedor.Common.Processing.Generators
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Generates 1 or more sine waves combined into one with full support for changes while running.
     /// </summary>
