@@ -1,7 +1,5 @@
 using Eldatix.Mitedor.Common.Processing.Arithmetic;
 using Eldatix.Mitedor.Common.Processing.Time;
-using Eldatix.Mitedor.Common.Processing.Unit;
-using Eldatix.Mitedor.Common.Units;
 
 namespace Eldatix.Mitedor.Common.Processing
 {

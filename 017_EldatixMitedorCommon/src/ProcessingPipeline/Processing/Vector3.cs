@@ -1,4 +1,3 @@
-using Eldatix.Mitedor.Common.Units;
 using System;
 
 namespace Eldatix.Mitedor.Common.Processing
