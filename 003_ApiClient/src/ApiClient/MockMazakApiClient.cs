@@ -56,7 +56,7 @@ namespace BrameNia.Machine.MazakApiAdapter.ApiClient
             if (mazakSetupInfo == null)
             {
                 Console.WriteLine("Connect Mock API failed, no setup info available");
-                ConnectionStatus = MazakConnectionStatus.ConnectionFailed;
+                ConnectionStatus = MazakConnectionStatus.Error;
                 return;
             }
             Console.WriteLine("Connecting to Mock API Client using host name: " + mazakSetupInfo.HostName);
@@ -162,7 +162,7 @@ namespace BrameNia.Machine.MazakApiAdapter.ApiClient
             return new MazakMachineInformation
             {
                 SerialNumber = "123456789",
-                SystemUnits = MazakSystemUnits.Millimeter
+                SystemUnits = MazakSystemUnits.Mm
 
             };
         }

@@ -55,7 +55,8 @@ public class MazakApiAdapterServer
         namedPipeServer = new NamedPipeServerStream(options.NamedPipeName,
                                                     PipeDirection.InOut,
                                                     1,
-                                                    PipeTransmissionMode.Message,
+                                                    // Message mode exists on Windows only; packets carry their length either way
+                                                    OperatingSystem.IsWindows() ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
                                                     PipeOptions.Asynchronous);
 
         // Task to receive data from API adapter through named pipe
@@ -66,13 +67,18 @@ public class MazakApiAdapterServer
                                                     while (namedPipeServer?.IsConnected ?? false)
                                                     {
                                                         // Receive data from API adapter
-                                                        var packet = Serializer.DeserializeWithLengthPrefix<MazakPacket>(namedPipeServer, PrefixStyle.Base128);
+                                                        var packet = Serializer.DeserializeWithLengthPrefix<MazakPacket>(namedPipeServer, PrefixStyle.Fixed32);
 
                                                         if (packet is not null)
                                                         {
                                                             Console.WriteLine($"Received packet of type {packet.Type}");
                                                             
                                                             receiveQueue!.Add(packet);
+                                                        }
+                                                        else
+                                                        {
+                                                            // End of stream: the client has gone (on Unix the pipe still reports IsConnected)
+                                                            break;
                                                         }
                                                     }
 
@@ -151,7 +157,7 @@ public class MazakApiAdapterServer
         using var memoryStream = new MemoryStream();
         
         // Serialize packet into a byte array in memory
-        Serializer.SerializeWithLengthPrefix(memoryStream, packet, PrefixStyle.Base128);
+        Serializer.SerializeWithLengthPrefix(memoryStream, packet, PrefixStyle.Fixed32);
 
         var encoded = memoryStream.ToArray();
 

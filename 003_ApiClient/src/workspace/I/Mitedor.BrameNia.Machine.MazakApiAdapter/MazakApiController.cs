@@ -41,7 +41,7 @@ public class MazakApiController : IHostedService, IDisposable
             {
                 MazakPacket packet = new MazakPacket()
                 {
-                    Type = MazakPacketType.SET_MACRO_VARIABLE,
+                    Type = MazakPacketType.MacroVariable,
                     MacroVariable = macroVariable
                 };
                 adapterServer.SendPacket(packet);
@@ -50,7 +50,7 @@ public class MazakApiController : IHostedService, IDisposable
             {
                 MazakPacket packet = new MazakPacket()
                 {
-                    Type = MazakPacketType.HEARTBEAT_TOOL_DATA,
+                    Type = MazakPacketType.HeartbeatToolData,
                     HeartbeatToolData = toolData
                 };
                 adapterServer.SendPacket(packet);
@@ -62,7 +62,7 @@ public class MazakApiController : IHostedService, IDisposable
     {
         MazakPacket packet = new MazakPacket()
         {
-            Type = MazakPacketType.STATUS,
+            Type = MazakPacketType.Status,
             Status = new MazakStatus()
             {
                 ConnectionStatus = status
@@ -90,22 +90,22 @@ public class MazakApiController : IHostedService, IDisposable
             };
         }
         
-        if (packet.Type is MazakPacketType.CONNECT)
+        if (packet.Type is MazakPacketType.Connect)
         {
-            MazakResult connectResult = MazakResult.OK;
+            MazakResult connectResult = MazakResult.Success;
             if (this.apiClient is not null)
             {
                 this.apiClient.Connect();
-                if (this.apiClient.ConnectionStatus == MazakConnectionStatus.CONNECTED)
+                if (this.apiClient.ConnectionStatus == MazakConnectionStatus.Connected)
                 {
                     MazakMachineInformation? machineInformation = this.apiClient.GetMachineInformation();
                     if (machineInformation is not null)
                     {
                         MazakPacket infoResponse = new MazakPacket()
                         {
-                            Type = MazakPacketType.GET_MACHINE_INFORMATION,
+                            Type = MazakPacketType.MachineInformation,
                             MachineInformation = machineInformation,
-                            Result = MazakResult.OK
+                            Result = MazakResult.Success
                         };
                         this.adapterServer.SendPacket(infoResponse);
                     }
@@ -113,31 +113,31 @@ public class MazakApiController : IHostedService, IDisposable
             }
             else
             {
-                connectResult = MazakResult.INCOMPLETE_DATA;
+                connectResult = MazakResult.InvalidConfiguration;
             }
             if (response is not null)
             {
-                response.Type = MazakPacketType.RESULT;
+                response.Type = MazakPacketType.ResultResponse;
                 response.Result = connectResult;
             }
         }
-        if (packet.Type is MazakPacketType.DISCONNECT)
+        if (packet.Type is MazakPacketType.Disconnect)
         {
             this.apiClient?.Disconnect();
             if (response is not null)
             {
-                response.Type = MazakPacketType.RESULT;
-                response.Result = MazakResult.OK;
+                response.Type = MazakPacketType.ResultResponse;
+                response.Result = MazakResult.Success;
             }
         }
-        if (packet.Type is MazakPacketType.SET_SETUP_INFO)
+        if (packet.Type is MazakPacketType.ConnectionSetup)
         {
-            MazakResult setupInfoResult = MazakResult.OK;
+            MazakResult setupInfoResult = MazakResult.Success;
             if (packet.SetupInfo is not null)
             {
                 if (String.IsNullOrEmpty(packet.SetupInfo.HostName))
                 {
-                    setupInfoResult = MazakResult.INCOMPLETE_DATA;
+                    setupInfoResult = MazakResult.InvalidConfiguration;
                 } 
                 else if (packet.SetupInfo.HostName == "mock.local")
                 {
@@ -150,7 +150,7 @@ public class MazakApiController : IHostedService, IDisposable
                     this.apiClient = new MazakApiClient();
                 }
 
-                if (this.apiClient is not null && setupInfoResult != MazakResult.INCOMPLETE_DATA)
+                if (this.apiClient is not null && setupInfoResult != MazakResult.InvalidConfiguration)
                 {
                     if (this.apiClientSubscriptions is not null)
                     {
@@ -163,165 +163,166 @@ public class MazakApiController : IHostedService, IDisposable
                     this.apiClientSubscriptions.Add(
                         this.apiClient.ConnectionStatusObservable.Subscribe(this.ConnectionStatus_OnNext));
                     this.apiClient.SetConnectionSettings(packet.SetupInfo);
+                    this.settingsService.SaveSettings(connectionSettingsKey, packet.SetupInfo);
                 }
             }
             else
             {
-                setupInfoResult = MazakResult.BAD_REQUEST;
+                setupInfoResult = MazakResult.InvalidPacket;
             }
             
             if (response is not null)
             {
-                response.Type = MazakPacketType.RESULT;
+                response.Type = MazakPacketType.ResultResponse;
                 response.Result = setupInfoResult;
             }
         }
-        if (packet.Type is MazakPacketType.GET_SETUP_INFO)
+        if (packet.Type is MazakPacketType.ConnectionSetupRequest)
         {
             if (response is not null)
             {
-                response.Type = MazakPacketType.SET_SETUP_INFO;
+                response.Type = MazakPacketType.ConnectionSetup;
                 response.SetupInfo = this.settingsService.GetSettings<MazakSetupInfo>(connectionSettingsKey);
-                response.Result = MazakResult.OK;
+                response.Result = MazakResult.Success;
             }
         }
-        if (packet.Type is MazakPacketType.SET_R_REGISTER)
+        if (packet.Type is MazakPacketType.RRegister)
         {
-            MazakResult registerResult = MazakResult.OK;
+            MazakResult registerResult = MazakResult.Success;
             if (packet.RRegister is not null)
             {
                 if (this.apiClient is not null)
                 {
-                    if (this.apiClient.ConnectionStatus != MazakConnectionStatus.CONNECTED)
+                    if (this.apiClient.ConnectionStatus != MazakConnectionStatus.Connected)
                     {
-                        registerResult = MazakResult.CANT_OPEN_CONNECTION;
+                        registerResult = MazakResult.NotConnected;
                     }
                     else if (!this.apiClient.SetRRegister(packet.RRegister))
                     {
-                        registerResult = MazakResult.NOT_CONFIGURED;
+                        registerResult = MazakResult.Error;
                     }
                 }
                 else
                 {
-                    registerResult = MazakResult.CANT_OPEN_CONNECTION;
+                    registerResult = MazakResult.NotConnected;
                 }
             }
             else
             {
-                registerResult = MazakResult.BAD_REQUEST;
+                registerResult = MazakResult.InvalidPacket;
             }
             if (response is not null)
             {
-                response.Type = MazakPacketType.RESULT;
+                response.Type = MazakPacketType.ResultResponse;
                 response.Result = registerResult;
             }
         }
-        if (packet.Type is MazakPacketType.GET_R_REGISTER)
+        if (packet.Type is MazakPacketType.RRegisterRequest)
         {
-            MazakResult registerResult = MazakResult.OK;
+            MazakResult registerResult = MazakResult.Success;
             if (packet.RRegisterRequest is not null)
             {
                 if (this.apiClient is not null)
                 {
-                    if (this.apiClient.ConnectionStatus != MazakConnectionStatus.CONNECTED)
+                    if (this.apiClient.ConnectionStatus != MazakConnectionStatus.Connected)
                     {
-                        registerResult = MazakResult.CANT_OPEN_CONNECTION;
+                        registerResult = MazakResult.NotConnected;
                     }
                     else if (response is not null)
                     {
                         response.RRegister = this.apiClient.GetRRegister(packet.RRegisterRequest);
                         if (response.RRegister is null)
                         {
-                            registerResult = MazakResult.NOT_CONFIGURED;
+                            registerResult = MazakResult.Error;
                         }
                     }
                 }
                 else
                 {
-                    registerResult = MazakResult.CANT_OPEN_CONNECTION;
+                    registerResult = MazakResult.NotConnected;
                 }
             }
             else
             {
-                registerResult = MazakResult.BAD_REQUEST;
+                registerResult = MazakResult.InvalidPacket;
             }
             if (response is not null)
             {
-                response.Type = MazakPacketType.SET_R_REGISTER;
+                response.Type = MazakPacketType.RRegister;
                 response.Result = registerResult;
             }
         }
-        if (packet.Type is MazakPacketType.SET_MACRO_VARIABLE)
+        if (packet.Type is MazakPacketType.MacroVariable)
         {
-            MazakResult variableResult = MazakResult.OK;
+            MazakResult variableResult = MazakResult.Success;
             if (packet.MacroVariable is not null)
             {
                 if (this.apiClient is not null)
                 {
-                    if (this.apiClient.ConnectionStatus != MazakConnectionStatus.CONNECTED)
+                    if (this.apiClient.ConnectionStatus != MazakConnectionStatus.Connected)
                     {
-                        variableResult = MazakResult.CANT_OPEN_CONNECTION;
+                        variableResult = MazakResult.NotConnected;
                     }
                     else if (!this.apiClient.SetMacroVariable(packet.MacroVariable))
                     {
-                        variableResult = MazakResult.NOT_CONFIGURED;
+                        variableResult = MazakResult.Error;
                     }
                 }
                 else
                 {
-                    variableResult = MazakResult.CANT_OPEN_CONNECTION;
+                    variableResult = MazakResult.NotConnected;
                 }
             }
             else
             {
-                variableResult = MazakResult.BAD_REQUEST;
+                variableResult = MazakResult.InvalidPacket;
             }
             if (response is not null)
             {
-                response.Type = MazakPacketType.RESULT;
+                response.Type = MazakPacketType.ResultResponse;
                 response.Result = variableResult;
             }
         }
-        if (packet.Type is MazakPacketType.GET_MACRO_VARIABLE)
+        if (packet.Type is MazakPacketType.MacroVariableRequest)
         {
-            MazakResult variableResult = MazakResult.OK;
+            MazakResult variableResult = MazakResult.Success;
             if (packet.MacroVariableRequest is not null)
             {
                 if (this.apiClient is not null)
                 {
-                    if (this.apiClient.ConnectionStatus != MazakConnectionStatus.CONNECTED)
+                    if (this.apiClient.ConnectionStatus != MazakConnectionStatus.Connected)
                     {
-                        variableResult = MazakResult.CANT_OPEN_CONNECTION;
+                        variableResult = MazakResult.NotConnected;
                     }
                     else if (response is not null)
                     {
                         response.MacroVariable = this.apiClient.GetMacroVariable(packet.MacroVariableRequest);
                         if (response.MacroVariable is null)
                         {
-                            variableResult = MazakResult.NOT_CONFIGURED;
+                            variableResult = MazakResult.Error;
                         }
                     }
                 }
                 else
                 {
-                    variableResult = MazakResult.CANT_OPEN_CONNECTION;
+                    variableResult = MazakResult.NotConnected;
                 }
             }
             else
             {
-                variableResult = MazakResult.BAD_REQUEST;
+                variableResult = MazakResult.InvalidPacket;
             }
             if (response is not null)
             {
-                response.Type = MazakPacketType.SET_MACRO_VARIABLE;
+                response.Type = MazakPacketType.MacroVariable;
                 response.Result = variableResult;
             }
         }
-        if (packet.Type is MazakPacketType.GET_STATUS)
+        if (packet.Type is MazakPacketType.StatusRequest)
         {
             if (response is not null)
             {
-                response.Type = MazakPacketType.STATUS;
+                response.Type = MazakPacketType.Status;
                 if (this.apiClient is not null)
                 {
                     response.Status = new MazakStatus()
@@ -334,59 +335,59 @@ public class MazakApiController : IHostedService, IDisposable
                 {
                     response.Status = new MazakStatus()
                     {
-                        ConnectionStatus = MazakConnectionStatus.DISCONNECTED,
+                        ConnectionStatus = MazakConnectionStatus.Disconnected,
                     };
                 }
             }
         }
-        if (packet.Type is MazakPacketType.GET_MACHINE_INFORMATION)
+        if (packet.Type is MazakPacketType.MachineInformation)
         {
-            MazakResult machineResult = MazakResult.OK;
+            MazakResult machineResult = MazakResult.Success;
             if (this.apiClient is not null)
             {
-                if (this.apiClient.ConnectionStatus != MazakConnectionStatus.CONNECTED)
+                if (this.apiClient.ConnectionStatus != MazakConnectionStatus.Connected)
                 {
-                    machineResult = MazakResult.CANT_OPEN_CONNECTION;
+                    machineResult = MazakResult.NotConnected;
                 }
                 else if (response is not null)
                 {
                     response.MachineInformation = this.apiClient.GetMachineInformation();
                     if (response.MachineInformation is null)
                     {
-                        machineResult = MazakResult.NOT_CONFIGURED;
+                        machineResult = MazakResult.Error;
                     }
                 }
             }
             else
             {
-                machineResult = MazakResult.CANT_OPEN_CONNECTION;
+                machineResult = MazakResult.NotConnected;
             }
             if (response is not null)
             {
-                response.Type = MazakPacketType.GET_MACHINE_INFORMATION;
+                response.Type = MazakPacketType.MachineInformation;
                 response.Result = machineResult;
             }
         }
 
-        if (packet.Type is MazakPacketType.SHUTDOWN)
+        if (packet.Type is MazakPacketType.Shutdown)
         {
             if (response is not null)
             {
-                response.Type = MazakPacketType.RESULT;
-                response.Result = MazakResult.OK;
+                response.Type = MazakPacketType.ResultResponse;
+                response.Result = MazakResult.Success;
             }
 
             this.ShutdownAsync().Wait();
         }
         
-        if (packet.Type is MazakPacketType.CONFIGURE_HEARTBEAT)
+        if (packet.Type is MazakPacketType.HeartbeatSetup)
         {
-            MazakResult configureHeartbeatResult = MazakResult.OK;
+            MazakResult configureHeartbeatResult = MazakResult.Success;
             if (this.apiClient is not null)
             {
-                if (this.apiClient.ConnectionStatus != MazakConnectionStatus.CONNECTED)
+                if (this.apiClient.ConnectionStatus != MazakConnectionStatus.Connected)
                 {
-                    configureHeartbeatResult = MazakResult.CANT_OPEN_CONNECTION;
+                    configureHeartbeatResult = MazakResult.NotConnected;
                 }
                 else if (packet.HeartbeatSetup is not null)
                 {
@@ -395,33 +396,33 @@ public class MazakApiController : IHostedService, IDisposable
                 }
                 else
                 {
-                    configureHeartbeatResult = MazakResult.BAD_REQUEST;
+                    configureHeartbeatResult = MazakResult.InvalidPacket;
                 }
             }
             else
             {
-                configureHeartbeatResult = MazakResult.CANT_OPEN_CONNECTION;
+                configureHeartbeatResult = MazakResult.NotConnected;
             }
 
             if (response is not null)
             {
-                response.Type = MazakPacketType.RESULT;
+                response.Type = MazakPacketType.ResultResponse;
                 response.Result = configureHeartbeatResult;
             }
         }
         
-        if (packet.Type is MazakPacketType.HEARTBEAT_SET_ENABLED)
+        if (packet.Type is MazakPacketType.HeartbeatStart)
         {
-            MazakResult heartbeatResult = MazakResult.OK;
+            MazakResult heartbeatResult = MazakResult.Success;
             if (this.apiClient is not null)
             {
-                if (this.apiClient.ConnectionStatus != MazakConnectionStatus.CONNECTED)
+                if (this.apiClient.ConnectionStatus != MazakConnectionStatus.Connected)
                 {
-                    heartbeatResult = MazakResult.CANT_OPEN_CONNECTION;
+                    heartbeatResult = MazakResult.NotConnected;
                 }
                 else if (!this.apiClient.IsHeartbeatConfigured)
                 {
-                    heartbeatResult = MazakResult.INCOMPLETE_DATA;
+                    heartbeatResult = MazakResult.InvalidConfiguration;
                 }
                 else
                 {
@@ -433,13 +434,13 @@ public class MazakApiController : IHostedService, IDisposable
             }
             else
             {
-                heartbeatResult = MazakResult.CANT_OPEN_CONNECTION;
+                heartbeatResult = MazakResult.NotConnected;
             }
 
 
             if (response is not null)
             {
-                response.Type = MazakPacketType.RESULT;
+                response.Type = MazakPacketType.ResultResponse;
                 response.Result = heartbeatResult;
             }
         }
