@@ -50,6 +50,10 @@ public class MazakApiAdapterServer
         
         // Set flag
         isRunning = true;
+
+        // Queues exist before the pipe accepts a client, so that no early packet finds them missing
+        sendQueue = [];
+        receiveQueue = [];
         
         // Establish named pipe communication with adapter component
         namedPipeServer = new NamedPipeServerStream(options.NamedPipeName,
@@ -101,8 +105,6 @@ public class MazakApiAdapterServer
         // Task to send outgoing packets to downstream API adapter through named pipe
         var sendTask = Task.Factory.StartNew(async () =>
                                              {
-                                                 sendQueue = [];
-
                                                  foreach (var packet in sendQueue.GetConsumingEnumerable())
                                                  {
                                                      await SendPacketAsync(packet);
@@ -117,8 +119,6 @@ public class MazakApiAdapterServer
         // Task to handle incoming packets
         var packetHandler = Task.Factory.StartNew(() =>
                                                   {
-                                                      receiveQueue = [];
-
                                                       foreach (var packet in receiveQueue.GetConsumingEnumerable())
                                                       {
                                                           packetReceived.OnNext(packet);
