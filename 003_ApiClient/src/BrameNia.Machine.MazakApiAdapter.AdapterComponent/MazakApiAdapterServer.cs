@@ -50,12 +50,17 @@ public class MazakApiAdapterServer
         
         // Set flag
         isRunning = true;
+
+        // Queues exist before the pipe accepts a client, so that no early packet finds them missing
+        sendQueue = [];
+        receiveQueue = [];
         
         // Establish named pipe communication with adapter component
         namedPipeServer = new NamedPipeServerStream(options.NamedPipeName,
                                                     PipeDirection.InOut,
                                                     1,
-                                                    PipeTransmissionMode.Message,
+                                                    // Message mode exists on Windows only; packets carry their length either way
+                                                    OperatingSystem.IsWindows() ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
                                                     PipeOptions.Asynchronous);
 
         // Task to receive data from API adapter through named pipe
@@ -66,13 +71,18 @@ public class MazakApiAdapterServer
                                                     while (namedPipeServer?.IsConnected ?? false)
                                                     {
                                                         // Receive data from API adapter
-                                                        var packet = Serializer.DeserializeWithLengthPrefix<MazakPacket>(namedPipeServer, PrefixStyle.Base128);
+                                                        var packet = Serializer.DeserializeWithLengthPrefix<MazakPacket>(namedPipeServer, PrefixStyle.Fixed32);
 
                                                         if (packet is not null)
                                                         {
                                                             Console.WriteLine($"Received packet of type {packet.Type}");
                                                             
                                                             receiveQueue!.Add(packet);
+                                                        }
+                                                        else
+                                                        {
+                                                            // End of stream: the client has gone (on Unix the pipe still reports IsConnected)
+                                                            break;
                                                         }
                                                     }
 
@@ -95,8 +105,6 @@ public class MazakApiAdapterServer
         // Task to send outgoing packets to downstream API adapter through named pipe
         var sendTask = Task.Factory.StartNew(async () =>
                                              {
-                                                 sendQueue = [];
-
                                                  foreach (var packet in sendQueue.GetConsumingEnumerable())
                                                  {
                                                      await SendPacketAsync(packet);
@@ -111,8 +119,6 @@ public class MazakApiAdapterServer
         // Task to handle incoming packets
         var packetHandler = Task.Factory.StartNew(() =>
                                                   {
-                                                      receiveQueue = [];
-
                                                       foreach (var packet in receiveQueue.GetConsumingEnumerable())
                                                       {
                                                           packetReceived.OnNext(packet);
@@ -151,7 +157,7 @@ public class MazakApiAdapterServer
         using var memoryStream = new MemoryStream();
         
         // Serialize packet into a byte array in memory
-        Serializer.SerializeWithLengthPrefix(memoryStream, packet, PrefixStyle.Base128);
+        Serializer.SerializeWithLengthPrefix(memoryStream, packet, PrefixStyle.Fixed32);
 
         var encoded = memoryStream.ToArray();
 
