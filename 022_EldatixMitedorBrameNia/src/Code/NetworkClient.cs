@@ -458,7 +458,7 @@ public class NetworkClient
 
 						if (Log.CheckLogLevel(LogLevel.Debug))
 						{
-							Log.Write(LogLevel.Debug, msg: $"Added new network node to {nameof(DiscoveredNetworkNodes)} with device address {pingResponse.SentRequest.RemoteAddress}");
+							Log.Write(LogLevel.Debug, $"Added new network node to {nameof(DiscoveredNetworkNodes)} with device address {pingResponse.SentRequest.RemoteAddress}");
 						}
 					}
 				}

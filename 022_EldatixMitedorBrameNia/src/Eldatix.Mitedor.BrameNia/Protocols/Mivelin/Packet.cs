@@ -21,7 +21,7 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
 
         public ushort CalculateChecksum()
         {
-            ushort partialCrcResult = Crc16Ccitt.CalculateCrc16Ccitt(Header.GetBytes(), PacketHeader.HeaderLength - 2);
+            ushort partialCrcResult = Crc16Ccitt.CalculateCrc16Ccitt(Header.GetBytes()[..(PacketHeader.HeaderLength - 2)]);
 
             return Crc16Ccitt.CalculateCrc16Ccitt(Data, partialCrcResult);
         }
