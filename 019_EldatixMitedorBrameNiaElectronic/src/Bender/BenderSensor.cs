@@ -9,11 +9,10 @@ using System.Threading.Tasks;
 
 using Mitedor.Common.Processing;
 using Mitedor.BrameNia.Electronics.CommandHandlers;
-using Mitedor.BrameNia.Electronics.Converters;
 using Mitedor.BrameNia.Electronics.Firmware;
 using Mitedor.BrameNia.Electronics.Sensors;
 using Mitedor.BrameNia.Electronics.Sensors.Ad7730;
-using Mitedor.BrameNia.Protocols.Teeness;
+using Mitedor.BrameNia.Protocols.Mivelin;
 
 public class BenderSensor : SensorModuleType<BenderRawData, BenderStartStreamParameters>, IFirmwareUpdateIap, IFirmwareUpdateIsp,
     IStrainSource, ISensorSource, IBufferSampling, ITemperatureSource, IRelativeHumiditySource, IExpectedDevices, IToolIdentification

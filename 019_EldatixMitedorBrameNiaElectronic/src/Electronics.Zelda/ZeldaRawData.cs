@@ -1,4 +1,3 @@
-using Eldatix.Mitedor.BrameNia.Electronics.File;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors.Bq25611d;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors.Max17055;
 using Eldatix.Mitedor.Common.Processing;

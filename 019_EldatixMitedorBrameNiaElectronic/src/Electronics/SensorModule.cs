@@ -1144,7 +1144,7 @@ public class SensorModule : ISensorModule
                 await parentNode.GetClockPeripheralsAsync();
             }
 
-            networkNode.State = NetworkNodeState.Ok;
+            networkNode.State = NetworkNodeState.Connected;
         }
     }
 
@@ -1370,7 +1370,7 @@ public class SensorModule : ISensorModule
                 return SnapshotRestoreResult.ErrorFirmwareNotFound;
             }
 
-            if(HexReader.Read(hexFile, out var parsedHexFile) != HexFormatErrorCode.OK)
+            if(HexReader.Read(hexFile, out var parsedHexFile) != HexFormatErrorCode.None)
             {
                 return SnapshotRestoreResult.ErrorWrongFirmwareFormat;
             }
@@ -1381,7 +1381,7 @@ public class SensorModule : ISensorModule
             {
                 var result = await FirmwareUpdate.UpdateFirmwareAsync(firmwareUpdateTarget, parsedHexFile, firmwareRelayProgress, cancellationToken);
 
-                if (result != IapFirmwareUpdateResult.OK)
+                if (result != IapFirmwareUpdateResult.Ok)
                 {
                     return SnapshotRestoreResult.ErrorUpdateFirmwareIap;
                 }
@@ -1390,7 +1390,7 @@ public class SensorModule : ISensorModule
             {
                 var result = await FirmwareUpdate.UpdateFirmwareAsync(firmwareUpdateIspTarget, parsedHexFile, firmwareRelayProgress, cancellationToken);
 
-                if (result != IspFirmwareUpdateResult.OK)
+                if (result != IspFirmwareUpdateResult.Ok)
                 {
                     return SnapshotRestoreResult.ErrorUpdateFirmwareIsp;
                 }
@@ -1548,7 +1548,7 @@ public class SensorModule : ISensorModule
 
                 DataDescription dataDescription = DataDescription.CreateNew();
                 dataDescription.Description = Name + temperatureSensor.Description;
-                dataDescription.Classification = DataClassification.Temperature;
+                dataDescription.Classification = DataClassification.Normalized;
                 dataDescription.UnitOfMeasurement = "°C";
                 dataDescription.DataTypeId = Guid.Parse("84dd506d-0987-4214-93f1-4e931ff7699f");
                 temperatureSourceBundle.DataSource = new Lazy<RecordingSource>(() => new RecordingSource(temperatureSensor.Source, dataDescription, bufferLength));
@@ -1567,7 +1567,7 @@ public class SensorModule : ISensorModule
 
                 DataDescription dataDescription = DataDescription.CreateNew();
                 dataDescription.Description = Name + rawAdcSensor.Description;
-                dataDescription.Classification = DataClassification.ADC;
+                dataDescription.Classification = DataClassification.Raw;
                 dataDescription.DataTypeId = Guid.Parse("446d9d93-e61d-4a89-9497-f5ac1b143b7c");
                 rawAdcSourceBundle.DataSource = new Lazy<RecordingSource>(() => new RecordingSource(rawAdcSensor.Source, dataDescription, bufferLength));
 

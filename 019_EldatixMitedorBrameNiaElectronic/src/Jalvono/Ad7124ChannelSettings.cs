@@ -56,7 +56,7 @@ public class Ad7124ChannelSettings
         IsBipolar = true,
         IsBurnoutDetectionEnabled = true,
         ReferenceSource = Ad7124ReferenceSource.AVdd,
-        PgaGain = Ad7124PgaGain.Gain_16_Times,
+        PgaGain = Ad7124PgaGain.Level4,
         FilterType = Ad7124FilterType.Sinc4FastSettling,
         IsReject60Hz = false,
         Fs = 12,

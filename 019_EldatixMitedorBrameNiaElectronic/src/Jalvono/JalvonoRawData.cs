@@ -1,4 +1,3 @@
-using Eldatix.Mitedor.Tooling.DataModel;
 using System;
 using System.Linq;
 using System.Text;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using NuGet.Versioning;
-using Eldatix.Mitedor.BrameNia.Tooling.Common;
 using Eldatix.Mitedor.Common.Extensions;
 using Eldatix.Mitedor.Common.Logging;
 

@@ -7,7 +7,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors
     /// <summary>
     /// Contains a channel of the sensor and its value and description.
     /// </summary>
-    public class SensorChannel : ISingleDataSource<double>
+    public class SensorChannel : ISingleDataSource<double>, IDataSourceProxy
     {
         private readonly DataSource<double> _dataSource = new();
 

@@ -173,7 +173,7 @@ public class BrameNiaNetworkClient : NetworkClient
             PacketHandler.GetNextPacketSentCount(destinationAddress),
             Address,
             destinationAddress,
-            PacketType.ApplicationRequest,
+            PacketType.ApplicationData,
             data.Concat(BitConverter.GetBytes(requestId)).ToArray());
     }
 

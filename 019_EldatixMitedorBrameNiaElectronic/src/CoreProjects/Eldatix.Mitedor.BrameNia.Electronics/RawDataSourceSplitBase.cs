@@ -1,5 +1,4 @@
 using Eldatix.Mitedor.Common.Processing;
-using Eldatix.Mitedor.Common.Serialization;
 using System;
 
 namespace Eldatix.Mitedor.BrameNia.Electronics

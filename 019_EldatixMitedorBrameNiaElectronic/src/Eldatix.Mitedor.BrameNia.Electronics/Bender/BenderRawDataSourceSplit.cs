@@ -11,16 +11,16 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Bender
         private LazyDataSource<ushort> temperatureSource;
         private LazyDataSource<ushort> relativeHumiditySource;
 
-        [TDM.RecordingValue("StrainRaw0", TDM.DataClassification.RawData, "6c8f6ac9-2d21-4c8e-976b-2e063c390aed", IsBufferedSampling: true, SensorIndex = 0)]
+        [TDM.RecordingValue("StrainRaw0", TDM.DataClassification.Raw, "6c8f6ac9-2d21-4c8e-976b-2e063c390aed", IsBufferedSampling = true, SensorIndex = 0)]
         public ISingleDataSource<uint[]> StrainGauge0 => strainGauge0Source;
 
-        [TDM.RecordingValue("StrainRaw1", TDM.DataClassification.RawData, "6c8f6ac9-2d21-4c8e-976b-2e063c390aed", IsBufferedSampling: true, SensorIndex = 1)]
+        [TDM.RecordingValue("StrainRaw1", TDM.DataClassification.Raw, "6c8f6ac9-2d21-4c8e-976b-2e063c390aed", IsBufferedSampling = true, SensorIndex = 1)]
         public ISingleDataSource<uint[]> StrainGauge1 => strainGauge1Source;
 
-        [TDM.RecordingValue("TemperatureRaw", TDM.DataClassification.RawData, "13f97835-3ec6-4388-9dbd-01ba9e0242f1")]
+        [TDM.RecordingValue("TemperatureRaw", TDM.DataClassification.Raw, "13f97835-3ec6-4388-9dbd-01ba9e0242f1")]
         public ISingleDataSource<ushort> Temperature => temperatureSource;
 
-        [TDM.RecordingValue("RelativeHumidityRaw", TDM.DataClassification.RawData, "fa03d291-6366-4e99-8859-8e41c0379367")]
+        [TDM.RecordingValue("RelativeHumidityRaw", TDM.DataClassification.Raw, "fa03d291-6366-4e99-8859-8e41c0379367")]
         public ISingleDataSource<ushort> RelativeHumidity => relativeHumiditySource;
 
         public BenderRawDataSourceSplit(ISingleDataSource<BenderRawData> input) : base(input)

@@ -10,19 +10,19 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Bobben
         private readonly LazyDataSource<short[]>[] accelerometerSource = new LazyDataSource<short[]>[3];
         private readonly LazyDataSource<ushort>[] temperatureSource = new LazyDataSource<ushort>[2];
 
-        [TDM.RecordingValue("AccelerometerRaw0", TDM.DataClassification.RawData, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling: true, SensorIndex = 0)]
+        [TDM.RecordingValue("AccelerometerRaw0", TDM.DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 0)]
         public ISingleDataSource<short[]> Accelerometer0 => accelerometerSource[0];
 
-        [TDM.RecordingValue("AccelerometerRaw1", TDM.DataClassification.RawData, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling: true, SensorIndex = 1)]
+        [TDM.RecordingValue("AccelerometerRaw1", TDM.DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 1)]
         public ISingleDataSource<short[]> Accelerometer1 => accelerometerSource[1];
 
-        [TDM.RecordingValue("AccelerometerRaw2", TDM.DataClassification.RawData, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling: true, SensorIndex = 2)]
+        [TDM.RecordingValue("AccelerometerRaw2", TDM.DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 2)]
         public ISingleDataSource<short[]> Accelerometer2 => accelerometerSource[2];
 
-        [TDM.RecordingValue("TemperatureRaw", TDM.DataClassification.RawData, "13f97835-3ec6-4388-9dbd-01ba9e0242f1", SensorIndex = 0)]
+        [TDM.RecordingValue("TemperatureRaw", TDM.DataClassification.Raw, "13f97835-3ec6-4388-9dbd-01ba9e0242f1", SensorIndex = 0)]
         public ISingleDataSource<ushort> TemperaturePcb => temperatureSource[0];
 
-        [TDM.RecordingValue("TemperatureRaw", TDM.DataClassification.RawData, "13f97835-3ec6-4388-9dbd-01ba9e0242f1", SensorIndex = 1)]
+        [TDM.RecordingValue("TemperatureRaw", TDM.DataClassification.Raw, "13f97835-3ec6-4388-9dbd-01ba9e0242f1", SensorIndex = 1)]
         public ISingleDataSource<ushort> TemperatureExternal => temperatureSource[1];
         public BobbenRawDataSourceSplit(ISingleDataSource<BobbenRawData> input, params int[] activeChannelIndexes) : base(input, activeChannelIndexes)
         {

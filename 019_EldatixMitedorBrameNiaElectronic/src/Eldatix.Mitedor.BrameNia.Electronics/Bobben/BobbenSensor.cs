@@ -33,7 +33,27 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Bobben
         private readonly List<TemperatureSensorSource> temperatureSensorSources = new List<TemperatureSensorSource>();
         private readonly DataSource<double>[] temperatureDataSources;
 
-        public override BobbenStartStreamParameters StartStreamParameters { get; set; }
+        public override BobbenStartStreamParameters StartStreamParameters { get; set; } = new();
+
+        public BobbenSensor(ISensorModule baseSensorModule) : base(baseSensorModule)
+        {
+            Accelerometer = new Accelerometer(3);
+            Sensors.Add(Accelerometer);
+            _accelerometerChannels = Accelerometer.Channels.ToArray();
+            _activeAccelerometerChannelIndexes = [0, 1, 2];
+            NumberOfAccelerometerSensorChannels = [3];
+            xOffset = new SubtractConstant(_accelerometerChannels[0], 0);
+            yOffset = new SubtractConstant(_accelerometerChannels[1], 0);
+            zOffset = new SubtractConstant(_accelerometerChannels[2], 0);
+            xSource = new LinearCombination([1, 0, 0, 0], true, xOffset, yOffset, zOffset);
+            ySource = new LinearCombination([0, 1, 0, 0], true, xOffset, yOffset, zOffset);
+            zSource = new LinearCombination([0, 0, 1, 0], true, xOffset, yOffset, zOffset);
+            // The digital sensor (centikelvin) and the thermistor, in the order the stream packet carries them.
+            temperatureCalculationFunctions = [CalculateTemperature1, CalculateTemperature2];
+            temperatureDataSources = [new DataSource<double>(), new DataSource<double>()];
+            temperatureSensorSources.Add(new TemperatureSensorSource(temperatureDataSources[0], TemperatureSensorPosition.PcbSurface));
+            temperatureSensorSources.Add(new TemperatureSensorSource(temperatureDataSources[1], TemperatureSensorPosition.External));
+        }
 
         double IAccelerometerSource.SampleRate => StartStreamParameters.SampleRate;
         int IAccelerometerSource.BufferSize => StartStreamParameters.BufferSize;

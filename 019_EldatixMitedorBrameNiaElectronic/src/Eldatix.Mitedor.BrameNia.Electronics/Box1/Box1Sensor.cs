@@ -40,6 +40,40 @@ public class Box1Sensor : SensorModuleType<Box1RawData, Box1StartStreamParameter
             { "1", "Box1Old" }
         });
 
+    public Box1Sensor(ISensorModule baseSensorModule) : base(baseSensorModule)
+    {
+        // Accelerometer 0 (x, y, z) and accelerometer 1 (x, y); each output combines the offset-corrected channels
+        // of its accelerometer with the calibration (UpdateCalibrationValues), unity until then.
+        NumberOfAccelerometerSensorChannels = [3, 2];
+        Accelerometers = NumberOfAccelerometerSensorChannels.Select(count => new Accelerometer(count)).ToArray();
+        _accelerometerChannels = Accelerometers.SelectMany(accelerometer => accelerometer.Channels).ToArray();
+        var offsets = _accelerometerChannels.Select(channel => new SubtractConstant(channel, 0)).ToArray();
+        var sources = new List<LinearCombination>();
+        var firstChannel = 0;
+        foreach (var count in NumberOfAccelerometerSensorChannels)
+        {
+            for (var i = 0; i < count; i++)
+            {
+                var constants = new double[count + 1];
+                constants[i] = 1;
+                sources.Add(new LinearCombination(constants, true, offsets[firstChannel..(firstChannel + count)]));
+            }
+
+            firstChannel += count;
+        }
+
+        Offsets = offsets.AsReadOnly();
+        Sources = sources.AsReadOnly();
+        AccelerometerSelectorSource = new DataSource<int>();
+        xSelectorSource = new InputSelector<double>(Sources[0], Sources[3]);
+        ySelectorSource = new InputSelector<double>(Sources[1], Sources[4]);
+        TemperatureSensor = new Thermometer();
+        temperatureSensorSources = [new TemperatureSensorSource(TemperatureSensor, TemperatureSensorPosition.PcbSurface)];
+        Sensors.AddRange(Accelerometers);
+        Sensors.Add(TemperatureSensor);
+        SetUpForStreaming();
+    }
+
     public byte IspProtocol { get; }
 
     public override Box1StartStreamParameters StartStreamParameters { get; set; } = new Box1StartStreamParameters();
@@ -250,7 +284,7 @@ public class Box1Sensor : SensorModuleType<Box1RawData, Box1StartStreamParameter
         if (_rawDataSource.IsValueCreated)
         {
             _rawDataSource.Value.AddData(new Box1RawData(currentTime, accelerometerChannelsSamples, temperatureSample,
-                    temperatureCompensationFlag), relativeTickTime: currentTime.Ticks, finished: true);
+                    temperatureCompensationFlag), currentTime.Ticks, true);
         }
     }
 

@@ -1,5 +1,4 @@
 using System;
-using Eldatix.Mitedor.BrameNia.Electronics.SendCommands;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
 using Eldatix.Mitedor.Common.Processing;
@@ -11,16 +10,16 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Box3
     {
 
 
-        [RecordingValue("VoltageRaw", DataClassification.Proprietary, "c5daa13c-e23f-442c-ad03-acbdbe678d67", IsBufferedSampling = true)]
+        [RecordingValue("VoltageRaw", DataClassification.Raw, "c5daa13c-e23f-442c-ad03-acbdbe678d67", IsBufferedSampling = true)]
         public ISingleDataSource<ushort[]> Voltage => sources[0];
 
-        [RecordingValue("CurrentRaw", DataClassification.Proprietary, "df5a2620-9799-4d03-bc04-642e013c4c7e", IsBufferedSampling = true)]
+        [RecordingValue("CurrentRaw", DataClassification.Raw, "df5a2620-9799-4d03-bc04-642e013c4c7e", IsBufferedSampling = true)]
         public ISingleDataSource<ushort[]> Current => sources[1];
 
-        [RecordingValue("AccumulatedChargeUsedRaw", DataClassification.Proprietary, "c2513e32-e162-47af-bc0f-2784b39169b0", IsBufferedSampling = true)]
+        [RecordingValue("AccumulatedChargeUsedRaw", DataClassification.Raw, "c2513e32-e162-47af-bc0f-2784b39169b0", IsBufferedSampling = true)]
         public ISingleDataSource<ushort[]> AccumulatedChargeUsed => sources[2];
 
-        [RecordingValue("TemperatureRaw", DataClassification.Proprietary, "13f97835-3ec6-4388-9dbd-01ba9e0242f1", IsBufferedSampling = true)]
+        [RecordingValue("TemperatureRaw", DataClassification.Raw, "13f97835-3ec6-4388-9dbd-01ba9e0242f1", IsBufferedSampling = true)]
         public ISingleDataSource<ushort[]> Temperature => sources[3];
 
         private readonly LazyDataSource<ushort[]>[] sources = new LazyDataSource<ushort[]>[4];

@@ -1,5 +1,5 @@
 using System.IO;
-using IStartStreamParameters = Eldatix.Mitedor.BrameNia.Electronics.Sensors.IStartStreamParameters;
+using IStartStreamParameters = Eldatix.Mitedor.BrameNia.Electronics.IStartStreamParameters;
 using Adxl357Range = Eldatix.Mitedor.BrameNia.Electronics.Sensors.Adxl357.Adxl357Range;
 using Adxl357Resolution = Eldatix.Mitedor.BrameNia.Electronics.Sensors.Adxl357.Adxl357Resolution;
 

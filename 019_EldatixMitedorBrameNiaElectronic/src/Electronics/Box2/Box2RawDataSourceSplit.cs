@@ -7,10 +7,10 @@ internal class Box2RawDataSourceSplit : RawDataSourceSplitBase<Box2RawData>
 {
     private readonly LazyDataSource<uint[]>[] sources = new LazyDataSource<uint[]>[2];
 
-    [RecordingValue("StrainRaw0", IsBufferedSampling = true, SensorIndex = 0)]
+    [RecordingValue("StrainRaw0", DataClassification.Raw, "6c8f6ac9-2d21-4c8e-976b-2e063c390aed", IsBufferedSampling = true, SensorIndex = 0)]
     public ISingleDataSource<uint[]> StrainGauge0 => sources[0];
 
-    [RecordingValue("StrainRaw1", IsBufferedSampling = true, SensorIndex = 1)]
+    [RecordingValue("StrainRaw1", DataClassification.Raw, "6c8f6ac9-2d21-4c8e-976b-2e063c390aed", IsBufferedSampling = true, SensorIndex = 1)]
     public ISingleDataSource<uint[]> StrainGauge1 => sources[1];
 
     public Box2RawDataSourceSplit(ISingleDataSource<Box2RawData> input) : base(input)

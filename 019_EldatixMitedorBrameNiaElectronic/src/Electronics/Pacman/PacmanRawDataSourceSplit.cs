@@ -10,13 +10,13 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Pacman
 
         private readonly LazyDataSource<ushort[]>[] accelerometerSource = new LazyDataSource<ushort[]>[3];
 
-        [RecordingValue(name: "AccelerometerRaw0", dataTypeGuid: "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 0)]
+        [RecordingValue("AccelerometerRaw0", DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 0)]
         public ISingleDataSource<ushort[]> Accelerometer0 => accelerometerSource[0];
 
-        [RecordingValue(name: "AccelerometerRaw1", dataTypeGuid: "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 1)]
+        [RecordingValue("AccelerometerRaw1", DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 1)]
         public ISingleDataSource<ushort[]> Accelerometer1 => accelerometerSource[1];
 
-        [RecordingValue(name: "AccelerometerRaw2", dataTypeGuid: "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 2)]
+        [RecordingValue("AccelerometerRaw2", DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 2)]
         public ISingleDataSource<ushort[]> Accelerometer2 => accelerometerSource[2];
 
         #endregion Accelerometer data sources
@@ -25,16 +25,16 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Pacman
 
         private readonly LazyDataSource<ushort>[] rawAdcSource = new LazyDataSource<ushort>[4];
 
-        [RecordingValue(name: "AdcRaw0", dataTypeGuid: "446d9d93-e61d-4a89-9497-f5ac1b143b7c", SensorIndex = 0)]
+        [RecordingValue("AdcRaw0", DataClassification.Raw, "446d9d93-e61d-4a89-9497-f5ac1b143b7c", SensorIndex = 0)]
         public ISingleDataSource<ushort> Adc0 => rawAdcSource[0];
 
-        [RecordingValue(name: "AdcRaw1", dataTypeGuid: "446d9d93-e61d-4a89-9497-f5ac1b143b7c", SensorIndex = 1)]
+        [RecordingValue("AdcRaw1", DataClassification.Raw, "446d9d93-e61d-4a89-9497-f5ac1b143b7c", SensorIndex = 1)]
         public ISingleDataSource<ushort> Adc1 => rawAdcSource[1];
 
-        [RecordingValue(name: "AdcRaw2", dataTypeGuid: "446d9d93-e61d-4a89-9497-f5ac1b143b7c", SensorIndex = 2)]
+        [RecordingValue("AdcRaw2", DataClassification.Raw, "446d9d93-e61d-4a89-9497-f5ac1b143b7c", SensorIndex = 2)]
         public ISingleDataSource<ushort> Adc2 => rawAdcSource[2];
 
-        [RecordingValue(name: "AdcRaw3", dataTypeGuid: "446d9d93-e61d-4a89-9497-f5ac1b143b7c", SensorIndex = 3)]
+        [RecordingValue("AdcRaw3", DataClassification.Raw, "446d9d93-e61d-4a89-9497-f5ac1b143b7c", SensorIndex = 3)]
         public ISingleDataSource<ushort> Adc3 => rawAdcSource[3];
 
         #endregion RawADCs data sources
@@ -43,12 +43,12 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Pacman
 
         private LazyDataSource<ushort> temperatureSource;
 
-        [RecordingValue(name: "TemperatureRaw", dataTypeGuid: "13f97835-3ec6-4388-9dbd-01ba9e0242f1")]
+        [RecordingValue("TemperatureRaw", DataClassification.Raw, "13f97835-3ec6-4388-9dbd-01ba9e0242f1")]
         public ISingleDataSource<ushort> Temperature => temperatureSource;
 
         private LazyDataSource<ushort> relativeHumiditySource;
 
-        [RecordingValue(name: "RelativeHumidityRaw", dataTypeGuid: "fa03d291-6366-4e99-8859-8e41c0379367")]
+        [RecordingValue("RelativeHumidityRaw", DataClassification.Raw, "fa03d291-6366-4e99-8859-8e41c0379367")]
         public ISingleDataSource<ushort> RelativeHumidity => relativeHumiditySource;
 
         #endregion Temperature/ relative humidity data sources

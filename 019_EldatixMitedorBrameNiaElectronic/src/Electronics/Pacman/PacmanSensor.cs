@@ -34,7 +34,27 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Pacman
 
         public override IReadOnlyDictionary<string, string> CompatibleDevices => CompatibleDevicesDictionary;
 
-        public override PacmanStartStreamParameters StartStreamParameters { get; set; }
+        public override PacmanStartStreamParameters StartStreamParameters { get; set; } = new();
+
+        public PacmanSensor(ISensorModule baseSensorModule) : base(baseSensorModule)
+        {
+            Accelerometer = new Accelerometer(3);
+            Sensors.Add(Accelerometer);
+            _accelerometerChannels = Accelerometer.Channels.ToArray();
+            NumberOfAccelerometerSensorChannels = [3];
+            xOffset = new SubtractConstant(_accelerometerChannels[0], 0);
+            yOffset = new SubtractConstant(_accelerometerChannels[1], 0);
+            zOffset = new SubtractConstant(_accelerometerChannels[2], 0);
+            xSource = new LinearCombination([1, 0, 0, 0], true, xOffset, yOffset, zOffset);
+            ySource = new LinearCombination([0, 1, 0, 0], true, xOffset, yOffset, zOffset);
+            zSource = new LinearCombination([0, 0, 1, 0], true, xOffset, yOffset, zOffset);
+            temperatureDataSource = new DataSource<double>();
+            relativeHumidityDataSource = new DataSource<double>();
+            temperatureSensorSources = [new TemperatureSensorSource(temperatureDataSource, TemperatureSensorPosition.PcbSurface, true, PollTemperature)];
+            rawAdcSources = [new(), new(), new(), new()];
+            rawAdcSensorSources = rawAdcSources.Select((source, index) => new RawAdcSensorSource(source, $"AdcRaw{index}")).ToList();
+            SetUpForStreaming();
+        }
 
         #region IAccelerometerSource
 

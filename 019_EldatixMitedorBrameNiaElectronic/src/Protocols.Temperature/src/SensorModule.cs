@@ -319,7 +319,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
             {
                 byte[] hexBytes = null;
                 //reading the hex file into a byte-array allowing for consistent operation on the underlying file regardless of stream source.
-                if (HexReader.Read(binStream, ref hexBytes) != HexFormatErrorCode.None)
+                if (HexReader.Read(binStream, out hexBytes) != HexFormatErrorCode.None)
                 {
                     if (Log.CheckLogLevel(LogLevel.Error))
                     {
@@ -334,7 +334,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                 if (this is IFirmwareUpdateIap iap)
                 {
                     var iapFirmwareUpdateResult = await FirmwareUpdate.UpdateFirmwareAsync(iap, hexBytes, progress, cancellationToken);
-                    while (iapFirmwareUpdateResult != IapFirmwareUpdateResult.Success && retries++ < maxTries)
+                    while (iapFirmwareUpdateResult != IapFirmwareUpdateResult.Ok && retries++ < maxTries)
                     {
                         if (Log.CheckLogLevel(LogLevel.Error))
                         {
@@ -354,7 +354,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                 else if (this is IFirmwareUpdateIsp isp)
                 {
                     var ispFirmwareUpdateResult = await FirmwareUpdate.UpdateFirmwareAsync(isp, hexBytes, progress, cancellationToken);
-                    while (ispFirmwareUpdateResult != IspFirmwareUpdateResult.Success && retries++ < maxTries)
+                    while (ispFirmwareUpdateResult != IspFirmwareUpdateResult.Ok && retries++ < maxTries)
                     {
                         if (Log.CheckLogLevel(LogLevel.Error))
                         {
@@ -471,10 +471,10 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                 
                 var dataDescriptionParent = DataDescription.CreateNew();
                 dataDescriptionParent.Description = BaseSensorModule.Name + "Clock";
-                dataDescriptionParent.Classification = DataClassification.Count;
+                dataDescriptionParent.Classification = DataClassification.Clock;
                 dataDescriptionParent.UnitOfMeasurement = "ticks";
                 dataDescriptionParent.DataTypeId = Guid.Parse("1c11e712-c7b1-4557-9858-a0e43e6854ec");
-                dataDescriptionParent.ClockSourceType = ClockType.Primary;
+                dataDescriptionParent.ClockSourceType = ClockType.Timespan;
                 dataDescriptionParent.ElectronicSourceDeviceIds = [BaseSensorModule.Information.GUID.ToString(),];
                 clockDataSourceDescriptionBundle.DataSource = new Lazy<RecordingSource>(() =>
                     new(new ClockPeripheralSplitConverter(
@@ -488,10 +488,10 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
 
                     var dataDescription = DataDescription.CreateNew();
                     dataDescription.Description = $"{BaseSensorModule.BrameNiaClient.ConnectedSensorModules[connectedDeviceAddress].Name}ClockPeripheral";
-                    dataDescription.Classification = DataClassification.Count;
+                    dataDescription.Classification = DataClassification.Clock;
                     dataDescription.UnitOfMeasurement = "ticks";
                     dataDescription.DataTypeId = Guid.Parse("5d69f34c-aada-480a-a9d2-7b5c60e48653");
-                    dataDescription.ClockSourceType = ClockType.Primary;
+                    dataDescription.ClockSourceType = ClockType.Timespan;
                     dataDescription.ElectronicSourceDeviceIds = [BaseSensorModule.BrameNiaClient.ConnectedSensorModules[connectedDeviceAddress].Information.GUID.ToString()
                     ];
                     clockPeripheralBundle.DataSource = new Lazy<RecordingSource>(() => new(

@@ -1,4 +1,3 @@
-using Eldatix.Mitedor.BrameNia.Common;
 using System;
 using System.Linq;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using Eldatix.Mitedor.Common.Blob.Extensions;
 using Eldatix.Mitedor.Common.Extensions;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.Common.Processing;
@@ -15,7 +14,8 @@ using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
 using System;
 using System.Collections.Generic;
 using NuGet.Versioning;
-using static Eldatix.Mitedor.Common.Processing.Arithmetic.MultipleArithmetic;
+using Box3Command = Eldatix.Mitedor.BrameNia.Electronics.Zelda.ZeldaCommand;
+using Box3Notification = Eldatix.Mitedor.BrameNia.Electronics.Zelda.ZeldaNotification;
 
 namespace Eldatix.Mitedor.BrameNia.Electronics.Box3
 {
@@ -310,7 +310,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Box3
                         
                         switch (res.ResultErrorCode)
                         {
-                            case GuidFromPortErrorCode.NoError:
+                            case GuidFromPortErrorCode.NoErrors:
                                 byte[] guidResult = binaryReader.ReadBytes(16); 
                                 Guid guidFromPort =  new Guid(guidResult);
                                 

@@ -11,22 +11,22 @@ internal class Box1RawDataSourceSplit : RawDataSourceSplitBase<Box1RawData>
 
     #region Visible Outputs
 
-    [RecordingValue("Accelerometer2GRaw0", DataClassification.Telemetry, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 0)]
+    [RecordingValue("Accelerometer2GRaw0", DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 0)]
     public ISingleDataSource<ushort[]> Accelerometer2G0 => accelerometerSource[0];
 
-    [RecordingValue("Accelerometer2GRaw1", DataClassification.Telemetry, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 1)]
+    [RecordingValue("Accelerometer2GRaw1", DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 1)]
     public ISingleDataSource<ushort[]> Accelerometer2G1 => accelerometerSource[1];
 
-    [RecordingValue("Accelerometer2GRaw2", DataClassification.Telemetry, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 2)]
+    [RecordingValue("Accelerometer2GRaw2", DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 2)]
     public ISingleDataSource<ushort[]> Accelerometer2G2 => accelerometerSource[2];
 
-    [RecordingValue("Accelerometer50GRaw0", DataClassification.Telemetry, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 3)]
+    [RecordingValue("Accelerometer50GRaw0", DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 3)]
     public ISingleDataSource<ushort[]> Accelerometer50G0 => accelerometerSource[3];
 
-    [RecordingValue("Accelerometer50GRaw1", DataClassification.Telemetry, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 4)]
+    [RecordingValue("Accelerometer50GRaw1", DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, SensorIndex = 4)]
     public ISingleDataSource<ushort[]> Accelerometer50G1 => accelerometerSource[4];
 
-    [RecordingValue("TemperatureRaw", DataClassification.Telemetry, "13f97835-3ec6-4388-9dbd-01ba9e0242f1")]
+    [RecordingValue("TemperatureRaw", DataClassification.Raw, "13f97835-3ec6-4388-9dbd-01ba9e0242f1")]
     public ISingleDataSource<ushort> Temperature => temperatureSource;
 
     #endregion

@@ -13,25 +13,25 @@ internal class JalvonoRawDataSourceSplit : RawDataSourceSplitBase<JalvonoRawData
     private LazyDataSource<int> temperatureSource;
     private LazyDataSource<int> relativeHumiditySource;
 
-    [RecordingValue("StrainRaw0", DataClassification.Telemetry, "6c8f6ac9-2d21-4c8e-976b-2e063c390aed", IsBufferedSampling = true, BufferInterfaceType = typeof(IStrainSource), SensorIndex = 0)]
+    [RecordingValue("StrainRaw0", DataClassification.Raw, "6c8f6ac9-2d21-4c8e-976b-2e063c390aed", IsBufferedSampling = true, BufferInterfaceType = typeof(IStrainSource), SensorIndex = 0)]
     public ISingleDataSource<uint[]> StrainGauge0 => strainGaugeSource[0];
 
-    [RecordingValue("StrainRaw1", DataClassification.Telemetry, "6c8f6ac9-2d21-4c8e-976b-2e063c390aed", IsBufferedSampling = true, BufferInterfaceType = typeof(IStrainSource), SensorIndex = 1)]
+    [RecordingValue("StrainRaw1", DataClassification.Raw, "6c8f6ac9-2d21-4c8e-976b-2e063c390aed", IsBufferedSampling = true, BufferInterfaceType = typeof(IStrainSource), SensorIndex = 1)]
     public ISingleDataSource<uint[]> StrainGauge1 => strainGaugeSource[1];
 
-    [RecordingValue("AccelerometerRaw0", DataClassification.Telemetry, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, BufferInterfaceType = typeof(IAccelerometerSource), SensorIndex = 0)]
+    [RecordingValue("AccelerometerRaw0", DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, BufferInterfaceType = typeof(IAccelerometerSource), SensorIndex = 0)]
     public ISingleDataSource<int[]> Accelerometer0 => accelerometerSource[0];
 
-    [RecordingValue("AccelerometerRaw1", DataClassification.Telemetry, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, BufferInterfaceType = typeof(IAccelerometerSource), SensorIndex = 1)]
+    [RecordingValue("AccelerometerRaw1", DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, BufferInterfaceType = typeof(IAccelerometerSource), SensorIndex = 1)]
     public ISingleDataSource<int[]> Accelerometer1 => accelerometerSource[1];
 
-    [RecordingValue("AccelerometerRaw2", DataClassification.Telemetry, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, BufferInterfaceType = typeof(IAccelerometerSource), SensorIndex = 2)]
+    [RecordingValue("AccelerometerRaw2", DataClassification.Raw, "f5781a80-5bbc-44cb-9c0a-cfec193d827c", IsBufferedSampling = true, BufferInterfaceType = typeof(IAccelerometerSource), SensorIndex = 2)]
     public ISingleDataSource<int[]> Accelerometer2 => accelerometerSource[2];
 
-    [RecordingValue("TemperatureRaw", DataClassification.Telemetry, "13f97835-3ec6-4388-9dbd-01ba9e0242f1")]
+    [RecordingValue("TemperatureRaw", DataClassification.Raw, "13f97835-3ec6-4388-9dbd-01ba9e0242f1")]
     public ISingleDataSource<int> Temperature => temperatureSource;
 
-    [RecordingValue("RelativeHumidityRaw", DataClassification.Telemetry, "fa03d291-6366-4e99-8859-8e41c0379367")]
+    [RecordingValue("RelativeHumidityRaw", DataClassification.Raw, "fa03d291-6366-4e99-8859-8e41c0379367")]
     public ISingleDataSource<int> RelativeHumidity => relativeHumiditySource;
 
     public JalvonoRawDataSourceSplit(ISingleDataSource<JalvonoRawData> input) : base(input)

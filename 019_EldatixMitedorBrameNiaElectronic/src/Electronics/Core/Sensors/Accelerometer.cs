@@ -1,6 +1,4 @@
 using System;
-using Eldatix.Mitedor.BrameNia.Protocols.Mivelin.Mems;
-using Eldatix.Mitedor.BrameNia.Protocols.Mivelin.Protocol;
 
 namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors
 {

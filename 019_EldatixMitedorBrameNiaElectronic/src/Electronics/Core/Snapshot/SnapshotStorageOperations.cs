@@ -11,7 +11,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Snapshot
 {
   public static class SnapshotStorageOperations
   {
-    static (byte[] iv, byte[] key) GetEncryptionHash(string encryptionKeyInput)
+    internal static (byte[] iv, byte[] key) GetEncryptionHash(string encryptionKeyInput)
     {
       byte[] encryptionKey;
       byte[] encryptionIV;

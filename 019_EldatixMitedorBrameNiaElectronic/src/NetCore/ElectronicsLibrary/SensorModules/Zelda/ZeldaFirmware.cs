@@ -1,5 +1,6 @@
 using Eldatix.Mitedor.Common.Extensions;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
+using Eldatix.Mitedor.BrameNia.Electronics.Sensors.Bq25611d;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -172,7 +173,7 @@ public class ZeldaSensor
 
             case ZeldaCommand.GetTemperature:
                 var temperature = binaryReader.ReadUInt16();
-                _ = _temperatureRawDataSource?.AddData(temperature);
+                _temperatureRawDataSource?.AddData(temperature);
                 remaining = binaryReader.ReadUInt16();
                 BaseSensorModule.HandleResponse(packet, remaining, temperature, protocolError);
                 break;
@@ -243,13 +244,13 @@ public class ZeldaSensor
             binaryReader.ReadBytes(13),
             StartStreamParameters.FuelGaugeConfig,
             binaryReader.ReadBytes(sizeof(ushort) * StartStreamParameters.FuelGaugeConfig.SelectedValues.Count));
-        _ = _externalPowerConnectedDataSource?.AddData(sample.ChargingRegister.VbusGd, timestamp.Ticks);
-        _ = _batteryConnectedDataSource?.AddData(sample.FuelGauge.IsBatteryConnected, timestamp.Ticks);
-        _ = _batteryChargingDataSource?.AddData(sample.ChargingRegister.ChargerStatus != ChargerStatus.Off, timestamp.Ticks);
-        _ = _voltageDataSource?.AddData(sample.FuelGauge.Voltage, timestamp.Ticks);
-        _ = _currentDataSource?.AddData(sample.FuelGauge.Current, timestamp.Ticks);
-        _ = _batteryPercentageDataSource?.AddData(sample.FuelGauge.StateOfChargePercentage, timestamp.Ticks);
-        _ = _timeRemainingEmptyDataSource?.AddData(sample.FuelGauge.EstimatedTimeToEmpty, timestamp.Ticks);
+        _externalPowerConnectedDataSource?.AddData(sample.ChargingRegister.VbusGd, timestamp.Ticks);
+        _batteryConnectedDataSource?.AddData(sample.FuelGauge.IsBatteryConnected, timestamp.Ticks);
+        _batteryChargingDataSource?.AddData(sample.ChargingRegister.ChargerStatus != ChargingStatus.NotCharging, timestamp.Ticks);
+        _voltageDataSource?.AddData(sample.FuelGauge.Voltage, timestamp.Ticks);
+        _currentDataSource?.AddData(sample.FuelGauge.Current, timestamp.Ticks);
+        _batteryPercentageDataSource?.AddData(sample.FuelGauge.StateOfChargePercentage, timestamp.Ticks);
+        _timeRemainingEmptyDataSource?.AddData(sample.FuelGauge.EstimatedTimeToEmpty, timestamp.Ticks);
 
         if (_rawDataSource.IsValueCreated)
         {

@@ -15,7 +15,8 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Jalvono
     public enum Ad7124ReferenceSource : byte
     {
         RefIn1 = 0x00,
-        InternalReference = 0x02
+        InternalReference = 0x02,
+        AVdd = 0x03
     }
 
     public enum Ad7124PgaGain : byte

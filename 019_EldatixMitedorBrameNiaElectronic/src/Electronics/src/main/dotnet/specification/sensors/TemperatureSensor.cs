@@ -5,6 +5,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors
         Unknown,
         PcbSurface,
         External,
-        Battery
+        Battery,
+        Top
     }
 }
