@@ -1,7 +1,9 @@
 using ProtoBuf;
 using Eldatix.Mitedor.Common.Math;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.Old;
 
-namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.Old;
+// In the namespace that its users (the old blob, 002's tool representations, 004's pages) all see.
+namespace Eldatix.Mitedor.BrameNia.Tooling;
 
 [ProtoContract]
 public class ProcessPreset
@@ -36,6 +38,10 @@ public class ProcessPreset
 
     [ProtoMember(12)] public int? InsertDurationSecondsWarning { get; set; }
     [ProtoMember(13)] public int? InsertDurationSecondsWarningOver { get; set; }
+
+    // The strain preset's values (StrainProcessPreset), shown and edited with the others; not in the old blob.
+    public double LoadDisplayMaximum { get; set; }
+    public double ForceDisplayMaximum { get; set; }
 
     private double GetValue(int? field)
     {

@@ -99,7 +99,7 @@ public class AccelerometerProcessPreset
 
     private static double GetValue(int? field)
     {
-        return NumberOperations.Map(field ?? 0, 0, _MaxRange, 0, 1);
+        return NumberOperations.Map(field ?? 0, 0, _MaxRange, 0.0, 1.0);
     }
 
     private static void SetValue(ref int? field, double value)

@@ -76,6 +76,17 @@ public static class BlobContainerExtensions
     }
 
     /// <summary>
+    /// Deserializes the AccelerometerAppSettings: from the CombinedAppSettings where the common settings say
+    /// that the application settings are combined, else from the application settings themselves.
+    /// </summary>
+    public static AccelerometerAppSettings GetAccelerometerAppSettings(this BlobContainer blobContainer)
+    {
+        return blobContainer.GetCommonAppSettings()?.IsCombinedAppSettings == true
+            ? blobContainer.GetAppSettings<CombinedAppSettings>()?.Accelerometer
+            : blobContainer.GetAppSettings<AccelerometerAppSettings>();
+    }
+
+    /// <summary>
     /// Sets the blob bytes for the application settings.
     /// </summary>
     /// <param name="blobContainer"></param>

@@ -40,7 +40,7 @@ public class StrainProcessPreset
 
     private static double GetValue(int? field)
     {
-        return Map(field ?? 0, 0, _MaxRange, 0, 1);
+        return (field ?? 0).Map(0, _MaxRange, 0.0, 1.0);
     }
 
     private static void SetValue(ref int? field, double value)
@@ -49,6 +49,6 @@ public class StrainProcessPreset
         {
             throw new ArgumentOutOfRangeException(nameof(value), "Value must be in the interval [0, 1]");
         }
-        field = (int)Map(value, 0, 1, 0, _MaxRange);
+        field = (int)value.Map(0, 1, 0, _MaxRange);
     }
 }

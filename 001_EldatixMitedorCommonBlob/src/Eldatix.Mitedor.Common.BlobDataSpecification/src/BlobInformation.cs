@@ -1,6 +1,7 @@
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld;
 
 using System.Collections.Generic;
+using Eldatix.Mitedor.Common.Blob;
 
 /// <summary>
 /// Class containing information about a blob file.
@@ -12,8 +13,8 @@ public class BlobInformation
     /// </summary>
     public static readonly Dictionary< BlobStorageType, byte > DefaultValuesBasedOnStorageType = new Dictionary<BlobStorageType, byte>() 
     { 
-        { BlobStorageType.EEPROM, 0xFF }, 
-        { BlobStorageType.FLASH, 0xFF } 
+        { BlobStorageType.Eeprom, 0xFF }, 
+        { BlobStorageType.Flash, 0xFF } 
     };
 
     /// <summary>

@@ -218,9 +218,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
                 if (_blobIds == null)
                 {
                     _blobIds = new Dictionary<ushort, string>();
-                    foreach (var field in typeof(SilentToolsBlobSpecification).GetTypeInfo().DeclaredFields.Where(f => f.Name.StartsWith("ID_")))
+                    foreach (var @field in typeof(SilentToolsBlobSpecification).GetTypeInfo().DeclaredFields.Where(f => f.Name.StartsWith("ID_")))
                     {
-                        _blobIds.Add((ushort)field.GetValue(null), field.Name);
+                        _blobIds.Add((ushort)@field.GetValue(null), @field.Name);
                     }
                 }
 

@@ -1,0 +1,6 @@
+namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.Old;
+
+public enum CuttingHeadType
+{
+    RIGHT_HEAD
+}
