@@ -268,7 +268,7 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
         cancellationToken.Register(async () =>
         {
             await DisconnectAsync();
-            State = ConnectionState.UnhandledException;
+            State = ConnectionState.Canceled;
         });
 
 
@@ -276,7 +276,7 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
 
         if (device == null)
         {
-            return ConnectionState.Warning;
+            return ConnectionState.NotConnectable;
         }
 
         UpdateDeviceInformation(device.DeviceInformation);

@@ -23,7 +23,7 @@ namespace Eldatix.Mitedor.Common.Communication.Bluetooth.Classic
 
         public override ConnectableDeviceInterfaceType DeviceInterfaceType
 		{
-			get { return ConnectableDeviceInterfaceType.Stream; }
+			get { return ConnectableDeviceInterfaceType.Bluetooth; }
 		}
 
 		public Stream InputStream { get; private set; }
@@ -158,7 +158,7 @@ namespace Eldatix.Mitedor.Common.Communication.Bluetooth.Classic
             var completeTask = new TaskCompletionSource<ConnectionState>();
             cancellationToken.Register(() =>
             {
-                State = ConnectionState.Cancelled;
+                State = ConnectionState.Canceled;
                 completeTask.TrySetCanceled();
             });
 
@@ -213,7 +213,7 @@ namespace Eldatix.Mitedor.Common.Communication.Bluetooth.Classic
 			}
             catch (OperationCanceledException)
             {
-                State = ConnectionState.Cancelled;
+                State = ConnectionState.Canceled;
                 Log.Write(LogLevel.Debug, "({0}) InternalConnectAsync was cancelled", stage);
                 throw;
             }
@@ -230,7 +230,7 @@ namespace Eldatix.Mitedor.Common.Communication.Bluetooth.Classic
 
         private void ProxyStream_ExceptionThrown(object sender, EventArgs e)
         {
-           State = ConnectionState.Lost;
+           State = ConnectionState.ConnectionLost;
         }
 
         protected override Task DisconnectImplementationAsync()

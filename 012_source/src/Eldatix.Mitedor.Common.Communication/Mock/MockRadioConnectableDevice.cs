@@ -90,7 +90,9 @@ namespace Eldatix.Mitedor.Common.Communication.Mock
                     var timeoutTask = Task.Delay(Identifier.MockTimeout, cancellationToken);
 
                     //Check to see if the delay finished or the timeout task
-                    if ((await Task.WhenAny(delay, timeoutTask)) == timeoutTask)
+                    var finishedTask = await Task.WhenAny(delay, timeoutTask);
+                    cancellationToken.ThrowIfCancellationRequested();
+                    if (finishedTask == timeoutTask)
                     {
                         return ConnectionState.Timeout;
                     }

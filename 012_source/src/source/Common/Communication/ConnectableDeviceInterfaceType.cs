@@ -38,6 +38,21 @@ namespace Eldatix.Mitedor.Common.Communication
         /// <summary>
         /// Mock device
         /// </summary>
-        Mock
+        Mock,
+
+        /// <summary>
+        /// USB connection
+        /// </summary>
+        Usb,
+
+        /// <summary>
+        /// MQTT broker connection
+        /// </summary>
+        Mqtt,
+
+        /// <summary>
+        /// Device in error
+        /// </summary>
+        Error
     }
 }

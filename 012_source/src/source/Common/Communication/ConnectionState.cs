@@ -6,6 +6,11 @@ namespace Eldatix.Mitedor.Common.Communication
     public enum ConnectionState
     {
         /// <summary>
+        /// Connected device is not in the network formation.
+        /// </summary>
+        NotInFormation = -5,
+
+        /// <summary>
         /// Device can not connect.
         /// </summary>
         NotConnectable = -4,
@@ -53,6 +58,11 @@ namespace Eldatix.Mitedor.Common.Communication
         /// <summary>
         /// Connected.
         /// </summary>
-        Connected = 5
+        Connected = 5,
+
+        /// <summary>
+        /// Device detected, its kind not yet known.
+        /// </summary>
+        Detected = 6
     }
 }
