@@ -1,8 +1,9 @@
-using Eldatix.Mitedor.Common.Units;
 using System;
 
 namespace Eldatix.Mitedor.Common.Processing
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Calculates the length of a 3D-vector.
     /// </summary>
