@@ -1,4 +1,5 @@
 using TORRELIO.AnybusNetBridge;
+using TORRELIO.Abcc.Host.application;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Logging;
 using System;
@@ -94,7 +95,7 @@ namespace Eldatix.Mitedor.BrameNia.Machine
 				Log.Write(LogLevel.Debug, $"TorrelioDataBridge: bridge status changed from {e.OldStatus} to {e.NewStatus}.");
 			}
 
-			Status = e.NewStatus;
+			Status = (DataBridgeStatus)e.NewStatus;
 		}
 
 		private void DataStreamer_CommunicationException(object sender, ExceptionEventArgs<Exception> e)

@@ -5,5 +5,6 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Cpc1
         Success,
         ChannelIndexOutOfRange,
         ValueOutOfRange,
+        MachineNotFound,
     }
 }

@@ -58,6 +58,34 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Mock
         private Timer? fromMachineActionTimer;
         private bool disposed;
 
+        /// <summary>
+        /// A mock machine with the given configuration: it sends from-machine data every <paramref name="fromMachineDataInterval"/> ms,
+        /// answers the actions written on channel <paramref name="channelIndex"/> and acknowledges actions after <paramref name="actionExecutionTime"/> ms.
+        /// </summary>
+        public MockDataBridge(IMachineConfiguration configuration, int fromMachineDataInterval, int channelIndex, double baseFeedRate, double baseSpindleSpeed, int actionExecutionTime)
+        {
+            Configuration = configuration ?? throw new ArgumentNullException(nameof(configuration));
+            FromMachineDataInterval = fromMachineDataInterval;
+            ChannelIndex = channelIndex;
+            BaseFeedRate = baseFeedRate;
+            BaseSpindleSpeed = baseSpindleSpeed;
+            ActionExecutionTime = actionExecutionTime;
+            isLittleEndian = configuration.MachineData?.ByteOrder == PlcCommunicationByteOrder.LittleEndian;
+            acknowledgedActionChannels = new Dictionary<int, ActionChannel>();
+            actionChannels = new Dictionary<int, ActionChannel>();
+            speedChannels = new Dictionary<int, SpeedChannel>();
+            positionChannels = new List<PositionChannel>();
+            FeedMultiplicators = new Dictionary<int, IObservable<int>>();
+            SpeedMultiplicators = new Dictionary<int, IObservable<int>>();
+            AuxChannels = new Dictionary<int, IObservable<int>>();
+
+            InitializeFromMachineData();
+            InitializeMockDataGenerator();
+            InitializeToMachineData();
+            InitializeFromMachineActionGenerator();
+            Status = DataBridgeStatus.Operational;
+        }
+
         private void InitializeFromMachineData()
         {
             fromMachinePacketLength = Configuration!.GetReadAreaSize();
@@ -514,7 +542,7 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Mock
 
             activeToolLocation = newToolLocation;
 
-            await MockUnacknowledgedActionAsync((int)ActionCommand.ToolChange, newToolLocation);
+            await MockUnacknowledgedActionAsync(KnownActionConstants.ActiveToolLocation, newToolLocation);
         }
 
         public void SetActiveTool(int newActiveTool)
@@ -643,19 +671,19 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Mock
 
             if (actionChannels.TryGetValue(ChannelIndex, out var actionChannel))
             {
-                if (actionChannel.ActionType == (int)ActionCommand.AcknowledgeAlarm)
+                if (actionChannel.ActionType == KnownActionConstants.RequestActiveToolLocation)
                 {
                     _ = Task.Run(async () =>
                     {
-                        await MockUnacknowledgedActionAsync((int)ActionCommand.ToolChange, activeToolLocation);
+                        await MockUnacknowledgedActionAsync(KnownActionConstants.ActiveToolLocation, activeToolLocation);
                     });
                 }
 
-                if (actionChannel.ActionType == (int)ActionCommand.SwitchPositionMode)
+                if (actionChannel.ActionType == KnownActionConstants.RequestActiveMode)
                 {
                     _ = Task.Run(async () =>
                     {
-                        await MockUnacknowledgedActionAsync((int)ActionCommand.PositionMode, ActivePositionMode);
+                        await MockUnacknowledgedActionAsync(KnownActionConstants.PositionModeActive, ActivePositionMode);
                     });
                 }
             }

@@ -1,5 +1,6 @@
 using Eldatix.Mitedor.Common.Extensions;
 using Eldatix.Mitedor.Common.Logging;
+using Eldatix.Mitedor.BrameNia.Machine.Specification;
 using Eldatix.Mitedor.BrameNia.Machine.Specification.Cpc1;
 
 namespace Eldatix.Mitedor.BrameNia.Machine.Data.Cpc1;

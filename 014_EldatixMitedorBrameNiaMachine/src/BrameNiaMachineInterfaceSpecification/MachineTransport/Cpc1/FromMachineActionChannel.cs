@@ -44,7 +44,7 @@ public class FromMachineActionChannel : MachineActionChannel
             SetAcknowledgement(ToInt32(ActionRequestHandling.None));
             if (runningActionRequest!.Status != ActionRequestStatus.Canceled)
             {
-                if (runningActionRequest!.Result == ActionRequestResult.None) runningActionRequest!.Result = ActionRequestResult.Success;
+                if (runningActionRequest!.Result == ActionRequestResult.NotSet) runningActionRequest!.Result = ActionRequestResult.Success;
                 runningActionRequest!.Status = ActionRequestStatus.Completed;
             }
 

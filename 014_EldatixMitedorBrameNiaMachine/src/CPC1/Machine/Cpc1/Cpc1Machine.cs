@@ -2,9 +2,9 @@ using System.Collections.Concurrent;
 using System.Threading.Channels;
 using Nito.AsyncEx;
 using Eldatix.Mitedor.BrameNia.Machine.Data.Cpc1;
+using Eldatix.Mitedor.BrameNia.Machine.Specification;
 using Eldatix.Mitedor.BrameNia.Machine.Specification.Cpc1;
 using Eldatix.Mitedor.Common;
-using Eldatix.Mitedor.Common.Exceptions;
 using Eldatix.Mitedor.Common.Extensions;
 using Eldatix.Mitedor.Common.Logging;
 

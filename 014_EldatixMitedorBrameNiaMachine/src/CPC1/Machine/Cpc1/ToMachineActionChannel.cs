@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Threading.Channels;
 using Nito.AsyncEx;
-using Eldatix.Mitedor.Common.Exceptions;
 using Eldatix.Mitedor.Common.Logging;
 
 namespace Eldatix.Mitedor.BrameNia.Machine.Cpc1;

@@ -12,5 +12,8 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Specification.Cpc1
         Speed,
         [XmlEnum("2")]
         Dual,
+        // Not in a configuration: an axis whose mode the machine reports (AxesMode action).
+        [XmlEnum("3")]
+        Undefined,
     }
 }
