@@ -69,7 +69,7 @@ public class StaticLineGraph : ComponentBase
 
         if (GraphSeries != null && GraphSeries.Any())
         {
-            foreach (var series in GraphSeries.OrderByDescending(kv => kv.Value.Average()))
+            foreach (var series in GraphSeries.OrderByDescending(kv => kv.Value.Average(v=>v)))
             {
                 string color = "red";
                 if (StrokeColors != null && StrokeColors.TryGetValue(series.Key, out var strokeColor))

@@ -1,0 +1,10 @@
+namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Input
+{
+    // Type attribute of the html button element.
+    public enum ButtonType
+    {
+        button,
+        submit,
+        reset
+    }
+}
