@@ -152,7 +152,7 @@ public class ModalGeneric : SubscribingComponent
                 {
                     content.OpenComponent<Button>(27);
                     content.AddComponentParameter(28, "Icon", IconButtonCancel);
-                    content.AddComponentParameter(29, "Color", ButtonColor.secondary);
+                    content.AddComponentParameter(29, "Color", ButtonColor.Secondary);
                     content.AddComponentParameter(30, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ExitAndVerify(false)));
                     content.AddAttribute(31, "ChildContent", (RenderFragment)(buttonContent => buttonContent.AddContent(32, TextButtonCancel)));
                     content.CloseComponent();
@@ -163,7 +163,7 @@ public class ModalGeneric : SubscribingComponent
                     content.OpenComponent<Button>(33);
                     content.AddComponentParameter(34, "Icon", IconButtonVerify);
                     content.AddComponentParameter(35, "IsDisabled", IsVerifyButtonDisabled);
-                    content.AddComponentParameter(36, "Color", IsVerifyButtonColoredAsDanger ? ButtonColor.danger : ButtonColor.primary);
+                    content.AddComponentParameter(36, "Color", IsVerifyButtonColoredAsDanger ? ButtonColor.Danger : ButtonColor.Primary);
                     content.AddComponentParameter(37, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ExitAndVerify(true)));
                     content.AddAttribute(38, "ChildContent", (RenderFragment)(buttonContent => buttonContent.AddContent(39, TextButtonVerify)));
                     content.CloseComponent();

@@ -14,10 +14,10 @@ public partial class Button_Verify : SubscribingComponent
 	}
 
 	[Parameter] public RenderFragment ChildContent { get; set; } = default!;
-	[Parameter] public ButtonType Type { get; set; } = ButtonType.button;
-	[Parameter] public ButtonColor Color { get; set; } = ButtonColor.primary;
-	[Parameter] public ButtonColor ColorContinue { get; set; } = ButtonColor.primary;
-	[Parameter] public ButtonColor ColorCancel { get; set; } = ButtonColor.secondary;
+	[Parameter] public ButtonType Type { get; set; } = ButtonType.Button;
+	[Parameter] public ButtonColor Color { get; set; } = ButtonColor.Primary;
+	[Parameter] public ButtonColor ColorContinue { get; set; } = ButtonColor.Primary;
+	[Parameter] public ButtonColor ColorCancel { get; set; } = ButtonColor.Secondary;
 	[Parameter] public string CssClass { get; set; } = string.Empty;
 	[Parameter] public string ContainerCssClass { get; set; } = string.Empty;
 	[Parameter] public string ButtonTextContinue { get; set; } = string.Empty;

@@ -54,7 +54,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components
                 builder.AddAttribute(13, "class", verifyClass);
 
                 builder.OpenComponent<Button>(14);
-                builder.AddComponentParameter(15, "Color", ButtonColor.danger);
+                builder.AddComponentParameter(15, "Color", ButtonColor.Danger);
                 builder.AddComponentParameter(16, "class", "rounded-0 h-100 w-100");
                 builder.AddComponentParameter(17, "Icon", "crisis_alert");
                 builder.AddComponentParameter(18, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>

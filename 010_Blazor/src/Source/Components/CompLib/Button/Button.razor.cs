@@ -67,7 +67,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Input
 
         // color of the button
         [Parameter]
-        public ButtonColor Color { get; set; } = ButtonColor.primary;
+        public ButtonColor Color { get; set; } = ButtonColor.Primary;
 
 
         // Flag indicating if button is disabled
@@ -126,7 +126,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Input
             builder.OpenElement(0, "button");
             builder.AddAttribute(1, "type", Type.ToString());
             builder.AddAttribute(2, "disabled", IsDisabled || (IsWorking && !IsEnabledOnIsWorking));
-            builder.AddAttribute(3, "class", (this.Color == default ? " " : " btn-" + (IsOutlined ? "outline-" : string.Empty) + this.Color.ToString())
+            builder.AddAttribute(3, "class", (this.Color == default ? " " : " btn-" + (IsOutlined ? "outline-" : string.Empty) + this.Color.ToString().ToLowerInvariant())
                                              + ClassString + MarginLeftString + paddingClass);
             builder.AddMultipleAttributes(4, AdditionalAttributes);
             builder.AddEventStopPropagationAttribute(5, "onclick", StopPropagationOnClick);
@@ -174,7 +174,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Input
                 // if AdditionalAttributes contains class, then prepend the button classes to the class attribute 
                 if (_AdditionalAttributes.ContainsKey("class"))
                 {
-                    _AdditionalAttributes["class"] = (this.Color == default ? "" : "btn-" + (IsOutlined ? "outline-" : string.Empty) + this.Color.ToString())
+                    _AdditionalAttributes["class"] = (this.Color == default ? "" : "btn-" + (IsOutlined ? "outline-" : string.Empty) + this.Color.ToString().ToLowerInvariant())
                                                     + ClassString + MarginLeftString + paddingClass + _AdditionalAttributes["class"]?.ToString();
                 }
 

@@ -24,7 +24,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Input
         public string Icon { get; set; }
 
         [Parameter]
-        public ButtonColor Color { get; set; } = ButtonColor.secondary;
+        public ButtonColor Color { get; set; } = ButtonColor.Secondary;
 
         //Basic type of html button
         [Parameter]
@@ -66,7 +66,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Input
         {
             get 
             {
-                return " btn btn-link text-" + Enum.GetName(this.Color) + " " + (IsDisabled? "disabled " : " ");
+                return " btn btn-link text-" + Enum.GetName(this.Color)?.ToLowerInvariant() + " " + (IsDisabled? "disabled " : " ");
             }
         }
         #endregion

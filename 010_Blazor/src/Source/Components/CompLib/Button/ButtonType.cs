@@ -3,8 +3,8 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Input
     // Type attribute of the html button element.
     public enum ButtonType
     {
-        button,
-        submit,
-        reset
+        Button,
+        Submit,
+        Reset
     }
 }
