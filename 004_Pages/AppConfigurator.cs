@@ -14,6 +14,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
         /// <summary>Adds the services that the pages, components and controllers inject.</summary>
         public static void AddBlazorAppServices(IServiceCollection services)
         {
+            services.AddLocalization();
             services.AddSingleton<IStatusManager, StatusManager>();
         }
 

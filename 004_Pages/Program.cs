@@ -1,3 +1,10 @@
+using Eldatix.Mitedor.BrameNia.Blazor.Components.Localization;
+using Eldatix.Mitedor.BrameNia.Blazor.Components.Markdown;
+using Eldatix.Mitedor.BrameNia.Blazor.Components.Navigation;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Controllers;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Localization;
+using Eldatix.Mitedor.Common.Localization;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.Common.Logging.Console;
 
@@ -18,6 +25,14 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
             var services = builder.Services;
 
             AppConfigurator.AddBlazorAppServices(services);
+
+            services.AddSingleton<NavigationControl>();
+            services.AddSingleton<NavigationFromCode>();
+
+            // The culture of a server: each browser's culture comes through CultureController's cookie.
+            services.AddSingleton<IAppCulture>(new AppCulture(null) { IsServerContext = true });
+            services.AddSingleton(typeof(ILocalizer), typeof(LanguageResource<Resource>));
+            services.AddSingleton<IFindMarkdown, FindMarkdown>();
 
             services.AddRazorPages();
             services.AddServerSideBlazor();
