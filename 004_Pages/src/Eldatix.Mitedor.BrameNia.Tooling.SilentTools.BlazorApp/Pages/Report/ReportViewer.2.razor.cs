@@ -28,7 +28,6 @@ using Eldatix.Mitedor.BrameNia.Blazor.Theming;
 
 using Eldatix.Mitedor.BrameNia.ClientBackend.Client.Pipelines;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Client.Pipelines.Messages;
-using Eldatix.Mitedor.Common.Measurement;
 
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.RecordQueryView;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.RecordQueryView.Settings;

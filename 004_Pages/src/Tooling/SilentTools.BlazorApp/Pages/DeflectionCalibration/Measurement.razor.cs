@@ -10,7 +10,6 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.Localization;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Processing;
 using Eldatix.Mitedor.Common.Localization;
 using Eldatix.Mitedor.Common.Logging;
-using Eldatix.Mitedor.Common.Values;
 
 public class Measurement : SubscribingComponent
 {

@@ -7,13 +7,10 @@ using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Processing;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
-using Eldatix.Mitedor.Common.Linq;
 using Eldatix.Mitedor.Common.Localization;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Localization;
 using Eldatix.Mitedor.Common.Communication;
-using Eldatix.Mitedor.Common.Exceptions;
-using Eldatix.Mitedor.Common.Values;
 
 public class TouchWorkpiece : SubscribingComponent
 {

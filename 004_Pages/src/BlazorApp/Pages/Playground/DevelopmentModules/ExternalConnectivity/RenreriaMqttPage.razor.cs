@@ -9,7 +9,6 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Subjects;
-using Eldatix.Mitedor.Common.Enumeration;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.DevelopmentSettings.Helpers;
 using System.Reactive.Linq;

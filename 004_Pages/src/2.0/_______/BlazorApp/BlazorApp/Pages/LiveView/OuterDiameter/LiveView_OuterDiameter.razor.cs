@@ -1,12 +1,8 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 
-using Eldatix.Mitedor.Common.DataModel.Machining;
 using Eldatix.Mitedor.Common.Processing;
-using Eldatix.Mitedor.Common.DataModel.Motion;
-using Eldatix.Mitedor.Common.DataModel.Pattern;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
-using Eldatix.Mitedor.Common.DataModel.Pattern.DataSets;
 using Eldatix.Mitedor.BrameNia.App.Blazor.Pages;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Processing;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ProcessStatus;
