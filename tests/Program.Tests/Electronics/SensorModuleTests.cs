@@ -1,0 +1,165 @@
+using System.IO.Pipes;
+using Eldatix.Mitedor.BrameNia.Electronics;
+using Eldatix.Mitedor.BrameNia.Electronics.Bender;
+using Eldatix.Mitedor.BrameNia.Electronics.Jalvono;
+using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
+using Eldatix.Mitedor.BrameNia.Electronics.Zelda;
+using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
+
+namespace Program.Tests.Electronics;
+
+public class SensorModuleTests
+{
+    private const ushort HostAddress = 0x0004;
+    private const ushort ModuleAddress = 0x0003;
+
+    /// <summary>
+    /// A host network client whose packet handler talks through pipes to the test, which plays the sensor module.
+    /// </summary>
+    private sealed class Link : IDisposable
+    {
+        private readonly AnonymousPipeServerStream hostOut = new(PipeDirection.Out);
+        private readonly AnonymousPipeServerStream moduleOut = new(PipeDirection.Out);
+        private readonly PacketStreamReader moduleReader;
+        private readonly PacketStreamWriter moduleWriter;
+
+        public Link()
+        {
+            moduleReader = new PacketStreamReader(new AnonymousPipeClientStream(PipeDirection.In, hostOut.ClientSafePipeHandle));
+            moduleWriter = new PacketStreamWriter(moduleOut);
+            var client = new BrameNiaNetworkClient
+            {
+                Address = HostAddress,
+                PacketHandler = new StreamPacketHandler(new AnonymousPipeClientStream(PipeDirection.In, moduleOut.ClientSafePipeHandle), hostOut),
+            };
+            client.PacketHandler.StartAsync().Wait();
+            SensorModule = new SensorModule(client.ForceDiscoverNetworkNode(ModuleAddress, true));
+            client.ConnectedSensorModules.Add(ModuleAddress, SensorModule);
+        }
+
+        public SensorModule SensorModule { get; }
+
+        public Packet ReadRequest()
+        {
+            Assert.Equal(Packet.PacketPrefixPattern, moduleReader.ReadBytes(Packet.PacketPrefixPattern.Length));
+            return moduleReader.ReadPacket();
+        }
+
+        public void Reply(params byte[] data) => moduleWriter.Write(PacketGenerator.CreatePacket(1, ModuleAddress, HostAddress, PacketType.ApplicationData, data));
+
+        public void Dispose()
+        {
+            SensorModule.BrameNiaClient.PacketHandler.Dispose();
+            hostOut.Dispose();
+            moduleOut.Dispose();
+        }
+    }
+
+    private static SensorModule CreateSensorModule()
+        => new(new NetworkNode(new BrameNiaNetworkClient()) { NetworkAddress = ModuleAddress });
+
+    private static void HandleStreamPacket(ISensorModule sensorModule, uint timeMilliseconds, params byte[] samples)
+        => sensorModule.HandleData(new Packet
+        {
+            Header = new PacketHeader { Source = ModuleAddress, Destination = HostAddress, PacketType = PacketType.ApplicationData },
+            Data = [(byte)DataType.Stream, .. BitConverter.GetBytes(timeMilliseconds), .. samples],
+            ReceivedTime = DateTime.UtcNow,
+        });
+
+    [Fact]
+    public async Task ZeldaTemperatureRequestIsFramedAsApplicationDataAndItsResponseReadInDegrees()
+    {
+        using var link = new Link();
+        var zelda = new ZeldaSensor(link.SensorModule);
+        link.SensorModule.SpecificSensorModule = zelda;
+
+        var response = zelda.GetTemperatureAsync();
+        var request = link.ReadRequest();
+
+        Assert.Equal(PacketType.ApplicationData, request.Header.PacketType);
+        Assert.Equal((HostAddress, ModuleAddress), (request.Header.Source, request.Header.Destination));
+        Assert.Equal(request.Header.Crc, request.CalculateChecksum());
+        // The GetTemperature command (0x15), then the request id that the response must carry back
+        Assert.Equal(3, request.Data.Length);
+        Assert.Equal(0x15, request.Data[0]);
+
+        // Response (0x64), command, 200 (raw, 0.125 °C each), request id
+        link.Reply([0x64, 0x15, 200, 0, .. request.Data[1..]]);
+
+        var result = await response;
+        Assert.True(result.IsSuccessful);
+        Assert.Equal(25.0, result.Value);
+    }
+
+    [Fact]
+    public async Task UnknownCommandReplyFailsTheRequestWithoutWaitingForTheTimeout()
+    {
+        using var link = new Link();
+        var zelda = new ZeldaSensor(link.SensorModule);
+        link.SensorModule.SpecificSensorModule = zelda;
+
+        var response = zelda.GetBluetoothDeviceNameAsync();
+        var request = link.ReadRequest();
+        link.Reply([(byte)DataType.UnknownCommand, .. request.Data]);
+
+        var result = await response;
+        Assert.False(result.IsSuccessful);
+        Assert.False(result.IsTimeout);
+        Assert.Equal(-1, result.Error);
+        Assert.Null(result.Value);
+    }
+
+    [Fact]
+    public void BenderStreamPacketGivesAd7730CodesAtTheFilterRateAndTheEnvironmentInUnits()
+    {
+        var sensorModule = CreateSensorModule();
+        var bender = new BenderSensor(sensorModule);
+        sensorModule.SpecificSensorModule = bender;
+
+        // Combined packet: 32 samples of 24 bits per channel, then temperature and relative humidity (raw)
+        var samples = new List<byte>();
+        for (var channel = 0; channel < 2; channel++)
+        {
+            for (var i = 0; i < 32; i++)
+            {
+                samples.AddRange(BitConverter.GetBytes(channel == 0 ? 0x123456 + i : 0x800000 - i)[..3]);
+            }
+        }
+
+        samples.AddRange(BitConverter.GetBytes((ushort)0x6666));
+        samples.AddRange(BitConverter.GetBytes((ushort)0x8000));
+        HandleStreamPacket(sensorModule, 1000, [.. samples]);
+
+        Assert.Equal(0x123456 + 31, bender.StrainGauge.Channels[0].Output);
+        Assert.Equal(0x800000 - 31, bender.StrainGauge.Channels[1].Output);
+        Assert.Equal(32ul, bender.StrainGauge.Channels[0].TotalSamplesCount);
+        // SF 480 at 4.9152 MHz: 640 samples/s, the last sample one period before the packet time
+        Assert.Equal(TimeSpan.FromMilliseconds(1000).Ticks - TimeSpan.TicksPerSecond / 640, bender.StrainGauge.Channels[0].Index);
+        // T = 175 * raw / 65535 - 45, rH = raw / 65535
+        Assert.Equal(25.0, ((ITemperatureSource)bender).Sources.Single().Source.Output, 3);
+        Assert.Equal(0.5, ((IRelativeHumiditySource)bender).RelativeHumidity.Output, 3);
+    }
+
+    [Fact]
+    public void JalvonoAccelerometerPacketGivesAdxl357SamplesInG()
+    {
+        var sensorModule = CreateSensorModule();
+        var jalvono = new JalvonoSensor(sensorModule);
+        sensorModule.SpecificSensorModule = jalvono;
+
+        // Default parameters: 28 samples per axis at +-40 g, 16 bit (800 LSB/g)
+        var samples = new List<byte> { (byte)JalvonoSensorId.AccelerometerRaw16Bit };
+        foreach (var raw in new short[] { 800, -1600, 4000 })
+        {
+            samples.AddRange(Enumerable.Repeat(BitConverter.GetBytes(raw), 28).SelectMany(bytes => bytes));
+        }
+
+        HandleStreamPacket(sensorModule, 500, [.. samples]);
+
+        var accelerometer = (IAccelerometerSource)jalvono;
+        Assert.Equal(1.0, accelerometer.X.Output);
+        Assert.Equal(-2.0, accelerometer.Y.Output);
+        Assert.Equal(5.0, accelerometer.Z.Output);
+        Assert.True(jalvono.LastReceivedStreamingData.ContainsKey(JalvonoSensorId.AccelerometerRaw16Bit));
+    }
+}
