@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using ProtoBuf;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Blob;
-using Eldatix.Mitedor.Common.DataContainers;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.Common.Watchdog;
 using Eldatix.Mitedor.BrameNia.Electronics;
@@ -21,6 +20,7 @@ using Eldatix.Mitedor.BrameNia.Protocols;
 using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
 using Eldatix.Mitedor.BrameNia.Tooling.BlobUpgrades;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
+using Eldatix.Mitedor.BrameNia.Tooling.Processing;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.Bobben
 {
@@ -110,7 +110,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Bobben
                     var readBlobResult = await ((IBlobSpecialOperations)sensorModule.SpecificSensorModule).ReadAndVerifyEntireBlobAsync();
                     cancellationToken.ThrowIfCancellationRequested();
                     if (Log.CheckLogLevel(LogLevel.Verbose)) Log.Write(LogLevel.Verbose, "Blob read from: {0}, result: {1}, attempt: {2}", sensorModule.NetworkAddress, readBlobResult, attempts);
-                    if (readBlobResult == BlobOperationsResult.None)
+                    if (readBlobResult == 0)
                     {
                         sensorModule.Blob.TryReplaceContainer();
                         if (sensorModule.Blob.IsEmpty)
@@ -136,7 +136,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Bobben
                             using var fs = File.OpenRead(filePath);
                             var container = Serializer.DeserializeWithLengthPrefix<BlobContainer>(fs, PrefixStyle.Base128);
                             sensorModule.Blob.Container = container;
-                            if (await ((IBlobSpecialOperations)sensorModule.SpecificSensorModule).WriteAndVerifyBlobAsync() == BlobOperationsResult.None)
+                            if (await ((IBlobSpecialOperations)sensorModule.SpecificSensorModule).WriteAndVerifyBlobAsync() == 0)
                             {
                                 if (Log.CheckLogLevel(LogLevel.Debug))
                                 {
@@ -167,7 +167,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Bobben
                 //Upgrade if needed
                 var oldBlobVersion = sensorModule.Blob.Container.Version;
                 var blobUpgradeResult = await ToolBlobUpgrade.UpgradeBlobAsync(sensorModule, basePath, encryptionKeyInput);
-                if (blobUpgradeResult == BlobOperationsResult.None && Log.CheckLogLevel(LogLevel.Debug))
+                if (blobUpgradeResult == 0 && Log.CheckLogLevel(LogLevel.Debug))
                 {
                     Log.Write(LogLevel.Debug, "Successfully upgraded blob on: {0} ({1}). Version {2} to {3}", sensorModule.NetworkAddress, sensorModule.Name, oldBlobVersion, sensorModule.Blob.Container.Version);
                 }
@@ -206,7 +206,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Bobben
                         {
                             var oldBlobLastModified = sensorModule.Blob.Container.LastModified;
                             sensorModule.Blob.Container = container;
-                            if (await ((IBlobSpecialOperations)sensorModule.SpecificSensorModule).WriteAndVerifyBlobAsync() == BlobOperationsResult.None && Log.CheckLogLevel(LogLevel.Debug))
+                            if (await ((IBlobSpecialOperations)sensorModule.SpecificSensorModule).WriteAndVerifyBlobAsync() == 0 && Log.CheckLogLevel(LogLevel.Debug))
                                 Log.Write(LogLevel.Debug, "Successfully wrote newer blob from file on: {0} ({1}). Last modified: Old: {2}, new: {3}", sensorModule.NetworkAddress, sensorModule.Name, oldBlobLastModified, sensorModule.Blob.Container.LastModified);
                         }
                     }
@@ -305,7 +305,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Bobben
 
         public override async Task<ToolState> InitializeAsync(CancellationToken cancellationToken)
         {
-            if(Client.PacketHandler.State != StreamPacketHandlerState.Open)
+            if(Client.PacketHandler.State != StreamPacketHandlerState.Running)
                 await Client.PacketHandler.StartAsync();
             cancellationToken.ThrowIfCancellationRequested();
             if (Log.CheckLogLevel(LogLevel.Debug))
@@ -442,6 +442,14 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Bobben
             wProgress.Report(1);
 
             return isFirmwareUpdateSuccess;
+        }
+
+        public override async Task RebootAsync()
+        {
+            if (this.Client.GetRootSensorModule() is SensorModule sensorModule)
+            {
+                await sensorModule.RebootAsync(false);
+            }
         }
 
         public override async Task StartStreamAsync(CancellationToken cancellationToken)

@@ -10,16 +10,16 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
     {
         public StrainPreProcessingBase PreProcessing { get; }
 
-        [RecordingValue("Load", DataClassification.Analysis, "ef45eeef-d42c-47a2-abf9-111f337904c2", UnitOfMeasurement = "%")]
+        [RecordingValue("Load", DataClassification.Processed, "ef45eeef-d42c-47a2-abf9-111f337904c2", UnitOfMeasurement = "%")]
         public ISingleDataSource<double> OutputLoad { get; }
 
-        [RecordingValue("ForceX", DataClassification.Sensor, "9c259104-e90f-4987-8ed6-cd2c5fe969b1", UnitOfMeasurement = "N")]
+        [RecordingValue("ForceX", DataClassification.Raw, "9c259104-e90f-4987-8ed6-cd2c5fe969b1", UnitOfMeasurement = "N")]
         public ISingleDataSource<double> OutputForceX { get; }
 
-        [RecordingValue("ForceY", DataClassification.Sensor, "628beae8-71c0-407e-9d01-37ce25220439", UnitOfMeasurement = "N")]
+        [RecordingValue("ForceY", DataClassification.Raw, "628beae8-71c0-407e-9d01-37ce25220439", UnitOfMeasurement = "N")]
         public ISingleDataSource<double> OutputForceY { get; }
 
-        [RecordingValue("ForceZ", DataClassification.Sensor, "de2bd201-be3b-410b-8115-82940eb51f50", UnitOfMeasurement = "N")]
+        [RecordingValue("ForceZ", DataClassification.Raw, "de2bd201-be3b-410b-8115-82940eb51f50", UnitOfMeasurement = "N")]
         public ISingleDataSource<double> OutputForceZ { get; }
 
         public LoadProcessing(StrainPreProcessingBase input, float? loadForceMaximum, double[] forceXCalibrationValues, double[] forceYCalibrationValues, double[] forceZCalibrationValues = null) : base(input.InputSource)
@@ -37,15 +37,15 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
             else
                 OutputForceZ = new Constant<double>(0);
 
-            var forceXMovingAverage = new MovingAverage(forceXCalibrated, samples: 5);
-            var forceYMovingAverage = new MovingAverage(forceYCalibrated, samples: 5);
-            var forceZMovingAverage = new MovingAverage(OutputForceZ, samples: 5);
+            var forceXMovingAverage = new MovingAverage(forceXCalibrated, numberOfSamples: 5);
+            var forceYMovingAverage = new MovingAverage(forceYCalibrated, numberOfSamples: 5);
+            var forceZMovingAverage = new MovingAverage(OutputForceZ, numberOfSamples: 5);
 
             AddProcessingUnit("forceXCalibrated", forceXCalibrated);
             AddProcessingUnit("forceYCalibrated", forceYCalibrated);
             AddProcessingUnit("forceZCalibrated", OutputForceZ);
 
-            var totalForce = new Vector2Length(forceXCalibrated, forceYCalibrated, zeroer: true);
+            var totalForce = new Vector2Length(forceXCalibrated, forceYCalibrated, waitForBoth: true);
             AddProcessingUnit("totalForce", totalForce);
 
             var divideLoad = new DivideConstant(totalForce, Math.Max(loadForceMaximum ?? 1, 1));

@@ -11,7 +11,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
 
         protected readonly AverageOffsetSubtract[] sourceChannels;
 
-        [RecordingValue("StrainPreProcessed", DataClassification.Sensor, "a29bd1dd-aef4-4bc1-a4de-9b4873bd9994", IsBufferedSampling = true)]
+        [RecordingValue("StrainPreProcessed", DataClassification.Raw, "a29bd1dd-aef4-4bc1-a4de-9b4873bd9994", IsBufferedSampling = true)]
         public ISingleDataSource<double>[] Channels { get; protected set; }
 
         public ISensorSource[] InputSource { get; protected set; }

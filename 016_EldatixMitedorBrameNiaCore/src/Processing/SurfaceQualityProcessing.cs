@@ -13,13 +13,13 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
         private readonly GateConstant<double> _VibrationGateConstant;
         private LinearMap SurfaceFinishAcceleranceLinearMap;
 
-        [RecordingValue("SurfaceFinish", DataClassification.Analysis, "0a579244-3b90-41db-a99d-f8e049c76f19", UnitOfMeasurement = "%")]
+        [RecordingValue("SurfaceFinish", DataClassification.Processed, "0a579244-3b90-41db-a99d-f8e049c76f19", UnitOfMeasurement = "%")]
         public ISingleDataSource<double> OutputSurfaceFinish { get; }
 
-        [RecordingValue("SurfaceFinishAcc", DataClassification.Analysis, "0a579244-3b90-41db-a99d-f8e049c76f20", UnitOfMeasurement = "%")]
+        [RecordingValue("SurfaceFinishAcc", DataClassification.Processed, "0a579244-3b90-41db-a99d-f8e049c76f20", UnitOfMeasurement = "%")]
         public ISingleDataSource<double> OutputFinishAccelerance { get; }
 
-        [RecordingValue("Vibration", DataClassification.Analysis, "1ac34e66-f39d-43a8-b4b9-6459eb3ebc63", UnitOfMeasurement = "%")]
+        [RecordingValue("Vibration", DataClassification.Processed, "1ac34e66-f39d-43a8-b4b9-6459eb3ebc63", UnitOfMeasurement = "%")]
         public ISingleDataSource<double> OutputVibration => _VibrationGateConstant;
 
         public ISingleDataSource<double> OutputVibAvg { get; }
@@ -49,7 +49,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
 
         public SurfaceQualityProcessing(IAccelerometerSource input, AccelerometerAppSettings accelerometerAppSettings) : base(input)
         {
-            var movingFFTX = new MovingFft(input.X, fftSize: 1024, bufferSize: input.BufferSize, sampleRate: input.SampleRate);
+            var movingFFTX = new MovingFft(input.X, windowSize: 1024, samplesBeforeInvalidate: input.BufferSize, sampleRate: input.SampleRate);
             AddProcessingUnit("movingFFTX", movingFFTX);
 
             var xFinishBandpass = new BandPass(movingFFTX, accelerometerAppSettings.DisplacementSearchFrequencyLow ?? 0, accelerometerAppSettings.DisplacementSearchFrequencyHigh ?? 0, zeroer: true);
@@ -77,7 +77,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
             var movingAverageFinishAccelerance = new MovingAverage(new Average(xFinishBandpass.Values, 0), 12);
             AddProcessingUnit("surfaceAcceleranceMovingAverage", movingAverageFinishAccelerance);
 
-            SurfaceFinishAcceleranceLinearMap = new LinearMap(movingAverageFinishAccelerance, sourceMinimum: 0, sourceMaximum: 100.0D, destinationMinimum: 0, destinationMaximum: 1);
+            SurfaceFinishAcceleranceLinearMap = new LinearMap(movingAverageFinishAccelerance, sourceMinimum: 0, sourceMaximum: 100.0D, targetMinimum: 0, targetMaximum: 1);
             var surfaceFinishAccelerance = new SetBetween(SurfaceFinishAcceleranceLinearMap, 0, 1);
             OutputFinishAccelerance = SurfaceFinishAcceleranceLinearMap;
 
@@ -99,7 +99,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
             OutputVibAvg = xVibrationAverageCapped;
             OutputVibMax = xVibrationMaximumCapped;
 
-            var vibrationLevelDivide = new Divide(xVibrationMaximumCapped, xVibrationAverageCapped, zeroer: true);
+            var vibrationLevelDivide = new Divide(xVibrationMaximumCapped, xVibrationAverageCapped, waitForBoth: true);
             AddProcessingUnit("vibrationLevelDivision", vibrationLevelDivide);
 
             var vibrationLevelLogarithm = new Logarithm(vibrationLevelDivide);

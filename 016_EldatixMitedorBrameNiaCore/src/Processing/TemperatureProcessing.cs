@@ -7,7 +7,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
 {
     public class TemperatureProcessing : SensorProcessing
     {
-        [RecordingValue("Temperature", DataClassification.Analysis, "41b00061-2d9e-4438-8f6a-1491d6f12611", UnitOfMeasurement = "°C")]
+        [RecordingValue("Temperature", DataClassification.Processed, "41b00061-2d9e-4438-8f6a-1491d6f12611", UnitOfMeasurement = "°C")]
         public ISingleDataSource<double> OutputTemperature { get; }
 
         public TemperatureProcessing(ISensorSource inputSource, TemperatureSensorSource input,

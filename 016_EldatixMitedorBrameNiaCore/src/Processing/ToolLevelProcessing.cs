@@ -25,7 +25,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
 
     public class ToolLevelProcessing : SensorProcessing
     {
-        [RecordingValue("ToolLevel", DataClassification.Analysis, "0e50a373-2532-439d-9f1c-45f214fdbadc", UnitOfMeasurement = "°")]
+        [RecordingValue("ToolLevel", DataClassification.Processed, "0e50a373-2532-439d-9f1c-45f214fdbadc", UnitOfMeasurement = "°")]
         public ISingleDataSource<double> OutputAngle { get; }
         public ISingleDataSource<bool> OutputAngleValid { get;  }
 

@@ -179,7 +179,7 @@ public class Calibrator
             meanDeviation.Add(error);
         }
 
-        var meanAbsoluteError = meanDeviation.Average();
+        var meanAbsoluteError = Enumerable.Average(meanDeviation);
         rejectedSamples = new List<int>();
 
         return result;

@@ -189,7 +189,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools
         #region Public override methods
         private async Task CreateNetworkClientAsync()
         {
-            if (this.Client.PacketHandler.State != StreamPacketHandlerState.Started)
+            if (this.Client.PacketHandler.State != StreamPacketHandlerState.Running)
             {
                 await this.Client.PacketHandler.StartAsync();
             }
@@ -480,7 +480,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools
                 {
                     this.InternalTemperatureSource = tempSource;
                     var selectedSource = this.InternalTemperatureSource.Sources
-                        .Where(t => t.Position == TemperatureSensorPosition.PCB)
+                        .Where(t => t.Position == TemperatureSensorPosition.PcbSurface)
                         .First();
 
                     this.PcbTemperature = new TemperatureProcessing(this.InternalTemperatureSource, selectedSource, 1.0f, 128, 4);
@@ -621,7 +621,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools
                 var calibrationSets = blobContainer.Calibration;
                 if (calibrationSets == null)
                     return null;
-                return calibrationSets.Where(cs => cs.CalibrationTypeId.GetValueOrDefault() == CalibrationTypeId.Deflection).FirstOrDefault()?.LastModified;
+                return calibrationSets.Where(cs => cs.CalibrationTypeId.GetValueOrDefault() == (int)StrainCalibrationType.DeflectionX).FirstOrDefault()?.LastModified;
             }
             return null;
         }
@@ -990,7 +990,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools
             }
             cancellationToken.ThrowIfCancellationRequested();
 
-            uint? blobVersion = sensorModule.Blob.Container?.Version;
+            int? blobVersion = sensorModule.Blob.Container?.Version;
             if (await ToolBlobUpgrade.UpgradeBlobAsync(sensorModule, basePath, encryptionKeyInput) == 0 && Log.CheckLogLevel(LogLevel.Information))
             {
                 Log.Write(LogLevel.Information, "Successfully upgraded blob on: {0} ({1}). Version {2} to {3}", sensorModule.NetworkAddress, sensorModule.Name, blobVersion, sensorModule.Blob.Container.Version);

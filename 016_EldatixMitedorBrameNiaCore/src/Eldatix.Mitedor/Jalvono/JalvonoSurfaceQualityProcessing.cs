@@ -102,13 +102,13 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Jalvono
             this._VibrationGateConstant = vibrationInCut;
         }
 
-        [RecordingValue("SurfaceFinish", DataClassification.Process, "0a579244-3b90-41db-a99d-f8e049c76f19", UnitOfMeasurement = "%")]
+        [RecordingValue("SurfaceFinish", DataClassification.Processed, "0a579244-3b90-41db-a99d-f8e049c76f19", UnitOfMeasurement = "%")]
         public ISingleDataSource<double> OutputSurfaceFinish { get; }
 
-        [RecordingValue("SurfaceFinishAcc", DataClassification.Process, "0a579244-3b90-41db-a99d-f8e049c76f20", UnitOfMeasurement = "%")]
+        [RecordingValue("SurfaceFinishAcc", DataClassification.Processed, "0a579244-3b90-41db-a99d-f8e049c76f20", UnitOfMeasurement = "%")]
         public ISingleDataSource<double> OutputFinishAccelerance { get; }
 
-        [RecordingValue("Vibration", DataClassification.Process, "1ac34e66-f39d-43a8-b4b9-6459eb3ebc63", UnitOfMeasurement = "%")]
+        [RecordingValue("Vibration", DataClassification.Processed, "1ac34e66-f39d-43a8-b4b9-6459eb3ebc63", UnitOfMeasurement = "%")]
         public ISingleDataSource<double> OutputVibration => _VibrationGateConstant;
 
         public ISingleDataSource<double> OutputVibAvg { get; }

@@ -23,7 +23,6 @@ using Eldatix.Mitedor.BrameNia.Tooling.SilentTools;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Calibration;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Blob;
-using Eldatix.Mitedor.Common.Blob.File;
 using Eldatix.Mitedor.Common.Blob.Jalvono;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.Common.Processing;
@@ -32,7 +31,7 @@ using ProtoBuf;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.Jalvono
 {
-	public class JalvonoTool : Tool, IRDTeenessProtocolTool
+	public class JalvonoTool : Tool, IRDTeenessProtocolTool, IRDMivelinProtocolTool
 	{
 		public const string ToolTypeIdString = "ddccd7cf-a847-4b54-b228-a572166871d7";
 
@@ -78,6 +77,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Jalvono
 		internal BrameNiaNetworkClient Client { get; private set; }
 
 		BrameNiaNetworkClient IRDTeenessProtocolTool.Client => this.Client;
+
+		BrameNiaNetworkClient IRDMivelinProtocolTool.Client => this.Client;
 
 		public IStrainSource LoadAndDeflectionSource => strainSensorModule as IStrainSource;
 
@@ -643,7 +644,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Jalvono
 					return false;
 				}
 
-				var result = await jalvonoSensor.UdateFirmware(FirmwareEntity.Firmware, fwData, false, newProgress, cancellationToken);
+				var result = await jalvonoSensor.UdateFirmware(FirmwareEntity.Application, fwData, false, newProgress, cancellationToken);
 				firmwareUpdated = result.IsSuccessful;
 				if (Log.CheckLogLevel(LogLevel.Debug))
 				{

@@ -33,7 +33,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
             OutputAccelerationRms = map;
         }
 
-        [RecordingValue("SurfaceFinishRMS", DataClassification.MachineData, "c0f1a2b4-3d7e-4a8f-9b5c-6d0e5f1b2c3d", UnitOfMeasurement = "%")]
+        [RecordingValue("SurfaceFinishRMS", DataClassification.Processed, "c0f1a2b4-3d7e-4a8f-9b5c-6d0e5f1b2c3d", UnitOfMeasurement = "%")]
         public ISingleDataSource<double> OutputAccelerationRms { get; }
     }
 }

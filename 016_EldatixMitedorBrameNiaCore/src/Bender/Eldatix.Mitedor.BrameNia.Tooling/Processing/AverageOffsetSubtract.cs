@@ -1,5 +1,6 @@
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
 using Eldatix.Mitedor.Common.Processing;
+using Eldatix.Mitedor.Common.Processing.Arithmetic;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
 {
@@ -25,6 +26,45 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
         /// This data source contains the data for the first average with the second average added to it.
         /// </summary>
         public ISingleDataSource<double> OutputSubtract { get; }
+
+        /// <param name="input">The sensor source of the channel.</param>
+        /// <param name="channel">The channel to subtract the offset from.</param>
+        /// <param name="numberOfSamples">The number of samples of the moving average.</param>
+        /// <param name="samplesBeforeInvalidate">The number of samples between two values of the moving average.</param>
+        /// <param name="description">The name given to the processing units.</param>
+        /// <param name="isOffsetFromStart">If true; the average of the first <paramref name="onceOffsetNumberOfSamples"/> samples becomes the offset.</param>
+        /// <param name="onceOffsetNumberOfSamples">The number of samples of the one-off moving average.</param>
+        public AverageOffsetSubtract(ISensorSource input, ISingleDataSource<double> channel, int numberOfSamples, int samplesBeforeInvalidate,
+            string description, bool isOffsetFromStart, int onceOffsetNumberOfSamples) : base(input)
+        {
+            offsetSource = new DataSource<double>(0);
+            AddProcessingUnit(description + "Offset", offsetSource);
+
+            averageSource = new MovingAverage(channel, numberOfSamples, samplesBeforeInvalidate);
+            AddProcessingUnit(description + "Average", averageSource);
+
+            var averageSubtract = new Subtract(averageSource, offsetSource);
+            AddProcessingUnit(description + "AverageSubtract", averageSubtract);
+            OutputAverageSubtract = averageSubtract;
+
+            var subtract = new Subtract(channel, offsetSource);
+            AddProcessingUnit(description + "Subtract", subtract);
+            OutputSubtract = subtract;
+
+            if (isOffsetFromStart)
+            {
+                onceOffsetMovingAverage = new MovingAverage(channel, onceOffsetNumberOfSamples, onceOffsetNumberOfSamples, true);
+                AddProcessingUnit(description + "OnceOffsetAverage", onceOffsetMovingAverage);
+                onceOffsetMovingAverage.Invalidated += OnceOffsetMovingAverage_Invalidated;
+            }
+        }
+
+        private void OnceOffsetMovingAverage_Invalidated(object sender, IndexedInvalidateEventArgs e)
+        {
+            onceOffsetMovingAverage.Invalidated -= OnceOffsetMovingAverage_Invalidated;
+            lastAverage = onceOffsetMovingAverage.Output;
+            offsetSource.AddData(lastAverage);
+        }
 
         /// <summary>
         /// Calculates a new offset value for this specific class.

@@ -21,7 +21,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
 
         public StrainPreProcessingBase PreProcessing { get; }
 
-        [RecordingValue("Deflection", DataClassification.MachineData, "1b96900f-70d3-4e32-b843-44029f8133a9", UnitOfMeasurement = "mm")]
+        [RecordingValue("Deflection", DataClassification.Processed, "1b96900f-70d3-4e32-b843-44029f8133a9", UnitOfMeasurement = "mm")]
         public ISingleDataSource<double> OutputDeflection => linearCombination;
 
         internal bool TrySetCalibrationValues(double[] newCalibrationValues)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Eldatix.Mitedor.BrameNia.Electronics;
 using Eldatix.Mitedor.BrameNia.Electronics.Pacman;
 using Eldatix.Mitedor.BrameNia.Tooling.BlobUpgrades;
 using Eldatix.Mitedor.Common.Blob;
