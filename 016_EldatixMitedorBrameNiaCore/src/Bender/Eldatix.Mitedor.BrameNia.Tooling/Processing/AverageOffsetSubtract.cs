@@ -43,11 +43,14 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
             averageSource = new MovingAverage(channel, numberOfSamples, samplesBeforeInvalidate);
             AddProcessingUnit(description + "Average", averageSource);
 
+            // A new offset shows with the next sample, so that the channels of a sensor stay in step.
             var averageSubtract = new Subtract(averageSource, offsetSource);
+            averageSubtract.SetTriggerInvalidateOnInput(1, false);
             AddProcessingUnit(description + "AverageSubtract", averageSubtract);
             OutputAverageSubtract = averageSubtract;
 
             var subtract = new Subtract(channel, offsetSource);
+            subtract.SetTriggerInvalidateOnInput(1, false);
             AddProcessingUnit(description + "Subtract", subtract);
             OutputSubtract = subtract;
 
