@@ -111,7 +111,7 @@ public class ReferenceCutProcessor(IRecordDatabase recordDatabase)
 
         // Save the reference file
         var saveResult = await CutFileOperations.SaveAsync(newDataModel, CreateProgressRange(progress, 0.6, 1.0));
-        if (saveResult != DataModelSaveResult.Success)
+        if (saveResult != DataModelSaveResult.Ok)
         {
             throw new InvalidOperationException($"Failed to save reference cut file: {saveResult}");
         }
@@ -213,9 +213,9 @@ public class ReferenceCutProcessor(IRecordDatabase recordDatabase)
     {
         var dataDescription = DataDescription.CreateNew();
         dataDescription.Description = $"{parameterName}_{measure}";
-        dataDescription.Classification = DataClassification.Function;
+        dataDescription.Classification = DataClassification.Statistics;
         dataDescription.UnderlyingDataTypeEnum = DataType.Double;
-        dataDescription.ClockSourceType = ClockType.Internal;
+        dataDescription.ClockSourceType = ClockType.Timespan;
         dataDescription.NumberOfSamples = statisticalValues.Count;
 
         if (statisticalValues.Count > 1)
@@ -326,8 +326,7 @@ public class ReferenceCutProcessor(IRecordDatabase recordDatabase)
 
     // Helper methods
     private bool IsRelevantDataDescription(DataDescription dataDescription) =>
-        (dataDescription.Classification != DataClassification.Unknown) &&
-        (dataDescription.Classification != DataClassification.System) &&
+        (dataDescription.Classification != DataClassification.Clock) &&
         (dataDescription.DataTypeId != Guid.Parse("a29bd1dd-aef4-4bc1-a4de-9b4873bd9994")) && // Time
         (!dataDescription.ExternalServiceSourceId.HasValue);
 

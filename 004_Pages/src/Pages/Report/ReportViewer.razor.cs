@@ -107,7 +107,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
                 {
                     if (!isMachineLearningModeOn)
                     {
-                        if (pointOfInterest.Source == PointOfInterestSource.OptimizeMlTool) continue;
+                        if (pointOfInterest.Source == PointOfInterestSource.ClassificationForMachineLearningTraining) continue;
                     }
 
                     builder.OpenComponent<POIListElement>(185);

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Components.Inputs;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass.Data;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass;

@@ -7,30 +7,20 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 
-using Eldatix.Mitedor.BrameNia.ClientBackend.Client;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Features;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
-using Eldatix.Mitedor.BrameNia.Blazor.Resources;
 
 
 using System.Transactions;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Confirm;
 using Microsoft.AspNetCore.Components.Rendering;
 using LiteDB;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
-using Eldatix.Mitedor.BrameNia.Blazor.Components.AlertModal;
-using Eldatix.Mitedor.BrameNia.Blazor.Theming;
 
-using Eldatix.Mitedor.BrameNia.ClientBackend.Client.Pipelines;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Client.Pipelines.Messages;
 
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.RecordQueryView;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.RecordQueryView.Settings;
 
 using Microsoft.AspNetCore.Components.Routing;
 

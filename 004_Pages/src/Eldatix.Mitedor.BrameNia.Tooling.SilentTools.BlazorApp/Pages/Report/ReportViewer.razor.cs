@@ -14,9 +14,6 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
 {
     public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
     {
-        // Scope attribute of the component's isolated stylesheet
-        private const string CssScope = "b-b09w7vjqz9";
-
         // True when the name or description in the POI modal differs from the active point of interest
         private bool IsPoiEdited => poiName != ActivePointOfInterest?.Name || poiDescription != ActivePointOfInterest?.Description;
 
@@ -64,7 +61,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
 
         private void RenderPoiForm(RenderTreeBuilder builder)
         {
-            bool isNameReadOnly = ActivePointOfInterest.Source == PointOfInterestSource.Manual || ActivePointOfInterest.Source == PointOfInterestSource.Automatic;
+            bool isNameReadOnly = ActivePointOfInterest.Source == PointOfInterestSource.ManuallyAddedAfter || ActivePointOfInterest.Source == PointOfInterestSource.DetectedAutomaticallyAfter;
 
             builder.OpenComponent<DataAnnotationsValidator>(0);
             builder.CloseComponent();

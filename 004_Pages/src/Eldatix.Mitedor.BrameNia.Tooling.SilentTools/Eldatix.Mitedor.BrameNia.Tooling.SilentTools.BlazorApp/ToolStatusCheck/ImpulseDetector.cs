@@ -1,3 +1,4 @@
+using Eldatix.Mitedor.BrameNia.Tooling.SignalProcessing;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Collections;
 using Eldatix.Mitedor.Common.Extensions;

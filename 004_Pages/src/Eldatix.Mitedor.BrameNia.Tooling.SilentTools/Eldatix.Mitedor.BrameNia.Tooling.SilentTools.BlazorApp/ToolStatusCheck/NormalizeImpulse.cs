@@ -1,3 +1,4 @@
+using Eldatix.Mitedor.BrameNia.Tooling.SignalProcessing;
 using Eldatix.Mitedor.Common.Processing;
 using System.Linq;
 using System;

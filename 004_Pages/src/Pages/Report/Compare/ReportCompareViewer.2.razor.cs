@@ -5,11 +5,7 @@ using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.Tooling;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Monitoring.IntelliAdapt.Components;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Monitoring.IntelliAdapt.UserSettings;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Components;
 using Eldatix.Mitedor.Common;
-using Eldatix.Mitedor.BrameNia.Tooling.ReportGeneration;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Compare;
 

@@ -8,11 +8,7 @@ using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
 using Eldatix.Mitedor.BrameNia.Machine;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Components;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Services;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Services.Compare;
 using Eldatix.Mitedor.Common;
-using static Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Components.MenuItems;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Compare
 {

@@ -3,12 +3,9 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Session;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Helpers;
 using System;
 using System.Linq;
-using static Eldatix.Mitedor.BrameNia.ClientBackend.Session.SessionSettings;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
 {

@@ -4,17 +4,10 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.JSInterop;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Session;
 using Eldatix.Mitedor.BrameNia.Tooling;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Helpers;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Tooling.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.QiTech.JsonRpc;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Interfaces;
-using static Eldatix.Mitedor.BrameNia.ClientBackend.Session.SessionSettings;
-using Eldatix.Mitedor.BrameNia.ClientBackend.DataFileHelpers;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
 {

@@ -24,7 +24,7 @@ public class POIListElement : SubscribingComponent
     {
         var source = PointOfInterest?.Source;
 
-        var rowStyle = source is PointOfInterestSource.Manual or PointOfInterestSource.Marker
+        var rowStyle = source is PointOfInterestSource.ManuallyAddedAfter or PointOfInterestSource.ManuallyAddedLive
             ? string.Format("color: rgb({0}, {1}, {2});", Color?.R, Color?.G, Color?.B)
             : string.Empty;
 
@@ -57,7 +57,7 @@ public class POIListElement : SubscribingComponent
         builder.AddAttribute(18, "class", "col-2 d-flex justify-content-center align-items-center");
         builder.AddAttribute(19, CssScope);
 
-        if (source is not (PointOfInterestSource.Marker or PointOfInterestSource.Manual or PointOfInterestSource.Imported))
+        if (source is not (PointOfInterestSource.ManuallyAddedLive or PointOfInterestSource.ManuallyAddedAfter or PointOfInterestSource.ExternalServiceEvents))
         {
             builder.OpenElement(20, "span");
             builder.AddAttribute(21, "class", "material-icons md-18 text-gray");
@@ -84,7 +84,7 @@ public class POIListElement : SubscribingComponent
     {
         if (pointOfInterest is null) return string.Empty;
 
-        if (pointOfInterest.Source is PointOfInterestSource.Inspection or PointOfInterestSource.Algorithm)
+        if (pointOfInterest.Source is PointOfInterestSource.DetectedAutomaticallyLive or PointOfInterestSource.DetectedAutomaticallyAfter)
         {
             if (pointOfInterest is { TypeId: not null } && ToolingPointOfInterestGuids.PointOfInterestKeyPhrase
                     .TryGetValue((Guid)pointOfInterest.TypeId,

@@ -24,8 +24,8 @@ public class LiveReferenceUIConfig
             if (!_minValue.HasValue || !_maxValue.HasValue)
             {
                 var defaults = YAxisLimitsDefaults.GetLimits(value);
-                _minValue ??= defaults.minValue;
-                _maxValue ??= defaults.maxValue;
+                _minValue ??= defaults.Min;
+                _maxValue ??= defaults.Max;
             }
         }
     }

@@ -218,13 +218,14 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass.Dat
 
         public void UpdateRoundToDigits()
         {
-            RoundToDigits = Settings.Units.UnitType == LengthUnitType.Metric ? 3 : 4;
+            RoundToDigits = Settings.Units.UnitType == LengthUnitType.metric ? 3 : 4;
         }
 
         private void CalculateIsoTolerances()
         {
             Tolerance t = new Tolerance(Double.NaN, Double.NaN);
-            IsoTolerance.TryGetTolerances(ConvertFromInchesToMillimetreIfImperial(TargetDiameterNominal), SelectedDeviation, Convert.ToInt32(SelectedItgrade), ref t);
+            IsoTolerance.TryGetTolerances(ConvertFromInchesToMillimetreIfImperial(TargetDiameterNominal), SelectedDeviation, Convert.ToInt32(SelectedItgrade), out t);
+            t ??= new Tolerance(Double.NaN, Double.NaN);
             Tolerances = new Tolerance(
                 Math.Round(ConvertFromMillimetreToInchesIfImperial(t.Upper), RoundToDigits),
                 Math.Round(ConvertFromMillimetreToInchesIfImperial(t.Lower), RoundToDigits)
@@ -235,7 +236,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass.Dat
 
         private double ConvertFromInchesToMillimetreIfImperial(double value)
         {
-            if (Settings.Units.UnitType != LengthUnitType.Metric)
+            if (Settings.Units.UnitType != LengthUnitType.metric)
             {
                 return value * 25.4;
             }
@@ -244,7 +245,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass.Dat
 
         private double ConvertFromMillimetreToInchesIfImperial(double value)
         {
-            if (Settings.Units.UnitType != LengthUnitType.Metric)
+            if (Settings.Units.UnitType != LengthUnitType.metric)
             {
                 return value / 25.4;
             }

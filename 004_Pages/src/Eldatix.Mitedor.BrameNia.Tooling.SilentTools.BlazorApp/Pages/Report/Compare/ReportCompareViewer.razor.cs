@@ -7,10 +7,7 @@ using Markdig;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
-using Eldatix.Mitedor.BrameNia.Blazor.Components.DynamicControls;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Services;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Services.Constants;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Compare;
 

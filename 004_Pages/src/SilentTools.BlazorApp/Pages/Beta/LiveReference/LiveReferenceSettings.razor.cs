@@ -41,7 +41,7 @@ public partial class LiveReferenceSettings
            return;
        }
 
-       UISettings.VisualMode = highlight ? VisualCueMode.BackgroundStrips : VisualCueMode.DataAndFlags;
+       UISettings.VisualMode = highlight ? VisualCueMode.BackgroundStrips : VisualCueMode.BoundViolation;
        UISettings.AutoTrackEnabled = configModel.AutoTrackEnabled;
        UISettings.ToleranceWidth = configModel.ToleranceWidth;
        await Done.InvokeAsync(true);

@@ -3,17 +3,14 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
-using Eldatix.Mitedor.BrameNia.Blazor.Components.Templates;
 using Eldatix.Mitedor.BrameNia.Tooling;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Helpers;
 using Microsoft.Extensions.Primitives;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive;
 using System.Threading.Tasks;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Helpers.Visualization;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Compare
 {

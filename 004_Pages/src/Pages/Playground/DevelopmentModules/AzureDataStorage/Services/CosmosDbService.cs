@@ -344,7 +344,7 @@ internal sealed class CosmosDbService : ICosmosDbService, IDisposable
  /// <summary>
  /// Batch upsert multiple recordings.
  /// </summary>
- public async Task<(int SuccessCount, List<(RemoteRecordingIndex Recording, Exception Exception)> Failures)> BatchUpsertAsync(IEnumerable<RemoteRecordingIndex> recordings, CancellationToken cancellationToken = default)
+ public async Task<(int Successful, List<(RemoteRecordingIndex Recording, Exception Error)> Failures)> BatchUpsertAsync(IEnumerable<RemoteRecordingIndex> recordings, CancellationToken cancellationToken = default)
  {
  EnsureConfigured();
  await EnsureInitializedAsync(cancellationToken).ConfigureAwait(false);
@@ -376,7 +376,7 @@ internal sealed class CosmosDbService : ICosmosDbService, IDisposable
  /// <summary>
  /// Batch delete multiple recordings.
  /// </summary>
- public async Task<(int SuccessCount, List<(string Id, string ToolName, Exception Exception)> Failures)> BatchDeleteAsync(IEnumerable<(string Id, string ToolName)> recordings, CancellationToken cancellationToken = default)
+ public async Task<(int Successful, List<(string Id, string ToolName, Exception Error)> Failures)> BatchDeleteAsync(IEnumerable<(string Id, string ToolName)> recordings, CancellationToken cancellationToken = default)
  {
  EnsureConfigured();
  await EnsureInitializedAsync(cancellationToken).ConfigureAwait(false);

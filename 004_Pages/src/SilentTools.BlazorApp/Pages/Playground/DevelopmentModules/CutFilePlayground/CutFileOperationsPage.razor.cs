@@ -137,7 +137,7 @@ public partial class CutFileOperationsPage : ComponentBase
                 newDataModel.Description = $"Generated from {dataModelFromFile.Name} with description: {dataModelFromFile.Description}";
                 newDataModel.System = dataModelFromFile.System;
                 newDataModel.ProcessStatuses = dataModelFromFile.ProcessStatuses;
-                newDataModel.PointsOfInterests = [.. dataModelFromFile.PointsOfInterests.Where(poi => poi.Source != PointOfInterestSource.BrameNia)];
+                newDataModel.PointsOfInterests = [.. dataModelFromFile.PointsOfInterests.Where(poi => poi.Source != PointOfInterestSource.DetectedAutomaticallyAfter)];
                 newDataModel.Process = dataModelFromFile.Process;
                 newDataModel.Tags = dataModelFromFile.Tags;
                 newDataModel.Tool = dataModelFromFile.Tool;

@@ -350,7 +350,7 @@ public class RecordingOrchestrator : IRecordingOrchestrator
     /// </summary>
     public async Task<BatchOperationResult> BatchUploadAsync(
         IEnumerable<RecordingIndex> recordings,
-        IProgress<(int current, int total, string itemName)>? progress = null,
+        IProgress<(int Current, int Total, string Message)>? progress = null,
         CancellationToken cancellationToken = default)
     {
         var result = new BatchOperationResult();
@@ -416,7 +416,7 @@ public class RecordingOrchestrator : IRecordingOrchestrator
         IRecordDatabase recordDatabase,
         bool overwrite = false,
         bool generatePreview = true,
-        IProgress<(int current, int total, string itemName)>? progress = null,
+        IProgress<(int Current, int Total, string Message)>? progress = null,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(recordDatabase);
@@ -496,7 +496,7 @@ public class RecordingOrchestrator : IRecordingOrchestrator
     /// </summary>
     public async Task<BatchOperationResult> BatchDeleteAsync(
         IEnumerable<RemoteRecordingIndex> recordings,
-        IProgress<(int current, int total, string itemName)>? progress = null,
+        IProgress<(int Current, int Total, string Message)>? progress = null,
         CancellationToken cancellationToken = default)
     {
         var result = new BatchOperationResult();

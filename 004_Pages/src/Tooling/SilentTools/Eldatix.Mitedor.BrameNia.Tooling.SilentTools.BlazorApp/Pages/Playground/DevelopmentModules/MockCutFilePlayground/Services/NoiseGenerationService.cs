@@ -83,7 +83,7 @@ public static class NoiseGenerationService
         newModel.Description = description + $" {source.Id}";
         newModel.System = source.System;
         newModel.ProcessStatuses = source.ProcessStatuses;
-        newModel.PointsOfInterests = source.PointsOfInterests.Where(poi => poi.Source != PointOfInterestSource.External).ToList();
+        newModel.PointsOfInterests = source.PointsOfInterests.Where(poi => poi.Source != PointOfInterestSource.ExternalServiceEvents).ToList();
         newModel.Process = source.Process;
         newModel.Tags = (source.Tags ?? new List<string>()).Concat(["Generated", "Noise"]).ToList();
         newModel.Tool = source.Tool;
@@ -99,7 +99,7 @@ public static class NoiseGenerationService
         int seedOffset = 0)
     {
         int currentSeriesIndex = 0;
-        foreach (var dataSeriesDescription in sourceModel.DataDescriptions.Where(dd => dd.Classification == DataClassification.Sensor))
+        foreach (var dataSeriesDescription in sourceModel.DataDescriptions.Where(dd => dd.Classification == DataClassification.Raw))
         {
             var dataSeriesDescriptionCopy = CreateDataDescriptionCopy(dataSeriesDescription);
             targetModel.DataDescriptions.Add(dataSeriesDescriptionCopy);
