@@ -7,7 +7,7 @@ using System.Reactive.Linq;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity
 {
-	public class ReceiveAction<T> : IReceiveActionFunction
+	public class ReceiveAction<T> : IReceiveActionFunction, IExternalFunction, ICanSetEnabled
 	{
 		private bool isServiceEnabled = true;
 		private readonly bool isSupported;

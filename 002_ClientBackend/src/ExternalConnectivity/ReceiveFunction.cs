@@ -7,7 +7,7 @@ using System.Reactive.Linq;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity
 {
-	public class ReceiveFunction<T, TReturn> : IReceiveActionFunction
+	public class ReceiveFunction<T, TReturn> : IReceiveActionFunction, IExternalFunction, ICanSetEnabled
 	{
 		private bool isServiceEnabled = true;
 		private readonly bool isSupported;

@@ -9,7 +9,7 @@ using System.Reactive.Subjects;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity
 {
-	public class SendDataInfo<T> : ISendDataInfo
+	public class SendDataInfo<T> : ISendDataInfo, IExternalFunction, ICanSetEnabled
 	{
 		private readonly Subject<Unit> updatedSubject = new();
 		private Action<T>? sendAction;

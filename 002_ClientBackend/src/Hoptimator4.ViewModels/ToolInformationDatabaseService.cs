@@ -1,6 +1,8 @@
+using System.Collections.ObjectModel;
 using System.Security.Cryptography;
 using System.Text;
 using LiteDB;
+using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Extensions;
 using Eldatix.Mitedor.Common.Logging;
 
@@ -64,7 +66,7 @@ public class ToolInformationDatabaseService : IToolInformationDatabaseService, I
         var list = new List<TInformation>();
         list.AddRange(ToolInformationDB.FetchAllItems<TInformation>(GetCollectionNameForToolType(toolTypeId)));
 
-        return new ReadOnlyList<TInformation>(list);
+        return new ReadOnlyCollection<TInformation>(list);
     }
 
     #region Collection naming and migration

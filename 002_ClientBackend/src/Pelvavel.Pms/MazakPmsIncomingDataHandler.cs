@@ -52,7 +52,7 @@ internal class MazakPmsIncomingDataHandler : IDisposable
         for (int axisIdx = 0; axisIdx < NumberOfAxes; axisIdx++)
         {
             axesLoad[axisIdx].AddData(binaryReader.ReadUInt16() * 0.01, e.Timestamp.ToBinary());
-            axesSpeed[axisIdx].AddData(binaryReader.ReadInt16() * (AxisModes[axisIdx] == AxisMode.Rotary ? 0.01 : 0.001) , e.Timestamp.ToBinary());
+            axesSpeed[axisIdx].AddData(binaryReader.ReadInt16() * (AxisModes[axisIdx] == AxisMode.Rotational ? 0.01 : 0.001) , e.Timestamp.ToBinary());
         }
 
         for (int axisIdx = 0; axisIdx < NumberOfAxes; axisIdx++)

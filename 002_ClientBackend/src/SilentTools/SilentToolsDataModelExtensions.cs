@@ -55,7 +55,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
                             // Add point of interest
                             dataModel.PointsOfInterests.Add(new PointOfInterest
                             {
-                                Source = PointOfInterestSource.AutoPoi,
+                                Source = PointOfInterestSource.DetectedAutomaticallyAfter,
                                 DataSeriesId = dataDescription.DataSeriesId,
                                 TypeId = pointOfInterestGuid,
                                 Timestamp = timestamp
@@ -68,7 +68,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
 
         public static void RemoveAutoPointOfInterests(this BrameNiaDataModel dataModel)
         {
-            foreach (var autoPoi in dataModel.PointsOfInterests.Where(poi => poi.Source == PointOfInterestSource.AutoPoi).ToList())
+            foreach (var autoPoi in dataModel.PointsOfInterests.Where(poi => poi.Source == PointOfInterestSource.DetectedAutomaticallyAfter).ToList())
             {
                 dataModel.PointsOfInterests.Remove(autoPoi);
             }

@@ -21,7 +21,7 @@ public class StatusNotification
 
     public bool IsConnectionStatus { get; set; }
 
-    public StatusNotification(string iconName, string title, StatusMessage text, string buttonIconName, string buttonText, bool isDismissable, Action<Guid?> buttonAction)
+    public StatusNotification(string iconName, string title, StatusMessage text, string buttonIconName, string buttonText, bool isDismissable, Action<Guid?> buttonAction = null)
     {
         this.IconName = iconName;
         this.Title = title;
@@ -32,7 +32,7 @@ public class StatusNotification
         this.ButtonAction = buttonAction;
     }
 
-    public StatusNotification(string iconName, string title, string text, string buttonIconName, string buttonText, bool isDismissable, Action<Guid?> buttonAction, params object[] textArguments) :
+    public StatusNotification(string iconName, string title, string text, string buttonIconName = "", string buttonText = "", bool isDismissable = true, Action<Guid?> buttonAction = null, params object[] textArguments) :
         this(iconName, title, new StatusMessage(text, textArguments), buttonIconName, buttonText, isDismissable, buttonAction)
     {
     }

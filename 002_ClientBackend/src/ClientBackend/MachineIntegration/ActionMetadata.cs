@@ -32,7 +32,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             int actionType,
             ActionClass actionClass,
             ActionDirection direction,
-            bool isAvailableToUser)
+            bool isAvailableToUser = false)
         {
             if (String.IsNullOrEmpty(name))
             {

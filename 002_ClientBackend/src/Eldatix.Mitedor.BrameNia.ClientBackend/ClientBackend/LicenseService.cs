@@ -59,25 +59,25 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
                 var licenseResponse = await GetLicenseAsync(request.SerialNumber);
                 switch (licenseResponse.Status)
                 {
-                    case LicenseResponseStatus.Invalid:
+                    case LicenseResponseStatus.NoInternetConnection:
                         return;
 
-                    case LicenseResponseStatus.ClockOutOfSync:
+                    case LicenseResponseStatus.TimeDifferenceFromServerTooBig:
                         notificationService.Notify(this, KeyPhrase.License_Notification_TimeDifference_Title,
                                                    KeyPhrase.License_Notification_TimeDifference_Text,
                                                    null, NotificationPriority.Info);
                         return;
                 }
 
-                if ((int) licenseResponse.Status < (int) LicenseResponseStatus.KeyRequired)
+                if ((int) licenseResponse.Status < (int) LicenseResponseStatus.RequireKeyInput)
                 {
-                    if (Manager.GetLicenseInformation(licenseResponse).Status >= LicenseStatus.Valid)
+                    if (Manager.GetLicenseInformation(licenseResponse).Status >= LicenseStatus.Activated)
                     {
                         await notificationService.NotifyRequestOkAsync(this, null,
                                                                        KeyPhrase.License_Notification_ActivationCompleted_Title,
                                                                        KeyPhrase.License_Notification_ActivationCompleted_Text,
                                                                        NotificationPriority.CustomerInput,
-                                                                       display: ConvertToDisplaySerialNumber(request.SerialNumber));
+                                                                       messageArguments: [ConvertToDisplaySerialNumber(request.SerialNumber)]);
                     }
                     else
                     {
@@ -85,7 +85,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
                                                                        KeyPhrase.License_Notification_ActivationFailed_Title,
                                                                        KeyPhrase.License_Notification_ActivationFailed_Text,
                                                                        NotificationPriority.CustomerInput,
-                                                                       display: ConvertToDisplaySerialNumber(request.SerialNumber));
+                                                                       messageArguments: [ConvertToDisplaySerialNumber(request.SerialNumber)]);
                     }
                 }
                 else
@@ -94,7 +94,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
                                                                    KeyPhrase.License_Notification_ActivationFailed_Title,
                                                                    KeyPhrase.License_Notification_ActivationFailed_Text,
                                                                    NotificationPriority.CustomerInput,
-                                                                   display: ConvertToDisplaySerialNumber(request.SerialNumber));
+                                                                   messageArguments: [ConvertToDisplaySerialNumber(request.SerialNumber)]);
                 }
             }
 
@@ -104,7 +104,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
         public async Task<LicenseResponse> GetLicenseAsync(string serialNumber)
         {
             var licenseResponse = await Manager.GetLicense(serialNumber, "");
-            if (licenseResponse.Status == LicenseResponseStatus.KeyRequired)
+            if (licenseResponse.Status == LicenseResponseStatus.RequireKeyInput)
             {
                 var key = await RequestLicenseKeyAsync(serialNumber);
                 licenseResponse = await Manager.GetLicense(serialNumber, key);
@@ -120,7 +120,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
                 var key = await notificationService.NotifyRequestStringAsync(this, null, KeyPhrase.License_EnterKey_Title,
                                                           KeyPhrase.License_EnterKeyForSerial_Text,
                                                           NotificationPriority.CustomerInput, false,
-                                                           display: ConvertToDisplaySerialNumber(serialNumber));
+                                                           messageArguments: [ConvertToDisplaySerialNumber(serialNumber)]);
                 return key?.Replace(" ", string.Empty).Replace("-", string.Empty);
             }
             else
@@ -128,7 +128,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
                 var key = await notificationService.NotifyRequestStringAsync(this, null, KeyPhrase.License_EnterKey_Title,
                                                           KeyPhrase.License_EnterKeyForSerialOrMachineId_Text,
                                                           NotificationPriority.CustomerInput, false,
-                                                           display: new[] { ConvertToDisplaySerialNumber(serialNumber), machineId });
+                                                           messageArguments: new[] { ConvertToDisplaySerialNumber(serialNumber), machineId });
                 return key?.Replace(" ", string.Empty).Replace("-", string.Empty);
             }
         }
@@ -140,7 +140,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
                                                                                 KeyPhrase.License_Notification_ImportLicenseFile_Text,
                                                                                 new[] { ".license" },
                                                                                 false,
-                                                                                display: ConvertToDisplaySerialNumber(serialNumber));
+                                                                                messageArguments: [ConvertToDisplaySerialNumber(serialNumber)]);
 
             if (licenseFileResponseFileRequestInfos == null)
             {
@@ -183,47 +183,47 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
                                                         serialNumber);
             switch (importResult)
             {
-                case ImportResult.Successful:
+                case ImportResult.Success:
                     await notificationService.NotifyRequestOkAsync(this, null,
                                                                    KeyPhrase.License_Notification_ImportFinished_Title,
                                                                    KeyPhrase.License_Notification_ImportFinished_Success_Text,
                                                                    NotificationPriority.CustomerInput,
-                                                                   display: ConvertToDisplaySerialNumber(importedLicense.Content.Capability.SerialNumber));
+                                                                   messageArguments: [ConvertToDisplaySerialNumber(importedLicense.Content.Capability.SerialNumber)]);
                     importCompletedSuccessful = true;
                     break;
 
-                case ImportResult.Failed:
+                case ImportResult.InvalidSignature:
                     await notificationService.NotifyRequestOkAsync(this, null,
                                                                    KeyPhrase.License_Notification_ImportFinished_Title,
                                                                    KeyPhrase.License_Notification_ImportFinished_Failed_Text,
                                                                    NotificationPriority.CustomerInput);
                     break;
 
-                case ImportResult.ClockFailure:
+                case ImportResult.SystemClockOutOfSync:
                     await notificationService.NotifyRequestOkAsync(this, null,
                                                                    KeyPhrase.License_Notification_ImportFinished_Title,
                                                                    KeyPhrase.License_Notification_ImportFinished_FailedClock_Text,
                                                                    NotificationPriority.CustomerInput);
                     break;
 
-                case ImportResult.SerialNumberFailure:
+                case ImportResult.WrongSerialNumber:
                     await notificationService.NotifyRequestOkAsync(this, null,
                                                                    KeyPhrase.License_Notification_ImportFinished_Title,
                                                                    KeyPhrase.License_Notification_ImportFinished_FailedSerialNumber_Text,
                                                                    NotificationPriority.CustomerInput,
-                                                                   display: new[]
+                                                                   messageArguments: new[]
                                                                    {
                                                                        ConvertToDisplaySerialNumber(serialNumber),
                                                                        ConvertToDisplaySerialNumber(importedLicense.Content.Capability.SerialNumber)
                                                                    });
                     break;
 
-                case ImportResult.Unexpected:
+                case ImportResult.InvalidFileFormat:
                     await notificationService.NotifyRequestOkAsync(this, null,
                                                                    KeyPhrase.License_Notification_ImportFinished_Title,
                                                                    KeyPhrase.License_Notification_ImportFinished_FailedFileFormat_Text,
                                                                    NotificationPriority.CustomerInput,
-                                                                   display: ConvertToDisplaySerialNumber(serialNumber));
+                                                                   messageArguments: [ConvertToDisplaySerialNumber(serialNumber)]);
                     break;
             }
 

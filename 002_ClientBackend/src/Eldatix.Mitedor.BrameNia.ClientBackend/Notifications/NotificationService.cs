@@ -246,7 +246,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Notifications
             return result.Select(r => (r as InputResponse<string>)?.Value).First();
         }
 
-        public async Task<(string username, string password)?> NotifyRequestUsernameAndPasswordAsync(
+        public async Task<(string Username, string Password)?> NotifyRequestUsernameAndPasswordAsync(
             object sender,
             string? connectionId,
             string title,
@@ -328,7 +328,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Notifications
             return result;
         }
 
-        public async Task<(Guid? Requestor, bool Flag)> NotifyRequestGuidBoolAsync(
+        public async Task<(Guid? Id, bool IsCancelled)> NotifyRequestGuidBoolAsync(
             object sender,
             string? connectionId,
             string title,
@@ -403,7 +403,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Notifications
             return response.SelectMany(r => (r as InputResponse<IEnumerable<FileRequestInfo>>)?.Value ?? []);
         }
 
-        public (NotificationProgress notification, IProgress<double> mainProgress, TextWithArguments mainInfoText) NotifyProgressSingle(
+        public (NotificationProgress Notification, IProgress<double> ProgressHandler, TextWithArguments Info) NotifyProgressSingle(
             object sender,
             string title,
             string message,
@@ -412,10 +412,10 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Notifications
         {
             var progress = NotifyProgress(sender, title, message, priority, 1, false, false, messageArguments);
 
-            return (progress.notification, progress.singleProgress.First(), progress.singleProgressInfo.First());
+            return (progress.Notification, progress.ProgressHandler.First(), progress.Info.First());
         }
 
-        public (NotificationProgress notification, IProgress<double>[] singleProgress, TextWithArguments[] singleProgressInfo) NotifyProgress(
+        public (NotificationProgress Notification, IProgress<double>[] ProgressHandler, TextWithArguments[] Info) NotifyProgress(
             object sender,
             string title,
             string message,

@@ -1,7 +1,7 @@
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Utilities.Processing;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Processing;
+using System.Reactive.Linq;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 
@@ -18,6 +18,11 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractio
 /// </summary>
 public interface IExternalService
 {
+  /// <summary>
+  ///   Service type id of a service that names none; each service class declares its own constant of this name.
+  /// </summary>
+  public const string ServiceTypeGuidString = "00000000-0000-0000-0000-000000000000";
+
   Guid Id { get; }
   Guid ServiceType { get; }
   string Name { get; }

@@ -9,7 +9,6 @@ using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.BrameNia.Machine.Specification;
 using Eldatix.Mitedor.BrameNia.Machine.Specification.Cpc2;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Machine;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Cpc2
 {

@@ -1,6 +1,7 @@
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Reactive;
@@ -80,7 +81,7 @@ public class ReceiveDataStreamService : IReceiveDataStream, ICanSetServiceEnable
 
         dataSources.AddRange(externalConnectivity.ReceiveDataStreams.Where(r => r.DataSources is not null).SelectMany(selector: selector => selector.DataSources!));
 
-        DataSources = new ReadOnlyCollectionWrapper<ReceiveDataStreamInfo>(dataSources);
+        DataSources = new ReadOnlyCollection<ReceiveDataStreamInfo>(dataSources);
 
         dataSourcesUpdated.OnNext(Unit.Default);
     }

@@ -112,7 +112,7 @@ public class MachineModel : IDisposable {
                     axis._HasDedicatedSpeedChannel = true;
                     model._updateDataSources.Add(axis._SpeedSource);
                     break;
-                case PositionOrSpeedOutputMode.PositionMultiplexedWithSpeed:
+                case PositionOrSpeedOutputMode.Dual:
                     model._updateDataSources.Add(new AxisDataAdder(axis));
                     break;
                 default:
@@ -199,8 +199,8 @@ public class MachineModel : IDisposable {
             var dataSourceBundle = new DataSourceDescriptionBundle();
             var dataDescription = DataDescription.CreateNew();
             dataDescription.Description = axis.Name;
-            dataDescription.ClockSourceType = ClockType.RelativeTime;
-            dataDescription.Classification = DataClassification.RecordedData;
+            dataDescription.ClockSourceType = ClockType.Timespan;
+            dataDescription.Classification = DataClassification.Raw;
 
             if (axis.ModeSource.Output == PositionOrSpeedOutputMode.Position) {
                 if (axis.AxisType == AxisType.Linear) {
@@ -219,7 +219,7 @@ public class MachineModel : IDisposable {
             }
             else {
                 if (axis.AxisType == AxisType.Linear) {
-                    if (this.LengthUnit == LengthUnit.Metric) {
+                    if (this.LengthUnit == LengthUnit.mm) {
                         dataDescription.UnitOfMeasurement = "m/min";
                     }
                     else {

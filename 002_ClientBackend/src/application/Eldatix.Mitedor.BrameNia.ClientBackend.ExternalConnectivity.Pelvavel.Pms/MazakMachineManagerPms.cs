@@ -93,8 +93,8 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
             ReducedMonitoring = new(true, nameof(ReducedMonitoring), reducedMonitoring, enabledFunctions.GetValueOrDefault(nameof(ReducedMonitoring)));
             ProcessActive = new(true, nameof(ProcessActive), processActive, enabledFunctions.GetValueOrDefault(nameof(ProcessActive)));
 
-            const string feedOverrideId = nameof(FeedOverride);
-            const string speedOverrideId = nameof(SpeedOverride);
+            const string feedOverrideId = "FeedOverride";
+            const string speedOverrideId = "SpeedOverride";
             feedOverrides.Add(0, new(true, feedOverrideId, SendFeedOverride, enabledFunctions.GetValueOrDefault(feedOverrideId)));
             speedOverrides.Add(0, new(true, speedOverrideId, SendSpeedOverride, enabledFunctions.GetValueOrDefault(speedOverrideId)));
             OverridesEnabled = new(true, nameof(OverridesEnabled), SendOverridesEnabled, enabledFunctions.GetValueOrDefault(nameof(OverridesEnabled)), false);
@@ -311,18 +311,18 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
 
         private void StatusRegister_OnNext(LongIndexedValue<R27197> statusRegister)
         {
-            spindleRunning.AddData(new(statusRegister.Value.HasFlag(R27197.SpindleRunning), index: DateTime.FromBinary(statusRegister.Index)));
-            feedAxisRunning.AddData(new(statusRegister.Value.HasFlag(R27197.FeedAxisRunning), index: DateTime.FromBinary(statusRegister.Index)));
-            rapidFeedActive.AddData(new(statusRegister.Value.HasFlag(R27197.RapidFeedActive), index: DateTime.FromBinary(statusRegister.Index)));
-            programRunning.AddData(new(statusRegister.Value.HasFlag(R27197.ProgramRunning), index: DateTime.FromBinary(statusRegister.Index)));
-            cutValid.AddData(new(statusRegister.Value.HasFlag(R27197.CutValid), index: DateTime.FromBinary(statusRegister.Index)));
-            toolChangeActive.AddData(new(statusRegister.Value.HasFlag(R27197.ToolChangeProcess), index: DateTime.FromBinary(statusRegister.Index)));
-            reducedMonitoring.AddData(new(statusRegister.Value.HasFlag(R27197.ReducedMonitoring), index: DateTime.FromBinary(statusRegister.Index)));
-            processActive.AddData(new(statusRegister.Value.HasFlag(R27197.ProcessActive), index: DateTime.FromBinary(statusRegister.Index)));
+            spindleRunning.AddData(new(statusRegister.Value.HasFlag(R27197.SpindleRunning), timestamp: DateTime.FromBinary(statusRegister.Index)));
+            feedAxisRunning.AddData(new(statusRegister.Value.HasFlag(R27197.FeedAxisRunning), timestamp: DateTime.FromBinary(statusRegister.Index)));
+            rapidFeedActive.AddData(new(statusRegister.Value.HasFlag(R27197.RapidFeedActive), timestamp: DateTime.FromBinary(statusRegister.Index)));
+            programRunning.AddData(new(statusRegister.Value.HasFlag(R27197.ProgramRunning), timestamp: DateTime.FromBinary(statusRegister.Index)));
+            cutValid.AddData(new(statusRegister.Value.HasFlag(R27197.CutValid), timestamp: DateTime.FromBinary(statusRegister.Index)));
+            toolChangeActive.AddData(new(statusRegister.Value.HasFlag(R27197.ToolChangeProcess), timestamp: DateTime.FromBinary(statusRegister.Index)));
+            reducedMonitoring.AddData(new(statusRegister.Value.HasFlag(R27197.ReducedMonitoring), timestamp: DateTime.FromBinary(statusRegister.Index)));
+            processActive.AddData(new(statusRegister.Value.HasFlag(R27197.ProcessActive), timestamp: DateTime.FromBinary(statusRegister.Index)));
             bool resetReadyForOperation = false;
             if (statusRegister.Value.HasFlag(R27197.Reset))
             {
-                machineReset.AddData(new(Unit.Default, index: DateTime.FromBinary(statusRegister.Index)));
+                machineReset.AddData(new(Unit.Default, timestamp: DateTime.FromBinary(statusRegister.Index)));
                 ClearAlarmFlags();
                 resetReadyForOperation = true;
             }
@@ -383,9 +383,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
                         Log.Write(LogLevel.Trace, "Unable to get IP address for host name {0} ({1}).", hostname, Id);
                     return false;
                 }
-                var bridge = new TorrelioDataBridge(hostAddress: hostAddresses.First(),
-                    readBufferSize: DataBridgeReadSize, writeBufferSize: DataBridgeWriteSize);
-                bridge.TransferProtocol = ProcessDataTransferProtocol.Always16Bit;
+                var bridge = new TorrelioDataBridge(bridgeIpAddress: hostAddresses.First(),
+                    fromBridgeProcessDataSize: DataBridgeReadSize, toBridgeProcessDataSize: DataBridgeWriteSize);
+                bridge.TransferProtocol = ProcessDataTransferProtocol.Udp;
                 bridge.ReceiveFilterDivisor = 1;
 
                 if (Log.CheckLogLevel(LogLevel.Trace))
@@ -399,7 +399,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
 
                 if (Log.CheckLogLevel(LogLevel.Trace))
                     Log.Write(LogLevel.Trace, "TORRELIO bridge started, status: {0} ({1}).", bridge.Status, Id);
-                if (bridge.Status >= DataBridgeStatus.Connecting && bridge.Status <= DataBridgeStatus.Operational)
+                if (bridge.Status >= DataBridgeStatus.Connected && bridge.Status <= DataBridgeStatus.Operational)
                 {
                     this.dataBridge = bridge;
                     bridgeStatusSubscription = bridge.StatusObservable.Subscribe(DataBridgeStatus_OnNext);
@@ -418,7 +418,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
 
         private void DataBridgeStatus_OnNext(DataBridgeStatus newStatus)
         {
-            if (previousDataBridgeStatus > DataBridgeStatus.Stopped && newStatus == DataBridgeStatus.Stopped)
+            if (previousDataBridgeStatus > DataBridgeStatus.Disconnected && newStatus == DataBridgeStatus.Disconnected)
             {
                 Task.Run(ConnectAsync);
                 if (Log.CheckLogLevel(LogLevel.Warning))
@@ -514,7 +514,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
 
         private Task<SendEventResult> SendLoadOutsideOfLimitAsync(int? channelIndex = default)
         {
-            if (ConnectionStatus < ExternalServiceStatus.SendingDataStream)
+            if (ConnectionStatus < ExternalServiceStatus.Connected)
             {
                 return Task.FromResult(SendEventResult.Disconnected);
             }
@@ -528,7 +528,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
 
         private Task<SendEventResult> SendVibrationOutsideOfLimitAsync(int? channelIndex = default)
         {
-            if (ConnectionStatus < ExternalServiceStatus.SendingDataStream)
+            if (ConnectionStatus < ExternalServiceStatus.Connected)
             {
                 return Task.FromResult(SendEventResult.Disconnected);
             }
@@ -542,7 +542,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
 
         private Task<SendEventResult> SendDeflectionOutsideOfLimitAsync(int? channelIndex = default)
         {
-            if (ConnectionStatus < ExternalServiceStatus.SendingDataStream)
+            if (ConnectionStatus < ExternalServiceStatus.Connected)
             {
                 return Task.FromResult(SendEventResult.Disconnected);
             }
@@ -556,7 +556,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
 
         private Task<SendEventResult> SendTemperatureOutsideOfLimitAsync(int? channelIndex = default)
         {
-            if (ConnectionStatus < ExternalServiceStatus.SendingDataStream)
+            if (ConnectionStatus < ExternalServiceStatus.Connected)
             {
                 return Task.FromResult(SendEventResult.Disconnected);
             }
@@ -570,7 +570,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
 
         private Task<SendEventResult> SendSupplyVoltageLowAsync(int? channelIndex = default)
         {
-            if (ConnectionStatus < ExternalServiceStatus.SendingDataStream)
+            if (ConnectionStatus < ExternalServiceStatus.Connected)
             {
                 return Task.FromResult(SendEventResult.Disconnected);
             }
@@ -584,7 +584,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
 
         private Task<SendEventResult> SendClearAlarmsAsync(int? channelIndex = default)
         {
-            if (ConnectionStatus < ExternalServiceStatus.SendingDataStream)
+            if (ConnectionStatus < ExternalServiceStatus.Connected)
             {
                 return Task.FromResult(SendEventResult.Disconnected);
             }

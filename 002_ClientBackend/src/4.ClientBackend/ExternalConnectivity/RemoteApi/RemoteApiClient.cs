@@ -84,34 +84,34 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.RemoteApi
             var functionsConfig = config.EnabledFunctions ??= new Dictionary<string, bool>();
 
             async Task<SendEventResult> sendLoadOutsideLimitFunc(int? channelIndex) => await SendEventAsync(nameof(LoadOutsideOfLimit), channelIndex);
-            LoadOutsideOfLimit = new(enabled: true, nameof(LoadOutsideOfLimit), sendLoadOutsideLimitFunc, isAvailable: functionsConfig.GetValueOrDefault(nameof(LoadOutsideOfLimit), true));
+            LoadOutsideOfLimit = new(isSupported: true, nameof(LoadOutsideOfLimit), sendLoadOutsideLimitFunc, isEnabled: functionsConfig.GetValueOrDefault(nameof(LoadOutsideOfLimit), true));
 
             async Task<SendEventResult> sendVibrationOutsideLimitFunc(int? channelIndex) => await SendEventAsync(nameof(VibrationOutsideOfLimit), channelIndex);
-            VibrationOutsideOfLimit = new(enabled: true, nameof(VibrationOutsideOfLimit), sendVibrationOutsideLimitFunc, isAvailable: functionsConfig.GetValueOrDefault(nameof(VibrationOutsideOfLimit), true));
+            VibrationOutsideOfLimit = new(isSupported: true, nameof(VibrationOutsideOfLimit), sendVibrationOutsideLimitFunc, isEnabled: functionsConfig.GetValueOrDefault(nameof(VibrationOutsideOfLimit), true));
 
             async Task<SendEventResult> sendDeflectionOutsideLimitFunc(int? channelIndex) => await SendEventAsync(nameof(DeflectionOutsideOfLimit), channelIndex);
-            DeflectionOutsideOfLimit = new(enabled: true, nameof(DeflectionOutsideOfLimit), sendDeflectionOutsideLimitFunc, isAvailable: functionsConfig.GetValueOrDefault(nameof(DeflectionOutsideOfLimit), true));
+            DeflectionOutsideOfLimit = new(isSupported: true, nameof(DeflectionOutsideOfLimit), sendDeflectionOutsideLimitFunc, isEnabled: functionsConfig.GetValueOrDefault(nameof(DeflectionOutsideOfLimit), true));
 
             async Task<SendEventResult> sendTemperatureOutsideLimitFunc(int? channelIndex) => await SendEventAsync(nameof(TemperatureOutsideOfLimit), channelIndex);
-            TemperatureOutsideOfLimit = new(enabled: true, nameof(TemperatureOutsideOfLimit), sendTemperatureOutsideLimitFunc, isAvailable: functionsConfig.GetValueOrDefault(nameof(TemperatureOutsideOfLimit), true));
+            TemperatureOutsideOfLimit = new(isSupported: true, nameof(TemperatureOutsideOfLimit), sendTemperatureOutsideLimitFunc, isEnabled: functionsConfig.GetValueOrDefault(nameof(TemperatureOutsideOfLimit), true));
 
             async Task<SendEventResult> sendSupplyVoltageLowFunc(int? channelIndex) => await SendEventAsync(nameof(SupplyVoltageLow), channelIndex);
-            SupplyVoltageLow = new(enabled: true, nameof(SupplyVoltageLow), sendSupplyVoltageLowFunc, isAvailable: functionsConfig.GetValueOrDefault(nameof(SupplyVoltageLow), true));
+            SupplyVoltageLow = new(isSupported: true, nameof(SupplyVoltageLow), sendSupplyVoltageLowFunc, isEnabled: functionsConfig.GetValueOrDefault(nameof(SupplyVoltageLow), true));
 
             async Task<SendEventResult> sendSystemUnavailableFunc(int? channelIndex) => await SendEventAsync(nameof(SystemUnavailable), channelIndex);
-            SystemUnavailable = new(enabled: true, nameof(SystemUnavailable), sendSystemUnavailableFunc, isAvailable: functionsConfig.GetValueOrDefault(nameof(SystemUnavailable), true));
+            SystemUnavailable = new(isSupported: true, nameof(SystemUnavailable), sendSystemUnavailableFunc, isEnabled: functionsConfig.GetValueOrDefault(nameof(SystemUnavailable), true));
 
-            StartRecording = new(enabled: false, functionName: nameof(StartRecording), observable: null, isAvailable: true);
-            StopRecording = new(enabled: false, functionName: nameof(StopRecording), observable: null, isAvailable: true);
-            ReadyToMachine = new(enabled: false, functionName: nameof(ReadyToMachine), observable: null, isAvailable: true);
-            SetLoadLimit = new(enabled: true, functionName: nameof(SetLoadLimit), observable: _SetLoadLimit, isAvailable: functionsConfig.GetValueOrDefault(nameof(SetLoadLimit), true));
-            SetDeflectionLimit = new(enabled: true, functionName: nameof(SetDeflectionLimit), observable: _SetDeflectionLimit, isAvailable: functionsConfig.GetValueOrDefault(nameof(SetDeflectionLimit), true));
-            SetVibrationLimit = new(enabled: true, functionName: nameof(SetVibrationLimit), observable: _SetVibrationLimit, isAvailable: functionsConfig.GetValueOrDefault(nameof(SetVibrationLimit), true));
-            SetTemperatureLimit = new(enabled: true, functionName: nameof(SetTemperatureLimit), observable: _SetTemperatureLimit, isAvailable: functionsConfig.GetValueOrDefault(nameof(SetTemperatureLimit), true));
-            SetInCutSensitivity = new(enabled: false, functionName: nameof(SetInCutSensitivity), observable: null, isAvailable: true);
-            ResetLoadOffset = new(enabled: false, functionName: nameof(ResetLoadOffset), observable: null, isAvailable: true);
-            MachineReset = new(enabled: false, functionName: nameof(MachineReset), observable: null, isAvailable: true);
-            CurrentToolIndex = new(enabled: true, functionName: nameof(CurrentToolIndex), observable: _CurrentToolIndex, isAvailable: functionsConfig.GetValueOrDefault(nameof(CurrentToolIndex), true));
+            StartRecording = new(isSupported: false, name: nameof(StartRecording), receiveAction: null, isEnabled: true);
+            StopRecording = new(isSupported: false, name: nameof(StopRecording), receiveAction: null, isEnabled: true);
+            ReadyToMachine = new(isSupported: false, name: nameof(ReadyToMachine), receiveAction: null, isEnabled: true);
+            SetLoadLimit = new(isSupported: true, name: nameof(SetLoadLimit), receiveAction: _SetLoadLimit, isEnabled: functionsConfig.GetValueOrDefault(nameof(SetLoadLimit), true));
+            SetDeflectionLimit = new(isSupported: true, name: nameof(SetDeflectionLimit), receiveAction: _SetDeflectionLimit, isEnabled: functionsConfig.GetValueOrDefault(nameof(SetDeflectionLimit), true));
+            SetVibrationLimit = new(isSupported: true, name: nameof(SetVibrationLimit), receiveAction: _SetVibrationLimit, isEnabled: functionsConfig.GetValueOrDefault(nameof(SetVibrationLimit), true));
+            SetTemperatureLimit = new(isSupported: true, name: nameof(SetTemperatureLimit), receiveAction: _SetTemperatureLimit, isEnabled: functionsConfig.GetValueOrDefault(nameof(SetTemperatureLimit), true));
+            SetInCutSensitivity = new(isSupported: false, name: nameof(SetInCutSensitivity), receiveAction: null, isEnabled: true);
+            ResetLoadOffset = new(isSupported: false, name: nameof(ResetLoadOffset), receiveAction: null, isEnabled: true);
+            MachineReset = new(isSupported: false, name: nameof(MachineReset), receiveAction: null, isEnabled: true);
+            CurrentToolIndex = new(isSupported: true, name: nameof(CurrentToolIndex), receiveAction: _CurrentToolIndex, isEnabled: functionsConfig.GetValueOrDefault(nameof(CurrentToolIndex), true));
 
             IsEnabled = config.IsEnabled is null ? true : config.IsEnabled.Value;
         }

@@ -46,7 +46,7 @@ public class MachineStatusItem : StatusItem, IDisposable
         _cleanup.Add(this.machineService.StatusSource.Subscribe(NewStatus));
         NewStatus(this.machineService.Status);
 
-        externalConnectivityService.ExternalServices.CollectionChanged += ExternalService_OnCollectionChanged;
+        ((INotifyCollectionChanged)externalConnectivityService.ExternalServices).CollectionChanged += ExternalService_OnCollectionChanged;
         UpdateService();
     }
     private CultureInfo CultureInfo { get; }
@@ -80,7 +80,7 @@ public class MachineStatusItem : StatusItem, IDisposable
 
     private void NewStatus(MachineStatus newStatus)
     {
-        SetVisibility(newStatus >= MachineStatus.Disabled);
+        SetVisibility(newStatus >= MachineStatus.Disconnected);
         IsBusy = newStatus == MachineStatus.Reconnecting || newStatus == MachineStatus.Connecting;
 
         _connectionStatusDescription.Message = new StatusMessage(newStatus.ToString());
@@ -183,7 +183,7 @@ public class MachineStatusItem : StatusItem, IDisposable
         {
             if (disposing)
             {
-                externalConnectivityService.ExternalServices.CollectionChanged -= ExternalService_OnCollectionChanged;
+                ((INotifyCollectionChanged)externalConnectivityService.ExternalServices).CollectionChanged -= ExternalService_OnCollectionChanged;
                 subscriptionDisposable?.Dispose();
 
                 _cleanup?.Dispose();

@@ -3,7 +3,6 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.BrameNia.Tooling;
 using Eldatix.Mitedor.BrameNia.Machine;
-using Eldatix.Mitedor.BrameNia.Machine.DataModel;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using System.Collections.Specialized;
 using System.Linq.Expressions;
@@ -51,7 +50,7 @@ public class SendDataStreamService : ISendDataStream, ICanSetServiceEnabled
 
         if (externalConnectivity.ExternalServices != null)
         {
-            externalConnectivity.ExternalServices.CollectionChanged += ExternalServicesChanged_CollectionChanged;
+            ((INotifyCollectionChanged)externalConnectivity.ExternalServices).CollectionChanged += ExternalServicesChanged_CollectionChanged;
         }
     }
 

@@ -3,7 +3,6 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.BrameNia.Tooling;
 using Eldatix.Mitedor.BrameNia.Machine;
-using Eldatix.Mitedor.BrameNia.Machine.DataModel;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using System.Collections.Specialized;
 using System.Linq.Expressions;
@@ -48,7 +47,7 @@ public class SendStatusService : ISendStatus, ICanSetServiceEnabled
 
         if (externalConnectivity.ExternalServices != null)
         {
-            externalConnectivity.ExternalServices.CollectionChanged += ExternalServicesChanged_CollectionChanged;
+            ((INotifyCollectionChanged)externalConnectivity.ExternalServices).CollectionChanged += ExternalServicesChanged_CollectionChanged;
         }
     }
 

@@ -1,6 +1,5 @@
 using LiteDB;
 using Eldatix.Mitedor.BrameNia.Machine.Cpc1;
-using Eldatix.Mitedor.BrameNia.Machine.Cpc1.Version;
 using System.Reactive.Disposables;
 using Eldatix.Mitedor.Common;
 using System.Reactive;
@@ -185,7 +184,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging
             if (request == null)
                 return;
 
-            var eventType = ((direction == ActionDirection.ToMachine) ? EventType.ActionToMachine : EventType.ActionFromMachine);
+            var eventType = ((direction == ActionDirection.ToMachine) ? EventType.ActionSent : EventType.ActionReceived);
             var logEntry = new LogEntry(eventType, actionClass, direction, request.ActionType, request.ActionValue, GetStatusFromActionRequest(request), unit);
             AddLogEntry(logEntry);
 
@@ -226,9 +225,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging
         {
             return request.Status switch
             {
-                ActionRequestStatus.Accepted or ActionRequestStatus.Rejected or ActionRequestStatus.Active => EventStatus.InProgress,
-                ActionRequestStatus.Ended => GetStatusFromEndResult(request.Result),
-                ActionRequestStatus.Cancelled => EventStatus.Failure,
+                ActionRequestStatus.Requested or ActionRequestStatus.RequestSent or ActionRequestStatus.ResetSent => EventStatus.InProgress,
+                ActionRequestStatus.Completed => GetStatusFromEndResult(request.Result),
+                ActionRequestStatus.Canceled => EventStatus.Failure,
                 _ => EventStatus.NotSet,
             };
         }
@@ -237,7 +236,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging
         {
             return result switch
             {
-                ActionRequestResult.Error or ActionRequestResult.Failed or ActionRequestResult.Timeout => EventStatus.Failure,
+                ActionRequestResult.ActionTypeUnsupported or ActionRequestResult.ActionValueOutOfRange or ActionRequestResult.ActionNotAvailable => EventStatus.Failure,
                 ActionRequestResult.Success => EventStatus.Success,
                 _ => EventStatus.NotSet,
             };

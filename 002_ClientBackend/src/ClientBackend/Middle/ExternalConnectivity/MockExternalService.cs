@@ -12,7 +12,6 @@ using Eldatix.Mitedor.BrameNia;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
-using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Scheduling;
 
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Mock

@@ -1,5 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Extensions;
+using System.Globalization;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Localization;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging;
@@ -9,6 +9,19 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Status
 {
     internal class MachineLogEntryStatusDescription : StatusDescription
     {
+        public MachineLogEntryStatusDescription(LogEntry machineLogEntry, CultureInfo cultureInfo)
+            : base(machineLogEntry.Start.ToLocalTime().ToString("T", cultureInfo), StatusMessage.Empty,
+                   machineLogEntry.Direction switch
+                   {
+                       ActionDirection.FromMachine => "input",
+                       ActionDirection.ToMachine => "output",
+                       _ => "sync_alt",
+                   })
+        {
+            MachineLogEntry = machineLogEntry;
+            Update();
+        }
+
         public LogEntry MachineLogEntry { get; }
 
         public void Update()

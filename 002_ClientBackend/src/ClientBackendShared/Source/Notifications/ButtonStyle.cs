@@ -10,8 +10,6 @@ using Nito.AsyncEx;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications.Inputs;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Services;
-using Eldatix.Mitedor.Logging.Facade;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
 

@@ -12,7 +12,8 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Model;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Settings;
-using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.MachineIntegration.KnownActions;
+using static Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.MachineIntegration.KnownActions;
+using Eldatix.Mitedor.BrameNia.Licensing;
 using Eldatix.Mitedor.BrameNia.Licensing.V2;
 using Eldatix.Mitedor.BrameNia.Machine;
 using Eldatix.Mitedor.BrameNia.Machine.Cpc1;
@@ -583,19 +584,19 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                                 switch (axis.Mode)
                                 {
                                     // Speed axes only need either speed or position.
-                                    case PositionOrSpeedOutputMode.SpeedLimitedFeedRate:
+                                    case PositionOrSpeedOutputMode.Position:
                                         {
                                             var position = (ReceiveDataStreamType)(1 + axisOffset);
                                             dataSources.Add(new ReceiveDataStreamInfo(axis.PositionSource, axis.Name, position, GetUnits(position), null, null));
                                         }
                                         break;
-                                    case PositionOrSpeedOutputMode.FeedForwardLimitedOvershoot:
+                                    case PositionOrSpeedOutputMode.Speed:
                                         {
                                             var speed = (ReceiveDataStreamType)(2 + axisOffset);
                                             dataSources.Add(new ReceiveDataStreamInfo(axis.SpeedSource, axis.Name, speed, GetUnits(speed), null, null));
                                         }
                                         break;
-                                    case PositionOrSpeedOutputMode.PositionControl:
+                                    case PositionOrSpeedOutputMode.Dual:
                                         {
                                             var position = (ReceiveDataStreamType)(1 + axisOffset);
                                             dataSources.Add(new ReceiveDataStreamInfo(axis.PositionSource, axis.Name + "_p", position, GetUnits(position), null, null));
@@ -778,7 +779,8 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                                                         this,
                                                         null,
                                                         KeyPhrase.Machine_Notification_UnableToConnect_Title,
-                                                        KeyPhrase.Machine_Notification_UnableToConnect_Text);
+                                                        KeyPhrase.Machine_Notification_UnableToConnect_Text,
+                                                        NotificationPriority.CustomerConfirmation);
 
                         if (!tryAgain)
                         {
@@ -852,7 +854,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
 
             string key = LicenseRequestKey?.ReceivedValue ?? string.Empty;
             LicenseResponse response = await licenseService.GetLicenseAsync(key);
-            if ((response != null) && (response.Status != LicenseResponseStatus.UnknownResponse) && (response.Status < LicenseResponseStatus.RejectedClientTimeZone))
+            if ((response != null) && (response.Status != LicenseResponseStatus.None) && (response.Status < LicenseResponseStatus.RequireKeyInput))
             {
                 // We default to machine license not valid if no feature is found.
                 IsMachineLicenseInvalid = !response.Info.Capability.Products.SelectMany(a => a.Features).Any(f => f.FeatureName == "4");
@@ -1049,7 +1051,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                         configuration.GetReadAreaSize(),
                         configuration.GetWriteAreaSize())
                     {
-                        TransferProtocol = TORRELIO.AnybusNetBridge.ProcessDataTransferProtocol.UDP,
+                        TransferProtocol = TORRELIO.AnybusNetBridge.ProcessDataTransferProtocol.Udp,
                         ReceiveFilterDivisor = 1
                     };
                     if (Log.CheckLogLevel(LogLevel.Trace))
@@ -1080,7 +1082,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                     }
 
                     // Check if the bridge has been started (initializing or operating) - and assign to the field.
-                    if (dataBridge.Status >= DataBridgeStatus.Initializing && dataBridge.Status < DataBridgeStatus.Stopping)
+                    if (dataBridge.Status >= DataBridgeStatus.Connected && dataBridge.Status < DataBridgeStatus.Error)
                     {
                         _dataBridge = dataBridge;
 
@@ -1113,7 +1115,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
         {
             // If the status was completed and now the data bridge bridge is in invalid then it means the
             // a connection with the data bridge was lost!
-            if (_PreviousDataBridgeStatus > DataBridgeStatus.Invalid && newStatus == DataBridgeStatus.Invalid)
+            if (_PreviousDataBridgeStatus > DataBridgeStatus.Disconnected && newStatus == DataBridgeStatus.Disconnected)
             {
                 Status = MachineStatus.Reconnecting;
 
@@ -1523,7 +1525,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                 }
 
                 if (result.Length > 0
-                    && result.Any(r => r.Result == ActionReturnValueResult.Success && r.Value))
+                    && result.Any(r => r.Result == ActionResult.Ok && r.Value))
                 {
                     deferral.Dispose();
                     return;
@@ -1644,8 +1646,8 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                 return new CompletedActionRequest(
                     actionType,
                     actionValue,
-                    ActionRequestStatus.Removed,
-                    ActionRequestResult.Fail);
+                    ActionRequestStatus.Canceled,
+                    ActionRequestResult.ActionNotAvailable);
             }
 
             if (requireLicense && IsMachineLicenseInvalid)
@@ -1655,8 +1657,8 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                 return new CompletedActionRequest(
                 actionType,
                 actionValue,
-                ActionRequestStatus.Removed,
-                ActionRequestResult.Fail);
+                ActionRequestStatus.Canceled,
+                ActionRequestResult.ActionNotAvailable);
             }
 
             if (failIfChannelBusy)
@@ -1675,8 +1677,8 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                     return new CompletedActionRequest(
                     actionType,
                     actionValue,
-                    ActionRequestStatus.Removed,
-                    ActionRequestResult.Fail);
+                    ActionRequestStatus.Canceled,
+                    ActionRequestResult.ActionNotAvailable);
                 }
             }
 
@@ -1685,8 +1687,8 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                 return new CompletedActionRequest(
                     actionType,
                     actionValue,
-                    ActionRequestStatus.Removed,
-                    ActionRequestResult.Fail);
+                    ActionRequestStatus.Canceled,
+                    ActionRequestResult.ActionNotAvailable);
             }
 
             var result = actionClass switch
@@ -1703,8 +1705,8 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             return result ?? new CompletedActionRequest(
                    actionType,
                    actionValue,
-                   ActionRequestStatus.Removed,
-                   ActionRequestResult.Fail);
+                   ActionRequestStatus.Canceled,
+                   ActionRequestResult.ActionNotAvailable);
         }
 
         private void SubscribePredefinedActions()
@@ -2459,7 +2461,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             await result.WaitAsync();
 
             if (result.Result == ActionRequestResult.Success
-                && result.Status == ActionRequestStatus.Acknowledged)
+                && result.Status == ActionRequestStatus.Completed)
             {
                 return SendEventResult.Success;
             }
@@ -2484,7 +2486,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             await result.WaitAsync();
 
             if (result.Result == ActionRequestResult.Success
-                && result.Status == ActionRequestStatus.Acknowledged)
+                && result.Status == ActionRequestStatus.Completed)
             {
                 return SendEventResult.Success;
             }
@@ -2509,7 +2511,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             await result.WaitAsync();
 
             if (result.Result == ActionRequestResult.Success
-                && result.Status == ActionRequestStatus.Acknowledged)
+                && result.Status == ActionRequestStatus.Completed)
             {
                 return SendEventResult.Success;
             }
@@ -2534,7 +2536,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             await result.WaitAsync();
 
             if (result.Result == ActionRequestResult.Success
-                && result.Status == ActionRequestStatus.Acknowledged)
+                && result.Status == ActionRequestStatus.Completed)
             {
                 return SendEventResult.Success;
             }
@@ -2559,7 +2561,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             await result.WaitAsync();
 
             if (result.Result == ActionRequestResult.Success
-                && result.Status == ActionRequestStatus.Acknowledged)
+                && result.Status == ActionRequestStatus.Completed)
             {
                 return SendEventResult.Success;
             }
@@ -2584,7 +2586,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             await result.WaitAsync();
 
             if (result.Result == ActionRequestResult.Success
-                && result.Status == ActionRequestStatus.Acknowledged)
+                && result.Status == ActionRequestStatus.Completed)
             {
                 return SendEventResult.Success;
             }

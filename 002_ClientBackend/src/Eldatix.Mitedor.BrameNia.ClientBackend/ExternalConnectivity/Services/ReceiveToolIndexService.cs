@@ -58,7 +58,7 @@ public class ReceiveToolIndexService : IReceiveToolIndex, ICanSetServiceEnabled
 
         if (externalConnectivity.ExternalServices != null)
         {
-            externalConnectivity.ExternalServices.CollectionChanged += ExternalServicesChanged_CollectionChanged;
+            ((INotifyCollectionChanged)externalConnectivity.ExternalServices).CollectionChanged += ExternalServicesChanged_CollectionChanged;
         }
     }
 

@@ -1,4 +1,6 @@
 using System.Collections.Specialized;
+using System.Reactive;
+using System.Reactive.Subjects;
 using System.Reflection;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
@@ -19,6 +21,9 @@ public class SendControlService : ISendControl, ICanSetServiceEnabled
     private readonly Dictionary<int, SendDataInfo<double>> feedOverrides = [];
     private readonly Dictionary<int, SendDataInfo<double>> speedOverrides = [];
     private readonly ISettingsManager settingsManager;
+    private readonly Subject<Unit> sendControlUpdated = new();
+
+    public IObservable<Unit> SendControlUpdated => sendControlUpdated;
 
     public SendControlService(IExternalConnectivity externalConnectivity, ISettingsManager settingsManager)
     {
@@ -90,7 +95,7 @@ public class SendControlService : ISendControl, ICanSetServiceEnabled
 
         if (externalConnectivity.ExternalServices != null)
         {
-            externalConnectivity.ExternalServices.CollectionChanged += ExternalServicesChanged_CollectionChanged;
+            ((INotifyCollectionChanged)externalConnectivity.ExternalServices).CollectionChanged += ExternalServicesChanged_CollectionChanged;
         }
     }
 
@@ -187,6 +192,8 @@ public class SendControlService : ISendControl, ICanSetServiceEnabled
         {
             _ = speedOverrides.Remove(channelIndex);
         }
+
+        sendControlUpdated.OnNext(Unit.Default);
     }
 
     private Action<T> GetActionFromProperty<T>(string propertyName)

@@ -57,7 +57,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Notifications
                         binaryWriter.Write(Title);
                         binaryWriter.Write(Message);
                         binaryWriter.Write((Int32)Priority);
-                        if (Priority > NotificationPriority.Low)
+                        if (Priority > NotificationPriority.Info)
                         {
                             // Low-priority notifications with the same content
                             // are merged, so the ID is left out for them.

@@ -1,6 +1,5 @@
 using LiteDB;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
-using Eldatix.Mitedor.BrameNia.Tooling.Devices;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

@@ -1,4 +1,3 @@
-using Eldatix.Mitedor.BrameNia.Tooling.Devices;
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,3 @@
-using Eldatix.Mitedor.BrameNia.ClientBackend.MachineControl;
-using Eldatix.Mitedor.BrameNia.ClientBackend.PerformanceOptimization;
-using Eldatix.Mitedor.BrameNia.ClientBackend.ToolMonitoring;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;

@@ -84,7 +84,7 @@ public class MazakApiAdapterCommunicationNamedPipe : IMazakApiAdapterCommunicati
     {
         if (namedPipeClient is not null)
         {
-            return MazakConnectionStatus.Running;
+            return MazakConnectionStatus.Connected;
         }
         
         namedPipeClient = new NamedPipeClientStream(".", NamedPipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
@@ -165,12 +165,12 @@ public class MazakApiAdapterCommunicationNamedPipe : IMazakApiAdapterCommunicati
     {
         if (ConnectionStatus == MazakConnectionStatus.Connected)
         {
-            ConnectionStatus = MazakConnectionStatus.Closing;
+            ConnectionStatus = MazakConnectionStatus.Disconnecting;
             receiveChannel.Writer.Complete();
             sendChannel.Writer.Complete();
             namedPipeClient?.Dispose();
             namedPipeClient = null;
-            ConnectionStatus = MazakConnectionStatus.Closed;
+            ConnectionStatus = MazakConnectionStatus.Disconnected;
         }
         
         return Task.CompletedTask;

@@ -21,4 +21,12 @@ public enum R25084
 
     Heartbeat = 0b100000000000000,
     AdaptiveActive = 0b1000000000000000,
+
+    // Alarms kept on the client side only: above the 16 bits that are written to the machine.
+    SpindleOverloadAlarm = 1 << 16,
+    TemperatureAlarm = 1 << 17,
+    FeedAlarm = 1 << 18,
+    VibrationAlarm = 1 << 19,
+    DeflectionAlarm = 1 << 20,
+    MachiningBlockedAlarm = 1 << 21,
 }

@@ -2,7 +2,6 @@ using Eldatix.Mitedor.Common.Processing;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.MachineInformation;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Model;
 using Eldatix.Mitedor.BrameNia.Machine.Cpc1;
-using Eldatix.Mitedor.BrameNia.Machine.LicenseHandling;
 using Eldatix.Mitedor.BrameNia.Machine.Mock;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;

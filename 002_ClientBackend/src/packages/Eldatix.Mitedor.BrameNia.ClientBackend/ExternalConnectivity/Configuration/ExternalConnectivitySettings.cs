@@ -1,11 +1,12 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Text.Json.Serialization;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
 using LiteDB;
 using Eldatix.Mitedor.BrameNia;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
-using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.SwTrigger;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Utilities.Environment;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
 

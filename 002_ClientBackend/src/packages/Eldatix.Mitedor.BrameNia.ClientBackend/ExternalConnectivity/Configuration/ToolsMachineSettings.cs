@@ -1,14 +1,15 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Text.Json.Serialization;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
 using LiteDB;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Cpc2;
-using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.SwTrigger;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
 using Eldatix.Mitedor.Common.Processing;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Utilities.Environment;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
 

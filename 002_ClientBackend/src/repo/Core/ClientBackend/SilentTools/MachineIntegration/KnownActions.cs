@@ -27,44 +27,44 @@ public static class KnownActions
         [
             new(SilentToolsKeyPhrase.MachineAction_Ping_Name, SilentToolsKeyPhrase.MachineAction_Ping_Description,
                 SilentToolsKeyPhrase.MachineAction_Ping_RecommendedUse, _ => SilentToolsKeyPhrase.LogEventDescription_PingReceived,
-                ActionType.Ping, ActionClass.Acknowledged, ActionDirection.BiDirectional, true)
+                (int)PredefinedActionType.Ping, ActionClass.Acknowledged, ActionDirection.BiDirectional, true)
         ];
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_ActiveToolLocation_Name,
             SilentToolsKeyPhrase.MachineAction_ActiveToolLocation_Description,
             SilentToolsKeyPhrase.MachineAction_ActiveToolLocation_RecommendedUse,
-            _ => SilentToolsKeyPhrase.LogEventDescription_ActiveToolLocation, ActionType.ActiveToolLocation,
+            _ => SilentToolsKeyPhrase.LogEventDescription_ActiveToolLocation, (int)PredefinedActionType.ActiveToolId,
             ActionClass.NotAcknowledged, ActionDirection.FromMachine));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_RequestActiveToolLocation_Name,
             SilentToolsKeyPhrase.MachineAction_RequestActiveToolLocation_Description,
             SilentToolsKeyPhrase.MachineAction_RequestActiveToolLocation_RecommendedUse,
             _ => SilentToolsKeyPhrase.LogEventDescription_RequestActiveToolLocation,
-            ActionType.RequestActiveToolLocation,
+            (int)PredefinedActionType.GetActiveToolId,
             ActionClass.NotAcknowledged, ActionDirection.ToMachine, true));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_MachineReset_Name,
             SilentToolsKeyPhrase.MachineAction_MachineReset_Description,
             SilentToolsKeyPhrase.MachineAction_MachineReset_RecommendedUse,
-            _ => SilentToolsKeyPhrase.LogEventDescription_MachineReset, ActionType.MachineReset,
+            _ => SilentToolsKeyPhrase.LogEventDescription_MachineReset, (int)PredefinedActionType.MachineReseted,
             ActionClass.NotAcknowledged, ActionDirection.FromMachine));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_AxesMode_Name,
             SilentToolsKeyPhrase.MachineAction_AxesMode_Description,
             SilentToolsKeyPhrase.MachineAction_AxesMode_RecommendedUse,
-            _ => SilentToolsKeyPhrase.LogEventDescription_AxesMode, ActionType.AxesMode, ActionClass.NotAcknowledged,
+            _ => SilentToolsKeyPhrase.LogEventDescription_AxesMode, (int)PredefinedActionType.AxesOutputMode, ActionClass.NotAcknowledged,
             ActionDirection.FromMachine));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_RequestAxesMode_Name,
             SilentToolsKeyPhrase.MachineAction_RequestAxesMode_Description,
             SilentToolsKeyPhrase.MachineAction_RequestAxesMode_RecommendedUse,
-            _ => SilentToolsKeyPhrase.LogEventDescription_RequestAxesMode, ActionType.RequestAxesMode, ActionClass.NotAcknowledged,
+            _ => SilentToolsKeyPhrase.LogEventDescription_RequestAxesMode, (int)PredefinedActionType.GetAxesOutputMode, ActionClass.NotAcknowledged,
             ActionDirection.ToMachine));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_IsReadyToMachine_Name,
             SilentToolsKeyPhrase.MachineAction_IsReadyToMachine_Description,
             SilentToolsKeyPhrase.MachineAction_IsReadyToMachine_RecommendedUse,
-            _ => SilentToolsKeyPhrase.LogEventDescription_IsReadyToMachine, ActionType.ReadyToMachine,
+            _ => SilentToolsKeyPhrase.LogEventDescription_IsReadyToMachine, (int)PredefinedActionType.ReadyForCuttingCheck,
             ActionClass.Acknowledged, ActionDirection.FromMachine, true));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_SetUpperLoadLimit_Name,
@@ -72,26 +72,26 @@ public static class KnownActions
             SilentToolsKeyPhrase.MachineAction_SetUpperLoadLimit_RecommendedUse,
             logEntry => logEntry.Result switch
             {
-                Machine.Cpc1.ActionRequestResult.ValueOutOfRange => SilentToolsKeyPhrase
+                Machine.Cpc1.ActionRequestResult.ActionValueOutOfRange => SilentToolsKeyPhrase
                     .LogEventDescription_UpperLoadLimitOutOfRange,
-                Machine.Cpc1.ActionRequestResult.RequestAccepted => logEntry.ActionValue == 0
+                Machine.Cpc1.ActionRequestResult.Success => logEntry.ActionValue == 0
                     ? SilentToolsKeyPhrase.LogEventDescription_DisableUpperLoadLimit
                     : SilentToolsKeyPhrase.LogEventDescription_SetUpperLoadLimit,
                 _ => SilentToolsKeyPhrase.LogEventDescription_SetUpperLoadLimit,
-            }, ActionType.SetUpperLoadLimit, ActionClass.Acknowledged, ActionDirection.FromMachine, true, 100, 3));
+            }, (int)ToolingActionType.LoadLimit, ActionClass.Acknowledged, ActionDirection.FromMachine, true, 100, 3));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_SetUpperVibrationLimit_Name,
             SilentToolsKeyPhrase.MachineAction_SetUpperVibrationLimit_Description,
             SilentToolsKeyPhrase.MachineAction_SetUpperVibrationLimit_RecommendedUse,
             logEntry => logEntry.Result switch
             {
-                Machine.Cpc1.ActionRequestResult.ValueOutOfRange => SilentToolsKeyPhrase
+                Machine.Cpc1.ActionRequestResult.ActionValueOutOfRange => SilentToolsKeyPhrase
                     .LogEventDescription_UpperVibrationLimitOutOfRange,
-                Machine.Cpc1.ActionRequestResult.RequestAccepted => logEntry.ActionValue == 0
+                Machine.Cpc1.ActionRequestResult.Success => logEntry.ActionValue == 0
                     ? SilentToolsKeyPhrase.LogEventDescription_DisableUpperVibrationLimit
                     : SilentToolsKeyPhrase.LogEventDescription_SetUpperVibrationLimit,
                 _ => SilentToolsKeyPhrase.LogEventDescription_SetUpperVibrationLimit,
-            }, ActionType.SetUpperVibrationLimit, ActionClass.Acknowledged, ActionDirection.FromMachine, true, 100,
+            }, (int)ToolingActionType.VibrationLimit, ActionClass.Acknowledged, ActionDirection.FromMachine, true, 100,
             0));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_SetUpperTemperatureLimit_Name,
@@ -99,13 +99,13 @@ public static class KnownActions
             SilentToolsKeyPhrase.MachineAction_SetUpperTemperatureLimit_RecommendedUse,
             logEntry => logEntry.Result switch
             {
-                Machine.Cpc1.ActionRequestResult.ValueOutOfRange => SilentToolsKeyPhrase
+                Machine.Cpc1.ActionRequestResult.ActionValueOutOfRange => SilentToolsKeyPhrase
                     .LogEventDescription_UpperTemperatureLimitOutOfRange,
-                Machine.Cpc1.ActionRequestResult.RequestAccepted => logEntry.ActionValue == 0
+                Machine.Cpc1.ActionRequestResult.Success => logEntry.ActionValue == 0
                     ? SilentToolsKeyPhrase.LogEventDescription_DisableUpperTemperatureLimit
                     : SilentToolsKeyPhrase.LogEventDescription_SetUpperTemperatureLimit,
                 _ => SilentToolsKeyPhrase.LogEventDescription_SetUpperTemperatureLimit,
-            }, ActionType.SetUpperTemperatureLimit, ActionClass.Acknowledged, ActionDirection.FromMachine, true,
+            }, (int)ToolingActionType.TemperatureLimit, ActionClass.Acknowledged, ActionDirection.FromMachine, true,
             167, 10, UnitCategory.Temperature));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_SetUpperDeflectionLimit_Name,
@@ -113,13 +113,13 @@ public static class KnownActions
             SilentToolsKeyPhrase.MachineAction_SetUpperDeflectionLimit_RecommendedUse,
             logEntry => logEntry.Result switch
             {
-                Machine.Cpc1.ActionRequestResult.ValueOutOfRange => SilentToolsKeyPhrase
+                Machine.Cpc1.ActionRequestResult.ActionValueOutOfRange => SilentToolsKeyPhrase
                     .LogEventDescription_UpperDeflectionLimitOutOfRange,
-                Machine.Cpc1.ActionRequestResult.RequestAccepted => logEntry.ActionValue == 0
+                Machine.Cpc1.ActionRequestResult.Success => logEntry.ActionValue == 0
                     ? SilentToolsKeyPhrase.LogEventDescription_DisableUpperDeflectionLimit
                     : SilentToolsKeyPhrase.LogEventDescription_SetUpperDeflectionLimit,
                 _ => SilentToolsKeyPhrase.LogEventDescription_SetUpperDeflectionLimit,
-            }, ActionType.SetUpperDeflectionLimit, ActionClass.Acknowledged, ActionDirection.FromMachine, true,
+            }, (int)ToolingActionType.DCLimit, ActionClass.Acknowledged, ActionDirection.FromMachine, true,
             5000, 0, UnitCategory.Length));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_SetCutDetectionSensitivity_Name,
@@ -127,13 +127,13 @@ public static class KnownActions
             SilentToolsKeyPhrase.MachineAction_SetCutDetectionSensitivity_RecommendedUse,
             logEntry => logEntry.Result switch
             {
-                Machine.Cpc1.ActionRequestResult.ValueOutOfRange => SilentToolsKeyPhrase.MachineLog_ValueOutOfRange,
+                Machine.Cpc1.ActionRequestResult.ActionValueOutOfRange => SilentToolsKeyPhrase.MachineLog_ValueOutOfRange,
                 Machine.Cpc1.ActionRequestResult.ActionNotAvailable =>
                     SilentToolsKeyPhrase.LogEventDescription_ActionNotAvailable,
-                Machine.Cpc1.ActionRequestResult.RequestAccepted =>
+                Machine.Cpc1.ActionRequestResult.Success =>
                     SilentToolsKeyPhrase.LogEventDescription_SetCutDetectionSensitivity,
                 _ => SilentToolsKeyPhrase.LogEventDescription_SetCutDetectionSensitivity,
-            }, ActionType.SetCutDetectionSensitivity, ActionClass.Acknowledged, ActionDirection.FromMachine, true,
+            }, (int)ToolingActionType.InCutSensitivity, ActionClass.Acknowledged, ActionDirection.FromMachine, true,
             1000, 0));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_StartRecording_Name,
@@ -141,63 +141,63 @@ public static class KnownActions
             SilentToolsKeyPhrase.MachineAction_StartRecording_RecommendedUse,
             logEntry => logEntry.Result switch
             {
-                Machine.Cpc1.ActionRequestResult.ValueOutOfRange => SilentToolsKeyPhrase.MachineLog_ValueOutOfRange,
+                Machine.Cpc1.ActionRequestResult.ActionValueOutOfRange => SilentToolsKeyPhrase.MachineLog_ValueOutOfRange,
                 Machine.Cpc1.ActionRequestResult.ActionNotAvailable =>
                     SilentToolsKeyPhrase.LogEventDescription_ActionNotAvailable,
-                Machine.Cpc1.ActionRequestResult.RequestAccepted => SilentToolsKeyPhrase.LogEventDescription_RecordingStarted,
+                Machine.Cpc1.ActionRequestResult.Success => SilentToolsKeyPhrase.LogEventDescription_RecordingStarted,
                 _ => SilentToolsKeyPhrase.LogEventDescription_RecordingStarted,
-            }, ActionType.StartRecording, ActionClass.Acknowledged, ActionDirection.FromMachine, true, int.MaxValue,
+            }, (int)ProductionRecordActionType.StartProductionRecord, ActionClass.Acknowledged, ActionDirection.FromMachine, true, int.MaxValue,
             0));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_StopRecording_Name,
             SilentToolsKeyPhrase.MachineAction_StopRecording_Description,
             SilentToolsKeyPhrase.MachineAction_StopRecording_RecommendedUse,
-            _ => SilentToolsKeyPhrase.LogEventDescription_RecordingStopped, ActionType.StopRecording,
+            _ => SilentToolsKeyPhrase.LogEventDescription_RecordingStopped, (int)ProductionRecordActionType.StopProductionRecord,
             ActionClass.Acknowledged, ActionDirection.FromMachine, true));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_ResetLoadOffset_Name,
             SilentToolsKeyPhrase.MachineAction_ResetLoadOffset_Description,
             SilentToolsKeyPhrase.MachineAction_ResetLoadOffset_RecommendedUse,
-            _ => SilentToolsKeyPhrase.LogEventDescription_ResetLoadOffset, ActionType.ResetLoadOffset,
+            _ => SilentToolsKeyPhrase.LogEventDescription_ResetLoadOffset, (int)ToolingActionType.ResetLoadOffset,
             ActionClass.Acknowledged, ActionDirection.FromMachine, true));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_SystemUnavailable_Name,
             SilentToolsKeyPhrase.MachineAction_SystemUnavailable_Description,
             SilentToolsKeyPhrase.MachineAction_SystemUnavailable_RecommendedUse,
-            _ => SilentToolsKeyPhrase.LogEventDescription_SystemUnavailable, ActionType.SystemUnavailable,
+            _ => SilentToolsKeyPhrase.LogEventDescription_SystemUnavailable, (int)ToolingActionType.SystemUnavailable,
             ActionClass.Acknowledged, ActionDirection.ToMachine, true));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_LoadOutsideOfLimits_Name,
             SilentToolsKeyPhrase.MachineAction_LoadOutsideOfLimits_Description,
             SilentToolsKeyPhrase.MachineAction_LoadOutsideOfLimits_RecommendedUse,
-            _ => SilentToolsKeyPhrase.LogEventDescription_LoadOutsideOfLimits, ActionType.LoadOutsideOfLimits,
+            _ => SilentToolsKeyPhrase.LogEventDescription_LoadOutsideOfLimits, (int)ToolingActionType.LoadOutsideOfLimit,
             ActionClass.Acknowledged, ActionDirection.ToMachine, true));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_VibrationOutsideOfLimits_Name,
             SilentToolsKeyPhrase.MachineAction_VibrationOutsideOfLimits_Description,
             SilentToolsKeyPhrase.MachineAction_VibrationOutsideOfLimits_RecommendedUse,
             _ => SilentToolsKeyPhrase.LogEventDescription_VibrationOutsideOfLimits,
-            ActionType.VibrationOutsideOfLimits,
+            (int)ToolingActionType.VibrationOutsideOfLimit,
             ActionClass.Acknowledged, ActionDirection.ToMachine, true));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_TemperatureOutsideOfLimits_Name,
             SilentToolsKeyPhrase.MachineAction_TemperatureOutsideOfLimits_Description,
             SilentToolsKeyPhrase.MachineAction_TemperatureOutsideOfLimits_RecommendedUse,
             _ => SilentToolsKeyPhrase.LogEventDescription_TemperatureOutsideOfLimits,
-            ActionType.TemperatureOutsideOfLimits,
+            (int)ToolingActionType.TemperatureOutsideOfLimit,
             ActionClass.Acknowledged, ActionDirection.ToMachine, true));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_DeflectionOutsideOfLimits_Name,
             SilentToolsKeyPhrase.MachineAction_DeflectionOutsideOfLimits_Description,
             SilentToolsKeyPhrase.MachineAction_DeflectionOutsideOfLimits_RecommendedUse,
             _ => SilentToolsKeyPhrase.LogEventDescription_DeflectionOutsideOfLimits,
-            ActionType.DeflectionOutsideOfLimits,
+            (int)ToolingActionType.DeflectionOutsideOfLimit,
             ActionClass.Acknowledged, ActionDirection.ToMachine, true));
 
         actions.Add(new ActionMetadata(SilentToolsKeyPhrase.MachineAction_SupplyVoltageLow_Name,
             SilentToolsKeyPhrase.MachineAction_SupplyVoltageLow_Description,
             SilentToolsKeyPhrase.MachineAction_SupplyVoltageLow_RecommendedUse,
-            _ => SilentToolsKeyPhrase.LogEventDescription_SupplyVoltageLow, ActionType.SupplyVoltageLow,
+            _ => SilentToolsKeyPhrase.LogEventDescription_SupplyVoltageLow, (int)ToolingActionType.SupplyVoltageLow,
             ActionClass.Acknowledged, ActionDirection.ToMachine, true));
 
         foreach (ActionMetadata metadata in actions)
