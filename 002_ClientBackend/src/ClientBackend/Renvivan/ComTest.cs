@@ -119,7 +119,7 @@ public class ComTest : ViewModelBase
 
         await sendRequest.WaitAsync();
 
-        if (sendRequest is { Status: Machine.Cpc1.ActionRequestStatus.Completed, Result: Machine.Cpc1.ActionRequestResult.Successful })
+        if (sendRequest is { Status: Machine.Cpc1.ActionRequestStatus.Completed, Result: Machine.Cpc1.ActionRequestResult.Success })
         {
             ComTestActionsSent++;
         }

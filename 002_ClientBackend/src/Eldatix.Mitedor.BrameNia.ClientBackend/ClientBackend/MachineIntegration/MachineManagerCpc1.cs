@@ -1633,7 +1633,27 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
         #endregion
 
         /// <inheritdoc/>
-        public async Task<IActionRequest> SendActionAsync(int actionType, int actionValue, ActionClass actionClass, bool failIfChannelBusy = false, bool requireLicense = true)
+        public async Task<IActionRequest> SendActionAsync(int actionType, int actionValue, ActionClass actionClass, bool failIfChannelBusy = false, bool requireLicense = true, bool autoReconnect = false, bool throwIfFailed = false)
+        {
+            if (autoReconnect && Status < MachineStatus.InvalidLicense)
+            {
+                await ConnectAsync();
+            }
+
+            var request = await SendActionWithoutReconnectAsync(actionType, actionValue, actionClass, failIfChannelBusy, requireLicense);
+            if (throwIfFailed)
+            {
+                await request.WaitAsync();
+                if (request.Result != ActionRequestResult.Success)
+                {
+                    throw new InvalidOperationException($"Action {actionType} with value {actionValue} failed: {request.Result}.");
+                }
+            }
+
+            return request;
+        }
+
+        private async Task<IActionRequest> SendActionWithoutReconnectAsync(int actionType, int actionValue, ActionClass actionClass, bool failIfChannelBusy, bool requireLicense)
         {
             if (_machineConfiguration == null)
             {

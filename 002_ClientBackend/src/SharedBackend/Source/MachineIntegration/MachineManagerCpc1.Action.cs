@@ -21,5 +21,5 @@ public enum ActionClass
 
 public interface ISendAction
 {
-    Task<IActionRequest> SendActionAsync(int actionType, int actionValue, ActionClass actionClass, bool failIfChannelBusy = false, bool requireLicense = true);
+    Task<IActionRequest> SendActionAsync(int actionType, int actionValue, ActionClass actionClass, bool failIfChannelBusy = false, bool requireLicense = true, bool autoReconnect = false, bool throwIfFailed = false);
 }
