@@ -539,7 +539,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono
         {
             var poi = new PointOfInterest
             {
-                Source = PointOfInterestSource.AutoRecord,
+                Source = PointOfInterestSource.DetectedAutomaticallyLive,
                 TypeId = Guid.Parse(tuple.inCut ? "399dbd91-fe46-4a22-b58f-046cf603dae7" : "ac8c218b-bc86-4bd3-8ead-5aa23500cff8"),
                 StorageTimestamp = tuple.timestamp - RecordingSource.GlobalReferenceTime
             };
@@ -604,7 +604,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono
             {
                 var poi = new PointOfInterest
                 {
-                    Source = PointOfInterestSource.AutoStatus,
+                    Source = PointOfInterestSource.ProcessStatus,
                     TypeId = activeStatusGuid,
                     StorageTimestamp = statusGuid.timestamp - RecordingSource.GlobalReferenceTime
                 };
@@ -703,7 +703,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono
                 Log.Write(LogLevel.Warning, "BatteryPercentage_OnNext: {0}, ExternalPower: {1}", batteryPercentage, StreamingData.ExternalPowerConnected.Output);
             }
 
-            var val = (int)Math.Round(NumberOperations.Map(batteryPercentage, 0, 100, 0, 7));
+            var val = (int)Math.Round(NumberOperations.Map(batteryPercentage, 0, 100, 0.0, 7.0));
             var iconName = $"battery_{val}_bar";
             if (val > 6)
             {

@@ -12,6 +12,6 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity
 		}
 
 
-		public Guid TypeId { get; }
+		public Guid? TypeId { get; }
 	}
 }

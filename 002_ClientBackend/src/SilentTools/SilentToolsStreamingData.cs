@@ -79,7 +79,7 @@ public class SilentToolsStreamingData : IStreamingData, IDisposable
     internal PassThrough<double> LoadInternal { get; } = new(null);
     public ISingleDataSource<double> Load => LoadInternal;
     
-    public IObservable<(long Timestamp, double Data)> LoadHistory { get; }
+    public IObservable<(long timestamp, double value)> LoadHistory { get; }
     
     internal PassThrough<double> ForceXInternal { get; } = new(null);
     public ISingleDataSource<double> ForceX => ForceXInternal;
@@ -102,12 +102,12 @@ public class SilentToolsStreamingData : IStreamingData, IDisposable
     internal PassThrough<double> SurfaceFinishInternal { get; } = new(null);
     public ISingleDataSource<double> SurfaceFinish => SurfaceFinishInternal;
     
-    public IObservable<(long Timestamp, double Data)> SurfaceFinishHistory { get; }
+    public IObservable<(long timestamp, double value)> SurfaceFinishHistory { get; }
     
     internal PassThrough<double> VibrationInternal { get; } = new(null);
     public ISingleDataSource<double> Vibration => VibrationInternal;
     
-    public IObservable<(long Timestamp, double Data)> VibrationHistory { get; }
+    public IObservable<(long timestamp, double value)> VibrationHistory { get; }
 
     internal DataSource<WarningState> VibrationWarningInternal { get; } = new();
     public ISingleDataSource<WarningState> VibrationWarning => VibrationWarningInternal;

@@ -21,7 +21,7 @@ public class StatusNotification
 
     public bool IsConnectionStatus { get; set; }
 
-    public StatusNotification(string iconName, string title, StatusMessage text, string buttonIconName, string buttonText, bool isDismissable, Action<Guid?> buttonAction = null)
+    public StatusNotification(string iconName, string title, StatusMessage text, string buttonIconName = "", string buttonText = "", bool isDismissable = true, Action<Guid?> buttonAction = null)
     {
         this.IconName = iconName;
         this.Title = title;

@@ -9,7 +9,6 @@ using Eldatix.Mitedor.Common.Blob;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.Common.Math;
 using Eldatix.Mitedor.Common.Processing;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Ccft;
 using System.Reactive.Linq;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.ProcessStatus

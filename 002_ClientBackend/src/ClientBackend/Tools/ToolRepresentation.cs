@@ -17,7 +17,6 @@ using Eldatix.Mitedor.BrameNia.Electronics.Firmware;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
 using Eldatix.Mitedor.BrameNia.Tooling;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
-using Eldatix.Mitedor.BrameNia.Tooling.DataModel.Channels;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend;
 

@@ -5,7 +5,6 @@ using System;
 using System.Reactive.Subjects;
 using Common;
 using Common.Processing;
-using GuiState;
 
 public interface IStreamingData : IDisposable
 {

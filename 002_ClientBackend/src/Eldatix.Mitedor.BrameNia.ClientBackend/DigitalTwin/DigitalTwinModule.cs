@@ -6,7 +6,6 @@ using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Processing;
 using Eldatix.Mitedor.BrameNia.Electronics;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Repository;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Model;

@@ -5,6 +5,9 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
@@ -31,6 +34,36 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono
         private readonly ToolsMachineSettings _machineSettings;
 
         private bool machineChannelChangedTriggered;
+
+        public JalvonoBackend(
+            IOptionsMonitor<BackendConfig> backendConfig,
+            ISystemInfoService systemIdService,
+            IStoragePathProvider storagePathProvider,
+            ISettingsManager settingsManager,
+            INotificationService notificationService,
+            IDeviceWatcherProvider deviceWatcherProvider,
+            IStatusManager statusManager,
+            IDataModelRecorderService dataModelRecorder,
+            ICurrentToolService currentToolService,
+            MachineChannelToolService channelToolService,
+            IToolInformationDatabaseService toolInformationDatabaseService,
+            IServiceProvider serviceProvider,
+            IReceiveToolIndex toolIndexSource,
+            IReceiveAction receiveAction,
+            ISendDataStream sendDataStream,
+            ISendStatus sendStatus,
+            IExternalConnectivity externalConnectivity)
+            : base(backendConfig.Get(nameof(JalvonoBackend)), systemIdService, storagePathProvider, settingsManager, notificationService, deviceWatcherProvider, statusManager, currentToolService, channelToolService, toolInformationDatabaseService, serviceProvider, dataModelRecorder, toolIndexSource)
+        {
+            this.receiveAction = receiveAction;
+            this.sendDataStream = sendDataStream;
+            this.sendStatus = sendStatus;
+            this.externalConnectivity = externalConnectivity;
+            _machineSettings = settingsManager.GetSettings<ToolsMachineSettings>();
+
+            ActiveToolRepresentation_Changed += ToolChanged;
+            SubscribeReceiveActions();
+        }
 
         private int? GetCurrentChannel()
         {

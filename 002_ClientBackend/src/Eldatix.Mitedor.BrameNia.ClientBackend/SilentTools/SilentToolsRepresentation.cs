@@ -549,7 +549,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
             if( Log.CheckLogLevel( LogLevel.Verbose ) ) { Log.Write( LogLevel.Verbose, $"{nameof( BatteryPercentage_OnNext )}: {batteryPercentage}, ExternalPower: {StreamingData.ExternalPowerConnected.Output}" ); }
 
             var energyCapacity = 7;     //number of bars on battery icon
-            var iconBatteryIndex = (int) Math.Round( NumberOperations.Map( batteryPercentage, 0, 100, 0, energyCapacity ) );
+            var iconBatteryIndex = (int) Math.Round( NumberOperations.Map( batteryPercentage, 0, 100, 0.0, energyCapacity ) );
             var batteryIconName = $"battery_{iconBatteryIndex}_bar";
             if( iconBatteryIndex > 6 ) batteryIconName = "battery_full";
 
@@ -761,7 +761,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
         {
             var poi = new PointOfInterest
             {
-                Source = PointOfInterestSource.System,
+                Source = PointOfInterestSource.DetectedAutomaticallyLive,
                 TypeId = Guid.Parse( tuple.InCut ? "399dbd91-fe46-4a22-b58f-046cf603dae7" : "ac8c218b-bc86-4bd3-8ead-5aa23500cff8" ),
                 StorageTimestamp = tuple.TimeStamp - RecordingSource.GlobalReferenceTime
             };
@@ -816,7 +816,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
             {
                 var poi = new PointOfInterest
                 {
-                    Source = PointOfInterestSource.Device,
+                    Source = PointOfInterestSource.ProcessStatus,
                     TypeId = guidString,
                     StorageTimestamp = statusGuid.TimeStamp - RecordingSource.GlobalReferenceTime
                 };

@@ -9,6 +9,7 @@ using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.BrameNia.Machine.Specification;
 using Eldatix.Mitedor.BrameNia.Machine.Specification.Cpc2;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Localization;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Cpc2
 {
@@ -36,7 +37,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Cpc2
                 MachineMetaData = new MachineData()
                 {
                     InterfaceVersion = "2.0",
-                    LengthUnit = (int)LengthUnit.Millimeter,
+                    LengthUnit = (int)LengthUnit.mm,
                     TemperatureUnit = (int)TemperatureUnit.Celsius
                 },
                 SignalLayout = new SignalLayoutCpc2()
@@ -194,7 +195,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Cpc2
             serializer.Serialize(fs, CurrentConfiguration);
             fs.Close();
 
-            fileProvider.ExportFileAsync(temporaryExportFilePath, removeOriginal: false);
+            fileProvider.ExportFileAsync(temporaryExportFilePath);
         }
 
         public bool TryImportXml(string fileName)
@@ -219,18 +220,18 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Cpc2
             }
             catch (Exception ex)
             {
-                if (Log.CheckLogLevel((LogLevel)CPCLogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write((LogLevel)CPCLogLevel.Info, "Error deserializing XML configuration: {0}", ex.Message);
+                    Log.Write(LogLevel.Information, "Error deserializing XML configuration: {0}", ex.Message);
                 }
                 return false;
             }
 
             if (configurationCPC2 == null)
             {
-                if (Log.CheckLogLevel((LogLevel)CPCLogLevel.Info))
+                if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write((LogLevel)CPCLogLevel.Info, "Deserialized configuration is null.");
+                    Log.Write(LogLevel.Information, "Deserialized configuration is null.");
                 }
                 return false;
             }
@@ -274,9 +275,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Cpc2
                 settings = cpc2Settings;
                 if (string.IsNullOrEmpty(settings.ConfigurationXmlFilePath))
                 {
-                    if (Log.CheckLogLevel((LogLevel)CPCLogLevel.Debug))
+                    if (Log.CheckLogLevel(LogLevel.Debug))
                     {
-                        Log.Write((LogLevel)CPCLogLevel.Debug, "No path set for BrameNia Connected configuration file.");
+                        Log.Write(LogLevel.Debug, "No path set for BrameNia Connected configuration file.");
                     }
                     return null;
                 }
@@ -285,16 +286,16 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Cpc2
 
                 if (MachineManagerCpc2.TryParseConfiguration(xmlConfiguration, out configuration))
                 {
-                    if (Log.CheckLogLevel((LogLevel)CPCLogLevel.Trace))
+                    if (Log.CheckLogLevel(LogLevel.Trace))
                     {
-                        Log.Write((LogLevel)CPCLogLevel.Trace, "Configuration read from file {0}", settings.ConfigurationXmlFilePath);
+                        Log.Write(LogLevel.Trace, "Configuration read from file {0}", settings.ConfigurationXmlFilePath);
                     }
                 }
                 else
                 {
-                    if (Log.CheckLogLevel((LogLevel)CPCLogLevel.Trace))
+                    if (Log.CheckLogLevel(LogLevel.Trace))
                     {
-                        Log.Write((LogLevel)CPCLogLevel.Trace, "Configuration could not be read from file {0}", settings.ConfigurationXmlFilePath);
+                        Log.Write(LogLevel.Trace, "Configuration could not be read from file {0}", settings.ConfigurationXmlFilePath);
                     }
                 }
             }

@@ -258,7 +258,7 @@ public abstract class BrameNiaBackend<T, TTool, TInformation> : IBrameNiaSpecifi
                                 OnActiveToolRepresentation_Changed(new ValueChangedEventArgs<T>(default, t));
                         }
                 }
-                else if (e.OldValue == ToolRepresentationState.Disconnected || e.NewValue == ToolRepresentationState.Disconnected)
+                else if (e.OldValue == ToolRepresentationState.Available || e.NewValue == ToolRepresentationState.Available)
                 {
                         this.manualRefreshDeviceListSubject.OnNext(Unit.Default);
                 }
@@ -424,7 +424,7 @@ public abstract class BrameNiaBackend<T, TTool, TInformation> : IBrameNiaSpecifi
                                 var state = await newTool.ConnectAsync().ConfigureAwait(false);
 
                                 int retryAttempt = 0;
-                                while (state is ToolRepresentationState.Disconnected && retryAttempt++ < 3)
+                                while (state is ToolRepresentationState.ConnectionFailed && retryAttempt++ < 3)
                                 {
                                         await Task.Delay(1000);
                                         if (Log.CheckLogLevel(LogLevel.Debug))

@@ -59,7 +59,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.MachineIntegration
             _isWoodpeckerLoadOverLimit = false;
             _WoodpeckerDisposable = new CompositeDisposable
             {
-                machineManager.ActionReceived((int)MachineCommandsCpc1.Maim, ActionClass.Acknowledged).Subscribe(_ => _SetLoadLimitCounter.Increment()),
+                machineManager.ActionReceived((int)ToolingActionType.LoadLimit, ActionClass.Acknowledged).Subscribe(_ => _SetLoadLimitCounter.Increment()),
                 _woodpeckerTool.StreamingData.Load.Subscribe(WoodpeckerLoad_OnNext)
             };
             _woodpeckerTool.StateChanged += Woodpecker_ToolStateChanged;
@@ -96,7 +96,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.MachineIntegration
 
         private void Woodpecker_ToolStateChanged(object sender, ValueChangedEventArgs<ToolRepresentationState> e)
         {
-            if (e.NewValue < ToolRepresentationState.Tracked)
+            if (e.NewValue < ToolRepresentationState.Ready)
             {
                 StopWoodpecker();
             }

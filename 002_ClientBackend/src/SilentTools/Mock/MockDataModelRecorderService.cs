@@ -1,7 +1,6 @@
 using Eldatix.Mitedor.BrameNia.ClientBackend.ProcessMetadata;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
-using Eldatix.Mitedor.BrameNia.Tooling.DataModel.Processing.Recording;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
 

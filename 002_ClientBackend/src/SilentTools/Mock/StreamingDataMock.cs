@@ -31,9 +31,9 @@ public class StreamingDataMock : IStreamingData
     public ISingleDataSource<double> SurfaceFinish => SurfaceFinishDataSource;
     public ISingleDataSource<double> Vibration => VibrationDataSource;
     public ISingleDataSource<WarningState> VibrationWarning => VibrationWarningDataSource;
-    public IObservable<(long Time, double value)> LoadHistory { get; private set; }
-    public IObservable<(long Time, double value)> SurfaceFinishHistory { get; private set; }
-    public IObservable<(long Time, double value)> VibrationHistory { get; private set; }
+    public IObservable<(long timestamp, double value)> LoadHistory { get; private set; }
+    public IObservable<(long timestamp, double value)> SurfaceFinishHistory { get; private set; }
+    public IObservable<(long timestamp, double value)> VibrationHistory { get; private set; }
 
     public ISingleDataSource<bool> InCut => throw new System.NotImplementedException();
     public ISingleDataSource<double> InCutCertainty => throw new System.NotImplementedException();
@@ -315,7 +315,7 @@ public class StreamingDataMock : IStreamingData
     private void IncreaseScaleFactor(long count)
     {
         scaleFactor *= 2;
-        Log.Trace("Streaming mock: Increase scale factor: {0}", scaleFactor);
+        Log.Write(LogLevel.Trace, "Streaming mock: Increase scale factor: {0}", scaleFactor);
     }
 
     private void DecreaseScaleFactor(long count)
@@ -323,7 +323,7 @@ public class StreamingDataMock : IStreamingData
         var value = scaleFactor / 2;
         if (value < 1)
             value = 1;
-        Log.Trace("Streaming mock: Decrease scale factor: {0}", value);
+        Log.Write(LogLevel.Trace, "Streaming mock: Decrease scale factor: {0}", value);
         scaleFactor = value;
     }
 
@@ -338,7 +338,7 @@ public class StreamingDataMock : IStreamingData
 
     internal void ResetLoadOffset()
     {
-        Log.Debug("Load offset reset");
+        Log.Write(LogLevel.Debug, "Load offset reset");
     }
 
     public void Dispose()

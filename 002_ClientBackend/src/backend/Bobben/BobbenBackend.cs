@@ -16,7 +16,6 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.Processing;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Settings;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Users;
 
 using RALBETO.LicenseManagement.Mitedor.Core.Model;
 

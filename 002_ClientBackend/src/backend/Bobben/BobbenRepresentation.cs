@@ -9,7 +9,6 @@ using Eldatix.Mitedor.Common.Communication;
 using Eldatix.Mitedor.Common.Extensions;
 using Eldatix.Mitedor.Common.Math;
 using Eldatix.Mitedor.Common.Processing;
-using Eldatix.Mitedor.Common.Setting;
 
 using NuGet.Versioning;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Processing;
@@ -200,7 +199,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Bobben
         {
             a.SetBetween(0, 1);
            
-                if (color > ColorName.SuperBlack)
+                if (color >= ColorName.SuperRed)
                 {
                     switch (color) 
                     {

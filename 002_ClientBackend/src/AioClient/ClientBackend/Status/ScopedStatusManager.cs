@@ -43,7 +43,7 @@ public class ScopedStatusManager : IScopedStatusManager, IDisposable
             {
                 AddStatus(statusItem);
             }
-            currentToolService.CurrentTool.ActiveStatuses.CollectionChanged += CurrentToolStatusItems_CollectionChanged;
+            ((INotifyCollectionChanged)currentToolService.CurrentTool.ActiveStatuses).CollectionChanged += CurrentToolStatusItems_CollectionChanged;
         }
     }
 
@@ -68,7 +68,7 @@ public class ScopedStatusManager : IScopedStatusManager, IDisposable
             {
                 if (currentToolService.CurrentTool != null)
                 {
-                    currentToolService.CurrentTool.ActiveStatuses.CollectionChanged -= CurrentToolStatusItems_CollectionChanged;
+                    ((INotifyCollectionChanged)currentToolService.CurrentTool.ActiveStatuses).CollectionChanged -= CurrentToolStatusItems_CollectionChanged;
                 }
                 statusManager.Changed -= StatusManager_Changed;
                 foreach (var statusItem in StatusItems.ToList())
@@ -117,7 +117,7 @@ public class ScopedStatusManager : IScopedStatusManager, IDisposable
     {
         if (e.OldValue != null)
         {
-            e.OldValue.ActiveStatuses.CollectionChanged -= CurrentToolStatusItems_CollectionChanged;
+            ((INotifyCollectionChanged)e.OldValue.ActiveStatuses).CollectionChanged -= CurrentToolStatusItems_CollectionChanged;
             {
                 foreach (var statusItem in e.OldValue.ActiveStatuses)
                 {
@@ -127,7 +127,7 @@ public class ScopedStatusManager : IScopedStatusManager, IDisposable
         }
         if (e.NewValue != null)
         {
-            currentToolService.CurrentTool.ActiveStatuses.CollectionChanged += CurrentToolStatusItems_CollectionChanged;
+            ((INotifyCollectionChanged)currentToolService.CurrentTool.ActiveStatuses).CollectionChanged += CurrentToolStatusItems_CollectionChanged;
             {
                 foreach (var statusItem in e.NewValue.ActiveStatuses)
                 {

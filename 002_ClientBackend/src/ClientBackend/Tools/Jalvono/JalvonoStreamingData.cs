@@ -131,7 +131,7 @@ public class JalvonoStreamingData : IStreamingData, IDisposable
 
     public ISingleDataSource<double> Load => LoadInternal;
 
-    public IObservable<(long TimeStamRelativeToUnixEpoch, double Value)> LoadHistory { get; }
+    public IObservable<(long timestamp, double value)> LoadHistory { get; }
 
     public ISingleDataSource<double> ForceX => ForceXInternal;
 
@@ -155,11 +155,11 @@ public class JalvonoStreamingData : IStreamingData, IDisposable
 
     public ISingleDataSource<double> SurfaceFinish => SurfaceFinishInternal;
 
-    public IObservable<(long TimeStamRelativeToUnixEpoch, double Value)> SurfaceFinishHistory { get; }
+    public IObservable<(long timestamp, double value)> SurfaceFinishHistory { get; }
 
     public ISingleDataSource<double> Vibration => VibrationInternal;
 
-    public IObservable<(long TimeStamRelativeToUnixEpoch, double Value)> VibrationHistory { get; }
+    public IObservable<(long timestamp, double value)> VibrationHistory { get; }
 
     public ISingleDataSource<WarningState> VibrationWarning => VibrationWarningInternal;
 

@@ -18,14 +18,12 @@ using ProtoBuf;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.Common.Processing;
-using Eldatix.Mitedor.Common.ValueUtils;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Mqtt.Brownfield;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Mqtt.Brownfield.HighFrequency;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Mqtt.Brownfield.LowFrequency;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Generic.ValueUtils;
-using ValueChangedEventArgs = Eldatix.Mitedor.Common.ValueChangedEventArgs<Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions.ExternalServiceStatus>;
+using ValueChangedEventArgs = Eldatix.Mitedor.Common.ValueChangedEventArgs<Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.ExternalServiceStatus>;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Mqtt;
 
@@ -55,7 +53,7 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 
 	bool isSerialNumberIncludedInTopic;
 
-	MqttStreamingDataFormat streamingDataFormat = MqttStreamingDataFormat.Raw;
+	MqttStreamingDataFormat streamingDataFormat = MqttStreamingDataFormat.NumberOnly;
 
 	CompositeDisposable? disposables;
 
@@ -94,7 +92,7 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 		var sendDataMinimumPeriodBetweenUpdates = config.SendDataMinimumPeriodBetweenUpdates;
 
 		Temperature = new(
-			enabledByDefault: true,
+			isSupported: true,
 			nameof(Temperature),
 			SendTemperature,
 			enabledFunctions.GetValueOrDefault(nameof(Temperature)),
@@ -103,7 +101,7 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 			sendDataMinimumPeriodBetweenUpdates.GetValueOrDefault(nameof(Temperature), TimeSpan.Zero)
 		);
 		Load = new(
-			enabledByDefault: true,
+			isSupported: true,
 			nameof(Load),
 			SendLoad,
 			enabledFunctions.GetValueOrDefault(nameof(Load)),
@@ -112,7 +110,7 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 			sendDataMinimumPeriodBetweenUpdates.GetValueOrDefault(nameof(Load), TimeSpan.Zero)
 		);
 		SurfaceFinish = new(
-			enabledByDefault: true,
+			isSupported: true,
 			nameof(SurfaceFinish),
 			SendSurfaceFinish,
 			enabledFunctions.GetValueOrDefault(nameof(SurfaceFinish)),
@@ -122,7 +120,7 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 		);
 
 		Vibration = new(
-			enabledByDefault: true,
+			isSupported: true,
 			nameof(Vibration),
 			SendVibration,
 			enabledFunctions.GetValueOrDefault(nameof(Vibration)),
@@ -618,7 +616,7 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 				signal.Value.Name,
 				signal.Value.DataStreamType,
 				signal.Value.Unit,
-				subId: signal.Key,
+				id: signal.Key,
 				signal.Value.ClockSourceId
 			);
 			dataSources.Add(receivedSignal);
@@ -687,7 +685,10 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 			Log.Write(LogLevel.Information, "Setup send streaming in {0}", Name);
 		}
 
-		dataSources.DisposeAndClear();
+		foreach (var dataSource in dataSources) {
+			dataSource.Dispose();
+		}
+		dataSources.Clear();
 		foreach (var dataSource in signalDataSources.Values) {
 			dataSource.Dispose();
 		}
@@ -707,7 +708,7 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 				name: signalName,
 				streamDataType: ReceiveDataStreamType.GenericUnknown,
 				unit: string.Empty,
-				subId: signalName,
+				id: signalName,
 				clockSourceSubId: clockSourceId
 			);
 			dataSources.Add(receivedSignal);
@@ -883,7 +884,7 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 		LongIndexedValue<double> value,
 		DateTime publishDateTime
 	) {
-		if (streamingDataFormat == MqttStreamingDataFormat.Raw) {
+		if (streamingDataFormat == MqttStreamingDataFormat.NumberOnly) {
 			return Encoding.UTF8
 				.GetBytes(value.Value.ToString(CultureInfo.InvariantCulture));
 		}

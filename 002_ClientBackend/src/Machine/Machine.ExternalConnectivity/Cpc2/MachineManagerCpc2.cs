@@ -42,7 +42,7 @@ public class MachineManagerCpc2 :
 {
     public const string ServiceTypeGuidString = "22458c24-b1af-4dda-a79e-dab0fd21b687";
     private readonly SemaphoreSlim connectSemaphore = new(1, 1);
-    private DataBridgeStatus? previousDataBridgeStatus = DataBridgeStatus.Idle;
+    private DataBridgeStatus? previousDataBridgeStatus = DataBridgeStatus.Disconnected;
     private readonly Subject<bool> isEnabledSubject = new();
     private readonly DataSource<ReceiveActionData<string>> startRecording = new();
     private readonly DataSource<ReceiveActionData<Unit>> stopRecording = new();
@@ -573,38 +573,38 @@ public class MachineManagerCpc2 :
             }));
         }
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Action.SetVibrationLimit, IsValueInRange(0, 100))
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.SetVibrationLimit, IsValueInRange(0, 100))
             .Subscribe(HandleSetVibrationLimit));
 
         SetDeflectionSubscription = cpcDataHandler
-            .ActionReceived((ushort)Cpc2Action.SetDeflectionLimit, IsDeflectionInRange(0.01, 5, true))
+            .ActionReceived((ushort)Cpc2Actions.SetDeflectionLimit, IsDeflectionInRange(0.01, 5, true))
             .Subscribe(HandleSetDeflectionLimit);
         dataSubscriptions.Add(SetDeflectionSubscription);
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Action.SetTemperatureLimit, IsTemperatureInRange(10, 70))
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.SetTemperatureLimit, IsTemperatureInRange(10, 70))
             .Subscribe(HandleSetTemperatureLimit));
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Action.SetInCutSensitivity, IsValueInRange(0, 1000))
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.SetInCutSensitivity, IsValueInRange(0, 1000))
             .Subscribe(HandleSetInCutSensitivity));
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Action.SetLoadLimit, IsValueInRange(3, 100, true))
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.SetLoadLimit, IsValueInRange(3, 100, true))
             .Subscribe(HandleSetLoadLimit));
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Action.AdjustLoadOffset)
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.ResetLoadOffset)
             .Subscribe(HandleResetLoadOffset));
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Action.StartRecording)
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.StartRecording)
             .Subscribe(HandleStartRecording));
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Action.StopRecording)
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.StopRecording)
             .Subscribe(HandleStopRecording));
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Action.GetBatteryLevel)
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.GetBatteryLevel)
             .Select(ar => Observable.FromAsync(() => HandleGetBatteryLevel(ar)))
             .Concat()
             .Subscribe());
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Action.ReadyToMachine)
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.ReadyToMachine)
             .Select(ar => Observable.FromAsync(() => HandleReadyToMachine(ar)))
             .Concat()
             .Subscribe());
@@ -627,7 +627,7 @@ public class MachineManagerCpc2 :
                 continue;
             }
 
-            var type = axis.Type == AxisType.Rotational
+            var type = axis.Type == AxisType.Rotary
                 ? ReceiveDataStreamType.MachineRotaryPosition
                 : ReceiveDataStreamType.MachineLinearPosition;
             dataSources.Add(new ReceiveDataStreamInfo(axis.ActualPositionSource, axis.Name, type, GetUnits(type)));
@@ -731,7 +731,7 @@ public class MachineManagerCpc2 :
         {
             var retValues = await retValuesTask.ConfigureAwait(false);
 
-            if (retValues.Length > 0 && retValues[0].Result == RequestResult.Ok)
+            if (retValues.Length > 0 && retValues[0].Result == ActionResult.Ok)
             {
                 //CPC2 Only takes integer value for battery level
                 var value1 = (short)Math.Round(retValues[0].Value.GetValueOrDefault(), 0);
@@ -826,7 +826,7 @@ public class MachineManagerCpc2 :
 
         var result = await Task.WhenAll(actionData.Tasks).ConfigureAwait(false);
 
-        if (result.Length > 0 && result[0].Result == RequestResult.Ok)
+        if (result.Length > 0 && result[0].Result == ActionResult.Ok)
         {
             var returnValue = (ushort)(result[0].Value ? 1 : 0);
             cpcDataHandler?.SendActionReturnValue(request, returnValue);
@@ -850,7 +850,7 @@ public class MachineManagerCpc2 :
         }
         programRunning.AddData(new ReceiveActionData<bool?>(status.HasFlag(FromMachineChannelStatus.ProgramRunning), channel, DateTime.UtcNow));
 
-        if (status.HasFlag(FromMachineChannelStatus.AlarmClear))
+        if (status.HasFlag(FromMachineChannelStatus.ClearAlarm))
         {
             clearAlarm.AddData(new ReceiveActionData<Unit>(Unit.Default, channel, DateTime.UtcNow));
             cpcDataHandler?.ClearAlarm(channel);
@@ -859,13 +859,13 @@ public class MachineManagerCpc2 :
 
     private void MachineStatus_OnNext(FromMachineStatus status)
     {
-        if (status.HasFlag(FromMachineStatus.MachineRestart))
+        if (status.HasFlag(FromMachineStatus.MachineReset))
         {
             machineReset.AddData(new ReceiveActionData<Unit>(Unit.Default, null, DateTime.UtcNow));
             cpcDataHandler?.ClearAllAlarms();
         }
 
-        if (status.HasFlag(FromMachineStatus.ShutdownImminent))
+        if (status.HasFlag(FromMachineStatus.SystemShutdown))
         {
             systemShutdownImminent.AddData(new ReceiveActionData<Unit>(Unit.Default, null, DateTime.UtcNow));
         }
@@ -938,7 +938,7 @@ public class MachineManagerCpc2 :
             var torrelioDataBridge = new TorrelioDataBridge(addresses.First(), configuration.GetReadAreaSize(),
                 configuration.GetWriteAreaSize())
             {
-                TransferProtocol = ProcessDataTransferProtocol.FastAccessMode,
+                TransferProtocol = ProcessDataTransferProtocol.Udp,
                 ReceiveFilterDivisor = 1
             };
 
@@ -962,7 +962,7 @@ public class MachineManagerCpc2 :
                 Log.Write(LogLevel.Trace, "TORRELIO bridge started, status: {0} ({1}).", torrelioDataBridge.Status, Id);
             }
 
-            if (torrelioDataBridge.Status > DataBridgeStatus.Idle && torrelioDataBridge.Status < DataBridgeStatus.Error)
+            if (torrelioDataBridge.Status > DataBridgeStatus.Disconnected && torrelioDataBridge.Status < DataBridgeStatus.Error)
             {
                 dataBridge = torrelioDataBridge;
                 bridgeStatusSubscription =
@@ -988,7 +988,7 @@ public class MachineManagerCpc2 :
 
     private void DataBridgeStatus_OnNext(DataBridgeStatus newStatus)
     {
-        if (previousDataBridgeStatus > DataBridgeStatus.Idle && newStatus == DataBridgeStatus.Idle)
+        if (previousDataBridgeStatus > DataBridgeStatus.Disconnected && newStatus == DataBridgeStatus.Disconnected)
         {
             _ = Task.Run(async () => await ConnectAsync());
 
@@ -1473,7 +1473,7 @@ public class MachineManagerCpc2 :
 
         cpcDataHandler.SendAlarm(
             channelIndex.Value,
-            ToMachineChannelStatus.LimitViolated, (ushort)Cpc2Alarm.ChangeToughness);
+            ToMachineChannelStatus.AlarmStopInterrupt, (ushort)Cpc2Alarm.ChangeToughness);
 
         return Task.FromResult(SendEventResult.Success);
     }

@@ -51,8 +51,8 @@ public class ExternalServiceRecorderService: IDisposable
         var externalServicesChanged = externalConnectivity.ExternalServices;
         if (externalServicesChanged != null)
         {
-            externalServicesChanged.CollectionChanged += OnExternalServicesCollectionChanged;
-            cleanupDisposable.Add(Disposable.Create(() => externalServicesChanged.CollectionChanged -= OnExternalServicesCollectionChanged));
+            ((INotifyCollectionChanged)externalServicesChanged).CollectionChanged += OnExternalServicesCollectionChanged;
+            cleanupDisposable.Add(Disposable.Create(() => ((INotifyCollectionChanged)externalServicesChanged).CollectionChanged -= OnExternalServicesCollectionChanged));
         }
 
         // Initial recording sources setup
@@ -173,7 +173,7 @@ public class ExternalServiceRecorderService: IDisposable
             
             dataModelRecorderService.AddExternalServiceEvent(new PointOfInterest
             {
-                Source = PointOfInterestSource.ActionData,
+                Source = PointOfInterestSource.ExternalServiceEvents,
                 Name = receiveAction.Name,
                 TypeId = typeId,
                 StorageTimestamp = value.Timestamp - RecordingSource.GlobalReferenceTime,
@@ -252,7 +252,7 @@ public class ExternalServiceRecorderService: IDisposable
         {
             dataModelRecorderService.AddExternalServiceEvent(new PointOfInterest
             {
-                Source = PointOfInterestSource.ActionData,
+                Source = PointOfInterestSource.ExternalServiceEvents,
                 Name = sendEventFunction.Name,
                 TypeId = typeId,
                 StorageTimestamp = value.Item1 - RecordingSource.GlobalReferenceTime,
@@ -330,7 +330,7 @@ public class ExternalServiceRecorderService: IDisposable
                     ReceiveDataStreamType.MachineTemperature => new Guid("9474c547-d252-4bc0-91e0-949243dafda4"),
                     _ => new Guid("d56a5ba1-1928-4e05-b13e-36f50aaa92d1"),
                 };
-                dataDescription.Classification = DataClassification.Area;
+                dataDescription.Classification = DataClassification.Raw;
                 dataDescription.UnitOfMeasurement = dataSource.Unit;
                 dataDescription.ExternalServiceSourceId = externalService.Id;
                 dataDescription.ExternalServiceSubSourceId = dataSource.ClockSourceSubId;
@@ -368,10 +368,10 @@ public class ExternalServiceRecorderService: IDisposable
 
             var clockDataDescription = DataDescription.CreateNew();
             clockDataDescription.Description = externalService.Name  + "Clock" + clockSource.Value.Description;
-            clockDataDescription.Classification = DataClassification.AxisSpecific;
+            clockDataDescription.Classification = DataClassification.Clock;
             clockDataDescription.UnitOfMeasurement = "ticks";
             clockDataDescription.DataTypeId = new Guid("1c11e712-c7b1-4557-9858-a0e43e6854ec");
-            clockDataDescription.ClockSourceType = ClockType.External;
+            clockDataDescription.ClockSourceType = ClockType.Timespan;
             clockDataDescription.ExternalServiceSourceId = externalService.Id;
             clockDataDescription.ExternalServiceSubSourceId = clockSource.Key;
 

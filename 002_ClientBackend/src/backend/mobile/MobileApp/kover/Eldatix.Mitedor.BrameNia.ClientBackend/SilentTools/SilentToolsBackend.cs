@@ -1,4 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Configuration;
@@ -53,6 +57,42 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
         private SilentToolsRepresentation _monitoredTool;
         private SilentToolsAuxExport _auxExport;
         #endregion
+
+        public SilentToolsBackend(
+            IOptionsMonitor<BackendConfig> backendConfig,
+            ISystemInfoService systemIdService,
+            IStoragePathProvider storagePathProvider,
+            ISettingsManager settingsManager,
+            INotificationService notificationService,
+            IDeviceWatcherProvider deviceWatcherProvider,
+            IStatusManager statusManager,
+            IDataModelRecorderService dataModelRecorder,
+            ICurrentToolService currentToolService,
+            MachineChannelToolService channelToolService,
+            IToolInformationDatabaseService toolInformationDatabaseService,
+            IServiceProvider serviceProvider,
+            IReceiveToolIndex toolIndexSource,
+            IConfigurationImportService configurationImportService,
+            ISendEvent sendEvent,
+            IReceiveAction receiveAction,
+            ISendDataStream sendDataStream,
+            ISendStatus sendStatus,
+            IExternalConnectivity externalConnectivity,
+            IReceiveStatus receiveStatus)
+            : base(backendConfig.Get(nameof(SilentToolsBackend)), systemIdService, storagePathProvider, settingsManager, notificationService, deviceWatcherProvider, statusManager, currentToolService, channelToolService, toolInformationDatabaseService, serviceProvider, dataModelRecorder, toolIndexSource)
+        {
+            this.configurationImportService = configurationImportService;
+            this.sendEvent = sendEvent;
+            this.receiveAction = receiveAction;
+            this.sendDataStream = sendDataStream;
+            this.sendStatus = sendStatus;
+            this.externalConnectivity = externalConnectivity;
+            this.receiveStatus = receiveStatus;
+            _machineSettings = settingsManager.GetSettings<ToolsMachineSettings>();
+
+            ActiveToolRepresentation_Changed += ToolChanged;
+            SubscribeReceiveActions();
+        }
 
         private void SubscribeReceiveActions()
         {
@@ -307,7 +347,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
                 result = false;
             }
             // Check electronics state - Ready=0
-            else if (_monitoredTool.ElectronicsState != ElectronicsState.Ready)
+            else if (_monitoredTool.ElectronicsState != ElectronicsState.Ok)
             {
                 result = false;
             }
