@@ -88,7 +88,7 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
         }
     }
 
-    public string? DeviceName => Device?.DeviceInterfaceType is ConnectableDeviceInterfaceType.Bluetooth or ConnectableDeviceInterfaceType.Serial ? Device?.Name : Name;
+    public string? DeviceName => Device?.DeviceInterfaceType is ConnectableDeviceInterfaceType.Bluetooth or ConnectableDeviceInterfaceType.SerialPort ? Device?.Name : Name;
 
     public event EventHandler<ValueChangedEventArgs<string>>? NameChanged;
 
@@ -99,11 +99,11 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
 
     public ISingleDataSource<string> PendingName => ConnectedTool!.PendingName;
 
-    public ConnectionState DeviceState => Device?.State ?? ConnectionState.Unknown;
+    public ConnectionState DeviceState => Device?.State ?? ConnectionState.NotInFormation;
 
     public double? SignalStrength => (Device as RadioConnectableDevice)?.SignalStrength;
 
-    public ConnectableDeviceInterfaceType DeviceInterfaceType => Device?.DeviceInterfaceType ?? ConnectableDeviceInterfaceType.None;
+    public ConnectableDeviceInterfaceType DeviceInterfaceType => Device?.DeviceInterfaceType ?? ConnectableDeviceInterfaceType.Unknown;
 
     public bool IsSkipFirmwareCheck { get; set; } = false;
 
@@ -299,7 +299,7 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
         for (int i = 0; i < Backend.ReconnectionAttempts; i++)
         {
             await ConnectAsync().ConfigureAwait(false);
-            if (State == ToolRepresentationState.Ready || DeviceState == ConnectionState.NotFound)
+            if (State == ToolRepresentationState.Ready || DeviceState == ConnectionState.NotConnectable)
             {
                 break;
             }
@@ -397,7 +397,7 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
                 ConnectedTool.ToolError += ConnectedTool_ToolError;
 
                 ToolState = await ConnectedTool!.InitializeAsync(cancellationToken);
-                if (ToolState == ToolState.NotInformation)
+                if (ToolState == ToolState.NotInitialized)
                 {
                     State = ToolRepresentationState.ConnectionFailed;
                     await OnConnectionFailedAsync();
@@ -560,7 +560,7 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
                 }
                 else
                 {
-                    if (ToolState == ToolState.Corrupt)
+                    if (ToolState == ToolState.Error)
                     {
                         State = ToolRepresentationState.ConnectionFailed;
                         await OnConnectionFailedAsync();
@@ -587,7 +587,7 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
                     ElectronicsState = electronicsResult.State;
                     switch (electronicsResult.State)
                     {
-                        case ElectronicsState.IncompleteSensorConfig:
+                        case ElectronicsState.MissingSensors:
                             Backend.Notification.Notify(
                                 this,
                                 KeyPhrase.Sensor_Missing_Notification_Title,
@@ -610,7 +610,7 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
 
                             return await FinishConnectAsync(cancellationToken);
 
-                        case ElectronicsState.NoSensorConfig:
+                        case ElectronicsState.NoSensors:
                             Backend.Notification.Notify(
                                 this,
                                 KeyPhrase.Sensor_Missing_Notification_Title,
@@ -620,7 +620,7 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
                             State = ToolRepresentationState.ConnectionFailed;
                             return State;
 
-                        case ElectronicsState.NoFirmware:
+                        case ElectronicsState.MissingFirmware:
                             if (ConnectedTool.CanRestoreFirmware(electronicsResult, Backend.FileStorageBasePath) is int sensorCountCanBeUpdated and >0)
                             {
                                 if (Log.CheckLogLevel(Common.Logging.LogLevel.Information))
@@ -756,7 +756,7 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
 
         switch (ToolState = await ConnectedTool.FinishSetupAsync(cancellationToken, Backend.FileStorageBasePath, Backend.SystemId))
         {
-            case ToolState.NotInformation:
+            case ToolState.NotInitialized:
                 Backend.Notification.Notify(
                     this,
                     KeyPhrase.Connect_Notification_Unable_To_Connect_Title,

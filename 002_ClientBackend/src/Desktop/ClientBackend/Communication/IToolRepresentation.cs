@@ -180,11 +180,11 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
             var icon = device.DeviceInterfaceType switch
             {
                 ConnectableDeviceInterfaceType.Error => "error",
-                ConnectableDeviceInterfaceType.BluetoothClassic => "bluetooth",
+                ConnectableDeviceInterfaceType.BluetoothLe => "bluetooth",
                 ConnectableDeviceInterfaceType.Bluetooth => "bluetooth",
                 ConnectableDeviceInterfaceType.Usb => "usb",
                 ConnectableDeviceInterfaceType.Ethernet => "settings_ethernet",
-                ConnectableDeviceInterfaceType.Serial => "bluetooth",
+                ConnectableDeviceInterfaceType.SerialPort => "bluetooth",
                 ConnectableDeviceInterfaceType.Mqtt => "adb",
                 _ => "device_unknown",
             };
