@@ -74,6 +74,45 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
             }
         }
 
+        public static Task<BrameNiaDataModel?> LoadDataModelFromFileAsync(string path, IProgress<double> progress = null) =>
+            CutFileOperations.ReadAllFromFileAsync(path, progress);
+
+        /// <summary>
+        /// Fills the names and times that older cut files leave empty from the rest of the data model.
+        /// </summary>
+        public static Task PopulateMissingPropertiesAsync(this BrameNiaDataModel dataModel)
+        {
+            dataModel.Process.StartTime ??= dataModel.GlobalReferenceTime ?? dataModel.CreationTime;
+            dataModel.CreationTime ??= dataModel.Process.StartTime;
+            if (string.IsNullOrEmpty(dataModel.Name) && !string.IsNullOrEmpty(dataModel.FilePath))
+            {
+                dataModel.Name = dataModel.ShortFileName;
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Creates the automatic points of interest that a report shows, where the data model has none yet.
+        /// </summary>
+        /// <returns>An error text, or an empty one when the points of interest are there.</returns>
+        public static async Task<string> LoadOrCreateAllPointsOfInterestsNeededForReportAsync(this BrameNiaDataModel dataModel)
+        {
+            if (dataModel.PointsOfInterests.Any(poi => poi.Source == PointOfInterestSource.DetectedAutomaticallyAfter))
+            {
+                return string.Empty;
+            }
+
+            try
+            {
+                await dataModel.CreateAutoPointOfInterestsAsync();
+                return string.Empty;
+            }
+            catch (Exception exception)
+            {
+                return $"Could not create the points of interest of {dataModel.ShortFileName}: {exception.Message}";
+            }
+        }
+
         public static async Task<DataModelSaveResult> TrimAndRecreateAutoPointsOfInterestsAsync(this BrameNiaDataModel dataModel, TimeSpan start, TimeSpan end, IProgress<double> progress = null)
         {
             if (Log.CheckLogLevel(LogLevel.Debug))
