@@ -1,0 +1,65 @@
+using Eldatix.Mitedor.BrameNia.ClientBackend;
+using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity;
+using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
+using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services;
+using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
+using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
+using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
+using Eldatix.Mitedor.Common;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+
+namespace Program.Tests.ClientBackend;
+
+/// <summary>The Cpc1 machine manager on the mock data bridge, with the licence service finding no licence server.</summary>
+public class MachineManagerCpc1Tests
+{
+    // Read area: header 0-7, acknowledgement 8, feed 12, action from the machine 16/20.
+    // Write area: action to the machine 0/4, acknowledgement of the machine's action 8, feed 12, aux 16.
+    private const string Cpc1Xml = "<Configuration><MachineData><InterfaceVersion>1.2</InterfaceVersion><ByteOrder><OutputId>1</OutputId><Description>LittleEndian</Description></ByteOrder></MachineData><SignalLayout>"
+        + "<ToMachineAcknowledgedActionConfigurations><ToMachineAcknowledgedActionConfiguration><Index>1</Index><TypeMemoryOffset>0</TypeMemoryOffset><ValueMemoryOffset>4</ValueMemoryOffset><AckMemoryOffset>8</AckMemoryOffset></ToMachineAcknowledgedActionConfiguration></ToMachineAcknowledgedActionConfigurations>"
+        + "<FromMachineAcknowledgedActionConfigurations><FromMachineAcknowledgedActionConfiguration><Index>1</Index><TypeMemoryOffset>16</TypeMemoryOffset><ValueMemoryOffset>20</ValueMemoryOffset><AckMemoryOffset>8</AckMemoryOffset></FromMachineAcknowledgedActionConfiguration></FromMachineAcknowledgedActionConfigurations>"
+        + "<FromMachineActualFeedConfigurations><FromMachineActualFeedConfiguration><ScalingGradient>0.1</ScalingGradient><Index>1</Index><MemoryOffset>12</MemoryOffset></FromMachineActualFeedConfiguration></FromMachineActualFeedConfigurations>"
+        + "<ToMachineFeedMultiplicatorConfigurations><ToMachineDataConfiguration><Index>1</Index><MemoryOffset>12</MemoryOffset><ScaleFactor>100</ScaleFactor><MaxValue>2</MaxValue></ToMachineDataConfiguration></ToMachineFeedMultiplicatorConfigurations>"
+        + "<ToMachineAuxConfigurations><ToMachineAuxConfiguration><Index>3</Index><MemoryOffset>16</MemoryOffset><ScaleFactor>1</ScaleFactor><MaxValue>10</MaxValue></ToMachineAuxConfiguration></ToMachineAuxConfigurations>"
+        + "</SignalLayout></Configuration>";
+
+    [Fact]
+    public async Task WithoutLicenceTheMachineConnectsButItsLimitIsRefused()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        var storage = new MockStoragePathProvider(folder);
+        var systemInfo = new MockSystemInfoService();
+        using var settingsManager = new SettingsManager(storage, systemInfo);
+        string configurationPath = Path.Combine(folder, "machine.xml");
+        File.WriteAllText(configurationPath, Cpc1Xml);
+        var id = Guid.NewGuid();
+        var services = settingsManager.GetSettings<ExternalConnectivitySettings>();
+        services.ServiceConfigs[id.ToString()] = new ServiceConfig
+        {
+            ServiceId = id,
+            ServiceType = Guid.Parse(MachineManagerCpc1.ServiceTypeGuidString),
+            SpecificConfig = new MachineManagerCpc1Settings { HostName = "mock.local", ActionChannelIndex = 1, ConfigurationXmlFilePath = configurationPath },
+        };
+        settingsManager.SaveSettings(services);
+        var serviceProvider = new ServiceCollection().AddSingleton<IStoragePathProvider>(storage).AddSingleton<ISystemInfoService>(systemInfo).BuildServiceProvider();
+        var notifications = new NotificationService();
+        var licenceOptions = Options.Create(new LicenseManagerOptions { ApiBaseAddress = "http://127.0.0.1:9/", ApiKey = "client" });
+        var licenceService = new LicenseService(licenceOptions, storage, systemInfo, notifications, new StatusManager());
+        using var machine = new MachineManagerCpc1(settingsManager, notifications, serviceProvider, licenceService, id);
+        _ = new MonitorSettingsService(settingsManager, machine);
+
+        await machine.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.Equal((MachineStatus.InvalidLicense, ExternalServiceStatus.Connected), (machine.Status, machine.ConnectionStatus));
+        var logged = machine.Logger.UpdatedLogEntry.FirstAsync(entry => entry.ActionType == (int)ToolingActionType.LoadLimit).ToTask();
+        await machine.MockDataBridge.MockAcknowledgedActionAsync((int)ToolingActionType.LoadLimit, 50).WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal(1.0, settingsManager.GetSettings<ToolsMachineSettings>().LoadLimitHigh);
+        var received = await logged.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal((EventType.ActionReceived, EventStatus.Failure), (received.EventType, received.Status));
+    }
+}
