@@ -16,7 +16,6 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Localization;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ToolCheck;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
-using Eldatix.Mitedor.BrameNia.Electronics.Sensors.Interfaces;
 using Eldatix.Mitedor.BrameNia.Licensing;
 using Eldatix.Mitedor.BrameNia.Machine.MazakApiAdapter.Communication;
 using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
@@ -25,7 +24,6 @@ using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Calibration;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Extensions;
 
 using RALBETO.LicenseManagement.Mitedor.Core.Model;
 

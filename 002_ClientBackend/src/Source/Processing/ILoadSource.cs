@@ -2,7 +2,6 @@ using System;
 using Eldatix.Mitedor.Common.Processing;
 using Eldatix.Mitedor.BrameNia.Tooling;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Calibration;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.DataModel;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.Processing;
 

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Options;
 
 using Eldatix.Mitedor.BrameNia.Electronics;
 using Eldatix.Mitedor.BrameNia.Electronics.Bobben;
-using Eldatix.Mitedor.BrameNia.Electronics.Sensors.Bobben;
 using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
 using Eldatix.Mitedor.BrameNia.Tooling.Bobben;
 using Eldatix.Mitedor.Common;
