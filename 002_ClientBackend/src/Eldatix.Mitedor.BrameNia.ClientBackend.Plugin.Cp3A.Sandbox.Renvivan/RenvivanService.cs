@@ -51,39 +51,39 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
         public void SubscribeRenvivanActions()
         {
             var startstoprecordingSubscription = machineManager
-            .ActionReceived((int)RenvivanActions.RenvivanActionsValue.StartStopRecording, ActionClass.Acknowledged)
+            .ActionReceived(RenvivanActions.StartStopRecording, ActionClass.Acknowledged)
             .Subscribe(HandleStartStopRecording);
 
             var ComponentIdSubscription = machineManager
-                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.ComponentID, ActionClass.Acknowledged)
+                .ActionReceived(RenvivanActions.ComponentIDActionType, ActionClass.Acknowledged)
                 .Subscribe(OnComponentIDReceived);
 
             var OperationIdSubscription = machineManager
-                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.OperationID, ActionClass.Acknowledged)
+                .ActionReceived(RenvivanActions.OperationIDActionType, ActionClass.Acknowledged)
                 .Subscribe(OnOperationIDReceived);
 
             var PresetIDSubscription = machineManager
-                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.PresetID, ActionClass.Acknowledged)
+                .ActionReceived(RenvivanActions.SelectMetadataPreset, ActionClass.Acknowledged)
                 .Subscribe(r => PresetID = r.ActionValue);
 
             var ComTestSubscription = machineManager
-                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.Comtest, ActionClass.Acknowledged)
+                .ActionReceived(RenvivanActions.ComTestFromMachine, ActionClass.Acknowledged)
                 .Subscribe(r => RenvivanActions.Comtest(r, machineManager));
 
             var ProbeSubscription = machineManager
-                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.ProbingToolPositionAndWear, ActionClass.Acknowledged)
+                .ActionReceived(RenvivanActions.StartProbeV3ActionType, ActionClass.Acknowledged)
                 .Subscribe(r => RenvivanActions.ProbeAsyncV3(r.Deferral, machineManager, currentToolService.CurrentTool.ConnectedTool));
 
             var startstopOperationSubscription = machineManager
-            .ActionReceived((int)RenvivanActions.RenvivanActionsValue.StartStopOperation, ActionClass.Acknowledged)
+            .ActionReceived(RenvivanActions.StartStopOperation, ActionClass.Acknowledged)
             .Subscribe(r => RenvivanActions.OnStartStopOperation(r, digitalTwin));
 
             var startstopDigitalActionSubscription = machineManager
-                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.StartStopDigitalTwinProcessTracking, ActionClass.Acknowledged)
+                .ActionReceived(RenvivanActions.StartStopDigitalTwin, ActionClass.Acknowledged)
                 .Subscribe(r => RenvivanActions.OnStartStopDigitalTwin(r, digitalTwin));
 
             var Deflectioncompensation = machineManager
-                .ActionReceived((int)RenvivanActions.RenvivanActionsValue.DeflectionCompensation, ActionClass.Acknowledged)
+                .ActionReceived(RenvivanActions.StartStopDeflectionCompensation, ActionClass.Acknowledged)
                 .Subscribe(r => RenvivanActions.DeflectionCompensation(r, currentToolService.CurrentTool.ConnectedTool, renvivanPlayground));
 
             foreach (var request in RenvivanActions.MiscellaneousActionsList)
@@ -93,11 +93,11 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
                .Subscribe(r => OnMiscellaneousActions(r));
             }
 
-            machineManager.SetActionValueValidator((int)RenvivanActions.RenvivanActionsValue.DeflectionCallibration, ActionClass.Acknowledged,
+            machineManager.SetActionValueValidator(RenvivanActions.DeflectionCalibrationActionType, ActionClass.Acknowledged,
                RenvivanActions.DeflectionCalibrationValidator);
 
             var deflectionCalibrationSubscription = machineManager
-              .ActionReceived((int)RenvivanActions.RenvivanActionsValue.DeflectionCallibration, ActionClass.Acknowledged)
+              .ActionReceived(RenvivanActions.DeflectionCalibrationActionType, ActionClass.Acknowledged)
               .Subscribe(r => RenvivanActions.DeflectionCalibration(r, machineManager, currentToolService.CurrentTool.ConnectedTool, renvivanPlayground));
         }        
 
@@ -136,12 +136,12 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
             
         async Task<BrameNiaDataModel> StopRecordingAsync()
         {
-            ProcessMetadata Process = recorderService.GetProcessMetadata();
+            Tooling.DataModel.ProcessMetadata Process = recorderService.GetProcessMetadata();
             AddRenvivanDataToRecording(Process);
             return await recorderService.StopRecordingAsync(null);
         }
 
-        void AddRenvivanDataToRecording(ProcessMetadata process) {
+        void AddRenvivanDataToRecording(Tooling.DataModel.ProcessMetadata process) {
             if (process == null) {
                 return;
             }
@@ -165,14 +165,14 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
             var request1 = request.ActionValue;
             switch (actionType)
             {
-                case (int)RenvivanActions.RenvivanActionsValue.ToolOffsetW:
+                case RenvivanActions.ToolOffsetWActionType:
                     toolOffsetW = (double)request1 / 1000;
                     if (Log.CheckLogLevel(LogLevel.Debug))
                     {
                         Log.Write(LogLevel.Debug, "Tool Offset W received");
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.ToolOffsetU:
+                case RenvivanActions.ToolOffsetUActionType:
                     toolOffsetU = (double)request1 / 1000;
                     if(digitalTwinModule?.componentTwin != null)
                     {
@@ -188,63 +188,63 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
                         Log.Write(LogLevel.Debug, "Tool Offset U received, toolOffsetU: {0}", toolOffsetU);
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.WorkPieceOffsetU:
+                case RenvivanActions.WPOffsetUActionType:
                     workPieceOffsetU = (double)request1 / 1000;
                     if (Log.CheckLogLevel(LogLevel.Debug))
                     {
                         Log.Write(LogLevel.Debug, "Work Piece Offset U received, {0}", workPieceOffsetU);
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.WorkPieceOffsetW:
+                case RenvivanActions.WPOffsetWActionType:
                     workPieceOffsetW = (double)request1 / 1000;
                     if (Log.CheckLogLevel(LogLevel.Debug))
                     {
                         Log.Write(LogLevel.Debug, "Work Piece Offset W received");
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.PartDiameter:
+                case RenvivanActions.ComponentDiaActionType:
                     workPartDiameter = (double)request1 / 1000;
                     if (Log.CheckLogLevel(LogLevel.Debug))
                     {
                         Log.Write(LogLevel.Debug, "Component innner diameter received");
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.PartLength:
+                case RenvivanActions.ComponentLengthActionType:
                     workPartLength = (double)request1 / 1000;
                     if (Log.CheckLogLevel(LogLevel.Debug))
                     {
                         Log.Write(LogLevel.Debug, "Component Length received");
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.OperationID:
+                case RenvivanActions.OperationIDActionType:
                     OperationID = request1.ToString();
                     if (Log.CheckLogLevel(LogLevel.Debug))
                     {
                         Log.Write(LogLevel.Debug, "Operation ID received");
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.ComponentID:
+                case RenvivanActions.ComponentIDActionType:
                     ComponentID = request1.ToString();
                     if (Log.CheckLogLevel(LogLevel.Debug))
                     {
                         Log.Write(LogLevel.Debug, "Component ID received");
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.InsertPosition:
+                case RenvivanActions.InsertTypeActionType:
                     insertNo = request1;
                     if (Log.CheckLogLevel(LogLevel.Debug))
                     {
                         Log.Write(LogLevel.Debug, "Insert ID received");
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.PartMaterial:
+                case RenvivanActions.MaterialTypeActionType:
                     materialNo = request1;
                     if (Log.CheckLogLevel(LogLevel.Debug))
                     {
                         Log.Write(LogLevel.Debug, "Material ID received");
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.TwinDiameterRequest:
+                case RenvivanActions.SendTwinDiameterActionType:
                     if (Log.CheckLogLevel(LogLevel.Debug))
                     {
                         Log.Write(LogLevel.Debug, "Twin Dia Request received");
@@ -252,14 +252,14 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
                     var position = request1;
                     Task.Run(() => SendTwinDiameter(position, digitalTwinModule));
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.PartNumber:
+                case RenvivanActions.PartNoActionType:
                     PartNumber = request1;
                     if (Log.CheckLogLevel(LogLevel.Debug))
                     {
                         Log.Write(LogLevel.Debug, "Component ID received");
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.NewPart:
+                case RenvivanActions.NewPartActionType:
                     if (digitalTwinModule == null)
                     {
                         return;
@@ -284,7 +284,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
                         Log.Write(LogLevel.Debug, "NewPartCreated");
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.NewOperation:
+                case RenvivanActions.NewOperationActionType:
                     if (digitalTwinModule?.componentTwin != null && digitalTwinModule.componentTwin.machineOperations.Count == 0)
                     {
                         var toolOffset = new Tuple<double, double>(toolOffsetW, toolOffsetU);
@@ -306,14 +306,14 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
                         Log.Write(LogLevel.Debug, "NewOperationCreated");
                     }
                     break;
-                case (int)RenvivanActions.RenvivanActionsValue.MeasuredDiameterPosition:
-                case (int)RenvivanActions.RenvivanActionsValue.MeasuredDiameter:
-                    if (actionType == (int)RenvivanActions.RenvivanActionsValue.MeasuredDiameterPosition)
+                case RenvivanActions.ProbingPositionActionType:
+                case RenvivanActions.ProbingDiameterActionType:
+                    if (actionType == RenvivanActions.ProbingPositionActionType)
                     {
                         probingPosition = (double)request1 / 1000;
                         IsPositionRecieved = true;
                     }
-                    if (actionType == (int)RenvivanActions.RenvivanActionsValue.MeasuredDiameter)
+                    if (actionType == RenvivanActions.ProbingDiameterActionType)
                     {
                         probingDiameter = (double)request1 / 1000;
                         IsDiameterRecieved = true;
@@ -343,8 +343,8 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
                 dia = (int)Math.Round(digitalTwinModule.componentTwin.machineOperations[digitalTwinModule.componentTwin.machineOperations.Count - 1].TwinDiameter(zPos) * 1000);
             }
 
-            machineManager.SendActionAsync((int)RenvivanActions.RenvivanActionsValue.TwinDiameterRequest,
-                (int)dia, ActionClass.Acknowledged,secure:false,async:true);
+            machineManager.SendActionAsync(RenvivanActions.SendTwinDiameterActionType,
+                (int)dia, ActionClass.Acknowledged, requireLicense: false);
             if (Log.CheckLogLevel(LogLevel.Debug))
             {
                 Log.Write(LogLevel.Debug, "Twin Diameter sent");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using System.Linq;
+using Eldatix.Mitedor.BrameNia.Tooling.SignalProcessing;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
 {

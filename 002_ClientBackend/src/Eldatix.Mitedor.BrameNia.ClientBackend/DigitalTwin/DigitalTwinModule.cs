@@ -11,6 +11,7 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Model;
 using System.Threading;
 using Eldatix.Mitedor.Common.Logging;
+using Eldatix.Mitedor.BrameNia.Tooling.SignalProcessing;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
 {

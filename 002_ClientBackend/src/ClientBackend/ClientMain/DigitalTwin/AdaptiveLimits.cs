@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Reactive.Linq;
+using Eldatix.Mitedor.BrameNia.Tooling.SignalProcessing;
 
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin;

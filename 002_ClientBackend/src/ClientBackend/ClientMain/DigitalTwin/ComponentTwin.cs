@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using Eldatix.Mitedor.Common.Extensions;
+using Eldatix.Mitedor.BrameNia.Tooling.SignalProcessing;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin;
 

@@ -53,6 +53,14 @@ public class MachineOperation
         machinedProfile = new Tuple<double[], double[]>(startProfile.Item1, (double[])startProfile.Item2.Clone());
     }
 
+    /// <returns>The diameter of the machined profile at an axial position.</returns>
+    public double TwinDiameter(double z)
+    {
+        var (positions, radius) = (machinedProfile.Item1, machinedProfile.Item2);
+        int index = Math.Clamp(Array.BinarySearch(positions, z) is int i && i < 0 ? ~i : i, 0, radius.Length - 1);
+        return 2 * radius[index];
+    }
+
     /// <returns>The position (axial, radial) of the insert tip in the last revolution cut.</returns>
     public Tuple<double, double> InsertPosition() => insertPosition;
 
