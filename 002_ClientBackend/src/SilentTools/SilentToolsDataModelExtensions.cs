@@ -55,7 +55,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
                             // Add point of interest
                             dataModel.PointsOfInterests.Add(new PointOfInterest
                             {
-                                Source = PointOfInterestSource.AutoPoi,
+                                Source = PointOfInterestSource.DetectedAutomaticallyAfter,
                                 DataSeriesId = dataDescription.DataSeriesId,
                                 TypeId = pointOfInterestGuid,
                                 Timestamp = timestamp
@@ -68,9 +68,48 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
 
         public static void RemoveAutoPointOfInterests(this BrameNiaDataModel dataModel)
         {
-            foreach (var autoPoi in dataModel.PointsOfInterests.Where(poi => poi.Source == PointOfInterestSource.AutoPoi).ToList())
+            foreach (var autoPoi in dataModel.PointsOfInterests.Where(poi => poi.Source == PointOfInterestSource.DetectedAutomaticallyAfter).ToList())
             {
                 dataModel.PointsOfInterests.Remove(autoPoi);
+            }
+        }
+
+        public static Task<BrameNiaDataModel?> LoadDataModelFromFileAsync(string path, IProgress<double> progress = null) =>
+            CutFileOperations.ReadAllFromFileAsync(path, progress);
+
+        /// <summary>
+        /// Fills the names and times that older cut files leave empty from the rest of the data model.
+        /// </summary>
+        public static Task PopulateMissingPropertiesAsync(this BrameNiaDataModel dataModel)
+        {
+            dataModel.Process.StartTime ??= dataModel.GlobalReferenceTime ?? dataModel.CreationTime;
+            dataModel.CreationTime ??= dataModel.Process.StartTime;
+            if (string.IsNullOrEmpty(dataModel.Name) && !string.IsNullOrEmpty(dataModel.FilePath))
+            {
+                dataModel.Name = dataModel.ShortFileName;
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Creates the automatic points of interest that a report shows, where the data model has none yet.
+        /// </summary>
+        /// <returns>An error text, or an empty one when the points of interest are there.</returns>
+        public static async Task<string> LoadOrCreateAllPointsOfInterestsNeededForReportAsync(this BrameNiaDataModel dataModel)
+        {
+            if (dataModel.PointsOfInterests.Any(poi => poi.Source == PointOfInterestSource.DetectedAutomaticallyAfter))
+            {
+                return string.Empty;
+            }
+
+            try
+            {
+                await dataModel.CreateAutoPointOfInterestsAsync();
+                return string.Empty;
+            }
+            catch (Exception exception)
+            {
+                return $"Could not create the points of interest of {dataModel.ShortFileName}: {exception.Message}";
             }
         }
 

@@ -16,7 +16,6 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Localization;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ToolCheck;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
-using Eldatix.Mitedor.BrameNia.Electronics.Sensors.Interfaces;
 using Eldatix.Mitedor.BrameNia.Licensing;
 using Eldatix.Mitedor.BrameNia.Machine.MazakApiAdapter.Communication;
 using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
@@ -25,7 +24,6 @@ using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Calibration;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Extensions;
 
 using RALBETO.LicenseManagement.Mitedor.Core.Model;
 
@@ -549,7 +547,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
             if( Log.CheckLogLevel( LogLevel.Verbose ) ) { Log.Write( LogLevel.Verbose, $"{nameof( BatteryPercentage_OnNext )}: {batteryPercentage}, ExternalPower: {StreamingData.ExternalPowerConnected.Output}" ); }
 
             var energyCapacity = 7;     //number of bars on battery icon
-            var iconBatteryIndex = (int) Math.Round( NumberOperations.Map( batteryPercentage, 0, 100, 0, energyCapacity ) );
+            var iconBatteryIndex = (int) Math.Round( NumberOperations.Map( batteryPercentage, 0, 100, 0.0, energyCapacity ) );
             var batteryIconName = $"battery_{iconBatteryIndex}_bar";
             if( iconBatteryIndex > 6 ) batteryIconName = "battery_full";
 
@@ -761,7 +759,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
         {
             var poi = new PointOfInterest
             {
-                Source = PointOfInterestSource.System,
+                Source = PointOfInterestSource.DetectedAutomaticallyLive,
                 TypeId = Guid.Parse( tuple.InCut ? "399dbd91-fe46-4a22-b58f-046cf603dae7" : "ac8c218b-bc86-4bd3-8ead-5aa23500cff8" ),
                 StorageTimestamp = tuple.TimeStamp - RecordingSource.GlobalReferenceTime
             };
@@ -816,7 +814,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
             {
                 var poi = new PointOfInterest
                 {
-                    Source = PointOfInterestSource.Device,
+                    Source = PointOfInterestSource.ProcessStatus,
                     TypeId = guidString,
                     StorageTimestamp = statusGuid.TimeStamp - RecordingSource.GlobalReferenceTime
                 };
