@@ -113,8 +113,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Beta
         {
             return warningState switch
             {
-                WarningState.PotentialIssue => "bg-warning",
-                WarningState.AlarmThresholdReached => "bg-danger",
+                WarningState.Warning => "bg-warning",
+                WarningState.Critical => "bg-danger",
                 _ => "bg-transparent",
             };
         }
@@ -201,7 +201,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Beta
             {
                 if (CurrentTool is IRDToolRepresentation<SilentToolsPlusTool> srdToolRepresentation && srdToolRepresentation.ConnectedTool == null) return;
 
-                if (CurrentTool.State == ToolRepresentationState.Connected && silentToolsRepresentation.StreamingData == null)
+                if (CurrentTool.State == ToolRepresentationState.Ready && silentToolsRepresentation.StreamingData == null)
                 {
                     if (Log.CheckLogLevel(LogLevel.Error))
                         Log.Write(LogLevel.Error, "Live View Subscribe: No streaming data for connected tool");

@@ -41,13 +41,13 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
 			var spreadsheet = new SpreadSheet(dataFile);
 
 			var descriptionsRaw = includeRaw ? dataModel.DataDescriptions.Where(d => d.Classification == DataClassification.Raw).ToList() : new List<DataDescription>();
-			var descriptionsFeature = dataModel.DataDescriptions.Where(d => d.Classification == DataClassification.Feature).ToList();
-			var descriptionsCalculation = dataModel.DataDescriptions.Where(d => d.Classification == DataClassification.Calculation).ToList();
+			var descriptionsFeature = dataModel.DataDescriptions.Where(d => d.Classification == DataClassification.Statistics).ToList();
+			var descriptionsCalculation = dataModel.DataDescriptions.Where(d => d.Classification == DataClassification.Processed).ToList();
 			var descriptionsClock = dataModel.DataDescriptions.Where(d => d.Classification == DataClassification.Clock).ToList();
 
 			int numDescriptions = descriptionsFeature.Count + descriptionsRaw.Count + descriptionsCalculation.Count + descriptionsClock.Count;
 
-			var progressNotification = notificationService.NotifyProgress(sender, r["Common_Exporting"], string.Empty, NotificationPriority.Low, numDescriptions, showProgressBar: true);
+			var progressNotification = notificationService.NotifyProgress(sender, r["Common_Exporting"], string.Empty, NotificationPriority.Info, numDescriptions, showProgressBar: true);
 			var (notification, progresses, progressInfos) = progressNotification;
 
 			var exportMetaData = new ExportMetaData(dataModel.Process, dataModel.Tool, dataModel.System, 

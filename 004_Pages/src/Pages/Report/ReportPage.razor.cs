@@ -90,7 +90,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
                                 null,
                                 "Delete Reference",
                                 $"You are about to delete a reference cut. It is currently used by {referenceCount} other recording(s).",
-                                NotificationPriority.Critical,
+                                NotificationPriority.CustomerConfirmation,
                                 "Delete", "Cancel");
 
                             if (answer)

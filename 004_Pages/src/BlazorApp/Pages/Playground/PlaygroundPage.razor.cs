@@ -9,7 +9,6 @@ using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Processing;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
-using Eldatix.Mitedor.BrameNia.Common;
 using Eldatix.Mitedor.BrameNia.Electronics;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
 using Eldatix.Mitedor.BrameNia.Tooling;
@@ -27,7 +26,6 @@ using System.Linq.Expressions;
 using System.Net.Http;
 using System.Reactive.Linq;
 using System.Text;
-using static Eldatix.Mitedor.BrameNia.ClientBackend.Processing.SessionMetricsAccumulator;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playground;
 
@@ -109,7 +107,7 @@ public class PlaygroundPage : SubscribingComponent
     {
         InvokeAsyncWithCulture(StateHasChanged);
 
-        if (e.NewValue == ToolRepresentationState.Connected)
+        if (e.NewValue == ToolRepresentationState.Ready)
         {
             var client = (CurrentToolService.CurrentTool as IRDToolRepresentation<SilentToolsPlusTool>)?
                 .ConnectedTool
@@ -160,7 +158,7 @@ public class PlaygroundPage : SubscribingComponent
 
         foreach (var (title, message) in notifications)
         {
-            ScopedNotificationService.Notify(this, title, message, null, NotificationPriority.Medium);
+            ScopedNotificationService.Notify(this, title, message, null, NotificationPriority.Info);
         }
     }
 
@@ -209,7 +207,7 @@ public class PlaygroundPage : SubscribingComponent
         var now = DateTime.Now;
         (NotificationProgress notification, IProgress<double>[] progresses, TextWithArguments[] progressInfos) =
             ScopedNotificationService.NotifyProgress(this, R[nameof(Resources.Localization.Common_Exporting)], string.Empty,
-                                                          NotificationPriority.Medium, accDataDescriptions.Count, showCloseButton: true);
+                                                          NotificationPriority.Info, accDataDescriptions.Count, showCloseButton: true);
         var g = notification.Id;
 
         int i = 0;
@@ -402,7 +400,7 @@ public class PlaygroundPage : SubscribingComponent
         settingsManager.SaveSettings(settings!);
     }
     void ToggleAutoResetStrain() {
-        if (Tool?.State != ToolRepresentationState.Connected) return;
+        if (Tool?.State != ToolRepresentationState.Ready) return;
         if (Tool is not ILoadSource loadSource) return;
 
         if (!loadSource.IsAutoStrainReset) {

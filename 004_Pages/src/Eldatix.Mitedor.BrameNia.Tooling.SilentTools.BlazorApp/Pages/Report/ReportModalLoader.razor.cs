@@ -114,7 +114,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
 
                     if (CurrentDataModel is null)
                     {
-                        await NotificationService.AddErrorAsync($"Could not load data model from path = \"{FilePath}\".");
+                        NotificationService.Notify(this, "Error", $"Could not load data model from path = \"{FilePath}\".");
                     }
                     else
                     {
@@ -122,10 +122,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
 
                         if (CurrentDataModel.ReferenceDataModelId is not null)
                         {
-                            var referenceFromList = (await RecordDatabase.GetRecordingsAsync()).FirstOrDefault(x => x.CutId == CurrentDataModel.ReferenceDataModelId);
+                            var referenceFromList = RecordDatabase.Find(x => x.CutId == CurrentDataModel.ReferenceDataModelId).FirstOrDefault();
                             if (referenceFromList is not null)
                             {
-                                CurrentReferenceDataModel = referenceFromList.DataModel;
+                                CurrentReferenceDataModel = await SilentToolsDataModelExtensions.LoadDataModelFromFileAsync(referenceFromList.Path, DataModelReferenceLoadingProgress);
                                 await CurrentReferenceDataModel.PopulateMissingPropertiesAsync().ConfigureAwait(false);
                             }
                             else
@@ -152,7 +152,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
                         var errorString = await CurrentDataModel.LoadOrCreateAllPointsOfInterestsNeededForReportAsync().ConfigureAwait(false);
                         if (!string.IsNullOrEmpty(errorString))
                         {
-                            await NotificationService.AddErrorAsync(errorString);
+                            NotificationService.Notify(this, "Error", errorString);
                         }
                     }
 
@@ -163,9 +163,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
                     await InvokeAsyncWithCulture(StateHasChanged);
                     if (Log.CheckLogLevel(LogLevel.Error))
                     {
-                        Log.Write(exc, $"Report loading from path = \"{FilePath}\".");
+                        Log.Write(LogLevel.Error, "Report loading from path = \"{0}\". {1}", FilePath, exc);
                     }
-                    await NotificationService.AddErrorAsync($"Report loading from path = \"{FilePath}\". Exception: {exc}");
+                    NotificationService.Notify(this, "Error", $"Report loading from path = \"{FilePath}\". Exception: {exc}");
                 }
             });
         }

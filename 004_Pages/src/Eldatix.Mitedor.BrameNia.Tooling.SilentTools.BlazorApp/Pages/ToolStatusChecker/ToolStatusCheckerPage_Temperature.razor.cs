@@ -3,7 +3,6 @@ using System.Linq;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using Eldatix.Mitedor.BrameNia.Electronics.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Localization;
 using System;

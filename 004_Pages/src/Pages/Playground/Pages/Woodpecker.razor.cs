@@ -131,7 +131,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
             {
                 if (CurrentToolService.CurrentTool is SilentToolsRepresentation currentTool)
                 {
-                    if (currentTool.State == ToolRepresentationState.Connected)
+                    if (currentTool.State == ToolRepresentationState.Ready)
                     {
                         currentTool.StreamingData.Load.Subscribe(x => this.SetValue(ref this.load, x), this.CancelSubscriptionToken);
                         isToolConnected = true;

@@ -19,6 +19,7 @@ using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.Common.Math;
 using Eldatix.Mitedor.Common.Processing;
 using Arithmetic = Eldatix.Mitedor.Common.Processing.Arithmetic;
+using Logic = Eldatix.Mitedor.Common.Processing.Logic;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
 
@@ -65,11 +66,11 @@ public class ToolCheckModule
 
     private async void CurrentTool_StateChanged(object? sender, ValueChangedEventArgs<ToolRepresentationState> e)
     {
-        if (State is ToolCheckState.Running && e.NewValue is not ToolRepresentationState.StartReading)
+        if (State is ToolCheckState.Running && e.NewValue is not ToolRepresentationState.ReadingToolInformation)
         {
             await StopToolCheckAsync(true);
             notificationService?.Notify(this, "StatusEnum_LOST_CONNECTION", "ToolCheck_LostConnection",
-                priority: NotificationPriority.Error);
+                priority: NotificationPriority.CustomerConfirmation);
         }
     }
 
@@ -85,7 +86,7 @@ public class ToolCheckModule
 
     public MeasurementMetadataModel? CurrentMetadata { get; set; } = null;
 
-    public ToolCheckState State { get; private set; } = ToolCheckState.Inactive;
+    public ToolCheckState State { get; private set; } = ToolCheckState.Stopped;
 
     public static TimeSpan PreHitSampleTime => ToolCheckSettings.PreHitSampleTime;
 
@@ -370,8 +371,8 @@ public class ToolCheckModule
     }
 
     public ToolCheckHitStatus HitStatus { get; private set; } = ToolCheckHitStatus.NotReady;
-    public ToolCheckHitDirectionStatus HitDirectionStatus { get; private set; } = ToolCheckHitDirectionStatus.NotInUse;
-    public ToolCheckHitForceStatus HitForceStatus { get; private set; } = ToolCheckHitForceStatus.NotInUse;
+    public ToolCheckHitDirectionStatus HitDirectionStatus { get; private set; } = ToolCheckHitDirectionStatus.NotReady;
+    public ToolCheckHitForceStatus HitForceStatus { get; private set; } = ToolCheckHitForceStatus.NotReady;
 
     public async Task StopToolCheckAsync(bool isDiscarding = false)
     {

@@ -455,12 +455,12 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
             return;
         }
 
-        if (e.OldValue == ToolRepresentationState.Connected && e.NewValue != ToolRepresentationState.Connected) {
+        if (e.OldValue == ToolRepresentationState.Ready && e.NewValue != ToolRepresentationState.Ready) {
             _isInitialized = false;
             return;
         }
 
-        if (e.OldValue != ToolRepresentationState.Connected && e.NewValue == ToolRepresentationState.Connected) {
+        if (e.OldValue != ToolRepresentationState.Ready && e.NewValue == ToolRepresentationState.Ready) {
             _ = InvokeAsync(async () => {
                 try {
                     if (_jsModule != null) {

@@ -154,7 +154,7 @@ internal sealed class LiveReferenceDataService : ILiveReferenceDataService, IDis
 
         // Disconnect: tear down streams and reset state
         var newState = e.NewValue;
-        if (e.OldValue == ToolRepresentationState.Connected && newState != ToolRepresentationState.Connected)
+        if (e.OldValue == ToolRepresentationState.Ready && newState != ToolRepresentationState.Ready)
         {
             if (Log.CheckLogLevel(LogLevel.Information))
             {
@@ -167,7 +167,7 @@ internal sealed class LiveReferenceDataService : ILiveReferenceDataService, IDis
         }
 
         // Reconnect: if we had a tool reference and we are now connected, rebuild streams
-        if (e.OldValue != ToolRepresentationState.Connected && newState == ToolRepresentationState.Connected)
+        if (e.OldValue != ToolRepresentationState.Ready && newState == ToolRepresentationState.Ready)
         {
             if (_currentTool is null)
             {

@@ -38,12 +38,12 @@ public class ToolStatusChecker_MetadataForm : SubscribingComponent
     {
         get => unit switch
         {
-            LengthUnit.Millimeter => MetadataModel.OverhangLengthInMm,
+            LengthUnit.mm => MetadataModel.OverhangLengthInMm,
             _ => MetadataModel.OverhangLengthInMm / 25.4f
         };
         set => MetadataModel.OverhangLengthInMm = unit switch
         {
-            LengthUnit.Millimeter => value,
+            LengthUnit.mm => value,
             _ => value * 25.4f
         }; 
     }
@@ -52,12 +52,12 @@ public class ToolStatusChecker_MetadataForm : SubscribingComponent
     {
         get => unit switch
             {
-                LengthUnit.Millimeter => MetadataModel.BarDiameterInMm,
+                LengthUnit.mm => MetadataModel.BarDiameterInMm,
                 _ => MetadataModel.BarDiameterInMm / 25.4f
             };
         set => MetadataModel.BarDiameterInMm = unit switch
         {
-            LengthUnit.Millimeter => value,
+            LengthUnit.mm => value,
             _ => value * 25.4f
         };
     }
@@ -263,7 +263,7 @@ public class ToolStatusChecker_MetadataForm : SubscribingComponent
     {
         var prefs = settingsManager.GetSettings<UserPreferences>();
         unit = prefs.LengthUnit;
-        unitString = R[unit == LengthUnit.Millimeter ? "Unit_Millimeter" : "Unit_Inch"];
+        unitString = R[unit == LengthUnit.mm ? "Unit_Millimeter" : "Unit_Inch"];
         if (ToolCheck != null)
         {
             if (ToolCheck.ReferenceDataModel != null)

@@ -20,11 +20,11 @@ public partial class ExternalServiceHeader : SubscribingComponent
 
     private string ConnectButtonText => connectionStatus == ExternalServiceStatus.Connected
         ? (string)R["Button_Disconnect"]
-        : connectionStatus == ExternalServiceStatus.Pending
+        : connectionStatus == ExternalServiceStatus.Connecting
             ? (string)R["Button_Cancel"]
             : (string)R["Button_Connect"];
 
-    private bool IsConnectButtonDisabled => connectionStatus == ExternalServiceStatus.ConnectionFailure ||
+    private bool IsConnectButtonDisabled => connectionStatus == ExternalServiceStatus.Error ||
                                             connectionStatus == ExternalServiceStatus.Disabled;
 
     /// <inheritdoc />
@@ -45,7 +45,7 @@ public partial class ExternalServiceHeader : SubscribingComponent
     private async Task ConnectButtonClickAsync()
     {
         if (ExternalService is not null)
-            if (connectionStatus < ExternalServiceStatus.Pending)
+            if (connectionStatus < ExternalServiceStatus.Connecting)
                 await ExternalService.ConnectAsync();
             else
                 await ExternalService.DisconnectAsync();

@@ -42,7 +42,7 @@ public partial class RemoteMicroscopePage: ComponentBase, IDisposable
 
     public RemoteMicroscopePage()
     {
-         HostAddress = HostAddressAvailable[0];
+         HostAddress = HostAddressAvailable[1]; // this machine; the lab address is picked on the page
          // Set up the timer event handler to update camera status
          cameraStatusTimer.Elapsed += async (sender, e) => await UpdateCameraStatus();
     }

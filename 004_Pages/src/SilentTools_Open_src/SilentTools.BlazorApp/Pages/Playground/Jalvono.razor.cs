@@ -3,18 +3,14 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Logging;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Modal;
-using Eldatix.Mitedor.BrameNia.Blazor.Components.Nav.Menu;
-using Eldatix.Mitedor.BrameNia.Blazor.Components.Values;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono;
 using Eldatix.Mitedor.Common;
-using Eldatix.Mitedor.BrameNia.Electronics.Control;
 using Eldatix.Mitedor.BrameNia.Electronics.Jalvono;
 using Eldatix.Mitedor.BrameNia.Licensing;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings.Tools.Jalvono;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
 using System.Text.Json;
-using Eldatix.Mitedor.BrameNia.Blazor.Components.RemoteData.Jalvono;
 using Eldatix.Mitedor.Common.Blob;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Microsoft.JSInterop;
@@ -94,7 +90,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
                     __builder3.AddComponentParameter(42, "TextTitle", (R["Settings_WidgetThresholds.Title"]));
                     __builder3.AddComponentParameter(43, "CssClass", "modal-height-fixed fullscreenspacer");
                     __builder3.AddComponentParameter(44, "TextButtonCancel", (R["Button_Close"]));
-                    __builder3.AddComponentParameter(45, "ModalSize", (Eldatix.Mitedor.BrameNia.Blazor.Components.Modal.ModalSize)(ModalSize.ExtraGigantic));
+                    __builder3.AddComponentParameter(45, "ModalSize", (Eldatix.Mitedor.BrameNia.Blazor.Components.Modal.ModalSize)(ModalSize.Fullscreen));
                     __builder3.AddAttribute(46, "ChildContent", (RenderFragment)((__builder4) => {
                         __builder4.OpenComponent<Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings.Tools.Jalvono.AccelerometerAppSettingsEditor>(47);
                         __builder4.AddComponentParameter(48, "Settings", (Eldatix.Mitedor.Common.Blob.AccelerometerAppSettings)(combinedAppSettings.Accelerometer));
@@ -117,7 +113,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
                 __builder2.OpenComponent<Eldatix.Mitedor.BrameNia.Blazor.Components.Modal.ModalGeneric>(55);
                 __builder2.AddComponentParameter(56, "TextTitle", (("Calibrations")));
                 __builder2.AddComponentParameter(57, "ExitEvent", (Microsoft.AspNetCore.Components.EventCallback<bool>)EventCallback.Factory.Create<bool>(this, SaveCalibrationsAndClose));
-                __builder2.AddComponentParameter(58, "ModalSize", (Eldatix.Mitedor.BrameNia.Blazor.Components.Modal.ModalSize)(ModalSize.Gigantic));
+                __builder2.AddComponentParameter(58, "ModalSize", (Eldatix.Mitedor.BrameNia.Blazor.Components.Modal.ModalSize)(ModalSize.ExtraExtraLarge));
                 __builder2.AddComponentParameter(59, "TextButtonCancel", (R["Button_Close"]));
                 __builder2.AddComponentParameter(60, "CssClass", ("modal-height-fixed"));
 
@@ -138,7 +134,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
                 __builder2.AddComponentParameter(68, "IsCancelButtonHidden", (bool)(true));
                 __builder2.AddComponentParameter(69, "IsVerifyButtonHidden", (bool)(true));
                 __builder2.AddComponentParameter(70, "IsModalBodyNotUsed", (bool)(true));
-                __builder2.AddComponentParameter(71, "ModalSize", (Eldatix.Mitedor.BrameNia.Blazor.Components.Modal.ModalSize)(ModalSize.Gigantic));
+                __builder2.AddComponentParameter(71, "ModalSize", (Eldatix.Mitedor.BrameNia.Blazor.Components.Modal.ModalSize)(ModalSize.ExtraExtraLarge));
                 __builder2.AddComponentParameter(72, "CssClass", ("modal-height-fixed"));
 
                 __builder2.AddAttribute(73, "ChildContent", (RenderFragment)((__builder3) => {
@@ -171,7 +167,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
         [Inject]
         private ICurrentToolService CurrentToolService { get; set; }
 
-        private bool isConnected => Tool?.State == ToolRepresentationState.Connected;
+        private bool isConnected => Tool?.State == ToolRepresentationState.Ready;
         private IToolRepresentation Tool
         {
             get { return _Tool; }
@@ -268,7 +264,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
                     Container = jalvono.BaseSensorModule.Blob.Container;
                 }
             }
-            if (Tool?.State == ToolRepresentationState.Connected)
+            if (Tool?.State == ToolRepresentationState.Ready)
             {
                 if (Tool is JalvonoRepresentation jalvonoRepresentation)
                 {
@@ -279,7 +275,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
 
         private void OnStateChanged(object sender, ValueChangedEventArgs<ToolRepresentationState> eventArgs)
         {
-            if (eventArgs.NewValue == ToolRepresentationState.Connected)
+            if (eventArgs.NewValue == ToolRepresentationState.Ready)
             {
                 UpdatePreset();
             }

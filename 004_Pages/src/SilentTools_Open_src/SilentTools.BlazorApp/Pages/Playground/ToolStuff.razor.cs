@@ -1,6 +1,5 @@
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Microsoft.AspNetCore.Components;
-using Eldatix.Mitedor.BrameNia.Electronics.Common;
 using Eldatix.Mitedor.BrameNia.Electronics;
 using Microsoft.AspNetCore.Components.Rendering;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
@@ -12,7 +11,6 @@ using Eldatix.Mitedor.BrameNia.Electronics.Jalvono;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono;
 using Eldatix.Mitedor.BrameNia.Electronics.Bobben;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Bobben;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Bobben.RecordPlayer;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playground
 {
@@ -26,7 +24,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            if (Tool == null || Tool.State != ToolRepresentationState.Connected)
+            if (Tool == null || Tool.State != ToolRepresentationState.Ready)
             {
                 builder.OpenComponent<Tile>(0);
                 builder.AddComponentParameter(1, nameof(Tile.Title), "Tool stuff");

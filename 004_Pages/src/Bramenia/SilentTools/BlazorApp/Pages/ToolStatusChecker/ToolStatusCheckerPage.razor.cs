@@ -24,7 +24,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolStatu
 
         #region Components
 
-        private Modal.ModalGeneric Modal;
+        private ModalGeneric Modal;
 
         #endregion Components
 

@@ -66,7 +66,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
                         null,
                         "Authentication Failed",
                         $"Failed to retrieve user information from Microsoft Graph.",
-                        NotificationPriority.Normal).ConfigureAwait(false);
+                        NotificationPriority.Info).ConfigureAwait(false);
                     SetAuthenticated(false, null);
                     SetAuthenticating(false);
                     return false;
@@ -81,13 +81,14 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
                         null,
                         "Authentication Failed",
                         $"No user email returned from authentication.",
-                        NotificationPriority.Normal).ConfigureAwait(false);
+                        NotificationPriority.Info).ConfigureAwait(false);
                     SetAuthenticated(false, null);
                     SetAuthenticating(false);
                     return false;
                 }
 
                 SetAuthenticated(true, accountEmail);
+                await LoadUserProfileAsync().ConfigureAwait(false);
 
                 if (Log.CheckLogLevel(LogLevel.Information))
                 {
@@ -104,7 +105,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
                     null,
                     "Authentication Failed",
                     $"Authentication error: {ex.Message}",
-                    NotificationPriority.Normal).ConfigureAwait(false);
+                    NotificationPriority.Info).ConfigureAwait(false);
                 SetAuthenticated(false, null);
 
                 if (Log.CheckLogLevel(LogLevel.Error))
@@ -123,9 +124,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
         {
             if(await _notificationService.NotifyRequestBoolAsync(
                 this,
+                connectionId: null,
                 title: "Confirm Logout",
                 message: $"Are you sure you want to sign out from Azure?",
-                priority: NotificationPriority.High).ConfigureAwait(false))
+                priority: NotificationPriority.CustomerConfirmation).ConfigureAwait(false))
             {
                 SetAuthenticated(false, null);
                 UserProfile = null;

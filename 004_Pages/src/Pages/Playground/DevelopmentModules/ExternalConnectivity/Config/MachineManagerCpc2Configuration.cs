@@ -118,9 +118,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
                 this.ScopedNotificationService.Notify(
                     this,
                     this.R["AdvancedMachine_ImportConfiguration.Text"],
-                    this.R[nameof(this.R.Machine_Notification_InvalidConfiguration_Text)],
+                    this.R["Machine_Notification_InvalidConfiguration_Text"],
                     null,
-                    NotificationPriority.Low);
+                    NotificationPriority.Info);
 
                 return;
             }
@@ -135,9 +135,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
                 this.ScopedNotificationService.Notify(
                     this,
                     this.R["AdvancedMachine_ImportConfiguration.Text"],
-                    this.R[nameof(this.R.Machine_Notification_InvalidConfiguration_Text)],
+                    this.R["Machine_Notification_InvalidConfiguration_Text"],
                     null,
-                    NotificationPriority.Low);
+                    NotificationPriority.Info);
 
                 try
                 {
@@ -178,7 +178,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
                     {
                         // We should have a good CPC2 configuration; fill in the configuration editor with proper values.
                         this.Settings.Manufacturer = this.GetManufacturerNameFromConfiguration(loadedConfiguration);
-                        this.Settings.ModelNumber = loadedConfiguration.MachineMetaData?.ModelNumber ?? this.R[nameof(this.R.Common_NotSpecified)];
+                        this.Settings.ModelNumber = loadedConfiguration.MachineMetaData?.ModelNumber ?? this.R["Common_NotSpecified"];
                         this.Settings.AvailableChannels.Clear();
                         this.Settings.AvailableChannels.AddRange(loadedConfiguration.SignalLayout?.MachineChannelConfigurations?.Select(c => c.Index) ?? []);
 
@@ -208,7 +208,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
             }
 
             // Couldn't match the number from the config file to anything we know.
-            return this.R[nameof(this.R.Common_NotSpecified)];
+            return this.R["Common_NotSpecified"];
         }
     }
 }

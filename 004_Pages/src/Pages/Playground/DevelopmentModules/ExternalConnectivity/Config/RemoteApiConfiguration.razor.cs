@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.RemoteApi;
-using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.RemoteApi.AdapterCommunication.Namespaces;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playground.DevelopmentModules.ExternalConnectivity.Config;
 

@@ -62,15 +62,16 @@ public partial class CutFileOperationsPage : ComponentBase
     {
         IEnumerable<FileRequestInfo> fileResponses = await NotificationService.NotifyRequestFileAsync(
             sender: this,
+            connectionId: null,
             title: "Select .cut File",
             message: "Select a .cut file to duplicate",
-            filter: new[] { "Cut files (*.cut)|*.cut" }
+            fileTypes: new[] { ".cut" }
         );
         FileRequestInfo? fileResponse = fileResponses?.FirstOrDefault();
         if (fileResponse is not null)
         {
             _ = await CutFileOperations.ReadAllFromStreamAsync(
-                stream: fileResponse.FileStream);
+                entireFileMemoryStream: fileResponse.FileStream);
 
             BrameNiaDataModel newDataModel = BrameNiaDataModel.CreateNew();
         }
@@ -80,22 +81,25 @@ public partial class CutFileOperationsPage : ComponentBase
     {
         IEnumerable<FileRequestInfo> fileResponse = await NotificationService.NotifyRequestFileAsync(
             sender: this,
+            connectionId: null,
             title: "Select .cut File",
             message: "Select a .cut file to use as base",
-            filter: new[] { "Cut files (*.cut)|*.cut" }
+            fileTypes: new[] { ".cut" }
         );
         FileRequestInfo? fileRequestInfo = fileResponse is not null ? fileResponse.FirstOrDefault() : null;
         if (fileRequestInfo is not null)
         {
             IEnumerable<IInputResponse> inputResponses = await NotificationService.NotifyRequestAsync(
                 sender: this,
+                connectionId: null,
                 title: "Number of .cut files",
                 message: "Noise level is the number that will be multiplied with the moving standard deviation of 1 second of data throughout the cut.",
-                inputParameters: new IInputParameter[]
+                priority: NotificationPriority.CustomerInput,
+                inputs: new IInputParameter[]
                 {
-                    new InputParameterNumber("Number of .cut files to generate", required: true, defaultValue: 1),
-                    new InputParameterNumber("Noise level", required: true, defaultValue: 1),
-                    new InputParameterText("Output path", required: true, defaultValue: StoragePathProvider.TempPath)
+                    new InputParameterNumber("Number of .cut files to generate", isRequired: true, prefilledInput: 1),
+                    new InputParameterNumber("Noise level", isRequired: true, prefilledInput: 1),
+                    new InputParameterText("Output path", isRequired: true, prefilledInput: StoragePathProvider.TempPath)
                 }
             );
             List<double> cutFileOutputValues = inputResponses.Where(r => r.InputValueType == typeof(double))
@@ -117,7 +121,7 @@ public partial class CutFileOperationsPage : ComponentBase
             {
                 _ = Directory.CreateDirectory(cutFileOutputPath);
             }
-            BrameNiaDataModel? dataModelFromFile = await CutFileOperations.ReadAllFromStreamAsync(stream: fileRequestInfo.FileStream);
+            BrameNiaDataModel? dataModelFromFile = await CutFileOperations.ReadAllFromStreamAsync(entireFileMemoryStream: fileRequestInfo.FileStream);
             if (dataModelFromFile is null)
             {
                 NotificationService.Notify(this, "Error", $"Failed to read data model from file {fileRequestInfo.FileName}");
@@ -126,7 +130,7 @@ public partial class CutFileOperationsPage : ComponentBase
 
             DateTime startTimeTotal = DateTime.Now;
 
-            (NotificationProgress notificationProgress, IProgress<double>[] progressReports, TextWithArguments[] progressInfos) = NotificationService.NotifyProgress(this, "Generating .cut files", $"Generating {numberOfCopies} .cut files with noise level {noiseLevel}.", numberOfSteps: numberOfCopies, isCancellable: true, isCountVisible: true);
+            (NotificationProgress notificationProgress, IProgress<double>[] progressReports, TextWithArguments[] progressInfos) = NotificationService.NotifyProgress(this, "Generating .cut files", $"Generating {numberOfCopies} .cut files with noise level {noiseLevel}.", NotificationPriority.Info, numberOfProgresses: numberOfCopies);
             int totalNumberOfSamplesGenerated = 0;
 
             for (int i = 0; i < numberOfCopies; i++)
@@ -152,7 +156,7 @@ public partial class CutFileOperationsPage : ComponentBase
 
                 StringBuilder progressStringBuilder = new();
 
-                foreach (DataDescription dataSeriesDescription in dataModelFromFile.DataDescriptions.Where(dd => dd.Classification == DataClassification.MachineData))
+                foreach (DataDescription dataSeriesDescription in dataModelFromFile.DataDescriptions.Where(dd => dd.Classification == DataClassification.Raw))
                 {
                     DataDescription dataSeriesDescriptionCopy = DataDescription.CreateNew();
                     dataSeriesDescriptionCopy.ReferenceTime = dataSeriesDescription.ReferenceTime;
@@ -210,7 +214,7 @@ public partial class CutFileOperationsPage : ComponentBase
                     }));
                 }
                                 
-                _ = await CutFileOperations.SaveAsync(newDataModel, progressReport: progress);
+                _ = await CutFileOperations.SaveAsync(newDataModel, progress: progress);
             }
             notificationProgress.Close();
 #if ANDROID
@@ -218,11 +222,12 @@ public partial class CutFileOperationsPage : ComponentBase
 #endif
             bool openDataFolder = await NotificationService.NotifyRequestBoolAsync(
                 sender: this,
+                connectionId: null,
                 title: "Success",
                 message: $"Generated {numberOfCopies} .cut files with noise level {noiseLevel} in {TimeSpan.FromMilliseconds(Math.Round((DateTime.Now - startTimeTotal).TotalMilliseconds)):g}. A total number of {totalNumberOfSamplesGenerated} samples were generated. Would you like to open the folder with the newly generated files ({cutFileOutputPath})?",
-                priority: NotificationPriority.Normal,
-                trueCaption: "Open data folder",
-                falseCaption: "Close"
+                priority: NotificationPriority.Info,
+                trueButtonText: "Open data folder",
+                falseButtonText: "Close"
                 );
             if (openDataFolder && OperatingSystem.IsWindows())
             {
@@ -251,8 +256,8 @@ public partial class CutFileOperationsPage : ComponentBase
         ((IProgress<double>?)parseManyCutFileProgressBar)?.Report(0);
         int numberOfRecordings = RecordDatabase.CountRecords();
         IEnumerable<RecordingIndex> recordings = RecordDatabase.GetRecordingIndexes(
-            maximumCount: 1,
-            userContributedOnly: true
+            offset: 0,
+            count: 1
         );
 
         RelayProgress<double>[] progressReports = new RelayProgress<double>[numberOfRecordings];
@@ -261,7 +266,7 @@ public partial class CutFileOperationsPage : ComponentBase
             int localI = i;
             progressReports[i] = new RelayProgress<double>(
                 progressReport => (localI + progressReport) / numberOfRecordings,
-                relayTargets: new IProgress<double>[]
+                targets: new IProgress<double>[]
                 {
                 parseManyCutFileProgressBar,
                 }
@@ -277,7 +282,7 @@ public partial class CutFileOperationsPage : ComponentBase
             }
             BrameNiaDataModel? dataModel = await CutFileOperations.ReadAllFromFileAsync(
                 recording.Path,
-                progressReport: progressReports[j++]
+                progress: progressReports[j++]
             );
 
             if (dataModel is null)

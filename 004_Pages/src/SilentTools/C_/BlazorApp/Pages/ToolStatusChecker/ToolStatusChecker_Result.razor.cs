@@ -9,6 +9,8 @@ using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGraph;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report;
+using Eldatix.Mitedor.BrameNia.Tooling.SignalProcessing;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolStatusChecker;
 
@@ -103,14 +105,14 @@ public partial class ToolStatusCheckerPage_Result : SubscribingComponent
 
     private readonly DataseriesMetadata[] dataSeriesMetadataAverageX =
     [
-        new() { Name = "Fft Left",  Color = "#236CB8" },
-        new() { Name = "Fft Right", Color = "#036f03" },
+        new(0, "Fft Left", new ReportColor(0x23, 0x6C, 0xB8)),
+        new(1, "Fft Right", new ReportColor(0x03, 0x6F, 0x03)),
     ];
     
     private readonly DataseriesMetadata[] dataSeriesMetadataAverageY =
     [
-        new() { Name = "Fft Left",  Color = "#b82369" },
-        new() { Name = "Fft Right", Color = "#58b69a" },
+        new(0, "Fft Left", new ReportColor(0xB8, 0x23, 0x69)),
+        new(1, "Fft Right", new ReportColor(0x58, 0xB6, 0x9A)),
     ];
 
     public override void Dispose()
@@ -133,8 +135,8 @@ public partial class ToolStatusCheckerPage_Result : SubscribingComponent
     
     private void CalculateComparison(ToolStatusMeasurement Left, ToolStatusMeasurement Right)
     {
-        (double[] fftLeftFrequency, double[] fftLeftAmplitudeX, double[] fftLeftAmplitudeY) = Left.FFTMedian().CropFFT(Left.FrequencyLow, Left.FrequencyHigh);
-        (double[] fftRightFrequency, double[] fftRightAmplitudeX, double[] fftRightAmplitudeY) = Right.FFTMedian().CropFFT(Right.FrequencyLow, Right.FrequencyHigh);
+        (double[] fftLeftFrequency, double[] fftLeftAmplitudeX, double[] fftLeftAmplitudeY) = SignalProcessingFunctionsDT.CropFFT(Left.FFTMedian(), Left.FrequencyLow, Left.FrequencyHigh);
+        (double[] fftRightFrequency, double[] fftRightAmplitudeX, double[] fftRightAmplitudeY) = SignalProcessingFunctionsDT.CropFFT(Right.FFTMedian(), Right.FrequencyLow, Right.FrequencyHigh);
         
         ResampledPoint[] resampleCompareFftAverageX = new ResampledPoint[fftLeftFrequency.Length];
         ResampledPoint[] resampleCompareFftAverageY = new ResampledPoint[fftRightFrequency.Length];

@@ -2,7 +2,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolStatu
 
 public class MeasurementMetadataModel
 {
-    public required string ToolName { get; set; }
+    public string ToolName { get; set; } = string.Empty;
 
     public bool IsNameProtected { get; init; }
 

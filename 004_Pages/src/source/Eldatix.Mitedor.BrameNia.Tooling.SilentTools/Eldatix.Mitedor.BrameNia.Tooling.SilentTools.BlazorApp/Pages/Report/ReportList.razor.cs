@@ -57,7 +57,7 @@ public class ReportList : SubscribingComponent
     private DateTime endMax = DateTime.MaxValue;
     private DateTime endMin = DateTime.MinValue;
 
-    private LengthUnit lengthUnit = LengthUnit.Millimeter;
+    private LengthUnit lengthUnit = LengthUnit.mm;
 
     private DateTime? _Start = null;
     private DateTime? _End = null;
@@ -91,7 +91,7 @@ public class ReportList : SubscribingComponent
         RecordDatabase.RecordingsChanged += OnRecordingsChanged;
         UserPreferences settings = settingsManager.GetSettings<UserPreferences>();
         lengthUnit = settings.LengthUnit;
-        unitString = lengthUnit == LengthUnit.Millimeter
+        unitString = lengthUnit == LengthUnit.mm
             ? R["Unit_Millimeter"]
             : R["Unit_Inch"];
 
@@ -621,7 +621,7 @@ public class ReportList : SubscribingComponent
         bool confirmed = await NotificationService.NotifyRequestBoolAsync(this,
             title: "Delete Recordings",
             message: $"Are you sure you want to delete the selected {selectedRecords.Count} recording(s)? This action cannot be undone.",
-            priority: NotificationPriority.High,
+            priority: NotificationPriority.CustomerConfirmation,
             confirmText: "Delete",
             cancelText: "Cancel");
 
@@ -644,7 +644,7 @@ public class ReportList : SubscribingComponent
                         bool deleteConfirmed = await NotificationService.NotifyRequestBoolAsync(this,
                             title: "Delete Reference",
                             message: $"You are about to delete a reference cut. It is currently used by {refCount} other recording(s).",
-                            priority: NotificationPriority.High,
+                            priority: NotificationPriority.CustomerConfirmation,
                             confirmText: "Delete",
                             cancelText: "Cancel");
 
@@ -789,7 +789,7 @@ public class ReportList : SubscribingComponent
         {
             if (float.TryParse(Search, out float searchAsFloat))
             {
-                searchAsFloat = lengthUnit == LengthUnit.Millimeter
+                searchAsFloat = lengthUnit == LengthUnit.mm
                     ? searchAsFloat
                     : searchAsFloat * 25.4f;
                 query = query.Where(r =>

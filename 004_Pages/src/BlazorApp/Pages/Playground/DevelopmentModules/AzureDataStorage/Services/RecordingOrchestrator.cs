@@ -135,10 +135,10 @@ public class RecordingOrchestrator : IRecordingOrchestrator
             // Log audit event
             var duration = DateTime.UtcNow - startTime;
             await _auditService.LogOperationAsync(
-                operation: "Upload",
-                entityType: "Recording",
-                entityId: recording.CutId,
-                entityName: recording.Name,
+                operationType: "Upload",
+                targetType: "Recording",
+                targetId: recording.CutId,
+                targetName: recording.Name,
                 success: true,
                 durationMs: (long)duration.TotalMilliseconds,
                 cancellationToken: cancellationToken
@@ -151,10 +151,10 @@ public class RecordingOrchestrator : IRecordingOrchestrator
             // Log failed audit event
             var duration = DateTime.UtcNow - startTime;
             await _auditService.LogOperationAsync(
-                operation: "Upload",
-                entityType: "Recording",
-                entityId: recording.CutId,
-                entityName: recording.Name,
+                operationType: "Upload",
+                targetType: "Recording",
+                targetId: recording.CutId,
+                targetName: recording.Name,
                 success: false,
                 errorMessage: ex.Message,
                 durationMs: (long)duration.TotalMilliseconds,
@@ -245,10 +245,10 @@ public class RecordingOrchestrator : IRecordingOrchestrator
             // Log audit event
             var duration = DateTime.UtcNow - startTime;
             await _auditService.LogOperationAsync(
-                operation: "Download",
-                entityType: "Recording",
-                entityId: recording.CutId,
-                entityName: recording.Name,
+                operationType: "Download",
+                targetType: "Recording",
+                targetId: recording.CutId,
+                targetName: recording.Name,
                 success: true,
                 durationMs: (long)duration.TotalMilliseconds,
                 cancellationToken: cancellationToken
@@ -259,10 +259,10 @@ public class RecordingOrchestrator : IRecordingOrchestrator
             // Log failed audit event
             var duration = DateTime.UtcNow - startTime;
             await _auditService.LogOperationAsync(
-                operation: "Download",
-                entityType: "Recording",
-                entityId: recording.CutId,
-                entityName: recording.Name,
+                operationType: "Download",
+                targetType: "Recording",
+                targetId: recording.CutId,
+                targetName: recording.Name,
                 success: false,
                 errorMessage: ex.Message,
                 durationMs: (long)duration.TotalMilliseconds,
@@ -313,10 +313,10 @@ public class RecordingOrchestrator : IRecordingOrchestrator
             // Log audit event
             var duration = DateTime.UtcNow - startTime;
             await _auditService.LogOperationAsync(
-                operation: "Delete",
-                entityType: "Recording",
-                entityId: recording.CutId,
-                entityName: recording.Name,
+                operationType: "Delete",
+                targetType: "Recording",
+                targetId: recording.CutId,
+                targetName: recording.Name,
                 success: true,
                 durationMs: (long)duration.TotalMilliseconds,
                 cancellationToken: cancellationToken
@@ -329,10 +329,10 @@ public class RecordingOrchestrator : IRecordingOrchestrator
             // Log failed audit event
             var duration = DateTime.UtcNow - startTime;
             await _auditService.LogOperationAsync(
-                operation: "Delete",
-                entityType: "Recording",
-                entityId: recording.CutId,
-                entityName: recording.Name,
+                operationType: "Delete",
+                targetType: "Recording",
+                targetId: recording.CutId,
+                targetName: recording.Name,
                 success: false,
                 errorMessage: ex.Message,
                 durationMs: (long)duration.TotalMilliseconds,
@@ -393,13 +393,13 @@ public class RecordingOrchestrator : IRecordingOrchestrator
         // Log batch operation summary
         var duration = DateTime.UtcNow - startTime;
         await _auditService.LogOperationAsync(
-            operation: "BatchUpload",
-            entityType: "Recording",
+            operationType: "BatchUpload",
+            targetType: "Recording",
             success: result.FailureCount == 0,
             errorMessage: result.FailureCount > 0 ? $"{result.FailureCount} items failed" : null,
             durationMs: (long)duration.TotalMilliseconds,
-            batchCount: total,
-            isBatchOperation: true,
+            itemCount: total,
+            isBatchSummary: true,
             batchOperationId: batchOperationId,
             cancellationToken: cancellationToken
         ).ConfigureAwait(false);
@@ -477,13 +477,13 @@ public class RecordingOrchestrator : IRecordingOrchestrator
         // Log batch operation summary
         var duration = DateTime.UtcNow - startTime;
         await _auditService.LogOperationAsync(
-            operation: "BatchDownload",
-            entityType: "Recording",
+            operationType: "BatchDownload",
+            targetType: "Recording",
             success: result.FailureCount == 0,
             errorMessage: result.FailureCount > 0 ? $"{result.FailureCount} items failed" : null,
             durationMs: (long)duration.TotalMilliseconds,
-            batchCount: total,
-            isBatchOperation: true,
+            itemCount: total,
+            isBatchSummary: true,
             batchOperationId: batchOperationId,
             cancellationToken: cancellationToken
         ).ConfigureAwait(false);
@@ -547,13 +547,13 @@ public class RecordingOrchestrator : IRecordingOrchestrator
         // Log batch operation summary
         var duration = DateTime.UtcNow - startTime;
         await _auditService.LogOperationAsync(
-            operation: "BatchDelete",
-            entityType: "Recording",
+            operationType: "BatchDelete",
+            targetType: "Recording",
             success: result.FailureCount == 0,
             errorMessage: result.FailureCount > 0 ? $"{result.FailureCount} items failed" : null,
             durationMs: (long)duration.TotalMilliseconds,
-            batchCount: total,
-            isBatchOperation: true,
+            itemCount: total,
+            isBatchSummary: true,
             batchOperationId: batchOperationId,
             cancellationToken: cancellationToken
         ).ConfigureAwait(false);

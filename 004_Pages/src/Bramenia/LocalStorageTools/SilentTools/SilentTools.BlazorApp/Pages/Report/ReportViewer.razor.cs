@@ -212,7 +212,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report {
                     if (end - start > maxAge) {
                         await CropEvent.InvokeAsync((start, end));
                     } else {
-                        NotificationService.Notify(this, "Crop_Unable_Title", "Crop_Too_Short", null, NotificationPriority.Low, (int)maxAge.TotalSeconds);
+                        NotificationService.Notify(this, "Crop_Unable_Title", "Crop_Too_Short", null, NotificationPriority.Info, (int)maxAge.TotalSeconds);
                     }
                 }
             }

@@ -63,12 +63,12 @@ public class MqttClientConfiguration : GenericServiceConfig<ClientBackend.Extern
     {
         return mode switch
         {
-            ReceiveDataStreamType.Position => "mm",
-            ReceiveDataStreamType.CurrentCuttingSpeed or ReceiveDataStreamType.FeedRate => "mm/min",
-            ReceiveDataStreamType.Rotation => "°",
-            ReceiveDataStreamType.CurrentSpindleSpeed => "rpm",
-            ReceiveDataStreamType.SpindleLoad => "%",
-            ReceiveDataStreamType.SpindlePower => "N",
+            ReceiveDataStreamType.MachineLinearPosition => "mm",
+            ReceiveDataStreamType.MachineLinearSpeed or ReceiveDataStreamType.MachineFeedRate => "mm/min",
+            ReceiveDataStreamType.MachineRotaryPosition => "°",
+            ReceiveDataStreamType.MachineRotarySpeed => "rpm",
+            ReceiveDataStreamType.MachineLoad => "%",
+            ReceiveDataStreamType.MachinePower => "N",
             _ => default
         };
     }

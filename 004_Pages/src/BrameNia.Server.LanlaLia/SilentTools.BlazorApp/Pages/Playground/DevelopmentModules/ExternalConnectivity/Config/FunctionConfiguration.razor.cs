@@ -97,12 +97,12 @@ public class FunctionConfiguration : ComponentBase
 
         switch (Function.Classification)
         {
-            case ExternalFunctionClassification.ReadData:
-            case ExternalFunctionClassification.WriteData:
-            case ExternalFunctionClassification.Event:
+            case ExternalFunctionClassification.ReceiveDataStream:
+            case ExternalFunctionClassification.Receive:
+            case ExternalFunctionClassification.Send:
                 AddRecordingCheckbox(builder);
                 break;
-            case ExternalFunctionClassification.SendData:
+            case ExternalFunctionClassification.SendDataStream:
                 builder.AddMarkupContent(39, "<div></div>\n        ");
                 builder.OpenComponent<TooltipWrapper>(40);
                 builder.AddComponentParameter(41, "Tooltip", "Milliseconds between updates (minimum)");

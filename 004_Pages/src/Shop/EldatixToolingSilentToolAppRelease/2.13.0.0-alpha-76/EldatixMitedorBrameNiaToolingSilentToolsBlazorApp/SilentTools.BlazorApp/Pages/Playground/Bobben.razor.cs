@@ -48,7 +48,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
         private void SubscribeData()
         {
             Tool = CurrentToolService.CurrentTool;
-            if (Tool?.State != ToolRepresentationState.Running)
+            if (Tool?.State != ToolRepresentationState.Ready)
                 return;
 
             PageRefreshTimer = new System.Threading.Timer(RefreshDisplay, null, 100, 100);

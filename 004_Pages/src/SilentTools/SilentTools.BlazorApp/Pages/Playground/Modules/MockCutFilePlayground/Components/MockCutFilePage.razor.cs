@@ -292,12 +292,12 @@ public partial class MockCutFilePage : SubscribingComponent, IDisposable
 
             var shouldOpenFolder = await NotificationService.NotifyRequestBoolAsync(
                 sender: this,
-                title: null,
-                heading: "Success",
-                content: $"Preview exported successfully to {filePath}. Would you like to open the folder?",
-                priority: NotificationPriority.High,
-                acceptText: "Open folder",
-                cancelText: "Close");
+                connectionId: null,
+                title: "Success",
+                message: $"Preview exported successfully to {filePath}. Would you like to open the folder?",
+                priority: NotificationPriority.CustomerConfirmation,
+                trueButtonText: "Open folder",
+                falseButtonText: "Close");
 
             if (shouldOpenFolder && System.OperatingSystem.IsWindows())
             {
@@ -347,8 +347,8 @@ public partial class MockCutFilePage : SubscribingComponent, IDisposable
                     this,
                     "Generating Files",
                     $"Generating {_numberOfFilesToGenerate} cut files with noise to database.",
-                    priority: NotificationPriority.Low,
-                    totalSteps: _numberOfFilesToGenerate);
+                    priority: NotificationPriority.Info,
+                    numberOfProgresses: _numberOfFilesToGenerate);
 
                 var parallelism = Math.Min(10, _numberOfFilesToGenerate);
                 int successCount = 0;
