@@ -175,7 +175,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
                 builder.AddComponentParameter(223, "IsActive", showReference);
                 builder.AddComponentParameter(224, "IsBusy", isShowReferenceToggling);
                 builder.AddComponentParameter(225, "RemoveMargin", true);
-                builder.AddComponentParameter(226, "OnClick", EventCallback.Factory.Create(this, toggleShowReference));
+                builder.AddComponentParameter(226, "OnClick", EventCallback.Factory.Create(this, OnShowReferenceButtonClickedHandler));
                 builder.CloseComponent();
             }
 
@@ -184,7 +184,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
             {
                 builder.OpenElement(227, "span");
                 builder.AddAttribute(228, "class", "pe-4");
-                builder.AddAttribute(229, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { toggleItemInGraph(dataserie); }));
+                builder.AddAttribute(229, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { OnActiveStateButtonClickedHandler(dataserie); }));
                 builder.AddAttribute(230, "b-b09w7vjqz9");
                 builder.AddContent(231, dataserie.Name);
                 builder.CloseElement();
@@ -193,7 +193,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
                 builder.AddComponentParameter(234, "IsActive", dataserie.IsActive);
                 builder.AddComponentParameter(235, "IsBusy", dataserie.IsBusyToggling);
                 builder.AddComponentParameter(236, "RemoveMargin", true);
-                builder.AddComponentParameter(237, "OnClick", EventCallback.Factory.Create(this, () => { toggleItemInGraph(dataserie); }));
+                builder.AddComponentParameter(237, "OnClick", EventCallback.Factory.Create(this, () => { OnActiveStateButtonClickedHandler(dataserie); }));
                 builder.CloseComponent();
             }
             builder.CloseElement();

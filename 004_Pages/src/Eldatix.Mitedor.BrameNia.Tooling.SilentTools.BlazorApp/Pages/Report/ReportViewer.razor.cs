@@ -29,7 +29,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
             builder.AddComponentParameter(6, "IsCloseButtonHidden", IsPoiEdited);
             builder.AddComponentParameter(7, "IsModalBodyNotUsed", true);
             builder.AddComponentParameter(8, "OverrideLightDismissEnabled", IsPoiEdited);
-            builder.AddComponentParameter(9, "ExitEvent", EventCallback.Factory.Create<bool>(this, OnModalExit));
+            builder.AddComponentParameter(9, "ExitEvent", EventCallback.Factory.Create<bool>(this, HandleClose));
             builder.AddComponentParameter(10, "ModalSize", ModalSize.Small);
             builder.AddComponentParameter(11, "ChildContent", (RenderFragment)RenderPoiModalContent);
             builder.AddComponentReferenceCapture(12, value => ModalAddPOI = (ModalGeneric)value);
@@ -54,7 +54,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
             builder.OpenComponent<EditForm>(8);
             builder.AddComponentParameter(9, "class", "");
             builder.AddComponentParameter(10, "EditContext", editPoiContext);
-            builder.AddComponentParameter(11, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, () => OnModalExit(true)));
+            builder.AddComponentParameter(11, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, () => HandleClose(true)));
             builder.AddComponentParameter(12, "ChildContent", (RenderFragment<EditContext>)(context => RenderPoiForm));
             builder.CloseComponent();
         }
@@ -137,7 +137,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
                 builder.AddComponentParameter(48, "Color", ButtonColor.Secondary);
                 builder.AddComponentParameter(49, "Icon", "cancel");
                 builder.AddComponentParameter(50, "ButtonTextContinue", (string)R["Button_Discard"]);
-                builder.AddComponentParameter(51, "OnVerify", EventCallback.Factory.Create(this, () => OnModalExit(false)));
+                builder.AddComponentParameter(51, "OnVerify", EventCallback.Factory.Create(this, () => HandleClose(false)));
                 builder.AddComponentParameter(52, "ChildContent", (RenderFragment)(content => content.AddContent(0, (string)R["Button_Discard"])));
                 builder.CloseComponent();
             }
@@ -146,7 +146,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
                 builder.OpenComponent<Button>(53);
                 builder.AddComponentParameter(54, "Color", ButtonColor.Secondary);
                 builder.AddComponentParameter(55, "Icon", "close");
-                builder.AddComponentParameter(56, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnModalExit(false)));
+                builder.AddComponentParameter(56, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => HandleClose(false)));
                 builder.AddComponentParameter(57, "ChildContent", (RenderFragment)(content => content.AddContent(0, (string)R["Button_Cancel"])));
                 builder.CloseComponent();
             }

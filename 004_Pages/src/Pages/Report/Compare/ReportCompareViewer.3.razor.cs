@@ -29,7 +29,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Co
                     return;
 
                 if (numFilesToDelete == 1)
-                    await FileExporter.ExportFileAsync(dataModelsToRemove.First(), showNotification: false);
+                    await FileExporter.ExportFileAsync(dataModelsToRemove.First(), openFolder: false);
                 else
                     await FileExporter.ExportFilesAsync(dataModelsToRemove);
 

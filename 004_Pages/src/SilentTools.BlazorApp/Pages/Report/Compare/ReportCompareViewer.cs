@@ -99,7 +99,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Co
                 }
                 catch (Exception ex) { Console.WriteLine($"Error during undo operation: {ex.Message}"); }
             }
-            await OnOutlierDetectionClicked();
+            await RunClusteringAndDisplayAsync();
             await InvokeAsyncWithCulture(StateHasChanged);
         }
 
@@ -117,7 +117,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Co
             _deletedDataModelsHistory.Push(lastRedoGroup.ToList());
 
             // 3. Lösche die Modelle wieder aus der Liste
-            var group = lastRedoGroup.OrderBy(x => x.Index).ToList();
+            var group = lastRedoGroup.OrderBy(x => x.originalIndex).ToList();
             foreach (var (Model, _) in group)
             {
                 BrameNiaDataModel model = Model;
@@ -135,7 +135,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Co
                 catch (Exception ex) { Console.WriteLine($"Error during redo operation: {ex.Message}"); }
             }
 
-            await OnOutlierDetectionClicked();
+            await RunClusteringAndDisplayAsync();
             await InvokeAsyncWithCulture(StateHasChanged);
         }
 

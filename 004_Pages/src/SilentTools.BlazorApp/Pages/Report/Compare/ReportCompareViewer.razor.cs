@@ -87,7 +87,7 @@ public partial class ReportCompareViewer : SubscribingComponent, IAsyncDisposabl
     {
         _cutFilesToCompare.Clear();
         _cutFilesToCompare.AddRange(FilePaths);
-        await LoadFilesAndDrawAsync();
+        await Initialize();
     }
 
     private static string FormatOrNA(object? value) =>
@@ -508,11 +508,11 @@ public partial class ReportCompareViewer : SubscribingComponent, IAsyncDisposabl
             return "Unknown Model";
 
         var staticFieldDescriptors = GetStaticFieldDescriptors().ToList();
-        var displayFieldDescriptor = staticFieldDescriptors.FirstOrDefault(d => d.Key == _selectedDisplayFieldKey);
+        var displayFieldDescriptor = staticFieldDescriptors.FirstOrDefault(d => d.Category == _selectedDisplayFieldKey);
 
-        if (displayFieldDescriptor.Key != null || displayFieldDescriptor.DisplayName != null || displayFieldDescriptor.ValueSelector != null)
+        if (displayFieldDescriptor.Category != null || displayFieldDescriptor.Label != null || displayFieldDescriptor.Getter != null)
         {
-            var displayValue = displayFieldDescriptor.ValueSelector(dataModel);
+            var displayValue = displayFieldDescriptor.Getter(dataModel);
             if (!IsEmptyValue(displayValue))
                 return displayValue;
         }

@@ -31,7 +31,7 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
         {
             builder.OpenElement(7, "span");
             builder.AddAttribute(8, "class", "pe-4");
-            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => toggleItemInGraph(dataserie)));
+            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnActiveStateButtonClickedHandler(dataserie)));
             builder.AddAttribute(10, CssScope);
             builder.AddContent(11, dataserie.Name);
             builder.CloseElement();
@@ -40,7 +40,7 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
             builder.AddComponentParameter(13, "IsActive", dataserie.IsActive);
             builder.AddComponentParameter(14, "IsBusy", dataserie.IsBusyToggling);
             builder.AddComponentParameter(15, "RemoveMargin", true);
-            builder.AddComponentParameter(16, "OnClick", EventCallback.Factory.Create(this, () => toggleItemInGraph(dataserie)));
+            builder.AddComponentParameter(16, "OnClick", EventCallback.Factory.Create(this, () => OnActiveStateButtonClickedHandler(dataserie)));
             builder.CloseComponent();
         }
 
@@ -54,7 +54,7 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
 
         builder.OpenElement(22, "span");
         builder.AddAttribute(23, "class", "pe-4");
-        builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, toggleAutoscale));
+        builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, UpdateAutoscaleAsync));
         builder.AddAttribute(25, CssScope);
         builder.AddContent(26, (string)R["Autoscale"]);
         builder.CloseElement();
@@ -63,12 +63,12 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
         builder.AddComponentParameter(28, "IsActive", isAutoscaleActive);
         builder.AddComponentParameter(29, "RemoveMargin", true);
         builder.AddComponentParameter(30, "IsBusy", isAutoscaleToggling);
-        builder.AddComponentParameter(31, "OnClick", EventCallback.Factory.Create(this, toggleAutoscale));
+        builder.AddComponentParameter(31, "OnClick", EventCallback.Factory.Create(this, UpdateAutoscaleAsync));
         builder.CloseComponent();
 
         builder.OpenElement(32, "span");
         builder.AddAttribute(33, "class", "pe-4");
-        builder.AddAttribute(34, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, toggleScaleGraphsIndividually));
+        builder.AddAttribute(34, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnScaleGraphsIndividuallyButtonClickedHandler));
         builder.AddAttribute(35, CssScope);
         builder.AddContent(36, (string)R["Graph_Scale_Individually"]);
         builder.CloseElement();
@@ -78,12 +78,12 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
         builder.AddComponentParameter(39, "RemoveMargin", true);
         builder.AddComponentParameter(40, "IsDisabled", !isAutoscaleActive);
         builder.AddComponentParameter(41, "IsBusy", isScaleToActiveAreaToggling);
-        builder.AddComponentParameter(42, "OnClick", EventCallback.Factory.Create(this, toggleScaleGraphsIndividually));
+        builder.AddComponentParameter(42, "OnClick", EventCallback.Factory.Create(this, OnScaleGraphsIndividuallyButtonClickedHandler));
         builder.CloseComponent();
 
         builder.OpenElement(43, "span");
         builder.AddAttribute(44, "class", "pe-4");
-        builder.AddAttribute(45, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, toggleScaleToActiveArea));
+        builder.AddAttribute(45, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnScaleToActiveAreaButtonClickedHandler));
         builder.AddAttribute(46, CssScope);
         builder.AddContent(47, (string)R["Graph_Scale_To_Area"]);
         builder.CloseElement();
@@ -93,7 +93,7 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
         builder.AddComponentParameter(50, "RemoveMargin", true);
         builder.AddComponentParameter(51, "IsDisabled", !isAutoscaleActive);
         builder.AddComponentParameter(52, "IsBusy", isScaleToActiveAreaToggling);
-        builder.AddComponentParameter(53, "OnClick", EventCallback.Factory.Create(this, toggleScaleToActiveArea));
+        builder.AddComponentParameter(53, "OnClick", EventCallback.Factory.Create(this, OnScaleToActiveAreaButtonClickedHandler));
         builder.CloseComponent();
 
         if (displayedDataSeries.Count() > 0)
@@ -137,12 +137,12 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
         builder.AddAttribute(78, "class", "gc-span-2 d-grid export-button-container");
         builder.AddAttribute(79, CssScope);
         builder.OpenComponent<Button_Verify>(80);
-        builder.AddComponentParameter(81, "Color", ButtonColor.@default);
+        builder.AddComponentParameter(81, "Color", ButtonColor.Secondary);
         builder.AddComponentParameter(82, "Icon", "content_cut");
         builder.AddComponentParameter(83, "ContainerCssClass", "gc-span-2");
         builder.AddComponentParameter(84, "CssClass", "w-100");
         builder.AddComponentParameter(85, "IconContinue", "content_cut");
-        builder.AddComponentParameter(86, "ColorContinue", ButtonColor.destructive);
+        builder.AddComponentParameter(86, "ColorContinue", ButtonColor.Danger);
         builder.AddComponentParameter(87, "ButtonTextContinue", (string)R["Common_Crop"]);
         builder.AddComponentParameter(88, "IsDisabled", ReferenceDataModel is not null);
         builder.AddComponentParameter(89, "OnVerify", EventCallback.Factory.Create(this, CropToSelectedArea));
@@ -162,14 +162,14 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
         builder.AddAttribute(97, "class", "gc-span-2 d-grid export-button-container");
         builder.AddAttribute(98, CssScope);
         builder.OpenComponent<Button>(99);
-        builder.AddComponentParameter(100, "Color", ButtonColor.@default);
+        builder.AddComponentParameter(100, "Color", ButtonColor.Secondary);
         builder.AddComponentParameter(101, "IsDisabled", !isManaged);
         builder.AddComponentParameter(102, "Icon", "export");
         builder.AddComponentParameter(103, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CopyCutFileAsync));
         builder.AddComponentParameter(104, "ChildContent", (RenderFragment)(content => content.AddMarkupContent(0, ".cut")));
         builder.CloseComponent();
         builder.OpenComponent<Button>(105);
-        builder.AddComponentParameter(106, "Color", ButtonColor.colored3);
+        builder.AddComponentParameter(106, "Color", ButtonColor.Tertiary);
         builder.AddComponentParameter(107, "Icon", "export");
         builder.AddComponentParameter(108, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ExportModel));
         builder.AddComponentParameter(109, "ChildContent", (RenderFragment)(content => content.AddMarkupContent(0, ".xlsx")));
@@ -185,11 +185,11 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
         builder.CloseElement();
 
         builder.OpenComponent<Button_Verify>(115);
-        builder.AddComponentParameter(116, "Color", ButtonColor.@default);
+        builder.AddComponentParameter(116, "Color", ButtonColor.Secondary);
         builder.AddComponentParameter(117, "IsDisabled", !DeleteEvent.HasDelegate);
         builder.AddComponentParameter(118, "Icon", "delete");
         builder.AddComponentParameter(119, "IconContinue", "delete");
-        builder.AddComponentParameter(120, "ColorContinue", ButtonColor.destructive);
+        builder.AddComponentParameter(120, "ColorContinue", ButtonColor.Danger);
         builder.AddComponentParameter(121, "ButtonTextContinue", (string)R["Button_Delete"]);
         builder.AddComponentParameter(122, "OnVerify", EventCallback.Factory.Create(this, () => DeleteEvent.InvokeAsync()));
         builder.AddComponentParameter(123, "ContainerCssClass", "gc-span-2");

@@ -5,7 +5,6 @@ using Microsoft.JSInterop;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Localization;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.OutlierDetection;
-using StringUtilities = Eldatix.Mitedor.BrameNia.Tooling.DataModel.Shared.StringUtilities;
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Compare
 {
     public partial class ReportCompareViewer : Blazor.Components.SubscribingComponent, IAsyncDisposable

@@ -266,7 +266,7 @@ public partial class CutFileOperationsPage : ComponentBase
             int localI = i;
             progressReports[i] = new RelayProgress<double>(
                 progressReport => (localI + progressReport) / numberOfRecordings,
-                targets: new IProgress<double>[]
+                relayTargets: new IProgress<double>[]
                 {
                 parseManyCutFileProgressBar,
                 }

@@ -2,6 +2,7 @@ using Microsoft.JSInterop;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Blob;
+using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Compare;
 
@@ -64,7 +65,7 @@ public partial class ReportCompareViewer : SubscribingComponent, IAsyncDisposabl
         // Równoległe operacje I/O: wszystkie pliki ładują się jednocześnie
         var loadTasks = filesToLoad.Select(async item =>
         {
-            var model = await BrameNiaDataModelFactory.CreateAsync(item.path, progresses[item.index]);
+            var model = await CutFileOperations.ReadAllFromFileAsync(item.path, progresses[item.index]);
             return (item.index, model);
         });
 
@@ -196,7 +197,7 @@ public partial class ReportCompareViewer : SubscribingComponent, IAsyncDisposabl
                     .Where(tuple => tuple.dataModel != null)
                     .Select(async tuple =>
                     {
-                        var result = await NormalizeSignalDataAsync(dataTypeDisplayConfig.DataTypeId, tuple.dataModel!.Id);
+                        var result = await ProcessDataModelAsync(Guid.Parse(dataTypeDisplayConfig.DataTypeId), baseTimeStamps, tuple.dataModel!, tuple.index, progressIncrement, progressLock, dataTypeDisplayConfig.IsDisplayAbsoluteValues);
 
                         return result;
                     })))

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.JSInterop;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
@@ -619,11 +620,12 @@ public class ReportList : SubscribingComponent
     private async Task DeleteManyAsync()
     {
         bool confirmed = await NotificationService.NotifyRequestBoolAsync(this,
+            connectionId: null,
             title: "Delete Recordings",
             message: $"Are you sure you want to delete the selected {selectedRecords.Count} recording(s)? This action cannot be undone.",
             priority: NotificationPriority.CustomerConfirmation,
-            confirmText: "Delete",
-            cancelText: "Cancel");
+            trueButtonText: "Delete",
+            falseButtonText: "Cancel");
 
         if (!confirmed)
             return;
@@ -642,11 +644,12 @@ public class ReportList : SubscribingComponent
                     if (refCount > 0)
                     {
                         bool deleteConfirmed = await NotificationService.NotifyRequestBoolAsync(this,
+                            connectionId: null,
                             title: "Delete Reference",
                             message: $"You are about to delete a reference cut. It is currently used by {refCount} other recording(s).",
                             priority: NotificationPriority.CustomerConfirmation,
-                            confirmText: "Delete",
-                            cancelText: "Cancel");
+                            trueButtonText: "Delete",
+                            falseButtonText: "Cancel");
 
                         if (deleteConfirmed)
                         {
@@ -1034,7 +1037,7 @@ public class ReportList : SubscribingComponent
             __builder.AddAttribute(113, "b-imdh3n2iz1");
             __builder.AddMarkupContent(114, "<div class=\"empty-placeholder\" b-imdh3n2iz1></div>\r\n                ");
             __builder.OpenComponent<Button>(115);
-            __builder.AddComponentParameter(116, "Color", ButtonColor.OnDark);
+            __builder.AddComponentParameter(116, "Color", ButtonColor.Light);
             __builder.AddComponentParameter(117, "class", "btn-sm");
             __builder.AddComponentParameter(118, "IsOutlined", true);
             __builder.AddComponentParameter(119, "Icon", "compare_arrows");
@@ -1314,7 +1317,7 @@ public class ReportList : SubscribingComponent
             __builder.OpenComponent<Modal>(309);
             __builder.AddComponentParameter(310, "BackgroundClickEvent", EventCallback.Factory.Create(this, OnReportCompareModalExit));
             __builder.AddComponentParameter(311, "IsLightDismissEnabled", true);
-            __builder.AddComponentParameter(312, "ModalSize", ModalSize.FullScreenMargins);
+            __builder.AddComponentParameter(312, "ModalSize", ModalSize.Fullscreen);
             __builder.AddComponentParameter(313, "CssClass", "fullscreenspacer");
             __builder.AddAttribute(314, "ChildContent", (RenderFragment)(__builder2 =>
             {

@@ -231,7 +231,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report {
             if (DataModel == null)
                 return;
 
-            var descriptions = DataModel.DataDescriptions.Where(d => d.Classification == DataClassification.PivotDepTxt);
+            var descriptions = DataModel.DataDescriptions.Where(d => d.Classification == DataClassification.Processed);
 
             if (descriptions == null || !descriptions.Any())
                 return;
@@ -242,7 +242,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report {
             if (!SheetML.CheckFilename(path, ref fileName))
                 return;
 
-            var (notification, progresses, phases) = NotificationService.NotifyProgress(this, R["Common_Exporting"], String.Empty, duration: 4, showProgressBar: true);
+            var (notification, progresses, phases) = NotificationService.NotifyProgress(this, R["Common_Exporting"], String.Empty, NotificationPriority.Info, 4);
             phases[0].UpdateText(R["Custom_Fields"]);
             phases[1].UpdateText(R["Metadata_Description"]);
             phases[2].UpdateText(R["Resampling"]);
