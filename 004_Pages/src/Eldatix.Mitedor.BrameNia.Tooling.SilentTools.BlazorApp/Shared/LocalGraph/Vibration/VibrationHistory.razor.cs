@@ -17,7 +17,6 @@ using System.Timers;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.Tooling;
-using Eldatix.Mitedor.BrameNia.Tooling.Models;
 using Eldatix.Mitedor.BrameNia.Tooling.Processing;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Input;

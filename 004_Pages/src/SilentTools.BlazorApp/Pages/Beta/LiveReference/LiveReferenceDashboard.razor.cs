@@ -87,7 +87,7 @@ public partial class LiveReferenceDashboard
     //Machine and numbers streaming properties
     private double ForceValueY { get; set; }
     private double Load { get; set; }
-    private string LoadMarkerDescription => IsLoadLimitEnabled ? $"{R[LocalizationKeys.LiveView_Limit]}" : string.Empty;
+    private string LoadMarkerDescription => IsLoadLimitEnabled ? $"{R["LiveView_Limit"]}" : string.Empty;
     private WarningState LoadWarning { get; set; }
     private string LoadWarningCssClass => GetBackgroundCssClassFromWarningState(LoadWarning);
     private string LoadMachineWarningCssClass => GetBackgroundCssClassFromPercentageValue(LoadPercentageOfMachineLimit);
@@ -102,7 +102,7 @@ public partial class LiveReferenceDashboard
     private double VibrationPercentageOfMachineLimit => GetPercentageOfLimit(Vibration, VibrationLimit);
     private double Deflection { get; set; }
 
-    private string DeflectionMarkerDescription => IsDeflectionLimitEnabled ? $"{R[LocalizationKeys.LiveView_Limit]}" : string.Empty;
+    private string DeflectionMarkerDescription => IsDeflectionLimitEnabled ? $"{R["LiveView_Limit"]}" : string.Empty;
     private WarningState DeflectionWarning { get; set; }
     private string DeflectionWarningCssClass => GetBackgroundCssClassFromWarningState(DeflectionWarning);
     private string DeflectionMachineWarningCssClass => GetBackgroundCssClassFromPercentageValue(DeflectionPercentageOfMachineLimit);
