@@ -17,7 +17,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass.Dat
         public virtual bool IsWearAndOffsetSelected { get; set; }
         public virtual bool IsRadialWorkflowSelected { get; set; }
         public virtual bool IsNegativeCutsideSelected { get; set; }
-        public virtual ObservableCollection<double> ProgramDiameters { get; set; }
+        public virtual ObservableCollection<double> ProgramDiameters { get; set; } = new ObservableCollection<double>();
         public virtual string InvalidInitialMeasuredDiameterString { get; set; }
         public virtual string SelectedDeviation { get; set; }
         public virtual string SelectedItgrade { get; set; }
