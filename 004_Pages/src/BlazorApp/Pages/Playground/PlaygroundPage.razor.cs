@@ -128,7 +128,7 @@ public class PlaygroundPage : SubscribingComponent
 
     private void OpenDataFolder()
     {
-        Process.Start("explorer.exe", StoragePathProvider.BasePath);
+        System.Diagnostics.Process.Start("explorer.exe", StoragePathProvider.BasePath);
     }
 
     private async Task TestDataModelRecordingAsync()
@@ -206,8 +206,8 @@ public class PlaygroundPage : SubscribingComponent
 
         var now = DateTime.Now;
         (NotificationProgress notification, IProgress<double>[] progresses, TextWithArguments[] progressInfos) =
-            ScopedNotificationService.NotifyProgress(this, R[nameof(Resources.Localization.Common_Exporting)], string.Empty,
-                                                          NotificationPriority.Info, accDataDescriptions.Count, showCloseButton: true);
+            ScopedNotificationService.NotifyProgress(this, R["Common_Exporting"], string.Empty,
+                                                          NotificationPriority.Info, accDataDescriptions.Count);
         var g = notification.Id;
 
         int i = 0;
@@ -261,11 +261,12 @@ public class PlaygroundPage : SubscribingComponent
         {
             var fileDatas = await ScopedNotificationService.NotifyRequestFileAsync(
                 this,
-                fileDescription: "Open image",
+                connectionId: null,
+                title: "Open image",
                 message: "Please select image to add to data model",
-                fileExtensions: new[] { ".jpg" },
-                multiselect: true,
-                argsAndTexts: Array.Empty<object>());
+                fileTypes: new[] { ".jpg" },
+                isMultiFile: true,
+                messageArguments: Array.Empty<object>());
             if (fileDatas is not null)
             {
                 foreach (var fileData in fileDatas)
@@ -379,7 +380,7 @@ public class PlaygroundPage : SubscribingComponent
         var settings = settingsManager.GetSettings<DevelopmentSettings>();
 
         settings.IsPlaygroundPageEnabled = false;
-        settings?.OnUpdated();
+        (settings as ISettingsContainer)?.OnUpdated();
         if (save) {
             settingsManager.SaveSettings(settings!);
         }
