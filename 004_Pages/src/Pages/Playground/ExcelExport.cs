@@ -47,7 +47,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
 
 			int numDescriptions = descriptionsFeature.Count + descriptionsRaw.Count + descriptionsCalculation.Count + descriptionsClock.Count;
 
-			var progressNotification = notificationService.NotifyProgress(sender, r["Common_Exporting"], string.Empty, NotificationPriority.Info, numDescriptions, showProgressBar: true);
+			var progressNotification = notificationService.NotifyProgress(sender, r["Common_Exporting"], string.Empty, NotificationPriority.Info, numDescriptions);
 			var (notification, progresses, progressInfos) = progressNotification;
 
 			var exportMetaData = new ExportMetaData(dataModel.Process, dataModel.Tool, dataModel.System, 

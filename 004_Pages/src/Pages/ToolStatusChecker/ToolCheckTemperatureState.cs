@@ -23,6 +23,11 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolStatu
         /// <summary>
         /// The temperature is trending down
         /// </summary>
-        TrendingDown
+        TrendingDown,
+
+        /// <summary>
+        /// No trend measured yet
+        /// </summary>
+        Undefined
     }
 }

@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Localization;
 using System;
-using Eldatix.Mitedor.Common.Math;
+using static Eldatix.Mitedor.Common.Math.NumberOperations;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolStatusChecker
 {

@@ -65,7 +65,7 @@ public class VibrationLive : Eldatix.Mitedor.BrameNia.Blazor.Components.Subscrib
 
 	protected override void BuildRenderTree(RenderTreeBuilder __builder)
 	{
-		__builder.OpenComponent<Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Connection.ConnectionRequired>(0);
+		__builder.OpenComponent<Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.ConnectionRequired>(0);
 		__builder.AddComponentParameter(1, "CssClass", RuntimeHelpers.TypeCheck<string>(Placement));
 		__builder.AddAttribute(2, "ChildContent", (RenderFragment)((__builder2) => {
 			__builder2.OpenComponent<Eldatix.Mitedor.BrameNia.Blazor.Components.Tile>(3);

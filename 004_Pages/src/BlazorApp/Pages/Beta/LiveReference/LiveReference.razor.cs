@@ -371,7 +371,7 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                 => ((string)R["LiveView_WidgetLoad.Title"], colorLoad, UnitType.Percentage, 0, preset?.LoadDisplayMaximum),
 
             var id when id == "628beae8-71c0-407e-9d01-37ce25220439" 
-                => ((string)R["Measurement_Force"], colorLoad, UnitType.Newton, 0, preset?.ForceDisplayMaximum / 1000),
+                => ((string)R["Measurement_Force"], colorLoad, UnitType.Force, 0, preset?.ForceDisplayMaximum / 1000),
 
             var id when id == "0a579244-3b90-41db-a99d-f8e049c76f19" 
                 => ((string)R["LiveView_SurfaceRoughnessBar.Text"], colorSurfaceRoughnessBar, UnitType.Percentage, preset?.SurfaceRoughnessDisplayMinimum, preset?.SurfaceRoughnessDisplayMaximum),

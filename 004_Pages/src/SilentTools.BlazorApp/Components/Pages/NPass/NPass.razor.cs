@@ -304,7 +304,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass
 
 
             //UnitType
-            tempSettings.Units.UnitType = tempUserPrefs.LengthUnit == LengthUnit.Inches ? LengthUnitType.imperial : LengthUnitType.metric;
+            tempSettings.Units.UnitType = tempUserPrefs.LengthUnit == LengthUnit.inch ? LengthUnitType.imperial : LengthUnitType.metric;
 
             //Strings
             tempSettings.Strings.Close = R["Button_Close"];

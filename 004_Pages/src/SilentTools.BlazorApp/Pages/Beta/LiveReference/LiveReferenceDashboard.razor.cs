@@ -19,6 +19,7 @@ using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Collections;
+using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.Common.Math;
 using Eldatix.Mitedor.Common.Processing;
 using UnitHelper = Eldatix.Mitedor.BrameNia.ClientBackend.Localization.UnitHelper;
@@ -231,7 +232,7 @@ public partial class LiveReferenceDashboard
     private void SubscribeSilentToolsData(SilentToolsRepresentation stRep)
     {
 
-        if (!stRep.Features.Contains(AppFeature.Base))
+        if (!stRep.Features.Contains(AppFeature.LiveViewBase))
         {
             if (Log.CheckLogLevel(LogLevel.Information))
             {
@@ -327,7 +328,7 @@ public partial class LiveReferenceDashboard
 
         var isRunning = MachineService.StatusSource
                                       .StartWith(MachineService.StatusSource.Output)
-                                      .Select(s => s == MachineStatus.Running)
+                                      .Select(s => s == MachineStatus.Connected)
                                       .DistinctUntilChanged();
 
         _machineSubscription =
@@ -529,7 +530,7 @@ public partial class LiveReferenceDashboard
         return warningState switch
         {
             WarningState.Warning => "bg-warning",
-            WarningState.Error => "bg-danger",
+            WarningState.Critical => "bg-danger",
             _ => "bg-transparent"
         };
     }

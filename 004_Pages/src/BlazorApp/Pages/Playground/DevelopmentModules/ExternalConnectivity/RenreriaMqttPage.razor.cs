@@ -210,7 +210,7 @@ public class RenreriaMqttPage : SubscribingComponent, IDisposable
         builder.OpenComponent<ModalGeneric>(134);
         builder.AddComponentParameter(135, "IsCancelButtonHidden", true);
         builder.AddComponentParameter(136, "IsVerifyButtonHidden", true);
-        builder.AddComponentParameter(137, "ModalSize", ModalSize.FullScreen);
+        builder.AddComponentParameter(137, "ModalSize", ModalSize.Fullscreen);
         builder.AddComponentParameter(138, "CssClass", "fullscreenspacer");
         builder.AddComponentParameter(139, "IsLightDismissEnabled", false);
         builder.AddComponentParameter(140, "TextTitle", "Edit external service");

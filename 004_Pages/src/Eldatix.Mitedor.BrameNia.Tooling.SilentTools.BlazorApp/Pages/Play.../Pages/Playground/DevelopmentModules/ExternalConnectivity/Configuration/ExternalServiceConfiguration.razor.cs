@@ -173,7 +173,7 @@ public partial class ExternalServiceConfiguration : SubscribingComponent
                 externalFunction.IsEnabled = isEnabled;
             }
 
-            if (externalFunction.Classification == ExternalFunctionClassification.SendData)
+            if (externalFunction.Classification == ExternalFunctionClassification.SendDataStream)
             {
                 if (externalFunction is ISendDataInfo sendDataInfo &&
                     externalServiceConfig.SendDataMinimumPeriodBetweenUpdates != null &&
