@@ -191,7 +191,7 @@ public class RenreriaMqttPage : SubscribingComponent, IDisposable
 
     private void OpenDataFolder()
     {
-        Process.Start("explorer.exe", StoragePathProvider.TempPath);
+        System.Diagnostics.Process.Start("explorer.exe", StoragePathProvider.TempPath);
     }
 
     private async Task ImportExternalServiceFromFileAsync()
