@@ -198,7 +198,7 @@ public class UnsafeCutFileMetadataEditor : SubscribingComponent
         if (DataModel != null)
         {
 			var result = await CutFileOperations.SaveAsync(DataModel, null);
-			if( result == DataModelSaveResult.Success)
+			if( result == DataModelSaveResult.Ok)
 			{
 				await RecordDatabase.UpsertDataModelAsync(DataModel);
 			}

@@ -4,7 +4,6 @@ using System.Reactive.Subjects;
 using System.Text.Json.Serialization;
 using LiteDB;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
-using Eldatix.Mitedor.BrameNia.ClientBackend.PlatformSpecific;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
 

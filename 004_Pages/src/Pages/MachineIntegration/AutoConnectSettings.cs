@@ -50,7 +50,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.MachineIn
             builder.AddComponentParameter(16, "IsCancelButtonHidden", true);
             builder.AddComponentParameter(17, "IsVerifyButtonHidden", true);
             builder.AddComponentParameter(18, "IsModalBodyNotUsed", true);
-            builder.AddComponentParameter(19, "ModalSize", ModalSize.Medium);
+            builder.AddComponentParameter(19, "ModalSize", ModalSize.Default);
             builder.AddComponentParameter(20, "TextTitle", (string)R["Machine_AutoConnectSettings_Title"]);
             builder.AddComponentParameter(21, "ChildContent", (RenderFragment)(content =>
             {

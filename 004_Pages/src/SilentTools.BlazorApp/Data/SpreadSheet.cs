@@ -306,7 +306,7 @@ public class SpreadSheet
 
     public MLWorksheet AddNewWorksheet(string sheetName, IList<string> headerNames = null)
     {
-        var ws = AddNewWorksheet(sheetName, null);
+        var ws = AddNewWorksheet(sheetName, (Type)null);
         if (ws == null)
             return null;
         // Add column headers to the spreadsheet as a row

@@ -1,13 +1,10 @@
 using Microsoft.JSInterop;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Licensing;
-using Eldatix.Mitedor.BrameNia.Tooling.ToolsFromAllStates.Tools.Kinisi;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
 using System.Reactive;
 using System.Reactive.Subjects;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.SilentToolsPlus;
-using static Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.MessagingServer;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Modal;

@@ -81,7 +81,7 @@ public class RawDataFileRecorder(IStoragePathProvider storagePathProvider)
 
     private static Action<T> GetSubscribeMethod<T>(StreamWriter streamWriter, TimeSpan samplePeriod) where T : IRawData
     {
-        return data => streamWriter.WriteLine(data.ToStringValueArrayOutputString(samplePeriod));
+        return data => streamWriter.WriteLine(data.ToRawDataString(samplePeriod));
     }
 
 }

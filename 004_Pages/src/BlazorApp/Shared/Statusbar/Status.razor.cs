@@ -86,8 +86,8 @@ public class Status : SubscribingComponent
             string classString = StatusItem.Attention switch
             {
                 WarningStatus.Warning => "bg-warning",
-                WarningStatus.Error => "bg-danger",
-                WarningStatus.Ok => "bg-success",
+                WarningStatus.Danger => "bg-danger",
+                WarningStatus.Success => "bg-success",
                 _ => ""
             };
 

@@ -92,7 +92,7 @@ public class Multipage : SubscribingComponent
             if (ActiveComponentIndex > 0 || IsRestartButtonHiddenOnFirstPage)
             {
                 __builder.OpenComponent<Button_Verify>(19);
-                __builder.AddComponentParameter(20, "Position", Button_Verify.PopoverPosition.Top);
+                __builder.AddComponentParameter(20, "Position", Button_Verify.PopoverPosition.topCenter);
                 __builder.AddComponentParameter(21, "OnVerify", EventCallback.Factory.Create(this, new Action(() =>
                 {
                     Reset();

@@ -6,9 +6,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
-using Eldatix.Mitedor.BrameNia.Blazor.Theme;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Account;
 
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Camera;

@@ -4,9 +4,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Localization;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Modal;
-using Eldatix.Mitedor.BrameNia.Blazor.Theme;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Account;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Camera;
 
@@ -20,7 +18,7 @@ public class ModalCameraCapture : SubscribingComponent
         builder.AddComponentParameter(3, "IsVerifyButtonHidden", true);
         builder.AddComponentParameter(4, "IsLightDismissEnabled", true);
         builder.AddComponentParameter(5, "OverrideLightDismissEnabled", IsUploadingImage);
-        builder.AddComponentParameter(6, "ModalSize", ModalSize.Medium);
+        builder.AddComponentParameter(6, "ModalSize", ModalSize.Default);
         builder.AddComponentParameter(7, "CssClassForModalBody", "pt-0");
         builder.AddComponentParameter(8, "CssClassForModalBackground", "rounded-5");
         builder.AddComponentParameter(9, "IsModalBodyNotUsed", true);

@@ -11,7 +11,6 @@ using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Eldatix.Mitedor.Common;
 using LiteDB;
 using Microsoft.AspNetCore.Components.Rendering;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Components;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Convert;
 
@@ -119,7 +118,7 @@ public class CutFilePurposeConverter : SubscribingComponent
 
     private async ValueTask<ItemsProviderResult<RecordingIndex>> LoadRecordsAsync(ItemsProviderRequest request)
     {
-        var allRecords = RecordDatabase.GetQuery(hideDifferentUsers: false);
+        var allRecords = RecordDatabase.GetQuery();
 
         int numRecords = 0;
         numRecords = allRecords.Count();

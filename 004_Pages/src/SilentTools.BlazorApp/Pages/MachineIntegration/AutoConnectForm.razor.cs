@@ -4,7 +4,6 @@ using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono;
-using Eldatix.Mitedor.BrameNia.DataTypes;
 using Eldatix.Mitedor.BrameNia.Tooling;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.MachineIntegration.Models;
 

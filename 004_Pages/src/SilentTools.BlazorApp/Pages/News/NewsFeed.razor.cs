@@ -6,7 +6,6 @@ using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Modal;
-using static Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data.NewsFeedDataModel;
 using static Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data.NewsFeedDataSource;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
 using System.Net.Mail;

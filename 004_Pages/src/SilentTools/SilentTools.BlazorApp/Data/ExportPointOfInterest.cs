@@ -13,9 +13,9 @@ public class ExportPointOfInterest
         Timestamp = pointOfInterest.Timestamp?.TotalSeconds ?? 0;
         Source = pointOfInterest.Source.ToString()!;
         Name = pointOfInterest.Name;
-        if(pointOfInterest.Source == PointOfInterestSource.File)
+        if(pointOfInterest.Source == PointOfInterestSource.ProcessStatus)
         {
-        var textKey = ProcessStatus.StatusPointOfInterestGuids.GetTextKey(pointOfInterest.TypeId.GetValueOrDefault());
+        var textKey = ClientBackend.ProcessStatus.StatusPointOfInterestGuids.GetTextKey(pointOfInterest.TypeId.GetValueOrDefault());
             if (languageResource is not null )
             {
                 Name = languageResource[textKey];
@@ -25,7 +25,7 @@ public class ExportPointOfInterest
                 Name = textKey;
             }
         }
-        else if (pointOfInterest.Source == PointOfInterestSource.Internal || pointOfInterest.Source == PointOfInterestSource.External)
+        else if (pointOfInterest.Source == PointOfInterestSource.DetectedAutomaticallyLive || pointOfInterest.Source == PointOfInterestSource.DetectedAutomaticallyAfter)
         {
             if (languageResource is not null)
             {

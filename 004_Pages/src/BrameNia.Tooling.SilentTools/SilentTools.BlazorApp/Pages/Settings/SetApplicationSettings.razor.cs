@@ -23,7 +23,7 @@ public partial class SetApplicationSettings : ComponentBase
     [Inject] public required ISettingsManager SettingsManager { get; set; }
     [Inject] public required IActivePageProvider ActivePageProvider { get; set; }
     [Inject] public required IExternalConnectivity ExternalServices { get; set; }
-    [Inject(Key = nameof(ScopeKeys.Scoped))] public required INotificationService ScopedNotificationService { get; set; }
+    [Inject(Key = "Scoped")] public required INotificationService ScopedNotificationService { get; set; }
     [Inject] public required IStoragePathProvider StoragePathProvider { get; set; }
 
     private ModalGeneric? ApplicationSettingsModal { get; set; }

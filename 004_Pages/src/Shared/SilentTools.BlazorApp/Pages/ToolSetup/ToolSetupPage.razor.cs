@@ -17,7 +17,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs;
-using static Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data.NewsFeedDataModel;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolSetup
 {

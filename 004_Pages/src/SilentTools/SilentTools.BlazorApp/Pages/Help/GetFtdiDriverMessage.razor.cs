@@ -13,8 +13,6 @@ using System.IO;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
 using Eldatix.Mitedor.Common.Blob;
 using System;
-using Eldatix.Mitedor.BrameNia.Blazor.Services;
-using Eldatix.Mitedor.BrameNia.Blazor.Services.Toast;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Help;
 

@@ -197,7 +197,7 @@ public class CutFilePurposeConverter_ListElement : Blazor.Components.Subscribing
 
             dataModel.PurposeId = purposeId;
             var result = await CutFileOperations.SaveAsync(dataModel);
-            if (result == DataModelSaveResult.Saved) await RecordDatabase.UpsertDataModelAsync(dataModel);
+            if (result == DataModelSaveResult.Ok) await RecordDatabase.UpsertDataModelAsync(dataModel);
             UpdateRecord();
         }
     }
@@ -209,7 +209,7 @@ public class CutFilePurposeConverter_ListElement : Blazor.Components.Subscribing
         {
             dataModel.IsReference = dataModel.IsReference is null ? null : !dataModel.IsReference;
             var result = await CutFileOperations.SaveAsync(dataModel);
-            if (result == DataModelSaveResult.Saved) await RecordDatabase.UpsertDataModelAsync(dataModel);
+            if (result == DataModelSaveResult.Ok) await RecordDatabase.UpsertDataModelAsync(dataModel);
         }
     }
 
