@@ -6,12 +6,12 @@ using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Processing;
 using Eldatix.Mitedor.BrameNia.Electronics;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Repository;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Model;
 using System.Threading;
 using Eldatix.Mitedor.Common.Logging;
+using Eldatix.Mitedor.BrameNia.Tooling.SignalProcessing;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
 {

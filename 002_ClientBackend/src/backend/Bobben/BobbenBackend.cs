@@ -2,7 +2,6 @@ using Microsoft.Extensions.Options;
 
 using Eldatix.Mitedor.BrameNia.Electronics;
 using Eldatix.Mitedor.BrameNia.Electronics.Bobben;
-using Eldatix.Mitedor.BrameNia.Electronics.Sensors.Bobben;
 using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
 using Eldatix.Mitedor.BrameNia.Tooling.Bobben;
 using Eldatix.Mitedor.Common;
@@ -16,7 +15,6 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.Processing;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Settings;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Users;
 
 using RALBETO.LicenseManagement.Mitedor.Core.Model;
 
