@@ -50,7 +50,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared
 
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
-            if (CurrentToolService?.CurrentTool?.State == ToolRepresentationState.VirtualReadyToMeasure)
+            if (CurrentToolService?.CurrentTool?.State == ToolRepresentationState.Ready)
             {
                 __builder.AddContent(0, ChildContent);
             }

@@ -21,7 +21,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared
         }
         private void Update(string _)
         {
-            _ = InvokeAsync(StateHasChanged);
+            InvokeAsync(StateHasChanged);
         }
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {

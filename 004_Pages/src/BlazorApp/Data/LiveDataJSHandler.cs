@@ -131,7 +131,7 @@ internal class LiveDataJSHandler : IAsyncDisposable
 		IsInitiated = true;
 		CurrentToolService.CurrentToolChanged += OnToolChanged;
 		Tool = CurrentToolService.CurrentTool;
-		if (Tool != null && Tool.State == ToolRepresentationState.FullKnowledge)
+		if (Tool != null && Tool.State == ToolRepresentationState.Ready)
 		{
 			SubscribeData();
 		}
@@ -157,11 +157,11 @@ internal class LiveDataJSHandler : IAsyncDisposable
 
 	private void CurrentTool_StateChanged(object sender, ValueChangedEventArgs<ToolRepresentationState> e)
 	{
-		if (e.NewValue == ToolRepresentationState.FullKnowledge)
+		if (e.NewValue == ToolRepresentationState.Ready)
 		{
 			SubscribeData();
 		}
-		else if (e.OldValue == ToolRepresentationState.FullKnowledge && e.NewValue != ToolRepresentationState.FullKnowledge)
+		else if (e.OldValue == ToolRepresentationState.Ready && e.NewValue != ToolRepresentationState.Ready)
 		{
 			UnsubscribeData();
 		}
@@ -214,7 +214,7 @@ internal class LiveDataJSHandler : IAsyncDisposable
 		{
 			return;
 		}
-		if (Tool.State == ToolRepresentationState.FullKnowledge && silentToolsRepresentation.StreamingData == null)
+		if (Tool.State == ToolRepresentationState.Ready && silentToolsRepresentation.StreamingData == null)
 		{
 			if (Log.CheckLogLevel(LogLevel.Error))
 			{

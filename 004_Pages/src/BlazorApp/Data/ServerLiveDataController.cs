@@ -8,7 +8,6 @@ using System.Threading;
 using Eldatix.Mitedor.Common.Collections;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
-using Eldatix.Mitedor.BrameNia.CoroControl.Render.Pdf;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono;
 
@@ -55,7 +54,7 @@ internal class ServerLiveDataController : IDisposable
         this.tool = _currentToolService.CurrentTool;
         isInitiated = true;
 
-        if (tool?.State == ToolRepresentationState.Connected)
+        if (tool?.State == ToolRepresentationState.Ready)
         {
             this.SubscribeData();
         }
@@ -76,7 +75,7 @@ internal class ServerLiveDataController : IDisposable
         if (_currentToolService.CurrentTool != null)
         {
             this._currentToolService.CurrentTool.StateChanged += CurrentTool_StateChanged;
-            if (_currentToolService.CurrentTool.State == ToolRepresentationState.Connected)
+            if (_currentToolService.CurrentTool.State == ToolRepresentationState.Ready)
             {
                 this.SubscribeData();
             }
@@ -85,11 +84,11 @@ internal class ServerLiveDataController : IDisposable
 
     private void CurrentTool_StateChanged(object sender, Common.ValueChangedEventArgs<ToolRepresentationState> e)
     {
-        if (e.NewValue == ToolRepresentationState.Connected)
+        if (e.NewValue == ToolRepresentationState.Ready)
         {
             this.SubscribeData();
         }
-        else if (e.OldValue == ToolRepresentationState.Connected && e.NewValue != ToolRepresentationState.Connected)
+        else if (e.OldValue == ToolRepresentationState.Ready && e.NewValue != ToolRepresentationState.Ready)
         {
             this.UnsubscribeData();
         }
@@ -327,7 +326,7 @@ internal class ServerLiveDataController : IDisposable
             return;
         }
 
-        if (this.tool.State != ToolRepresentationState.Connected)
+        if (this.tool.State != ToolRepresentationState.Ready)
         {
             if (Log.CheckLogLevel(LogLevel.Warning))
                 Log.Write(LogLevel.Warning,

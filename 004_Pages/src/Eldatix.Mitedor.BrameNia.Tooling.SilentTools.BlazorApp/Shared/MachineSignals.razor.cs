@@ -4,14 +4,12 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Logging;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Modal;
-using Eldatix.Mitedor.BrameNia.Blazor.Diagnostics;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Model;
-using Eldatix.Mitedor.BrameNia.ClientBackend.Serialization;
-using Eldatix.Mitedor.BrameNia.Common.Diagnostics;
 using System.Timers;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playground;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
 public class MachineSignals : SubscribingComponent, IDisposable

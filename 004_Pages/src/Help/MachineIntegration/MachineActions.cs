@@ -34,10 +34,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.MachineIn
                 content.AddMarkupContent(12, "\r\n            ");
                 content.AddMarkupContent(13, "<div class=\"d-flex flex-row ms-3 place-items-center\"><span class=\"material-icons md-36\">bramenia</span>\r\n                <span class=\"material-icons md-36 mx-1\">arrow_right_alt</span>\r\n                <span class=\"material-icons md-36\">depreciated_machine</span></div>");
                 content.CloseElement();
-                foreach (var action in KnownActionsMetadata.Where(a => a.Value.Direction != ActionDirection.FromSMT && a.Value.IsAvailableToUser))
+                foreach (var action in KnownActionsMetadata.Where(a => a.Value.Direction != ActionDirection.ToMachine && a.Value.IsAvailableToUser))
                 {
                     content.OpenComponent<MachineActionDescription>(14);
-                    content.AddComponentParameter(15, "ActiveDirection", ActionDirection.ToSMT);
+                    content.AddComponentParameter(15, "ActiveDirection", ActionDirection.FromMachine);
                     content.AddComponentParameter(16, "ActionMetadata", action.Value);
                     content.CloseComponent();
                 }
@@ -64,10 +64,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.MachineIn
                 content.AddMarkupContent(30, "\r\n            ");
                 content.AddMarkupContent(31, "<div class=\"d-flex flex-row ms-3 place-items-center\"><span class=\"material-icons md-36\">depreciated_machine</span>\r\n                <span class=\"material-icons md-36 mx-1\">arrow_right_alt</span>\r\n                <span class=\"material-icons md-36\">bramenia</span></div>");
                 content.CloseElement();
-                foreach (var action in KnownActionsMetadata.Where(a => a.Value.Direction != ActionDirection.ToSMT && a.Value.IsAvailableToUser))
+                foreach (var action in KnownActionsMetadata.Where(a => a.Value.Direction != ActionDirection.FromMachine && a.Value.IsAvailableToUser))
                 {
                     content.OpenComponent<MachineActionDescription>(32);
-                    content.AddComponentParameter(33, "ActiveDirection", ActionDirection.FromSMT);
+                    content.AddComponentParameter(33, "ActiveDirection", ActionDirection.ToMachine);
                     content.AddComponentParameter(34, "ActionMetadata", action.Value);
                     content.CloseComponent();
                 }

@@ -9,7 +9,6 @@ using Eldatix.Mitedor.BrameNia.Blazor.Components.Navigation;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
 using Microsoft.AspNetCore.Components;
 using Eldatix.Mitedor.Common;
-using static Eldatix.Mitedor.BrameNia.Blazor.Components.Pdf.BundledPdf;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools;
 
@@ -138,13 +137,13 @@ public class ForceCalibration : Blazor.Components.SubscribingComponent
 	{
 		base.OnInitialized();
 		Tool = CurrentToolService.CurrentTool as SilentToolsRepresentation;
-		if (Tool?.ToolState != Tooling.ToolState.Ok)
+		if (Tool?.ToolState != Tooling.ToolState.Ready)
 		{
 			return;
 		}
 		if (calibrator == null)
 		{
-			navigationControl.NavigationState = Blazor.Components.Navigation.NavigationRestriction.Disabled;
+			navigationControl.NavigationState = Blazor.Components.Navigation.NavigationRestriction.Blocked;
 			calibrator = Tool.StartForceCalibration(128, 0.993, storagePathProvider.BasePath);
 			if (calibrator.TryGetSavedAxis('X'))
 			{
@@ -235,7 +234,7 @@ public class ForceCalibration : Blazor.Components.SubscribingComponent
 
 	private async Task SetTargetAngle()
 	{
-		if (Tool?.State == ToolRepresentationState.ResetAndRecalibrateRequired)
+		if (Tool?.State == ToolRepresentationState.ConnectionFailed)
 		{
 			if (isMeasuringX)
 			{

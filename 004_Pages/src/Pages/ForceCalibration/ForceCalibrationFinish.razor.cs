@@ -96,7 +96,7 @@ public class ForceCalibrationFinish : SubscribingComponent
         builder.AddComponentParameter(2, "IsLightDismissEnabled", false);
         builder.AddComponentParameter(3, "TextButtonCancel", (string)R["Button_Cancel"]);
         builder.AddComponentParameter(4, "TextButtonVerify", TextButtonVerify ?? (string)R["DeflectionCalibration_FinishStep_Redo.Text"]);
-        builder.AddComponentParameter(5, "ModalSize", ModalSize.FullScreen);
+        builder.AddComponentParameter(5, "ModalSize", ModalSize.Fullscreen);
         builder.AddComponentParameter(6, "TextTitle", (string)R["Force calibration done"]);
         builder.AddComponentParameter(7, "ChildContent", (RenderFragment)BuildModalContent);
         builder.AddComponentReferenceCapture(69, modal => FinishCalibrationModal = (ModalGeneric)modal);
@@ -234,7 +234,7 @@ public class ForceCalibrationFinish : SubscribingComponent
     {
         if (firstRender)
         {
-            SuggestedTestDeflection = UnitHelper.CurrentLengthUnit == LengthUnit.Millimeters
+            SuggestedTestDeflection = UnitHelper.CurrentLengthUnit == LengthUnit.mm
                 ? SuggestedTestDeflectionMetric
                 : SuggestedTestDeflectionInch;
 
@@ -264,7 +264,7 @@ public class ForceCalibrationFinish : SubscribingComponent
 
     private void SubscribeData()
     {
-        if (Tool!.State == ToolRepresentationState.Connected && Tool.StreamingData == null)
+        if (Tool!.State == ToolRepresentationState.Ready && Tool.StreamingData == null)
             return;
 
         Tool.StreamingData.Deflection.Subscribe(Deflection_OnNext, CancelSubscriptionToken);

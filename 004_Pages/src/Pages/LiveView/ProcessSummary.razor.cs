@@ -166,10 +166,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView
         }
         private static string GetCssClassFromWarningState(WarningState warningState) => warningState switch
         {
-            WarningState.Off => StatusDefaultCssClass,
-            WarningState.Incut => "status-incut",
+            WarningState.None => StatusDefaultCssClass,
+            WarningState.Normal => "status-incut",
             WarningState.Warning => "status-warning",
-            WarningState.Alarm => "status-danger",
+            WarningState.Critical => "status-danger",
             _ => StatusDefaultCssClass
         };
     }

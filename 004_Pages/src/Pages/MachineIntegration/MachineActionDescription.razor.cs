@@ -154,7 +154,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.MachineIn
             builder.OpenElement(77, "div");
             builder.AddAttribute(78, "class", "col-auto small d-flex align-items-center");
             builder.AddAttribute(79, CssScope);
-            if (ActiveDirection == ActionDirection.Outgoing)
+            if (ActiveDirection == ActionDirection.ToMachine)
             {
                 builder.OpenComponent<EditForm>(80);
                 builder.AddComponentParameter(81, "Model", Model);
@@ -257,7 +257,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.MachineIn
             }
 
             machineManagerCpc1 = ExternalConnectivity.ExternalServices.OfType<IMachineManagerCpc1>().FirstOrDefault();
-            var machineLogger = (machineManagerCpc1 as ISendAction)?.Logger;
+            var machineLogger = machineManagerCpc1?.Logger;
 
             if (machineLogger is null)
             {

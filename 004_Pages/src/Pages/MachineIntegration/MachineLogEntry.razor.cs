@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging;
-using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.MachineIntegration.KnownActions;
+using static Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.MachineIntegration.KnownActions;
 using Eldatix.Mitedor.Common.Localization;
 using System;
 using System.Linq;
@@ -118,9 +118,9 @@ public class MachineLogEntry : SubscribingComponent
 
         switch (Item.Direction)
         {
-            case ActionDirection.MachineToBrameNia:
+            case ActionDirection.FromMachine:
                 directionSymbolFrom = "machine"; directionSymbolTo = "bramenia"; break;
-            case ActionDirection.BrameNiaToMachine:
+            case ActionDirection.ToMachine:
                 directionSymbolFrom = "bramenia"; directionSymbolTo = "machine"; break;
         }
 
@@ -151,7 +151,7 @@ public class MachineLogEntry : SubscribingComponent
         {
             switch (Item.ActionClass)
             {
-                case ActionClass.Unacknowledged:
+                case ActionClass.NotAcknowledged:
                     actionName = R["LogEventDescription_UnknownUnacknowledgedActionReceived"].Value;
                     break;
                 case ActionClass.Acknowledged:

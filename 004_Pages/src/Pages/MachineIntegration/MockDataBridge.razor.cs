@@ -7,10 +7,8 @@ using Microsoft.AspNetCore.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
-using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Scenarios;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
-using Eldatix.Mitedor.BrameNia.ClientBackend.SignalR.Client;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
 using System.Threading.Tasks;
@@ -24,7 +22,7 @@ using DataBridgeStatus = Eldatix.Mitedor.BrameNia.Machine.DataBridgeStatus;
 using System.Globalization;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Model;
-using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.MachineIntegration.KnownActions;
+using static Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.MachineIntegration.KnownActions;
 
 #pragma warning restore RZ10012 // Found markup element with unexpected name.
 
@@ -156,7 +154,7 @@ public partial class MockDataBridge : SubscribingComponent
         {
             SelectedMachineAction = new ActionMetadata(
                 "Manual", "Paste in actionType and value", "v", logEntry => { return "Manual"; }, -2,
-                ActionClass.Unacknowledged, ActionDirection.ToMachine, false);
+                ActionClass.NotAcknowledged, ActionDirection.ToMachine, false);
             return;
         }
         SelectedMachineAction = AvailableMachineActions.FirstOrDefault(x => x.ActionType == actionType);
@@ -237,15 +235,15 @@ public partial class MockDataBridge : SubscribingComponent
             }
         }
         var action = new ActionMetadata("Custom", "User provided action type and value", string.Empty,
-            logEntry => { return string.Empty; }, 0, ActionClass.Unacknowledged, ActionDirection.ToMachine, false);
+            logEntry => { return string.Empty; }, 0, ActionClass.NotAcknowledged, ActionDirection.ToMachine, false);
 
         AvailableMachineActions.Add(action);
 
-        var knownActions = KnownActionsMetadata.Values.Where(a => a.Direction == ActionDirection.ToMachine || a.Direction == ActionDirection.Bidirectional);
+        var knownActions = KnownActionsMetadata.Values.Where(a => a.Direction == ActionDirection.ToMachine || a.Direction == ActionDirection.BiDirectional);
         AvailableMachineActions.AddRange(knownActions);
 
 
-        SelectedMachineAction = KnownActionsMetadata[ClientBackend.MachineIntegration.ActionId.Get(2, ActionClass.Unacknowledged)]; // Defaulting to "Selected tool id"
+        SelectedMachineAction = KnownActionsMetadata[ClientBackend.MachineIntegration.ActionId.Get(2, ActionClass.NotAcknowledged)]; // Defaulting to "Selected tool id"
     }
 
     private bool TryParseAction(string str, out int result)

@@ -99,7 +99,7 @@ public class AudibleAlarmService
 
     private void OnStateChanged(object sender, ValueChangedEventArgs<ToolRepresentationState> state)
     {
-        if (state.NewValue != ToolRepresentationState.InProgress)
+        if (state.NewValue != ToolRepresentationState.Ready)
         {
             OnProcessStatus(WarningState.None);
         }

@@ -80,7 +80,7 @@ public class MachineInterfaceSettings : SubscribingComponent
     {
         base.OnInitialized();
         machineManagerCpc1 = ExternalConnectivity.ExternalServices.OfType<IMachineManagerCpc1>().FirstOrDefault(cpc1 => cpc1.IsEnabled);
-        ExternalConnectivity.ExternalServices.CollectionChanged += ExternalServices_CollectionChanged;
+        ((System.Collections.Specialized.INotifyCollectionChanged)ExternalConnectivity.ExternalServices).CollectionChanged += ExternalServices_CollectionChanged;
 
         var devSet = SettingsManager.GetSettings<DevelopmentSettings>();
         isDebug = devSet.IsPlaygroundPageEnabled ?? false;
@@ -154,12 +154,12 @@ public class MachineInterfaceSettings : SubscribingComponent
 
     private void OpenMockDataBridge()
     {
-        _ = WindowManager?.OpenAnotherWindowAsync("mockdatabridge", "Mock DataBridge", JsRuntime);
+        WindowManager?.OpenAnotherWindowAsync("mockdatabridge", "Mock DataBridge", JsRuntime);
     }
 
     private void OpenBridgeViewer()
     {
-        _ = WindowManager?.OpenAnotherWindowAsync("bridgeviewerpage", "DataBridge viewer", JsRuntime);
+        WindowManager?.OpenAnotherWindowAsync("bridgeviewerpage", "DataBridge viewer", JsRuntime);
     }
 
     private void OpenAdvancedSettingsModal()

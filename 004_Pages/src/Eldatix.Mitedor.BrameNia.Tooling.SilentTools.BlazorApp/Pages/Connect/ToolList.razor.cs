@@ -51,7 +51,7 @@ public class ToolList : SubscribingComponent
         foreach (var backend in BackendProvider.BrameNiaBackends)
         {
             manualRefreshDeviceListSubscription = backend.ManualRefreshDeviceList.Subscribe(ManualRefreshDeviceList);
-            backend.Tools.CollectionChanged += DeviceListChanged;
+            ((INotifyCollectionChanged)backend.Tools).CollectionChanged += DeviceListChanged;
         }
 
         deviceWatchersRunningSubscription = DeviceWatcherProvider.DeviceWatchersRunning
@@ -97,7 +97,7 @@ public class ToolList : SubscribingComponent
 
     private async Task ChangeConnectionState(IToolRepresentation tool)
     {
-        if (tool.State is ToolRepresentationState.DISCONNECTED or ToolRepresentationState.FAULTY or ToolRepresentationState.OUT_OF_REACH)
+        if (tool.State is ToolRepresentationState.Available or ToolRepresentationState.ConnectionFailed or ToolRepresentationState.Available)
         {
             DeviceWatcherProvider.StopDeviceWatchers();
             try
@@ -116,7 +116,7 @@ public class ToolList : SubscribingComponent
                 Log.Write(LogLevel.Information, "Connect function finished: {0}", tool.State);
             }
         }
-        else if (tool.State is < ToolRepresentationState.CONNECTED and not ToolRepresentationState.UNSUPPORTED)
+        else if (tool.State is < ToolRepresentationState.Ready and not ToolRepresentationState.ConnectionFailed)
         {
             tool.CancelConnect();
         }
@@ -128,7 +128,7 @@ public class ToolList : SubscribingComponent
 
         var state = await tool.ConnectAsync();
 
-        if (state == ToolRepresentationState.RECOVERY_MODE)
+        if (state == ToolRepresentationState.UpdatingFirmware)
         {
             await ConnectAsync(tool);
         }
@@ -182,7 +182,7 @@ public class ToolList : SubscribingComponent
 
         foreach (var backend in BackendProvider.BrameNiaBackends)
         {
-            backend.Tools.CollectionChanged -= DeviceListChanged;
+            ((INotifyCollectionChanged)backend.Tools).CollectionChanged -= DeviceListChanged;
         }
         deviceWatchersRunningSubscription?.Dispose();
 
@@ -297,7 +297,7 @@ public class ToolList : SubscribingComponent
             builder.AddAttribute(47, "class", "h-100 scrollable");
             builder.AddAttribute(48, ScopeAttribute);
             var visibleTools = Tools
-                .Where(t => t.State > ToolRepresentationState.UNKNOWN || IsEditMode)
+                .Where(t => t.State > ToolRepresentationState.NotConnectable || IsEditMode)
                 .Where(t => !t.Information.IsHidden.GetValueOrDefault() || IsEditMode)
                 .ToList();
             foreach (var tool in visibleTools)
@@ -307,7 +307,7 @@ public class ToolList : SubscribingComponent
                 builder.AddComponentParameter(51, "IsEditModeActive", IsEditMode);
                 builder.AddComponentParameter(52, "ItemPushed", EventCallback.Factory.Create<IToolRepresentation>(this, t => OnItemClicked(t)));
                 builder.AddComponentParameter(53, "Active", tool == CurrentToolService.CurrentTool);
-                builder.AddComponentParameter(54, "Disabled", isDisabled && tool.State < ToolRepresentationState.CONNECTING);
+                builder.AddComponentParameter(54, "Disabled", isDisabled && tool.State < ToolRepresentationState.Connecting);
                 builder.SetKey(tool);
                 builder.CloseComponent();
             }

@@ -19,7 +19,6 @@ using Eldatix.Mitedor.BrameNia.Blazor.Components.Modal;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ProcessMetadata;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Services;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Process
 {
@@ -178,7 +177,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Process
             base.OnInitialized();
             newPendingRecordingSubscription = PendingRecordings.PendingInputObservable.Subscribe(tup =>
             {
-                PendingInputRecordingUpdatedAsync(tup.ConnectionId, tup.InputObject);
+                PendingInputRecordingUpdatedAsync(tup.connectionId, tup.dataModel);
             });
         }
 

@@ -24,10 +24,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings
 
         private string GetBarColor() => License.Status switch
         {
-            WarningState.Expired => "var(--bs-danger)",
-            WarningState.Unknown => "var(--bs-primary)",
-            WarningState.Trial => "var(--bs-warning)",
-            WarningState.Error => "var(--bs-danger)",
+            WarningState.None => "var(--bs-primary)",
+            WarningState.Warning => "var(--bs-warning)",
+            WarningState.Critical => "var(--bs-danger)",
             _ => "var(--bs-danger)"
         };
 

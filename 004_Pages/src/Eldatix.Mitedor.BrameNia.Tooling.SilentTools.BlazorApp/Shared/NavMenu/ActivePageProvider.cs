@@ -2,7 +2,6 @@ using Eldatix.Mitedor.BrameNia.Blazor.Components.Navigation;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Configuration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
-using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Machine;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.NavMenu;
 
@@ -95,7 +94,7 @@ internal class ActivePageProvider : IActivePageProvider, IDisposable
         topMenuItems.Add(new NavMenuLink("PageTitle_News", "newspaper", string.Empty));
 
         IList<INavMenuItem> toolPages;
-        if (currentToolService.CurrentTool != null && currentToolService.CurrentTool.State == ToolRepresentationState.Connected 
+        if (currentToolService.CurrentTool != null && currentToolService.CurrentTool.State == ToolRepresentationState.Ready 
             && allToolPages.TryGetValue(currentToolService.CurrentTool.Information.ToolTypeId ?? Guid.Empty, out toolPages))
         {
             topMenuItems.AddRange(toolPages);
@@ -170,7 +169,7 @@ internal class ActivePageProvider : IActivePageProvider, IDisposable
 
         List<INavMenuItem> settingsMenuItems = new List<INavMenuItem>();
         IList<INavMenuItem> toolSettingsPages;
-        if (currentToolService.CurrentTool != null && currentToolService.CurrentTool.State == ToolRepresentationState.Connected && allToolSettingsPages.TryGetValue(currentToolService.CurrentTool.Information.ToolTypeId ?? Guid.Empty, out toolSettingsPages))
+        if (currentToolService.CurrentTool != null && currentToolService.CurrentTool.State == ToolRepresentationState.Ready && allToolSettingsPages.TryGetValue(currentToolService.CurrentTool.Information.ToolTypeId ?? Guid.Empty, out toolSettingsPages))
         {
             settingsMenuItems.AddRange(toolSettingsPages);
         }
@@ -231,7 +230,7 @@ internal class ActivePageProvider : IActivePageProvider, IDisposable
         {
             e.NewValue.StateChanged += OnStateChanged;
 
-            if (e.NewValue.State == ToolRepresentationState.Connected)
+            if (e.NewValue.State == ToolRepresentationState.Ready)
             {
                 string navigateTo = string.Empty;
 
@@ -256,7 +255,7 @@ internal class ActivePageProvider : IActivePageProvider, IDisposable
 
     private void OnStateChanged(object? sender, Common.ValueChangedEventArgs<ToolRepresentationState> eventArgs)
     {
-        if (eventArgs.NewValue == ToolRepresentationState.Connected)
+        if (eventArgs.NewValue == ToolRepresentationState.Ready)
         {
             string navigateTo = string.Empty;
 
@@ -272,7 +271,7 @@ internal class ActivePageProvider : IActivePageProvider, IDisposable
             ChangeActivePages(navigateTo);
             return;
         }
-        else if (eventArgs.OldValue == ToolRepresentationState.Connected)
+        else if (eventArgs.OldValue == ToolRepresentationState.Ready)
         {
             ChangeActivePages("connect");
         }

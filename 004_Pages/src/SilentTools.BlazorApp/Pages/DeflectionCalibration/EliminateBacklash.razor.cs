@@ -77,7 +77,7 @@ public partial class EliminateBacklash : SubscribingComponent
     {
         var streamingData = (Tool as ILoadSource)?.StreamingData;
 
-        if (Tool.State != ToolRepresentationState.Connected ||
+        if (Tool.State != ToolRepresentationState.Ready ||
         streamingData is null)
         {
             Log.Write(LogLevel.Warning, "No streaming data for connected tool");

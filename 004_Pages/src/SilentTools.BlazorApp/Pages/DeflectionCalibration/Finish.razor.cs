@@ -132,7 +132,7 @@ public partial class Finish : SubscribingComponent
         if (firstRender)
         {
 
-          SuggestedTestDeflection = UnitHelper.CurrentLengthUnit == LengthUnit.Millimeter ? SuggestedTestDeflectionMetric : SuggestedTestDeflectionInch; 
+          SuggestedTestDeflection = UnitHelper.CurrentLengthUnit == LengthUnit.mm ? SuggestedTestDeflectionMetric : SuggestedTestDeflectionInch; 
           
             ActivateFinishModal();
         }
@@ -168,7 +168,7 @@ public partial class Finish : SubscribingComponent
     /// </summary>
     private void SubscribeData()
     {
-        if (Tool.State != ToolRepresentationState.Connected) return;
+        if (Tool.State != ToolRepresentationState.Ready) return;
 
         var streamingData = (Tool as ILoadSource)?.StreamingData;
         if (streamingData == null) return;

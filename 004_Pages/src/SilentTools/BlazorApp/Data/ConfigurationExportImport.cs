@@ -71,7 +71,7 @@ public class ConfigurationExportImport
                 //otherwise we cannot really inspect its properties
                 if (await notificationService.NotifyRequestBoolAsync(null, null, "Export configuration",
                         "The configuration ({0}) contains secret values (e.g. passwords or API keys). Do you want to remove them in the export? WARNING! If not, they will be exported as plain text.",
-                        NotificationPriority.High,
+                        NotificationPriority.CustomerConfirmation,
                         "Remove secrets", "Export secrets in plain text", CancellationToken.None, externalService.Name))
                 {
                     //make a copy of the object, but with "secret" properties emptied
@@ -134,7 +134,7 @@ public class ConfigurationExportImport
         try
         {
             var result =
-                JsonSerializer.Serialize(metadataService.GetPresets(existingOnly: true));
+                JsonSerializer.Serialize(metadataService.GetPresets());
             if (string.IsNullOrEmpty(result))
                 return false;
 
@@ -235,7 +235,7 @@ public class ConfigurationExportImport
 
         if (this.fileList.Count == 1)
         {
-            await exportFileProvider.ExportFileAsync(this.fileList[0], isSilent: false);
+            await exportFileProvider.ExportFileAsync(this.fileList[0]);
         }
         else
         {
@@ -256,7 +256,7 @@ public class ConfigurationExportImport
                 await zipStream.FlushAsync();
             }
 
-            await exportFileProvider.ExportFileAsync(zipArchivePath, isSilent: false);
+            await exportFileProvider.ExportFileAsync(zipArchivePath);
         }
 
         this.fileList.Clear();
@@ -271,7 +271,7 @@ public class ConfigurationExportImport
         IExternalConnectivity externalConnectivity)
     {
         var files = (await notificationService.NotifyRequestFileAsync(null, null, "Import from config file",
-            "Select configuration file to import.", new[] { ".zip" }, multiSelect: true))?.ToList() ?? [];
+            "Select configuration file to import.", new[] { ".zip" }, isMultiFile: true))?.ToList() ?? [];
         
         if (files.Count == 0)
             return;
@@ -505,7 +505,7 @@ public class ConfigurationExportImport
                     .ContainsKey(importConfig.ServiceId.ToString()))
             {
                 replace = await notificationService.NotifyRequestBoolAsync(null, null, "Duplicate service",
-                    "An external service with the same ID already exists. Do you want to overwrite it?", NotificationPriority.Medium, "Button_Overwrite", "Button_Cancel");
+                    "An external service with the same ID already exists. Do you want to overwrite it?", NotificationPriority.Info, "Button_Overwrite", "Button_Cancel");
 
                 if (!replace) return false;
             }

@@ -90,7 +90,7 @@ public partial class MachineLimits : SubscribingComponent
 			Settings.LoadLimitHigh = loadLimit;
 			SettingsManager?.SaveSettings(Settings);
 		}
-		var apiClient = ExternalConnectivity?.ExternalServices.OfType<MazakApiAdapterClient>().FirstOrDefault(apiClient => apiClient.ConnectionStatus == ExternalServiceStatus.Watching);
+		var apiClient = ExternalConnectivity?.ExternalServices.OfType<MazakApiAdapterClient>().FirstOrDefault(apiClient => apiClient.ConnectionStatus == ExternalServiceStatus.Connected);
 		if (apiClient != null)
 		{
 			await apiClient.UpdateLoadLimitToMacroVariableAsync(loadLimit);
@@ -105,13 +105,13 @@ public partial class MachineLimits : SubscribingComponent
 				case LengthUnit.mm:
 					Settings.DeflectionLimitHigh = deflectionLimit;
 					break;
-				case LengthUnit.Inchi:
+				case LengthUnit.inch:
 					Settings.DeflectionLimitHigh = 25.4 * deflectionLimit;
 					break;
 			}
 			SettingsManager?.SaveSettings(Settings);
 		}
-		var apiClient = ExternalConnectivity?.ExternalServices.OfType<MazakApiAdapterClient>().FirstOrDefault(apiClient => apiClient.ConnectionStatus == ExternalServiceStatus.Watching);
+		var apiClient = ExternalConnectivity?.ExternalServices.OfType<MazakApiAdapterClient>().FirstOrDefault(apiClient => apiClient.ConnectionStatus == ExternalServiceStatus.Connected);
 		if (apiClient != null)
 		{
 			await apiClient.UpdateDeflectionLimitToMacroVariableAsync(deflectionLimit);
@@ -124,7 +124,7 @@ public partial class MachineLimits : SubscribingComponent
 			Settings.VibrationLimit = vibrationLimit;
 			SettingsManager?.SaveSettings(Settings);
 		}
-		var apiClient = ExternalConnectivity?.ExternalServices.OfType<MazakApiAdapterClient>().FirstOrDefault(apiClient => apiClient.ConnectionStatus == ExternalServiceStatus.Watching);
+		var apiClient = ExternalConnectivity?.ExternalServices.OfType<MazakApiAdapterClient>().FirstOrDefault(apiClient => apiClient.ConnectionStatus == ExternalServiceStatus.Connected);
 		if (apiClient != null)
 		{
 			await apiClient.UpdateVibrationLimitToMacroVariableAsync(vibrationLimit);
@@ -162,7 +162,7 @@ public partial class MachineLimits : SubscribingComponent
 			Settings.TemperatureLimitHigh = UnitHelper.EnsureCelsius(temperatureLimit);
 			SettingsManager?.SaveSettings(Settings);
 		}
-		var apiClient = ExternalConnectivity?.ExternalServices.OfType<MazakApiAdapterClient>().FirstOrDefault(apiClient => apiClient.ConnectionStatus == ExternalServiceStatus.Watching);
+		var apiClient = ExternalConnectivity?.ExternalServices.OfType<MazakApiAdapterClient>().FirstOrDefault(apiClient => apiClient.ConnectionStatus == ExternalServiceStatus.Connected);
 		if (apiClient != null)
 		{
 			await apiClient.UpdateTemperatureLimitToMacroVariableAsync(temperatureLimit);

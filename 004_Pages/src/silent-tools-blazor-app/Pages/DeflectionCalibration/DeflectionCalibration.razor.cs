@@ -6,6 +6,7 @@ using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Processing;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ForceCalibration;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Calibration;
 using Microsoft.AspNetCore.Components.Web;
 using Eldatix.Mitedor.Common;
@@ -87,7 +88,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Deflectio
             if (ShowPage == 0)
             {
                 isContinueDisabled = false;
-                builder.OpenComponent<Introduction>(23);
+                builder.OpenComponent<ForceIntroduction>(23);
                 builder.CloseComponent();
             }
             else if (ShowPage == 1)
@@ -115,7 +116,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Deflectio
                 {
                     onContinue = ReferenceStep;
                 }
-                builder.OpenComponent<NoLoad>(27);
+                builder.OpenComponent<ForceNoLoad>(27);
                 builder.AddComponentParameter(28, "isInitial", isInitial);
                 builder.CloseComponent();
             }
@@ -190,7 +191,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Deflectio
             if (isContinueShown)
             {
                 builder.OpenComponent<Button_Verify>(60);
-                builder.AddComponentParameter(61, "Position", Button_Verify.PopoverPosition.Top);
+                builder.AddComponentParameter(61, "Position", Button_Verify.PopoverPosition.topCenter);
                 builder.AddComponentParameter(62, "OnVerify", EventCallback.Factory.Create(this, (Func<Task>)(() => ExitEvent.InvokeAsync())));
                 builder.AddComponentParameter(63, "Color", ButtonColor.Secondary);
                 builder.AddComponentParameter(64, "ButtonTextCancel", (string)R["Button_Stay"]);

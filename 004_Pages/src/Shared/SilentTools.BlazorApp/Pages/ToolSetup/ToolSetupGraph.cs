@@ -9,7 +9,6 @@ using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Input;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck.Checks.Levels;
 using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Logging;
 
@@ -143,7 +142,7 @@ public class ToolSetupGraph : SubscribingComponent
 	{
 		base.OnInitialized();
 
-		if (CurrentToolService.CurrentTool?.State == ToolRepresentationState.CONNECTED)
+		if (CurrentToolService.CurrentTool?.State == ToolRepresentationState.Ready)
 			SubscribeData();
 
 		ToolCheck?.ActivateToolCheckLevelAsync();
@@ -169,7 +168,7 @@ public class ToolSetupGraph : SubscribingComponent
 	private void OnToolChanged(object sender, ValueChangedEventArgs<IToolRepresentation> eventArgs)
 	{
 		UnsubscribeData();
-		if (CurrentToolService.CurrentTool?.State == ToolRepresentationState.CONNECTED)
+		if (CurrentToolService.CurrentTool?.State == ToolRepresentationState.Ready)
 			SubscribeData();
 
 		InvokeAsyncWithCulture(StateHasChanged);

@@ -121,7 +121,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings.
                     thresholdTile = (Eldatix.Mitedor.BrameNia.Blazor.Components.Tile)__value;
                 });
                 __builder2.CloseComponent();
-                if ((Tool.Features.Contains(AppFeature.Deflection)) && !(recorder.IsRecording))
+                if ((Tool.Features.Contains(AppFeature.DeflectionCalibration)) && !(recorder.IsRecording))
                 {
                     __builder2.OpenComponent<CalibrateDeflection>(53);
                     __builder2.AddComponentParameter(54, "LoadSource", (object)((Eldatix.Mitedor.BrameNia.ClientBackend.Processing.ILoadSource)(this.Tool as ILoadSource)));
@@ -135,7 +135,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings.
         private Eldatix.Mitedor.BrameNia.Blazor.Components.Modal.ModalGeneric thresholdEditModal { get; set; }
 
         private string NoLoadCssClass = string.Empty;
-        private bool isConnected => Tool is IToolRepresentation tool && (tool.State == ToolRepresentationState.Connected);
+        private bool isConnected => Tool is IToolRepresentation tool && (tool.State == ToolRepresentationState.Ready);
 
         private IToolRepresentation _Tool;
         IToolRepresentation Tool
@@ -191,10 +191,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings.
             Tool = CurrentToolService.CurrentTool;
             CurrentToolService.CurrentToolChanged += OnToolChanged;
 
-            if (Tool is IToolRepresentation tool && (tool.State == ToolRepresentationState.Connected))
+            if (Tool is IToolRepresentation tool && (tool.State == ToolRepresentationState.Ready))
             {
                 UpdatePreset();
-                if (!Tool.Features.Contains(AppFeature.SoundRecording))
+                if (!Tool.Features.Contains(AppFeature.LiveViewLoad))
                 {
                     NoLoadCssClass = " no-load";
                 }
@@ -207,7 +207,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings.
 
         private void OnStateChanged(object sender, Common.ValueChangedEventArgs<ToolRepresentationState> eventArgs)
         {
-            if (eventArgs.NewValue == ToolRepresentationState.Connected)
+            if (eventArgs.NewValue == ToolRepresentationState.Ready)
             {
                 UpdatePreset();
             }
@@ -224,7 +224,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings.
 
         private void UpdatePreset()
         {
-            if (Tool is IToolRepresentation tool && (tool.State == ToolRepresentationState.Connected))
+            if (Tool is IToolRepresentation tool && (tool.State == ToolRepresentationState.Ready))
             {
                 try
                 {

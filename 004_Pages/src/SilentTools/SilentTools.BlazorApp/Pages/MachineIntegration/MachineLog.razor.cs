@@ -189,7 +189,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.MachineIn
       base.OnInitialized();
 
       // bind to change events
-      ExternalConnectivityService.ExternalServices.CollectionChanged += ExternalServices_CollectionChanged;
+      ((INotifyCollectionChanged)ExternalConnectivityService.ExternalServices).CollectionChanged += ExternalServices_CollectionChanged;
 
       // initially resolve service
       UpdateService();
@@ -248,7 +248,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.MachineIn
 
     public override void Dispose()
     {
-      ExternalConnectivityService.ExternalServices.CollectionChanged -= ExternalServices_CollectionChanged;
+      ((INotifyCollectionChanged)ExternalConnectivityService.ExternalServices).CollectionChanged -= ExternalServices_CollectionChanged;
       subscriptionDisposable?.Dispose();
       base.Dispose();
     }
@@ -274,7 +274,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.MachineIn
       var file = "MachineLog";
       if (SheetML.CheckFilename(dir, ref file))
       {
-        var (notification, progress, _) = NotificationService.NotifyProgressSingle(this, (R["Button_Export"]), "");
+        var (notification, progress, _) = NotificationService.NotifyProgressSingle(this, (R["Button_Export"]), "", NotificationPriority.Info);
         try
         {
           await Task.Run(() =>
@@ -293,7 +293,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.MachineIn
           return;
         }
         notification.Close();
-        await FileSaver.ExportFileAsync(System.IO.Path.Combine(dir, file), exportPath: false);
+        await FileSaver.ExportFileAsync(System.IO.Path.Combine(dir, file));
       }
     }
 

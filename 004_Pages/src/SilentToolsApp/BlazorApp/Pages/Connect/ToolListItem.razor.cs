@@ -38,7 +38,7 @@ public class ToolListItem : SubscribingComponent
     {
         if (!ToolRep.Information.LastConnected.HasValue) return string.Empty;
 
-        if (ToolRep.State == ToolRepresentationState.Connecting || ToolRep.State == ToolRepresentationState.Pairing)
+        if (ToolRep.State == ToolRepresentationState.Connecting || ToolRep.State == ToolRepresentationState.Connecting)
             return R[ToolRep.State.ToString()];
 
         var daysSinceLastConnected =
@@ -61,7 +61,7 @@ public class ToolListItem : SubscribingComponent
     {
         if (!ToolRep.Information.LastSeen.HasValue) return string.Empty;
 
-        if (ToolRep.State == ToolRepresentationState.Connecting || ToolRep.State == ToolRepresentationState.Pairing)
+        if (ToolRep.State == ToolRepresentationState.Connecting || ToolRep.State == ToolRepresentationState.Connecting)
             return R[ToolRep.State.ToString()];
 
         var daysSinceLastSeen = (DateTime.Now.Date - ToolRep.Information.LastSeen.Value.ToLocalTime().Date).TotalDays;
@@ -221,7 +221,7 @@ public class ToolListItem : SubscribingComponent
             builder.AddContent(58, (string)R["NewsArticle_New"]);
             builder.CloseElement();
         }
-        else if (ToolRep.State < ToolRepresentationState.Pairing + 2 && ToolRep.Information.LastConnected != null)
+        else if (ToolRep.State < ToolRepresentationState.Connecting + 2 && ToolRep.Information.LastConnected != null)
         {
             builder.OpenElement(59, "span");
             builder.AddAttribute(60, "class", "text-muted");
@@ -235,7 +235,7 @@ public class ToolListItem : SubscribingComponent
             builder.AddContent(64, GetLastSeenString());
             builder.CloseElement();
         }
-        else if (ToolRep.State == ToolRepresentationState.Unknown)
+        else if (ToolRep.State == ToolRepresentationState.NotConnectable)
         {
             builder.OpenElement(65, "span");
             builder.AddAttribute(66, "class", "text-muted");
@@ -269,14 +269,14 @@ public class ToolListItem : SubscribingComponent
             builder.AddContent(78, (string)R["Click_To_Connect"]);
             builder.CloseElement();
         }
-        else if (ToolRep.State == ToolRepresentationState.Connecting || ToolRep.State == ToolRepresentationState.Pairing)
+        else if (ToolRep.State == ToolRepresentationState.Connecting || ToolRep.State == ToolRepresentationState.Connecting)
         {
             builder.OpenElement(79, "small");
             builder.AddAttribute(80, "class", "");
             builder.AddContent(81, (string)R["Click_To_Try_Again"]);
             builder.CloseElement();
         }
-        else if (ToolRep.State > ToolRepresentationState.Pairing && ToolRep.State < ToolRepresentationState.Connected)
+        else if (ToolRep.State > ToolRepresentationState.Connecting && ToolRep.State < ToolRepresentationState.Ready)
         {
             builder.OpenElement(82, "small");
             builder.AddAttribute(83, "class", "");
@@ -288,7 +288,7 @@ public class ToolListItem : SubscribingComponent
         builder.OpenElement(85, "div");
         builder.AddAttribute(86, "class", "d-flex place-items-center");
         builder.OpenElement(87, "span");
-        builder.AddAttribute(88, "class", "material-icons text-light " + (ToolRep.State >= ToolRepresentationState.Pairing + 2 && ToolRep.State < ToolRepresentationState.Connected ? "animate__bluetooth__connect" : ""));
+        builder.AddAttribute(88, "class", "material-icons text-light " + (ToolRep.State >= ToolRepresentationState.Connecting + 2 && ToolRep.State < ToolRepresentationState.Ready ? "animate__bluetooth__connect" : ""));
         builder.AddContent(89, deviceInterfaceIcon);
         builder.CloseElement();
         builder.CloseElement();

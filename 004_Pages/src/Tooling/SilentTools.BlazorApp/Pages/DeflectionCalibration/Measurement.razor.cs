@@ -158,7 +158,7 @@ public class Measurement : SubscribingComponent
 
     private void SubscribeData()
     {
-        if (this.Tool.State != ToolRepresentationState.Connected || (this.Tool as ILoadSource)?.StreamingData is not IStreamingData streamingData)
+        if (this.Tool.State != ToolRepresentationState.Ready || (this.Tool as ILoadSource)?.StreamingData is not IStreamingData streamingData)
         {
             if (Log.CheckLogLevel(LogLevel.Information))
             {

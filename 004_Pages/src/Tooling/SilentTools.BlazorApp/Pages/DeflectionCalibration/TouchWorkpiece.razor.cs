@@ -151,7 +151,7 @@ public class TouchWorkpiece : SubscribingComponent
     {
         var streamingData = (this.Tool as ILoadSource)?.StreamingData;
 
-        if (this.Tool.State == ToolRepresentationState.Connected && streamingData == null)
+        if (this.Tool.State == ToolRepresentationState.Ready && streamingData == null)
         {
             Log.Write(LogLevel.Information, "No streaming data for connected tool");
             return;

@@ -35,7 +35,7 @@ public class Settings_Jalvono : Eldatix.Mitedor.BrameNia.Blazor.Components.Subsc
     private bool isDeflectionCalibrated = false;
     private string CurrentPresetName;
     private ModalGeneric thresholdEditModal { get; set; }
-    private bool isConnected => Tool is { State: ToolRepresentationState.Connected };
+    private bool isConnected => Tool is { State: ToolRepresentationState.Ready };
 
     private IToolRepresentation _Tool;
 
@@ -168,7 +168,7 @@ public class Settings_Jalvono : Eldatix.Mitedor.BrameNia.Blazor.Components.Subsc
         this.Tool = this.CurrentToolService.CurrentTool;
         this.CurrentToolService.CurrentToolChanged += this.OnToolChanged;
 
-        if (this.Tool is { State: ToolRepresentationState.Connected})
+        if (this.Tool is { State: ToolRepresentationState.Ready})
         {
             if (this.isDeflectionCalibrated)
             {

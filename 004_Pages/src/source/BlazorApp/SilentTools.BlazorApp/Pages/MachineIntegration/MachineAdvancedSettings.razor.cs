@@ -297,11 +297,11 @@ public class MachineAdvancedSettings : SubscribingComponent
         builder.AddComponentParameter(151, "class", "me-2");
         builder.AddAttribute(152, "ChildContent", (RenderFragment)(content => content.AddContent(153, Text("Button_Cancel"))));
         builder.CloseComponent();
-        if (MachineService.Status > MachineConnectionStatus.Connecting)
+        if (MachineService.Status > MachineStatus.Connecting)
         {
             builder.OpenComponent<Button_Verify>(154);
             builder.AddComponentParameter(155, "CssClass", "btn btn-primary mx-2");
-            builder.AddComponentParameter(156, "Position", Button_Verify.PopoverPosition.Top);
+            builder.AddComponentParameter(156, "Position", Button_Verify.PopoverPosition.topCenter);
             builder.AddComponentParameter(157, "Title", Text("AdvancedMachine_MachineAlreadyConnected_Title"));
             builder.AddComponentParameter(158, "Text", Text("AdvancedMachine_MachineAlreadyConnected_Message"));
             builder.AddComponentParameter(159, "Type", ButtonType.Submit);

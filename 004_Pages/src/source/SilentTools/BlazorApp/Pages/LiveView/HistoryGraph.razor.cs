@@ -100,7 +100,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView
                 await JSRuntime.InvokeVoidAsync("RealtimeLineGraph_Initiate", GraphID, 7200, GetFrameTimeMilliseconds());
                 isInitialized = true;
 
-                if (Tool?.Features?.Contains(AppFeature.Load) ?? false)
+                if (Tool?.Features?.Contains(AppFeature.LiveViewLoad) ?? false)
                 {
                     LoadChartDataSetIdentifier = await JSRuntime.InvokeAsync<int>(
                         "RealtimeLineGraph_AddChartDataSet",
@@ -167,7 +167,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView
 
             await JSRuntime.InvokeVoidAsync("RealtimeLineGraph_Initiate", GraphID, 7200, GetFrameTimeMilliseconds());
 
-            if (Tool?.Features?.Contains(AppFeature.Load) ?? false)
+            if (Tool?.Features?.Contains(AppFeature.LiveViewLoad) ?? false)
             {
                 LoadChartDataSetIdentifier = await JSRuntime.InvokeAsync<int>(
                         "RealtimeLineGraph_AddChartDataSet",
@@ -251,7 +251,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView
         {
             TS = new BulkTransmissionStatus("RealtimeLineGraph_StartToDraw", JSRuntime, GraphID);
 
-            if (Tool?.Features?.Contains(AppFeature.Load) ?? false)
+            if (Tool?.Features?.Contains(AppFeature.LiveViewLoad) ?? false)
             {
                 LoadUpdateGraph = new JSBufferUpdateGraph("RealtimeLineGraph_Append", JSRuntime, GraphID, LoadChartDataSetIdentifier, TS);
 

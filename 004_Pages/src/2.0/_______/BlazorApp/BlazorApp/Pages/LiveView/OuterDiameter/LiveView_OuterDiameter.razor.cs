@@ -1,9 +1,9 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 
+using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Processing;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
-using Eldatix.Mitedor.BrameNia.App.Blazor.Pages;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Processing;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ProcessStatus;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono;
@@ -14,14 +14,10 @@ using Eldatix.Mitedor.Common.Math;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Modal;
-using Eldatix.Mitedor.BrameNia.Blazor.Components.Tool;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data.Localization;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGraph.GraphZilla;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGraph;
-using static Eldatix.Mitedor.BrameNia.Blazor.SubcriptionPool;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
 using global::System.Threading;
@@ -32,18 +28,12 @@ using global::System.ComponentModel.Design;
 using global::System.Threading.Tasks;
 using global::System.Globalization;
 using global::Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
-using global::Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGraph.BarCompact;
 using global::Eldatix.Mitedor.BrameNia.ClientBackend.Notifications.Inputs;
 using global::Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
 using global::Eldatix.Mitedor.BrameNia.Tooling.Processing;
-using Eldatix.Mitedor.BrameNia.Tooling.Comparers;
-using Eldatix.Mitedor.BrameNia.App.Services.Licensing;
-using Eldatix.Mitedor.BrameNia.ClientBackend.ProcessStatus.JalvonoProcessStatus;
 using Microsoft.Extensions.Localization;
-using Eldatix.Mitedor.BrameNia.Blazor.Components.Interfaces;
 using Eldatix.Mitedor.BrameNia.Tooling.Jalvono;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools;
-using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.Grooving;
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.OuterDiameter
 {
     public partial class LiveView_OuterDiameter : SubscribingComponent
@@ -82,7 +72,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
         private WarningRim WarningRimVibration;
 
         double Vibration { get; set; }
-        string VibrationMarkerDescription => IsVibrationLimitEnabled ? R[Localization.LiveView_Limit] : string.Empty;
+        string VibrationMarkerDescription => IsVibrationLimitEnabled ? R["LiveView_Limit"] : string.Empty;
         WarningState VibrationWarning { get; set; }
         private readonly WarningRim WarningRimDeflection;
         private WarningRim WarningRimMachineLoad;
@@ -103,7 +93,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
 
 
         double Deflection { get; set; }
-        string DeflectionMarkerDescription => IsDeflectionLimitEnabled ? R[Localization.LiveView_Limit] : string.Empty;
+        string DeflectionMarkerDescription => IsDeflectionLimitEnabled ? R["LiveView_Limit"] : string.Empty;
 
         WarningState DeflectionWarning { get; set; }
         string DeflectionWarningCssClass => GetBackgroundCssClassFromWarningState(DeflectionWarning);
@@ -113,7 +103,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
         double ForceValueY { get; set; }
 
         double Load { get; set; }
-        string LoadMarkerDescription => IsLoadLimitEnabled ? R[Localization.LiveView_Limit] : string.Empty;
+        string LoadMarkerDescription => IsLoadLimitEnabled ? R["LiveView_Limit"] : string.Empty;
 
         WarningState LoadWarning { get; set; }
         string LoadWarningCssClass => GetBackgroundCssClassFromWarningState(LoadWarning);
@@ -240,11 +230,11 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
                 };
                 var notificationRespones = await notificationService.NotifyRequestAsync(
                                                 sender: this,
-                                                sourceId: null,
+                                                connectionId: null,
                                                 title: "Mapping min max",
-                                                description: $"The graph will use <= noise level as 0 %, and Maximum as 100 %",
-                                                priority: NotificationPriority.Low,
-                                                inputParameters: inputs,
+                                                message: $"The graph will use <= noise level as 0 %, and Maximum as 100 %",
+                                                priority: NotificationPriority.Info,
+                                                inputs: inputs,
                                                 cancellationToken: default);
 
 
@@ -358,16 +348,15 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
         static string GetCssClassFromWarningState(WarningState warningState) => warningState switch
         {
             WarningState.Normal => StatusDefaultCssClass,
-            WarningState.NormalDuringIncut => "status-incut",
             WarningState.Warning => "status-warning",
-            WarningState.Danger => "status-danger",
+            WarningState.Critical => "status-danger",
             _ => StatusDefaultCssClass,
         };
 
         static string GetBackgroundCssClassFromWarningState(WarningState warningState) => warningState switch
         {
             WarningState.Warning => "bg-warning",
-            WarningState.Danger => "bg-danger",
+            WarningState.Critical => "bg-danger",
             _ => "bg-transparent"
         };
 
@@ -381,7 +370,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
         static double GetPercentageOfLimit(double value, double limit)
         {
             return
-            value.Map(fromMinimum: 0, fromMaximum: limit, toMinimum: 0, toMaximum: 1);
+            value.Map(sourceMinimum: 0, sourceMaximum: limit, targetMinimum: 0.0, targetMaximum: 1.0);
         }
 
         private void SubscribeData()
@@ -390,7 +379,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
 
             if (CurrentTool is SilentToolsRepresentation silentToolsRepresentation)
             {
-                if (!silentToolsRepresentation.Features.Contains(AppFeature.LiveView))
+                if (!silentToolsRepresentation.Features.Contains(AppFeature.LiveViewBase))
                 {
                     if (Log.CheckLogLevel(Common.Logging.LogLevel.Information))
                     {
@@ -412,7 +401,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
                 {
                     Log.Write(Common.Logging.LogLevel.Verbose, "Subscribing data on live view.");
                 }
-                if (silentToolsRepresentation.Features.Contains(AppFeature.LoadMeasurement))
+                if (silentToolsRepresentation.Features.Contains(AppFeature.LiveViewLoad))
                 {
                     NoLoadCssClass = string.Empty;
                 }

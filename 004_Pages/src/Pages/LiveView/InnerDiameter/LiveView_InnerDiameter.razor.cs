@@ -317,7 +317,7 @@ public partial class LiveView_InnerDiameter : SubscribingComponent, IDisposable
         if (userPreferences.IsAuditoryAlarmForTemperatureActive)
             warningStates.Add(TemperatureWarning);
 
-        WarningState maxWarningState = WarningState.Inactive;
+        WarningState maxWarningState = WarningState.None;
         foreach (var warningState in warningStates)
         {
             if (warningState > maxWarningState)
@@ -423,7 +423,7 @@ public partial class LiveView_InnerDiameter : SubscribingComponent, IDisposable
         return warningState switch
         {
             WarningState.Warning => "bg-warning",
-            WarningState.Alarm => "bg-danger",
+            WarningState.Critical => "bg-danger",
             _ => "bg-transparent",
         };
     }
@@ -458,7 +458,7 @@ public partial class LiveView_InnerDiameter : SubscribingComponent, IDisposable
             if(Log.CheckLogLevel(LogLevel.Debug))
                 Log.Write(LogLevel.Debug, "Subscribing data on live view.");
 
-            if (!silentTools.Features.Contains(AppFeature.Load))
+            if (!silentTools.Features.Contains(AppFeature.LiveViewLoad))
                 NoLoadCssClass = " no-load";
             else
                 NoLoadCssClass = string.Empty;
@@ -609,7 +609,7 @@ public partial class LiveView_InnerDiameter : SubscribingComponent, IDisposable
 
         var observableIsResetting = MachineService.StatusSource
             .StartWith(MachineService.StatusSource.Output)
-            .Select(s => s == MachineStatus.ResetMachine)
+            .Select(s => s == MachineStatus.Connected)
             .DistinctUntilChanged();
 
         MachineSubscription = new CompositeDisposable()
