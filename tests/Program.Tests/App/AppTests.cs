@@ -1,0 +1,124 @@
+using Bunit;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using Eldatix.Mitedor.BrameNia.Blazor.Components;
+using Eldatix.Mitedor.BrameNia.Blazor.Components.Modal;
+using Eldatix.Mitedor.BrameNia.ClientBackend;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Localization;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
+using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.AcceptSlaa;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.SilentToolsPlus;
+using Eldatix.Mitedor.Common.Communication;
+using Eldatix.Mitedor.Common.Communication.Mock;
+using BlazorApp = Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Program;
+
+namespace Program.Tests.App;
+
+public class AppTests
+{
+    private class TestDeviceWatcherProvider(DeviceWatcher watcher) : DeviceWatcherProviderBase(watcher);
+
+    // The program's host on a free port of this machine, its storage in a folder of its own
+    private static WebApplication CreateApp(string storagePath, string environment = "Production", Action<IServiceCollection>? configureServices = null) =>
+        BlazorApp.CreateApp(["--urls=http://127.0.0.1:0", $"--StoragePath={storagePath}", $"--environment={environment}"], configureServices);
+
+    private static HttpClient StartClient(WebApplication app)
+    {
+        app.StartAsync().GetAwaiter().GetResult();
+        var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        return new HttpClient { BaseAddress = new Uri(address) };
+    }
+
+    // The components of a page, with the services of the running program
+    private static BunitContext CreateContext(WebApplication app)
+    {
+        var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.AddFallbackServiceProvider(app.Services);
+        return context;
+    }
+
+    private static void AcceptAgreement(WebApplication app)
+    {
+        var settings = app.Services.GetRequiredService<ISettingsManager>();
+        var customer = settings.GetSettings<CustomerInformation>();
+        customer.LastAcceptedSlaaVersion = TermsAndConditions.Version;
+        settings.SaveSettings(customer);
+        app.Services.GetRequiredService<AppState>().SetUserMustAcceptSlaa();
+    }
+
+    [Fact]
+    public async Task TheStartBuildsEveryRegisteredService()
+    {
+        // In Development the provider checks every registration and its lifetime as it is built
+        await using var app = CreateApp(Directory.CreateTempSubdirectory().FullName, "Development");
+        using var scope = app.Services.CreateScope();
+
+        Assert.NotSame(app.Services.GetRequiredService<INotificationService>(), scope.ServiceProvider.GetRequiredKeyedService<INotificationService>("Scoped"));
+        Assert.NotEmpty(app.Services.GetRequiredService<IBrameNiaBackendProvider>().BrameNiaBackends);
+    }
+
+    [Fact]
+    public async Task RootShowsTheAgreementUntilItIsAcceptedThenThePages()
+    {
+        await using var app = CreateApp(Directory.CreateTempSubdirectory().FullName);
+        using var client = StartClient(app);
+        Assert.Contains("Common_Accept", await client.GetStringAsync("/"));
+
+        using (var context = CreateContext(app))
+        {
+            var page = context.Render<AcceptSlaa>();
+            page.FindAll("button").Single(b => b.TextContent.Contains("Common_Accept")).Click();
+        }
+
+        Assert.False(app.Services.GetRequiredService<AppState>().UserMustAcceptSlaa);
+        foreach (var route in new[] { "/", "/settings/application", "/connect", "/machine", "/liveview_innerdiameter", "/liveview_outerdiameter", "/help", "/help/termsAndConditionsViewerPage" })
+        {
+            var response = await client.GetAsync(route);
+            Assert.True(response.IsSuccessStatusCode, route);
+            Assert.DoesNotContain("Common_Accept", await response.Content.ReadAsStringAsync());
+        }
+    }
+
+    [Fact]
+    public async Task SettingsPageSavesTheLengthUnitThroughTheSettingsManager()
+    {
+        var storagePath = Directory.CreateTempSubdirectory().FullName;
+        await using (var app = CreateApp(storagePath))
+        {
+            using var context = CreateContext(app);
+            var page = context.Render<SetApplicationSettings>();
+            var modal = page.FindComponents<ModalGeneric>().Single(m => m.Instance.TextTitle == "Application_Settings");
+            await page.InvokeAsync(modal.Instance.Activate);
+            var lengthUnits = page.WaitForComponent<FormRadioEnum<LengthUnit>>();
+            await page.InvokeAsync(() => lengthUnits.Instance.SelectionChanged.InvokeAsync(LengthUnit.inch));
+            await page.InvokeAsync(() => modal.Instance.ExitEvent.InvokeAsync(true));
+            Assert.Equal(LengthUnit.inch, UnitHelper.CurrentLengthUnit);
+        }
+
+        using var settings = new SettingsManager(new MockStoragePathProvider(storagePath), new MockSystemInfoService());
+        Assert.Equal(LengthUnit.inch, settings.GetSettings<UserPreferences>().LengthUnit);
+    }
+
+    [Fact]
+    public async Task ConnectPageListsTheToolsTheDeviceWatchersFind()
+    {
+        var watcher = new MockDeviceWatcher();
+        await using var app = CreateApp(Directory.CreateTempSubdirectory().FullName,
+            configureServices: services => services.AddSingleton<IDeviceWatcherProvider>(new TestDeviceWatcherProvider(watcher)));
+        using var client = StartClient(app);
+        AcceptAgreement(app);
+
+        watcher.AddDevice(new MockConnectableDevice(new MockIdentifier("tool-1", "SilentTools 4711")));
+        watcher.AddDevice(new MockConnectableDevice(new MockIdentifier("other-1", "Headset")));
+
+        var page = await client.GetStringAsync("/connect");
+        Assert.Contains("SilentTools 4711", page);
+        Assert.DoesNotContain("Headset", page);
+    }
+}
