@@ -17,7 +17,12 @@ public class BrameNiaBackendProvider : IBrameNiaBackendProvider
         {
                 var backendType = typeof(IBrameNiaBackend);
                 var backends = AppDomain.CurrentDomain.GetAssemblies()
-                        .SelectMany(a => a.GetTypes())
+                        .SelectMany(a =>
+                        {
+                                // An assembly whose types don't all load (e.g. one built for another platform) gives the types that do.
+                                try { return a.GetTypes(); }
+                                catch (ReflectionTypeLoadException e) { return e.Types.OfType<Type>(); }
+                        })
                         .Where(t => t.IsInterface
                                     && backendType.IsAssignableFrom(t)
                                     && !t.IsGenericType
