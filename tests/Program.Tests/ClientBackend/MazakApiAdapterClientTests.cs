@@ -11,6 +11,7 @@ using ymzAPICore;
 namespace Program.Tests.ClientBackend;
 
 /// <summary>The client backend's Mazak service talking to the adapter program of 003 over its named pipe.</summary>
+[Collection("Mazak adapter")]
 public class MazakApiAdapterClientTests
 {
     [Fact]

@@ -6,6 +6,8 @@ using ProtoBuf;
 namespace Program.Tests.MazakAdapter;
 
 /// <summary>The adapter program started by its own Main, talked to over its named pipe as the client backend does.</summary>
+// The adapters of these tests share their settings file (the user's local app data): one at a time.
+[Collection("Mazak adapter")]
 public class MazakApiAdapterTests
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
