@@ -16,9 +16,13 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Navigation;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Beta.LiveReference;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playground.DevelopmentModules.AzureDataStorage.Services;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Group;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.NavMenu;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.SilentToolsPlus;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
 {
@@ -84,6 +88,20 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
             services.AddSingleton<FftRecorderService>();
             services.AddScoped<ConfigurationExportImport>();
             services.AddScoped<LiveDataJSHandler>();
+
+            // Tool status check, reports and the live reference
+            services.AddSingleton<ToolCheckModule>();
+            services.AddSingleton<ReferenceCutProcessor>();
+            services.AddScoped<ILiveReferenceDataService, LiveReferenceDataService>();
+
+            // Azure data storage (playground): off unless the cut-file sync settings enable it
+            services.AddSingleton<AzureAuthenticationService>();
+            services.AddSingleton<IAuditLogCosmosService, AuditLogCosmosService>();
+            services.AddSingleton<IAuditService, AuditService>();
+            services.AddSingleton<ICosmosDbService, CosmosDbService>();
+            services.AddSingleton<IAzureBlobStorageService, AzureBlobStorageService>();
+            services.AddSingleton<IRecordingOrchestrator, RecordingOrchestrator>();
+            services.AddScoped<ConflictManagementService>();
         }
 
         /// <summary>Binds the options that the services read to their sections of the app settings.</summary>
