@@ -176,7 +176,7 @@ public class ToolSetupGraph : SubscribingComponent
 
 	private void SubscribeData()
 	{
-		if (CurrentToolService.CurrentTool?.ToolState != ToolState.Angle)
+		if (CurrentToolService.CurrentTool?.ToolState != ToolState.Ready)
 			return;
 
 		if (Log.CheckLogLevel(LogLevel.Debug))
