@@ -138,7 +138,7 @@ internal class WpfExportFileProvider : IExportFileProvider
 			{
 				double total = sourcePaths.Count();
 				var copied = 0;
-				var xx = notificationService.NotifyProgressSingle(this, "Button_Export", "Common_Exporting", NotificationPriority.Low);
+				var xx = notificationService.NotifyProgressSingle(this, "Button_Export", "Common_Exporting", NotificationPriority.Info);
 				foreach(var sourcePath in sourcePaths)
 				{
 					try
@@ -146,27 +146,27 @@ internal class WpfExportFileProvider : IExportFileProvider
 						var fileName = Path.GetFileName(sourcePath);
 						var targetFile = Path.Combine(targetPath, fileName);
 						File.Copy(sourcePath, targetFile);
-						xx.progressCallback?.Report(++copied / total);
+						xx.ProgressHandler?.Report(++copied / total);
 					}
 					catch (Exception ex)
 					{
 						Log.Write(LogLevel.Error, "Export files failed: {0}", ex.Message);
 					}
 				}
-				xx.notification.Close();
+				xx.Notification.Close();
 
 				if (copied == (int)total)
 				{
 					if (OperatingSystem.IsWindows())
 					{
-						if (await notificationService.NotifyRequestBoolAsync(this, null, "EventStatus_Success", "Export_Files_Successfull_Open_Folder", NotificationPriority.Standard, "Button_Open_Folder", "Button_Close", args: [copied, targetPath]))
+						if (await notificationService.NotifyRequestBoolAsync(this, null, "EventStatus_Success", "Export_Files_Successfull_Open_Folder", NotificationPriority.Info, "Button_Open_Folder", "Button_Close", messageArguments: [copied, targetPath]))
 						{
 							_ = Process.Start("explorer.exe", $"\"{targetPath}\"");
 						}
 					}
 					else
 					{
-						notificationService.Notify(this, "EventStatus_Success", "Export_Files_Successfull", null, NotificationPriority.Low, copied);
+						notificationService.Notify(this, "EventStatus_Success", "Export_Files_Successfull", null, NotificationPriority.Info, copied);
 					}
 				}
 			}
