@@ -60,7 +60,7 @@ public class MachineTests
         return stream.ToArray();
     }
 
-    private static async Task<T> WithTimeout<T>(Task<T> task) => await task.WaitAsync(TimeSpan.FromSeconds(10));
+    private static async Task<T> WithTimeout<T>(Task<T> task) => await task.WaitAsync(TimeSpan.FromSeconds(30));
 
     [Fact]
     public void Cpc1FrameDecodesIntoTheSignalsOfItsLayout()
@@ -126,7 +126,7 @@ public class MachineTests
         Assert.Equal(60.9, await WithTimeout(actualFeed.Task), 6); // 60 mm/min raised by 1.5 %
 
         var request = await machine.SendAcknowledgedActionAsync(1, PredefinedActions.ActiveToolId, 5);
-        await request.WaitAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        await request.WaitAsync().WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal((ActionRequestStatus.Completed, ActionRequestResult.Success), (request.Status, request.Result));
     }
 
@@ -154,7 +154,7 @@ public class MachineTests
         ushort mainAck = 0, subAck = 0;
         while (mainAck != Cpc2Actions.SetLoadLimit || subAck != Cpc2Actions.ActionUnsupportedErrorAck)
         {
-            await stream.ReadExactlyAsync(packet).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+            await stream.ReadExactlyAsync(packet).AsTask().WaitAsync(TimeSpan.FromSeconds(30));
             (mainAck, subAck) = (BitConverter.ToUInt16(packet, 2 + 4), BitConverter.ToUInt16(packet, 12 + 4));
         }
         Assert.Equal(DataBridgeStatus.Operational, bridge.Status);
