@@ -228,7 +228,7 @@ namespace Eldatix.Mitedor.Common.IsoTolerance
         public double Upper { get; }
         public double Lower { get; }
     }
-    public static class ToleranceDictionary
+    public static partial class ToleranceDictionary
     {
         public static Dictionary<int, Dictionary<string, Dictionary<int, Tolerance>>> Holes { get; set; }
         public static Dictionary<int, Dictionary<string, Dictionary<int, Tolerance>>> Shafts { get; set; }
