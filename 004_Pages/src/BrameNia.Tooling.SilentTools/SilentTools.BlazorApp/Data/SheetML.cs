@@ -1,6 +1,7 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using Eldatix.Mitedor.Common.Logging;
 using System.Globalization;
 using Path = System.IO.Path;
@@ -418,6 +419,109 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data
                 }
             }
             return cell;
+        }
+
+        /// <summary>
+        /// Exports the given data series of a data model to an xlsx-file: its custom fields, its metadata and the
+        /// descriptions of the series, then the series resampled to one common time axis, one column each.
+        /// </summary>
+        /// <param name="dataModel">The data model to export.</param>
+        /// <param name="path">Folder of the file.</param>
+        /// <param name="fileName">Name of the file, see <see cref="CheckFilename"/>.</param>
+        /// <param name="descriptions">The data series to export.</param>
+        /// <param name="customFields">Progress of the custom fields sheet.</param>
+        /// <param name="metadata">Progress of the metadata and description sheets.</param>
+        /// <param name="resampling">Progress of the resampling of the series.</param>
+        /// <param name="data">Progress of the data sheet.</param>
+        public static async Task WriteDataToFileAsync(BrameNiaDataModel dataModel, string path, string fileName, DataDescription[] descriptions, IProgress<double> customFields, IProgress<double> metadata, IProgress<double> resampling, IProgress<double> data)
+        {
+            var spreadSheet = new SpreadSheet(Path.Combine(path, fileName));
+            try
+            {
+                spreadSheet.InsertListToNewSheet(dataModel.Process.CustomFields.ToList(), "CustomFields", null, customFields);
+
+                spreadSheet.InsertObjectToNewSheet(new ExportMetaData(dataModel.Process, dataModel.Tool, dataModel.System, s => s), "Metadata");
+                var descriptionRows = descriptions.Select(d => new { d.Description, d.UnitOfMeasurement, DataTypeId = d.DataTypeId?.ToString(), DataSeriesId = d.DataSeriesId?.ToString() }).ToList();
+                spreadSheet.InsertListToNewSheet(descriptionRows, "Descriptions", null, metadata);
+
+                // Load the series and resample them onto one time axis, starting at zero, with the shortest mean sample interval among them.
+                var series = new List<List<KeyValuePair<TimeSpan, double>>>();
+                foreach (var description in descriptions)
+                {
+                    var (_, values) = await dataModel.GetDataSeriesValuesByDataDescriptionAsync(description);
+                    series.Add(values.OrderBy(v => v.Key).ToList());
+                }
+                var filled = series.Where(s => s.Count > 1).ToList();
+                var step = filled.Count > 0 ? filled.Min(s => (s[^1].Key - s[0].Key) / (s.Count - 1)) : TimeSpan.Zero;
+                if (step <= TimeSpan.Zero)
+                    step = TimeSpan.FromMilliseconds(1);
+                var end = series.Where(s => s.Count > 0).Select(s => s[^1].Key).DefaultIfEmpty(TimeSpan.Zero).Max();
+                int rows = (int)(end / step) + 1;
+
+                var columns = new double?[series.Count][];
+                for (int c = 0; c < series.Count; c++)
+                {
+                    columns[c] = Resample(series[c], step, rows);
+                    resampling?.Report((c + 1) / (double)series.Count);
+                }
+                resampling?.Report(1);
+
+                var headers = new List<string> { "TotalSeconds" };
+                headers.AddRange(descriptions.Select(d => d.Description ?? d.DataTypeId?.ToString() ?? string.Empty));
+                var worksheet = spreadSheet.AddNewWorksheet("Data", headers);
+                if (worksheet != null)
+                {
+                    var row = new double?[series.Count + 1];
+                    int lastProgress = 0;
+                    for (int r = 0; r < rows; r++)
+                    {
+                        row[0] = (step * r).TotalSeconds;
+                        for (int c = 0; c < series.Count; c++)
+                            row[c + 1] = columns[c][r];
+                        spreadSheet.AddRowToSheet(worksheet.SheetData, worksheet.NextRow++, row);
+
+                        int progressCount = (int)(100 * ((r + 1) / (double)rows));
+                        if (progressCount != lastProgress)
+                        {
+                            data?.Report((r + 1) / (double)rows);
+                            lastProgress = progressCount;
+                        }
+                    }
+                    worksheet.Worksheet.Append(worksheet.SheetData);
+                    worksheet.WorksheetPart.Worksheet = worksheet.Worksheet;
+                }
+                data?.Report(1);
+            }
+            finally
+            {
+                spreadSheet.Close();
+            }
+        }
+
+        /// <summary>
+        /// Linear interpolation of a time ordered series at the times step * i, i &lt; count; null outside the series.
+        /// </summary>
+        private static double?[] Resample(List<KeyValuePair<TimeSpan, double>> series, TimeSpan step, int count)
+        {
+            var values = new double?[count];
+            int index = 0;
+            for (int i = 0; i < count && series.Count > 0; i++)
+            {
+                var time = step * i;
+                if (time < series[0].Key || time > series[^1].Key)
+                    continue;
+                while (series[index + 1 < series.Count ? index + 1 : index].Key < time)
+                    index++;
+                var (t0, v0) = (series[index].Key, series[index].Value);
+                if (t0 >= time || index + 1 >= series.Count)
+                {
+                    values[i] = v0;
+                    continue;
+                }
+                var (t1, v1) = (series[index + 1].Key, series[index + 1].Value);
+                values[i] = v0 + (v1 - v0) * ((time - t0) / (t1 - t0));
+            }
+            return values;
         }
 
         /// <summary>
