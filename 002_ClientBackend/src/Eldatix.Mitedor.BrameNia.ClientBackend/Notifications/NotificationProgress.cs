@@ -111,7 +111,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Notifications
             }
 
             ProgressValues = new double[totalProgressValues];
-            ProgressInfos = new TextWithArguments[totalProgressValues];
+            ProgressInfos = new TextWithArguments[Math.Max(numberOfProgresses, totalProgressValues)]; // the callers name each progress (phases[i])
             for (int i = 0; i < ProgressInfos.Length; i++)
             {
                 ProgressInfos[i] = TextWithArguments.Empty;

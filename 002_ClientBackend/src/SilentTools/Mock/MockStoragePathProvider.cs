@@ -3,5 +3,5 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
 public class MockStoragePathProvider(string basePath) : StoragePathProviderBase
 {
     public override string BasePath { get; } = basePath;
-    public override string TempPath => Path.Combine(BasePath, "tmp");
+    public override string TempPath => GetFolderPath(BasePath, "tmp");
 }
