@@ -10,6 +10,7 @@ public class LazyValue<T> : ILazyValue, IDisposable
 {
     private readonly object _lock = new();
     private bool _isValid;
+    private bool _isComputing;
     private T _value;
 
     /// <summary>
@@ -34,7 +35,7 @@ public class LazyValue<T> : ILazyValue, IDisposable
     public Func<T> InitFunction { get; set; }
 
     /// <summary>
-    /// Gets the value, computed once after each invalidation.
+    /// Gets the value, computed once after each invalidation; a read during the computation gets the value held.
     /// </summary>
     public T Value
     {
@@ -42,10 +43,18 @@ public class LazyValue<T> : ILazyValue, IDisposable
         {
             lock (_lock)
             {
-                if (!_isValid && InitFunction != null)
+                if (!_isValid && !_isComputing && InitFunction != null)
                 {
-                    _value = InitFunction();
-                    _isValid = true;
+                    _isComputing = true;
+                    try
+                    {
+                        _value = InitFunction();
+                        _isValid = true;
+                    }
+                    finally
+                    {
+                        _isComputing = false;
+                    }
                 }
                 return _value;
             }
