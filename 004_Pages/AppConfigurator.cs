@@ -24,7 +24,7 @@ using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.NavMenu;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.SilentToolsPlus;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
 
-namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
+namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data
 {
     /// <summary>
     /// Registers and starts the services of the Blazor app, for every host that runs it (the WPF window of

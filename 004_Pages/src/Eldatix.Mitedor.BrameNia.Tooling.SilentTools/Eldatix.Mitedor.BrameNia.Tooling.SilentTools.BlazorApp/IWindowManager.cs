@@ -31,7 +31,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
         public enum WindowStateChangedTo
         {
             Normal,
-            Maximized
+            Maximized,
+            Restore
         }
 
         public class WindowStateChangeEventArgs : EventArgs
