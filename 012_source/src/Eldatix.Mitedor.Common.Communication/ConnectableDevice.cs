@@ -31,6 +31,11 @@ namespace Eldatix.Mitedor.Common.Communication
 
         public DateTime? LastConnected { get; protected set; }
 
+        /// <summary>
+        /// Whether a connection to the device has been tried.
+        /// </summary>
+        public bool HasTriedConnecting { get; private set; }
+
         public ConnectionState State
         {
             get => state;
@@ -58,6 +63,7 @@ namespace Eldatix.Mitedor.Common.Communication
                 return State;
             }
 
+            HasTriedConnecting = true;
             State = ConnectionState.Connecting;
             try
             {

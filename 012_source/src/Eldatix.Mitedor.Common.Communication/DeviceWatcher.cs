@@ -35,6 +35,11 @@ namespace Eldatix.Mitedor.Common.Communication
 
         public bool IsRunningContinuously { get; set; }
 
+        /// <summary>
+        /// The devices found and not lost, by id.
+        /// </summary>
+        public IReadOnlyDictionary<string, ConnectableDevice> DevicesAvailable => _connectableDevicesAvailable;
+
         public WatcherState State
         {
             get => state;
