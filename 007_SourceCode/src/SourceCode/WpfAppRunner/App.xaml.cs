@@ -19,11 +19,9 @@ using Eldatix.Mitedor.Common.Extensions;
 using System.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using ProtoBuf;
-using Eldatix.Mitedor.Common.Communication.ProtocolConverter;
 using Microsoft.Extensions.Configuration;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
 using Microsoft.JSInterop;
-using static Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Controllers.GetExternalConnectionStatus;
 using Microsoft.AspNetCore.Components.WebView.Wpf;
 using Microsoft.Web.WebView2.Core;
 

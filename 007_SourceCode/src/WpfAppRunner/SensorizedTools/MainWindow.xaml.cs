@@ -22,6 +22,7 @@ using Eldatix.Mitedor.BrameNia.Blazor.Components.Navigation;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.Api;
+using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp;
@@ -31,6 +32,7 @@ using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Localization;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.SilentToolsPlus;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
 using Size = System.Windows.Size;
+using static WpfAppRunner.InteropHelperConsts;
 
 namespace WpfAppRunner
 {
@@ -43,6 +45,7 @@ namespace WpfAppRunner
         private string languageCode;
         private bool isMachineConnectedConfirmedClosing = false;
         private bool isClosing = false;
+        private WindowManager? windowManager;
 
         public MainWindow()
         {
@@ -353,7 +356,7 @@ namespace WpfAppRunner
             if (Log.CheckLogLevel(LogLevel.Trace)) { Log.Write(LogLevel.Trace, "Closing: Got notification service"); }
             var machineService = services.GetService<IMachineService>();
             if (Log.CheckLogLevel(LogLevel.Trace)) { Log.Write(LogLevel.Trace, "Closing: Got machine service"); }
-            if (machineService != null && machineService.Status != Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.MachineStatus.NotInitialized && !isMachineConnectedConfirmedClosing)
+            if (machineService != null && machineService.Status != Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.MachineStatus.Unavailable && !isMachineConnectedConfirmedClosing)
             {
                 isClosing = true;
                 e.Cancel = true;
@@ -365,7 +368,7 @@ namespace WpfAppRunner
                 if (Log.CheckLogLevel(LogLevel.Trace)) { Log.Write(LogLevel.Trace, "Closing: Before yield task"); }
                 await Task.Yield();
                 if (Log.CheckLogLevel(LogLevel.Trace)) { Log.Write(LogLevel.Trace, "Closing: After yield task"); }
-                if (await notifications.NotifyRequestBoolAsync(this, default, "Common_Confirm", "QuitApplication_Confirm_Message", NotificationPriority.Blocking, "Common_QuitApplication", "Button_Cancel"))
+                if (await notifications.NotifyRequestBoolAsync(this, default, "Common_Confirm", "QuitApplication_Confirm_Message", NotificationPriority.CustomerConfirmation, "Common_QuitApplication", "Button_Cancel"))
                 {
                     isMachineConnectedConfirmedClosing = true;
                     isClosing = false;
@@ -387,7 +390,7 @@ namespace WpfAppRunner
                 var recorderService = services.GetService<IDataModelRecorderService>();
 
                 var toolCheckModule = services.GetService<ToolCheckModule>();
-                if (toolCheckModule?.State == ToolCheckState.Active)
+                if (toolCheckModule?.State == ToolCheckState.Running)
                 {
                     isClosing = true;
                     e.Cancel = true;
@@ -397,7 +400,7 @@ namespace WpfAppRunner
                         return;
                     }
                     await Task.Yield();
-                    if (await notifications.NotifyRequestBoolAsync(this, default, "ToolCheck_StopConfirmation_Title", "ToolCheck_StopConfirmation_Message", NotificationPriority.Blocking, "ToolCheck_StopAndQuit", "Button_Cancel"))
+                    if (await notifications.NotifyRequestBoolAsync(this, default, "ToolCheck_StopConfirmation_Title", "ToolCheck_StopConfirmation_Message", NotificationPriority.CustomerConfirmation, "ToolCheck_StopAndQuit", "Button_Cancel"))
                     {
                         await toolCheckModule.StopToolCheckAsync(true);
                         isClosing = false;
@@ -423,7 +426,7 @@ namespace WpfAppRunner
                         return;
                     }
                     await Task.Yield();
-                    if (await notifications.NotifyRequestBoolAsync(this, default, "Recording_StopRecordingConfirmation_Title", "Recording_StopRecordingConfirmation_Message", NotificationPriority.Blocking, "Recording_StopRecording", "Button_Cancel"))
+                    if (await notifications.NotifyRequestBoolAsync(this, default, "Recording_StopRecordingConfirmation_Title", "Recording_StopRecordingConfirmation_Message", NotificationPriority.CustomerConfirmation, "Recording_StopRecording", "Button_Cancel"))
                     {
                         var result = await recorderService!.StopRecordingAsync();
                         if (result?.WaitForPendingUserInput is not null)
@@ -442,7 +445,7 @@ namespace WpfAppRunner
                 else
                 {
                     mainWindow.Visibility = Visibility.Collapsed;
-                    var toolService = GetServiceProvider().GetService<IBrameNiaBackendProvider>()?.BrameNiaBackends?.SelectMany(cb => cb.Tools)?.Where(t => t.State == ToolRepresentationState.Connected)?.ToList();
+                    var toolService = GetServiceProvider().GetService<IBrameNiaBackendProvider>()?.BrameNiaBackends?.SelectMany(cb => cb.Tools)?.Where(t => t.State == ToolRepresentationState.Ready)?.ToList();
 
                     if (toolService is not null && toolService.Count > 0)
                     {
