@@ -15,6 +15,7 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Navigation;
+using Eldatix.Mitedor.BrameNia.Licensing.Online;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Beta.LiveReference;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playground.DevelopmentModules.AzureDataStorage.Services;
@@ -112,6 +113,15 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
             services.Configure<BackendConfig>(nameof(JalvonoBackend), backendConfig.GetSection(nameof(JalvonoBackend)));
             services.Configure<BackendConfig>(nameof(BobbenBackend), backendConfig.GetSection(nameof(BobbenBackend)));
             services.Configure<LicenseManagerOptions>(config.GetSection(LicenseManagerOptions.LicenseManager));
+            // The online licence manager's login and licence servers: its defaults name the maker's, the settings name others.
+            if (config["OnlineLicenseManager:LoginServerAddress"] is { } loginServerAddress)
+            {
+                OnlineLicenseManagerDefaults.TestLoginServerAddress = OnlineLicenseManagerDefaults.ProductionLoginServerAddress = loginServerAddress;
+            }
+            if (config["OnlineLicenseManager:LicenseServerAddress"] is { } licenseServerAddress)
+            {
+                OnlineLicenseManagerDefaults.TestLicenseServerAddress = OnlineLicenseManagerDefaults.ProductionLicenseServerAddress = licenseServerAddress;
+            }
             services.Configure<MazakApiAdapterOptions>(config.GetSection(MazakApiAdapterOptions.MazakApiAdapter));
             services.Configure<RequestLocalizationOptions>(options =>
             {

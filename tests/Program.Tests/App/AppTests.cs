@@ -1,3 +1,6 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using Bunit;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -9,12 +12,15 @@ using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Localization;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
+using Eldatix.Mitedor.BrameNia.Licensing;
+using Eldatix.Mitedor.BrameNia.Licensing.Online;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.AcceptSlaa;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.SilentToolsPlus;
 using Eldatix.Mitedor.Common.Communication;
 using Eldatix.Mitedor.Common.Communication.Mock;
+using RALBETO.LicenseManagement.Mitedor.Core.Model;
 using BlazorApp = Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Program;
 
 namespace Program.Tests.App;
@@ -24,8 +30,8 @@ public class AppTests
     private class TestDeviceWatcherProvider(DeviceWatcher watcher) : DeviceWatcherProviderBase(watcher);
 
     // The program's host on a free port of this machine, its storage in a folder of its own
-    private static WebApplication CreateApp(string storagePath, string environment = "Production", Action<IServiceCollection>? configureServices = null) =>
-        BlazorApp.CreateApp(["--urls=http://127.0.0.1:0", $"--StoragePath={storagePath}", $"--environment={environment}"], configureServices);
+    private static WebApplication CreateApp(string storagePath, string environment = "Production", Action<IServiceCollection>? configureServices = null, string[]? settings = null) =>
+        BlazorApp.CreateApp(["--urls=http://127.0.0.1:0", $"--StoragePath={storagePath}", $"--environment={environment}", .. settings ?? []], configureServices);
 
     private static HttpClient StartClient(WebApplication app)
     {
@@ -120,5 +126,47 @@ public class AppTests
         var page = await client.GetStringAsync("/connect");
         Assert.Contains("SilentTools 4711", page);
         Assert.DoesNotContain("Headset", page);
+    }
+
+    [Fact]
+    public async Task LicenceImportAndActivationAgainstTheLicenceServerStandInAreRefused()
+    {
+        await using var licenseServer = LicenseServer.Program.CreateApp(["--urls=http://127.0.0.1:0"]);
+        await licenseServer.StartAsync();
+        var server = licenseServer.Urls.Single();
+        await using var app = CreateApp(Directory.CreateTempSubdirectory().FullName, settings: [$"--LicenseManager:ApiBaseAddress={server}",
+            $"--OnlineLicenseManager:LoginServerAddress={server}", $"--OnlineLicenseManager:LicenseServerAddress={server}/licensemanagement/api/"]);
+        var licenses = app.Services.GetRequiredService<ILicenseService>();
+        var messages = new List<string>();
+        app.Services.GetRequiredService<INotificationService>().NotificationEvent += (_, e) =>
+        {
+            messages.Add(e.NotificationInstance.Message);
+            ((ButtonConfiguration)((NotificationRequest)e.NotificationInstance).Buttons.First()).Callback();
+        };
+
+        // A well-formed licence file signed by a key made here, not by the one whose public half the settings hold; twice,
+        // as the second import must still be answered.
+        using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP521);
+        var info = new LicenseResponseInfo
+        {
+            CurrentDateTime = DateTime.UtcNow.AddMinutes(-1),
+            Capability = new Capability { SerialNumber = "SN1", LicenseId = "L1", Products = [new Product { ProductId = "P", ExpirationDate = "2099-01-01", Features = [new Feature { FeatureName = "4" }] }] }
+        };
+        var file = JsonSerializer.Serialize(new { Signature = Convert.ToBase64String(otherKey.SignData(JsonSerializer.SerializeToUtf8Bytes(info), HashAlgorithmName.SHA512)), License = info });
+        foreach (var _ in new[] { 1, 2 })
+        {
+            Assert.False(await licenses.TryImportLicenseFromFileAsync(new FileRequestInfo("SN1.license", new MemoryStream(Encoding.UTF8.GetBytes(file))))
+                .WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+        Assert.Equal(new[] { KeyPhrase.License_Notification_ImportFinished_Failed_Text, KeyPhrase.License_Notification_ImportFinished_Failed_Text }, messages);
+
+        // Activation through the licence service (LicenseManager): the server answers, without a licence
+        var activation = await licenses.GetLicenseAsync("SN1");
+        Assert.Equal((LicenseResponseStatus.None, (LicenseResponseInfo?)null), (activation.Status, activation.Info));
+
+        // "Get license" of the licence page (OnlineLicenseManager, made as the page makes it): the login server refuses the client
+        var online = new OnlineLicenseManager("123", "SE01", "", "YOUR_CLIENT_ID", "YOUR_CLIENT_SECRET", Directory.CreateTempSubdirectory().FullName);
+        online.SetTestDefaults();
+        Assert.Equal(OnlineLicenseResponseStatus.InvalidClientCredentials, (await online.GetOnlineLicenseAsync("SNCORNF")).Status);
     }
 }

@@ -1,6 +1,4 @@
 using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 using Duende.IdentityModel.Jwk;
 using Eldatix.Mitedor.BrameNia.Licensing;
 using RALBETO.LicenseManagement.Mitedor.Core.Model;
@@ -44,22 +42,5 @@ public class LicenseManagerTests
         Assert.Empty(expired.LicensedFeatures);
         Assert.Equal(LicenseStatus.GracePeriod, inGrace.Status);
         Assert.Contains("LiveView", inGrace.LicensedFeatures);
-    }
-
-    [Fact]
-    public void ImportedLicenceFileSignedByAnotherKeyIsRefused()
-    {
-        using var serverKey = ECDsa.Create(ECCurve.NamedCurves.nistP521);
-        using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP521);
-        var info = Info(DateTime.Today.AddYears(1).ToString("yyyy-MM-dd"));
-        var content = JsonSerializer.SerializeToUtf8Bytes(info);
-
-        var file = new MemoryStream(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new
-        {
-            Signature = Convert.ToBase64String(otherKey.SignData(content, HashAlgorithmName.SHA512)),
-            License = info
-        })));
-
-        Assert.Equal(ImportResult.InvalidSignature, NewManager(serverKey).TryImportLicense(file, out _, "SN1"));
     }
 }

@@ -179,55 +179,60 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
             await checkingLicenseSemaphore.WaitAsync();
             var importCompletedSuccessful = false;
 
-            var importResult = Manager.TryImportLicense(licenseFileRequestInfo.FileStream, out var importedLicense,
-                                                        serialNumber);
-            switch (importResult)
+            try
             {
-                case ImportResult.Success:
-                    await notificationService.NotifyRequestOkAsync(this, null,
-                                                                   KeyPhrase.License_Notification_ImportFinished_Title,
-                                                                   KeyPhrase.License_Notification_ImportFinished_Success_Text,
-                                                                   NotificationPriority.CustomerInput,
-                                                                   messageArguments: [ConvertToDisplaySerialNumber(importedLicense.Content.Capability.SerialNumber)]);
-                    importCompletedSuccessful = true;
-                    break;
+                var importResult = Manager.TryImportLicense(licenseFileRequestInfo.FileStream, out var importedLicense,
+                                                            serialNumber);
+                switch (importResult)
+                {
+                    case ImportResult.Success:
+                        await notificationService.NotifyRequestOkAsync(this, null,
+                                                                       KeyPhrase.License_Notification_ImportFinished_Title,
+                                                                       KeyPhrase.License_Notification_ImportFinished_Success_Text,
+                                                                       NotificationPriority.CustomerInput,
+                                                                       messageArguments: [ConvertToDisplaySerialNumber(importedLicense.Content.Capability.SerialNumber)]);
+                        importCompletedSuccessful = true;
+                        break;
 
-                case ImportResult.InvalidSignature:
-                    await notificationService.NotifyRequestOkAsync(this, null,
-                                                                   KeyPhrase.License_Notification_ImportFinished_Title,
-                                                                   KeyPhrase.License_Notification_ImportFinished_Failed_Text,
-                                                                   NotificationPriority.CustomerInput);
-                    break;
+                    case ImportResult.InvalidSignature:
+                        await notificationService.NotifyRequestOkAsync(this, null,
+                                                                       KeyPhrase.License_Notification_ImportFinished_Title,
+                                                                       KeyPhrase.License_Notification_ImportFinished_Failed_Text,
+                                                                       NotificationPriority.CustomerInput);
+                        break;
 
-                case ImportResult.SystemClockOutOfSync:
-                    await notificationService.NotifyRequestOkAsync(this, null,
-                                                                   KeyPhrase.License_Notification_ImportFinished_Title,
-                                                                   KeyPhrase.License_Notification_ImportFinished_FailedClock_Text,
-                                                                   NotificationPriority.CustomerInput);
-                    break;
+                    case ImportResult.SystemClockOutOfSync:
+                        await notificationService.NotifyRequestOkAsync(this, null,
+                                                                       KeyPhrase.License_Notification_ImportFinished_Title,
+                                                                       KeyPhrase.License_Notification_ImportFinished_FailedClock_Text,
+                                                                       NotificationPriority.CustomerInput);
+                        break;
 
-                case ImportResult.WrongSerialNumber:
-                    await notificationService.NotifyRequestOkAsync(this, null,
-                                                                   KeyPhrase.License_Notification_ImportFinished_Title,
-                                                                   KeyPhrase.License_Notification_ImportFinished_FailedSerialNumber_Text,
-                                                                   NotificationPriority.CustomerInput,
-                                                                   messageArguments: new[]
-                                                                   {
-                                                                       ConvertToDisplaySerialNumber(serialNumber),
-                                                                       ConvertToDisplaySerialNumber(importedLicense.Content.Capability.SerialNumber)
-                                                                   });
-                    break;
+                    case ImportResult.WrongSerialNumber:
+                        await notificationService.NotifyRequestOkAsync(this, null,
+                                                                       KeyPhrase.License_Notification_ImportFinished_Title,
+                                                                       KeyPhrase.License_Notification_ImportFinished_FailedSerialNumber_Text,
+                                                                       NotificationPriority.CustomerInput,
+                                                                       messageArguments: new[]
+                                                                       {
+                                                                           ConvertToDisplaySerialNumber(serialNumber),
+                                                                           ConvertToDisplaySerialNumber(importedLicense.Content.Capability.SerialNumber)
+                                                                       });
+                        break;
 
-                case ImportResult.InvalidFileFormat:
-                    await notificationService.NotifyRequestOkAsync(this, null,
-                                                                   KeyPhrase.License_Notification_ImportFinished_Title,
-                                                                   KeyPhrase.License_Notification_ImportFinished_FailedFileFormat_Text,
-                                                                   NotificationPriority.CustomerInput,
-                                                                   messageArguments: [ConvertToDisplaySerialNumber(serialNumber)]);
-                    break;
+                    case ImportResult.InvalidFileFormat:
+                        await notificationService.NotifyRequestOkAsync(this, null,
+                                                                       KeyPhrase.License_Notification_ImportFinished_Title,
+                                                                       KeyPhrase.License_Notification_ImportFinished_FailedFileFormat_Text,
+                                                                       NotificationPriority.CustomerInput,
+                                                                       messageArguments: [ConvertToDisplaySerialNumber(serialNumber)]);
+                        break;
+                }
             }
-
-            checkingLicenseSemaphore.Release();
+            finally
+            {
+                checkingLicenseSemaphore.Release();
+            }
 
             return importCompletedSuccessful;
         }
