@@ -68,7 +68,9 @@ public class AppTests
     {
         await using var app = CreateApp(Directory.CreateTempSubdirectory().FullName);
         using var client = StartClient(app);
-        Assert.Contains("Common_Accept", await client.GetStringAsync("/"));
+        var agreement = await client.GetStringAsync("/");
+        Assert.Contains("Common_Accept", agreement);
+        Assert.Contains("Software licence agreement", agreement);
 
         using (var context = CreateContext(app))
         {
@@ -81,7 +83,9 @@ public class AppTests
         {
             var response = await client.GetAsync(route);
             Assert.True(response.IsSuccessStatusCode, route);
-            Assert.DoesNotContain("Common_Accept", await response.Content.ReadAsStringAsync());
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.DoesNotContain("Common_Accept", body);
+            Assert.DoesNotContain("Content not found", body);
         }
     }
 

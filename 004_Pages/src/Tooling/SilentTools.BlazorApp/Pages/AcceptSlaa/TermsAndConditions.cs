@@ -14,14 +14,14 @@ public static class TermsAndConditions
 }
 
 /// <summary>
-/// Shows the text of the software licence agreement: the embedded markdown "slaa" (see FindMarkdown).
+/// Shows the text of the software licence agreement: the embedded help markdown "termsAndConditions" (see FindMarkdown).
 /// </summary>
 public class TermsAndConditionsContainer : ComponentBase
 {
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<MarkdownOutput>(0);
-        builder.AddComponentParameter(1, "FilePath", "slaa");
+        builder.AddComponentParameter(1, "FilePath", "termsAndConditions");
         builder.CloseComponent();
     }
 }
