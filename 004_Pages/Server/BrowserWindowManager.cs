@@ -3,10 +3,11 @@ using Microsoft.JSInterop;
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
 {
     /// <summary>
-    /// The window of a browser client: other windows open as browser tabs, quitting closes the tab; full screen is the
-    /// state the pages ask for (the window's WindowManager drives the WPF window).
+    /// The window of a browser client: other windows open as browser tabs, quitting ends the program (the host stops, as
+    /// the program ends when its window closes); full screen is the state the pages ask for (the window's WindowManager
+    /// drives the WPF window).
     /// </summary>
-    public class BrowserWindowManager : IWindowManager
+    public class BrowserWindowManager(IHostApplicationLifetime lifetime) : IWindowManager
     {
         public bool IsWindowBarActive => false;
 
@@ -23,7 +24,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
 
         public void QuitApplication(IJSRuntime? iJSRuntime = null)
         {
-            iJSRuntime?.InvokeVoidAsync("close");
+            lifetime.StopApplication();
         }
 
         public void MaximizeWindow(bool fullscreen)

@@ -90,6 +90,17 @@ public class AppTests
     }
 
     [Fact]
+    public async Task QuitOnTheAgreementStopsTheHost()
+    {
+        await using var app = CreateApp(Directory.CreateTempSubdirectory().FullName);
+        using var context = CreateContext(app);
+
+        context.Render<AcceptSlaa>().FindAll("button").Single(b => b.TextContent.Contains("Common_QuitApplication")).Click();
+
+        Assert.True(app.Lifetime.ApplicationStopping.IsCancellationRequested);
+    }
+
+    [Fact]
     public async Task SettingsPageSavesTheLengthUnitThroughTheSettingsManager()
     {
         var storagePath = Directory.CreateTempSubdirectory().FullName;
