@@ -22,4 +22,26 @@ public class NPassTests
         Assert.Equal(0.02, npass.CurrentPass.DeviationAfterPassThis, 9);
         Assert.Equal(NPassProgressState.Pass, npass.ProgressState);
     }
+
+    [Fact]
+    public void TheSetupOffersTheIsoHoleDeviationsAndItsPlanRunsOverThreePasses()
+    {
+        var setup = new NPassSetup(new NPassSettings()) { InitialMeasuredDiameter = 47, TargetDiameterNominal = 50 };
+        setup.SelectedDeviation = "H";
+        setup.SelectedItgrade = "7";
+
+        Assert.Contains("H", setup.Deviations);
+        Assert.Subset(setup.DeviationAlternativesFullList.ToHashSet(), setup.Deviations.ToHashSet());
+        Assert.Equal((0.025, 0.0), (setup.UpperTolerance, setup.LowerTolerance)); // H7 over 40-50 mm
+
+        var npass = new NPassData_ProgramChange(setup, setup.Settings);
+        Assert.Equal(47 + (setup.TargetDiameter - 47) / 3, npass.CurrentPass.ToolDiameterPassThis, 9);
+        for (int pass = 1; pass <= 3; pass++)
+        {
+            Assert.Equal((NPassProgressState.Pass, pass), (npass.ProgressState, npass.CurrentPassNumber));
+            npass.UpdateMeasuredDiameter(npass.CurrentPass.ToolDiameterPassThis);
+            npass.TriggerNextPass();
+        }
+        Assert.Equal(NPassProgressState.Finish, npass.ProgressState);
+    }
 }

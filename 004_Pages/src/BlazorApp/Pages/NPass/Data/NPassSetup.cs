@@ -14,6 +14,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass.Dat
         public NPassSetup(NPassSettings settings)
         {
             Settings = settings;
+            NumberOfPasses = 3;
+            Data.DeviationAlternativesFullList = ToleranceDictionary.Holes.Values.SelectMany(deviations => deviations.Keys).Distinct().ToList();
+            HandleTolerancesWhenUserUpdatesTargetDIameterNominal();
             UpdateRoundToDigits();
             InitiateProgramDiameters();
         }
