@@ -4,9 +4,12 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging;
+using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Model;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
+using Eldatix.Mitedor.BrameNia.Machine.Data.Cpc1;
+using Eldatix.Mitedor.BrameNia.Machine.Specification.Cpc1;
 using Eldatix.Mitedor.Common;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -61,5 +64,24 @@ public class MachineManagerCpc1Tests
         Assert.Equal(1.0, settingsManager.GetSettings<ToolsMachineSettings>().LoadLimitHigh);
         var received = await logged.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal((EventType.ActionReceived, EventStatus.Failure), (received.EventType, received.Status));
+    }
+
+    [Fact]
+    public void MachineModelKeepsAFeedThatHoldsPastItsPassThroughPeriod()
+    {
+        var configuration = MachineConfiguration.CreateFromXml(Cpc1Xml);
+        using var model = MachineModel.CreateFromConfiguration(configuration);
+        var frame = new byte[configuration.GetReadAreaSize()];
+        BitConverter.GetBytes(1500).CopyTo(frame, 12);
+        int? axisModes = null;
+        var start = DateTime.UtcNow;
+
+        // The same feed, again after the pass-through period (3 s), then once more: the feed source reads its own held value.
+        foreach (var seconds in new[] { 0, 4, 5 })
+        {
+            model.Update(FromMachineData.Create(start.AddSeconds(seconds), frame, configuration, ref axisModes));
+        }
+
+        Assert.Equal(150, model.ToolCarriers.Single().ActualFeedSource.Output, 6);
     }
 }
