@@ -74,7 +74,9 @@ public class AppTests
     {
         await using var app = CreateApp(Directory.CreateTempSubdirectory().FullName);
         using var client = StartClient(app);
-        Assert.Contains("Common_Accept", await client.GetStringAsync("/"));
+        var agreement = await client.GetStringAsync("/");
+        Assert.Contains("Common_Accept", agreement);
+        Assert.Contains("Software licence agreement", agreement);
 
         using (var context = CreateContext(app))
         {
@@ -87,8 +89,21 @@ public class AppTests
         {
             var response = await client.GetAsync(route);
             Assert.True(response.IsSuccessStatusCode, route);
-            Assert.DoesNotContain("Common_Accept", await response.Content.ReadAsStringAsync());
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.DoesNotContain("Common_Accept", body);
+            Assert.DoesNotContain("Content not found", body);
         }
+    }
+
+    [Fact]
+    public async Task QuitOnTheAgreementStopsTheHost()
+    {
+        await using var app = CreateApp(Directory.CreateTempSubdirectory().FullName);
+        using var context = CreateContext(app);
+
+        context.Render<AcceptSlaa>().FindAll("button").Single(b => b.TextContent.Contains("Common_QuitApplication")).Click();
+
+        Assert.True(app.Lifetime.ApplicationStopping.IsCancellationRequested);
     }
 
     [Fact]
