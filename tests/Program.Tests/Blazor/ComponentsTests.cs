@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Bunit;
+using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input.Validation;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Localization;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Modal;
@@ -76,5 +77,17 @@ public class ComponentsTests
         var missing = localizer["No_Such_Text"];
         Assert.Equal("No_Such_Text", missing);
         Assert.True(missing.ResourceNotFound);
+    }
+
+    [Fact]
+    public void InputToggleClickRunsItsOnClick()
+    {
+        using var context = CreateContext();
+        var clicks = 0;
+        var toggle = context.Render<InputToggle>(parameters => parameters.Add(t => t.OnClick, () => clicks++));
+
+        toggle.Find(".toggleButtonContainer").Click();
+
+        Assert.Equal(1, clicks);
     }
 }
