@@ -150,8 +150,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
             }
         }
         ProcessPreset CurrentPreset => ProcessPresets[currentPresetIndex];
-        List<Partition> PartitionListFinish { get; set; }
-        List<Partition> PartitionListVibration { get; set; }
+        List<Partition> PartitionListFinish { get; set; } = [];
+        List<Partition> PartitionListVibration { get; set; } = [];
         List<Partition> PartitionListLoad { get; set; }
         double LoadDisplayMaximum { get; set; }
         double ForceDisplayMaximum => ForceMaximumValue * LoadDisplayMaximum;
