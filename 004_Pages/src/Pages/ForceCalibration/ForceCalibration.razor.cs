@@ -208,7 +208,7 @@ public class ForceCalibration : Blazor.Components.SubscribingComponent
 			else
 			{
 				await calibrator.TrySaveAsync(storagePathProvider.BasePath, systemIdService.GetSystemId());
-				navigationManager.NavigateTo("/settings", false, false);
+				navigationManager.NavigateTo("/settings/tools/silenttools", false, false);
 			}
 		}
 		else

@@ -283,7 +283,7 @@ public class ForceCalibrationFinish : SubscribingComponent
 
         else
         {
-            navMan.NavigateTo("/settings", false);
+            navMan.NavigateTo("/settings/tools/silenttools", false);
         }
     }
 
