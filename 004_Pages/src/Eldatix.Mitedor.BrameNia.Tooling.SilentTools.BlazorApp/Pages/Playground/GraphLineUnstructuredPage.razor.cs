@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
+using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGraph.GraphLineUnstructured;
 
@@ -53,7 +54,8 @@ public class GraphLineUnstructuredPage : ComponentBase, IDisposable
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<ContentEnabled>(0);
-        builder.AddAttribute(1, "ChildContent", (RenderFragment)BuildPageContent);
+        builder.AddComponentParameter(1, "IsContentEnabledFunc", (Func<DevelopmentSettings, bool>)(ds => ds.IsPlaygroundPageEnabled.GetValueOrDefault()));
+        builder.AddAttribute(2, "ChildContent", (RenderFragment)BuildPageContent);
         builder.CloseComponent();
     }
 
