@@ -257,7 +257,7 @@ public partial class CutFileOperationsPage : ComponentBase
         int numberOfRecordings = RecordDatabase.CountRecords();
         IEnumerable<RecordingIndex> recordings = RecordDatabase.GetRecordingIndexes(
             offset: 0,
-            count: 1
+            count: numberOfRecordings
         );
 
         RelayProgress<double>[] progressReports = new RelayProgress<double>[numberOfRecordings];
