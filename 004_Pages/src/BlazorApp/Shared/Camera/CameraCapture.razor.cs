@@ -24,10 +24,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Camera
             {
                 if (value != null && value != _cameraList_SelectedItem)
                 {
-                    if (_cameraList_SelectedItem != null)
-                    {
-                        StartCameraStream(value);
-                    }
+                    StartCameraStream(value);
                     _cameraList_SelectedItem = value;
                 }
             }
