@@ -1,5 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using AnybusBridge;
 using Eldatix.Mitedor.BrameNia.Machine;
 using Eldatix.Mitedor.BrameNia.Machine.Cpc1;
 using Eldatix.Mitedor.BrameNia.Machine.Cpc2;
@@ -9,6 +12,7 @@ using Eldatix.Mitedor.BrameNia.Machine.Mock;
 using Eldatix.Mitedor.BrameNia.Machine.Specification;
 using Eldatix.Mitedor.BrameNia.Machine.Specification.Cpc1;
 using Eldatix.Mitedor.BrameNia.Machine.Specification.Cpc2;
+using TORRELIO.AnybusNetBridge;
 
 namespace Program.Tests.Machine;
 
@@ -158,5 +162,33 @@ public class MachineTests
             (mainAck, subAck) = (BitConverter.ToUInt16(packet, 2 + 4), BitConverter.ToUInt16(packet, 12 + 4));
         }
         Assert.Equal(DataBridgeStatus.Operational, bridge.Status);
+    }
+
+    [Fact]
+    public async Task TorrelioDataBridgeExchangesProcessDataWithTheAnybusBridge()
+    {
+        // The Anybus bridge stand-in (stubs/AnybusBridge) on its default ports, on this machine.
+        var configuration = MachineConfiguration.CreateFromXml(Cpc1Xml);
+        using var device = new BridgeDevice(IPAddress.Loopback, new MachineSimulation(configuration, TextWriter.Null), TextWriter.Null);
+        device.Start();
+        using var bridge = new TorrelioDataBridge(IPAddress.Loopback, configuration.GetReadAreaSize(), configuration.GetWriteAreaSize())
+        {
+            TransferProtocol = ProcessDataTransferProtocol.Udp,
+            ReceiveFilterDivisor = 1
+        };
+        var operational = bridge.StatusObservable.FirstAsync(status => status == DataBridgeStatus.Operational).ToTask();
+
+        bridge.Start();
+
+        await operational.WaitAsync(TimeSpan.FromSeconds(30));
+        var machine = new Eldatix.Mitedor.BrameNia.Machine.Cpc1.Machine(configuration, bridge);
+        var feeds = new HashSet<double>();
+        var feedChanged = new TaskCompletionSource();
+        machine.DataReceived += (_, e) => { lock (feeds) { if (feeds.Add(e.Data.ActualFeedRates.Single().Value) && feeds.Count > 1) feedChanged.TrySetResult(); } };
+        await feedChanged.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        // The action goes to the bridge in the write area and its acknowledgement comes back in the read area.
+        var request = await machine.SendAcknowledgedActionAsync(1, PredefinedActions.ActiveToolId, 5);
+        await request.WaitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal((ActionRequestStatus.Completed, ActionRequestResult.Success), (request.Status, request.Result));
     }
 }

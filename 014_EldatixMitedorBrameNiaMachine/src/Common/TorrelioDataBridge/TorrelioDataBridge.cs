@@ -43,6 +43,8 @@ namespace Eldatix.Mitedor.BrameNia.Machine
 					EnableDiagnosticLogging = false,
 					ProcessDataTransferProtocol = TransferProtocol
 				};
+				// A bridge on this machine holds the process data port itself: the host takes the next one (the bridge is told which).
+				if (IPAddress.IsLoopback(_bridgeIpAddress)) dataStreamerBridgeBuilder.LocalDataPort++;
 
 				_dataStreamerBridge = dataStreamerBridgeBuilder.ToDataStreamer();
 				_dataStreamerBridge.BridgeStatusChanged += DataStreamer_BridgeStatusChanged;
