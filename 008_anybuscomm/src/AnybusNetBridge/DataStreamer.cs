@@ -527,7 +527,7 @@ namespace TORRELIO.AnybusNetBridge
             if (this.abccBridge != null)
             {
                 this.abccBridge.Dispose();
-                this.abccBridge.Abcc.StateChanged -= this.AbccBridge_Abcc_StateChanged;
+                try { this.abccBridge.Abcc.StateChanged -= this.AbccBridge_Abcc_StateChanged; } catch (InvalidOperationException) { /* the bridge never reached its ABCC */ }
                 this.abccBridge.CommunicationError -= this.AbccBridge_CommunicationError;
                 this.abccBridge = null;
                 lock (this.lockForReceivedProcessDataQueue)
