@@ -1,6 +1,6 @@
 // Stands in for the machine (its PLC) on the fieldbus behind the Anybus bridge stand-in: it fills the read area of the
 // machine configuration with values it computes over time (header, actual feed, axis positions, spindle speeds, loads,
-// the acknowledgements of the host's actions) and reports what the host writes into the write area.
+// the acknowledgements of the host's actions, its tool changes and pings) and reports what the host writes into the write area.
 using System.Diagnostics;
 using Eldatix.Mitedor.BrameNia.Machine.Data.Cpc1;
 using Eldatix.Mitedor.BrameNia.Machine.Specification;
@@ -16,6 +16,10 @@ public sealed class MachineSimulation(MachineConfiguration configuration, TextWr
     private readonly Dictionary<string, string> written = new();
     private readonly Dictionary<int, int> acknowledgements = new();
     private readonly Dictionary<int, double> feedOverrides = new(), speedOverrides = new();
+    // The machine's acknowledged action (a ping, action type 1): requested, acknowledged by the host, reset, acknowledgement reset.
+    private const int Ping = 1, ActiveToolId = 2, ActionPeriod = 20;
+    private bool isPingRequested;
+    private double nextPing = ActionPeriod / 4;
 
     public int ReadAreaSize => configuration.GetReadAreaSize();
 
@@ -60,8 +64,30 @@ public sealed class MachineSimulation(MachineConfiguration configuration, TextWr
             bool isSpeed = axis.OutputMode == PositionOrSpeedOutputMode.Speed;
             double value = isSpeed ? speed
                 : axis.Type == AxisType.Rotary ? (1500 * t * 6) % 360
-                : 100 + 80 * Math.Sin(2 * Math.PI * t / 30);
+                : 100 + 80 * Math.Sin(2 * Math.PI * t / 30 + axis.Index);
             Put(area, axis.MemoryOffset, Raw(value, isSpeed ? axis.Speed : axis.Position));
+        }
+
+        // Every 20 s the machine changes its tool and reports the new one for half a second on its first action channel.
+        foreach (var action in layout.FromMachineActionConfigurations.Take(1))
+        {
+            bool isReporting = t % ActionPeriod is > ActionPeriod / 2 and < ActionPeriod / 2 + 0.5;
+            Put(area, action.TypeMemoryOffset, (isReporting ? ActiveToolId : 0).EnsureEndianness(isLittleEndian));
+            Put(area, action.ValueMemoryOffset, (isReporting ? 1 + (int)(t / ActionPeriod) % 12 : 0).EnsureEndianness(isLittleEndian));
+        }
+
+        // And it pings the host on its first acknowledged action channel, until the host acknowledges.
+        foreach (var action in layout.FromMachineAcknowledgedActionConfigurations.Take(1))
+        {
+            lock (acknowledgements)
+            {
+                if (clock.IsRunning && !isPingRequested && t >= nextPing)
+                {
+                    (isPingRequested, nextPing) = (true, double.MaxValue);
+                    output.WriteLine($"Machine pings the host on its acknowledged action channel {action.Index}.");
+                }
+                Put(area, action.TypeMemoryOffset, (isPingRequested ? Ping : 0).EnsureEndianness(isLittleEndian));
+            }
         }
 
         // Load, power or torque of the motors in % around 40.
@@ -112,6 +138,19 @@ public sealed class MachineSimulation(MachineConfiguration configuration, TextWr
             foreach (var action in data.AcknowledgedActionRequests)
             {
                 acknowledgements[action.Index] = action.ActionType;
+            }
+
+            // The host's acknowledgement (or refusal) ends the ping; once it is reset the next ping follows a period later.
+            foreach (var ack in data.Acknowledgements.Take(1))
+            {
+                if (isPingRequested && ack.AckValue != 0)
+                {
+                    isPingRequested = false;
+                }
+                else if (!isPingRequested && nextPing == double.MaxValue && ack.AckValue == 0)
+                {
+                    nextPing = clock.Elapsed.TotalSeconds + ActionPeriod;
+                }
             }
         }
         lock (feedOverrides)
