@@ -18,7 +18,7 @@ public sealed class BridgeDevice : IDisposable
 {
     // Objects of the command channel (RemoteBridge, RemoteAbccMessage, RemoteAbccIOData, RemoteLed, RemoteStatistics, LocalAbcc).
     private const byte BridgeObject = 0x01, AbccMessageObject = 0x02, AbccIODataObject = 0x03, LedObject = 0x04, StatisticsObject = 0x06, HostAbccObject = 0xFE;
-    // Command codes of the command channel (RemoteObjectBase, RemoteBridge).
+    // Command codes of the command channel (RemoteObjectBase, RemoteBridge); Get_Attribute and Set_Attribute are the same on the message channel.
     private const byte GetAttribute = 1, SetAttribute = 2, StartCommand = 3, StopCommand = 4, ResetMountedModuleCommand = 5, HeartbeatCommand = 6;
     // Error codes of the command channel (CommandMessageStandardErrorCode).
     private const byte UnsupportedObject = 2, UnsupportedInstance = 3, UnsupportedCommand = 4, UnsupportedAttribute = 5, AttributeNotWritable = 7, TooMuchData = 8, NotEnoughData = 9;
@@ -28,7 +28,6 @@ public sealed class BridgeDevice : IDisposable
     private const byte PortNumber = 1, PortStatus = 2, VirtualAttributes = 4, TriggerCondition = 4, ReadSize = 5, WriteSize = 6, PortNumberNet = 7;
     // ABCC objects that the host addresses on the message channel: Anybus (attribute 5 setup complete, 6 exception code) and network (1 type, 3 data format; map commands).
     private const byte AnybusObject = 1, NetworkObject = 3, SetupComplete = 5, ExceptionCode = 6, NetworkType = 1, DataFormat = 3, MapAdiWriteArea = 16, MapAdiReadArea = 17;
-    // (Get_Attribute and Set_Attribute have the same codes on both channels.)
     // The base process data cycle: the trigger condition divides it.
     private const int ProcessDataCycleMs = 50;
 
