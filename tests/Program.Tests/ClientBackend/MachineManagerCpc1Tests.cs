@@ -16,6 +16,8 @@ using Microsoft.Extensions.Options;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 
+using BlazorApp = Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Program;
+
 namespace Program.Tests.ClientBackend;
 
 /// <summary>The Cpc1 machine manager on the mock data bridge, with the licence service finding no licence server.</summary>
@@ -38,17 +40,7 @@ public class MachineManagerCpc1Tests
         var storage = new MockStoragePathProvider(folder);
         var systemInfo = new MockSystemInfoService();
         using var settingsManager = new SettingsManager(storage, systemInfo);
-        string configurationPath = Path.Combine(folder, "machine.xml");
-        File.WriteAllText(configurationPath, Cpc1Xml);
-        var id = Guid.NewGuid();
-        var services = settingsManager.GetSettings<ExternalConnectivitySettings>();
-        services.ServiceConfigs[id.ToString()] = new ServiceConfig
-        {
-            ServiceId = id,
-            ServiceType = Guid.Parse(MachineManagerCpc1.ServiceTypeGuidString),
-            SpecificConfig = new MachineManagerCpc1Settings { HostName = "mock.local", ActionChannelIndex = 1, ConfigurationXmlFilePath = configurationPath },
-        };
-        settingsManager.SaveSettings(services);
+        var id = ConfigureMockMachine(settingsManager, folder);
         var serviceProvider = new ServiceCollection().AddSingleton<IStoragePathProvider>(storage).AddSingleton<ISystemInfoService>(systemInfo).BuildServiceProvider();
         var notifications = new NotificationService();
         var licenceOptions = Options.Create(new LicenseManagerOptions { ApiBaseAddress = "http://127.0.0.1:9/", ApiKey = "client" });
@@ -64,6 +56,43 @@ public class MachineManagerCpc1Tests
         Assert.Equal(1.0, settingsManager.GetSettings<ToolsMachineSettings>().LoadLimitHigh);
         var received = await logged.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal((EventType.ActionReceived, EventStatus.Failure), (received.EventType, received.Status));
+    }
+
+    // A Cpc1 machine on the mock data bridge in the settings, as the machine page saves it
+    private static Guid ConfigureMockMachine(ISettingsManager settingsManager, string folder)
+    {
+        string configurationPath = Path.Combine(folder, "machine.xml");
+        File.WriteAllText(configurationPath, Cpc1Xml);
+        var id = Guid.NewGuid();
+        var services = settingsManager.GetSettings<ExternalConnectivitySettings>();
+        services.ServiceConfigs[id.ToString()] = new ServiceConfig
+        {
+            ServiceId = id,
+            ServiceType = Guid.Parse(MachineManagerCpc1.ServiceTypeGuidString),
+            SpecificConfig = new MachineManagerCpc1Settings { HostName = "mock.local", ActionChannelIndex = 1, ConfigurationXmlFilePath = configurationPath },
+        };
+        settingsManager.SaveSettings(services);
+        return id;
+    }
+
+    [Fact]
+    public async Task TheMachineStatusOfTheProgramIsTheCpc1MachinesStatus()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        using (var settingsManager = new SettingsManager(new MockStoragePathProvider(folder), new MockSystemInfoService()))
+        {
+            ConfigureMockMachine(settingsManager, folder);
+        }
+
+        // The program's start connects the stored machine; the machine page and status bar read IMachineService.
+        await using var app = BlazorApp.CreateApp(["--urls=http://127.0.0.1:0", $"--StoragePath={folder}"]);
+        var machineService = app.Services.GetRequiredService<IMachineService>();
+        for (int i = 0; i < 600 && machineService.Status != MachineStatus.InvalidLicense; i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.Equal(MachineStatus.InvalidLicense, machineService.Status);
     }
 
     [Fact]

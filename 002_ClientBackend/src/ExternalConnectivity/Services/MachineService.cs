@@ -60,6 +60,12 @@ public class MachineService : IMachineService
         subscriptions?.Dispose();
         subscriptions = new CompositeDisposable();
 
+        // If cpc1 is enabled
+        if (this.externalConnectivity.ExternalServices.OfType<IMachineManagerCpc1>().FirstOrDefault(cpc1 => cpc1.IsEnabled) is { } cpc1)
+        {
+            statusSource.Source = cpc1.StatusSource.StartWith(cpc1.Status).ObserveOn(MainContext.RxScheduler);
+        }
+
         // If cpc2 is enabled
         if (this.externalConnectivity.ExternalServices.FirstOrDefault(es => es.ServiceType == Guid.Parse("44deff3e-ce24-44d3-84b7-b0427c3e984c")) is MachineManagerCpc2 cpc2)
         {
