@@ -25,6 +25,8 @@ using BlazorApp = Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Program
 
 namespace Program.Tests.App;
 
+// The program's services share static state (LiteDB's mapper, the licence request database): one test at a time.
+[Collection("The program")]
 public class AppTests
 {
     private class TestDeviceWatcherProvider(DeviceWatcher watcher) : DeviceWatcherProviderBase(watcher);

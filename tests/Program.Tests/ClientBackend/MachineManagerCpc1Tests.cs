@@ -21,6 +21,8 @@ using BlazorApp = Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Program
 namespace Program.Tests.ClientBackend;
 
 /// <summary>The Cpc1 machine manager on the mock data bridge, with the licence service finding no licence server.</summary>
+// The program's services share static state (LiteDB's mapper, the licence request database): one test at a time.
+[Collection("The program")]
 public class MachineManagerCpc1Tests
 {
     // Read area: header 0-7, acknowledgement 8, feed 12, action from the machine 16/20.
