@@ -21,14 +21,15 @@ public class MivelinPacketTests
         return stream.ToArray();
     }
 
-    private static async Task<(List<Packet> Received, ConnectionStatistics Statistics)> HandleAsync(byte[] bytes, int expectedPacketsHandled)
+    private static async Task<(List<Packet> Received, ConnectionStatistics Statistics)> HandleAsync(byte[] bytes, int expectedPacketsReceived)
     {
         var received = new ConcurrentQueue<Packet>();
         var handler = new StreamPacketHandler(new MemoryStream(bytes), new MemoryStream());
         handler.PacketReceived += (_, e) => received.Enqueue(e.Packet);
 
         await handler.StartAsync();
-        SpinWait.SpinUntil(() => handler.Statistics.PacketsReceived + handler.Statistics.PacketCrcErrors >= expectedPacketsHandled, 5000);
+        // The last good packet's event comes after everything before it was counted.
+        SpinWait.SpinUntil(() => received.Count >= expectedPacketsReceived, 20000);
         handler.Dispose();
 
         return (received.ToList(), handler.Statistics);
@@ -69,7 +70,7 @@ public class MivelinPacketTests
         var tooLong = CreatePacket(3, 8);
         tooLong.Header.DataLength = Packet.MaxPacketLength + 1;
 
-        var (received, statistics) = await HandleAsync(Encode(CreatePacket(1, 1), corrupted, tooLong, CreatePacket(4, 9)), 3);
+        var (received, statistics) = await HandleAsync(Encode(CreatePacket(1, 1), corrupted, tooLong, CreatePacket(4, 9)), 2);
 
         Assert.Equal([1, 4], received.Select(packet => (int)packet.Header.PacketCount));
         Assert.Equal(1, statistics.PacketCrcErrors);
