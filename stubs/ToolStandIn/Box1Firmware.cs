@@ -1,0 +1,89 @@
+// Stand-in for the tool (README, "Stand-ins"): the firmware of the Box1 module (acceleration and temperature). Its stream
+// packet is Box1Sensor.HandleStreaming's layout: the time, each enabled acceleration channel's buffer of 16-bit counts,
+// the temperature compensation flag and the thermistor's counts.
+using Eldatix.Mitedor.BrameNia.Electronics.Box1;
+
+namespace ToolStandIn;
+
+public class Box1Firmware : PeripheralFirmware
+{
+    public const uint TypeId = 156291;
+
+    private const double ZeroGCounts = 32768;
+    // Accelerometer 0 (x, y, z) is the low-g one, accelerometer 1 (x, y) the high-g one.
+    private static readonly double[] CountsPerG = [1000, 1000, 1000, 100, 100];
+    private static readonly int[] Axis = [0, 1, 2, 0, 1];
+    private const double ToolAngleDegrees = 12;
+    private const double CutVibrationHz = 420;
+
+    private readonly ToolLoad load;
+    private readonly Random noise = new();
+    private Box1StartStreamParameters parameters = new();
+    private long sampleIndex;
+
+    public Box1Firmware(ushort address, string toolName, ToolLoad load) : base(address, TypeId, 48_000_000, toolName)
+    {
+        this.load = load;
+    }
+
+    protected override bool TrySetStartStreamParameters(byte[] arguments)
+    {
+        try
+        {
+            parameters = Box1StartStreamParameters.Create(arguments);
+            return true;
+        }
+        catch (EndOfStreamException)
+        {
+            return false;
+        }
+    }
+
+    protected override void OnStreamStarted() => sampleIndex = 0;
+
+    public override IEnumerable<byte[]> TakeStreamPackets(double now)
+    {
+        var applied = load.AppliedForce;
+        var channels = parameters.EnabledAccelerometerChannels.SelectMany(enabled => enabled)
+            .Select((enabled, index) => (enabled, index)).Where(c => c.enabled).Select(c => c.index).ToArray();
+
+        return TakeBufferedPackets(now, parameters.SampleRate, parameters.BufferSize, ref sampleIndex, (writer, times) =>
+        {
+            foreach (var channel in channels)
+            {
+                foreach (var time in times)
+                {
+                    writer.Write(ToCounts(ZeroGCounts + CountsPerG[channel] * Acceleration(Axis[channel], time, applied)));
+                }
+            }
+
+            writer.Write((byte)0);
+            writer.Write(ThermistorCounts(load.Temperature(times[^1], applied)));
+        });
+    }
+
+    /// <summary>
+    /// The acceleration (g) along an axis: gravity at the tool's angle, and the vibration of the cut with some noise.
+    /// </summary>
+    private double Acceleration(int axis, double seconds, (double X, double Y)? applied)
+    {
+        var angle = ToolAngleDegrees * Math.PI / 180;
+        var gravity = axis switch { 0 => Math.Sin(angle), 1 => Math.Cos(angle), _ => 0 };
+        var vibration = load.CutEngagement(seconds, applied) * (1.2 - 0.3 * axis) * Math.Sin(2 * Math.PI * CutVibrationHz * seconds + axis);
+
+        return gravity + vibration + 0.005 * Gaussian();
+    }
+
+    private double Gaussian() => Math.Sqrt(-2 * Math.Log(1 - noise.NextDouble())) * Math.Cos(2 * Math.PI * noise.NextDouble());
+
+    private static ushort ToCounts(double counts) => (ushort)Math.Clamp(Math.Round(counts), 0, ushort.MaxValue);
+
+    /// <summary>
+    /// The 12-bit counts of the thermistor bridge (a 10 kΩ NTC, B = 3950 K, against 510 Ω) at a temperature (°C).
+    /// </summary>
+    private static ushort ThermistorCounts(double celsius)
+    {
+        var resistance = 10_000 * Math.Exp(3950 * (1 / (celsius + 273.15) - 1 / 298.15));
+        return ToCounts(4095 / (resistance / 510 + 1));
+    }
+}
