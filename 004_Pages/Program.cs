@@ -42,7 +42,11 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
             AppConfigurator.AddBlazorAppServices(services);
 
             services.AddSingleton<NavigationControl>();
-            services.AddSingleton<IDeviceWatcherProvider, SerialDeviceWatcherProvider>();
+            // The setting ToolStandIn (a device name) adds the stand-in tool of stubs/ToolStandIn to the serial devices.
+            if (builder.Configuration["ToolStandIn"] is { Length: > 0 } toolStandIn)
+                services.AddSingleton<IDeviceWatcherProvider>(new ToolStandIn.ToolStandInDeviceWatcherProvider(toolStandIn, builder.Configuration["ToolStandInForceFile"]));
+            else
+                services.AddSingleton<IDeviceWatcherProvider, SerialDeviceWatcherProvider>();
             services.AddSingleton<ISystemInfoService, MockSystemInfoService>();
             services.AddSingleton<ISessionService, SessionService>();
             services.AddScoped<IExportFileProvider, BrowserExportFileProvider>();
