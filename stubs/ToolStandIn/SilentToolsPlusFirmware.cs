@@ -55,8 +55,9 @@ internal class SilentToolsPlusFirmware
         }
 
         await packetHandler.StartAsync();
-        streamCancellation = new CancellationTokenSource();
-        streamTask = StreamAsync(streamCancellation.Token);
+        // On the thread pool: the caller's context (a page's circuit) may be the one that later stops the link.
+        var cancellation = streamCancellation = new CancellationTokenSource();
+        streamTask = Task.Run(() => StreamAsync(cancellation.Token));
     }
 
     /// <summary>
@@ -70,6 +71,9 @@ internal class SilentToolsPlusFirmware
             streamTask?.Wait();
         }
         catch (AggregateException exception) when (exception.InnerException is OperationCanceledException)
+        {
+        }
+        catch (OperationCanceledException)
         {
         }
 
