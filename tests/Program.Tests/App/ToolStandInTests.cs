@@ -6,6 +6,8 @@ using BlazorApp = Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Program
 
 namespace Program.Tests.App;
 
+// The program's services share static state (LiteDB's mapper, the licence request database): one test at a time.
+[Collection("The program")]
 public class ToolStandInTests
 {
     [Fact]
