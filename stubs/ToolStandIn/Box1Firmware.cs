@@ -1,7 +1,8 @@
 // Stand-in for the tool (README, "Stand-ins"): the firmware of the Box1 module (acceleration and temperature). Its stream
 // packet is Box1Sensor.HandleStreaming's layout: the time, each enabled acceleration channel's buffer of 16-bit counts,
-// the temperature compensation flag and the thermistor's counts.
+// the temperature compensation flag and the thermistor's counts. It leaves the factory with its accelerometers calibrated.
 using Eldatix.Mitedor.BrameNia.Electronics.Box1;
+using Eldatix.Mitedor.Common.Blob;
 
 namespace ToolStandIn;
 
@@ -24,6 +25,31 @@ public class Box1Firmware : PeripheralFirmware
     public Box1Firmware(ushort address, string toolName, ToolLoad load) : base(address, TypeId, 48_000_000, toolName)
     {
         this.load = load;
+
+        // The factory's accelerometer calibration (Box1Sensor.UpdateCalibrationValues' layout): per channel its zero-g
+        // counts and m/s² per count, axes unrotated.
+        const double g = 9.81;
+        WriteFactoryBlob(new BlobContainer
+        {
+            Calibration =
+            [
+                new CalibrationSet
+                {
+                    CalibrationSensorTypeId = 0,
+                    CalibrationTypeId = 0,
+                    Calibration =
+                    [
+                        g / CountsPerG[0], 0, 0, 0,
+                        0, g / CountsPerG[1], 0, 0,
+                        0, 0, g / CountsPerG[2], 0,
+                        ZeroGCounts, ZeroGCounts, ZeroGCounts,
+                        g / CountsPerG[3], 0, 0,
+                        0, g / CountsPerG[4], 0,
+                        ZeroGCounts, ZeroGCounts,
+                    ],
+                },
+            ],
+        });
     }
 
     protected override bool TrySetStartStreamParameters(byte[] arguments)
@@ -63,12 +89,12 @@ public class Box1Firmware : PeripheralFirmware
     }
 
     /// <summary>
-    /// The acceleration (g) along an axis: gravity at the tool's angle, and the vibration of the cut with some noise.
+    /// The acceleration (g) along an axis: gravity at the tool's angle (the angle the host reads from -X and -Y), and the vibration of the cut with some noise.
     /// </summary>
     private double Acceleration(int axis, double seconds, (double X, double Y)? applied)
     {
         var angle = ToolAngleDegrees * Math.PI / 180;
-        var gravity = axis switch { 0 => Math.Sin(angle), 1 => Math.Cos(angle), _ => 0 };
+        var gravity = axis switch { 0 => -Math.Cos(angle), 1 => -Math.Sin(angle), _ => 0 };
         var vibration = load.CutEngagement(seconds, applied) * (1.2 - 0.3 * axis) * Math.Sin(2 * Math.PI * CutVibrationHz * seconds + axis);
 
         return gravity + vibration + 0.005 * Gaussian();

@@ -57,6 +57,19 @@ public abstract class ModuleFirmware
     protected double StreamStart { get; private set; }
 
     /// <summary>
+    /// Writes what the factory leaves in the blob memory: the container serialized as the host reads it (BlobData).
+    /// </summary>
+    protected void WriteFactoryBlob(BlobContainer container)
+    {
+        var blobData = new BlobData
+        {
+            Information = new BlobInformation { BlobSize = BlobSize, BlobBufferSize = BlobBufferSize, StorageType = BlobStorageType.Eeprom },
+            Container = container,
+        };
+        blobData.GetBytesEntireBlob().CopyTo(blob, 0);
+    }
+
+    /// <summary>
     /// Counts the packets this module sends, as the host counts them per source.
     /// </summary>
     public ushort NextPacketCount() => packetCount++;
