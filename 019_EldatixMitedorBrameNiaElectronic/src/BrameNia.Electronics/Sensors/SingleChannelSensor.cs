@@ -28,7 +28,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors
 
         public IDisposable Subscribe(IObserver<double> observer)
         {
-            return ((IObservable<double>)Channel).Subscribe(observer);
+            return System.Reactive.Linq.Observable.Select((IObservable<double>)Channel, _ => Output).Subscribe(observer);
         }
 
         public IObservable<LongIndexedValue<double>> WithIndex()
