@@ -50,4 +50,13 @@
     };
     window.RealtimeLineGraph_StartToDraw = id => { const graph = graphs.get(id); if (graph) draw(graph); };
     window.RealtimeLineGraph_Dispose = id => graphs.delete(id);
+
+    // ToolStatusCheckerPage_Measure: methodName is called whenever the element with the id elementId changes size, and
+    // reads the larger of the element's width and height (-1 without an element).
+    window.observeContainerSize = (dotNetRef, methodName, elementId) => {
+        const element = document.getElementById(elementId);
+        if (element) new ResizeObserver(() => dotNetRef.invokeMethodAsync(methodName).catch(() => { })).observe(element);
+    };
+    window.getElementsWidestEdgeSizeByElementRef = element =>
+        element ? Math.round(Math.max(element.clientWidth, element.clientHeight)) : -1;
 })();
