@@ -27,11 +27,11 @@ public class ToolStandInTests
         Assert.NotNull(tool);
         Assert.Equal(ToolRepresentationState.Ready, await tool.ConnectAsync());
 
-        // The temperature comes from Box1's thermistor counts, the vibration from its acceleration buffers
+        // The temperature comes from Box1's thermistor counts, the tool's angle from its acceleration buffers
         var temperatures = await tool.StreamingData.Temperature.Take(3).ToList().Timeout(TimeSpan.FromSeconds(10));
-        var vibrations = await tool.StreamingData.Vibration.Take(10).ToList().Timeout(TimeSpan.FromSeconds(10));
+        var angles = await tool.StreamingData.ToolLevelAngle.Take(3).ToList().Timeout(TimeSpan.FromSeconds(10));
         Assert.All(temperatures, temperature => Assert.InRange(temperature, 15, 45));
-        Assert.True(vibrations.Distinct().Count() > 1);
+        Assert.All(angles, angle => Assert.InRange(angle, 10, 14));
 
         await tool.DisconnectAsync();
     }
