@@ -1,8 +1,10 @@
 // Stand-in for the BlazorWebView control of Microsoft.AspNetCore.Components.WebView.Wpf (not served by any registry
-// here): only the members that the WPF runner (007) calls. It renders nothing: its WebView2 is made but never shown
-// or navigated. Once loaded it raises BlazorWebViewInitializing, then BlazorWebViewInitialized, as the control does
-// before and after it sets up its WebView2, so the windows' handlers run.
+// here): only the members that the WPF runner (007) calls or sets in its XAML (HostPage, Services, RootComponents).
+// It renders nothing: its WebView2 is made but never shown or navigated, and the host page, services and root
+// components are kept but not used. Once loaded it raises BlazorWebViewInitializing, then BlazorWebViewInitialized, as
+// the control does before and after it sets up its WebView2, so the windows' handlers run.
 using System;
+using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.FileProviders;
@@ -28,6 +30,15 @@ public class BlazorWebView : Control
         };
     }
 
+    // The host page's path under the program's folder, e.g. wwwroot/index.html.
+    public string? HostPage { get; set; }
+
+    // The services that the root components and the control use.
+    public IServiceProvider? Services { get; set; }
+
+    // The components rendered into the host page, each at its element.
+    public RootComponentsCollection RootComponents { get; } = new RootComponentsCollection();
+
     // The path that the web view opens first.
     public string StartPath { get; set; } = "/";
 
@@ -39,4 +50,16 @@ public class BlazorWebView : Control
 
     // The files served to the web view: those under the host page's folder.
     public virtual IFileProvider CreateFileProvider(string contentRootDir) => new PhysicalFileProvider(contentRootDir);
+}
+
+// A component rendered into the host page: its type, at the element that the selector names.
+public class RootComponent
+{
+    public string? Selector { get; set; }
+
+    public Type? ComponentType { get; set; }
+}
+
+public class RootComponentsCollection : ObservableCollection<RootComponent>
+{
 }
