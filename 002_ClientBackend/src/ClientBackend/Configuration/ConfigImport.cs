@@ -12,8 +12,9 @@ public static class ConfigImport
 {
     #region Static Fields
 
-    const string X = "<public-key-x-base64>";
-    const string Y = "<public-key-y-base64>";
+    // A P-521 public key made here, its private half kept nowhere: no config verifies, every signed config is refused
+    const string X = "AERvX/nawQU0bT613dEyrVchcwD5eEKl7v4Y8oC/b+m5wxFC6g/nP8ZwMTQZwZUQo4vtJyVId+ynaXk/QbPhTTm4";
+    const string Y = "AK6uH0oI2JpTRF3TW5qSesW/nFtABUD4Mi/mlftD+Zfz45+zxFrzUlJQB9judd2V4vipf+twP2Zz79jSD+Iw/Yey";
 
     #endregion
 
