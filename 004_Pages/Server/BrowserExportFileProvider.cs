@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.JSInterop;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
@@ -10,10 +11,12 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
     public class BrowserExportFileProvider : IExportFileProvider
     {
         private readonly NavigationManager navigationManager;
+        private readonly IJSRuntime jsRuntime;
 
-        public BrowserExportFileProvider(NavigationManager navigationManager)
+        public BrowserExportFileProvider(NavigationManager navigationManager, IJSRuntime jsRuntime)
         {
             this.navigationManager = navigationManager;
+            this.jsRuntime = jsRuntime;
         }
 
         public static string GetDownloadUri(string sourcePath) =>
@@ -29,7 +32,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp
         {
             foreach (var sourcePath in sourcePaths)
             {
-                await ExportFileAsync(sourcePath);
+                await jsRuntime.InvokeVoidAsync("downloadFile", GetDownloadUri(sourcePath));
             }
         }
     }

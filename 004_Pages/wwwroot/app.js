@@ -10,6 +10,9 @@
     window.blazorFocus = element => element?.focus();
     window.goBack = () => history.back();
 
+    // BrowserExportFileProvider: a download of each of several files (a navigation per file would replace the one before).
+    window.downloadFile = uri => Object.assign(document.createElement("a"), { href: uri, download: "" }).click();
+
     // HistoryGraph: a line graph on a canvas of the data sets that the page appends (timestamps in milliseconds),
     // each scaled between its minimum and maximum, showing the last historySeconds, redrawn at most every frameTime ms.
     const graphs = new Map();
