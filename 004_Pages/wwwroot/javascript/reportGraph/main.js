@@ -85,7 +85,7 @@ function draw() {
     const host = document.getElementById(ids.global);
     if (!host) return;
     host.replaceChildren();
-    const shown = series.filter(s => active[s.dataTypeId] !== false).slice(0, Math.max(1, zoom));
+    const shown = series.filter(s => active[s.dataTypeId] !== false);
     const [t0, t1] = view ?? fullSpan();
     const width = host.clientWidth || 800, rowHeight = 160;
     const x = t => (t - t0) / Math.max(1, t1 - t0) * width;
