@@ -77,13 +77,13 @@ public class AppTests
         await using var app = CreateApp(Directory.CreateTempSubdirectory().FullName);
         using var client = StartClient(app);
         var agreement = await client.GetStringAsync("/");
-        Assert.Contains("Common_Accept", agreement);
+        Assert.Contains(">Accept</button>", agreement);
         Assert.Contains("Software licence agreement", agreement);
 
         using (var context = CreateContext(app))
         {
             var page = context.Render<AcceptSlaa>();
-            page.FindAll("button").Single(b => b.TextContent.Contains("Common_Accept")).Click();
+            page.FindAll("button").Single(b => b.TextContent == "Accept").Click();
         }
 
         Assert.False(app.Services.GetRequiredService<AppState>().UserMustAcceptSlaa);
@@ -92,7 +92,7 @@ public class AppTests
             var response = await client.GetAsync(route);
             Assert.True(response.IsSuccessStatusCode, route);
             var body = await response.Content.ReadAsStringAsync();
-            Assert.DoesNotContain("Common_Accept", body);
+            Assert.DoesNotContain(">Accept</button>", body);
             Assert.DoesNotContain("Content not found", body);
         }
     }
@@ -103,7 +103,7 @@ public class AppTests
         await using var app = CreateApp(Directory.CreateTempSubdirectory().FullName);
         using var context = CreateContext(app);
 
-        context.Render<AcceptSlaa>().FindAll("button").Single(b => b.TextContent.Contains("Common_QuitApplication")).Click();
+        context.Render<AcceptSlaa>().FindAll("button").Single(b => b.TextContent == "Quit").Click();
 
         Assert.True(app.Lifetime.ApplicationStopping.IsCancellationRequested);
     }
@@ -116,7 +116,7 @@ public class AppTests
         {
             using var context = CreateContext(app);
             var page = context.Render<SetApplicationSettings>();
-            var modal = page.FindComponents<ModalGeneric>().Single(m => m.Instance.TextTitle == "Application_Settings");
+            var modal = page.FindComponents<ModalGeneric>().Single(m => m.Instance.TextTitle == "Application settings");
             await page.InvokeAsync(modal.Instance.Activate);
             var lengthUnits = page.WaitForComponent<FormRadioEnum<LengthUnit>>();
             await page.InvokeAsync(() => lengthUnits.Instance.SelectionChanged.InvokeAsync(LengthUnit.inch));
