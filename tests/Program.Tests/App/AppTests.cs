@@ -2,9 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Bunit;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Modal;
@@ -21,7 +18,7 @@ using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.SilentToolsPlus;
 using Eldatix.Mitedor.Common.Communication;
 using Eldatix.Mitedor.Common.Communication.Mock;
 using RALBETO.LicenseManagement.Mitedor.Core.Model;
-using BlazorApp = Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Program;
+using static Program.Tests.App.TheProgram;
 
 namespace Program.Tests.App;
 
@@ -30,35 +27,6 @@ namespace Program.Tests.App;
 public class AppTests
 {
     private class TestDeviceWatcherProvider(DeviceWatcher watcher) : DeviceWatcherProviderBase(watcher);
-
-    // The program's host on a free port of this machine, its storage in a folder of its own
-    private static WebApplication CreateApp(string storagePath, string environment = "Production", Action<IServiceCollection>? configureServices = null, string[]? settings = null) =>
-        BlazorApp.CreateApp(["--urls=http://127.0.0.1:0", $"--StoragePath={storagePath}", $"--environment={environment}", .. settings ?? []], configureServices);
-
-    private static HttpClient StartClient(WebApplication app)
-    {
-        app.StartAsync().GetAwaiter().GetResult();
-        var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        return new HttpClient { BaseAddress = new Uri(address) };
-    }
-
-    // The components of a page, with the services of the running program
-    private static BunitContext CreateContext(WebApplication app)
-    {
-        var context = new BunitContext();
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        context.Services.AddFallbackServiceProvider(app.Services);
-        return context;
-    }
-
-    private static void AcceptAgreement(WebApplication app)
-    {
-        var settings = app.Services.GetRequiredService<ISettingsManager>();
-        var customer = settings.GetSettings<CustomerInformation>();
-        customer.LastAcceptedSlaaVersion = TermsAndConditions.Version;
-        settings.SaveSettings(customer);
-        app.Services.GetRequiredService<AppState>().SetUserMustAcceptSlaa();
-    }
 
     [Fact]
     public async Task TheStartBuildsEveryRegisteredService()

@@ -1,8 +1,5 @@
 using System.Reactive.Linq;
-using Microsoft.Extensions.DependencyInjection;
-using Eldatix.Mitedor.BrameNia.ClientBackend;
-using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
-using BlazorApp = Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Program;
+using static Program.Tests.App.TheProgram;
 
 namespace Program.Tests.App;
 
@@ -14,18 +11,8 @@ public class ToolStandInTests
     public async Task TheSilentToolsBackendConnectsTheStandInToolAndReceivesItsStream()
     {
         // The program's own services, started with the setting that adds the stand-in tool
-        await using var app = BlazorApp.CreateApp(["--urls=http://127.0.0.1:0", $"--StoragePath={Directory.CreateTempSubdirectory().FullName}", "--ToolStandIn=SilentTools StandIn"]);
-        var backend = app.Services.GetRequiredService<IBrameNiaBackendProvider>().BrameNiaBackends.OfType<SilentToolsBackend>().Single();
-        app.Services.GetRequiredService<IDeviceWatcherProvider>().RefreshDeviceList();
-
-        SilentToolsRepresentation? tool = null;
-        for (var i = 0; i < 50 && tool is null; i++, await Task.Delay(100))
-        {
-            tool = backend.Tools.OfType<SilentToolsRepresentation>().FirstOrDefault(t => t.DeviceName == "SilentTools StandIn");
-        }
-
-        Assert.NotNull(tool);
-        Assert.Equal(ToolRepresentationState.Ready, await tool.ConnectAsync());
+        var (app, tool) = await ConnectStandInAsync();
+        await using var _ = app;
 
         // The temperature comes from Box1's thermistor counts, the tool's angle from its acceleration buffers
         var temperatures = await tool.StreamingData.Temperature.Take(3).ToList().Timeout(TimeSpan.FromSeconds(10));
