@@ -16,11 +16,17 @@ public class Box1Firmware : PeripheralFirmware
     private static readonly int[] Axis = [0, 1, 2, 0, 1];
     private const double ToolAngleDegrees = 12;
     private const double CutVibrationHz = 420;
+    // The holder's bending mode, which a change of the force on the tool tip sets ringing (the mode the cut's vibration
+    // is at): its modal mass and damping ratio.
+    private const double HolderModalMassKilograms = 8;
+    private const double HolderDampingRatio = 0.03;
 
     private readonly ToolLoad load;
     private readonly Random noise = new();
     private Box1StartStreamParameters parameters = new();
     private long sampleIndex;
+    private (double X, double Y)? lastApplied;
+    private (double Time, double X, double Y) forceStep;
 
     public Box1Firmware(ushort address, string toolName, ToolLoad load) : base(address, TypeId, 48_000_000, toolName)
     {
@@ -65,7 +71,12 @@ public class Box1Firmware : PeripheralFirmware
         }
     }
 
-    protected override void OnStreamStarted() => sampleIndex = 0;
+    protected override void OnStreamStarted()
+    {
+        sampleIndex = 0;
+        lastApplied = load.AppliedForce;
+        forceStep = default;
+    }
 
     public override IEnumerable<byte[]> TakeStreamPackets(double now)
     {
@@ -75,6 +86,15 @@ public class Box1Firmware : PeripheralFirmware
 
         return TakeBufferedPackets(now, parameters.SampleRate, parameters.BufferSize, ref sampleIndex, (writer, times) =>
         {
+            if (applied != lastApplied)
+            {
+                // The force on the tool tip jumps from the first sample the host has not had yet.
+                var before = load.Force(times[0], lastApplied);
+                var after = load.Force(times[0], applied);
+                forceStep = (times[0], after.X - before.X, after.Y - before.Y);
+                lastApplied = applied;
+            }
+
             foreach (var channel in channels)
             {
                 foreach (var time in times)
@@ -89,7 +109,8 @@ public class Box1Firmware : PeripheralFirmware
     }
 
     /// <summary>
-    /// The acceleration (g) along an axis: gravity at the tool's angle (the angle the host reads from -X and -Y), and the vibration of the cut with some noise.
+    /// The acceleration (g) along an axis: gravity at the tool's angle (the angle the host reads from -X and -Y), the vibration of the cut,
+    /// the ringing of the holder after the last jump of the force on the tool tip, and some noise.
     /// </summary>
     private double Acceleration(int axis, double seconds, (double X, double Y)? applied)
     {
@@ -97,7 +118,26 @@ public class Box1Firmware : PeripheralFirmware
         var gravity = axis switch { 0 => -Math.Cos(angle), 1 => -Math.Sin(angle), _ => 0 };
         var vibration = load.CutEngagement(seconds, applied) * (1.2 - 0.3 * axis) * Math.Sin(2 * Math.PI * CutVibrationHz * seconds + axis);
 
-        return gravity + vibration + 0.005 * Gaussian();
+        return gravity + vibration + Ringing(axis, seconds - forceStep.Time) + 0.005 * Gaussian();
+    }
+
+    /// <summary>
+    /// The step response of the holder's mode (g) along an axis, <paramref name="sinceStep"/> seconds after the force
+    /// jumped: it starts at the jump over the modal mass, along the jump, and dies away.
+    /// </summary>
+    private double Ringing(int axis, double sinceStep)
+    {
+        var step = axis switch { 0 => forceStep.X, 1 => forceStep.Y, _ => 0 };
+        if (sinceStep < 0 || step == 0)
+        {
+            return 0;
+        }
+
+        const double g = 9.81;
+        var angularFrequency = 2 * Math.PI * CutVibrationHz;
+        var dampedAngularFrequency = angularFrequency * Math.Sqrt(1 - HolderDampingRatio * HolderDampingRatio);
+
+        return step / HolderModalMassKilograms / g * Math.Exp(-HolderDampingRatio * angularFrequency * sinceStep) * Math.Cos(dampedAngularFrequency * sinceStep);
     }
 
     private double Gaussian() => Math.Sqrt(-2 * Math.Log(1 - noise.NextDouble())) * Math.Cos(2 * Math.PI * noise.NextDouble());
