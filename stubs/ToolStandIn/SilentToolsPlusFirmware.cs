@@ -5,6 +5,7 @@
 // children, the Ping with its data, and the application data sent to it (ModuleFirmware). Packets are framed by the
 // product's own StreamPacketHandler and PacketGenerator; the modules stream while the host has them streaming.
 using System.Diagnostics;
+using Eldatix.Mitedor.BrameNia.Electronics;
 using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
 using Eldatix.Mitedor.Common.Logging;
 
@@ -34,6 +35,11 @@ internal class SilentToolsPlusFirmware
     }
 
     private double Now => clock.Elapsed.TotalSeconds;
+
+    /// <summary>
+    /// Occurs when the root has answered a reboot: the tool restarts and its link drops; connecting again finds it back.
+    /// </summary>
+    public event EventHandler? Rebooting;
 
     /// <summary>
     /// Starts answering the host on a new link: the modules are idle until the host starts their streams.
@@ -129,6 +135,11 @@ internal class SilentToolsPlusFirmware
                     if (Find(packet.Header.Destination) is { } module2 && module2.Answer(packet.Data, Now) is { } answer)
                     {
                         Send(module2, packet.Header.Source, PacketType.ApplicationData, answer);
+                        if (module2 == root && answer is [(byte)DataType.Response, (byte)CommonCommand.Reboot, ..])
+                        {
+                            // Not on the link's own thread: ending the link waits for it.
+                            Task.Run(() => Rebooting?.Invoke(this, EventArgs.Empty));
+                        }
                     }
 
                     break;

@@ -1,5 +1,6 @@
 // Stand-in for the tool (README, "Stand-ins"): the device of a Silent Tools Plus tool on a serial dongle. Connecting
-// opens an in-process link whose other end the emulated firmware answers; the tool keeps its memory between connections.
+// opens an in-process link whose other end the emulated firmware answers; the tool keeps its memory between connections,
+// and its reboot drops the link, as a lost connection does.
 using Eldatix.Mitedor.Common.Communication;
 
 namespace ToolStandIn;
@@ -15,6 +16,14 @@ public class ToolStandInDevice : ConnectableDevice, IStreamConnectableDevice
         Id = "ToolStandIn:" + name;
         Name = name;
         firmware = new SilentToolsPlusFirmware(name, new ToolLoad(forceFilePath));
+        firmware.Rebooting += Firmware_Rebooting;
+    }
+
+    private void Firmware_Rebooting(object? sender, EventArgs e)
+    {
+        // The link drops as the tool restarts, as a lost connection does.
+        firmware.Stop();
+        State = ConnectionState.Disconnected;
     }
 
     public override ConnectableDeviceInterfaceType DeviceInterfaceType => ConnectableDeviceInterfaceType.SerialPort;
