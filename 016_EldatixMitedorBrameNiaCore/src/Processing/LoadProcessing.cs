@@ -52,5 +52,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
             AddProcessingUnit("load", divideLoad);
             OutputLoad = divideLoad;
         }
+
+        internal bool TrySetCalibrationValues(double[] forceXCalibrationValues, double[] forceYCalibrationValues)
+        {
+            return ((LinearCombination)OutputForceX).TrySetConstants(forceXCalibrationValues) && ((LinearCombination)OutputForceY).TrySetConstants(forceYCalibrationValues);
+        }
     }
 }

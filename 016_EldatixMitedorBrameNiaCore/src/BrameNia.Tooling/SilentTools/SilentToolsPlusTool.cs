@@ -605,7 +605,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools
         public ForceCalibrator StartForceCalibration(int sampleCount, double minimumRsquared, string path = null)
         {
             var stepTolerance = 10.0;
-            return new ForceCalibrator(this.strainSensorModule, sampleCount, stepTolerance, minimumRsquared, this.ToolId, path);
+            return new ForceCalibrator(this.strainSensorModule, sampleCount, stepTolerance, minimumRsquared, this.ToolId, path, this.Processing.Load);
         }
 
         public DateTime? GetLastDeflectionCalibration()

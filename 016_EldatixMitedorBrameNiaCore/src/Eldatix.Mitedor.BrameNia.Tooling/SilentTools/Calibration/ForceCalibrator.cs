@@ -12,6 +12,7 @@ using Eldatix.Mitedor.BrameNia.Tooling.SilentTools;
 using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.Common.Math;
 using Eldatix.Mitedor.BrameNia.Tooling.Calibration;
+using Eldatix.Mitedor.BrameNia.Tooling.Processing;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Calibration
 {
@@ -20,12 +21,14 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Calibration
         private readonly string tmpFolderPath;
         private readonly string toolId;
         private readonly string dateFormat;
+        private readonly LoadProcessing loadProcessing;
 
         public ForceCalibrator(ISensorModuleType strainSource, int sampleCount = 128,
             double stepTolerance = 10.0,
             double minimumRsquared = 0.999, string toolId = "ABC123",
-            string path = null) : base(strainSource, sampleCount, stepTolerance, minimumRsquared)
+            string path = null, LoadProcessing loadProcessing = null) : base(strainSource, sampleCount, stepTolerance, minimumRsquared)
         {
+            this.loadProcessing = loadProcessing;
             MeasurementStepsX = new List<MeasurementStep>();
             MeasurementStepsY = new List<MeasurementStep>();
             tmpFolderPath = path;
@@ -396,6 +399,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Calibration
 
             if (result == 0)
             {
+                loadProcessing?.TrySetCalibrationValues(ForceCalibrationFactors[0], ForceCalibrationFactors[1]);
                 RemoveTempFiles();
                 return true;
             }
