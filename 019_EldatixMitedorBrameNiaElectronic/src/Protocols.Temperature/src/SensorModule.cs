@@ -474,7 +474,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                 dataDescriptionParent.Classification = DataClassification.Clock;
                 dataDescriptionParent.UnitOfMeasurement = "ticks";
                 dataDescriptionParent.DataTypeId = Guid.Parse("1c11e712-c7b1-4557-9858-a0e43e6854ec");
-                dataDescriptionParent.ClockSourceType = ClockType.Timespan;
+                dataDescriptionParent.ClockSourceType = ClockType.DateTime;
                 dataDescriptionParent.ElectronicSourceDeviceIds = [BaseSensorModule.Information.GUID.ToString(),];
                 clockDataSourceDescriptionBundle.DataSource = new Lazy<RecordingSource>(() =>
                     new(new ClockPeripheralSplitConverter(
@@ -491,7 +491,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                     dataDescription.Classification = DataClassification.Clock;
                     dataDescription.UnitOfMeasurement = "ticks";
                     dataDescription.DataTypeId = Guid.Parse("5d69f34c-aada-480a-a9d2-7b5c60e48653");
-                    dataDescription.ClockSourceType = ClockType.Timespan;
+                    dataDescription.ClockSourceType = ClockType.DateTime;
                     dataDescription.ElectronicSourceDeviceIds = [BaseSensorModule.BrameNiaClient.ConnectedSensorModules[connectedDeviceAddress].Information.GUID.ToString()
                     ];
                     clockPeripheralBundle.DataSource = new Lazy<RecordingSource>(() => new(
