@@ -1,0 +1,52 @@
+using Microsoft.Extensions.DependencyInjection;
+using Eldatix.Mitedor.BrameNia.ClientBackend;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
+using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
+using BlazorApp = Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Program;
+
+namespace Program.Tests.App;
+
+[Collection("The program")]
+public class RecordingTests
+{
+    [Fact]
+    public async Task ARecordingOfTheStandInToolIsSavedAndItsPointsOfInterestLieInsideIt()
+    {
+        // No force file: the stand-in tool cuts every 20 s
+        await using var app = BlazorApp.CreateApp(["--urls=http://127.0.0.1:0", $"--StoragePath={Directory.CreateTempSubdirectory().FullName}", "--ToolStandIn=SilentTools StandIn"]);
+        var backend = app.Services.GetRequiredService<IBrameNiaBackendProvider>().BrameNiaBackends.OfType<SilentToolsBackend>().Single();
+        app.Services.GetRequiredService<IDeviceWatcherProvider>().RefreshDeviceList();
+
+        SilentToolsRepresentation? tool = null;
+        for (var i = 0; i < 50 && tool is null; i++, await Task.Delay(100))
+        {
+            tool = backend.Tools.OfType<SilentToolsRepresentation>().FirstOrDefault(t => t.DeviceName == "SilentTools StandIn");
+        }
+
+        Assert.NotNull(tool);
+        Assert.Equal(ToolRepresentationState.Ready, await tool.ConnectAsync());
+
+        // Started once the pre-recording buffer is full, stopped as the page's RecordingController does; the recording
+        // spans cuts and the clock reading that the tool's watchdog makes a minute after the connection (the clock
+        // points map the tool's time to the host's)
+        var recorder = app.Services.GetRequiredService<IDataModelRecorderService>();
+        await Task.Delay(TimeSpan.FromSeconds(10));
+        await recorder.StartRecordingAsync(tool, "39ff70e3-2a5d-401c-b695-dbf450909640");
+        await Task.Delay(TimeSpan.FromSeconds(55));
+        var recording = await recorder.StopRecordingAsync(Guid.NewGuid(), true, false);
+        await tool.DisconnectAsync();
+
+        var opened = await SilentToolsDataModelExtensions.LoadDataModelFromFileAsync(recording.FilePath);
+        Assert.NotNull(opened);
+        var span = opened.Process.EndTime!.Value - opened.Process.StartTime!.Value;
+
+        // Each point of interest lies inside the recording: in the report's time, and in the time it happened (a buffered
+        // sample may precede the start by a little)
+        Assert.NotEmpty(opened.PointsOfInterests);
+        foreach (var pointOfInterest in opened.PointsOfInterests)
+        {
+            Assert.InRange(pointOfInterest.Timestamp!.Value, TimeSpan.Zero, span);
+            Assert.InRange(opened.GlobalReferenceTime!.Value + pointOfInterest.StorageTimestamp!.Value, opened.Process.StartTime.Value.AddSeconds(-1), opened.Process.EndTime.Value);
+        }
+    }
+}
