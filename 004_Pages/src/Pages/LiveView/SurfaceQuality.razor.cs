@@ -334,6 +334,6 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Beta
 
         private ProcessPreset CurrentPreset => ProcessPresets[currentPresetIndex];
 
-        private int currentPresetIndex;
+        private int currentPresetIndex = -1;
     }
 }
