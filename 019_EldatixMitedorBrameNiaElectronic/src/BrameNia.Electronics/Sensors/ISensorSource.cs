@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using Eldatix.Mitedor.Common.Processing;
 
 namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors;
@@ -42,8 +43,10 @@ public interface IAccelerometerSource : ISensorSource, IBufferSampling
 
     new int BufferSize { get; }
 
+    [RecordingValue("AccelerometerXNormalized", DataClassification.Normalized, SensorDataTypeIds.AccelerometerXNormalizedGuid, IsBufferedSampling = true)]
     ISingleDataSource<double> X { get; }
 
+    [RecordingValue("AccelerometerYNormalized", DataClassification.Normalized, SensorDataTypeIds.AccelerometerYNormalizedGuid, IsBufferedSampling = true)]
     ISingleDataSource<double> Y { get; }
 
     ISingleDataSource<double> Z { get; }
