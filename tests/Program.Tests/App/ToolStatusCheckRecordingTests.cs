@@ -1,0 +1,40 @@
+using Microsoft.Extensions.DependencyInjection;
+using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
+
+namespace Program.Tests.App;
+
+// The program's services share static state (LiteDB's mapper, the licence request database): one test at a time.
+[Collection("The program")]
+public class ToolStatusCheckRecordingTests
+{
+    [Fact]
+    public async Task ARecordedToolCheckGivesTheComparisonItsHits()
+    {
+        var forceFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "force.txt");
+        await File.WriteAllTextAsync(forceFile, "0 0");
+        var (app, tool) = await TheProgram.ConnectStandInAsync(forceFile);
+        await using var _ = app;
+        var toolCheck = app.Services.GetRequiredService<ToolCheckModule>();
+
+        // The measure step with three hits in the checked direction (a jump of the force on the tool tip, then back)
+        await toolCheck.StartToolCheckAsync();
+        await Task.Delay(1500);
+        for (var hit = 0; hit < 3; hit++)
+        {
+            await File.WriteAllTextAsync(forceFile, "300 -300");
+            await Task.Delay(1000);
+            await File.WriteAllTextAsync(forceFile, "0 0");
+            await Task.Delay(1000);
+        }
+
+        await toolCheck.StopToolCheckAsync();
+        Assert.Equal(3, toolCheck.CurrentMeasurement!.ImpulseList.Count);
+
+        // Compare takes the recorded check as its reference, as the comparison selection does
+        await toolCheck.SetReferenceDataModel((await CutFileOperations.ReadAllFromFileAsync(toolCheck.CurrentDataModel!.FilePath))!);
+        Assert.Equal(3, toolCheck.SelectedComparisonMeasurement!.ImpulseList.Count);
+
+        await tool.DisconnectAsync();
+    }
+}
