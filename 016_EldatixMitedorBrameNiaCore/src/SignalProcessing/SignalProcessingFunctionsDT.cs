@@ -242,7 +242,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SignalProcessing
         }
 
         /// <summary>
-        /// The likeness of two arrays: their normalised correlation, 1 for arrays of the same shape, 0 when they have nothing in common.
+        /// The unlikeness of two arrays: one minus their normalised correlation, 0 for arrays of the same shape, 1 when they have nothing in common.
         /// </summary>
         public static double TwoArrayCompare(double[] a, double[] b)
         {
@@ -253,7 +253,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SignalProcessing
                 squaresA += a[i] * a[i];
                 squaresB += b[i] * b[i];
             }
-            return squaresA == 0 || squaresB == 0 ? 0 : product / Math.Sqrt(squaresA * squaresB);
+            return squaresA == 0 || squaresB == 0 ? 1 : 1 - product / Math.Sqrt(squaresA * squaresB);
         }
 
         /// <summary>
