@@ -35,6 +35,10 @@ public class ToolStatusCheckRecordingTests
         await toolCheck.SetReferenceDataModel((await CutFileOperations.ReadAllFromFileAsync(toolCheck.CurrentDataModel!.FilePath))!);
         Assert.Equal(3, toolCheck.SelectedComparisonMeasurement!.ImpulseList.Count);
 
+        // The result page's comparison: the same hits are accepted
+        var (resultX, resultY) = toolCheck.CurrentMeasurement.CalculateDeviationValue(toolCheck.SelectedComparisonMeasurement);
+        Assert.True((resultX + resultY) / 2 > ToolCheckSettings.ResultAcceptanceThreshold, $"{resultX} {resultY}");
+
         await tool.DisconnectAsync();
     }
 }
