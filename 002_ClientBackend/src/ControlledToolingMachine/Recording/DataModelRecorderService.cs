@@ -521,8 +521,6 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
 
                 if (isInputRequired && dataModel != null)
                 {
-                    pendingRecordingInputService.AddDataModelToQueue(connectionId, dataModel);
-
                     var datamodelSaveResult = await dataModel.SaveAsync();
 
                     if (Log.CheckLogLevel(LogLevel.Information))
@@ -539,6 +537,8 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
                     {
                         Log.Write(LogLevel.Information, "Update record database finished");
                     }
+
+                    pendingRecordingInputService.AddDataModelToQueue(connectionId, dataModel);
                 }
 
                 CurrentRecordingTool = null;
