@@ -33,7 +33,13 @@ public class RecordingTests
         await Task.Delay(TimeSpan.FromSeconds(10));
         await recorder.StartRecordingAsync(tool, "39ff70e3-2a5d-401c-b695-dbf450909640");
         await Task.Delay(TimeSpan.FromSeconds(55));
+        // The page's save dialog takes the stopped recording from the pending queue and, when a dialog is already open,
+        // writes it at once: the recorder's own writes of the file are done by then
+        FileStream? takenBySaveDialog = null;
+        using var saveDialog = app.Services.GetRequiredService<PendingRecordingInputService>().PendingInputObservable
+            .Subscribe(pending => takenBySaveDialog = File.Open(pending.dataModel.FilePath, FileMode.Open, FileAccess.ReadWrite));
         var recording = await recorder.StopRecordingAsync(Guid.NewGuid(), true, false);
+        takenBySaveDialog!.Dispose();
         await tool.DisconnectAsync();
 
         var opened = await SilentToolsDataModelExtensions.LoadDataModelFromFileAsync(recording.FilePath);
