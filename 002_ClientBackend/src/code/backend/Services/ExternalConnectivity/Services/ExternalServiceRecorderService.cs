@@ -371,7 +371,7 @@ public class ExternalServiceRecorderService: IDisposable
             clockDataDescription.Classification = DataClassification.Clock;
             clockDataDescription.UnitOfMeasurement = "ticks";
             clockDataDescription.DataTypeId = new Guid("1c11e712-c7b1-4557-9858-a0e43e6854ec");
-            clockDataDescription.ClockSourceType = ClockType.Timespan;
+            clockDataDescription.ClockSourceType = ClockType.DateTime;
             clockDataDescription.ExternalServiceSourceId = externalService.Id;
             clockDataDescription.ExternalServiceSubSourceId = clockSource.Key;
 
