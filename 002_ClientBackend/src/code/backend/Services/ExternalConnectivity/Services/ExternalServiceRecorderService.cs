@@ -334,6 +334,7 @@ public class ExternalServiceRecorderService: IDisposable
                 dataDescription.UnitOfMeasurement = dataSource.Unit;
                 dataDescription.ExternalServiceSourceId = externalService.Id;
                 dataDescription.ExternalServiceSubSourceId = dataSource.ClockSourceSubId;
+                dataDescription.ClockSourceType = dataSource.ClockSourceSubId == null ? ClockType.DateTime : ClockType.Timespan;
 
                 AvailableRecordingValues.Add(new DataSourceDescriptionBundle
                 {
