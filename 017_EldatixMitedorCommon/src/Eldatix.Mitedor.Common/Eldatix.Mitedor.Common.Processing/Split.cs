@@ -12,13 +12,17 @@ namespace Eldatix.Mitedor.Common.Processing;
 public class Split<TInput, TOutput> : MultiProcessingUnit where TInput : IList<TOutput>
 {
     /// <summary>
-    /// Creates the split.
+    /// Creates the split; its outputs start with the elements of the input's latest value and its index.
     /// </summary>
     /// <param name="input">The array input.</param>
     /// <param name="sizeOfInput">The number of elements, and of outputs.</param>
     public Split(ISingleDataSource<TInput> input, int sizeOfInput) : base(true, sizeOfInput)
     {
         AddInput(input);
+        foreach (IInvalidateDataSource output in Outputs)
+        {
+            output.Invalidate(input.Index);
+        }
     }
 
     protected override void Init(params object[] initParameters)
