@@ -11,6 +11,7 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
+using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using MqttClient = Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Mqtt.MqttClient;
 using static Program.Tests.App.TheProgram;
 
@@ -103,5 +104,15 @@ public class ExternalServiceRecordingTests
             Assert.NotEmpty(points);
             Assert.All(points, point => Assert.InRange(aligned(point.Timestamp), -TimeSpan.FromSeconds(10), span + TimeSpan.FromSeconds(10)));
         }
+
+        // The recording spans no clock reading of the tool: its clock series hold the reading made before, so the tool's
+        // points of interest lie inside the recording too
+        foreach (var description in opened.DataDescriptions.Where(description => description.Classification == DataClassification.Clock && description.ElectronicSourceDeviceIds != null))
+        {
+            Assert.NotEmpty(await opened.DataSeries[description.DataSeriesId!.Value].Value);
+        }
+
+        Assert.NotEmpty(opened.PointsOfInterests);
+        Assert.All(opened.PointsOfInterests, pointOfInterest => Assert.InRange(pointOfInterest.Timestamp!.Value, TimeSpan.Zero, span));
     }
 }
