@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using MQTTnet;
 using MQTTnet.Server;
@@ -13,6 +11,7 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using MqttClient = Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Mqtt.MqttClient;
+using Program.Tests.ClientBackend;
 using static Program.Tests.App.TheProgram;
 
 namespace Program.Tests.App;
@@ -33,14 +32,8 @@ public class ExternalServiceRecordingTests
         await using var program = app;
         var folder = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(folder, "machine.xml"), Cpc1Xml);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var factory = new MqttServerFactory();
-        using var broker = factory.CreateMqttServer(factory.CreateServerOptionsBuilder().WithDefaultEndpoint()
-            .WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build());
-        await broker.StartAsync();
+        var (broker, port) = await MqttTests.StartBrokerAsync();
+        using var brokerInUse = broker;
 
         // The machine as the machine page adds it (on the mock data bridge) and the MQTT client as the Renreria MQTT page
         // does, both recorded with all their series

@@ -2,7 +2,6 @@ using System.Reactive.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
-using BlazorApp = Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Program;
 
 namespace Program.Tests.App;
 
@@ -15,18 +14,8 @@ public class ForceCalibrationTests
     {
         var storagePath = Directory.CreateTempSubdirectory().FullName;
         var forceFile = Path.Combine(storagePath, "force.txt");
-        await using var app = BlazorApp.CreateApp(["--urls=http://127.0.0.1:0", $"--StoragePath={storagePath}", "--ToolStandIn=SilentTools StandIn", $"--ToolStandInForceFile={forceFile}"]);
-        var backend = app.Services.GetRequiredService<IBrameNiaBackendProvider>().BrameNiaBackends.OfType<SilentToolsBackend>().Single();
-        app.Services.GetRequiredService<IDeviceWatcherProvider>().RefreshDeviceList();
-
-        SilentToolsRepresentation? tool = null;
-        for (var i = 0; i < 50 && tool is null; i++, await Task.Delay(100))
-        {
-            tool = backend.Tools.OfType<SilentToolsRepresentation>().FirstOrDefault(t => t.DeviceName == "SilentTools StandIn");
-        }
-
-        Assert.NotNull(tool);
-        Assert.Equal(ToolRepresentationState.Ready, await tool.ConnectAsync());
+        var (app, tool) = await TheProgram.ConnectStandInAsync(forceFile);
+        await using var _ = app;
 
         // The rig's force for a step, given time to reach the strain stream
         async Task ApplyAsync(double x, double y)

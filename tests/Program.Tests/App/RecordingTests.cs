@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
-using BlazorApp = Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Program;
 
 namespace Program.Tests.App;
 
@@ -13,18 +12,8 @@ public class RecordingTests
     public async Task ARecordingOfTheStandInToolIsSavedAndItsPointsOfInterestLieInsideIt()
     {
         // No force file: the stand-in tool cuts every 20 s
-        await using var app = BlazorApp.CreateApp(["--urls=http://127.0.0.1:0", $"--StoragePath={Directory.CreateTempSubdirectory().FullName}", "--ToolStandIn=SilentTools StandIn"]);
-        var backend = app.Services.GetRequiredService<IBrameNiaBackendProvider>().BrameNiaBackends.OfType<SilentToolsBackend>().Single();
-        app.Services.GetRequiredService<IDeviceWatcherProvider>().RefreshDeviceList();
-
-        SilentToolsRepresentation? tool = null;
-        for (var i = 0; i < 50 && tool is null; i++, await Task.Delay(100))
-        {
-            tool = backend.Tools.OfType<SilentToolsRepresentation>().FirstOrDefault(t => t.DeviceName == "SilentTools StandIn");
-        }
-
-        Assert.NotNull(tool);
-        Assert.Equal(ToolRepresentationState.Ready, await tool.ConnectAsync());
+        var (app, tool) = await TheProgram.ConnectStandInAsync();
+        await using var _ = app;
 
         // Started once the pre-recording buffer is full, stopped as the page's RecordingController does; the recording
         // spans cuts and the clock reading that the tool's watchdog makes a minute after the connection (the clock

@@ -18,18 +18,25 @@ namespace Program.Tests.ClientBackend;
 [Collection("The program")]
 public class MqttTests
 {
-    [Fact]
-    public async Task TheMqttClientTakesLowFrequencyValuesFromTheBrokerAndDropsWhatIsNotJson()
+    // An MQTT broker on a free port of this machine
+    internal static async Task<(MqttServer Broker, int Port)> StartBrokerAsync()
     {
-        // A broker on a free port of this machine
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         var factory = new MqttServerFactory();
-        using var broker = factory.CreateMqttServer(factory.CreateServerOptionsBuilder().WithDefaultEndpoint()
+        var broker = factory.CreateMqttServer(factory.CreateServerOptionsBuilder().WithDefaultEndpoint()
             .WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build());
         await broker.StartAsync();
+        return (broker, port);
+    }
+
+    [Fact]
+    public async Task TheMqttClientTakesLowFrequencyValuesFromTheBrokerAndDropsWhatIsNotJson()
+    {
+        var (broker, port) = await StartBrokerAsync();
+        using var _ = broker;
 
         // The client as the Renreria MQTT page adds it, with the settings its configuration saves
         await using var app = CreateApp(Directory.CreateTempSubdirectory().FullName);
