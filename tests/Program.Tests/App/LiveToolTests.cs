@@ -83,6 +83,8 @@ public class LiveToolTests
         var renamed = $"{tool.ToolNamePrefix} Lathe7";
         Save("Lathe7");
         page.WaitForAssertion(() => Assert.Equal(renamed, tool.PendingName.Output), TimeSpan.FromSeconds(30));
+        // SaveToolNameAsync sets the pending name first, then writes it to each module
+        await Task.Delay(2000);
 
         // The tool keeps the name: it is read back on the next connect
         await tool.DisconnectAsync();

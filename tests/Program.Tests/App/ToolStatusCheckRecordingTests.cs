@@ -28,6 +28,8 @@ public class ToolStatusCheckRecordingTests
             await Task.Delay(1000);
         }
 
+        // The recording's last buffered samples reach the file before the stop
+        await Task.Delay(1500);
         await toolCheck.StopToolCheckAsync();
         Assert.Equal(3, toolCheck.CurrentMeasurement!.ImpulseList.Count);
 
