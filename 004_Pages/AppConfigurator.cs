@@ -4,6 +4,7 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.Bobben;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Configuration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
+using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Cpc2;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.Api;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono;
@@ -80,6 +81,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data
             services.AddSingleton<IMonitorSettingsService, MonitorSettingsService>();
             services.AddSingleton<IMachineService, MachineService>();
             services.AddSingleton<IConfigurationImportService, ConfigurationImportService>();
+            services.AddScoped<Cpc2ConfigurationService>();
 
             // The app's own services
             services.AddSingleton<AppState>();
