@@ -101,6 +101,11 @@ public class Box3Firmware : ModuleFirmware
         return values.ToArray();
     }
 
+    /// <summary>
+    /// Restarts the module: the tool then advertises the name the host wrote to it (its peripherals' tool name).
+    /// </summary>
+    public void Restart() => bluetoothDeviceName = children.OfType<PeripheralFirmware>().FirstOrDefault()?.ToolName ?? bluetoothDeviceName;
+
     private void SwitchPeripheralPower()
     {
         foreach (var child in children)

@@ -23,6 +23,11 @@ public abstract class PeripheralFirmware : ModuleFirmware
         toolId = string.Concat(MD5.HashData(Encoding.UTF8.GetBytes(toolName)).Take(10).Select(b => (b % 100).ToString("D2")));
     }
 
+    /// <summary>
+    /// The tool's name as the host last wrote it.
+    /// </summary>
+    public string ToolName => toolName;
+
     protected sealed override byte[]? AnswerSpecific(byte command, byte[] arguments, double now)
     {
         switch (command)

@@ -137,6 +137,7 @@ internal class SilentToolsPlusFirmware
                         Send(module2, packet.Header.Source, PacketType.ApplicationData, answer);
                         if (module2 == root && answer is [(byte)DataType.Response, (byte)CommonCommand.Reboot, ..])
                         {
+                            root.Restart();
                             // Not on the link's own thread: ending the link waits for it.
                             Task.Run(() => Rebooting?.Invoke(this, EventArgs.Empty));
                         }

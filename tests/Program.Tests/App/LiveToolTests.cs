@@ -4,6 +4,7 @@ using Eldatix.Mitedor.BrameNia.Blazor.Components.Markdown;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Processing;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings.Tools;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolSetup;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Input;
 using static Program.Tests.App.TheProgram;
@@ -56,14 +57,14 @@ public class LiveToolTests
     }
 
     [Fact]
-    public async Task ToolSettingsRenameTheToolAndRefuseAnEmptyOrTooLongName()
+    public async Task ToolSettingsRenameTheToolWhichTakesTheNameOnRestartAndRefuseAnEmptyOrTooLongName()
     {
         var (app, tool) = await ConnectStandInAsync();
         await using var _ = app;
         using var context = CreateContext(app);
         context.JSInterop.Setup<ScrollViewer.WindowDimension>("getWindowDimensions").SetResult(new() { Width = 1200, Height = 800 });
-        var page = context.Render<SetToolName>(parameters => parameters.Add(p => p.SetName, tool));
-        page.FindAll("span.material-icons").Single(icon => icon.TextContent.Trim() == "edit").Click();
+        var page = context.Render<Settings_SilentTools>();
+        page.FindComponent<SetToolName>().FindAll("span.material-icons").Single(icon => icon.TextContent.Trim() == "edit").Click();
         page.WaitForElement("#inputName", TimeSpan.FromSeconds(10));
 
         void Save(string name)
@@ -86,10 +87,17 @@ public class LiveToolTests
         // SaveToolNameAsync sets the pending name first, then writes it to each module
         await Task.Delay(2000);
 
-        // The tool keeps the name: it is read back on the next connect
-        await tool.DisconnectAsync();
-        Assert.Equal(ToolRepresentationState.Ready, await tool.ConnectAsync());
-        Assert.Equal(renamed, tool.Name);
+        // Restart: the tool comes back with the name read back from it, which it now advertises, and the notice is gone
+        IEnumerable<AngleSharp.Dom.IElement> Restart() => page.FindAll("button").Where(button => button.TextContent == "Restart");
+        Restart().Single().Click();
+        for (var i = 0; i < 600 && (tool.State, tool.Name) != (ToolRepresentationState.Ready, renamed); i++)
+        {
+            await Task.Delay(100);
+        }
+
+        page.WaitForAssertion(() => Assert.Contains(renamed, page.FindComponent<SetToolName>().Markup), TimeSpan.FromSeconds(10));
+        Assert.Null(tool.PendingName.Output);
+        Assert.Empty(Restart());
 
         await tool.DisconnectAsync();
     }
