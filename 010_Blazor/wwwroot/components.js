@@ -3,9 +3,12 @@
 (function () {
     const assembly = "Eldatix.Mitedor.BrameNia.Blazor.Components";
 
-    // Script errors go to the application's log (JSLogger).
-    window.addEventListener("error", e => DotNet.invokeMethodAsync(assembly, "JSLog_Error", String(e.message)).catch(() => { }));
-    window.addEventListener("unhandledrejection", e => DotNet.invokeMethodAsync(assembly, "JSLog_Warning", String(e.reason)).catch(() => { }));
+    // Script errors go to the application's log (JSLogger). Once the connection is down a call fails as an unhandled
+    // rejection, which would come back here: such failures are not sent (they could not be), so no call raises another.
+    const log = (method, text) => text.includes("connection is not in the 'Connected' State")
+        || DotNet.invokeMethodAsync(assembly, method, text).catch(() => { });
+    window.addEventListener("error", e => log("JSLog_Error", String(e.message)));
+    window.addEventListener("unhandledrejection", e => log("JSLog_Warning", String(e.reason)));
 
     // ScrollViewer, Help: size of the browser window.
     window.getWindowDimensions = () => ({ width: window.innerWidth, height: window.innerHeight });
