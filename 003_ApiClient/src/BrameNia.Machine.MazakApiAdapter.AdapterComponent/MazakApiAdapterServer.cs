@@ -167,6 +167,12 @@ public class MazakApiAdapterServer
 
     public void Stop()
     {
+        // A shutdown stops the server, then the host stops it again: by then its tasks may have disposed the queues
+        if (!isRunning)
+        {
+            return;
+        }
+
         isRunning = false;
 
         sendQueue?.CompleteAdding();
