@@ -95,6 +95,9 @@ public class LiveToolTests
             await Task.Delay(100);
         }
 
+        // The reconnect is done a little after its Ready (a disconnect before that makes it connect again)
+        await Task.Delay(2000);
+
         page.WaitForAssertion(() => Assert.Contains(renamed, page.FindComponent<SetToolName>().Markup), TimeSpan.FromSeconds(10));
         Assert.Null(tool.PendingName.Output);
         Assert.Empty(Restart());
