@@ -20,7 +20,7 @@ public class ForceCalibrationTests
         // The rig's force for a step, given time to reach the strain stream
         async Task ApplyAsync(double x, double y)
         {
-            await File.WriteAllTextAsync(forceFile, FormattableString.Invariant($"{x} {y}"));
+            await TheProgram.WriteForceAsync(forceFile, FormattableString.Invariant($"{x} {y}"));
             await Task.Delay(500);
         }
 

@@ -65,6 +65,13 @@ internal static class TheProgram
         return (app, tool);
     }
 
+    // The force on the stand-in tool, written whole: the stand-in reads an empty file as no force (the tool cuts)
+    public static async Task WriteForceAsync(string forceFile, string force)
+    {
+        await File.WriteAllTextAsync(forceFile + ".new", force);
+        File.Move(forceFile + ".new", forceFile, true);
+    }
+
     // The next values of a stream that meet a condition, or a TimeoutException after a generous wait
     public static async Task<IList<T>> NextAsync<T>(IObservable<T> values, Func<T, bool> condition, int count = 3) =>
         await values.Where(condition).Take(count).ToList().Timeout(TimeSpan.FromSeconds(30));
