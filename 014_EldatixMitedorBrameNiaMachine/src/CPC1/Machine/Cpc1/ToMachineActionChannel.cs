@@ -70,6 +70,7 @@ public class ToMachineActionChannel : MachineActionChannel
             return;
         }
         
+        acknowledgementEvent?.Reset();
         UpdateActionChannel(actionRequest.ActionType, actionRequest.ActionValue);
         actionRequest.Status = ActionRequestStatus.RequestSent;
             
@@ -92,6 +93,7 @@ public class ToMachineActionChannel : MachineActionChannel
                 await Task.Delay(actionHoldTime, cancellationToken);
             }
 
+            resetEvent?.Reset();
             UpdateActionChannel(0, 0);
             actionRequest.Status = ActionRequestStatus.ResetSent;
             
@@ -132,14 +134,12 @@ public class ToMachineActionChannel : MachineActionChannel
 
     private async Task<int> WaitForAcknowledgementAsync(CancellationToken cancellationToken)
     {
-        acknowledgementEvent.Reset();
         await acknowledgementEvent.WaitAsync(cancellationToken);
         return CurrentAcknowledgement;
     }
     
     private Task WaitForResetAsync(CancellationToken cancellationToken)
     {
-        resetEvent.Reset();
         return resetEvent.WaitAsync(cancellationToken);
     }
 
