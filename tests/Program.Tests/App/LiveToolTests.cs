@@ -95,7 +95,7 @@ public class LiveToolTests
             await Task.Delay(100);
         }
 
-        // The reconnect is done a little after its Ready (a disconnect before that makes it connect again)
+        // The reconnect is done a little after its Ready (the handlers of Ready still run; a disconnect among them fails them)
         await Task.Delay(2000);
 
         page.WaitForAssertion(() => Assert.Contains(renamed, page.FindComponent<SetToolName>().Markup), TimeSpan.FromSeconds(10));

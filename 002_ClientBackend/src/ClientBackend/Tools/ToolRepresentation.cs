@@ -299,7 +299,7 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
         for (int i = 0; i < Backend.ReconnectionAttempts; i++)
         {
             await ConnectAsync().ConfigureAwait(false);
-            if (State == ToolRepresentationState.Ready || DeviceState == ConnectionState.NotConnectable)
+            if (State is ToolRepresentationState.Ready or ToolRepresentationState.Disconnecting || DeviceState == ConnectionState.NotConnectable)
             {
                 break;
             }
