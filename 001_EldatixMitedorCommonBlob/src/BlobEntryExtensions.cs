@@ -113,7 +113,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
                 }
             }
 
-            Log.Write(LogLevel.Warning, $"Could not find Blob id in dictionary: {id}, {BlobDataSpecification.BlobIdTypeMap[id].Key}");
+            Log.Write(LogLevel.Warning, $"Could not find Blob id in dictionary: {id}, {(BlobDataSpecification.BlobIdTypeMap.TryGetValue(id, out var mapEntry) ? (object)mapEntry.Key : "unknown")}");
             return default;
         }
 
@@ -140,7 +140,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
                 }
             }
 
-            Log.Write(LogLevel.Warning, $"Could not find Blob id in dictionary: {id}, {BlobDataSpecification.BlobIdTypeMap[id].Key}");
+            Log.Write(LogLevel.Warning, $"Could not find Blob id in dictionary: {id}, {(BlobDataSpecification.BlobIdTypeMap.TryGetValue(id, out var mapEntry) ? (object)mapEntry.Key : "unknown")}");
             return null;
         }
 
@@ -157,7 +157,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
                 }
             }
 
-            Log.Write(LogLevel.Warning, $"Could not find Blob id in dictionary: {id}, {BlobDataSpecification.BlobIdTypeMap[id].Key}");
+            Log.Write(LogLevel.Warning, $"Could not find Blob id in dictionary: {id}, {(BlobDataSpecification.BlobIdTypeMap.TryGetValue(id, out var mapEntry) ? (object)mapEntry.Key : "unknown")}");
             return null;
         }
     }
