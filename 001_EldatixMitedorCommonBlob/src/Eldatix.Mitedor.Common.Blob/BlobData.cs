@@ -235,13 +235,13 @@ public class BlobData
     /// <returns></returns>
     public double GetUsedBytesRatio()
     {
-        if (Information.BlobBufferSize == 0)
+        if (Information.BlobSize == 0)
         { return 1; }
 
         if (IsEmpty)
         { return 0; }
 
-        return (double)GetBlobLength() / Information.BlobBufferSize;
+        return (double)GetBlobLength() / Information.BlobSize;
     }
 
     /// <summary>
