@@ -36,7 +36,13 @@ public class BlobReader : BinaryReader
 		try
 		{
 			byte[] blobIdBytes = new byte[2];
-			if (Read(blobIdBytes, 0, 2) == 2)
+			int readCount = 0;
+			int bytesRead;
+			while (readCount < 2 && (bytesRead = Read(blobIdBytes, readCount, 2 - readCount)) > 0)
+			{
+				readCount += bytesRead;
+			}
+			if (readCount == 2)
 			{
 				ushort blobId = BitConverter.ToUInt16(blobIdBytes, 0);
 				if (blobId != 0 && blobId != 0xFFFF)
