@@ -88,7 +88,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors.Blob.OldOld
         protected override void WriteImplemented(BlobWriter blobWriter)
         {
             blobWriter.Write((byte)Value.Channels.Count);
-            blobWriter.Write(Value.BufferSize.GetValueOrDefault());
+            blobWriter.Write((byte)Value.BufferSize.GetValueOrDefault());
             blobWriter.Write(Value.FilterRegisterBytes);
             blobWriter.Write(Value.ModeRegisterBytes);
             blobWriter.Write(Value.DacRegisterByte.GetValueOrDefault());
