@@ -324,7 +324,8 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.RemoteApi
             {
                 if (_httpClient == null)
                     return SendEventResult.Failed;
-                _ = await _httpClient.PutAsync($"api/sendevent/{name}", null, stopToken);
+                using var response = await _httpClient.PutAsync($"api/sendevent/{name}", null, stopToken);
+                response.EnsureSuccessStatusCode();
                 return SendEventResult.Success;
             }
             catch (OperationCanceledException e)
