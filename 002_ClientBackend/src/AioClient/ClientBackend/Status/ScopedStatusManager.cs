@@ -71,6 +71,8 @@ public class ScopedStatusManager : IScopedStatusManager, IDisposable
                     ((INotifyCollectionChanged)currentToolService.CurrentTool.ActiveStatuses).CollectionChanged -= CurrentToolStatusItems_CollectionChanged;
                 }
                 statusManager.Changed -= StatusManager_Changed;
+                ((INotifyCollectionChanged)statusManager.StatusItems).CollectionChanged -= StatusManagerStatusItems_CollectionChanged;
+                currentToolService.CurrentToolChanged -= CurrentToolService_CurrentToolChanged;
                 foreach (var statusItem in StatusItems.ToList())
                 {
                     statusItem.Changed -= StatusItem_Changed;
@@ -182,7 +184,7 @@ public class ScopedStatusManager : IScopedStatusManager, IDisposable
     {
         lock (lockObject)
         {
-            return statusManager.StatusItems.Count;
+            return statusManager.StatusItems.Count + statusItems.Count;
         }
     }
 
