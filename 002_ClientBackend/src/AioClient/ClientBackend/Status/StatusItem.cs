@@ -166,6 +166,12 @@ public class StatusItem
                 foreach (var item in e.OldItems)
                     ((StatusNotification)item).Dismissed -= NewItem_Dismissed;
                 break;
+            case NotifyCollectionChangedAction.Replace:
+                foreach (var item in e.OldItems)
+                    ((StatusNotification)item).Dismissed -= NewItem_Dismissed;
+                foreach (var item in e.NewItems)
+                    ((StatusNotification)item).Dismissed += NewItem_Dismissed;
+                break;
         }
         OnChanged();
     }
