@@ -371,35 +371,38 @@ public class ConfigurationImportService: IConfigurationImportService
                         serviceConfig.SendDataMinimumPeriodBetweenUpdates[nameof(ISendDataStream.Vibration)] = minUpdate;
 
                         serviceConfig.EnabledFunctions ??= [];
-                        serviceConfig.EnabledFunctions[nameof(ISendDataStream.Temperature)] = true;
-                        serviceConfig.EnabledFunctions[nameof(ISendDataStream.Load)] = true;
-                        serviceConfig.EnabledFunctions[nameof(ISendDataStream.SurfaceFinish)] = true;
-                        serviceConfig.EnabledFunctions[nameof(ISendDataStream.Vibration)] = true;
+                        serviceConfig.EnabledFunctions[nameof(ISendDataStream.Temperature)] = silentToolsConfig.IsAuxSignalExportEnabled.Value;
+                        serviceConfig.EnabledFunctions[nameof(ISendDataStream.Load)] = silentToolsConfig.IsAuxSignalExportEnabled.Value;
+                        serviceConfig.EnabledFunctions[nameof(ISendDataStream.SurfaceFinish)] = silentToolsConfig.IsAuxSignalExportEnabled.Value;
+                        serviceConfig.EnabledFunctions[nameof(ISendDataStream.Vibration)] = silentToolsConfig.IsAuxSignalExportEnabled.Value;
 
-                        serviceConfig.EnabledFunctions[nameof(ISendStatus.ToolConnectedAndReady)] = true;
+                        serviceConfig.EnabledFunctions[nameof(ISendStatus.ToolConnectedAndReady)] = silentToolsConfig.IsAuxSignalExportEnabled.Value;
                     }
                     
                     var sendDataStreams = externalConnectivity.SendDataStreams.Where(static sds => sds is IExternalService externalService && externalService.ServiceType == Guid.Parse("c477384a-7fd2-456f-ab0e-dd0ed3827b73")).ToList();
                     foreach (var extService in sendDataStreams)
                     {
-                        (extService.Temperature as ICanSetEnabled)?.SetIsEnabled(true);
-                        (extService.Load as ICanSetEnabled)?.SetIsEnabled(true);
-                        (extService.SurfaceFinish as ICanSetEnabled)?.SetIsEnabled(true);
-                        (extService.Vibration as ICanSetEnabled)?.SetIsEnabled(true);
+                        (extService.Temperature as ICanSetEnabled)?.SetIsEnabled(silentToolsConfig.IsAuxSignalExportEnabled.Value);
+                        (extService.Load as ICanSetEnabled)?.SetIsEnabled(silentToolsConfig.IsAuxSignalExportEnabled.Value);
+                        (extService.SurfaceFinish as ICanSetEnabled)?.SetIsEnabled(silentToolsConfig.IsAuxSignalExportEnabled.Value);
+                        (extService.Vibration as ICanSetEnabled)?.SetIsEnabled(silentToolsConfig.IsAuxSignalExportEnabled.Value);
                     }
 
                     var sendStatuses = externalConnectivity.SendStatuses.Where(static sds => sds is IExternalService externalService && externalService.ServiceType == Guid.Parse("c477384a-7fd2-456f-ab0e-dd0ed3827b73")).ToList();
                     foreach (var extService in sendStatuses)
                     {
-                        (extService.ToolConnectedAndReady as ICanSetEnabled)?.SetIsEnabled(true);
+                        (extService.ToolConnectedAndReady as ICanSetEnabled)?.SetIsEnabled(silentToolsConfig.IsAuxSignalExportEnabled.Value);
                     }
 
                     settingsManager.SaveSettings(externalConnectivitySettings);
 
-                    machineService.StatusItem?.NotificationsAdd(new ClientBackend.Status.StatusNotification(
-                        "arrow_outward",
-                        SilentToolsKeyPhrase.Machine_Aux_Enabled_Title,
-                        SilentToolsKeyPhrase.Machine_Aux_Enabled_Text));
+                    if (silentToolsConfig.IsAuxSignalExportEnabled.Value)
+                    {
+                        machineService.StatusItem?.NotificationsAdd(new ClientBackend.Status.StatusNotification(
+                            "arrow_outward",
+                            SilentToolsKeyPhrase.Machine_Aux_Enabled_Title,
+                            SilentToolsKeyPhrase.Machine_Aux_Enabled_Text));
+                    }
                 }
             }
         }
