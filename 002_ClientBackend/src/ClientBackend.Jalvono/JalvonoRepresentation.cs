@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Subjects;
+using System.Reactive.Disposables;
 using System.Threading;
 using System.Threading.Tasks;
 using Eldatix.Mitedor.Common.Blob;
@@ -394,7 +395,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono
 
             if (e.NewValue == ToolRepresentationState.Ready)
             {
-                if (ConnectedTool?.Processing.Power.IsBatterySource ?? false)
+                if (ConnectedTool?.Processing.Power?.IsBatterySource ?? false)
                 {
                     activeStatuses.Add(PowerStatusItem);
                 }
@@ -503,7 +504,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono
                         .Subscribe(DelayedStatus_OnNext, cancellationToken);
                 }
 
-                if (ConnectedTool?.Processing.Power.IsBatterySource ?? false)
+                if (ConnectedTool?.Processing.Power?.IsBatterySource ?? false)
                 {
                     StreamingData.BatteryPercentage.Take(1)
                         .Subscribe(SetUpBatteryPercentStatus);
@@ -577,12 +578,13 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono
             {
                 if (isRecording && SubscriptionTokenSource != null)
                 {
-                    jalvonoStreamingData.ProcessStatusHandler.RecordingSource
+                    subscriptions?.Dispose();
+                    subscriptions = new CompositeDisposable(
+                        jalvonoStreamingData.ProcessStatusHandler.RecordingSource
                         .DistinctUntilChanged(new GuidEnumerableEqualityComparer())
                         .StartWith(lastActiveProcessStatusFromBeforeBuffer)
-                        .Subscribe(ProcessStatus_OnNext, SubscriptionTokenSource.Token);
-
-                    inCutReplay.Subscribe(AddInCutPoi, SubscriptionTokenSource.Token);
+                        .Subscribe(ProcessStatus_OnNext),
+                        inCutReplay.Subscribe(AddInCutPoi));
                 }
                 else
                 {
@@ -594,6 +596,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono
                             await Task.Delay(50);
                         }
                     }
+
+                    subscriptions?.Dispose();
+                    subscriptions = null;
                 }
             }
         }
