@@ -22,6 +22,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
         {
             pendingQueue.Enqueue((connectionId, dataModel));
             pendingInputSubject.OnNext((connectionId, dataModel));
+            pendingQueue.Dequeue();
         }
 
         public void DeleteRecording(BrameNiaDataModel dataModel)
