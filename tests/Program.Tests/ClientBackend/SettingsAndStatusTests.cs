@@ -33,6 +33,19 @@ public class SettingsAndStatusTests
     }
 
     [Fact]
+    public void RemovedSettingsAreNotReadBack()
+    {
+        using var settingsManager = new SettingsManager(new MockStoragePathProvider(Directory.CreateTempSubdirectory().FullName), new MockSystemInfoService());
+        var limits = settingsManager.GetSettings<ToolsMachineSettings>();
+        limits.LoadLimitHigh = 0.42;
+        settingsManager.SaveSettings(limits);
+
+        settingsManager.RemoveSettings<ToolsMachineSettings>();
+
+        Assert.Equal(1.0, settingsManager.GetSettings<ToolsMachineSettings>().LoadLimitHigh);
+    }
+
+    [Fact]
     public void StatusNotificationButtonRunsItsActionAndLeavesTheStatus()
     {
         var statusManager = new StatusManager();

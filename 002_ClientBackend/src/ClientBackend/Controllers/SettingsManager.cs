@@ -200,6 +200,11 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
             using var scope = _lockSettings.EnterScope();
 
             _database.DropCollection(typeof(T).Name);
+
+            lock (_settings)
+            {
+                _settings.Remove(typeof(T));
+            }
         }
 
         public bool CheckIfSettingsExist<T>() where T : ISettingsContainer
