@@ -118,7 +118,14 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             }
 
             var subjectDictionary = this.GetSubjectDictionary(actionClass);
-            if (subjectDictionary.TryGetValue(e.ActionRequest.ActionType, out var value) && value.Count > 0)
+            CountSubject<MachineRequest> value;
+            bool found;
+            using (lockObject.EnterScope())
+            {
+                found = subjectDictionary.TryGetValue(e.ActionRequest.ActionType, out value);
+            }
+
+            if (found && value.Count > 0)
             {
                 e.IsActionTypeSupported = true;
                 value.OnNext(new MachineRequest(e.ActionRequest, e.GetDeferral, cancellationToken));
