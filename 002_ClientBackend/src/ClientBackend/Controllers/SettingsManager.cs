@@ -62,6 +62,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend
             }
             catch (Exception ex)
             {
+                _database?.Dispose();
                 if (Log.CheckLogLevel(LogLevel.Error))
                 {
                     Log.Write(LogLevel.Error, "Init of database for settings failed, will retry with .bak file. {0}", ex.Message);

@@ -67,7 +67,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging
                 Password = password,
             };
 
-            ILiteDatabase liteDatabase;
+            ILiteDatabase liteDatabase = null;
             try
             {
                 liteDatabase = new LiteDatabase(connectionString, BsonMapperFactory.CreateDateAndTimeMapper());
@@ -75,6 +75,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging
             }
             catch (Exception e1)
             {
+                liteDatabase?.Dispose();
                 if (Log.CheckLogLevel(LogLevel.Error))
                     Log.Write(LogLevel.Error, "Init of database for machine communication logging failed, will retry with .bak file. {0}", e1.Message);
 
