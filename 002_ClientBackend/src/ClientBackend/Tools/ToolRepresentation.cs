@@ -493,6 +493,7 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
                             cancellationToken
                         );
 
+                        await DisconnectAsync();
                         return State;
                 }
 
@@ -529,6 +530,13 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
                         if (Log.CheckLogLevel(Common.Logging.LogLevel.Warning))
                         {
                             Log.Write(Common.Logging.LogLevel.Warning, "Firmware update cancelled.");
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        if (Log.CheckLogLevel(Common.Logging.LogLevel.Warning))
+                        {
+                            Log.Write(Common.Logging.LogLevel.Warning, "Firmware update failed: {0}", ex.Message);
                         }
                     }
 
@@ -669,6 +677,13 @@ public abstract class ToolRepresentation<TTool, TInformation> : IToolRepresentat
                                         if (Log.CheckLogLevel(Common.Logging.LogLevel.Warning))
                                         {
                                             Log.Write(Common.Logging.LogLevel.Warning, "Firmware restore cancelled.");
+                                        }
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        if (Log.CheckLogLevel(Common.Logging.LogLevel.Warning))
+                                        {
+                                            Log.Write(Common.Logging.LogLevel.Warning, "Firmware restore failed: {0}", ex.Message);
                                         }
                                     }
 
