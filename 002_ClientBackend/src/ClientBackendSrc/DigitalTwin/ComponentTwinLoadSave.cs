@@ -594,7 +594,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
                     {
                         int n = 64;
                         double[] tm = SignalProcessingFunctionsDT.BuildLinearArray(0, time.Length, 1);
-                        double[] tm64 = SignalProcessingFunctionsDT.BuildLinearArray(0, time.Length * n, 1);
+                        double[] tm64 = SignalProcessingFunctionsDT.DivideByConstant(SignalProcessingFunctionsDT.BuildLinearArray(0, time.Length * n, 1), n);
                         double[] tm64Norm = SignalProcessingFunctionsDT.ResampleArray(time, tm, tm64);
 
                         double[] acc64x = SignalProcessingFunctionsDT.ResampleArray(accs.Item2[1].ToArray(), accs.Item1, tm64Norm);
