@@ -90,7 +90,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
             {
                 machineManager
                .ActionReceived(request, ActionClass.Acknowledged)
-               .Subscribe(r => OnMiscellaneousActions(r));
+               .Subscribe(r => OnMiscellaneousActions(r, digitalTwin));
             }
 
             machineManager.SetActionValueValidator(RenvivanActions.DeflectionCalibrationActionType, ActionClass.Acknowledged,
