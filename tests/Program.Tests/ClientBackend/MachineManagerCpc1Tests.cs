@@ -60,6 +60,30 @@ public class MachineManagerCpc1Tests
         Assert.Equal((EventType.ActionReceived, EventStatus.Failure), (received.EventType, received.Status));
     }
 
+    [Fact]
+    public async Task AMachineWhoseConfigurationFileWasInvalidConnectsOnceTheFileIsCorrected()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        var storage = new MockStoragePathProvider(folder);
+        var systemInfo = new MockSystemInfoService();
+        using var settingsManager = new SettingsManager(storage, systemInfo);
+        var id = ConfigureMockMachine(settingsManager, folder);
+        File.WriteAllText(Path.Combine(folder, "machine.xml"), "<Configuration>");
+        var serviceProvider = new ServiceCollection().AddSingleton<IStoragePathProvider>(storage).AddSingleton<ISystemInfoService>(systemInfo).BuildServiceProvider();
+        var notifications = new NotificationService();
+        var licenceOptions = Options.Create(new LicenseManagerOptions { ApiBaseAddress = "http://127.0.0.1:9/", ApiKey = "client" });
+        var licenceService = new LicenseService(licenceOptions, storage, systemInfo, notifications, new StatusManager());
+        using var machine = new MachineManagerCpc1(settingsManager, notifications, serviceProvider, licenceService, id);
+
+        await machine.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.Equal(MachineStatus.InvalidConfiguration, machine.Status);
+
+        File.WriteAllText(Path.Combine(folder, "machine.xml"), Cpc1Xml);
+        await machine.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.Equal((MachineStatus.InvalidLicense, ExternalServiceStatus.Connected), (machine.Status, machine.ConnectionStatus));
+    }
+
     // A Cpc1 machine on the mock data bridge in the settings, as the machine page saves it
     private static Guid ConfigureMockMachine(ISettingsManager settingsManager, string folder)
     {

@@ -485,6 +485,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             // Waiting on the connect semaphore to avoid multiple connections.
             await connectSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
 
+            try
+            {
+
             // If the client connect has been cancelled - stop here!
             // Another check to if the connection has been established in another thread.
             if (cancellationToken.IsCancellationRequested || ConnectionStatus == ExternalServiceStatus.Connected)
@@ -496,6 +499,10 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             {
                 // Disconnect existing connection just to make sure.
                 Disconnect();
+
+                // Continue this connect with a token source that is still active.
+                connectCancellationTokenSource ??= new CancellationTokenSource();
+                cancellationToken = connectCancellationTokenSource.Token;
             }
 
             // Maximum 6 attempts should be done.
@@ -572,6 +579,12 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                             // Create the machine model
                             MachineModel.TryCreateFromConfiguration(machineConfig, out MachineModel model);
                             Model = model;
+
+                            foreach (var dataSource in dataSources)
+                            {
+                                dataSource?.Dispose();
+                            }
+                            dataSources.Clear();
 
                             foreach (var axis in Model.Axes)
                             {
@@ -840,6 +853,12 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             connectSemaphore.Release();
             connectCancellationTokenSource?.Dispose();
             connectCancellationTokenSource = null;
+            }
+            catch
+            {
+                connectSemaphore.Release();
+                throw;
+            }
         }
 
         /// <summary>
@@ -1031,6 +1050,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             }
             else
             {
+                IDataBridge createdBridge = null;
                 try
                 {
                     // Get the host addresses - with timeout.
@@ -1054,6 +1074,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                         TransferProtocol = TORRELIO.AnybusNetBridge.ProcessDataTransferProtocol.Udp,
                         ReceiveFilterDivisor = 1
                     };
+                    createdBridge = dataBridge;
                     if (Log.CheckLogLevel(LogLevel.Trace))
                     {
                         Log.Write(LogLevel.Trace, "Starting TORRELIO bridge ({0}).", Id);
@@ -1084,6 +1105,12 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                     // Check if the bridge has been started (initializing or operating) - and assign to the field.
                     if (dataBridge.Status >= DataBridgeStatus.Connected && dataBridge.Status < DataBridgeStatus.Error)
                     {
+                        (_machine as IDisposable)?.Dispose();
+                        _machine = null;
+                        _BridgeStatusSubscription?.Dispose();
+                        _BridgeStatusSubscription = null;
+                        (_dataBridge as IDisposable)?.Dispose();
+
                         _dataBridge = dataBridge;
 
                         _skipFirstPacketValidation = false;
@@ -1092,6 +1119,11 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                         // Validate the operational status data bridge.
                         return true;
                     }
+                }
+                catch (OperationCanceledException)
+                {
+                    (createdBridge as IDisposable)?.Dispose();
+                    throw;
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
@@ -1107,6 +1139,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
                 }
 
                 // We do not have a valid state, return false to make another try - or stop.
+                (createdBridge as IDisposable)?.Dispose();
                 return false;
             }
         }
@@ -1118,6 +1151,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration
             if (_PreviousDataBridgeStatus > DataBridgeStatus.Disconnected && newStatus == DataBridgeStatus.Disconnected)
             {
                 Status = MachineStatus.Reconnecting;
+                ConnectionStatus = ExternalServiceStatus.Disconnected;
 
                 _ = Task.Run(async () => await ConnectAsync());
 
