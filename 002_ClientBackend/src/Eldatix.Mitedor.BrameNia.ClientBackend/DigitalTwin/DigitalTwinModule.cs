@@ -151,7 +151,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
             while (newtime - startTimes[0] >= machineOperation.machineData.TimeHistory[strainCount-1] && strainCount < rotationCount)
             {
                 // time is in machine time. 
-                double dTime = (machineOperation.machineData.TimeHistory[strainCount-1] - oldStrainTime) / (newtime - oldStrainTime);
+                double dTime = (machineOperation.machineData.TimeHistory[strainCount-1] + startTimes[0] - oldStrainTime) / (newtime - oldStrainTime);
                 if (dTime >= 1.0) { throw new ArgumentOutOfRangeException(); }
                 double istrain0 = oldstrain0 + (new0 - oldstrain0) * dTime;
                 double istrain1 = oldstrain1 + (new1 - oldstrain1) * dTime;
@@ -369,7 +369,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
                     {
                         if (value)
                         {
-                            timeReference = DateTime.Now.ToLocalTime();
+                            timeReference = DateTime.Now.ToUniversalTime();
                             MachineOperation machineOperation = componentTwin.machineOperations[componentTwin.machineOperations.Count - 1];
                             if (machineOperation.cutFileNames.Count == 1)
                             {
@@ -410,7 +410,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
             else { return; }
             if (componentTwin == null || componentTwin.machineOperations == null) { return; }
             if (componentTwin.machineOperations.Count == 0) { return; }
-            if (componentTwin.machineOperations[componentTwin.machineOperations.Count-1].machineData.TimeHistory.Count == 0)
+            if (componentTwin.machineOperations[componentTwin.machineOperations.Count-1].machineData.TimeHistory.Count == 0 || rotationFreqAverage == null || strainOffset0 == null || strainOffset1 == null)
             {
                 rotationFreqAverage = new SignalProcessingFunctionsDT.MovingAverage(averagingsize);
                 strainOffset0 = new SignalProcessingFunctionsDT.MovingAverage(averagingsize);
