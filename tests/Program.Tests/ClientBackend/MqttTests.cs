@@ -32,8 +32,10 @@ public class MqttTests
         return (broker, port);
     }
 
-    [Fact]
-    public async Task TheMqttClientTakesLowFrequencyValuesFromTheBrokerAndDropsWhatIsNotJson()
+    [Theory]
+    [InlineData("bfc/lf")]
+    [InlineData("bfc/lf/+")]
+    public async Task TheMqttClientTakesLowFrequencyValuesFromTheBrokerAndDropsWhatIsNotJson(string lfSubject)
     {
         var (broker, port) = await StartBrokerAsync();
         using var _ = broker;
@@ -46,7 +48,7 @@ public class MqttTests
         settings.ServiceConfigs[client.Id.ToString()] = new ServiceConfig
         {
             ServiceId = client.Id, ServiceType = client.ServiceType,
-            SpecificConfig = new MqttClientSettings { BaseAddress = "127.0.0.1", Port = port, BaseTopic = "cell", LfSubject = "bfc/lf" },
+            SpecificConfig = new MqttClientSettings { BaseAddress = "127.0.0.1", Port = port, BaseTopic = "cell", LfSubject = lfSubject },
         };
         settingsManager.SaveSettings(settings);
         await client.ConnectAsync();

@@ -381,7 +381,7 @@ public class MqttClient : IExternalService, IReceiveDataStream, ICanSetServiceEn
 		    e.ApplicationMessage.Topic == mqttClientSettings.HfSubject) {
 			HandleBfcHighFrequencyData(receivedTime, e);
 		} else if (!string.IsNullOrEmpty(mqttClientSettings.LfSubject) &&
-		           e.ApplicationMessage.Topic.StartsWith(mqttClientSettings.LfSubject)) {
+		           e.ApplicationMessage.Topic.StartsWith(mqttClientSettings.LfSubject.TrimEnd('+'))) {
 			HandleBfcLowFrequencyData(receivedTime, e);
 		}
 
