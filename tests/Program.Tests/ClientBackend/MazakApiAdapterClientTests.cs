@@ -6,6 +6,8 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.Api;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
 using Eldatix.Mitedor.BrameNia.Machine.MazakApiAdapter.Communication;
 using Microsoft.Extensions.Options;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using ymzAPICore;
 
 namespace Program.Tests.ClientBackend;
@@ -46,5 +48,28 @@ public class MazakApiAdapterClientTests
         await client.DisconnectAsync();
         Assert.Equal(ExternalServiceStatus.Disconnected, client.ConnectionStatus);
         await adapter.WaitAsync(TimeSpan.FromSeconds(20));
+    }
+
+    [Fact]
+    public async Task TheNamedPipeCarriesPacketsAgainAfterItWasStoppedAndStarted()
+    {
+        string pipeName = "MazakClientTest" + Guid.NewGuid().ToString("N");
+        var main = typeof(MazakApiController).Assembly.EntryPoint!;
+        var communication = new MazakApiAdapterCommunicationNamedPipe(pipeName);
+
+        // The adapter shuts down after each disconnect: the second start meets a new adapter on the same pipe.
+        for (int requestId = 1; requestId <= 2; requestId++)
+        {
+            Task adapter = Task.Run(() => main.Invoke(null, [new[] { "--NamedPipeName=" + pipeName, "--IsShutdownAfterDisconnect=true" }]));
+            int id = requestId;
+            var answer = communication.PacketReceived.FirstAsync(packet => packet.RequestId == id).ToTask();
+            Assert.Equal(MazakConnectionStatus.Connected, await communication.StartAsync());
+
+            await communication.SendPacketAsync(new MazakPacket { Type = MazakPacketType.ConnectionSetup, RequestId = id, SetupInfo = new MazakSetupInfo { HostName = "client-test-machine", Port = 683 } });
+
+            Assert.Equal(MazakResult.Success, (await answer.WaitAsync(TimeSpan.FromSeconds(20))).Result);
+            await communication.StopAsync();
+            await adapter.WaitAsync(TimeSpan.FromSeconds(20));
+        }
     }
 }

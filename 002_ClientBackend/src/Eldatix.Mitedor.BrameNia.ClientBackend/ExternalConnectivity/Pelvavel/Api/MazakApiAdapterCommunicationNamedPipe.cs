@@ -16,7 +16,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.A
 public class MazakApiAdapterCommunicationNamedPipe : IMazakApiAdapterCommunication
 {
     private readonly Subject<MazakPacket> packetReceived = new();
-    private readonly Channel<MazakPacket> receiveChannel = Channel.CreateBounded<MazakPacket>(new BoundedChannelOptions(1000)
+    private Channel<MazakPacket> receiveChannel = Channel.CreateBounded<MazakPacket>(new BoundedChannelOptions(1000)
     {
         SingleWriter = true,
         SingleReader = true,
@@ -29,7 +29,7 @@ public class MazakApiAdapterCommunicationNamedPipe : IMazakApiAdapterCommunicati
         }
     });
     
-    private readonly Channel<MazakPacket> sendChannel = Channel.CreateBounded<MazakPacket>(new BoundedChannelOptions(1000)
+    private Channel<MazakPacket> sendChannel = Channel.CreateBounded<MazakPacket>(new BoundedChannelOptions(1000)
     {
         SingleWriter = true,
         SingleReader = true,
@@ -102,17 +102,27 @@ public class MazakApiAdapterCommunicationNamedPipe : IMazakApiAdapterCommunicati
             ConnectionStatus = MazakConnectionStatus.Connected;
             waitForRunningSemaphore.Release();
             
-            while (namedPipeClient?.IsConnected ?? false)
+            try
             {
-                MazakPacket? packet = Serializer.DeserializeWithLengthPrefix<MazakPacket>(namedPipeClient, PrefixStyle.Fixed32);
-                if (packet is not null)
+                while (namedPipeClient?.IsConnected ?? false)
                 {
-                    if (Log.CheckLogLevel(LogLevel.Debug))
+                    MazakPacket? packet = Serializer.DeserializeWithLengthPrefix<MazakPacket>(namedPipeClient, PrefixStyle.Fixed32);
+                    if (packet is not null)
                     {
-                        Log.Write(LogLevel.Debug, "Received packet of type {0} (Mazak named pipe connection)", packet.Type);
+                        if (Log.CheckLogLevel(LogLevel.Debug))
+                        {
+                            Log.Write(LogLevel.Debug, "Received packet of type {0} (Mazak named pipe connection)", packet.Type);
+                        }
+                        await receiveChannel.Writer.WriteAsync(packet, cancellationTokenSource.Token);
+                        cancellationTokenSource.Token.ThrowIfCancellationRequested();
                     }
-                    await receiveChannel.Writer.WriteAsync(packet, cancellationTokenSource.Token);
-                    cancellationTokenSource.Token.ThrowIfCancellationRequested();
+                }
+            }
+            catch (Exception ex)
+            {
+                if (Log.CheckLogLevel(LogLevel.Warning))
+                {
+                    Log.Write(LogLevel.Warning, "Reading from Mazak named pipe connection failed: {0}", ex.Message);
                 }
             }
 
@@ -139,6 +149,8 @@ public class MazakApiAdapterCommunicationNamedPipe : IMazakApiAdapterCommunicati
         {
             // Loop did not enter the running state within 60 seconds.
             cancellationTokenSource.Cancel();
+            namedPipeClient?.Dispose();
+            namedPipeClient = null;
             ConnectionStatus = MazakConnectionStatus.Error;
         }
 
@@ -168,11 +180,29 @@ public class MazakApiAdapterCommunicationNamedPipe : IMazakApiAdapterCommunicati
             ConnectionStatus = MazakConnectionStatus.Disconnecting;
             receiveChannel.Writer.Complete();
             sendChannel.Writer.Complete();
+            receiveChannel = CreatePacketChannel("Dropped incoming Mazak API data packet");
+            sendChannel = CreatePacketChannel("Dropped outgoing Mazak API data packet");
             namedPipeClient?.Dispose();
             namedPipeClient = null;
             ConnectionStatus = MazakConnectionStatus.Disconnected;
         }
         
         return Task.CompletedTask;
+    }
+
+    private static Channel<MazakPacket> CreatePacketChannel(string droppedMessage)
+    {
+        return Channel.CreateBounded<MazakPacket>(new BoundedChannelOptions(1000)
+        {
+            SingleWriter = true,
+            SingleReader = true,
+            FullMode = BoundedChannelFullMode.DropOldest
+        }, _ =>
+        {
+            if (Log.CheckLogLevel(LogLevel.Warning))
+            {
+                Log.Write(LogLevel.Warning, droppedMessage);
+            }
+        });
     }
 }
