@@ -64,8 +64,8 @@ public class ReceiveToolIndexService : IReceiveToolIndex, ICanSetServiceEnabled
 
     private void ExternalServicesChanged_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
-        // Enumerate over the properties that IReceiveAction declares
-        IEnumerable<PropertyInfo> serviceReceiveActionProperties = GetType().GetProperties().Where(p => typeof(IReceiveAction).GetProperties().Any(se => se.Name == p.Name));
+        // Enumerate over the properties that IReceiveToolIndex declares
+        IEnumerable<PropertyInfo> serviceReceiveActionProperties = GetType().GetProperties().Where(p => typeof(IReceiveToolIndex).GetProperties().Any(se => se.Name == p.Name));
         foreach (PropertyInfo receiveActionPropertyInfo in serviceReceiveActionProperties)
         {
             MethodInfo? genericMethod = GetType().GetMethod("GetObservableFromProperty", BindingFlags.NonPublic | BindingFlags.Instance)?.MakeGenericMethod(receiveActionPropertyInfo.PropertyType.GenericTypeArguments[0]);
@@ -85,14 +85,14 @@ public class ReceiveToolIndexService : IReceiveToolIndex, ICanSetServiceEnabled
     }
 
     /// <summary>
-    /// Merges the ReceivedActionObservable of the named property from all IReceiveAction sources into one IObservable of ReceiveActionData of T
+    /// Merges the ReceivedActionObservable of the named property from all IReceiveToolIndex sources into one IObservable of ReceiveActionData of T
     /// </summary>
     /// <param name="propertyName">The name of the property to attach to</param>
     /// <typeparam name="T">The type of data carried by the property's receive action</typeparam>
     /// <returns>The merged observable of the named property</returns>
     private IObservable<ReceiveActionData<T>> GetObservableFromProperty<T>(string propertyName)
     {
-        return externalConnectivity.ReceiveActions.Where(re => re.GetType().GetProperty(propertyName) is PropertyInfo p && p.GetValue(re) != null)
+        return externalConnectivity.ToolIndexSources.Where(re => re.GetType().GetProperty(propertyName) is PropertyInfo p && p.GetValue(re) != null)
                                                   .Select(re => re.GetType().GetProperty(propertyName)?.GetValue(re) is object receiveActionFunction ?
                                                           (IObservable<ReceiveActionData<T>>?)receiveActionFunction.GetType().GetProperty("ReceivedActionObservable")?.GetValue(receiveActionFunction) : null).Merge()!;
     }
