@@ -113,6 +113,11 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
         CancellationTokenSource SubscriptionTokenSource;
 
         /// <summary>
+        /// Cancels the subscriptions that are only active while recording.
+        /// </summary>
+        CancellationTokenSource recordingSubscriptionTokenSource;
+
+        /// <summary>
         /// The warning notification for temperature status.
         /// </summary>
         private StatusNotification _temperatureWarningNotification = new( "temperature_100", SilentToolsKeyPhrase.StatusEnum_TEMPERATURE_HIGH, "", "", "", false );
@@ -719,7 +724,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
 
             if( this.StreamingData is SilentToolsStreamingData silentToolsStreamingData ) { silentToolsStreamingData.ProcessStatusHandler.RecordingSource.Delay( this.PreRecordingBufferLength ).Subscribe( this.DelayedStatus_OnNext, subscriptionToken ); }
 
-            if( this.ConnectedTool?.Processing.Power.IsBatterySource == true )
+            if( this.ConnectedTool?.Processing.Power?.IsBatterySource == true )
             {
                 this.StreamingData.BatteryPercentage.Take( 1 ).Subscribe( this.SetUpBatteryPercentStatus );
                 // isConnected through property since it needs to be called before Subscribe
@@ -789,12 +794,16 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
             {
                 if( isRecording && this.SubscriptionTokenSource != null )
                 {
+                    this.recordingSubscriptionTokenSource?.Cancel();
+                    this.recordingSubscriptionTokenSource?.Dispose();
+                    this.recordingSubscriptionTokenSource = CancellationTokenSource.CreateLinkedTokenSource( this.SubscriptionTokenSource.Token );
+
                     silentToolsStreamingData.ProcessStatusHandler.RecordingSource
                         .DistinctUntilChanged( new GuidEnumerableEqualityComparer() )
                         .StartWith( this.lastActiveProcessStatusFromBeforeBuffer ) // When starting to record, start with the correct status, and not with the first status we collected without record.
-                        .Subscribe( this.ProcessStatus_OnNext, this.SubscriptionTokenSource.Token ); // Subscribe to recording before adding the process status
+                        .Subscribe( this.ProcessStatus_OnNext, this.recordingSubscriptionTokenSource.Token ); // Subscribe to recording before adding the process status
 
-                    this.inCutReplay.Subscribe( this.AddInCutPoi, this.SubscriptionTokenSource.Token );
+                    this.inCutReplay.Subscribe( this.AddInCutPoi, this.recordingSubscriptionTokenSource.Token );
                 }
                 else
                 {
@@ -804,6 +813,10 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
                     {
                         await Task.Delay( 50 );
                     }
+
+                    this.recordingSubscriptionTokenSource?.Cancel();
+                    this.recordingSubscriptionTokenSource?.Dispose();
+                    this.recordingSubscriptionTokenSource = null;
                 }
             }
         }
@@ -973,7 +986,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
 
             if( e.NewValue == ToolRepresentationState.Ready )
             {
-                if( this.ConnectedTool.Processing.Power.IsBatterySource ) { this.activeStatuses.Add( this.PowerStatusItem ); }
+                if( this.ConnectedTool.Processing.Power?.IsBatterySource == true ) { this.activeStatuses.Add( this.PowerStatusItem ); }
 
                 this.activeStatuses.Add( this.TemperatureStatusItem );
 
