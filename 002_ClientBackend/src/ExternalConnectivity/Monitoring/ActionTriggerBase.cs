@@ -1,4 +1,5 @@
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
+using Eldatix.Mitedor.Common.Logging;
 using Eldatix.Mitedor.Common.Processing;
 using System.Reactive.Linq;
 
@@ -27,7 +28,18 @@ public abstract class ActionTriggerBase<T>: IDisposable
         ActionSender = actionSender ?? throw new ArgumentNullException(nameof(actionSender));
         sourceSubscription = Source
             .Where(_ => IsEnabled)
-            .Select(value => Observable.FromAsync(async () => await SourceOnNextAsync(value).ConfigureAwait(false)))
+            .Select(value => Observable.FromAsync(async () =>
+            {
+                try
+                {
+                    await SourceOnNextAsync(value).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    if (Log.CheckLogLevel(LogLevel.Error))
+                        Log.Write(LogLevel.Error, "Action trigger failed to handle a value: {0}", ex);
+                }
+            }))
             .Concat()
             .Subscribe();
     }
