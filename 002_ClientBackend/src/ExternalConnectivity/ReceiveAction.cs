@@ -33,7 +33,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity
 			Func<bool>? isSupportedFunction,
 			string? name = null,
 			IObservable<ReceiveActionData<T>>? receiveAction = null,
-			bool? isEnabled = default)
+			bool? isEnabled = true)
 		{
 			this.isSupportedFunction = isSupportedFunction;
 			this.Name = name;
