@@ -1,6 +1,7 @@
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
+using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.Api;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging;
@@ -9,6 +10,7 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
 using Eldatix.Mitedor.BrameNia.Machine.Data.Cpc1;
+using Eldatix.Mitedor.BrameNia.Machine.MazakApiAdapter.Communication;
 using Eldatix.Mitedor.BrameNia.Machine.Specification.Cpc1;
 using Eldatix.Mitedor.Common;
 using Microsoft.Extensions.DependencyInjection;
@@ -119,6 +121,29 @@ public class MachineManagerCpc1Tests
         }
 
         Assert.Equal(MachineStatus.InvalidLicense, machineService.Status);
+    }
+
+    [Fact]
+    public async Task TheProgramStartsWithItsOnlyMazakApiAdapterDisabled()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        using (var settingsManager = new SettingsManager(new MockStoragePathProvider(folder), new MockSystemInfoService()))
+        {
+            var id = Guid.NewGuid();
+            var services = settingsManager.GetSettings<ExternalConnectivitySettings>();
+            services.ServiceConfigs[id.ToString()] = new ServiceConfig
+            {
+                ServiceId = id,
+                ServiceType = Guid.Parse(MazakApiAdapterClient.ServiceTypeGuidString),
+                IsEnabled = false,
+                SpecificConfig = new MazakApiSettings { SetupInfo = new MazakSetupInfo { HostName = "lathe" } },
+            };
+            settingsManager.SaveSettings(services);
+        }
+
+        await using var app = BlazorApp.CreateApp(["--urls=http://127.0.0.1:0", $"--StoragePath={folder}"]);
+
+        Assert.Equal(MachineStatus.Unavailable, app.Services.GetRequiredService<IMachineService>().Status);
     }
 
     [Fact]

@@ -86,11 +86,11 @@ public class MachineService : IMachineService
         var pms = this.externalConnectivity.ExternalServices.Where(service => service is MazakMachineManagerPms).ToArray();
         if (pms is [MazakMachineManagerPms firstMazakMachineManagerPms, ..])
         {
-            if (pms.Count(s => ((MazakMachineManagerPms)s).IsEnabled) == 1)
+            if (pms.Count(s => ((MazakMachineManagerPms)s).IsEnabled) == 1 && pms.First(s => ((MazakMachineManagerPms)s).IsEnabled) is MazakMachineManagerPms enabledMazakMachineManagerPms)
             {
                 statusSource.Source = Observable.FromEventPattern<ValueChangedEventArgs<ExternalServiceStatus>>(
-                        h => firstMazakMachineManagerPms.ConnectionStatusChanged += h,
-                        h => firstMazakMachineManagerPms.ConnectionStatusChanged -= h)
+                        h => enabledMazakMachineManagerPms.ConnectionStatusChanged += h,
+                        h => enabledMazakMachineManagerPms.ConnectionStatusChanged -= h)
                     .Select(e => e.EventArgs.NewValue)
                     .Select(es => es switch
                     {
@@ -100,7 +100,7 @@ public class MachineService : IMachineService
                         _ => MachineStatus.Unavailable
                     }).ObserveOn(MainContext.RxScheduler);
             }
-            else
+            else if (pms.Length > 1)
             {
                 var firstObservable = Observable
                     .FromEventPattern<ValueChangedEventArgs<ExternalServiceStatus>>(
@@ -126,11 +126,11 @@ public class MachineService : IMachineService
         var api = this.externalConnectivity.ExternalServices.Where(service => service is MazakApiAdapterClient).ToArray();
         if (api is [MazakApiAdapterClient firstMazakApiAdapterClient, ..])
         {
-            if (api.Count(s => ((MazakApiAdapterClient)s).IsEnabled) == 1)
+            if (api.Count(s => ((MazakApiAdapterClient)s).IsEnabled) == 1 && api.First(s => ((MazakApiAdapterClient)s).IsEnabled) is MazakApiAdapterClient enabledMazakApiAdapterClient)
             {
                 statusSource.Source = Observable.FromEventPattern<ValueChangedEventArgs<ExternalServiceStatus>>(
-                        h => firstMazakApiAdapterClient.ConnectionStatusChanged += h,
-                        h => firstMazakApiAdapterClient.ConnectionStatusChanged -= h)
+                        h => enabledMazakApiAdapterClient.ConnectionStatusChanged += h,
+                        h => enabledMazakApiAdapterClient.ConnectionStatusChanged -= h)
                     .Select(e => e.EventArgs.NewValue)
                     .Select(es => es switch
                     {
@@ -140,7 +140,7 @@ public class MachineService : IMachineService
                         _ => MachineStatus.Unavailable
                     }).ObserveOn(MainContext.RxScheduler);
             }
-            else
+            else if (api.Length > 1)
             {
                 var firstObservable = Observable
                     .FromEventPattern<ValueChangedEventArgs<ExternalServiceStatus>>(
