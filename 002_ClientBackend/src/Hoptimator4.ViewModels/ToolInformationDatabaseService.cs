@@ -111,12 +111,11 @@ public class ToolInformationDatabaseService : IToolInformationDatabaseService, I
 
             foreach (var item in allItems)
             {
-                if (item.TryGetValue(nameof(ToolInformation.ToolTypeId), out var value))
-                {
-                    var toolTypeId = value.AsGuid;
+                var toolTypeId = item.TryGetValue(nameof(ToolInformation.ToolTypeId), out var value) && !value.IsNull
+                    ? value.AsGuid
+                    : Guid.Empty;
 
-                    ToolInformationDB.UpsertRawBson(item, GetCollectionNameForToolType(toolTypeId));
-                }
+                ToolInformationDB.UpsertRawBson(item, GetCollectionNameForToolType(toolTypeId));
             }
             
             ToolInformationDB.DeleteCollection(toolDBCollection);

@@ -4,6 +4,8 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.Api;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Status;
 using Eldatix.Mitedor.BrameNia.Machine.MazakApiAdapter.Communication;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace Program.Tests.ClientBackend;
 
@@ -43,6 +45,24 @@ public class SettingsAndStatusTests
         settingsManager.RemoveSettings<ToolsMachineSettings>();
 
         Assert.Equal(1.0, settingsManager.GetSettings<ToolsMachineSettings>().LoadLimitHigh);
+    }
+
+    [Fact]
+    public void ToolsOfTheOldToolsDatabaseWithoutToolTypeAreKeptByItsMigration()
+    {
+        var storage = new MockStoragePathProvider(Directory.CreateTempSubdirectory().FullName);
+        var systemInfo = new MockSystemInfoService();
+        string password = Convert.ToBase64String(SHA512.HashData(Encoding.UTF8.GetBytes(systemInfo.GetSystemId() + "corodb"))).Substring(10, 8);
+        using (var oldDatabase = new LocalDatabase())
+        {
+            // The single tools collection of before, with a tool saved without tool type
+            oldDatabase.Open($"Filename={storage.GetPathForFile("ToolsDB")}; Flush=true; Connection=shared; Password={password}");
+            oldDatabase.Upsert(new ToolInformation { Id = "tool-1", ToolName = "Old tool" }, "ToolsDB");
+        }
+
+        using var service = new ToolInformationDatabaseService(systemInfo, storage);
+
+        Assert.Equal("Old tool", Assert.Single(service.FetchAllItems<ToolInformation>(Guid.Empty)).ToolName);
     }
 
     [Fact]
