@@ -167,8 +167,8 @@ public class MachineManagerCpc2 :
                     Log.Write(LogLevel.Trace, "Cpc2 tool {1} added in channel {0}", change.Key, change.Value.ActiveCncId);
                 }
 
-                cpcDataHandler.SetBatteryNotLow(change.Key, true);
-                cpcDataHandler.SetToolConnected(change.Key, true);
+                cpcDataHandler?.SetBatteryNotLow(change.Key, true);
+                cpcDataHandler?.SetToolConnected(change.Key, true);
             }
         }
         else if (e?.Action == NotifyCollectionChangedAction.Replace)
@@ -180,8 +180,8 @@ public class MachineManagerCpc2 :
                     Log.Write(LogLevel.Trace, "Cpc2 tool {1} replaced in channel {0}", change.Key, change.Value.ActiveCncId);
                 }
 
-                cpcDataHandler.SetBatteryNotLow(change.Key, true);
-                cpcDataHandler.SetToolConnected(change.Key, true);
+                cpcDataHandler?.SetBatteryNotLow(change.Key, true);
+                cpcDataHandler?.SetToolConnected(change.Key, true);
             }
         }
         else if (e?.Action == NotifyCollectionChangedAction.Remove)
@@ -193,8 +193,8 @@ public class MachineManagerCpc2 :
                     Log.Write(LogLevel.Trace, "Cpc2 active tool {1} removed from channel {0}", change.Key, change.Value.ActiveCncId);
                 }
 
-                cpcDataHandler.SetBatteryNotLow(change.Key, false);
-                cpcDataHandler.SetToolConnected(change.Key, false);
+                cpcDataHandler?.SetBatteryNotLow(change.Key, false);
+                cpcDataHandler?.SetToolConnected(change.Key, false);
             }
         }
     }
@@ -268,7 +268,7 @@ public class MachineManagerCpc2 :
                     return;
                 }
 
-                if (TryParseConfiguration(File.ReadAllText(mcConfig.ConfigurationXmlFilePath), out configuration))
+                if (TryReadConfigurationFromFile(mcConfig.ConfigurationXmlFilePath, out configuration))
                 {
                     Log.Write(LogLevel.Debug, "Configuration read from file {0}", mcConfig.ConfigurationXmlFilePath);
                     Log.Write(LogLevel.Debug, "Length unit: {0}", configuration.MachineMetaData.LengthUnit);
@@ -964,11 +964,15 @@ public class MachineManagerCpc2 :
 
             if (torrelioDataBridge.Status > DataBridgeStatus.Disconnected && torrelioDataBridge.Status < DataBridgeStatus.Error)
             {
+                bridgeStatusSubscription?.Dispose();
+                (dataBridge as IDisposable)?.Dispose();
                 dataBridge = torrelioDataBridge;
                 bridgeStatusSubscription =
                     torrelioDataBridge.StatusObservable.Subscribe(DataBridgeStatus_OnNext);
                 return true;
             }
+
+            torrelioDataBridge.Dispose();
         }
         catch (Exception e) when (!(e is OperationCanceledException))
         {
@@ -990,7 +994,15 @@ public class MachineManagerCpc2 :
     {
         if (previousDataBridgeStatus > DataBridgeStatus.Disconnected && newStatus == DataBridgeStatus.Disconnected)
         {
-            _ = Task.Run(async () => await ConnectAsync());
+            _ = Task.Run(async () =>
+            {
+                if (ConnectionStatus == ExternalServiceStatus.Connected)
+                {
+                    Cleanup();
+                }
+
+                await ConnectAsync();
+            });
 
             if (Log.CheckLogLevel(LogLevel.Debug))
             {
@@ -1265,7 +1277,7 @@ public class MachineManagerCpc2 :
     private async Task<MachinePacketValidationResult> TryValidateFirstPacketAsync(CancellationToken cancellationToken)
     {
         MachinePacketValidationResult result = MachinePacketValidationResult.NotReceived;
-        using CancellationTokenSource cts = new(TimeSpan.FromSeconds(3000));
+        using CancellationTokenSource cts = new(TimeSpan.FromMilliseconds(3000));
 
         try
         {
