@@ -60,7 +60,8 @@ public class MachineChannelToolService
             {
                 if (e.NewValue == ToolRepresentationState.Disconnecting)
                 {
-                    this.ActiveTools.TryRemove(ch, out oldTool);
+                    if (this.ActiveTools.TryGetValue(ch, out var current) && ReferenceEquals(current, tool))
+                        this.ActiveTools.TryRemove(ch, out oldTool);
                     tool.StateChanged -= OnToolStateChanged;
                 }
             }
