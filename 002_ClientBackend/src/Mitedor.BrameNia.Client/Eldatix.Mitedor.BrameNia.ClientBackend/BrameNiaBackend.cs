@@ -435,6 +435,12 @@ public abstract class BrameNiaBackend<T, TTool, TInformation> : IBrameNiaSpecifi
                                         state = await newTool.ConnectAsync().ConfigureAwait(false);
                                 }
 
+                                if (state is ToolRepresentationState.ConnectionFailed)
+                                {
+                                        this.lastToolIdPerChannel.Remove(channelIndex);
+                                        return;
+                                }
+
                                 newTool.ActiveCncId = newToolId;
                                 newTool.ActiveCncChannel = channelIndex;
 
