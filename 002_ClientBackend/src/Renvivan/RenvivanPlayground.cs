@@ -85,7 +85,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
 
         private static async Task StopRadialRampTimer()
         {
-            radialRampTimer.Change(0, Timeout.Infinite);
+            radialRampTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
             //timer stopped, now wait for last async set, if any
             while (isSettingAux == true)
