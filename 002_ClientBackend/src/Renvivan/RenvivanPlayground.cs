@@ -126,9 +126,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
         private void StopDeflectionCompensation(object? sender, SensorMissingEventArgs args)
         {
             _tool.SensorMissing -= StopDeflectionCompensation;
-            StopDeflectionCompensationAsync();
+            _ = StopDeflectionCompensationAsync();
         }
-        public async void StopDeflectionCompensationAsync()
+        public async Task StopDeflectionCompensationAsync()
         {
             if (deflectionSubscription != null)
             {

@@ -108,7 +108,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
             bool? compensationEnabled = renvivanPlayground?.IsDeflectionCompensationEnabled;
             if ((renvivanPlayground?.IsDeflectionCompensationEnabled) == true)
             {
-                renvivanPlayground.StopDeflectionCompensationAsync();
+                await renvivanPlayground.StopDeflectionCompensationAsync();
             }
 
             await DeflectionCalibrationAsync(request, machineManager, tool);
