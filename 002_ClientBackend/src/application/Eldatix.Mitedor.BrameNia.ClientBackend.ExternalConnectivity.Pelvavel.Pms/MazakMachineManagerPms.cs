@@ -401,10 +401,13 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
                     Log.Write(LogLevel.Trace, "TORRELIO bridge started, status: {0} ({1}).", bridge.Status, Id);
                 if (bridge.Status >= DataBridgeStatus.Connected && bridge.Status <= DataBridgeStatus.Operational)
                 {
+                    bridgeStatusSubscription?.Dispose();
+                    (this.dataBridge as IDisposable)?.Dispose();
                     this.dataBridge = bridge;
                     bridgeStatusSubscription = bridge.StatusObservable.Subscribe(DataBridgeStatus_OnNext);
                     return true;
                 }
+                bridge.Dispose();
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -420,7 +423,11 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
         {
             if (previousDataBridgeStatus > DataBridgeStatus.Disconnected && newStatus == DataBridgeStatus.Disconnected)
             {
-                Task.Run(ConnectAsync);
+                Task.Run(async () =>
+                {
+                    await DisconnectAsync();
+                    await ConnectAsync();
+                });
                 if (Log.CheckLogLevel(LogLevel.Warning))
                     Log.Write(LogLevel.Warning, "Connection to TORRELIO bridge was lost, reconnecting failed ({0}).", Id);
             }
