@@ -237,7 +237,14 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
             _processID = presetId;
             // Set the ProcessId in MetadataService
             DataModelRecorder.MetadataService.ProcessId = _processID;
-            await StartRecordingAsync();
+            try
+            {
+                await StartRecordingAsync();
+            }
+            catch (Exception ex)
+            {
+                Log.Write(LogLevel.Warning, "Start recording failed: {0}", ex);
+            }
         }
 
         private async void HandleStopRecording(Unit? _)
