@@ -467,6 +467,15 @@ public class ExternalServiceRecorderService: IDisposable
                 recordingSourceUpdatesDisposable = null;
 
                 cleanupDisposable.Dispose();
+
+                AvailableRecordingValues.ForEach(static r =>
+                {
+                    if (r.DataSource.IsValueCreated)
+                    {
+                        r.DataSource.Value.Dispose();
+                    }
+                });
+                AvailableRecordingValues.Clear();
             }
             
             disposedValue = true;
