@@ -54,6 +54,8 @@ public class MazakApiAdapterServer
         // Queues exist before the pipe accepts a client, so that no early packet finds them missing
         sendQueue = [];
         receiveQueue = [];
+        var currentSendQueue = sendQueue;
+        var currentReceiveQueue = receiveQueue;
         
         // Establish named pipe communication with adapter component
         namedPipeServer = new NamedPipeServerStream(options.NamedPipeName,
@@ -66,24 +68,31 @@ public class MazakApiAdapterServer
         // Task to receive data from API adapter through named pipe
         var receiveTask = Task.Factory.StartNew(async () =>
                                                 {
-                                                    await namedPipeServer.WaitForConnectionAsync();
-
-                                                    while (namedPipeServer?.IsConnected ?? false)
+                                                    try
                                                     {
-                                                        // Receive data from API adapter
-                                                        var packet = Serializer.DeserializeWithLengthPrefix<MazakPacket>(namedPipeServer, PrefixStyle.Fixed32);
+                                                        await namedPipeServer.WaitForConnectionAsync();
 
-                                                        if (packet is not null)
+                                                        while (namedPipeServer?.IsConnected ?? false)
                                                         {
-                                                            Console.WriteLine($"Received packet of type {packet.Type}");
-                                                            
-                                                            receiveQueue!.Add(packet);
+                                                            // Receive data from API adapter
+                                                            var packet = Serializer.DeserializeWithLengthPrefix<MazakPacket>(namedPipeServer, PrefixStyle.Fixed32);
+
+                                                            if (packet is not null)
+                                                            {
+                                                                Console.WriteLine($"Received packet of type {packet.Type}");
+                                                                
+                                                                receiveQueue!.Add(packet);
+                                                            }
+                                                            else
+                                                            {
+                                                                // End of stream: the client has gone (on Unix the pipe still reports IsConnected)
+                                                                break;
+                                                            }
                                                         }
-                                                        else
-                                                        {
-                                                            // End of stream: the client has gone (on Unix the pipe still reports IsConnected)
-                                                            break;
-                                                        }
+                                                    }
+                                                    catch (Exception ex)
+                                                    {
+                                                        Console.WriteLine($"Receiving task failed: {ex.Message}");
                                                     }
 
                                                     // Dispose and restart if disconnected
@@ -92,6 +101,9 @@ public class MazakApiAdapterServer
 
                                                     if (isRunning)
                                                     {
+                                                        // Let the tasks serving the previous connection finish
+                                                        currentSendQueue.CompleteAdding();
+                                                        currentReceiveQueue.CompleteAdding();
                                                         Start();
                                                     }
                                                     
@@ -105,13 +117,16 @@ public class MazakApiAdapterServer
         // Task to send outgoing packets to downstream API adapter through named pipe
         var sendTask = Task.Factory.StartNew(async () =>
                                              {
-                                                 foreach (var packet in sendQueue.GetConsumingEnumerable())
+                                                 foreach (var packet in currentSendQueue.GetConsumingEnumerable())
                                                  {
                                                      await SendPacketAsync(packet);
                                                  }
 
-                                                 sendQueue.Dispose();
-                                                 sendQueue = null;
+                                                 currentSendQueue.Dispose();
+                                                 if (ReferenceEquals(sendQueue, currentSendQueue))
+                                                 {
+                                                     sendQueue = null;
+                                                 }
 
                                                  Console.WriteLine("Send queue task completed");
                                              }, TaskCreationOptions.LongRunning);
@@ -119,13 +134,16 @@ public class MazakApiAdapterServer
         // Task to handle incoming packets
         var packetHandler = Task.Factory.StartNew(() =>
                                                   {
-                                                      foreach (var packet in receiveQueue.GetConsumingEnumerable())
+                                                      foreach (var packet in currentReceiveQueue.GetConsumingEnumerable())
                                                       {
                                                           packetReceived.OnNext(packet);
                                                       }
                                                       
-                                                      receiveQueue.Dispose();
-                                                      receiveQueue = null;
+                                                      currentReceiveQueue.Dispose();
+                                                      if (ReferenceEquals(receiveQueue, currentReceiveQueue))
+                                                      {
+                                                          receiveQueue = null;
+                                                      }
                                                       
                                                       Console.WriteLine("Handle packet task completed");
                                                   }, TaskCreationOptions.LongRunning);

@@ -104,4 +104,18 @@ public class MazakApiAdapterTests
 
         await adapter.WaitAsync(Timeout);
     }
+
+    [Fact]
+    public async Task AdapterShutsDownWhenItsClientDiesWhileSendingAPacket()
+    {
+        var (adapter, pipe) = StartAdapter();
+        var status = await RequestAsync(pipe, new MazakPacket { Type = MazakPacketType.StatusRequest, RequestId = 1 });
+        Assert.Equal(MazakConnectionStatus.Disconnected, status.Status.ConnectionStatus);
+
+        // The client goes in the middle of a packet, inside its first field
+        pipe.Write([.. BitConverter.GetBytes(50), 0x08, 0x80]);
+        pipe.Dispose();
+
+        await adapter.WaitAsync(Timeout);
+    }
 }
