@@ -21,6 +21,7 @@ public class MazakApiController : IHostedService, IDisposable
     private const string connectionSettingsKey = "connectionSettings";
     private readonly CompositeDisposable disposables = new CompositeDisposable();
     private CompositeDisposable? apiClientSubscriptions;
+    private CompositeDisposable? heartbeatSubscribedTo;
 
     public MazakApiController(SettingsService settingsService, MazakApiAdapterServer adapterServer,
         IHostApplicationLifetime appLifetime, IOptions<MazakApiAdapterOptions> options)
@@ -35,8 +36,9 @@ public class MazakApiController : IHostedService, IDisposable
 
     private void SubscribeHeartbeatObservables()
     {
-        if (apiClient is not null && apiClientSubscriptions is not null)
+        if (apiClient is not null && apiClientSubscriptions is not null && heartbeatSubscribedTo != apiClientSubscriptions)
         {
+            heartbeatSubscribedTo = apiClientSubscriptions;
             apiClientSubscriptions.Add(apiClient.HeartbeatMacroVariablesObservable.Subscribe(macroVariable =>
             {
                 MazakPacket packet = new MazakPacket()
