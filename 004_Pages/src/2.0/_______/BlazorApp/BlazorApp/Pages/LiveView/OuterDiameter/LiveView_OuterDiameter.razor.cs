@@ -459,6 +459,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
 
         private void SetPresets(IToolRepresentation toolRepresentation)
         {
+            _currentPresetName = null;
             int presetIndex;
             if (toolRepresentation is JalvonoRepresentation jalvonoRepresentation)
             {
@@ -589,7 +590,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
         private async void SetSelectedPreset(string selectedName)
         {
             var selectedPresetIndex = ProcessPresets.IndexOf(ProcessPresets.Where(p => p.Name == selectedName).FirstOrDefault() ?? ProcessPresets.First());
-            if (selectedPresetIndex == currentPresetIndex)
+            if (selectedPresetIndex == currentPresetIndex && _currentPresetName == ProcessPresets[selectedPresetIndex].Name)
             {
                 return;
             }
