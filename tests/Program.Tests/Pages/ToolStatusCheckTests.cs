@@ -77,6 +77,17 @@ public class ToolStatusCheckTests : IDisposable
     }
 
     [Fact]
+    public async Task TheSpectrumOfTheHitsPeaksAtTheirRingingFrequency()
+    {
+        var (x, y) = Signal(60, 315, 3);
+
+        var (frequencies, magnitudes, _) = (await (await RecordAsync(x, y)).GetToolCheckAsync())!.FFTAverage(false);
+
+        // The hits ring at 40 Hz (a period of 25 samples at 1000 Hz)
+        Assert.InRange(frequencies[Array.IndexOf(magnitudes, magnitudes.Max())], 37, 43);
+    }
+
+    [Fact]
     public async Task HitsOutsideTheAngleSpanAreNotCounted()
     {
         var (x, y) = Signal(60, 135, 3);

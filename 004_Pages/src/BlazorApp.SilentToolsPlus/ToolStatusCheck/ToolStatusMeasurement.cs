@@ -128,7 +128,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             //The signal is resampled to the FFT size
 
             int N = 1024; //We pick 1024 as the biggest FFT that will cover all cases
-            double newsamplerate = samplerate / ((double)N * 1);
+            double newsamplerate = 1 / TimeArray[TimeArray.Length - 1];
 
 
 
@@ -191,7 +191,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             //The signal is resampled to the FFT size
 
             int N = 1024; //We pick 1024 as the biggest FFT that will cover all cases
-            double newsamplerate = samplerate / ((double)N * 1);
+            double newsamplerate = 1 / TimeArray[TimeArray.Length - 1];
 
 
 
@@ -261,7 +261,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             var TimeArray = SigPack.BuildLinearArray(0, ImpulseLength, 1 / samplerate);
 
             int N = 1024; //We pick 1024 as the biggest FFT that will cover all cases
-            double newsamplerate = samplerate / ((double)N * 1);
+            double newsamplerate = 1 / TimeArray[TimeArray.Length - 1];
 
 
 
