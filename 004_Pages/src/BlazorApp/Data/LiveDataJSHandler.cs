@@ -131,6 +131,10 @@ internal class LiveDataJSHandler : IAsyncDisposable
 		IsInitiated = true;
 		CurrentToolService.CurrentToolChanged += OnToolChanged;
 		Tool = CurrentToolService.CurrentTool;
+		if (Tool != null)
+		{
+			Tool.StateChanged += CurrentTool_StateChanged;
+		}
 		if (Tool != null && Tool.State == ToolRepresentationState.Ready)
 		{
 			SubscribeData();
@@ -178,6 +182,10 @@ internal class LiveDataJSHandler : IAsyncDisposable
 		ComponentCancellationSource = new CancellationTokenSource();
 		CancelSubscriptionToken = ComponentCancellationSource.Token;
 		isSubscribedToTool = false;
+		foreach (DataStreamState dataStreamState in DataStreamStates)
+		{
+			dataStreamState.IsSubscribed = false;
+		}
 		stopwatch?.Stop();
 		try
 		{
