@@ -54,6 +54,11 @@ internal class ServerLiveDataController : IDisposable
         this.tool = _currentToolService.CurrentTool;
         isInitiated = true;
 
+        if (tool != null)
+        {
+            tool.StateChanged += CurrentTool_StateChanged;
+        }
+
         if (tool?.State == ToolRepresentationState.Ready)
         {
             this.SubscribeData();
@@ -158,7 +163,7 @@ internal class ServerLiveDataController : IDisposable
                 .ObserveOn(TaskPoolScheduler.Default)
                 .Subscribe(force =>
                 {
-                    latestValues["Force"] = Math.Abs(force);
+                    latestValues["Load"] = Math.Abs(force);
                 });
 
             var tempSub = str.StreamingData?.Temperature?
@@ -352,6 +357,11 @@ internal class ServerLiveDataController : IDisposable
         {
             if (disposing)
             {
+                _currentToolService.CurrentToolChanged -= this.OnToolChanged;
+                if (this.tool != null)
+                {
+                    this.tool.StateChanged -= CurrentTool_StateChanged;
+                }
                 this.UnsubscribeData();
             }
 
