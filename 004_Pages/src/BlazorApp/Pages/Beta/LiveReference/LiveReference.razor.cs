@@ -425,6 +425,7 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
         Tool = eventArgs?.NewValue;
         ReferenceCutName = null;
         _currentReferenceCutId = null;
+        SelectedPreset = null;
         DataService.ClearReferenceData();
 
         if (Tool != null) {
@@ -672,6 +673,9 @@ public partial class LiveReference : SubscribingComponent, IAsyncDisposable {
                 // JS module may not be initialized or rooted
             }
         }
+
+        dotNetReference?.Dispose();
+        dotNetReference = null;
 
         if (Log.CheckLogLevel(LogLevel.Debug)) {
             Log.Write(LogLevel.Debug, "[LiveReference] Component disposed, data service continues streaming");
