@@ -309,7 +309,7 @@ internal sealed class LiveReferenceDataService : ILiveReferenceDataService, IDis
             shouldStart = !wasInCut && inCutValue;
         }
 
-        if (!shouldStart)
+        if (!shouldStart || !AutoTrackOnInCut)
         {
             return;
         }
