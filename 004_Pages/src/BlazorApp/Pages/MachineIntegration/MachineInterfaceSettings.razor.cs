@@ -196,6 +196,7 @@ public class MachineInterfaceSettings : SubscribingComponent
 
     public override void Dispose()
     {
+        ((System.Collections.Specialized.INotifyCollectionChanged)ExternalConnectivity.ExternalServices).CollectionChanged -= ExternalServices_CollectionChanged;
         subscriptionDisposable?.Dispose();
 
         base.Dispose();
