@@ -24,6 +24,19 @@ public class NPassTests
     }
 
     [Fact]
+    public void AMiddlePassStepsTowardTheTargetByTheShareOfTheRemainingPasses()
+    {
+        var setup = new NPassSetup_Data { NumberOfPasses = 4, InitialMeasuredDiameter = 40, TargetDiameter = 48 };
+        var npass = new NPassData_ProgramChange(setup, new NPassSettings());
+
+        Assert.Equal(42, npass.CurrentPass.ToolDiameterPassThis, 9);
+
+        npass.UpdateMeasuredDiameter(42);
+        npass.TriggerNextPass();
+        Assert.Equal(44, npass.CurrentPass.ToolDiameterPassThis, 9);
+    }
+
+    [Fact]
     public void TheSetupOffersTheIsoHoleDeviationsAndItsPlanRunsOverThreePasses()
     {
         var setup = new NPassSetup(new NPassSettings()) { InitialMeasuredDiameter = 47, TargetDiameterNominal = 50 };

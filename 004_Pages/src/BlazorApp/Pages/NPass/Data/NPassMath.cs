@@ -24,7 +24,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass.Dat
 
         public static NPassPass UpdateToolDiameterPassN(NPassPass pass, int totalPasses, int N)
         {
-            pass.ToolDiameterPassThis = ((pass.TargetDiameter + pass.MeasuredDiameterAfterPassPrevious) / (totalPasses - N + 1)) - pass.DeviationAfterPassPrevious;
+            pass.ToolDiameterPassThis = pass.MeasuredDiameterAfterPassPrevious + ((pass.TargetDiameter - pass.MeasuredDiameterAfterPassPrevious) / (totalPasses - N + 1)) - pass.DeviationAfterPassPrevious;
             return pass;
         }
 
