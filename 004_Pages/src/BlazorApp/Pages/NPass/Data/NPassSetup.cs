@@ -26,6 +26,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass.Dat
             Data = data;
             Settings = settings;
             Data.InitialMeasuredDiameter = 0;
+            InitiateProgramDiameters();
         }
 
         private void InitiateProgramDiameters()
