@@ -128,6 +128,7 @@ public class RecordingOrchestrator : IRecordingOrchestrator
                 Log.Write(LogLevel.Debug, $"Upserting recording to Cosmos DB: {recording.Id}");
             var upsertedRecording = await _cosmosService.UpsertAsync(recording, cancellationToken)
                 .ConfigureAwait(false);
+            uploadedBlobPath = null; // Record now references the blob; keep it
 
             if (Log.CheckLogLevel(LogLevel.Debug))
                 Log.Write(LogLevel.Debug, $"Successfully uploaded recording: {recording.Name}");
