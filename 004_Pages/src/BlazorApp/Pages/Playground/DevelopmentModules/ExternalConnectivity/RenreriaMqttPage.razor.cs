@@ -174,9 +174,16 @@ public class RenreriaMqttPage : SubscribingComponent, IDisposable
     {
         if (currentRecordingCutFilePath is not null)
         {
-            dataModel = await CutFileOperations.ReadAllFromFileAsync(currentRecordingCutFilePath, null);
-            await Task.Run(() => ExcelExport.ExportExcelAsync(this, dataModel, rawDataExportMode, StoragePathProvider, R, ScopedNotificationService, useRawTimestamps)
-                .ConfigureAwait(false));
+            try
+            {
+                dataModel = await CutFileOperations.ReadAllFromFileAsync(currentRecordingCutFilePath, null);
+                await Task.Run(() => ExcelExport.ExportExcelAsync(this, dataModel, rawDataExportMode, StoragePathProvider, R, ScopedNotificationService, useRawTimestamps)
+                    .ConfigureAwait(false));
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine(ex);
+            }
         }
     }
 
