@@ -177,12 +177,12 @@ public class PlaygroundPage : SubscribingComponent
     private async void ExportExcel()
     {
         await Task.Run(
-                        () => ExcelExport.ExportExcelAsync(this, _dataModel, rawDataExportMode, StoragePathProvider, R, ScopedNotificationService, false).ConfigureAwait(false));
+                        () => ExcelExport.ExportExcelAsync(this, _dataModel, rawDataExportMode, StoragePathProvider, R, ScopedNotificationService, false));
     }
     private async void ExportCustomFromCode()
     {
         await Task.Run(
-            () => ExportCustomFromCodeAsync().ConfigureAwait(false));
+            () => ExportCustomFromCodeAsync());
     }
     private async Task FindRepeats()
     { 

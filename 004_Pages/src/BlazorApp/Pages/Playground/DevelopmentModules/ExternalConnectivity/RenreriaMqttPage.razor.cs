@@ -177,8 +177,7 @@ public class RenreriaMqttPage : SubscribingComponent, IDisposable
             try
             {
                 dataModel = await CutFileOperations.ReadAllFromFileAsync(currentRecordingCutFilePath, null);
-                await Task.Run(() => ExcelExport.ExportExcelAsync(this, dataModel, rawDataExportMode, StoragePathProvider, R, ScopedNotificationService, useRawTimestamps)
-                    .ConfigureAwait(false));
+                await Task.Run(() => ExcelExport.ExportExcelAsync(this, dataModel, rawDataExportMode, StoragePathProvider, R, ScopedNotificationService, useRawTimestamps));
             }
             catch (Exception ex)
             {

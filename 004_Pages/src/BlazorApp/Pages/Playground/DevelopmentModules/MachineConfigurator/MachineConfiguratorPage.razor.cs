@@ -79,7 +79,7 @@ public partial class MachineConfiguratorPage : Microsoft.AspNetCore.Components.C
 
     private async void ExportExcel()
     {
-        await Task.Run(() => ExportExcelAsync().ConfigureAwait(false));
+        await Task.Run(() => ExportExcelAsync());
     }
 
     private async Task ExportExcelAsync()
