@@ -47,6 +47,7 @@ public class PlaygroundPage : SubscribingComponent
 
     private ISingleDataSource<double>? converterSource;
     private bool isTestDataSourceRunning;
+    private IToolRepresentation? subscribedTool;
 
     private readonly SineWithNoise testDataSource = new SineWithNoise(60.0, 1);
     private readonly PassThrough<double> passthroughSource = new PassThrough<double>();
@@ -97,6 +98,7 @@ public class PlaygroundPage : SubscribingComponent
         }
 
         Tool.StateChanged += Tool_OnStateChanged;
+        subscribedTool = Tool;
     }
 
     private void OnToolChanged(object sender, ValueChangedEventArgs<IToolRepresentation> e)
@@ -350,6 +352,18 @@ public class PlaygroundPage : SubscribingComponent
 
     public override void Dispose()
     {
+        CurrentToolService.CurrentToolChanged -= OnToolChanged;
+        if (subscribedTool is not null)
+        {
+            subscribedTool.StateChanged -= Tool_OnStateChanged;
+            subscribedTool = null;
+        }
+        if (isTestDataSourceRunning)
+        {
+            testDataSource.Stop();
+            passthroughSource.Input = null;
+            isTestDataSourceRunning = false;
+        }
         base.Dispose();
     }
 
