@@ -87,6 +87,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings
         const int MaximumNumberOfPresets = 21;
 
         bool isWorking = false;
+        ISetPresets? subscribedTool;
 
         // Preset
         string? _selectedName;
@@ -173,8 +174,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings
         protected override void OnParametersSet()
         {
             base.OnParametersSet();
-            if (this.Tool is not null && this.Tool.IsReady)
+            if (this.Tool is not null && this.Tool.IsReady && !ReferenceEquals(this.Tool, subscribedTool))
             {
+                subscribedTool = this.Tool;
                 SubscribeData();
             }
         }
