@@ -278,6 +278,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolStatu
 
             if (ToolCheck != null)
             {
+                ToolCheck.StateChangedEvent -= ToolCheck_StateChangedEvent;
                 await ToolCheck.SetLedColorAsync(ColorName.Off);
             }
             subscriptions?.Dispose();
