@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.JSInterop;
+using System.Threading.Tasks;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Input
 {
@@ -22,9 +23,15 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Input
 
         protected override void OnAfterRender(bool firstRender)
         {
-            inputElement.FocusAsync();
-            
             base.OnAfterRender(firstRender);
+        }
+
+        protected override async Task OnAfterRenderAsync(bool firstRender)
+        {
+            if (firstRender)
+                await inputElement.FocusAsync();
+
+            await base.OnAfterRenderAsync(firstRender);
         }
     }
 }
