@@ -72,10 +72,11 @@ public class MachineManagerCpc1ConfigModel: ConfigModelBase
         // When the user saves, we want to replace the old file with the updated one
         if (TempConfigurationXmlFilePath != null)
         {
+            var targetPath = storagePathProvider.GetPathForFile("MachineConfiguration.xml", ["ExternalServices", externalService.GetType().Name, externalService.Id.ToString()]);
+            File.Copy(TempConfigurationXmlFilePath, targetPath, true);
+            ConfigurationXmlFilePath = targetPath;
             try
             {
-                ConfigurationXmlFilePath = storagePathProvider.GetPathForFile("MachineConfiguration.xml", ["ExternalServices", externalService.GetType().Name, externalService.Id.ToString()]);
-                File.Copy(TempConfigurationXmlFilePath, ConfigurationXmlFilePath, true);
                 File.Delete(TempConfigurationXmlFilePath);
             }
             catch (Exception ex)

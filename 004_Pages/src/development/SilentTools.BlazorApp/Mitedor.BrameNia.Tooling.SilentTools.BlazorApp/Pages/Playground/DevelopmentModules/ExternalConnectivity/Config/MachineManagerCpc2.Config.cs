@@ -45,11 +45,12 @@ public class MachineManagerCpc2ConfigModel : ConfigModelBase
     {
         if (TempConfigurationXmlFilePath is not null)
         {
+            var targetPath = storagePathProvider.GetPathForFile("MachineConfiguration.xml", "ExternalServices", externalService.GetType().Name,
+                externalService.Id.ToString());
+            File.Copy(TempConfigurationXmlFilePath!, targetPath, true);
+            ConfigurationXmlFilePath = targetPath;
             try
             {
-                ConfigurationXmlFilePath = storagePathProvider.GetPathForFile("MachineConfiguration.xml", "ExternalServices", externalService.GetType().Name,
-                    externalService.Id.ToString());
-                File.Copy(TempConfigurationXmlFilePath!, ConfigurationXmlFilePath!, true);
                 File.Delete(TempConfigurationXmlFilePath);
             }
             catch (Exception e)
