@@ -177,7 +177,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data
                 startColumn = 1;
 
             // Start index of column, 0-indexed.
-            uint columnIndex = startColumn - 1;
+            uint columnIndex = 0;
 
             string[] columnLetters = properties.Select((p, i) => Column((uint)i + startColumn)).ToArray();
 
@@ -215,7 +215,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data
             {
                 itemCount++;
                 startRow++;
-                columnIndex = startColumn - 1; // Reset column index.
+                columnIndex = 0; // Reset column index.
                 headerRowCells.Clear();
 
                 int valueType = 0;
@@ -394,7 +394,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data
                 case CellType.IntegerNumber:
                 case CellType.DecimalNumber:
                 {
-                    value = data.ToString();
+                    value = Convert.ToString(data, CultureInfo.InvariantCulture);
                     if (value == null) return null;
                     cell = new Cell
                     {
