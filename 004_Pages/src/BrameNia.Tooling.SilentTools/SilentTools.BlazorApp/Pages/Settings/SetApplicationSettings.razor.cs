@@ -176,8 +176,9 @@ public partial class SetApplicationSettings : ComponentBase
 
     private void ResetToDefaultSound(string soundIdentifier)
     {
-        if (SettingsManager.GetSettings<UserPreferences>().AlarmSoundFiles.Remove(soundIdentifier, out var fileName)
-         && !SettingsManager.GetSettings<UserPreferences>().AlarmSoundFiles.ContainsValue(fileName))
+        var userSettings = SettingsManager.GetSettings<UserPreferences>();
+        if (userSettings.AlarmSoundFiles.Remove(soundIdentifier, out var fileName)
+         && !userSettings.AlarmSoundFiles.ContainsValue(fileName))
         {
             var filePath = StoragePathProvider.GetPathForFile(fileName, "sounds");
 
@@ -186,6 +187,7 @@ public partial class SetApplicationSettings : ComponentBase
                 File.Delete(filePath);
             }
         }
+        SettingsManager.SaveSettings(userSettings);
     }
 
     private string? GetSoundFileName(string soundIdentifier)
