@@ -89,7 +89,7 @@ public class Multipage : SubscribingComponent
             __builder.OpenElement(16, "div");
             __builder.AddAttribute(17, "class", "mt-3");
             __builder.AddAttribute(18, "b-5pl7rzribr");
-            if (ActiveComponentIndex > 0 || IsRestartButtonHiddenOnFirstPage)
+            if (ActiveComponentIndex > 0 || !IsRestartButtonHiddenOnFirstPage)
             {
                 __builder.OpenComponent<Button_Verify>(19);
                 __builder.AddComponentParameter(20, "Position", Button_Verify.PopoverPosition.topCenter);
