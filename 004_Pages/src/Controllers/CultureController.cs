@@ -28,7 +28,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Controllers
 					CookieRequestCultureProvider.MakeCookieValue(new RequestCulture(culture))
 				);
 
-				_locOptions.Value.DefaultRequestCulture = new RequestCulture(culture);
+				HttpContext.Features.Set<IRequestCultureFeature>(new RequestCultureFeature(new RequestCulture(culture), null));
             }
 
             return LocalRedirect(redirectUri);
