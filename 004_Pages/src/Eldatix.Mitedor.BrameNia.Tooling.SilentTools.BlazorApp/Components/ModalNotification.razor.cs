@@ -24,6 +24,7 @@ public partial class ModalNotification : SubscribingComponent
     {
         if (Notification is Notification notification)
         {
+            notification.Closed -= Notification_Closed;
             notification.Closed += Notification_Closed;
         }
 
@@ -39,5 +40,15 @@ public partial class ModalNotification : SubscribingComponent
 
         NotificationClose.InvokeAsync();
         InvokeAsyncWithCulture(StateHasChanged);
+    }
+
+    public override void Dispose()
+    {
+        if (Notification is Notification notification)
+        {
+            notification.Closed -= Notification_Closed;
+        }
+
+        base.Dispose();
     }
 }
