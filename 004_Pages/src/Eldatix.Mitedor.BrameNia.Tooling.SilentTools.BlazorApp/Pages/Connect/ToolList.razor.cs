@@ -1,5 +1,6 @@
 using System.Collections.Specialized;
 using System.Reactive;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading;
 using Microsoft.AspNetCore.Components;
@@ -48,11 +49,13 @@ public class ToolList : SubscribingComponent
         base.OnInitialized();
         SetToolsList();
 
+        var manualRefreshSubscriptions = new CompositeDisposable();
         foreach (var backend in BackendProvider.BrameNiaBackends)
         {
-            manualRefreshDeviceListSubscription = backend.ManualRefreshDeviceList.Subscribe(ManualRefreshDeviceList);
+            manualRefreshSubscriptions.Add(backend.ManualRefreshDeviceList.Subscribe(ManualRefreshDeviceList));
             ((INotifyCollectionChanged)backend.Tools).CollectionChanged += DeviceListChanged;
         }
+        manualRefreshDeviceListSubscription = manualRefreshSubscriptions;
 
         deviceWatchersRunningSubscription = DeviceWatcherProvider.DeviceWatchersRunning
             .StartWith(DeviceWatcherProvider.DeviceWatchersRunning.Output)
