@@ -30,6 +30,7 @@ internal sealed class AuditService : IAuditService
     private string? _cachedOrganizationId;
     private string? _cachedLocation;
     private string? _cachedIPAddress;
+    private bool _userInfoResolved;
 
     /// <summary>
     ///     Initializes a new instance of the <see cref="AuditService" /> class.
@@ -203,7 +204,7 @@ internal sealed class AuditService : IAuditService
     /// <param name="cancellationToken">The cancellation token</param>
     private async Task EnsureUserInfoAsync(CancellationToken cancellationToken)
     {
-        if (!string.IsNullOrEmpty(_cachedUserId))
+        if (_userInfoResolved)
         {
             return;
         }
@@ -239,6 +240,7 @@ internal sealed class AuditService : IAuditService
 
             // IP address is typically not in the token, but may be available in some configurations
             _cachedIPAddress = jwtToken.Claims.FirstOrDefault(c => c.Type == "ipaddr" || c.Type == "ip")?.Value;
+            _userInfoResolved = true;
 
             if (Log.CheckLogLevel(LogLevel.Trace))
                 Log.Write(LogLevel.Trace,
