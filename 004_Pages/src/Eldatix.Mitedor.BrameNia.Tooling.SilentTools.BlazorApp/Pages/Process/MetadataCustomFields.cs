@@ -66,6 +66,8 @@ public partial class MetadataCustomFields : IDisposable
 			metaData = EditDataModel.Process;
 		}
 
+		if (metaData is null) return;
+
 		// This is the EditContext that the form will use.
 		presetEditContext = new EditContext(metaData);
 		presetEditContext.SetFieldCssClassProvider(new BootstrapFieldClassProvider());
