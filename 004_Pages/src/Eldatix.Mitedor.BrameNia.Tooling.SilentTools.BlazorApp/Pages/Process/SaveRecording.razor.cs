@@ -327,7 +327,17 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Process
             if (connectionId == clientScope.ScopeId)
             {
                 dataModel.WaitForPendingUserInput = HandleInputAsync(connectionId, dataModel);
-                await dataModel.WaitForPendingUserInput;
+                try
+                {
+                    await dataModel.WaitForPendingUserInput;
+                }
+                catch (Exception ex)
+                {
+                    if (Log.CheckLogLevel(LogLevel.Warning))
+                    {
+                        Log.Write(LogLevel.Warning, $"Failed to process pending recording: {ex.Message}");
+                    }
+                }
             }
         }
 
