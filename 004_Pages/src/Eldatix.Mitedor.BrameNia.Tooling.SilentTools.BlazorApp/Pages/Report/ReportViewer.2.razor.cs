@@ -55,13 +55,23 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
                     InvokeAsyncWithCulture(StateHasChanged);
                 });
 
-                var dataModel = await CutFileOperations.ReadAllFromFileAsync(cutFile, p);
-                await RecordDatabase.UpsertDataModelAsync(dataModel);
+                try
+                {
+                    var dataModel = await CutFileOperations.ReadAllFromFileAsync(cutFile, p);
+                    await RecordDatabase.UpsertDataModelAsync(dataModel);
 
-                isManaged = RecordDatabase.Contains(dataModel);
-                loading = false;
+                    isManaged = RecordDatabase.Contains(dataModel);
+                }
+                catch (Exception ex)
+                {
+                    Log.Write(LogLevel.Error, "ReportViewer Could not import file: {0}", ex.Message);
+                }
+                finally
+                {
+                    loading = false;
 
-                await InvokeAsyncWithCulture(StateHasChanged);
+                    await InvokeAsyncWithCulture(StateHasChanged);
+                }
             }
     }
 
