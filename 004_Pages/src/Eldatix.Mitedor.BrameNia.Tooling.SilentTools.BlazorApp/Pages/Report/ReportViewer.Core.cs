@@ -160,7 +160,7 @@ public partial class ReportViewer
     protected override void OnParametersSet()
     {
         base.OnParametersSet();
-        messageStore = new(editPoiContext!);
+        messageStore ??= new(editPoiContext!);
     }
 
     protected override async Task OnParametersSetAsync()
