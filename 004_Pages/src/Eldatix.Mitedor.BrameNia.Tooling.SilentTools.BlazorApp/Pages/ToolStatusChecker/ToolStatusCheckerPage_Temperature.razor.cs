@@ -52,6 +52,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolStatu
                 var firstTwoAverage = firstTwoItems.Average();
                 var lastTwoAverage = lastTwoItems.Average();
 
+                isTempTrendRaising = false;
+                isTempTrendFalling = false;
                 if (temperatureDiffHistory.Average() > 0)
                 {
                     isTempTrendRaising = lastTwoAverage > firstTwoAverage + 1 ? true : false;
