@@ -522,7 +522,7 @@ public class VibrationLive : Eldatix.Mitedor.BrameNia.Blazor.Components.Subscrib
 			} 
 		}
 
-		if (fftBucketData_zeroFilter != null)
+		if (fftBucketData_zeroFilter != null && fftBucketData_zeroFilter.Length == averagedData.Length)
 		{
 			double[] zeroData = fftBucketData_zeroFilter.ToArray();
 			for (int i = 0; i < averagedData.Count(); i++)

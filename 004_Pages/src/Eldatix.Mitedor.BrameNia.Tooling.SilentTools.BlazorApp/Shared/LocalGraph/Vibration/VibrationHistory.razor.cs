@@ -490,13 +490,14 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGra
                 }
             }
 
-            if (fftBucketData_zeroFilter != null)
+            if (fftBucketData_zeroFilter != null && fftBucketData_zeroFilter.Length == fftBucketData_temp.Length)
             {
                 double[] fftBucketData_zeroFilter_temp = fftBucketData_zeroFilter.ToArray();
 
                 for (int i = 0; i < fftBucketData_temp.Count(); i++)
                 {
-                    var diff = fftBucketData_temp[i] - fftBucketData_zeroFilter_temp[i];
+                    var zeroValue = usePowerSpectralDensity ? Math.Sqrt(fftBucketData_zeroFilter_temp[i]) : fftBucketData_zeroFilter_temp[i];
+                    var diff = fftBucketData_temp[i] - zeroValue;
                     fftBucketData_temp[i] = diff > 0 ? diff : 0;
                 }
             }
