@@ -164,7 +164,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             }
             double timeAtHit = times[ind2] - ((times[ind2] - times[ind2 - 1]) * (Math.Abs(absInput[ind2] - TriggerLevel / maxValue) / (absInput[ind2] - absInput[ind2 - 1])));
 
-            double[] timesNorm = SignalProcessingFunctionsDT.ArrayAddConstant(times, -timeAtHit + times[preHitBuffer.Size]);
+            double[] timesNorm = SignalProcessingFunctionsDT.ArrayAddConstant(times, -timeAtHit + times[preHitBuffer.Count]);
 
             normalizedHit = SignalProcessingFunctionsDT.ResampleArray(hitNorm, timesNorm, times);
 
