@@ -162,6 +162,11 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             {
                 ind2 = ind2 + 1;
             }
+            if (ind2 >= absInput.Length)
+            {
+                normalizedHit = hitNorm;
+                return true;
+            }
             double timeAtHit = times[ind2] - ((times[ind2] - times[ind2 - 1]) * (Math.Abs(absInput[ind2] - TriggerLevel / maxValue) / (absInput[ind2] - absInput[ind2 - 1])));
 
             double[] timesNorm = SignalProcessingFunctionsDT.ArrayAddConstant(times, -timeAtHit + times[preHitBuffer.Count]);
