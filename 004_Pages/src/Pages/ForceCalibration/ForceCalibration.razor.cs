@@ -207,8 +207,14 @@ public class ForceCalibration : Blazor.Components.SubscribingComponent
 			}
 			else
 			{
-				await calibrator.TrySaveAsync(storagePathProvider.BasePath, systemIdService.GetSystemId());
-				navigationManager.NavigateTo("/settings/tools/silenttools", false, false);
+				if (await calibrator.TrySaveAsync(storagePathProvider.BasePath, systemIdService.GetSystemId()))
+				{
+					navigationManager.NavigateTo("/settings/tools/silenttools", false, false);
+				}
+				else
+				{
+					Log.Write(LogLevel.Error, "Saving force calibration failed");
+				}
 			}
 		}
 		else
