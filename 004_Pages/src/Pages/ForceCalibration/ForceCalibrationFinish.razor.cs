@@ -264,7 +264,7 @@ public class ForceCalibrationFinish : SubscribingComponent
 
     private void SubscribeData()
     {
-        if (Tool!.State == ToolRepresentationState.Ready && Tool.StreamingData == null)
+        if (Tool!.StreamingData == null)
             return;
 
         Tool.StreamingData.Deflection.Subscribe(Deflection_OnNext, CancelSubscriptionToken);
