@@ -167,7 +167,7 @@ public class ForceMeasurement : SubscribingComponent
 
     private void SubscribeData()
     {
-        if (this.Tool!.State == ToolRepresentationState.Ready && this.Tool.StreamingData == null)
+        if (this.Tool!.StreamingData == null)
         {
             Log.Write(LogLevel.Error, "No streaming data for connected tool");
             return;
