@@ -103,7 +103,7 @@ public class ForceNoLoad : SubscribingComponent
 
     private void SubscribeData()
     {
-        if (this.Tool!.State == ToolRepresentationState.Ready && this.Tool.StreamingData == null)
+        if (this.Tool!.StreamingData == null)
             return;
 
 
