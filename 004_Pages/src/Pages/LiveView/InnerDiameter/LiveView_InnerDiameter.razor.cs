@@ -284,6 +284,7 @@ public partial class LiveView_InnerDiameter : SubscribingComponent, IDisposable
     private void OnToolChanged(object? sender, ValueChangedEventArgs<IToolRepresentation> eventArgs)
     {
         UnsubscribeData();
+        currentPresetIndex = -1;
         CurrentTool = CurrentToolService.CurrentTool;
         SubscribeData();
         InvokeAsyncWithCulture(StateHasChanged);
