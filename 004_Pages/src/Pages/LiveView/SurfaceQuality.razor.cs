@@ -156,6 +156,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Beta
         {
             UnsubscribeData();
 
+            currentPresetIndex = -1;
             CurrentTool = CurrentToolService.CurrentTool;
             SubscribeData();
             InvokeAsyncWithCulture(StateHasChanged);
@@ -199,11 +200,12 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Beta
         {
             if (CurrentTool is SilentToolsRepresentation silentToolsRepresentation)
             {
+                IsJalvono = false;
                 if (CurrentTool is IRDToolRepresentation<SilentToolsPlusTool> srdToolRepresentation && srdToolRepresentation.ConnectedTool == null) return;
 
-                if (CurrentTool.State == ToolRepresentationState.Ready && silentToolsRepresentation.StreamingData == null)
+                if (silentToolsRepresentation.StreamingData == null)
                 {
-                    if (Log.CheckLogLevel(LogLevel.Error))
+                    if (CurrentTool.State == ToolRepresentationState.Ready && Log.CheckLogLevel(LogLevel.Error))
                         Log.Write(LogLevel.Error, "Live View Subscribe: No streaming data for connected tool");
                     return;
                 }
