@@ -145,7 +145,11 @@ public class CutFileAccelerometerSource : IAccelerometerSource
 						var orientationArray = accelCal is null ? new double[3] : accelCal.Calibration.ToArray(); // User rotation of accelerometer
 
 						var intRawCal = blob.Calibration
-							.Where(cs => cs.CalibrationSensorTypeId == 0 && cs.CalibrationTypeId == 0).FirstOrDefault()!.Calibration; // accelerometer raw calibration
+							.Where(cs => cs.CalibrationSensorTypeId == 0 && cs.CalibrationTypeId == 0).FirstOrDefault()?.Calibration; // accelerometer raw calibration
+						if(intRawCal is null)
+						{
+							return false;
+						}
 
 						var synthCal = CalibrationHelper.RotateMatrix(intRawCal.GetRange(0, 12).ToArray(), 3,
 							orientationArray[0], orientationArray[1], orientationArray[2]);
