@@ -88,6 +88,8 @@ public partial class RemoteMicroscopePage: ComponentBase, IDisposable
         catch (OperationCanceledException)
         {
             flaskServerResponseMessage = "Error: Request timed out or cancelled.";
+            remoteMicroscopes = new List<Microscope>();
+            isValidHostAddress = false;
         }
         catch (HttpRequestException exception)
         {
