@@ -158,7 +158,6 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
 					foreach (DataDescription description in group)
 					{
 						progressInfos[descIndex++].UpdateText(description.Description);
-						clockHeaders.Add(description.Description ?? "");
 
 						if (sensorDataTypeId == null)
 						{
@@ -176,12 +175,16 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
 							var series = await dataModel.GetRawDataSeriesByDataSeriesIdAsync<double>((Guid)description.DataSeriesId);
 
 							if(series != null)
+							{
 								dataSeries.Add(series);
+								clockHeaders.Add(description.Description ?? "");
+							}
 						}
 						else
 						{
 							var (timestampSeries, dataToExport) = await dataModel.GetDataSeriesValuesByDataDescriptionAsync(description);
 							dataSeries.Add(dataToExport);
+							clockHeaders.Add(description.Description ?? "");
 						}
 					}
 
@@ -251,7 +254,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
 
 						var progIndRaw = progInd;
 
-						var filenameRawSpecifier = fileName + "_" + sensorDataTypeId + ".tsv";
+						var filenameRawSpecifier = Path.GetFileNameWithoutExtension(sanitizedFilename) + "_" + sensorDataTypeId + "_" + group.Key + ".tsv";
 						foreach (var number in clockSeries.First())
 						{
 							currentClockNumberValues.Clear();
