@@ -271,6 +271,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Co
                 return;
 
             var outliersBuilder = new StringBuilder("Outliers detected: ");
+            _selectedDataModelIds.Clear();
             
             foreach (var index in outliers)
             {
@@ -279,7 +280,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Co
 
                 outliersBuilder.Append(healthChecker.GetInfoString(dm)).AppendLine();
 
-                _selectedDataModelIds.Remove(dm.Id.ToString());
+                _selectedDataModelIds.Add(dm.Id.ToString());
             }
 
             NotificationService.Notify(this, "Outliers Detected", outliersBuilder.ToString());
