@@ -111,9 +111,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Gr
                 builder.AddAttribute(38, "type", "text");
                 builder.AddAttribute(39, "class", "form-control form-control-sm me-2 group-name-input");
                 builder.AddAttribute(40, "onblur", EventCallback.Factory.Create<FocusEventArgs>(this, OnSaveGroupName));
-                builder.AddAttribute(41, "onkeypress", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnGroupNameKeyPress));
+                builder.AddAttribute(41, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnGroupNameKeyPress));
                 builder.AddAttribute(42, "value", BindConverter.FormatValue(editingClusterNo));
-                builder.AddAttribute(43, "onchange", EventCallback.Factory.CreateBinder(this, value => editingClusterNo = value, editingClusterNo));
+                builder.AddAttribute(43, "oninput", EventCallback.Factory.CreateBinder(this, value => editingClusterNo = value, editingClusterNo));
                 builder.SetUpdatesAttributeName("value");
                 builder.AddAttribute(44, ScopeAttribute);
                 builder.AddElementReferenceCapture(45, value => groupNameInput = value);
