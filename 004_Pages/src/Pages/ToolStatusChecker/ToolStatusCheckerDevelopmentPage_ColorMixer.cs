@@ -270,9 +270,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolStatu
 
             if (!blockSetBobbColorDirectly)
             {
-                Bobben?.SetLedRGBColorAsync(Convert.ToByte(NumberOperations.Map(Convert.ToDouble(r), 0, 255, 0, 255 * A)),
-                                            Convert.ToByte(NumberOperations.Map(Convert.ToDouble(g), 0, 255, 0, 255 * A)),
-                                            Convert.ToByte(NumberOperations.Map(Convert.ToDouble(b), 0, 255, 0, 255 * A)));
+                Bobben?.SetLedRGBColorAsync(Convert.ToByte(NumberOperations.Map(Convert.ToDouble(r), 0, 255, 0, UseCorrectedColorValues ? 255 : 255 * A)),
+                                            Convert.ToByte(NumberOperations.Map(Convert.ToDouble(g), 0, 255, 0, UseCorrectedColorValues ? 255 : 255 * A)),
+                                            Convert.ToByte(NumberOperations.Map(Convert.ToDouble(b), 0, 255, 0, UseCorrectedColorValues ? 255 : 255 * A)));
             }
         }
 
