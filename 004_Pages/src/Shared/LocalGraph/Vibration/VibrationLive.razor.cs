@@ -615,7 +615,7 @@ public class VibrationLive : Eldatix.Mitedor.BrameNia.Blazor.Components.Subscrib
 				{
 					sum += collection[i];
 				}
-				this.fftBucketData_zeroFilter[i] = sum / averagedCollection.Count();
+				this.fftBucketData_zeroFilter[i] = usePowerSpectralDensity ? Math.Sqrt(sum / averagedCollection.Count()) : sum / averagedCollection.Count();
 			}
 		}
 
@@ -760,8 +760,15 @@ public class VibrationLive : Eldatix.Mitedor.BrameNia.Blazor.Components.Subscrib
 			catch (JSDisconnectedException)
 			{
 			}
+			finally
+			{
+				Dispose();
+			}
 		}
-		Dispose();
+		else
+		{
+			Dispose();
+		}
 	}
 
 	public override void Dispose()
