@@ -7,6 +7,7 @@ using Eldatix.Mitedor.BrameNia.Blazor.Components;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
+using Eldatix.Mitedor.Common.Logging;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared;
 
@@ -195,6 +196,8 @@ public class UnsafeCutFileMetadataEditor : SubscribingComponent
     private async void Save()
     {
         isSaving = true;
+        try
+        {
         if (DataModel != null)
         {
 			var result = await CutFileOperations.SaveAsync(DataModel, null);
@@ -204,7 +207,16 @@ public class UnsafeCutFileMetadataEditor : SubscribingComponent
 			}
         }
         
-        isSaving = false;
+        }
+        catch (Exception ex)
+        {
+            Log.Write(LogLevel.Error, "Could not save cut file metadata: {0}", ex.Message);
+            return;
+        }
+        finally
+        {
+            isSaving = false;
+        }
 
         await ExitEvent.InvokeAsync();
     }
