@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Localization;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp;
@@ -109,5 +110,25 @@ public class ReportViewerTests : IAsyncDisposable
         Assert.Equal(["TotalSeconds", "Deflection", "Chatter"], rows[0]);
         Assert.Equal([["0", "1.5", "0"], ["0.01", "-2.25", "10"], ["0.02", "3", "20"]],
             rows.Skip(1).Select(r => r.Select(v => double.Parse(v, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture)).ToList()));
+    }
+
+    [Fact]
+    public async Task RemovingTheReferenceCutClearsTheShownReferenceName()
+    {
+        // A cut of the record database whose reference is another cut there, as the report viewer shows it
+        var database = context.Services.GetRequiredService<IRecordDatabase>();
+        var reference = BrameNiaDataModel.CreateNew();
+        reference.Process.PartNumber = "Reference part";
+        await database.UpsertDataModelAsync(reference);
+        var cut = (await CutFileOperations.ReadAllFromFileAsync(await RecordAsync()))!;
+        cut.ReferenceDataModelId = reference.Id;
+        await database.UpsertDataModelAsync(cut);
+
+        var selector = context.Render<ReferenceCutSelector>(parameters => parameters.Add(p => p.DataModel, cut));
+        Assert.Equal("Reference part", selector.Find("input").GetAttribute("value"));
+
+        selector.FindAll("button")[0].Click();
+        selector.WaitForAssertion(() => Assert.Null(cut.ReferenceDataModelId), TimeSpan.FromSeconds(10));
+        Assert.Null(selector.Find("input").GetAttribute("value"));
     }
 }

@@ -67,6 +67,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
                 if (recordingIndex.CutId != _dataModel.ReferenceDataModelId)
                 {
                     _dataModel.ReferenceDataModelId = recordingIndex.CutId;
+                    ReferenceCutName = recordingIndex.PartNumber;
                     await CutFileOperations.SaveAsync(_dataModel);
                     await RecordDatabase.UpsertDataModelAsync(_dataModel);
                     await OnNewReferenceCutSelected.InvokeAsync();
@@ -81,6 +82,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
             if (_dataModel != null)
             {
                 _dataModel.ReferenceDataModelId = null;
+                ReferenceCutName = null;
                 await CutFileOperations.SaveAsync(_dataModel);
                 await RecordDatabase.UpsertDataModelAsync(_dataModel);
                 await OnNewReferenceCutSelected.InvokeAsync();
