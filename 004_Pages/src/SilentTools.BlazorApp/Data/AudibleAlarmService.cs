@@ -45,6 +45,10 @@ public class AudibleAlarmService
             isAudibleAlarmActive = userPreferences.IsAuditoryAlarmsActive;
         }
         _currentToolService.CurrentToolChanged += OnCurrentToolChanged;
+        if (_currentToolService.CurrentTool != null)
+        {
+            _currentToolService.CurrentTool.StateChanged += OnStateChanged;
+        }
 
         UpdateStatusManager();
         SubscribeWarning();
@@ -114,6 +118,7 @@ public class AudibleAlarmService
         {
             e.OldValue.StateChanged -= OnStateChanged;
         }
+        SubscribeWarning();
         if (e.NewValue == null)
         {
             OnProcessStatus(WarningState.None);
