@@ -83,7 +83,7 @@ public class SpreadSheet
             startRow = 1;
         if (startColumn < 1)
             startColumn = 1;
-        uint chordCell = startColumn - 1;
+        uint chordCell = 0;
         var columnNames = propInfo.Select((p, i) => SheetML.Column((uint)i + startColumn)).ToArray();
         var contentTypes = SheetML.GetValueTypes(propInfo);
         var formatStrings = GetDecimalFormats(propInfo);
@@ -119,7 +119,7 @@ public class SpreadSheet
         {
             c1++;
             startRow++;
-            chordCell = startColumn - 1;
+            chordCell = 0;
             cells.Clear();
             int i = 0;
             foreach (var property in propInfo)
@@ -169,6 +169,8 @@ public class SpreadSheet
         if (sheetName != null)
         {
             partialSheetName = Regex.Replace(sheetName, @"[^0-9A-Za-z_]", "");
+            if (partialSheetName.Length == 0)
+                partialSheetName = "Sheet";
             var maxNameLegth = Math.Min(partialSheetName.Length, 31);
             proposedSheetName = partialSheetName.Substring(0, maxNameLegth);
         }
