@@ -161,6 +161,7 @@ public partial class LiveReferenceDashboard
     private void OnToolChanged(object? sender, ValueChangedEventArgs<IToolRepresentation?> eventArgs)
     {
         UnsubscribeData();
+        _currentPresetIndex = -1;
         CurrentTool = CurrentToolService.CurrentTool;
         SubscribeData();
 
@@ -227,6 +228,7 @@ public partial class LiveReferenceDashboard
     {
         _pageRefreshTimer?.Dispose();
         _pageRefreshTimer = null;
+        base.UnsubscribeData();
     }
 
     private void SubscribeSilentToolsData(SilentToolsRepresentation stRep)
@@ -325,6 +327,7 @@ public partial class LiveReferenceDashboard
 
         LoadLimit = settings.LoadLimitHigh * 100;
         VibrationLimit = settings.VibrationLimit;
+        DeflectionLimit = settings.DeflectionLimitHigh;
 
         var isRunning = MachineService.StatusSource
                                       .StartWith(MachineService.StatusSource.Output)
