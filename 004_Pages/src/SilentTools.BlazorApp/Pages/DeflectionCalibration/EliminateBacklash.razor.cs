@@ -39,6 +39,7 @@ public partial class EliminateBacklash : SubscribingComponent
     private double Force = 0;
     private double initialForce = 0;
     private double counter = 0;
+    private bool isSubscribed = false;
     private double Load { get; set; }
 
     private void Force_OnNext(double force)
@@ -75,6 +76,11 @@ public partial class EliminateBacklash : SubscribingComponent
 
     private void SubscribeData()
     {
+        if (isSubscribed)
+        {
+            return;
+        }
+
         var streamingData = (Tool as ILoadSource)?.StreamingData;
 
         if (Tool.State != ToolRepresentationState.Ready ||
@@ -86,5 +92,6 @@ public partial class EliminateBacklash : SubscribingComponent
 
         streamingData.ForceX.Subscribe(Force_OnNext, CancelSubscriptionToken);
         streamingData.Load.Subscribe(load => Load = load, CancelSubscriptionToken);
+        isSubscribed = true;
     }
 }
