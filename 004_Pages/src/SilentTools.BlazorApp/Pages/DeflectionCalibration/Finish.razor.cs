@@ -124,6 +124,11 @@ public partial class Finish : SubscribingComponent
     private double Deflection { get; set; }
 
     /// <summary>
+    /// Flag indicating whether the deflection stream has already been subscribed.
+    /// </summary>
+    bool isDeflectionSubscribed;
+
+    /// <summary>
     /// Called after the component has rendered. Sets the suggested test deflection and evaluates the results on the first render.
     /// </summary>
     /// <param name="firstRender">True if this is the first render</param>
@@ -168,12 +173,14 @@ public partial class Finish : SubscribingComponent
     /// </summary>
     private void SubscribeData()
     {
+        if (isDeflectionSubscribed) return;
         if (Tool.State != ToolRepresentationState.Ready) return;
 
         var streamingData = (Tool as ILoadSource)?.StreamingData;
         if (streamingData == null) return;
 
         streamingData.Deflection.Subscribe(Deflection_OnNext, CancelSubscriptionToken);
+        isDeflectionSubscribed = true;
     }
 
     /// <summary>
