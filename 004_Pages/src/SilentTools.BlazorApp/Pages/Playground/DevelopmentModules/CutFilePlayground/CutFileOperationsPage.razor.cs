@@ -155,6 +155,7 @@ public partial class CutFileOperationsPage : ComponentBase
                 IProgress<double> progress = progressReports[i];
 
                 StringBuilder progressStringBuilder = new();
+                List<(PointOfInterest PointOfInterest, Guid? DataSeriesId)> originalPoiSeriesIds = [.. newDataModel.PointsOfInterests.Select(p => (p, p.DataSeriesId))];
 
                 foreach (DataDescription dataSeriesDescription in dataModelFromFile.DataDescriptions.Where(dd => dd.Classification == DataClassification.Raw))
                 {
@@ -215,6 +216,10 @@ public partial class CutFileOperationsPage : ComponentBase
                 }
                                 
                 _ = await CutFileOperations.SaveAsync(newDataModel, progress: progress);
+                foreach ((PointOfInterest pointOfInterest, Guid? originalDataSeriesId) in originalPoiSeriesIds)
+                {
+                    pointOfInterest.DataSeriesId = originalDataSeriesId;
+                }
             }
             notificationProgress.Close();
 #if ANDROID
