@@ -6,6 +6,8 @@ public partial class ConnectableDeviceListItem : Eldatix.Mitedor.BrameNia.Blazor
 {
     private double signalStrengthValue;
 
+    private Eldatix.Mitedor.Common.Communication.ConnectableDevice subscribedDevice;
+
     [Parameter]
     public Eldatix.Mitedor.Common.Communication.ConnectableDevice Device { get; set; }
 
@@ -15,6 +17,11 @@ public partial class ConnectableDeviceListItem : Eldatix.Mitedor.BrameNia.Blazor
 
     protected override void OnParametersSet() {
         base.OnParametersSet();
+
+        if (subscribedDevice is not null) {
+            subscribedDevice.InformationUpdated -= Device_InformationUpdated;
+        }
+        subscribedDevice = Device;
 
         if (Device is not null) {
             IsEnabled = true;
@@ -32,8 +39,9 @@ public partial class ConnectableDeviceListItem : Eldatix.Mitedor.BrameNia.Blazor
     }
 
     public override void Dispose() {
-        if (Device is not null) {
-            Device.InformationUpdated -= Device_InformationUpdated;
+        if (subscribedDevice is not null) {
+            subscribedDevice.InformationUpdated -= Device_InformationUpdated;
+            subscribedDevice = null;
         }
 
         base.Dispose();
