@@ -45,7 +45,7 @@ public class ConfigurationExportImport
         {
             if (!settingsManager.GetSettings<ExternalConnectivitySettings>().ServiceConfigs
                     .TryGetValue(externalService.Id.ToString(), out var externalServiceSettings))
-                return;
+                continue;
 
             var clonedExportConfig =
                 JsonSerializer.Deserialize<ServiceConfig>(
