@@ -20,14 +20,24 @@ public partial class ReportCompareViewer : SubscribingComponent, IAsyncDisposabl
         DataModels.Clear();
 
         // 2. LADOWANIE DANYCH Z PLIKÓW (Parallel)
-        if (_cutFilesToCompare.Count == 0) return;
+        if (_cutFilesToCompare.Count == 0)
+        {
+            _loading = false;
+            await InvokeAsyncWithCulture(StateHasChanged);
+            return;
+        }
 
         var filesToLoad = _cutFilesToCompare
             .Where(fp => !string.IsNullOrWhiteSpace(fp))
             .Select((path, index) => (path, index))
             .ToList();
 
-        if (filesToLoad.Count == 0) return;
+        if (filesToLoad.Count == 0)
+        {
+            _loading = false;
+            await InvokeAsyncWithCulture(StateHasChanged);
+            return;
+        }
 
         loadingProgress = new Progress<double>(totalProgress =>
         {
@@ -167,7 +177,13 @@ public partial class ReportCompareViewer : SubscribingComponent, IAsyncDisposabl
             false));
 
         // 4. PRZYGOTOWANIE DANYCH Z RÓWNOLEGŁĄ NORMALIZACJĄ
-        if (!DataModels.Any() || _jsModule == null || !_dataTypeDisplayConfigs.Any()) return;
+        if (!DataModels.Any() || _jsModule == null || !_dataTypeDisplayConfigs.Any())
+        {
+            DataModelLoadingProgress = 1.0;
+            _loading = false;
+            await InvokeAsyncWithCulture(StateHasChanged);
+            return;
+        }
 
         foreach (var dataTypeDisplayConfig in _dataTypeDisplayConfigs)
         {
