@@ -138,8 +138,9 @@ public partial class ToolStatusCheckerPage_Result : SubscribingComponent
         (double[] fftLeftFrequency, double[] fftLeftAmplitudeX, double[] fftLeftAmplitudeY) = SignalProcessingFunctionsDT.CropFFT(Left.FFTMedian(), Left.FrequencyLow, Left.FrequencyHigh);
         (double[] fftRightFrequency, double[] fftRightAmplitudeX, double[] fftRightAmplitudeY) = SignalProcessingFunctionsDT.CropFFT(Right.FFTMedian(), Right.FrequencyLow, Right.FrequencyHigh);
         
-        ResampledPoint[] resampleCompareFftAverageX = new ResampledPoint[fftLeftFrequency.Length];
-        ResampledPoint[] resampleCompareFftAverageY = new ResampledPoint[fftRightFrequency.Length];
+        int fftLength = Math.Min(fftLeftFrequency.Length, fftRightFrequency.Length);
+        ResampledPoint[] resampleCompareFftAverageX = new ResampledPoint[fftLength];
+        ResampledPoint[] resampleCompareFftAverageY = new ResampledPoint[fftLength];
         
         for (int i = 0; i < resampleCompareFftAverageX.Length; i++)
         {
