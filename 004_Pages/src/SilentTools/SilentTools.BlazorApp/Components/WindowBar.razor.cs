@@ -63,7 +63,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared
 
         private void MouseMove(MouseEventArgs e)
         {
-            isShown = !isShown;
+            isShown = true;
             WindowManager.ToggleTitleBar(isShown);
         }
 
