@@ -34,6 +34,7 @@ public class FftRecorderService : IDisposable
     CancellationTokenSource ComponentCancellationSource = new CancellationTokenSource();
     private bool isRecording;
     private bool isHeaderWritten;
+    private readonly SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
 
     public bool IsAccelerance => IsAcceleranceSource.Output;
     public bool IsFftRecordingEnabled => IsFftRecordingEnabledSource.Output;
@@ -67,12 +68,20 @@ public class FftRecorderService : IDisposable
 
     public async Task StopRecording()
     {
-        if (fftStream is not null)
+        await writeLock.WaitAsync();
+        try
         {
-            await fftStream.FlushAsync();
-            fftStream?.Close();
-            fftStream?.Dispose();
-            fftStream = null;
+            if (fftStream is not null)
+            {
+                await fftStream.FlushAsync();
+                fftStream?.Close();
+                fftStream?.Dispose();
+                fftStream = null;
+            }
+        }
+        finally
+        {
+            writeLock.Release();
         }
         UnsubscribeData();
     }
@@ -92,27 +101,40 @@ public class FftRecorderService : IDisposable
         if (!isBusy && fftStream is not null)
         {
             isBusy = true;
-            var text = new StringBuilder();
-
-            if (!isHeaderWritten && fftBucketsInformation is not null)
+            await writeLock.WaitAsync();
+            try
             {
-                text.AppendJoin(',', fftBucketsInformation.Select(f => f.ToString(CultureInfo.InvariantCulture)));
+                if (fftStream is null)
+                {
+                    return;
+                }
+
+                var text = new StringBuilder();
+
+                if (!isHeaderWritten && fftBucketsInformation is not null)
+                {
+                    text.AppendJoin(',', fftBucketsInformation.Select(f => f.ToString(CultureInfo.InvariantCulture)));
+                    text.AppendLine();
+                    isHeaderWritten = true;
+                }
+
+                text.AppendJoin(',', data.Select(d => d.ToString(CultureInfo.InvariantCulture)));
                 text.AppendLine();
-                isHeaderWritten = true;
+                var bytes = Encoding.UTF8.GetBytes(text.ToString());
+                await fftStream.WriteAsync(bytes, default);
+
+                if (DateTime.Now > flushFileTime)
+                {
+                    fftStream.Flush();
+                }
+
+                nextFileWriteTime = DateTime.Now.AddMilliseconds(FileWriteInterval);
             }
-
-            text.AppendJoin(',', data.Select(d => d.ToString(CultureInfo.InvariantCulture)));
-            text.AppendLine();
-            var bytes = Encoding.UTF8.GetBytes(text.ToString());
-            await fftStream.WriteAsync(bytes, default);
-
-            if (DateTime.Now > flushFileTime)
+            finally
             {
-                fftStream.Flush();
+                isBusy = false;
+                writeLock.Release();
             }
-
-            isBusy = false;
-            nextFileWriteTime = DateTime.Now.AddMilliseconds(FileWriteInterval);
         }
     }
 
