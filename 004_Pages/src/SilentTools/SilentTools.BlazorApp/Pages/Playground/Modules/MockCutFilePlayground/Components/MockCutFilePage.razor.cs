@@ -43,16 +43,23 @@ public partial class MockCutFilePage : SubscribingComponent, IDisposable
 
     private async void OnSelectHandler(RecordingIndex recordingIndex)
     {
-        ReportListModal?.Deactivate();
-        if (recordingIndex?.Path is not null)
+        try
         {
-            _dataModel = await CutFileOperations.ReadAllFromFileAsync(recordingIndex.Path);
-            _previewModel = _dataModel;
-        }
+            ReportListModal?.Deactivate();
+            if (recordingIndex?.Path is not null)
+            {
+                _dataModel = await CutFileOperations.ReadAllFromFileAsync(recordingIndex.Path);
+                _previewModel = _dataModel;
+            }
 
-        await LoadCutFileAsync();
-        await InvokeAsync(StateHasChanged);
-        keyId = Guid.NewGuid();
+            await LoadCutFileAsync();
+            keyId = Guid.NewGuid();
+            await InvokeAsync(StateHasChanged);
+        }
+        catch (Exception ex)
+        {
+            NotificationService.Notify(this, "Error", $"Failed to load cut file: {ex.Message}");
+        }
     }
 
     private async Task LoadCutFileAsync()
