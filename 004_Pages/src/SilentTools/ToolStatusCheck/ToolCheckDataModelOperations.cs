@@ -52,6 +52,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             var dcTimeArray = kps.Item2.Select(kp => kp.Key).ToArray();
             var dcDataArray = kps.Item2.Select(kp => kp.Value).ToArray();
 
+            if (dd.SamplePeriod.GetValueOrDefault() <= TimeSpan.Zero)
+            {
+                return null;
+            }
             double frequency = 1 / dd.SamplePeriod.GetValueOrDefault().TotalSeconds;
             var toolStatus = new ToolStatusMeasurement(frequency);
 
