@@ -14,6 +14,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Connect
     public class Connect : SubscribingComponent
     {
         private bool IsEditModeActive = false;
+        private bool wereDeviceWatchersRunning;
         private bool IsFtdiQuestionRemoved { get; set; }
 
         private ModalGeneric EditModal;
@@ -39,6 +40,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Connect
             if (IsEditModeActive)
             {
                 EditModal?.Activate();
+                wereDeviceWatchersRunning = DeviceWatcherProvider.DeviceWatchersRunning.Output;
                 DeviceWatcherProvider.StopDeviceWatchers();
             }
             else
@@ -51,6 +53,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Connect
                 }
 
                 ToolListOriginal?.RefreshList();
+                if (wereDeviceWatchersRunning)
+                    DeviceWatcherProvider.RefreshDeviceList();
             }
         }
         
