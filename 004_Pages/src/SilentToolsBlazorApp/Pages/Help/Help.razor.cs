@@ -106,12 +106,17 @@ public class Help : Blazor.Components.SubscribingComponent
 
 	private void ScrollBySwipe(Microsoft.AspNetCore.Components.Web.TouchEventArgs e)
 	{
-		if (e.TargetTouches[0].ClientY - lastY < 0)
+		int threshold = 25;
+		double currentClientY = e.TargetTouches[0].ClientY;
+		double deltaY = currentClientY - lastY;
+		if (deltaY < -threshold)
 		{
+			lastY = currentClientY;
 			markRef.PageDown();
 		}
-		else
+		else if (deltaY > threshold)
 		{
+			lastY = currentClientY;
 			markRef.PageUp();
 		}
 	}
