@@ -92,6 +92,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Playgroun
                     __builder3.AddComponentParameter(44, "TextButtonCancel", (R["Button_Close"]));
                     __builder3.AddComponentParameter(45, "ModalSize", (Eldatix.Mitedor.BrameNia.Blazor.Components.Modal.ModalSize)(ModalSize.Fullscreen));
                     __builder3.AddAttribute(46, "ChildContent", (RenderFragment)((__builder4) => {
+                        if (combinedAppSettings == null)
+                        {
+                            return;
+                        }
                         __builder4.OpenComponent<Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings.Tools.Jalvono.AccelerometerAppSettingsEditor>(47);
                         __builder4.AddComponentParameter(48, "Settings", (Eldatix.Mitedor.Common.Blob.AccelerometerAppSettings)(combinedAppSettings.Accelerometer));
                         __builder4.CloseComponent();
