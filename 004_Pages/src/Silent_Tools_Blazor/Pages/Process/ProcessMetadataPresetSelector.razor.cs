@@ -55,6 +55,7 @@ public class ProcessMetadataPresetSelector : ComponentBase
             card.CloseComponent();
             card.CloseElement();
         } ) );
+        builder.AddComponentReferenceCapture( 42, r => presetList = (Virtualize<ProcessMetadataPreset>)r );
         builder.CloseComponent();
         builder.CloseElement();
         builder.AddMarkupContent( 25, "\n    " );
@@ -93,6 +94,7 @@ public class ProcessMetadataPresetSelector : ComponentBase
     private void DeletePreset( ProcessMetadataPreset preset )
     {
         MetadataService.DeletePreset( preset );
+        _ = presetList?.RefreshDataAsync();
     }
 
     private void EditPreset( ProcessMetadataPreset preset )
@@ -110,6 +112,7 @@ public class ProcessMetadataPresetSelector : ComponentBase
     private ObjectId? selectedId;
     private ObjectId? editId;
     private bool isEditorOpen;
+    private Virtualize<ProcessMetadataPreset>? presetList;
 
     [Inject] private ILocalizer R { get; set; } = default!;
     [Inject] private ProcessMetadataService MetadataService { get; set; } = default!;
