@@ -97,9 +97,9 @@ public partial class GraphBarCompact : ComponentBase
         {
             _Value = Value;
             cappedValue = NumberOperations.SetBetween(Value, 0, 1);
-            var percent = NumberOperations.Map(NumberOperations.SetBetween(cappedValue * 100, minStart, maxEnd), minStart, maxEnd, 0, 100);
-            GraphBarValueString = percent.ToString("F1", CultureInfo.InvariantCulture);
         }
+
+        UpdateValueString();
 
         if (!Equals(MarkerPercentageValue, _MarkerPercentageValue, 4))
         {
@@ -112,6 +112,13 @@ public partial class GraphBarCompact : ComponentBase
     {
         maxEnd = Math.Round(GraphPartitions.Select(p => p.End).Max(), 0);
         minStart = Math.Round(GraphPartitions.Select(p => p.Start).Min(), 0);
+        UpdateValueString();
+    }
+
+    private void UpdateValueString()
+    {
+        var percent = NumberOperations.Map(NumberOperations.SetBetween(cappedValue * 100, minStart, maxEnd), minStart, maxEnd, 0, 100);
+        GraphBarValueString = percent.ToString("F1", CultureInfo.InvariantCulture);
     }
 
     private string GetFractions()
