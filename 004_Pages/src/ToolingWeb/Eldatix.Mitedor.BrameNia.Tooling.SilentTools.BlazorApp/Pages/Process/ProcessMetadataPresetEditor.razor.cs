@@ -33,6 +33,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Process
             {
                 this.preset = this.MetadataSercice.GetPreset(this.PresetId);
             }
+            else
+            {
+                this.preset = new ProcessMetadataPreset();
+            }
 
             this.preset ??= new ProcessMetadataPreset();
 
