@@ -4,6 +4,7 @@ using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Convert;
 using static Program.Tests.App.TheProgram;
 
 namespace Program.Tests.App;
@@ -43,5 +44,29 @@ public class ReportImportTests
         var record = records.GetRecordingIndexes().Single();
         Assert.Equal((cut.Id, stored), (record.CutId, record.Path));
         Assert.Equal(cut.Id, (await CutFileOperations.ReadAllFromFileAsync(record.Path))!.Id);
+    }
+
+    [Fact]
+    public async Task ClickingTheActivePurposeAgainKeepsThePartNumber()
+    {
+        var product = Guid.Parse("39ff70e3-2a5d-401c-b695-dbf450909640");
+        var cut = BrameNiaDataModel.CreateNew();
+        cut.PurposeId = product;
+        cut.Process.PartNumber = "P-4711";
+        cut.FilePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "part.cut");
+        Assert.Equal(DataModelSaveResult.Ok, await cut.SaveAsync());
+
+        await using var app = CreateApp(Directory.CreateTempSubdirectory().FullName);
+        using var context = CreateContext(app);
+        var records = app.Services.GetRequiredService<IRecordDatabase>();
+        await records.UpsertDataModelAsync(cut);
+
+        // The product purpose's radio in the purpose converter's row of the record, clicked once more
+        var row = context.Render<CutFilePurposeConverter_ListElement>(p => p.Add(e => e.Record, records.GetRecordingIndex(cut)));
+        var written = File.GetLastWriteTimeUtc(cut.FilePath);
+        row.FindAll("td")[3].Click();
+
+        row.WaitForAssertion(() => Assert.NotEqual(written, File.GetLastWriteTimeUtc(cut.FilePath)), TimeSpan.FromSeconds(30));
+        Assert.Equal("P-4711", (await CutFileOperations.ReadAllFromFileAsync(cut.FilePath))!.Process.PartNumber);
     }
 }

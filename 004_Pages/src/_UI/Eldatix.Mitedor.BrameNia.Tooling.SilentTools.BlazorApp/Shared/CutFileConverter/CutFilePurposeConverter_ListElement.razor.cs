@@ -168,7 +168,7 @@ public class CutFilePurposeConverter_ListElement : Blazor.Components.Subscribing
                         dataModel.Process.CustomerToolName = string.Empty;
                     }
                 }
-                else
+                else if (dataModel.PurposeId != purposeId)
                 {
                     //purpose is active
                     dataModel.Process.PartNumber = dataModel.Process.CustomerToolName;
@@ -187,7 +187,7 @@ public class CutFilePurposeConverter_ListElement : Blazor.Components.Subscribing
                         dataModel.Process.PartNumber = string.Empty;
                     }
                 }
-                else
+                else if (dataModel.PurposeId != purposeId)
                 {
                     //purpose is active
                     dataModel.Process.CustomerToolName = dataModel.Process.PartNumber;
@@ -207,7 +207,7 @@ public class CutFilePurposeConverter_ListElement : Blazor.Components.Subscribing
         await FetchDataModel();
         if (dataModel != null)
         {
-            dataModel.IsReference = dataModel.IsReference is null ? null : !dataModel.IsReference;
+            dataModel.IsReference = !(dataModel.IsReference ?? false);
             var result = await CutFileOperations.SaveAsync(dataModel);
             if (result == DataModelSaveResult.Ok) await RecordDatabase.UpsertDataModelAsync(dataModel);
         }
