@@ -17,7 +17,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass
         void SetTargetDiameter(string value)
         {
 
-            Setup.TargetDiameter = double.Parse(value, CultureInfo.InvariantCulture);
+            if (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed))
+                Setup.TargetDiameter = parsed;
         }
         
     }
