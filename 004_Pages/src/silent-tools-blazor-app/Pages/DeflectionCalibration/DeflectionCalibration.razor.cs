@@ -254,7 +254,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Deflectio
         }
 
         const int MeasureStepsCount = 6;
-        private int PageCount => PagesToShow.Count;
+        private int PageCount => PagesToShow[PagesToShow.Count - 1] + 1;
 
         PrepareProcess? PrepareProcessComponentRef { get; set; } = null;
 
