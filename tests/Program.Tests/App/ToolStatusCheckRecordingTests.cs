@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolStatusChecker;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
 
 namespace Program.Tests.App;
@@ -42,6 +44,32 @@ public class ToolStatusCheckRecordingTests
         // The result page's comparison: the same hits are accepted
         var (resultX, resultY) = toolCheck.CurrentMeasurement.CalculateDeviationValue(toolCheck.SelectedComparisonMeasurement);
         Assert.True((resultX + resultY) / 2 > ToolCheckSettings.ResultAcceptanceThreshold, $"{resultX} {resultY}");
+
+        await tool.DisconnectAsync();
+    }
+
+    [Fact]
+    public async Task ACheckStoppedAgainstAReferenceIsSavedWhenTheStopReturns()
+    {
+        var forceFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "force.txt");
+        await TheProgram.WriteForceAsync(forceFile, "0 0");
+        var (app, tool) = await TheProgram.ConnectStandInAsync(forceFile);
+        await using var _ = app;
+        var toolCheck = app.Services.GetRequiredService<ToolCheckModule>();
+
+        // A first check becomes the reference, a second is stopped against it with the metadata form's tool name
+        await toolCheck.StartToolCheckAsync();
+        await Task.Delay(1500);
+        await toolCheck.StopToolCheckAsync();
+        await toolCheck.SetReferenceDataModel((await CutFileOperations.ReadAllFromFileAsync(toolCheck.CurrentDataModel!.FilePath))!);
+        await toolCheck.StartToolCheckAsync();
+        await Task.Delay(1500);
+        toolCheck.CurrentMetadata = new MeasurementMetadataModel { ToolName = "Checked tool" };
+        await toolCheck.StopToolCheckAsync();
+
+        Assert.Null(toolCheck.CurrentDataModel);
+        var record = app.Services.GetRequiredService<IRecordDatabase>().GetRecordingIndexes().Single(r => r.CustomerToolName == "Checked tool");
+        Assert.Equal("Checked tool", (await CutFileOperations.ReadAllFromFileAsync(record.Path))!.Process.CustomerToolName);
 
         await tool.DisconnectAsync();
     }

@@ -389,7 +389,7 @@ public class ToolCheckModule
 
         if (!isDiscarding && ReferenceDataModel is not null)
         {
-            SaveCurrentMeasurement();
+            await SaveCurrentMeasurementAsync();
         }
         
         if (isDiscarding && File.Exists(CurrentDataModel.FilePath))
@@ -437,6 +437,11 @@ public class ToolCheckModule
     }
 
     public async void SaveCurrentMeasurement()
+    {
+        await SaveCurrentMeasurementAsync();
+    }
+
+    private async Task SaveCurrentMeasurementAsync()
     {
         if (CurrentDataModel is not null)
         {
