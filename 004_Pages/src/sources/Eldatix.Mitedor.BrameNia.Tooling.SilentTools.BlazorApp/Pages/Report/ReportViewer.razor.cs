@@ -629,7 +629,10 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
             var refSeries = _referenceDataModel.AllData
                                                .Where(serie => ActiveDataSeries.Contains(new ReportDataSerie(serie)))
                                                .ToList();
-            series.AddRange(refSeries);
+            for (int k = 0; k < refSeries.Count; k++)
+            {
+                series.Insert(Math.Min(2 * k + 1, series.Count), refSeries[k]);
+            }
         }
 
         // Find the overall end time across everything we’ll plot
