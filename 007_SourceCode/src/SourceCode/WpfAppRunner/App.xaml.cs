@@ -38,6 +38,7 @@ namespace WpfAppRunner
         Task? receiveTask;
         IServiceProvider? serviceProvider;
         MainWindow? mainWindow;
+        string[]? startupArgs;
 
         void Application_Startup(object sender, StartupEventArgs e)
         {
@@ -112,6 +113,7 @@ namespace WpfAppRunner
             if (!InstallDependenciesWindow.CheckDependenciesInstalled())
             {
                 //Show window for installing dependencies
+                startupArgs = e.Args;
                 installDependenciesWindow = new InstallDependenciesWindow();
                 installDependenciesWindow.InstallDependenciesCompleted += InstallDependenciesWindow_InstallDependenciesCompleted;
                 installDependenciesWindow.Show();
@@ -183,6 +185,16 @@ namespace WpfAppRunner
             if (WebView2Helper.IsWebView2RuntimeAvailable)
             {
                 OpenMainWindow();
+                serviceProvider = mainWindow?.GetServiceProvider();
+
+                // open session with provided file
+                if (startupArgs is { Length: > 0 })
+                {
+                    string dataModelFilePath = startupArgs[0].EndsWith(".cut") ? startupArgs[0][..^4] : startupArgs[0];
+                    string encoded = WebUtility.UrlEncode(dataModelFilePath.Replace(" ", "%20"));
+                    serviceProvider?.GetRequiredService<NavigationFromCode>()?
+                        .RequestNavigation($"reportpage/{encoded}");
+                }
                 installDependenciesWindow?.Close();
                 installDependenciesWindow = null;
             }
