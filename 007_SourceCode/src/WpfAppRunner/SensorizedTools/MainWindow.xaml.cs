@@ -46,6 +46,7 @@ namespace WpfAppRunner
         private bool isMachineConnectedConfirmedClosing = false;
         private bool isClosing = false;
         private WindowManager? windowManager;
+        private System.Windows.Forms.NativeWindow? _exportOwnerNativeWindow;
 
         public MainWindow()
         {
@@ -56,6 +57,7 @@ namespace WpfAppRunner
             InitializeComponent();
             blazorWebView.ServiceProvider = GetServiceProvider();
             _hwnd = new System.Windows.Interop.WindowInteropHelper(GetWindow(this)).EnsureHandle();
+            _exportOwnerNativeWindow?.AssignHandle(_hwnd);
 
             var value = true;
             InteropHelper.DwmSetWindowAttribute(_hwnd, DWMWA_USE_IMMERSIVE_DARK_MODE, ref value, Marshal.SizeOf(typeof(bool)));
@@ -314,7 +316,7 @@ namespace WpfAppRunner
                 exportProvider.Dispatcher = Dispatcher.CurrentDispatcher;
                 exportProvider.OwnerWindow = this;
                 System.Windows.Forms.NativeWindow nativeWindow = new System.Windows.Forms.NativeWindow();
-                nativeWindow.AssignHandle(_hwnd);
+                _exportOwnerNativeWindow = nativeWindow;
                 exportProvider.OwnerWindowWrapper = nativeWindow;
             }
             Resources.Add("Services", serviceProvider);
