@@ -773,9 +773,20 @@ namespace TORRELIO.AnybusNetBridge
 
             if (raiseDataReceived)
             {
+                Tuple<IList<byte>, int, bool> receivedProcessData = Tuple.Create(e.ProcessData, e.SequenceNumber, e.IsNewData);
+                lock (this.lockForReceivedProcessDataQueue)
+                {
+                    this.receivedProcessDataQueue.Enqueue(receivedProcessData);
+                    Tuple<IList<byte>, int, bool> discardedProcessData;
+                    while (this.receivedProcessDataQueue.Count > this.maxReceiveProcessDataQueueCount)
+                    {
+                        this.receivedProcessDataQueue.TryDequeue(out discardedProcessData);
+                    }
+                }
+
                 this.DataReceived?.Invoke(
                     this,
-                    Tuple.Create(e.ProcessData, e.SequenceNumber, e.IsNewData));
+                    receivedProcessData);
             }
 
             // Cancel the event in order for us to keep the process data between the Anybus
