@@ -1485,7 +1485,7 @@ namespace TORRELIO.AnybusNetBridge
 					var str = this.stringEncoding.GetString(parameterValues.Cast<Byte>().ToArray());
 					if (type == typeof(String))
 					{
-						e.Values.Add(str);
+						e.Values.Add(str.TrimEnd('\0'));
 					}
 					else if (typeDefinition.ParameterCount == 1)
 					{
