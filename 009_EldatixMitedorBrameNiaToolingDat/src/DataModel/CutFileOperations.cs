@@ -720,9 +720,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
                         continue;
                     }
 
-                    var dataDescription = dataModel.DataDescriptions.First(dd => dd.DataTypeId == Guid.Parse(dataTypeId));
+                    var dataDescription = dataModel.DataDescriptions.FirstOrDefault(dd => dd.DataTypeId == Guid.Parse(dataTypeId));
 
-                    if (!dataDescription.DataSeriesId.HasValue)
+                    if (dataDescription == null || !dataDescription.DataSeriesId.HasValue)
                     {
                         continue;
                     }

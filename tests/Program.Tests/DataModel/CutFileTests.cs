@@ -70,6 +70,19 @@ public class CutFileTests : IDisposable
     }
 
     [Fact]
+    public async Task DataTypeMissingFromTheFileIsSkippedWhenReadingSeries()
+    {
+        var (recorded, description) = await RecordAsync("some", 1, 2);
+        var dataTypeId = Guid.NewGuid().ToString();
+        description.DataTypeId = Guid.Parse(dataTypeId);
+        await recorded.SaveAsync();
+
+        var series = await CutFileOperations.ReadSimpleFirstSpecificFromFileAsync(recorded.FilePath, 10, Guid.NewGuid().ToString(), dataTypeId);
+
+        Assert.Equal(dataTypeId, Assert.Single(series).Key);
+    }
+
+    [Fact]
     public async Task DamagedFileThrowsCutFileFormatException()
     {
         var (recorded, _) = await RecordAsync("damaged", 1, 2);
