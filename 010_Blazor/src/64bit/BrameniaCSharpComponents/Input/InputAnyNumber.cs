@@ -82,6 +82,10 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Input
         }
 
         /// <inheritdoc />
+        protected override string? FormatValueAsString(TValue? value)
+            => BindConverter.FormatValue(value, CultureInfo.InvariantCulture)?.ToString();
+
+        /// <inheritdoc />
         protected override bool TryParseValueFromString(
             string? value,
             [MaybeNullWhen(false)] out TValue result,
