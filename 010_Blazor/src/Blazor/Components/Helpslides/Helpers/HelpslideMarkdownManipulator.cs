@@ -66,6 +66,10 @@ public static class HelpslideMarkdownManipulator
             string after = Section[imgStart..];
 
             int tagEnd = after.IndexOf(">") + 1;
+            if (tagEnd == 0) // Unterminated tag, keep the remaining string as is
+            {
+                return (Section, Images);
+            }
             string imgTag = after.Substring(0, tagEnd);
 
             after = after[tagEnd..];
