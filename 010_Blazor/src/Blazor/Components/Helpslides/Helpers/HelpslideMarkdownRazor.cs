@@ -125,7 +125,7 @@ public static class HelpslideMarkdownRazor
             foreach (Match match in matches)
             {
                 string matchValue = match.Value;
-                string innerText = matchValue[3..^1];
+                string innerText = matchValue[3..^1].Trim('"');
                 string literalString = (string)R[innerText]!;
                 value = value.Replace(matchValue, literalString);
             }
