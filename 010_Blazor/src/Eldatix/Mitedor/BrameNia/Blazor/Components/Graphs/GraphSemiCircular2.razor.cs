@@ -100,7 +100,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs
 
         private string GetTextFontSizeString()
         {
-            return textFontSize.ToString(NumberFormat, AppCultureProp.UICulture) + "px";
+            return textFontSize.ToString(NumberFormat, CultureInfo.InvariantCulture) + "px";
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs
             }
 
             strokeDashArrayMaxLength = totalLength;
-            strokeDashArrayCurrentValue = NumberOperations.SetBetween(totalLength * NumberOperations.SetBetween(currentValue, currentMinValue, currentMaxValue) / currentMaxValue, 0d, totalLength);
+            strokeDashArrayCurrentValue = NumberOperations.SetBetween(totalLength * (NumberOperations.SetBetween(currentValue, currentMinValue, currentMaxValue) - currentMinValue) / (currentMaxValue - currentMinValue), 0d, totalLength);
 
             path = $"M {startX.ToString(CultureInfo.InvariantCulture)} {starty.ToString(CultureInfo.InvariantCulture)} " +
                 $"A {strokeRadius.ToString(CultureInfo.InvariantCulture)} {strokeRadius.ToString(CultureInfo.InvariantCulture)} " +
@@ -186,7 +186,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs
             };
             valueSubscription = sampleSource?.Subscribe(newValue => {
                     currentValue = newValue;
-                    strokeDashArrayCurrentValue = NumberOperations.SetBetween(totalLength * NumberOperations.SetBetween(currentValue, currentMinValue, currentMaxValue) / currentMaxValue, 0d, totalLength);
+                    strokeDashArrayCurrentValue = NumberOperations.SetBetween(totalLength * (NumberOperations.SetBetween(currentValue, currentMinValue, currentMaxValue) - currentMinValue) / (currentMaxValue - currentMinValue), 0d, totalLength);
                     InvokeAsyncWithCulture(StateHasChanged);
                 });
         }
