@@ -146,14 +146,16 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs
                         isAnimationActive = false;
                 }
             }
+            var partitionsChanged = false;
             if (PartitionList != _PartitionList)
             {
                 _ = Description;
                 _PartitionList = PartitionList;
                 SetNewPartitions();
+                partitionsChanged = true;
             }
 
-            if (!Equals(Value, _Value, 4))
+            if (partitionsChanged || !Equals(Value, _Value, 4))
             {
                 _Value = Value;
                 cappedValue = Common.Math.NumberOperations.SetBetween(Value, 0, 1);

@@ -1,9 +1,11 @@
 using System.ComponentModel.DataAnnotations;
 using Bunit;
+using Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Input.Validation;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Localization;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Modal;
+using Eldatix.Mitedor.Common;
 using Eldatix.Mitedor.Common.Localization;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -89,5 +91,21 @@ public class ComponentsTests
         toggle.Find(".toggleButtonContainer").Click();
 
         Assert.Equal(1, clicks);
+    }
+
+    [Fact]
+    public void GraphBarShowsItsValueOnTheFirstRenderAndAfterItsPartitionsChange()
+    {
+        using var context = CreateContext();
+        List<Partition> Partitions(double lowest) =>
+            [new Partition { Index = 0, Id = "good", Start = 0.5, End = 1 }, new Partition { Index = 1, Id = "bad", Start = lowest, End = 0.5 }];
+        var bar = context.Render<GraphBar>(parameters => parameters.Add(b => b.Value, 0).Add(b => b.PartitionList, Partitions(0)));
+        Assert.Contains("height: 0.0%;", bar.Find(".barGraphForeground").GetAttribute("style"));
+
+        bar.Render(parameters => parameters.Add(b => b.Value, 0.6));
+        Assert.Contains("height: 60.0%;", bar.Find(".barGraphForeground").GetAttribute("style"));
+
+        bar.Render(parameters => parameters.Add(b => b.PartitionList, Partitions(0.2)));
+        Assert.Contains("height: 50.0%;", bar.Find(".barGraphForeground").GetAttribute("style"));
     }
 }
