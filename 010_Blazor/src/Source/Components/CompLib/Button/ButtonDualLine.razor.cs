@@ -92,7 +92,10 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Input
             builder.OpenElement(11, "span");
             builder.AddAttribute(12, "class", "textContainer");
             builder.AddAttribute(13, ScopeAttribute);
-            builder.AddContent(14, ChildContent);
+            if (ChildContent != null)
+                builder.AddContent(14, ChildContent);
+            else
+                builder.AddContent(15, Value);
             builder.CloseElement();
 
             builder.CloseElement();
