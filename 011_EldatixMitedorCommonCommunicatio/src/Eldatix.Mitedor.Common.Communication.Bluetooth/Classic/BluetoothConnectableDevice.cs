@@ -98,6 +98,7 @@ namespace Eldatix.Mitedor.Common.Communication.Bluetooth.Classic
             
             do
 			{
+				var attemptPinCodeIndex = pinCodeIndex;
 				var status = await _DeviceInformation.Pairing.Custom.PairAsync(
 					pairingKind,
 					DevicePairingProtectionLevel.EncryptionAndAuthentication);
@@ -118,6 +119,10 @@ namespace Eldatix.Mitedor.Common.Communication.Bluetooth.Classic
                         _DeviceInformation.Pairing.Custom.PairingRequested -= pairingRequestedHandler;
                         return;
                     default:
+                        if (pinCodeIndex == attemptPinCodeIndex)
+                        {
+                            pinCodeIndex++;
+                        }
                         break;
 				}
 			}
