@@ -74,7 +74,17 @@ public class BluetoothLEDeviceWatcher : DeviceWatcher
 
         // May miss discovery callbacks.
         //https://docs.microsoft.com/en-us/uwp/api/Windows.Devices.Enumeration.DeviceWatcher.Updated?view=winrt-19041#Windows_Devices_Enumeration_DeviceWatcher_Updated
-        DeviceWatcher_Added(sender, await DeviceInformation.CreateFromIdAsync(args.Id));
+        try
+        {
+            var deviceInformation = await DeviceInformation.CreateFromIdAsync(args.Id);
+
+            if (deviceInformation != null)
+                DeviceWatcher_Added(sender, deviceInformation);
+        }
+        catch (Exception ex)
+        {
+            Log.Write(LogLevel.Debug, "BLE DeviceWatcher could not get device information for {0}: {1}", args.Id, ex.Message);
+        }
     }
 
     private void DeviceWatcher_Stopped(WinRtDeviceWatcher sender, object args)
@@ -182,8 +192,9 @@ public class BluetoothLEDeviceWatcher : DeviceWatcher
             if (WindowsDeviceWatcher.Status < DeviceWatcherStatus.Stopping)
             {
                 WindowsDeviceWatcher.Stop();
-                WindowsDeviceWatcher = null;
             }
+
+            WindowsDeviceWatcher = null;
         }
 
         WindowsDeviceWatcher?.Stop();
