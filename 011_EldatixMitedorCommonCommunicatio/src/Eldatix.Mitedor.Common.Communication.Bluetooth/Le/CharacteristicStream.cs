@@ -96,13 +96,13 @@ internal class CharacteristicStream : Stream
         throw new NotSupportedException();
     }
 
-    public override async void Write(byte[] buffer, int offset, int count)
+    public override void Write(byte[] buffer, int offset, int count)
     {
         try
         {
             var chunks = new ArraySegment<byte>(buffer, offset, count).Chunk(maxPduSize - 3); // Subtract 3 to allow for an ATT packet header
             foreach (var portion in chunks) 
-                await characteristic.WriteValueAsync(portion.AsBuffer(), GattWriteOption.WriteWithoutResponse);
+                characteristic.WriteValueAsync(portion.AsBuffer(), GattWriteOption.WriteWithoutResponse).AsTask().GetAwaiter().GetResult();
         }
         catch (ObjectDisposedException oe)
         {
