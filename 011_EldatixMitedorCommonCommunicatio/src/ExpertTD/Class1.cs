@@ -138,7 +138,8 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
 
             // It seems to help to set "good" pairing with the ProtectionLevel = Encryption or EncryptionAndAuthentication. 
             //false is with IsPaired, NOT Recommended by Microsoft. Setting to "true" should be MORE "Secure"
-            if (pairResult.Status == DevicePairingResultStatus.Paired && device.WasSecureConnectionUsedForPairing)
+            if ((pairResult.Status == DevicePairingResultStatus.Paired || pairResult.Status == DevicePairingResultStatus.AlreadyPaired)
+                && (!IsSecurePairingRequired || device.WasSecureConnectionUsedForPairing))
             {
                 IsPaired = true;
             }
