@@ -61,7 +61,17 @@ namespace Eldatix.Mitedor.Common.Communication.Bluetooth.Classic
                 knownDevice.Update(args);
                 return;
             }
-            var deviceInformation = await WinRtDevices.Enumeration.DeviceInformation.CreateFromIdAsync(args.Id);
+            WinRtDevices.Enumeration.DeviceInformation deviceInformation;
+            try
+            {
+                deviceInformation = await WinRtDevices.Enumeration.DeviceInformation.CreateFromIdAsync(args.Id);
+            }
+            catch (Exception ex)
+            {
+                if (Log.CheckLogLevel(LogLevel.Debug))
+                    Log.Write(LogLevel.Debug, "BT DeviceWatcher device lookup failed: {0}", ex.Message);
+                return;
+            }
             DeviceWatcher_Added(sender, deviceInformation);
 
 
@@ -143,7 +153,8 @@ namespace Eldatix.Mitedor.Common.Communication.Bluetooth.Classic
                     WindowsDeviceWatcher = null;
                 }
             }
-            WindowsDeviceWatcher?.Stop();
+            if (WindowsDeviceWatcher?.Status < WinRtDevices.Enumeration.DeviceWatcherStatus.Stopping)
+                WindowsDeviceWatcher.Stop();
             if (Log.CheckLogLevel(LogLevel.Trace))
                 Log.Write(LogLevel.Trace, "DeviceWatcher: {0}", WindowsDeviceWatcher);
             WindowsDeviceWatcher = null; 
