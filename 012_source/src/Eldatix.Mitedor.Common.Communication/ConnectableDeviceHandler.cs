@@ -19,6 +19,8 @@ namespace Eldatix.Mitedor.Common.Communication
 
         public ObservableCollection<DeviceWatcher> DeviceWatchers { get; } = new ObservableCollection<DeviceWatcher>();
 
+        private readonly List<DeviceWatcher> _subscribedWatchers = new List<DeviceWatcher>();
+
         /// <summary>
         /// The devices available from all watchers, by id.
         /// </summary>
@@ -34,14 +36,19 @@ namespace Eldatix.Mitedor.Common.Communication
 
         private void DeviceWatchers_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            foreach (var deviceWatcher in e.OldItems?.OfType<DeviceWatcher>() ?? Enumerable.Empty<DeviceWatcher>())
+            var oldWatchers = e.Action == NotifyCollectionChangedAction.Reset
+                ? _subscribedWatchers.Except(DeviceWatchers).ToList()
+                : e.OldItems?.OfType<DeviceWatcher>() ?? Enumerable.Empty<DeviceWatcher>();
+            foreach (var deviceWatcher in oldWatchers)
             {
                 deviceWatcher._connectableDevicesAvailable.CollectionChanged -= ConnectableDevicesAvailable_CollectionChanged;
+                _subscribedWatchers.Remove(deviceWatcher);
             }
 
             foreach (var deviceWatcher in e.NewItems?.OfType<DeviceWatcher>() ?? Enumerable.Empty<DeviceWatcher>())
             {
                 deviceWatcher._connectableDevicesAvailable.CollectionChanged += ConnectableDevicesAvailable_CollectionChanged;
+                _subscribedWatchers.Add(deviceWatcher);
                 foreach (var device in deviceWatcher._connectableDevicesAvailable.Values)
                 {
                     DevicesAvailable.TryAdd(device.Id, device);
