@@ -25,6 +25,7 @@ namespace Eldatix.Mitedor.Common.Communication.Discovery
         public async Task<IEnumerable<ServiceInformation>> DiscoverServicesAsync(TimeSpan timeout, params Guid[] serviceTypes)
         {
             var discoveryResponses = new List<ServiceInformation>();
+            var udpClients = new List<UdpClient>();
 
             var validNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(ni => ni.OperationalStatus == OperationalStatus.Up && ni.SupportsMulticast)
@@ -41,6 +42,7 @@ namespace Eldatix.Mitedor.Common.Communication.Discovery
 
                     var localEndPoint = new IPEndPoint(ipAddress.Address, 0);
                     var udpClient = new UdpClient(localEndPoint);
+                    udpClients.Add(udpClient);
                     udpClient.EnableBroadcast = true;
 
                     var discoveryRequest = new DiscoveryRequest
@@ -67,7 +69,13 @@ namespace Eldatix.Mitedor.Common.Communication.Discovery
 
                     void StartListening()
                     {
-                        receiveResult = udpClient.BeginReceive(ReceiveResponses, null);
+                        try
+                        {
+                            receiveResult = udpClient.BeginReceive(ReceiveResponses, null);
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                        }
                     }
 
                     void ReceiveResponses(IAsyncResult ar)
@@ -100,8 +108,11 @@ namespace Eldatix.Mitedor.Common.Communication.Discovery
                                     }
                                 }
 
-                                discoveryResponses.Add(
-                                    new ServiceInformation(discoveryResponse.ServiceUri, discoveryResponse.ServiceType.GetValueOrDefault(), discoveryResponse.ServiceId.GetValueOrDefault(), discoveryResponse.Description));
+                                lock (discoveryResponses)
+                                {
+                                    discoveryResponses.Add(
+                                        new ServiceInformation(discoveryResponse.ServiceUri, discoveryResponse.ServiceType.GetValueOrDefault(), discoveryResponse.ServiceId.GetValueOrDefault(), discoveryResponse.Description));
+                                }
                             }
                         }
                         catch (ProtoException ex)
@@ -124,6 +135,8 @@ namespace Eldatix.Mitedor.Common.Communication.Discovery
                             {
                                 Log.Write(LogLevel.Warning, "Client: Object disposed trying to receive or send service discovery packet: {0}", ex.Message);
                             }
+
+                            return;
                         }
                         catch (InvalidOperationException ex)
                         {
@@ -147,7 +160,15 @@ namespace Eldatix.Mitedor.Common.Communication.Discovery
 
             await Task.Delay(timeout);
 
-            return discoveryResponses;
+            foreach (var client in udpClients)
+            {
+                client.Close();
+            }
+
+            lock (discoveryResponses)
+            {
+                return discoveryResponses.ToList();
+            }
         }
     }
 }
