@@ -232,7 +232,14 @@ public class Machine : IMachine
         {
             while (packetQueue.Reader.TryRead(out var packet))
             {
-                HandleIncomingPacket(packet);
+                try
+                {
+                    HandleIncomingPacket(packet);
+                }
+                catch (Exception ex)
+                {
+                    Log.Write(LogLevel.Error, $"Failed to handle incoming machine data packet: {ex}");
+                }
             }
 
             if (!await packetQueue.Reader.WaitToReadAsync())
@@ -350,13 +357,20 @@ public class Machine : IMachine
     
     private async void DataBridge_BridgeDataReceived(object? sender, BridgeDataReceivedEventArgs e)
     {
-        FromMachineData packet;
-        packet = FromMachineData.Create(e.Timestamp, e.Data.ToArray(), MachineConfiguration, ref AxisModeValue);
+        try
+        {
+            FromMachineData packet;
+            packet = FromMachineData.Create(e.Timestamp, e.Data.ToArray(), MachineConfiguration, ref AxisModeValue);
             
-        await packetQueue.Writer.WriteAsync(packet);
+            await packetQueue.Writer.WriteAsync(packet);
 
-        lastPacketSequenceNumber = e.SequenceNumber;
-        lastPacketTimestamp = packet.Timestamp;
+            lastPacketSequenceNumber = e.SequenceNumber;
+            lastPacketTimestamp = packet.Timestamp;
+        }
+        catch (Exception ex)
+        {
+            Log.Write(LogLevel.Error, $"Failed to process incoming machine data: {ex}");
+        }
     }
 
     public IMachineConfiguration MachineConfiguration { get; }
