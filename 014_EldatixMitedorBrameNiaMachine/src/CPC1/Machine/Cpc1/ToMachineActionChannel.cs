@@ -24,6 +24,7 @@ public class ToMachineActionChannel : MachineActionChannel
     private bool isPerformingAction = false;
     
     private CancellationTokenSource resetTokenSource;
+    private readonly object handlerLock = new object();
    
     public ToMachineActionChannel(int channelIndex, WriteActionChannelDelegate writeActionChannelDelegate) : base(
         channelIndex, true)
@@ -45,8 +46,12 @@ public class ToMachineActionChannel : MachineActionChannel
 
     private void StartActionQueueHandler()
     {
-        resetTokenSource = new CancellationTokenSource();
-        _ = Task.Run(() => HandleActionQueueAsync(resetTokenSource.Token));
+        var tokenSource = new CancellationTokenSource();
+        lock (handlerLock)
+        {
+            resetTokenSource = tokenSource;
+        }
+        _ = Task.Run(() => HandleActionQueueAsync(tokenSource.Token));
     }
     
     private async Task HandleActionQueueAsync(CancellationToken cancellationToken)
@@ -116,9 +121,14 @@ public class ToMachineActionChannel : MachineActionChannel
         }
         catch (OperationCanceledException)
         {
-            if (CurrentActionType != 0 || CurrentActionValue != 0)
+            lock (handlerLock)
             {
-                UpdateActionChannel(0, 0);
+                // Only clear the channel if no newer handler has taken over
+                if (resetTokenSource != null && resetTokenSource.Token == cancellationToken &&
+                    (CurrentActionType != 0 || CurrentActionValue != 0))
+                {
+                    UpdateActionChannel(0, 0);
+                }
             }
             actionRequest.Status = ActionRequestStatus.Canceled;
             actionRequest.ActionRequestCompleted.Set();
@@ -211,6 +221,10 @@ public class ToMachineActionChannel : MachineActionChannel
         });
         oldQueue.Writer.Complete();
         resetTokenSource.Cancel();
+        if (CurrentActionType != 0 || CurrentActionValue != 0)
+        {
+            UpdateActionChannel(0, 0);
+        }
         
         if (Log.CheckLogLevel(LogLevel.Trace))
         {
