@@ -124,7 +124,19 @@ public class Cpc2DataHandler : IDisposable
 
     private async void OnBridgeDataReceived(object? sender, BridgeDataReceivedEventArgs e)
     {
-        FromMachineDataCpc2 fromMachineData = FromMachineDataCpc2.Create(e.Timestamp, e.Data.ToArray(), machineConfiguration);
+        FromMachineDataCpc2 fromMachineData;
+        try
+        {
+            fromMachineData = FromMachineDataCpc2.Create(e.Timestamp, e.Data.ToArray(), machineConfiguration);
+        }
+        catch (Exception ex)
+        {
+            if (Log.CheckLogLevel(LogLevel.Error))
+            {
+                Log.Write(LogLevel.Error, "Failed to process incoming machine data: {0}", ex.Message);
+            }
+            return;
+        }
         await packetQueue.Writer.WriteAsync(fromMachineData);
 
         lastPacketSequenceNumber = e.SequenceNumber;
@@ -232,7 +244,17 @@ public class Cpc2DataHandler : IDisposable
         {
             while (packetQueue.Reader.TryRead(out FromMachineDataCpc2 packet))
             {
-                HandleIncomingPacket(packet);
+                try
+                {
+                    HandleIncomingPacket(packet);
+                }
+                catch (Exception ex)
+                {
+                    if (Log.CheckLogLevel(LogLevel.Error))
+                    {
+                        Log.Write(LogLevel.Error, "Failed to handle incoming machine data packet: {0}", ex.Message);
+                    }
+                }
             }
         }
     }
@@ -284,7 +306,7 @@ public class Cpc2DataHandler : IDisposable
             return;
         }
 
-        WriteValueToOutputPacket(0, channelConfiguration.ToMachineOffset + 6);
+        WriteValueToOutputPacket((ushort)0, channelConfiguration.ToMachineOffset + 6);
         WriteValueToOutputPacket(actionType, channelConfiguration.ToMachineOffset + 4);
         if (channel == 0)
         {
@@ -311,7 +333,7 @@ public class Cpc2DataHandler : IDisposable
         }
 
         WriteValueToOutputPacket(actionValue, channelConfiguration.ToMachineOffset + 6);
-        WriteValueToOutputPacket(0, channelConfiguration.ToMachineOffset + 4);
+        WriteValueToOutputPacket((ushort)0, channelConfiguration.ToMachineOffset + 4);
 
         SendOutputPacket();
 
@@ -447,7 +469,7 @@ public class Cpc2DataHandler : IDisposable
 
         SetChannelStatuses();
 
-        WriteValueToOutputPacket(0, channelConfiguration.ToMachineOffset + 2);
+        WriteValueToOutputPacket((ushort)0, channelConfiguration.ToMachineOffset + 2);
         SendOutputPacket();
 
         // Suppress alarms until program has start running
@@ -455,7 +477,7 @@ public class Cpc2DataHandler : IDisposable
         alarmSuspension = new Timer(_ => {
             alarmSuspension?.Dispose();
             alarmSuspension = null;
-        }, null, 0, 5000);
+        }, null, 5000, Timeout.Infinite);
     }
 
     public void ClearAllAlarms()
@@ -510,11 +532,11 @@ public class Cpc2DataHandler : IDisposable
                 Log.Write(LogLevel.Information, "ActionType: {0} - validator {1}", actionType, hasValidator);
             }
             supportedActions[actionType] = action;
-        }
 
-        _ = actionReceived
-            .Where(ar => ar != null && ar.ActionType == actionType && (validator == null || validator(ar.Value)))
-            .Subscribe(action.ActionSubject);
+            _ = actionReceived
+                .Where(ar => ar != null && ar.ActionType == actionType && (validator == null || validator(ar.Value)))
+                .Subscribe(action.ActionSubject);
+        }
 
         return action.ActionSubject;
     }
