@@ -119,7 +119,7 @@ public class MachineTests
         var feedOverride = new TaskCompletionSource<int>();
         var actualFeed = new TaskCompletionSource<double>();
         using var _ = bridge.FeedMultiplicators[1].Subscribe(raw => { if (raw != 0) feedOverride.TrySetResult(raw); });
-        machine.DataReceived += (_, e) => { if (e.Data.ActualFeedRates.Single().Value > 0) actualFeed.TrySetResult(e.Data.ActualFeedRates.Single().Value); };
+        machine.DataReceived += (_, e) => { if (e.Data.ActualFeedRates.Single().Value > 60) actualFeed.TrySetResult(e.Data.ActualFeedRates.Single().Value); };
 
         Assert.Equal(new[] { 1 }, bridge.FeedMultiplicators.Keys);
         Assert.Equal(new[] { 3 }, bridge.AuxChannels.Keys);

@@ -47,6 +47,7 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Mock
         private Timer? fromMachineDataTimer;
         private double actualFeed; // Current actual feed rate
         private int feedOverride; // Current FeedOverride value
+        private bool feedOverrideApplied; // Whether feedOverride has been applied at least once
         private double positionDelta; // Delta used to update positions
         private int activeToolLocation;
         private readonly Dictionary<int, ActionChannel> acknowledgedActionChannels;
@@ -313,7 +314,7 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Mock
 
         private void SetFeedOverride(int rawValue)
         {
-            if (rawValue == feedOverride)
+            if (feedOverrideApplied && rawValue == feedOverride)
             {
                 return;
             }
@@ -332,6 +333,7 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Mock
             if (outputFeedConfig != null && inputFeedConfig != null)
             {
                 feedOverride = rawValue;
+                feedOverrideApplied = true;
                 double override_percentage = 1 + (rawValue / (outputFeedConfig.ScaleFactor * 100));
                 actualFeed = BaseFeedRate * override_percentage;
 
