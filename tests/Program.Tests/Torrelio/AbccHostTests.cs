@@ -125,4 +125,30 @@ public class AbccHostTests
         Assert.Null(applicationData.HandleTransmitAdiProcessData(output, 0x10, true));
         Assert.Equal(new byte[] { 0x00, 0x07, 0x00, 0x08 }, output);
     }
+
+    [Fact]
+    public async Task BridgeCommandArrivingInPiecesIsReadWholeAndAnswered()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var channel = new CommandChannel(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, 5000);
+        using var bridge = await listener.AcceptTcpClientAsync();
+        var stream = bridge.GetStream();
+        var request = new CommandMessage { SourceID = 9, Object = 0x42, Instance = 1, Attribute = 2, IsRequest = true, CommandCode = 1 };
+        foreach (var b in new byte[] { 1, 2, 3 }) request.MessageData.Add(b);
+        var bytes = request.ToBytes().ToArray();
+
+        // TCP may deliver the header and the payload in several segments.
+        foreach (var piece in new[] { bytes[..3], bytes[3..9], bytes[9..] })
+        {
+            await stream.WriteAsync(piece);
+            await Task.Delay(100);
+        }
+
+        var answer = new byte[CommandMessage.MessageHeaderLength + 1];
+        await stream.ReadExactlyAsync(answer).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+        var response = CommandMessage.FromBytes(answer);
+        Assert.Equal(((byte)9, (byte)0x42, true, false), (response.SourceID, response.Object, response.IsError, response.IsRequest));
+        Assert.Equal(new byte[] { 0x2 }, response.MessageData); // unsupported object: none is registered
+    }
 }

@@ -278,18 +278,29 @@ namespace TORRELIO.AnybusNetBridge.Communication
 				// read the header, containing the payload size
 				byte[] headerBuffer = new byte[CommandMessage.MessageHeaderLength];
 				int bytesRead;
-				if ((bytesRead = await bridgeStream.ReadAsync(headerBuffer, 0, headerBuffer.Length, cancellationToken)) == 0)
+				int headerBytesRead = 0;
+				while (headerBytesRead < headerBuffer.Length)
 				{
-					// zero-length data block has arrived;
-					// the remote peer has disconnected.
-					return null;
+					if ((bytesRead = await bridgeStream.ReadAsync(headerBuffer, headerBytesRead, headerBuffer.Length - headerBytesRead, cancellationToken)) == 0)
+					{
+						// zero-length data block has arrived;
+						// the remote peer has disconnected.
+						return null;
+					}
+					headerBytesRead += bytesRead;
 				}
 
 				// read the payload
 				byte[] messageDataBuffer = new byte[CommandMessage.GetDataSizeFromHeader(headerBuffer)];
 				if (messageDataBuffer.Length > 0)
 				{
-					bytesRead = await bridgeStream.ReadAsync(messageDataBuffer, 0, messageDataBuffer.Length, cancellationToken);
+					int payloadBytesRead = 0;
+					while (payloadBytesRead < messageDataBuffer.Length &&
+					       (bytesRead = await bridgeStream.ReadAsync(messageDataBuffer, payloadBytesRead, messageDataBuffer.Length - payloadBytesRead, cancellationToken)) > 0)
+					{
+						payloadBytesRead += bytesRead;
+					}
+					bytesRead = payloadBytesRead;
 					if (bytesRead != messageDataBuffer.Length)
 					{
 						throw new System.IO.InvalidDataException(string.Format("" +
