@@ -252,7 +252,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Bobben
         public override async Task FirstTimeSetupAsync(CancellationToken cancellationToken, string basePath, string encryptionKeyInput, IProgress<double> progress)
         {
             var snapshot = await this.Client.CreateSnapshotAsync(progress);
-            var toolId = snapshot.SensorModuleSnapshots.Where(s => !String.IsNullOrEmpty(s.ToolId)).First()?.ToolId;
+            var toolId = snapshot.SensorModuleSnapshots.Where(s => !String.IsNullOrEmpty(s.ToolId)).FirstOrDefault()?.ToolId;
             await SnapshotStorageOperations.WriteEncryptedSnapshotsToFileAsync(basePath, toolId, snapshot, encryptionKeyInput);
         }
 

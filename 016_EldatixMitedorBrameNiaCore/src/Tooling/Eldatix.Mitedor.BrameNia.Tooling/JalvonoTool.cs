@@ -345,7 +345,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Jalvono
 		{
 			var snapshot = await this.Client.CreateSnapshotAsync(progress);
 
-			var toolId = snapshot.SensorModuleSnapshots.Where(s => !string.IsNullOrEmpty(s.ToolId)).First().ToolId;
+			var toolId = snapshot.SensorModuleSnapshots.Where(s => !string.IsNullOrEmpty(s.ToolId)).FirstOrDefault()?.ToolId;
 			await SnapshotStorageOperations.WriteEncryptedSnapshotsToFileAsync(basePath, toolId, snapshot, encryptionKeyInput);
 		}
 
