@@ -807,7 +807,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools
                                     }
                                     sm.Information.DeviceType = snapshot.DeviceTypeId;
 
-                                    if (!await sm.UpdateFirmwareToBundledAsync(progresses[missingFirmwareIndex], cancellationToken))
+                                    if (!await sm.UpdateFirmwareToBundledAsync(progresses?[missingFirmwareIndex] ?? new Progress<double>(), cancellationToken))
                                     {
                                         result = false;
                                     }
