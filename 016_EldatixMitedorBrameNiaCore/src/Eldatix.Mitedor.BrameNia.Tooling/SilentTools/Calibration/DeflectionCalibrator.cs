@@ -76,6 +76,7 @@ public class DeflectionCalibrator : Calibrator
         int dominantChannelIndex = GetDominantChannelIndex(channelAverageMeasurements);
 
         List<SimpleLinearRegression> regressions = [];
+        SimpleLinearRegression dominantRegression = null;
         
         for(int i = 0; i < numberOfChannels; i++)
         {
@@ -94,7 +95,7 @@ public class DeflectionCalibrator : Calibrator
 
                 if (Log.CheckLogLevel(LogLevel.Debug))
                 {
-                    Log.Write(LogLevel.Debug, "Channel {0}, slope: {1}", i, regressions[i].Slope);
+                    Log.Write(LogLevel.Debug, "Channel {0}, slope: {1}", i, regression.Slope);
                 }
             }
             catch (ArgumentException)
@@ -105,7 +106,7 @@ public class DeflectionCalibrator : Calibrator
                 continue;
             }
             
-            regressionResult = Math.Pow(regressions[i].Correlation, 2);
+            regressionResult = Math.Pow(regressions[^1].Correlation, 2);
             CalibrationResult.RegressionResult = regressionResult;
             
             isRegressionResultApproved = regressionResult > MinimumCorrelationSquared;
@@ -118,6 +119,7 @@ public class DeflectionCalibrator : Calibrator
                 CalibrationResult.IsRegressionResultApproved = isRegressionResultApproved;
                 CalibrationResult.IsStandardDeviationApproved = isStandardDeviationApproved;
                 CalibrationResult.IsStepSizeApproved = isStepSizeApproved;
+                dominantRegression = regressions[^1];
             }
         }
         IsCalibrationApproved = CalibrationResult.IsCalibrationApproved;
@@ -201,7 +203,7 @@ public class DeflectionCalibrator : Calibrator
                 debugText.AppendLine($"Step {firstStep}: Standard deviation multiplier: {stdMultiplier}. Approved: {stdApproved}.");
             }
 
-            debugText.AppendLine($"r²: {Math.Round(Math.Pow(regressions[dominantChannelIndex].Correlation, 2), 4)}. Approved: {CalibrationResult.IsRegressionResultApproved}.");
+            debugText.AppendLine($"r²: {Math.Round(Math.Pow(dominantRegression.Correlation, 2), 4)}. Approved: {CalibrationResult.IsRegressionResultApproved}.");
 
             if (!IsCalibrationApproved)
             {
