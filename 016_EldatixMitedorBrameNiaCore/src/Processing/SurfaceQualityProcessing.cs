@@ -79,7 +79,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Processing
 
             SurfaceFinishAcceleranceLinearMap = new LinearMap(movingAverageFinishAccelerance, sourceMinimum: 0, sourceMaximum: 100.0D, targetMinimum: 0, targetMaximum: 1);
             var surfaceFinishAccelerance = new SetBetween(SurfaceFinishAcceleranceLinearMap, 0, 1);
-            OutputFinishAccelerance = SurfaceFinishAcceleranceLinearMap;
+            OutputFinishAccelerance = surfaceFinishAccelerance;
 
             var xVibrationBandpass = new BandPass(movingFFTX, accelerometerAppSettings.VibrationSearchFrequencyLow ?? 0, accelerometerAppSettings.VibrationSearchFrequencyHigh ?? 0, zeroer: true);
             AddProcessingUnit("xVibrationBandpass", xVibrationBandpass);
