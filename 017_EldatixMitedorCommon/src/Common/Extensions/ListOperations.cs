@@ -33,7 +33,7 @@ public static class ListOperations
                 }
                 else if (compareResult > 0)
                 {
-                    maxIndex = currentIndex - 1;
+                    maxIndex = currentIndex;
                 }
                 else
                 {
