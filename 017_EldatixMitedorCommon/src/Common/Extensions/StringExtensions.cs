@@ -89,7 +89,9 @@ public static class StringExtensions
         {
             if (ch == '\n')
             {
+                sb.Append(ch);
                 pos = 0;
+                continue;
             }
 
             if (ch == '\t')
