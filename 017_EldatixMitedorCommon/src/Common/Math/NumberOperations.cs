@@ -184,11 +184,11 @@ namespace Eldatix.Mitedor.Common.Math
         }
         public static int Map(this int value, int sourceMinimum, int sourceMaximum, int targetMinimum, int targetMaximum)
         {
-            return ((value - sourceMinimum) * (targetMaximum - targetMinimum) / (sourceMaximum - sourceMinimum)) + targetMinimum;
+            return (int)((((long)value - sourceMinimum) * ((long)targetMaximum - targetMinimum) / ((long)sourceMaximum - sourceMinimum)) + targetMinimum);
         }
         public static short Map(this int value, int sourceMinimum, int sourceMaximum, short targetMinimum, short targetMaximum)
         {
-            return (short)(((value - sourceMinimum) * (targetMaximum - targetMinimum) / (sourceMaximum - sourceMinimum)) + targetMinimum);
+            return (short)((((long)value - sourceMinimum) * (targetMaximum - targetMinimum) / ((long)sourceMaximum - sourceMinimum)) + targetMinimum);
         }
 
         public static double Map(this short value, short sourceMinimum, short sourceMaximum, double targetMinimum, double targetMaximum)
@@ -213,7 +213,7 @@ namespace Eldatix.Mitedor.Common.Math
         }
         public static short Map(this short value, short sourceMinimum, short sourceMaximum, short targetMinimum, short targetMaximum)
         {
-            return (short)(((value - sourceMinimum) * (targetMaximum - targetMinimum) / (sourceMaximum - sourceMinimum)) + targetMinimum);
+            return (short)(((long)(value - sourceMinimum) * (targetMaximum - targetMinimum) / (sourceMaximum - sourceMinimum)) + targetMinimum);
         }
 
         [Obsolete("Use Map() instead.")]
