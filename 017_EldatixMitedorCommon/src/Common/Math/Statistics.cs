@@ -87,7 +87,7 @@ namespace Eldatix.Mitedor.Common.Math
         /// <returns>The standard deviation.</returns>
         public static double[] GetStandardDeviation(this IEnumerable<double[]> array, int arrayLength)
         {
-            return array.GetStandardDeviation(array.Average(arrayLength), arrayLength);
+            return array.GetStandardDeviation(array.Average(array.FirstOrDefault()?.Length ?? 0), arrayLength);
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace Eldatix.Mitedor.Common.Math
             {
                 return new double[arrayLength];
             }
-            var result = new double[arrayLength];
+            var result = new double[average.Length];
             foreach (var a in array)
             {
                 for (var i = 0; i < a.Length; i++)
