@@ -69,6 +69,7 @@ namespace Eldatix.Mitedor.Common.Processing.Generators
         {
             if (_newSampleTimer == null)
             {
+                ValidateFrequencies(frequencies);
                 _noiseMaximum = noiseMaximum;
                 _amplitudes = amplitudes;
                 _frequencies = frequencies;
@@ -133,9 +134,21 @@ namespace Eldatix.Mitedor.Common.Processing.Generators
         /// <param name="noiseMaximum">The max amplitude of the noise added over the signal.</param>
         public void SetGeneratorData(double[] frequency, double[] amplitude, double noiseMaximum = 0)
         {
+            ValidateFrequencies(frequency);
             _amplitudes = amplitude;
             _frequencies = frequency;
             _noiseMaximum = noiseMaximum;
+        }
+
+        private void ValidateFrequencies(double[] frequencies)
+        {
+            foreach (double f in frequencies)
+            {
+                if (f > _sampleRate / 2)
+                {
+                    throw new ArgumentException("Frequency must be less than half the sample rate");
+                }
+            }
         }
 
         #region Disposable
