@@ -22,6 +22,18 @@ public class CollectionsTests
     }
 
     [Fact]
+    public void FixedSizeListKeepsItsNewestItemsInOrderWhenItShrinks()
+    {
+        var list = new FixedSizeList<int>(4);
+        list.AddRange([1, 2, 3, 4, 5]);
+
+        list.Size = 3;
+
+        Assert.Equal([3, 4, 5], list.ToArray());
+        Assert.Equal(5, list.Last);
+    }
+
+    [Fact]
     public void ObservableConcurrentDictionaryReportsAddReplaceAndRemoveOfPairs()
     {
         var dictionary = new ObservableConcurrentDictionary<int, string>();

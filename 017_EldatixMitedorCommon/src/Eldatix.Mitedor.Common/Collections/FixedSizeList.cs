@@ -126,10 +126,10 @@ public class FixedSizeList<T> : IEnumerable<T>, IDisposable
                 _items = new T[value];
             else if (_items.Length != value)
             {
-                using var iterator = GetAllDecending().GetEnumerator();
+                using var iterator = GetAllAscending().GetEnumerator();
 
                 int i = System.Math.Min(Count, value);
-                Count = i;
+                int newCount = i;
                 var tempItems = new T[value];
                 while (i > 0 && iterator.MoveNext())
                 {
@@ -138,6 +138,7 @@ public class FixedSizeList<T> : IEnumerable<T>, IDisposable
                 while (iterator.MoveNext())
                     (iterator.Current as IDisposable)?.Dispose();
 
+                Count = newCount;
                 _items = tempItems;
                 _lastIndex = System.Math.Max(Count - 1, 0);
                 if (Count > 0)
