@@ -95,7 +95,7 @@ public class Fft : MultiProcessingUnit, IFrequencyDomainDataSource, ISampleRateD
         var output = new double[outputLength];
         if (signalValues.Length == 0) return output;
         var phasors = new double[window.Length];
-        for (var i = 0; i < signalValues.Length; i++)
+        for (var i = 0; i < System.Math.Min(signalValues.Length, window.Length); i++)
         {
             phasors[i] = signalValues[i] * window[i];
         }
