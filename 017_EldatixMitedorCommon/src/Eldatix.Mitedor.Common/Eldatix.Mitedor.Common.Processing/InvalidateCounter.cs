@@ -56,6 +56,7 @@ public class InvalidateCounter : SingleOutputProcessingUnit<double>
 
     public override void Dispose()
     {
+        Input = null;
         _invalidateCounter.Dispose();
         base.Dispose();
     }
