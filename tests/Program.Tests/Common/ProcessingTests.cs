@@ -46,6 +46,21 @@ public class ProcessingTests
     }
 
     [Fact]
+    public void LookupTableHoldsTheNearestEndValueOutsideItsIndexes()
+    {
+        // As the thermometer: resistances rise, temperatures fall.
+        var resistance = new DataSource<double>();
+        var temperature = new LookupTable(new DataSource<double[]>(new[] { 1000d, 2000, 4000 }), new DataSource<double[]>(new[] { 50d, 25, 0 }), resistance);
+
+        resistance.AddData(3000);
+        Assert.Equal(12.5, temperature.Output);
+        resistance.AddData(9000);
+        Assert.Equal(0, temperature.Output);
+        resistance.AddData(500);
+        Assert.Equal(50, temperature.Output);
+    }
+
+    [Fact]
     public void MultiInputUnitsCombineTheirInputsAndValidateWhatTheyAreGiven()
     {
         var x = new DataSource<double>(2);

@@ -33,8 +33,8 @@ namespace Eldatix.Mitedor.Common.Processing
             {
                 index = ~index;
 
-                if (index == indexVals.Length) return dataVals[0];  // smaller than the first index, last index value is last in the array. Return first data value
-                if (index == 0) return dataVals[dataVals.Length - 1]; // Greater than the last index, last index value is the first in the array. Return last data value
+                if (index == indexVals.Length) return dataVals[dataVals.Length - 1];  // Greater than the last index, last index value is last in the array. Return last data value
+                if (index == 0) return dataVals[0]; // Smaller than the first index, first index value is the first in the array. Return first data value
 
                 return Calculations.GetLinearPoint(indexVals[index - 1], indexVals[index],
                     dataVals[index - 1], dataVals[index], searchVal);
