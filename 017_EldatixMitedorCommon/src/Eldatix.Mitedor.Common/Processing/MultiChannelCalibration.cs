@@ -31,6 +31,7 @@ namespace Eldatix.Mitedor.Common.Processing
             foreach (var input in inputs)
             {
                 AddInput(input);
+                _inputUnits.Add(input);
             }
 
             SetupOutputs(calibration);
