@@ -194,14 +194,14 @@ public class BenderSensor : SensorModuleType<BenderRawData, BenderStartStreamPar
                     }
                 }
 
-                for (var i = 0; i < rawData[0].Length; i++)
+                for (var j = 0; j < rawData.Length; j++)
                 {
-                    var timeStampSample = timeStamp.Subtract(
-                        TimeSpan.FromTicks((long)Math.Round(TimeSpan.TicksPerSecond /
-                                                            StartStreamParameters.SampleRate *
-                                                            (rawData[0].Length - i)))).Ticks;
-                    for (var j = 0; j < rawData.Length; j++)
+                    for (var i = 0; i < rawData[j].Length; i++)
                     {
+                        var timeStampSample = timeStamp.Subtract(
+                            TimeSpan.FromTicks((long)Math.Round(TimeSpan.TicksPerSecond /
+                                                                StartStreamParameters.SampleRate *
+                                                                (rawData[j].Length - i)))).Ticks;
                         StrainGauge.Channels[j].AddValue(timeStampSample, rawData[j][i]);
                     }
                 }

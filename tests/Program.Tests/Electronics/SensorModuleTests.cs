@@ -141,6 +141,25 @@ public class SensorModuleTests
     }
 
     [Fact]
+    public void BenderStreamPacketWithFewerSamplesOnTheSecondChannelGivesBothChannels()
+    {
+        var sensorModule = CreateSensorModule();
+        var bender = new BenderSensor(sensorModule);
+        bender.StartStreamParameters.SamplesChannel = [32, 16];
+        sensorModule.SpecificSensorModule = bender;
+
+        var samples = Enumerable.Range(0, 32).Select(i => 0x123456 + i).Concat(Enumerable.Range(0, 16).Select(i => 0x800000 - i))
+            .SelectMany(code => BitConverter.GetBytes(code)[..3]).ToList();
+        samples.AddRange(BitConverter.GetBytes((ushort)0x6666));
+        samples.AddRange(BitConverter.GetBytes((ushort)0x8000));
+        HandleStreamPacket(sensorModule, 1000, [.. samples]);
+
+        Assert.Equal((32ul, 16ul), (bender.StrainGauge.Channels[0].TotalSamplesCount, bender.StrainGauge.Channels[1].TotalSamplesCount));
+        Assert.Equal(0x800000 - 15, bender.StrainGauge.Channels[1].Output);
+        Assert.Equal(25.0, ((ITemperatureSource)bender).Sources.Single().Source.Output, 3);
+    }
+
+    [Fact]
     public void JalvonoAccelerometerPacketGivesAdxl357SamplesInG()
     {
         var sensorModule = CreateSensorModule();
