@@ -63,7 +63,7 @@ public class MachineService : IMachineService
         // If cpc1 is enabled
         if (this.externalConnectivity.ExternalServices.OfType<IMachineManagerCpc1>().FirstOrDefault(cpc1 => cpc1.IsEnabled) is { } cpc1)
         {
-            statusSource.Source = cpc1.StatusSource.StartWith(cpc1.Status).ObserveOn(MainContext.RxScheduler);
+            statusSource.Source = cpc1.StatusSource.Merge(Observable.Return(cpc1.Status)).Select(_ => cpc1.Status).ObserveOn(MainContext.RxScheduler);
         }
 
         // If cpc2 is enabled
