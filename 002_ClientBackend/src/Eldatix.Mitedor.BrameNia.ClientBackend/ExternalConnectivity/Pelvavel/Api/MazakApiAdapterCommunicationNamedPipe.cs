@@ -16,31 +16,9 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.A
 public class MazakApiAdapterCommunicationNamedPipe : IMazakApiAdapterCommunication
 {
     private readonly Subject<MazakPacket> packetReceived = new();
-    private Channel<MazakPacket> receiveChannel = Channel.CreateBounded<MazakPacket>(new BoundedChannelOptions(1000)
-    {
-        SingleWriter = true,
-        SingleReader = true,
-        FullMode = BoundedChannelFullMode.DropOldest
-    }, _ =>
-    {
-        if (Log.CheckLogLevel(LogLevel.Warning))
-        {
-            Log.Write(LogLevel.Warning, "Dropped incoming Mazak API data packet");
-        }
-    });
+    private Channel<MazakPacket> receiveChannel = CreatePacketChannel("Dropped incoming Mazak API data packet");
     
-    private Channel<MazakPacket> sendChannel = Channel.CreateBounded<MazakPacket>(new BoundedChannelOptions(1000)
-    {
-        SingleWriter = true,
-        SingleReader = true,
-        FullMode = BoundedChannelFullMode.DropOldest
-    }, _ =>
-    {
-        if (Log.CheckLogLevel(LogLevel.Warning))
-        {
-            Log.Write(LogLevel.Warning, "Dropped outgoing Mazak API data packet");
-        }
-    });
+    private Channel<MazakPacket> sendChannel = CreatePacketChannel("Dropped outgoing Mazak API data packet");
     
     private NamedPipeClientStream? namedPipeClient;
     
