@@ -121,17 +121,7 @@ namespace WpfAppRunner
             else
             {
                 // Open the main window
-                OpenMainWindow();
-                serviceProvider = mainWindow?.GetServiceProvider();
-
-                // open session with provided file
-                if (e.Args.Length > 0)
-                {
-                    string dataModelFilePath = e.Args[0].EndsWith(".cut") ? e.Args[0][..^4] : e.Args[0];
-                    string encoded = WebUtility.UrlEncode(dataModelFilePath.Replace(" ", "%20"));
-                    serviceProvider?.GetRequiredService<NavigationFromCode>()?
-                        .RequestNavigation($"reportpage/{encoded}");
-                }
+                OpenMainWindow(e.Args);
             }
             // close splash screen
             splashScreen?.Close(TimeSpan.FromMilliseconds(200));
@@ -184,19 +174,24 @@ namespace WpfAppRunner
             // Open the main window
             if (WebView2Helper.IsWebView2RuntimeAvailable)
             {
-                OpenMainWindow();
-                serviceProvider = mainWindow?.GetServiceProvider();
-
-                // open session with provided file
-                if (startupArgs is { Length: > 0 })
-                {
-                    string dataModelFilePath = startupArgs[0].EndsWith(".cut") ? startupArgs[0][..^4] : startupArgs[0];
-                    string encoded = WebUtility.UrlEncode(dataModelFilePath.Replace(" ", "%20"));
-                    serviceProvider?.GetRequiredService<NavigationFromCode>()?
-                        .RequestNavigation($"reportpage/{encoded}");
-                }
+                OpenMainWindow(startupArgs ?? []);
                 installDependenciesWindow?.Close();
                 installDependenciesWindow = null;
+            }
+        }
+
+        void OpenMainWindow(string[] args)
+        {
+            OpenMainWindow();
+            serviceProvider = mainWindow?.GetServiceProvider();
+
+            // open session with provided file
+            if (args.Length > 0)
+            {
+                string dataModelFilePath = args[0].EndsWith(".cut") ? args[0][..^4] : args[0];
+                string encoded = WebUtility.UrlEncode(dataModelFilePath.Replace(" ", "%20"));
+                serviceProvider?.GetRequiredService<NavigationFromCode>()?
+                    .RequestNavigation($"reportpage/{encoded}");
             }
         }
 
