@@ -108,6 +108,6 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors.Ad7730
         public override string ToString() => $"DL:{DL}, CHP:{CHP}, AC:{AC}, FAST:{FAST}, SKIP:{SKIP}, SF:{SF}, Sample frequency:{GetSampleRate()}";
 
         public static FilterRegister Create(byte[] input)
-            => new FilterRegister { SF = (ushort)(BitConverter.ToUInt16(input, 1) >> 4), SKIP = ((input[1] >> 1 & 1) == 1), FAST = ((input[1] & 1) == 1), AC = ((input[0] >> 5 & 1) == 1), CHP = ((input[0] >> 4 & 1) == 1), DL = (byte)(input[0] & 0xF) };
+            => new FilterRegister { SKIP = ((input[1] >> 1 & 1) == 1), FAST = ((input[1] & 1) == 1), AC = ((input[0] >> 5 & 1) == 1), CHP = ((input[0] >> 4 & 1) == 1), DL = (byte)(input[0] & 0xF), SF = (ushort)(BitConverter.ToUInt16(input, 1) >> 4) };
     }
 }
