@@ -13,9 +13,9 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors.Ad7730
             set => _DacSelectionBits = Math.Min(Math.Max(value, (sbyte)-31), (sbyte)31);
         }
 
-        public byte[] GetBytes() => [(byte)(((DacSelectionBits & 0x1F) | ((DacSelectionBits & 0x80) >> 2)))];
+        public byte[] GetBytes() => [(byte)((Math.Abs(DacSelectionBits) & 0x1F) | (DacSelectionBits < 0 ? 0x20 : 0))];
 
-        public static DacRegister Create(byte[] input) => new DacRegister { DacSelectionBits = (sbyte)((input[0] & 0x1F) | ((input[0] & 0x20) << 2)) };
+        public static DacRegister Create(byte[] input) => new DacRegister { DacSelectionBits = (sbyte)((input[0] & 0x20) != 0 ? -(input[0] & 0x1F) : (input[0] & 0x1F)) };
         public override string ToString() => $"{DacSelectionBits}";
     }
 }
