@@ -43,24 +43,18 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors.Ad7730
         public static StatusRegister Create(byte[] input)
         {
             var statusRegister = new StatusRegister();
-            if (input[0] >= 0b10000000)
+            statusRegister.RDY = input[0] >= 0b10000000;
+            if (statusRegister.RDY)
                 input[0] -= 0b10000000;
-            if (input[0] >= 0b1000000)
-                input[0] -= 0b1000000;
-            if (input[0] >= 0b100000)
-                input[0] -= 0b100000;
-            if (input[0] >= 0b10000)
-                input[0] -= 0b10000;
-            statusRegister.NOREF = input[0] >= 0b1000;
-            if (statusRegister.NOREF)
-                input[0] -= 0b1000;
-            statusRegister.STBY = input[0] >= 0b100;
-            if (statusRegister.STBY)
-                input[0] -= 0b100;
-            statusRegister.STDY = input[0] >= 0b10;
+            statusRegister.STDY = input[0] >= 0b1000000;
             if (statusRegister.STDY)
-                input[0] -= 0b10;
-            statusRegister.RDY = input[0] >= 0b1;
+                input[0] -= 0b1000000;
+            statusRegister.STBY = input[0] >= 0b100000;
+            if (statusRegister.STBY)
+                input[0] -= 0b100000;
+            statusRegister.NOREF = input[0] >= 0b10000;
+            if (statusRegister.NOREF)
+                input[0] -= 0b10000;
 
             return statusRegister;
         }
