@@ -67,7 +67,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors.Max17055
                         Temperature = BitConverter.ToInt16(inputBytes, i * 2) / 256.0;
                         break;
                     case Max17055RegisterValue.StatusRegister:
-                        IsBatteryConnected = !inputBytes.All(b => b == 0);
+                        IsBatteryConnected = BitConverter.ToUInt16(inputBytes, i * 2) != 0;
                         break;
                 }
 
