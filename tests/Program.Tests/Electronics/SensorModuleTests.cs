@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using Eldatix.Mitedor.BrameNia.Electronics;
 using Eldatix.Mitedor.BrameNia.Electronics.Bender;
+using Eldatix.Mitedor.BrameNia.Electronics.Box3;
 using Eldatix.Mitedor.BrameNia.Electronics.Jalvono;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
 using Eldatix.Mitedor.BrameNia.Electronics.Zelda;
@@ -107,6 +108,23 @@ public class SensorModuleTests
         Assert.False(result.IsTimeout);
         Assert.Equal(-1, result.Error);
         Assert.Null(result.Value);
+    }
+
+    [Fact]
+    public async Task Box3BatteryVoltageIsTheMostRecentOfTheVoltageHistory()
+    {
+        using var link = new Link();
+        var box3 = new Box3Sensor(link.SensorModule);
+        link.SensorModule.SpecificSensorModule = box3;
+
+        var response = box3.GetBatteryVoltageAsync();
+        var request = link.ReadRequest();
+        // GetLastVoltages (0x11): index 0 the most recent, 800 and 750 counts of 4.88 mV
+        link.Reply([0x64, 0x11, .. BitConverter.GetBytes((ushort)800), .. BitConverter.GetBytes((ushort)750), .. request.Data[1..]]);
+
+        var result = await response;
+        Assert.True(result.IsSuccessful);
+        Assert.Equal(800 * 0.00488, result.Value, 6);
     }
 
     [Fact]

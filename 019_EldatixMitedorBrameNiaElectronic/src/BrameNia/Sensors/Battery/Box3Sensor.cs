@@ -773,7 +773,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Box3
             ValueResponse<double> voltage = new ValueResponse<double>(result);
             if (result.IsSuccessful)
             {
-                voltage.Value = result.Value.Last();
+                voltage.Value = result.Value.First();
             }
 
             return voltage;

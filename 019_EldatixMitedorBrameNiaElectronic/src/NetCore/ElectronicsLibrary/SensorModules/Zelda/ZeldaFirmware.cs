@@ -489,7 +489,7 @@ public class ZeldaSensor
 
         if (batteryVoltages.IsSuccessful)
         {
-            returnValue.Value = batteryVoltages.Value.Last();
+            returnValue.Value = batteryVoltages.Value.First();
         }
 
         return returnValue;
