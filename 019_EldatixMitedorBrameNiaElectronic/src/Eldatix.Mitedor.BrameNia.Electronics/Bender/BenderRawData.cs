@@ -40,7 +40,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Bender
             {
                 stringBuilder.Append(rawData.RelativeTime.TotalMilliseconds.ToString("F0"));
                 stringBuilder.Append(separator);
-                stringBuilder.Append(channelIndex);
+                stringBuilder.Append(rawData.ChannelId ?? channelIndex);
                 for (int sampleIndex = 0; sampleIndex < rawData.StrainGaugeSamples[channelIndex].Length; sampleIndex++)
                 {
                     stringBuilder.Append(separator);
