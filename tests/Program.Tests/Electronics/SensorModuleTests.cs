@@ -1,11 +1,13 @@
 using System.IO.Pipes;
 using Eldatix.Mitedor.BrameNia.Electronics;
 using Eldatix.Mitedor.BrameNia.Electronics.Bender;
+using Eldatix.Mitedor.BrameNia.Electronics.Box1;
 using Eldatix.Mitedor.BrameNia.Electronics.Box3;
 using Eldatix.Mitedor.BrameNia.Electronics.Jalvono;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
 using Eldatix.Mitedor.BrameNia.Electronics.Zelda;
 using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
+using Eldatix.Mitedor.Common.Blob;
 
 namespace Program.Tests.Electronics;
 
@@ -198,5 +200,16 @@ public class SensorModuleTests
         Assert.Equal(-2.0, accelerometer.Y.Output);
         Assert.Equal(5.0, accelerometer.Z.Output);
         Assert.True(jalvono.LastReceivedStreamingData.ContainsKey(JalvonoSensorId.AccelerometerRaw16Bit));
+    }
+
+    [Fact]
+    public void Box1CalibrationUpdateWithOnlyTheRotationInTheBlobGoesThrough()
+    {
+        var sensorModule = CreateSensorModule();
+        var box1 = new Box1Sensor(sensorModule);
+        sensorModule.SpecificSensorModule = box1;
+        sensorModule.Blob.Container = new BlobContainer { Calibration = [new CalibrationSet { CalibrationSensorTypeId = 0, CalibrationTypeId = 1, Calibration = [0, 0, 90] }] };
+
+        Assert.Null(Record.Exception(box1.UpdateCalibrationValues));
     }
 }

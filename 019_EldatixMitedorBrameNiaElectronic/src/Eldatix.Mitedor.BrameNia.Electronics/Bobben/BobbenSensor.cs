@@ -289,7 +289,11 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Bobben
                 {
                     theta = xyzTheta.Calibration.ToArray();
                 }
-                var matrix = BaseSensorModule.Blob.Container.Calibration.Where(cs => cs.CalibrationTypeId == 0).FirstOrDefault().Calibration;
+                var matrix = BaseSensorModule.Blob.Container.Calibration.Where(cs => cs.CalibrationTypeId == 0).FirstOrDefault()?.Calibration;
+                if (matrix == null)
+                {
+                    return;
+                }
 
 
                 double[] kx_ky_kz_ox_oy_oz = CalibrationHelper.RotateMatrix(matrix.GetRange(0, 12).ToArray(), 3, theta[0], theta[1], theta[2]);

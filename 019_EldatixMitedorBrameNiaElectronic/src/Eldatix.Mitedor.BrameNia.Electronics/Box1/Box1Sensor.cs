@@ -454,6 +454,11 @@ public class Box1Sensor : SensorModuleType<Box1RawData, Box1StartStreamParameter
             //Load calibration values
             var calibration = BaseSensorModule.Blob.Container.Calibration
                 .Where(cs => (cs.CalibrationSensorTypeId ?? 0) == 0 && cs.CalibrationTypeId == 0).FirstOrDefault()?.Calibration;
+            if (calibration is null)
+            {
+                return;
+            }
+
             // Calculate accelerometer correction matrix
 
             var highRangeCorrected = CalibrationHelper.RotateMatrix(calibration.GetRange(0, 12).ToArray(), 3,
@@ -511,6 +516,7 @@ public class Box1Sensor : SensorModuleType<Box1RawData, Box1StartStreamParameter
             using var bw = new BinaryWriter(new MemoryStream());
             bw.Write((ushort)bytesToWrite.Index);
             bw.Write((ushort)bytesToWrite.SubArray.Length);
+            bw.Write(bytesToWrite.SubArray);
             return BaseSensorModule.SendCommonRequestAsync<int>(CommonCommand.SetBlob,
                 ((MemoryStream)bw.BaseStream).ToArray());
         }
