@@ -8,6 +8,7 @@ using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
 using Eldatix.Mitedor.BrameNia.Electronics.Zelda;
 using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
 using Eldatix.Mitedor.Common.Blob;
+using Eldatix.Mitedor.Common.Processing;
 
 namespace Program.Tests.Electronics;
 
@@ -211,5 +212,20 @@ public class SensorModuleTests
         sensorModule.Blob.Container = new BlobContainer { Calibration = [new CalibrationSet { CalibrationSensorTypeId = 0, CalibrationTypeId = 1, Calibration = [0, 0, 90] }] };
 
         Assert.Null(Record.Exception(box1.UpdateCalibrationValues));
+    }
+
+    [Fact]
+    public void BatteryTimeRemainingWithoutCurrentDoesNotFail()
+    {
+        var voltage = new DataSource<double>();
+        var current = new DataSource<double>();
+        var battery = new Battery(new LG18650(2.6), voltage, current);
+
+        // The voltage average holds from the second sample
+        voltage.AddData(3.8);
+        voltage.AddData(3.8);
+        current.AddData(0);
+
+        Assert.Equal(TimeSpan.MaxValue, battery.TimeRemainingEmpty.Output);
     }
 }

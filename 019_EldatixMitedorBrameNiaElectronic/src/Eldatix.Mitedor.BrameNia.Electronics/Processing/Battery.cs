@@ -60,6 +60,8 @@ public class Battery
 
     private TimeSpan CalculateTimeRemainingFromCurrent(double relativeCapacityRemaining, double current)
     {
+        if (current == 0)
+            return TimeSpan.MaxValue;
         return TimeSpan.FromHours((relativeCapacityRemaining * TotalCapacity * 0.9 / current));
     }
 
