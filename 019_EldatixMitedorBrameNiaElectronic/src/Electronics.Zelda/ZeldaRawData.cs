@@ -58,7 +58,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Zelda
     }
     internal class ZeldaRawDataSourceSplit : RawDataSourceSplitBase<ZeldaRawData>
     {
-        private readonly LazyDataSource<ushort[]>[] sources = new LazyDataSource<ushort[]>[4];
+        private readonly LazyDataSource<ushort[]>[] sources = new LazyDataSource<ushort[]>[] { new LazyDataSource<ushort[]>(), new LazyDataSource<ushort[]>(), new LazyDataSource<ushort[]>(), new LazyDataSource<ushort[]>() };
         public ISingleDataSource<ushort[]> Voltage => sources[0];
         public ISingleDataSource<ushort[]> Current => sources[1];
 
