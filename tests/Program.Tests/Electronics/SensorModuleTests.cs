@@ -2,6 +2,7 @@ using System.IO.Pipes;
 using Eldatix.Mitedor.BrameNia.Electronics;
 using Eldatix.Mitedor.BrameNia.Electronics.Bender;
 using Eldatix.Mitedor.BrameNia.Electronics.Box1;
+using Eldatix.Mitedor.BrameNia.Electronics.Box2;
 using Eldatix.Mitedor.BrameNia.Electronics.Box3;
 using Eldatix.Mitedor.BrameNia.Electronics.Jalvono;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
@@ -9,6 +10,7 @@ using Eldatix.Mitedor.BrameNia.Electronics.Zelda;
 using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
 using Eldatix.Mitedor.Common.Blob;
 using Eldatix.Mitedor.Common.Processing;
+using NuGet.Versioning;
 
 namespace Program.Tests.Electronics;
 
@@ -227,5 +229,26 @@ public class SensorModuleTests
         current.AddData(0);
 
         Assert.Equal(TimeSpan.MaxValue, battery.TimeRemainingEmpty.Output);
+    }
+
+    [Fact]
+    public async Task Box2BlobWriteOnLegacyFirmwareSendsTheBytesAfterIndexAndLength()
+    {
+        using var link = new Link();
+        var box2 = new Box2Sensor(link.SensorModule);
+        link.SensorModule.SpecificSensorModule = box2;
+        link.SensorModule.Information.FirmwareVersion.Version = SemanticVersion.Parse("0.40.0");
+        link.SensorModule.Blob.Information = new BlobInformation { StorageType = BlobStorageType.Eeprom, BlobSize = 512, BlobBufferSize = 64 };
+        link.SensorModule.Blob.Container = new BlobContainer();
+        link.SensorModule.Blob.SetUnmodifiedBytes(new byte[512]);
+
+        _ = box2.WriteAndVerifyBlobAsync();
+        var crcRequest = link.ReadRequest();
+        link.Reply([(byte)DataType.Response, crcRequest.Data[0], .. BitConverter.GetBytes(link.SensorModule.Blob.GetCrcUnmodifiedBlob()), .. crcRequest.Data[^2..]]);
+        var request = link.ReadRequest();
+
+        // SetBlob, 16-bit index and length, the bytes, the request id
+        Assert.Equal((byte)CommonCommand.SetBlob, request.Data[0]);
+        Assert.Equal(5 + BitConverter.ToUInt16(request.Data, 3) + 2, request.Data.Length);
     }
 }

@@ -317,6 +317,7 @@ public class Box2Sensor :
             using var binaryWriter = new BinaryWriter(new MemoryStream());
             binaryWriter.Write((ushort)bytesToWrite.Index);
             binaryWriter.Write((ushort)bytesToWrite.SubArray.Length);
+            binaryWriter.Write(bytesToWrite.SubArray);
             return BaseSensorModule.SendCommonRequestAsync<int>(CommonCommand.SetBlob,
                 ((MemoryStream)binaryWriter.BaseStream).ToArray());
         }
