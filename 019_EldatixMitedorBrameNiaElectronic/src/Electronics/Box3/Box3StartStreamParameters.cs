@@ -24,7 +24,7 @@ public class Box3StartStreamParameters : IStartStreamParameters
         using var memoryStream = new MemoryStream(inputBytes);
         using var binaryReader = new BinaryReader(memoryStream);
         startStreamParameters.SamplePeriodMilliseconds = binaryReader.ReadUInt32();
-        startStreamParameters.BufferSize = binaryReader.ReadByte();
+        startStreamParameters.BufferSize = binaryReader.ReadUInt16();
         startStreamParameters.IsUsingAverage = binaryReader.ReadByte() == 1;
         return startStreamParameters;
     }
