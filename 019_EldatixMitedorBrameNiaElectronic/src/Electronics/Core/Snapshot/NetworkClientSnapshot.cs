@@ -34,6 +34,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Snapshot
       foreach (var upgradeAction in GetConfigUpgradeActions(snapshot.Version.GetValueOrDefault()).Values)
         upgradeAction(snapshot);
 
+      if (snapshot.SensorModuleSnapshots != null)
       foreach (var sensorModuleSnapshot in snapshot.SensorModuleSnapshots)
       {
         sensorModuleSnapshot.Upgrade();
