@@ -4,6 +4,7 @@ using Eldatix.Mitedor.BrameNia.Electronics.Bender;
 using Eldatix.Mitedor.BrameNia.Electronics.Box1;
 using Eldatix.Mitedor.BrameNia.Electronics.Box2;
 using Eldatix.Mitedor.BrameNia.Electronics.Box3;
+using Eldatix.Mitedor.BrameNia.Electronics.Firmware;
 using Eldatix.Mitedor.BrameNia.Electronics.Jalvono;
 using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
 using Eldatix.Mitedor.BrameNia.Electronics.Zelda;
@@ -250,5 +251,25 @@ public class SensorModuleTests
         // SetBlob, 16-bit index and length, the bytes, the request id
         Assert.Equal((byte)CommonCommand.SetBlob, request.Data[0]);
         Assert.Equal(5 + BitConverter.ToUInt16(request.Data, 3) + 2, request.Data.Length);
+    }
+
+    [Fact]
+    public async Task IapUpdateOfWholePacketsSendsTheCrcAfterTheLastFirmwarePacket()
+    {
+        using var link = new Link();
+        var update = link.SensorModule.UpdateFirmwareIapAsync(new byte[512], null, CancellationToken.None, 512);
+
+        // The IAP command (0x39) with the firmware length, confirmed; then the one packet, echoed back
+        var request = link.ReadRequest();
+        link.Reply([0x64, 0x39, 0, .. request.Data[^2..]]);
+        request = link.ReadRequest();
+        Assert.Equal(513, request.Data.Length);
+        link.Reply([0x64, 0x39, 0, .. request.Data[1..]]);
+
+        // Next comes the CRC with its request id, not a packet beyond the firmware
+        request = link.ReadRequest();
+        Assert.Equal(5, request.Data.Length);
+        link.Reply([0x64, 0x39, 0, .. request.Data[^2..]]);
+        Assert.Equal(IapFirmwareUpdateResult.Ok, await update);
     }
 }

@@ -50,13 +50,19 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Firmware
                     }
                 }, readAsStringTaskCancellationTokenSource.Token);
 
-            var result = await sensorModule.UpdateFirmwareLegacyIspCommonAsync(firmwareBytes, progressReporter, cancellationToken);
+            IspFirmwareUpdateResult result;
+            try
+            {
+                result = await sensorModule.UpdateFirmwareLegacyIspCommonAsync(firmwareBytes, progressReporter, cancellationToken);
+            }
+            finally
+            {
+                readAsStringTaskCancellationTokenSource.Cancel();
+                readAsStringTaskCancellationTokenSource.Dispose();
 
-            readAsStringTaskCancellationTokenSource.Cancel();
-            readAsStringTaskCancellationTokenSource.Dispose();
-
-            sensorModule.IsIspModeEnabled = false;
-            sensorModule.BrameNiaClient.PacketHandler.ResumeReceive();
+                sensorModule.IsIspModeEnabled = false;
+                sensorModule.BrameNiaClient.PacketHandler.ResumeReceive();
+            }
 
             return result;
         }
@@ -240,8 +246,11 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Firmware
 
                     var isWaitSuccessful = await sensorModule.FWUpdateProcess.WaitForResponseSemaphoreSlim.WaitAsync(1000, cancellationToken);
                     
+                    var checksumRetries = 0;
                     while (!isWaitSuccessful)
                     {
+                        if (++checksumRetries > 5)
+                            return IspFirmwareUpdateResult.Error;
                         sensorModule.FWUpdateProcess.SendBytesAction(Encoding.ASCII.GetBytes(checksum + IspNewLine));
                         isWaitSuccessful = await sensorModule.FWUpdateProcess.WaitForResponseSemaphoreSlim.WaitAsync(1000, cancellationToken);
                     }
@@ -259,6 +268,8 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Firmware
                             IspAbort(sensorModule.FWUpdateProcess);
 
                             firmwareBytesMemoryStream.Seek(lastVerified4kPosition, SeekOrigin.Begin);
+                            lastVerifiedPosition = lastVerified4kPosition;
+                            retries = 0;
                             sensorModule.FWUpdateProcess.FirmwareResendSwitch = false;
                             if(Log.CheckLogLevel(LogLevel.Trace)) Log.Write(LogLevel.Trace, "ISP ({0}): (State: {1}) Resetting to last 4k verified write", sensorModule.NetworkAddress, sensorModule.FWUpdateProcess.State);
                         }
@@ -266,6 +277,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Firmware
                     else
                     {
                         lastVerifiedPosition = firmwareBytesMemoryStream.Position;
+                        retries = 0;
 
                         if (firmwareBytesMemoryStream.Position == totalBytesShouldWrite)
                         {
@@ -546,7 +558,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Firmware
 
             using var firmwareBytesMemoryStream = new MemoryStream(firmwareBytes);
 
-            int numberOfDataPackets = (int)((firmwareBytesMemoryStream.Length / packetSize) + 1);
+            int numberOfDataPackets = (int)((firmwareBytesMemoryStream.Length + packetSize - 1) / packetSize);
 
             if (Log.CheckLogLevel(LogLevel.Debug)) Log.Write(LogLevel.Debug, "Split IAP firmware update into {0} packets", numberOfDataPackets);
 
@@ -764,7 +776,8 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Firmware
                 {
                     sensorModule.FWUpdateProcess.State = IspState.FirstSynchronized;
                     sensorModule.FWUpdateProcess.SendBytesAction(inputBytes); 
-                    await sensorModule.FWUpdateProcess.WaitForResponseSemaphoreSlim.WaitAsync(4000);
+                    if (!await sensorModule.FWUpdateProcess.WaitForResponseSemaphoreSlim.WaitAsync(4000))
+                        return [];
                     return sensorModule.FWUpdateProcess.ReceivedBytes;
                 }
                 
