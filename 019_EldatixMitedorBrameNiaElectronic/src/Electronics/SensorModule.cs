@@ -638,7 +638,7 @@ public class SensorModule : ISensorModule
         }
         else
         {
-            noError = binaryReader.ReadByte();
+            noError = responseBytes.Length > 2 ? responseBytes[0] : noError;
         }
 
         HandleResponse(packet, responseRequestId, responseValue, noError);
@@ -899,7 +899,7 @@ public class SensorModule : ISensorModule
         {
             Log.Write(LogLevel.Debug, "Waiting for any response");
         }
-        _responseSemaphoreQueue ??= new SemaphoreQueue(1, 1);
+        _responseSemaphoreQueue ??= new SemaphoreQueue(0, 1);
         var response = await _responseSemaphoreQueue.WaitAsync(TimeSpan.FromMilliseconds(DefaultRequestTimeoutMilliseconds), cancellationToken);
 
         if (Log.CheckLogLevel(LogLevel.Debug))
@@ -916,7 +916,7 @@ public class SensorModule : ISensorModule
             Log.Write(LogLevel.Debug, "Waiting for specific bytes");
         }
         _specificBytesToWaitFor = bytes;
-        _specificBytesSemaphoreQueue ??= new SemaphoreQueue(1, 1);
+        _specificBytesSemaphoreQueue ??= new SemaphoreQueue(0, 1);
         var response = await _specificBytesSemaphoreQueue.WaitAsync(TimeSpan.FromMilliseconds(requestTimeoutMilliseconds), cancellationToken);
 
         if (Log.CheckLogLevel(LogLevel.Debug))
@@ -1468,8 +1468,8 @@ public class SensorModule : ISensorModule
                         {
                             if (recordingValueAttribute.BufferInterfaceType is not null && typeof(IBufferSampling).IsAssignableFrom(recordingValueAttribute.BufferInterfaceType))
                             {
-                                dataDescription.BufferSize = (int)recordingValueAttribute.BufferInterfaceType.GetProperty("BufferSize").GetValue(this);
-                                dataDescription.SamplePeriod = TimeSpan.FromSeconds(1.0 / (double)recordingValueAttribute.BufferInterfaceType.GetProperty("SampleRate").GetValue(this));
+                                dataDescription.BufferSize = (int)recordingValueAttribute.BufferInterfaceType.GetProperty("BufferSize").GetValue(SpecificSensorModule);
+                                dataDescription.SamplePeriod = TimeSpan.FromSeconds(1.0 / (double)recordingValueAttribute.BufferInterfaceType.GetProperty("SampleRate").GetValue(SpecificSensorModule));
                             }
                             else
                             {
@@ -1515,8 +1515,8 @@ public class SensorModule : ISensorModule
                             {
                                 if (recordingValueAttribute.BufferInterfaceType is not null && typeof(IBufferSampling).IsAssignableFrom(recordingValueAttribute.BufferInterfaceType))
                                 {
-                                    dataDescription.BufferSize = (int)recordingValueAttribute.BufferInterfaceType.GetProperty("BufferSize").GetValue(this);
-                                    dataDescription.SamplePeriod = TimeSpan.FromSeconds(1.0 / (double)recordingValueAttribute.BufferInterfaceType.GetProperty("SampleRate").GetValue(this));
+                                    dataDescription.BufferSize = (int)recordingValueAttribute.BufferInterfaceType.GetProperty("BufferSize").GetValue(SpecificSensorModule);
+                                    dataDescription.SamplePeriod = TimeSpan.FromSeconds(1.0 / (double)recordingValueAttribute.BufferInterfaceType.GetProperty("SampleRate").GetValue(SpecificSensorModule));
                                 }
                                 else
                                 {
@@ -1625,7 +1625,7 @@ public class SensorModule : ISensorModule
 
         if (SpecificSensorModule is Jalvono.JalvonoSensor jalvono)
         {
-            await PauseStreamAsync();
+            using var pause = await PauseStreamAsync();
             var blobBytesResponse = await jalvono.GetBlobBytes(progress);
 
             if (blobBytesResponse.IsSuccessful && blobBytesResponse.Value is not null && blobBytesResponse.Value.Length > 0)

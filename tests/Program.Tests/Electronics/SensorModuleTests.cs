@@ -272,4 +272,29 @@ public class SensorModuleTests
         link.Reply([0x64, 0x39, 0, .. request.Data[^2..]]);
         Assert.Equal(IapFirmwareUpdateResult.Ok, await update);
     }
+
+    [Fact]
+    public async Task GetBlobErrorReplyFailsTheRequestWithItsErrorCode()
+    {
+        using var link = new Link();
+        var zelda = new ZeldaSensor(link.SensorModule);
+        link.SensorModule.SpecificSensorModule = zelda;
+
+        var response = zelda.GetBlobBytesAsync(0, 256);
+        var request = link.ReadRequest();
+        // Response (0x64), GetBlob (0x01), error 1, request id
+        link.Reply([0x64, 0x01, 1, .. request.Data[^2..]]);
+
+        var result = await response;
+        Assert.False(result.IsTimeout);
+        Assert.Equal(1, result.Error);
+    }
+
+    [Fact]
+    public async Task WaitForSpecificBytesTimesOutWhenNothingArrives()
+    {
+        using var link = new Link();
+
+        Assert.False(await link.SensorModule.WaitForSpecificBytesAsync([1, 2, 3], 200));
+    }
 }
