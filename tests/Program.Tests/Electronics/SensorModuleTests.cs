@@ -297,4 +297,24 @@ public class SensorModuleTests
 
         Assert.False(await link.SensorModule.WaitForSpecificBytesAsync([1, 2, 3], 200));
     }
+
+    [Fact]
+    public async Task WritingNoBlobBytesChecksTheCrcInsteadOfThrowing()
+    {
+        using var link = new Link();
+        var zelda = new ZeldaSensor(link.SensorModule);
+        link.SensorModule.SpecificSensorModule = zelda;
+        link.SensorModule.Blob.Information = new BlobInformation { BlobSize = 256, BlobBufferSize = 64, StorageType = BlobStorageType.Eeprom };
+        link.SensorModule.Blob.SetUnmodifiedBytes([]);
+
+        var write = zelda.WriteUnmodifiedBlobBytesAsync();
+        Assert.Null(write.Exception);
+        var request = link.ReadRequest();
+        Assert.Equal((byte)CommonCommand.GetBlobCrc, request.Data[0]);
+
+        // The CRC of no bytes is the CRC's initial value, 0xFFFF
+        link.Reply([(byte)DataType.Response, request.Data[0], 0xFF, 0xFF, .. request.Data[1..]]);
+
+        Assert.Equal(0, await write);
+    }
 }

@@ -691,9 +691,9 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
             {
                 Log.Write(LogLevel.Debug, $"Entering {nameof(writeSpecificBlobSemaphore)}");
             }
-            using (await BaseSensorModule.PauseStreamAsync())
+            try
             {
-                try
+                using (await BaseSensorModule.PauseStreamAsync())
                 {
                     progress?.Report(0.15);
                     var timeout = TimeSpan.FromSeconds(60);
@@ -709,7 +709,6 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                             Log.Write(LogLevel.Debug, $"{nameof(WriteAndVerifyBlobAsync)}() Returned -4");
                         }
 
-                        writeSpecificBlobSemaphore.Release();
                         return -4;
                     }
 
@@ -719,8 +718,6 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
 
                     if (crcOutputValue != crcOurValue)
                     {
-                        writeSpecificBlobSemaphore.Release();
-
                         if (Log.CheckLogLevel(LogLevel.Debug))
                         {
                             Log.Write(LogLevel.Debug, $"{nameof(WriteAndVerifyBlobAsync)}() Returned -1");
@@ -747,7 +744,6 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                                 Log.Write(LogLevel.Debug, $"{nameof(WriteAndVerifyBlobAsync)}() Returned -3");
                             }
 
-                            writeSpecificBlobSemaphore.Release();
                             return -3;
                         }
                     }
@@ -762,7 +758,6 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                             Log.Write(LogLevel.Debug, $"{nameof(WriteAndVerifyBlobAsync)}() Returned -5");
                         }
 
-                        writeSpecificBlobSemaphore.Release();
                         return -5;
                     }
                     progress?.Report(0.95);
@@ -777,7 +772,6 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                         {
                             Log.Write(LogLevel.Debug, $"{nameof(WriteAndVerifyBlobAsync)}() Returned 0");
                         }
-                        writeSpecificBlobSemaphore.Release();
                         progress?.Report(1);
                         return (int)ReadAndVerifyResult.Success;
                     }
@@ -787,13 +781,13 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                         {
                             Log.Write(LogLevel.Debug, $"{nameof(WriteAndVerifyBlobAsync)}() Returned -2");
                         }
-                        writeSpecificBlobSemaphore.Release();
                         return -2;
                     }
                 }
-                finally
-                {
-                }
+            }
+            finally
+            {
+                writeSpecificBlobSemaphore.Release();
             }
         }
 
@@ -803,9 +797,9 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
             progress?.Report(0.05);
             await writeSpecificBlobSemaphore.WaitAsync();
             progress?.Report(0.1);
-            using (await BaseSensorModule.PauseStreamAsync())
+            try
             {
-                try
+                using (await BaseSensorModule.PauseStreamAsync())
                 {
                     var timeout = TimeSpan.FromSeconds(60);
                     if (BaseSensorModule.Blob.Information.StorageType == BlobStorageType.Flash)
@@ -838,19 +832,18 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                         {
                             Array.Copy(blobByteSubArray.SubArray, 0, BaseSensorModule.Blob.GetUnmodifiedBytes(), (int)blobByteSubArray.Index, blobByteSubArray.SubArray.Length);
                         }
-                        writeSpecificBlobSemaphore.Release();
                         progress?.Report(1);
                         return (int)ReadAndVerifyResult.Success;
                     }
                     else
                     {
-                        writeSpecificBlobSemaphore.Release();
                         return -1;
                     }
                 }
-                finally
-                {
-                }
+            }
+            finally
+            {
+                writeSpecificBlobSemaphore.Release();
             }
         }
 
@@ -859,11 +852,14 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
         {
             await writeSpecificBlobSemaphore.WaitAsync();
 
-            var result = await WriteBlobBytesAsync(BaseSensorModule.Blob.GetUnmodifiedBytes(), progress);
-
-            writeSpecificBlobSemaphore.Release();
-
-            return result;
+            try
+            {
+                return await WriteBlobBytesAsync(BaseSensorModule.Blob.GetUnmodifiedBytes(), progress);
+            }
+            finally
+            {
+                writeSpecificBlobSemaphore.Release();
+            }
         }
 
         public async virtual Task<int> WriteEmptyBlobAsync(IProgress<double> progress = null)
@@ -926,7 +922,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                         blobByteList.Add(blobBytes[index]);
                     }
 
-                    var lastItem = blobBytesList.Last();
+                    var lastItem = blobBytesList.LastOrDefault();
 
                     if (lastItem != null)
                     {
