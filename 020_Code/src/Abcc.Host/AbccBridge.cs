@@ -392,7 +392,8 @@ namespace TORRELIO.Abcc.Host.bridge
                 {
                     try
                     {
-                        abcc.SendProcessData(cancellationToken);
+                        if (SendAndReceiveProcessData)
+                            abcc.SendProcessData(cancellationToken);
                     }
                     catch (Exception exception)
                     {
@@ -444,7 +445,10 @@ namespace TORRELIO.Abcc.Host.bridge
 
                 try
                 {
-                    await abcc.ReceiveProcessDataAsync(cancellationToken);
+                    if (SendAndReceiveProcessData)
+                        await abcc.ReceiveProcessDataAsync(cancellationToken);
+                    else
+                        await Threading.BusySpinOrSleep(TimeSpan.FromMilliseconds(abccDataSendIntervalMS), cancellationToken);
                 }
                 catch (Exception exception)
                 {
