@@ -343,6 +343,11 @@ namespace TORRELIO.Abcc.Host.applicationdata
                 desc |= Descriptors.WriteProcessDataMappingAllowed;
             }
 
+            if (isNvsParameter)
+            {
+                desc |= Descriptors.NvsParameter;
+            }
+
             output[0] = (byte)desc;
             return null;
         }
@@ -459,18 +464,30 @@ namespace TORRELIO.Abcc.Host.applicationdata
 
         private ErrorCode? GetMaxValue(IList<byte> output, int index)
         {
+            if (renderFunction == null)
+            {
+                return ErrorCode.AttributeNotGettable;
+            }
             renderFunction.Invoke(output, maxValue, false);
             return null;
         }
 
         private ErrorCode? GetMinValue(IList<byte> output, int index)
         {
+            if (renderFunction == null)
+            {
+                return ErrorCode.AttributeNotGettable;
+            }
             renderFunction.Invoke(output, minValue, false);
             return null;
         }
         
         private ErrorCode? GetDefaultValue(IList<byte> output, int index)
         {
+            if (renderFunction == null)
+            {
+                return ErrorCode.AttributeNotGettable;
+            }
             renderFunction.Invoke(output, defaultValue, false);
             return null;
         }
