@@ -151,4 +151,13 @@ public class AbccHostTests
         Assert.Equal(((byte)9, (byte)0x42, true, false), (response.SourceID, response.Object, response.IsError, response.IsRequest));
         Assert.Equal(new byte[] { 0x2 }, response.MessageData); // unsupported object: none is registered
     }
+
+    [Fact]
+    public void ApplicationDataWithoutAdisReportsHighestInstanceZero()
+    {
+        // Attribute 4 of the static instance: the highest instance number, 0 while no ADI is registered.
+        var highest = new ApplicationData().GetVirtualAttributes().Single(attribute => attribute.Attribute == 4);
+
+        Assert.Equal(new byte[] { 0, 0 }, highest.Value);
+    }
 }

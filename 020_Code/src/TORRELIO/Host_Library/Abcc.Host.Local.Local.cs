@@ -147,7 +147,7 @@ namespace TORRELIO.Abcc.Host.local
         /// Gets the highest instance number of this object.
         /// </summary>
         /// <returns>the highest instance number, within the range 0 - 65535.</returns>
-        protected ushort HighestInstanceNo() => instanceList.Last().Key;
+        protected ushort HighestInstanceNo() => instanceList.Keys.LastOrDefault();
 
         /// <summary>
         /// Helper method, gets the number of currently registered instances.
