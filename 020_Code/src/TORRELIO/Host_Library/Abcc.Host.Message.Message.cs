@@ -189,7 +189,7 @@ namespace TORRELIO.Abcc.Host.message
             if ((builder.GetFlags() & (ErrorMask | CommandMask)) == (ErrorMask | CommandMask))
                 throw new ArgumentException(@"Both Error and Command flags may not be set.");
 
-            cmdExt = builder.GetCmdExt();
+            cmdExt = builder.GetCmdExt() ?? new byte[2];
             data = builder.GetData();
             flags = builder.GetFlags();
             instanceId = builder.GetInstanceId();
