@@ -223,7 +223,7 @@ namespace TORRELIO.Abcc.Host.abcc
                         };
                         dataSocket = tcpClient.Client;
                         connectProcessDataChannel = () => {
-                            tcpClient.ConnectAsync(remoteAddress, remotePort);
+                            tcpClient.Connect(remoteAddress, remotePort);
                         };
                         break;
                     default:
@@ -343,7 +343,7 @@ namespace TORRELIO.Abcc.Host.abcc
             previewTransmitProcessData?.Invoke(this, eventArgs);
             if (eventArgs.Cancel) return;
 
-            int transmitLength = eventArgs.ProcessData?.Count ?? outputList.Sum(entry => entry.Length);
+            int transmitLength = eventArgs.ProcessData?.Count ?? (outputList.Any() ? outputList.Max(entry => entry.Offset + entry.Length) : 0);
 
             if (transmitLength > 0) {
                 using var rego = cancellationToken.Register(() => {
@@ -398,7 +398,7 @@ namespace TORRELIO.Abcc.Host.abcc
                 throw new InvalidOperationException("Cannot receive process data until the network endianness is known.");
             }
 
-            int messageLength = 2 /* need the leading additional bytes */ + inputList.Max(item => { return item.Offset + item.Length; });
+            int messageLength = 2 /* need the leading additional bytes */ + (inputList.Any() ? inputList.Max(item => { return item.Offset + item.Length; }) : 0);
             byte[] receiveMessageBuffer = new byte[messageLength];
             using var rego = cancellationToken.Register(() => {
                 dataSocket.Close();
