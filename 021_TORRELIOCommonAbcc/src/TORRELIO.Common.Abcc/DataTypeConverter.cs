@@ -304,7 +304,9 @@ public static class DataTypeConverter
 		}
 		else if (abccValue.GetType() == typeof(float))
 		{
-			value = BitConverter.GetBytes((float)abccValue);
+			value = BitConverter.IsLittleEndian != toLittleEndian
+				? BitConverter.GetBytes((float)abccValue).Reverse()
+				: BitConverter.GetBytes((float)abccValue);
 		}
 		else if (abccValue is IEnumerable<float> item11)
 		{
@@ -312,7 +314,9 @@ public static class DataTypeConverter
 
 			foreach (float item in item11)
 			{
-				dynamicResult = dynamicResult.Concat((IEnumerable<byte>)BitConverter.GetBytes(item));
+				dynamicResult = dynamicResult.Concat(BitConverter.IsLittleEndian != toLittleEndian
+					? BitConverter.GetBytes(item).Reverse()
+					: (IEnumerable<byte>)BitConverter.GetBytes(item));
 			}
 
 			value = dynamicResult;
@@ -418,7 +422,7 @@ public static class DataTypeConverter
 		}
 		else if (type == typeof(float))
 		{
-			return BitConverter.ToSingle(value.ToArray(), 0);
+			return BitConverter.ToSingle(swappedBytes.Value, 0);
 		}
 
 		throw new NotSupportedException("The type " + type.Name + " is not yet supported.");

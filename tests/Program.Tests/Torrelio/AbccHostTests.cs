@@ -6,6 +6,7 @@ using TORRELIO.Abcc.Host.applicationdata;
 using TORRELIO.Abcc.Host.enums;
 using TORRELIO.Abcc.Host.message;
 using TORRELIO.AnybusNetBridge.Communication;
+using TORRELIO.Common.Abcc;
 using ErrorResponseException = TORRELIO.Abcc.Host.message.ErrorResponseException;
 
 namespace Program.Tests.Torrelio;
@@ -159,5 +160,13 @@ public class AbccHostTests
         var highest = new ApplicationData().GetVirtualAttributes().Single(attribute => attribute.Attribute == 4);
 
         Assert.Equal(new byte[] { 0, 0 }, highest.Value);
+    }
+
+    [Fact]
+    public void FloatTakesTheFieldbusByteOrderLikeTheOtherTypes()
+    {
+        // 1.5 on a big endian network, both ways.
+        Assert.Equal(new byte[] { 0x3F, 0xC0, 0, 0 }, 1.5f.ConvertToBytes(false));
+        Assert.Equal(1.5f, ((IList<byte>)new byte[] { 0x3F, 0xC0, 0, 0 }).ConvertFromBytes(typeof(float), false));
     }
 }
