@@ -221,13 +221,14 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                         InputReader?.Dispose();
                         _incomingPackets?.Writer.Complete();
                         _outgoingPackets?.Writer.Complete();
-                        if (Log.CheckLogLevel(LogLevel.Error))
+                        if (_shouldBeRunning && Log.CheckLogLevel(LogLevel.Error))
                         {
                             Log.Write(LogLevel.Error, "Lost connection (receive task)");
                             Log.Write(LogLevel.Error, "EXCEPTION: {0}", exc.Message);
                             Log.Write(LogLevel.Error, "STACKTRACE: {0}", exc.StackTrace);
                         }
-                        State = StreamPacketHandlerState.Error;
+                        if (_shouldBeRunning)
+                            State = StreamPacketHandlerState.Error;
                         return;
                     }
                 }
@@ -236,7 +237,7 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
 
                 if (Log.CheckLogLevel(LogLevel.Verbose))
                     Log.Write(LogLevel.Verbose, "Stop receive task");
-            }, _receiveTaskCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            }, _receiveTaskCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
 
             _handleTask = Task.Factory.StartNew(async () =>
             {
@@ -365,14 +366,14 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                 }
                 catch (Exception exc)
                 {
-                    if (Log.CheckLogLevel(LogLevel.Error))
+                    if (_shouldBeRunning && Log.CheckLogLevel(LogLevel.Error))
                     {
                         Log.Write(LogLevel.Error, "Packet handler has failed!");
                         Log.Write(LogLevel.Error, "EXCEPTION: {0}", exc.Message);
                         Log.Write(LogLevel.Error, "STACKTRACE: {0}", exc.StackTrace);
                     }
                 }
-            }, _handleTaskCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            }, _handleTaskCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
 
             _sendQueueTask = Task.Factory.StartNew(async () =>
             {
@@ -408,7 +409,7 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                 }
 
                 _outgoingPackets = null;
-            }, _sendQueueTaskCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            }, _sendQueueTaskCancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
 
             // Wait for tasks to start, or be terminated with an exception.
             await receiveTaskHasStartedResetEventSlim.WaitAsync(1000);
