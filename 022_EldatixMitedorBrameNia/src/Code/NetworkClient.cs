@@ -98,6 +98,8 @@ public class NetworkClient
 
 		ClearNetworkNodeTree();
 
+		_DiscoverNetworkNodeTreeResetEvent.Wait(0);
+
 		BroadcastConnectedDevicesRequest();
 
 		var incoming = await _DiscoverNetworkNodeTreeResetEvent.WaitAsync(timeoutMilliseconds).ConfigureAwait(false);
@@ -159,7 +161,7 @@ public class NetworkClient
 				Log.Write(LogLevel.Debug, remainingAddressesToDiscover.ToArray().ItemsToString(" "));
 			}
 
-			if (!remainingAddressesToDiscover.Any())
+			if (!remainingAddressesToDiscover.Any() && _DiscoverNetworkNodeTreeResetEvent.CurrentCount == 0)
 			{
 				_DiscoverNetworkNodeTreeResetEvent.Release();
 			}
