@@ -51,6 +51,19 @@ public class MivelinPacketTests
     }
 
     [Fact]
+    public void PacketReadAfterAPeekStartsWithThePeekedByte()
+    {
+        var sent = CreatePacket(7, 1, 2, 3, 250);
+        using var reader = new PacketStreamReader(new MemoryStream(Encode(sent)[Packet.PacketPrefixPattern.Length..]));
+
+        reader.Peek();
+        var read = reader.ReadPacket();
+
+        Assert.Equal(sent.Header.ToString(), read.Header.ToString());
+        Assert.Equal(sent.Data, read.Data);
+    }
+
+    [Fact]
     public async Task StreamPacketHandlerFindsPacketsBetweenNoiseBytes()
     {
         var bytes = new byte[] { 0x13, 0x00, 0xFF, 0x37 }.Concat(Encode(CreatePacket(1, 10), CreatePacket(2, 20, 21))).ToArray();

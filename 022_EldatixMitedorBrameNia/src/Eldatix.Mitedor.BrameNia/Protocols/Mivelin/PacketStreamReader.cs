@@ -23,7 +23,22 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
 
         public override byte[] ReadBytes(int count)
         {
-            var bytes = base.ReadBytes(count);
+            byte[] bytes;
+
+            if (_peekByte != null && count > 0)
+            {
+                var rest = base.ReadBytes(count - 1);
+
+                bytes = new byte[rest.Length + 1];
+                bytes[0] = _peekByte.Value;
+                Array.Copy(rest, 0, bytes, 1, rest.Length);
+
+                _peekByte = null;
+            }
+            else
+            {
+                bytes = base.ReadBytes(count);
+            }
 
             BytesRead += bytes.Length;
 
