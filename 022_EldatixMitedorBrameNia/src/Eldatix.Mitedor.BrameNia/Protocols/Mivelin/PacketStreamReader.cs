@@ -27,12 +27,7 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
 
             if (_peekByte != null && count > 0)
             {
-                var rest = base.ReadBytes(count - 1);
-
-                bytes = new byte[rest.Length + 1];
-                bytes[0] = _peekByte.Value;
-                Array.Copy(rest, 0, bytes, 1, rest.Length);
-
+                bytes = [_peekByte.Value, .. base.ReadBytes(count - 1)];
                 _peekByte = null;
             }
             else
