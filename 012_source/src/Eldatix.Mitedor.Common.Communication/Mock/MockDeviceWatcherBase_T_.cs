@@ -133,8 +133,8 @@ namespace Eldatix.Mitedor.Common.Communication.Mock
                         !_connectableDevicesAvailable.ContainsKey(possibleDevice.Key)).ToList();
                     if (disconnectedDevices.Count() > 0)
                     {
-                        var something = disconnectedDevices.First();
-                        if (_possibleDevices.TryGetValue(something.Key, out var possibleDevice))
+                        var disconnectedDevice = disconnectedDevices.First();
+                        if (_possibleDevices.TryGetValue(disconnectedDevice.Key, out var possibleDevice))
                         {
                             var newDevice = CreateMockConnectableDevice(possibleDevice);
                             if (newDevice is ConnectableDevice connectableDevice)
