@@ -44,8 +44,8 @@ public abstract class LogWriter
 
     protected virtual string GetCallingNamespace()
     {
-        var oST = new System.Diagnostics.StackTrace();
-        return (oST.FrameCount > 3 ? oST.GetFrame(4) : oST.GetFrame(3)).GetMethod().ReflectedType.Namespace;
+        var stackTrace = new System.Diagnostics.StackTrace();
+        return (stackTrace.FrameCount > 3 ? stackTrace.GetFrame(4) : stackTrace.GetFrame(3)).GetMethod().ReflectedType.Namespace;
     }
 
     public virtual void Write(LogLevel logLevel, string text)
