@@ -95,13 +95,13 @@ public static class ArrayOperations
             {
                 if (basedOnArray[i] < basedOnArray[j])
                 {
-                    var velocityHolder = basedOnArray[i];
+                    var swappedValue = basedOnArray[i];
                     basedOnArray[i] = basedOnArray[j];
-                    basedOnArray[j] = velocityHolder;
+                    basedOnArray[j] = swappedValue;
 
-                    var velocityDataPoint = arrayForSorting[i];
+                    var swappedItem = arrayForSorting[i];
                     arrayForSorting[i] = arrayForSorting[j];
-                    arrayForSorting[j] = velocityDataPoint;
+                    arrayForSorting[j] = swappedItem;
                 }
             }
         }
@@ -115,13 +115,13 @@ public static class ArrayOperations
             {
                 if (basedOnArray[i] > basedOnArray[j])
                 {
-                    var velocityHolder = basedOnArray[i];
+                    var swappedValue = basedOnArray[i];
                     basedOnArray[i] = basedOnArray[j];
-                    basedOnArray[j] = velocityHolder;
+                    basedOnArray[j] = swappedValue;
 
-                    var velocityDataPoint = arrayForSorting[i];
+                    var swappedItem = arrayForSorting[i];
                     arrayForSorting[i] = arrayForSorting[j];
-                    arrayForSorting[j] = velocityDataPoint;
+                    arrayForSorting[j] = swappedItem;
                 }
             }
         }
