@@ -43,14 +43,14 @@ public class TriggerBuffer<T> : Buffer<T>
         get => postTriggerSampleTime;
         set
         {
-            var newPostTriggeSampleTime = value;
-            if (newPostTriggeSampleTime > Time)
+            var newPostTriggerSampleTime = value;
+            if (newPostTriggerSampleTime > Time)
             {
-                newPostTriggeSampleTime = Time;
+                newPostTriggerSampleTime = Time;
             }
 
-            postTriggerSampleTime = newPostTriggeSampleTime;
-            postTriggerSampleCount = SampleRateSamplesConverter.GetNumberOfSamples(newPostTriggeSampleTime, SampleRate);
+            postTriggerSampleTime = newPostTriggerSampleTime;
+            postTriggerSampleCount = SampleRateSamplesConverter.GetNumberOfSamples(newPostTriggerSampleTime, SampleRate);
         }
     }
 
