@@ -54,15 +54,15 @@ public static class UuEncoding
             inputString += Convert.ToChar(96);
 
         var outputBytes = new byte[(inputString.Length * 3) / 4];
-        var outputCounter2 = -1;
+        var inputIndex = -1;
         var decodeBytes = new byte[4];
 
         for (int i = 0; i < outputBytes.Length; i += 3)
         {
-            decodeBytes[0] = (byte)(inputString[++outputCounter2] == 96 ? 0 : inputString[outputCounter2] - 32);
-            decodeBytes[1] = (byte)(inputString[++outputCounter2] == 96 ? 0 : inputString[outputCounter2] - 32);
-            decodeBytes[2] = (byte)(inputString[++outputCounter2] == 96 ? 0 : inputString[outputCounter2] - 32);
-            decodeBytes[3] = (byte)(inputString[++outputCounter2] == 96 ? 0 : inputString[outputCounter2] - 32);
+            decodeBytes[0] = (byte)(inputString[++inputIndex] == 96 ? 0 : inputString[inputIndex] - 32);
+            decodeBytes[1] = (byte)(inputString[++inputIndex] == 96 ? 0 : inputString[inputIndex] - 32);
+            decodeBytes[2] = (byte)(inputString[++inputIndex] == 96 ? 0 : inputString[inputIndex] - 32);
+            decodeBytes[3] = (byte)(inputString[++inputIndex] == 96 ? 0 : inputString[inputIndex] - 32);
 
             outputBytes[i] = (byte)((decodeBytes[0] << 2) + (decodeBytes[1] >> 4));
             outputBytes[i + 1] = (byte)((decodeBytes[1] << 4) + (decodeBytes[2] >> 2));
