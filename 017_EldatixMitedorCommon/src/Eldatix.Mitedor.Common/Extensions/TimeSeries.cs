@@ -39,24 +39,24 @@ public static class TimeSeries
 
 	public static double EstimateDataPoint(this IEnumerable<KeyValuePair<TimeSpan, double>> series, TimeSpan time)
 	{
-		var time1 = series.Select(it => it.Key).ToList();
+		var times = series.Select(it => it.Key).ToList();
 		var data = series.Select(it => it.Value).ToList();
 
-		var index = time1.BinarySearch(time);
+		var index = times.BinarySearch(time);
 
 		if (index >= 0)
 			return data[index];
 
 		index = ~index;
 
-		if (index == 0 || index >= time1.Count)
+		if (index == 0 || index >= times.Count)
 			throw new ArgumentOutOfRangeException("time", "Time is outside the range of the series");
 
 		var end = index;
 		var start = index - 1;
 
-		var minTime = time1[start];
-		var maxTime = time1[end];
+		var minTime = times[start];
+		var maxTime = times[end];
 
 		var minValue = data[start];
 		var maxValue = data[end];
