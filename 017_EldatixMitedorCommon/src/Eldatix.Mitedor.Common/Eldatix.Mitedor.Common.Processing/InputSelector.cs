@@ -31,7 +31,7 @@ public class InputSelector<T> : MultiInputSingleOutputProcessingUnit<T>
 
     #region Input Selection
 
-    public void SetSelectedIndex(object sender, int value) => SetSelectedIndex(value, sender != (object)this);
+    public void SetSelectedIndex(object sender, int value) => SetSelectedIndex(value, sender != this);
 
     public void SetSelectedIndex(int value, bool isInvalidateOnUpdate = true)
     {

@@ -24,7 +24,7 @@ public class InvalidateCounter : SingleOutputProcessingUnit<double>
             }
             if (value != null)
             {
-                _input = (IDataSource)value;
+                _input = value;
                 _input.Invalidated += Input_Invalidated;
             }
             else
