@@ -16,7 +16,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
 
         public static bool CheckIfOldOldBlob(this byte[] inputBytes)
         {
-            return inputBytes.Length >= 6 && BitConverter.ToUInt16(inputBytes, 0) == (uint)0xA && BitConverter.ToInt32(inputBytes, 2) == 1;
+            return inputBytes.Length >= 6 && BitConverter.ToUInt16(inputBytes, 0) == BlobDataSpecification.BLOB_ID_VERSION && BitConverter.ToInt32(inputBytes, 2) == 1;
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
         {
             blobBox1 = new BlobSpecificationBox1();
 
-            if (inputBytes.Length >= 6 && BitConverter.ToUInt16(inputBytes, 0) == (uint)0xA && BitConverter.ToInt32(inputBytes, 2) == 1)
+            if (inputBytes.Length >= 6 && BitConverter.ToUInt16(inputBytes, 0) == BlobDataSpecification.BLOB_ID_VERSION && BitConverter.ToInt32(inputBytes, 2) == 1)
             {
                 if (!BlobDataSpecification.IsInitialized)
                 {
@@ -41,17 +41,17 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
                     IDictionary<ushort, IBlobEntry> configuration = new Dictionary<ushort, IBlobEntry>();
                     foreach(var currentBlobEntry in allBlobEntries)
                     {
-                        if (currentBlobEntry.Id != 5) //skip accelerometer blob entry
+                        if (currentBlobEntry.Id != SilentToolsBlobSpecification.ID_ACCELEROMETER) //skip accelerometer blob entry
                         {
                             configuration.Add(currentBlobEntry.Id, currentBlobEntry);
                         }
                     }
 
-                    blobBox1.Accelerometers = allBlobEntries.Where((currentBlobEntry) => currentBlobEntry.Id == 5).Select((blobEntryAccelerometer) => blobEntryAccelerometer.GetValue<AccelerometerSpecification>()).ToList();
+                    blobBox1.Accelerometers = allBlobEntries.Where((currentBlobEntry) => currentBlobEntry.Id == SilentToolsBlobSpecification.ID_ACCELEROMETER).Select((blobEntryAccelerometer) => blobEntryAccelerometer.GetValue<AccelerometerSpecification>()).ToList();
 
-                    if (configuration.ContainsKey(32801))
+                    if (configuration.ContainsKey(SilentToolsBlobSpecification.ID_FILTER_CUTOFF_FREQUENCY))
                     {
-                        float lowPassFilterCutoffFrequency = (float)configuration.GetValue<double>(32801);
+                        float lowPassFilterCutoffFrequency = (float)configuration.GetValue<double>(SilentToolsBlobSpecification.ID_FILTER_CUTOFF_FREQUENCY);
                         foreach (var currentAccelerometer in blobBox1.Accelerometers)
                         {
                             if (currentAccelerometer.MaxG == 2)
@@ -61,18 +61,18 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
                         }
                     }
 
-                    if (configuration.ContainsKey(32800))
+                    if (configuration.ContainsKey(SilentToolsBlobSpecification.ID_SAMPLE_RATE))
                     {
-                        float sampleRate = (float)configuration.GetValue<double>(32800);
+                        float sampleRate = (float)configuration.GetValue<double>(SilentToolsBlobSpecification.ID_SAMPLE_RATE);
                         foreach (var currentAccelerometer in blobBox1.Accelerometers)
                         {
                             currentAccelerometer.SampleRate = sampleRate;
                         }
                     }
 
-                    if (configuration.ContainsKey(4))
+                    if (configuration.ContainsKey(SilentToolsBlobSpecification.ID_PACKET_SAMPLES))
                     {
-                        ushort numberOfSamplesPerPacket = (ushort)configuration.GetValue<int>(4);
+                        ushort numberOfSamplesPerPacket = (ushort)configuration.GetValue<int>(SilentToolsBlobSpecification.ID_PACKET_SAMPLES);
                         foreach (var currentAccelerometer in blobBox1.Accelerometers)
                         {
                             currentAccelerometer.NumberOfSamplesPerPacket = numberOfSamplesPerPacket;
@@ -84,47 +84,47 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
                     var tempProcessPreset = new ProcessPreset();
 
                     blobBox1.ProcessPresets = new List<ProcessPreset>(1) { tempProcessPreset };
-                    blobBox1.TemperatureDisplayMinimum = (float?)configuration.GetValueOrNull<double>((ushort)32768);
-                    blobBox1.TemperatureDisplayMaximum = (float?)configuration.GetValueOrNull<double>((ushort)32769);
-                    blobBox1.TemperatureWarningLow = (float?)configuration.GetValueOrNull<double>((ushort)32770);
-                    blobBox1.TemperatureWarningHigh = (float?)configuration.GetValueOrNull<double>((ushort)32771);
-                    blobBox1.TemperatureWarningCritical = (float?)configuration.GetValueOrNull<double>((ushort)32772);
-                    blobBox1.TemperatureCalibrationFactor = (float?)configuration.GetValueOrNull<double>((ushort)32773);
-                    blobBox1.ToolSetupOffsetAngle = (float?)configuration.GetValueOrNull<double>((ushort)32777);
-                    blobBox1.SurfaceRoughnessMinimum = configuration.GetValueOrNull<double>((ushort)32804);
-                    blobBox1.SurfaceRoughnessMaximum = configuration.GetValueOrNull<double>((ushort)32805);
-                    tempProcessPreset.SurfaceRoughnessDisplayMinimum = NumberOperations.Map(configuration.GetValueOrNull<double>((ushort)32778) ?? 0, blobBox1.SurfaceRoughnessMinimum ?? 0, blobBox1.SurfaceRoughnessMaximum ?? 0, 0.0, 1.0);
-                    tempProcessPreset.SurfaceRoughnessDisplayMaximum = NumberOperations.Map(configuration.GetValueOrNull<double>((ushort)32779) ?? 0, blobBox1.SurfaceRoughnessMinimum ?? 0, blobBox1.SurfaceRoughnessMaximum ?? 0, 0.0, 1.0);
-                    tempProcessPreset.SurfaceRoughnessFinishing = NumberOperations.Map(configuration.GetValueOrNull<double>((ushort)32780) ?? 0, blobBox1.SurfaceRoughnessMinimum ?? 0, blobBox1.SurfaceRoughnessMaximum ?? 0, 0.0, 1.0);
-                    tempProcessPreset.SurfaceRoughnessMedium = NumberOperations.Map(configuration.GetValueOrNull<double>((ushort)32781) ?? 0, blobBox1.SurfaceRoughnessMinimum ?? 0, blobBox1.SurfaceRoughnessMaximum ?? 0, 0.0, 1.0);
-                    tempProcessPreset.SurfaceRoughnessRoughing = NumberOperations.Map(configuration.GetValueOrNull<double>((ushort)32782) ?? 0, blobBox1.SurfaceRoughnessMinimum ?? 0, blobBox1.SurfaceRoughnessMaximum ?? 0, 0.0, 1.0);
-                    blobBox1.DisplacementSearchFrequencyMinimum = (float?)configuration.GetValueOrNull<double>((ushort)32783);
-                    blobBox1.DisplacementSearchFrequencyMaximum = (float?)configuration.GetValueOrNull<double>((ushort)32784);
-                    blobBox1.VibrationLevelMinimum = configuration.GetValueOrNull<double>((ushort)32806);
-                    blobBox1.VibrationLevelMaximum = configuration.GetValueOrNull<double>((ushort)32807);
-                    tempProcessPreset.VibrationLevelDisplayMinimum = NumberOperations.Map(configuration.GetValueOrNull<double>((ushort)32785) ?? 0, blobBox1.VibrationLevelMinimum ?? 0, blobBox1.VibrationLevelMaximum ?? 0, 0.0, 1.0);
-                    tempProcessPreset.VibrationLevelDisplayMaximum = NumberOperations.Map(configuration.GetValueOrNull<double>((ushort)32786) ?? 0, blobBox1.VibrationLevelMinimum ?? 0, blobBox1.VibrationLevelMaximum ?? 0, 0.0, 1.0);
-                    tempProcessPreset.VibrationLevelAcceptable = NumberOperations.Map(configuration.GetValueOrNull<double>((ushort)32787) ?? 0, blobBox1.VibrationLevelMinimum ?? 0, blobBox1.VibrationLevelMaximum ?? 0, 0.0, 1.0);
-                    tempProcessPreset.VibrationLevelNotAcceptable = NumberOperations.Map(configuration.GetValueOrNull<double>((ushort)32788) ?? 0, blobBox1.VibrationLevelMinimum ?? 0, blobBox1.VibrationLevelMaximum ?? 0, 0.0, 1.0);
+                    blobBox1.TemperatureDisplayMinimum = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_TEMPERATURE_DISPLAY_MINIMUM);
+                    blobBox1.TemperatureDisplayMaximum = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_TEMPERATURE_DISPLAY_MAXIMUM);
+                    blobBox1.TemperatureWarningLow = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_TEMPERATURE_WARNING_LOW);
+                    blobBox1.TemperatureWarningHigh = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_TEMPERATURE_WARNING_HIGH);
+                    blobBox1.TemperatureWarningCritical = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_TEMPERATURE_WARNING_CRITICAL);
+                    blobBox1.TemperatureCalibrationFactor = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_TEMPERATURE_CALIBRATION_FACTOR);
+                    blobBox1.ToolSetupOffsetAngle = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_TOOL_SETUP_OFFSET_ANGLE);
+                    blobBox1.SurfaceRoughnessMinimum = configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_SURFACE_ROUGHNESS_LEVEL_MINIMUM);
+                    blobBox1.SurfaceRoughnessMaximum = configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_SURFACE_ROUGHNESS_LEVEL_MAXIMUM);
+                    tempProcessPreset.SurfaceRoughnessDisplayMinimum = NumberOperations.Map(configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_SURFACE_ROUGHNESS_LEVEL_DISPLAY_MINIMUM) ?? 0, blobBox1.SurfaceRoughnessMinimum ?? 0, blobBox1.SurfaceRoughnessMaximum ?? 0, 0.0, 1.0);
+                    tempProcessPreset.SurfaceRoughnessDisplayMaximum = NumberOperations.Map(configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_SURFACE_ROUGHNESS_LEVEL_DISPLAY_MAXIMUM) ?? 0, blobBox1.SurfaceRoughnessMinimum ?? 0, blobBox1.SurfaceRoughnessMaximum ?? 0, 0.0, 1.0);
+                    tempProcessPreset.SurfaceRoughnessFinishing = NumberOperations.Map(configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_SURFACE_ROUGHNESS_LEVEL_FINISHING) ?? 0, blobBox1.SurfaceRoughnessMinimum ?? 0, blobBox1.SurfaceRoughnessMaximum ?? 0, 0.0, 1.0);
+                    tempProcessPreset.SurfaceRoughnessMedium = NumberOperations.Map(configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_SURFACE_ROUGHNESS_LEVEL_MEDIUM) ?? 0, blobBox1.SurfaceRoughnessMinimum ?? 0, blobBox1.SurfaceRoughnessMaximum ?? 0, 0.0, 1.0);
+                    tempProcessPreset.SurfaceRoughnessRoughing = NumberOperations.Map(configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_SURFACE_ROUGHNESS_LEVEL_ROUGHING) ?? 0, blobBox1.SurfaceRoughnessMinimum ?? 0, blobBox1.SurfaceRoughnessMaximum ?? 0, 0.0, 1.0);
+                    blobBox1.DisplacementSearchFrequencyMinimum = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_DISPLACEMENT_SEARCH_MINIMUM_HZ);
+                    blobBox1.DisplacementSearchFrequencyMaximum = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_DISPLACEMENT_SEARCH_MAXIMUM_HZ);
+                    blobBox1.VibrationLevelMinimum = configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_VIBRATION_LEVEL_MINIMUM);
+                    blobBox1.VibrationLevelMaximum = configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_VIBRATION_LEVEL_MAXIMUM);
+                    tempProcessPreset.VibrationLevelDisplayMinimum = NumberOperations.Map(configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_VIBRATION_LEVEL_DISPLAY_MINIMUM) ?? 0, blobBox1.VibrationLevelMinimum ?? 0, blobBox1.VibrationLevelMaximum ?? 0, 0.0, 1.0);
+                    tempProcessPreset.VibrationLevelDisplayMaximum = NumberOperations.Map(configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_VIBRATION_LEVEL_DISPLAY_MAXIMUM) ?? 0, blobBox1.VibrationLevelMinimum ?? 0, blobBox1.VibrationLevelMaximum ?? 0, 0.0, 1.0);
+                    tempProcessPreset.VibrationLevelAcceptable = NumberOperations.Map(configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_VIBRATION_LEVEL_ACCEPTABLE) ?? 0, blobBox1.VibrationLevelMinimum ?? 0, blobBox1.VibrationLevelMaximum ?? 0, 0.0, 1.0);
+                    tempProcessPreset.VibrationLevelNotAcceptable = NumberOperations.Map(configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_VIBRATION_LEVEL_NOT_ACCEPTABLE) ?? 0, blobBox1.VibrationLevelMinimum ?? 0, blobBox1.VibrationLevelMaximum ?? 0, 0.0, 1.0);
                     blobBox1.VibrationLevelWarningSlight = 0.75f;
                     blobBox1.VibrationLevelWarning = 1;
                     blobBox1.VibrationLevelWarningIntense = 0.3f;
-                    blobBox1.VibrationSearchFrequencyMinimum = (float?)configuration.GetValueOrNull<double>((ushort)32789);
-                    blobBox1.VibrationSearchFrequencyMaximum = (float?)configuration.GetValueOrNull<double>((ushort)32790);
-                    blobBox1.InCutRawValueThreshold = configuration.GetValueOrNull<double>((ushort)32794);
-                    blobBox1.FftWindowSize = (uint?)configuration.GetValueOrNull<int>((ushort)0x0003);
+                    blobBox1.VibrationSearchFrequencyMinimum = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_VIBRATION_SEARCH_MINIMUM_HZ);
+                    blobBox1.VibrationSearchFrequencyMaximum = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_VIBRATION_SEARCH_MAXIMUM_HZ);
+                    blobBox1.InCutRawValueThreshold = configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_IN_CUT_VIBRATION_AVERAGE_SHORT_THRESHOLD_IN);
+                    blobBox1.FftWindowSize = (uint?)configuration.GetValueOrNull<int>(SilentToolsBlobSpecification.ID_FFT_WINDOW_SIZE);
                     blobBox1.ToolInformation = new ToolMetadata()
                     {
-                        MaxLoad = (float?)configuration.GetValueOrNull<double>((ushort)32809),
-                        MaxCoolantPressure = (float?)configuration.GetValueOrNull<double>((ushort)32810),
-                        CommonName = configuration.GetValueOrNull<string>((ushort)0x4000),
-                        AdapterName = configuration.GetValueOrNull<string>((ushort)0x4001),
+                        MaxLoad = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_TOOL_MAX_LOAD),
+                        MaxCoolantPressure = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_TOOL_MAX_COOLANT_PRESSURE),
+                        CommonName = configuration.GetValueOrNull<string>(SilentToolsBlobSpecification.ID_TOOL_COMMON_NAME),
+                        AdapterName = configuration.GetValueOrNull<string>(SilentToolsBlobSpecification.ID_TOOL_ADAPTER_NAME),
                     };
-                    tempProcessPreset.InsertDurationSecondsWarning = (int?)(configuration.GetValueOrNull<double>((ushort)32798) * 60);
-                    tempProcessPreset.InsertDurationSecondsWarningOver = (int?)(configuration.GetValueOrNull<double>((ushort)32799) * 60);
-                    blobBox1.InCutSafeTimeMillisecondsIn = (uint?)configuration.GetValueOrNull<int>((ushort)1);
-                    blobBox1.InCutSafeTimeMillisecondsOut = (uint?)configuration.GetValueOrNull<int>((ushort)2);
-                    blobBox1.InCutThreshold = configuration.GetValueOrNull<double>((ushort)32808);
+                    tempProcessPreset.InsertDurationSecondsWarning = (int?)(configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_INSERT_DURATION_MINUTES_WARNING) * 60);
+                    tempProcessPreset.InsertDurationSecondsWarningOver = (int?)(configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_INSERT_DURATION_MINUTES_WARNING_OVER) * 60);
+                    blobBox1.InCutSafeTimeMillisecondsIn = (uint?)configuration.GetValueOrNull<int>(SilentToolsBlobSpecification.ID_IN_CUT_SAFE_TIME_MILLISECONDS_IN);
+                    blobBox1.InCutSafeTimeMillisecondsOut = (uint?)configuration.GetValueOrNull<int>(SilentToolsBlobSpecification.ID_IN_CUT_SAFE_TIME_MILLISECONDS_OUT);
+                    blobBox1.InCutThreshold = configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_IN_CUT_THRESHOLD);
                     return true;
                 }
 
@@ -145,7 +145,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
         {
             blobBox2 = new BlobSpecificationBox2();
 
-            if (inputBytes.Length >= 6 && BitConverter.ToUInt16(inputBytes, 0) == (uint)0xA && BitConverter.ToInt32(inputBytes, 2) == 1)
+            if (inputBytes.Length >= 6 && BitConverter.ToUInt16(inputBytes, 0) == BlobDataSpecification.BLOB_ID_VERSION && BitConverter.ToInt32(inputBytes, 2) == 1)
             {
                 if (!BlobDataSpecification.IsInitialized)
                 {
@@ -158,30 +158,30 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
                     IDictionary<ushort, IBlobEntry> configuration = new Dictionary<ushort, IBlobEntry>();
                     foreach(var currentBlobEntry in allBlobEntries)
                     {
-                        if (currentBlobEntry.Id != 6) //skip strain gauge blob entry
+                        if (currentBlobEntry.Id != SilentToolsBlobSpecification.ID_STRAIN_GAUGE) //skip strain gauge blob entry
                         {
                             configuration.Add(currentBlobEntry.Id, currentBlobEntry);
                         }
                     }
-                    IEnumerable<StrainGaugeSpecification> strainGaugeSpecifications =  allBlobEntries.Where((currentBlobEntry) => currentBlobEntry.Id == 6).Select((blobEntryStrainGauge) => blobEntryStrainGauge.GetValue<StrainGaugeSpecification>());
+                    IEnumerable<StrainGaugeSpecification> strainGaugeSpecifications =  allBlobEntries.Where((currentBlobEntry) => currentBlobEntry.Id == SilentToolsBlobSpecification.ID_STRAIN_GAUGE).Select((blobEntryStrainGauge) => blobEntryStrainGauge.GetValue<StrainGaugeSpecification>());
                     if (strainGaugeSpecifications.Count() == 1) //Support a single StrainGauge, multiple StrainGauges is not supported in old blob
                     {
                         blobBox2.StrainGauge = strainGaugeSpecifications.First();
                     }
-                    blobBox2.LoadForceMaximum = (float?)configuration.GetValueOrNull<double>((ushort)32776);
-                    blobBox2.LoadForceMaximumX = (float?)configuration.GetValueOrNull<double>((ushort)32802);
-                    blobBox2.LoadForceMaximumY = (float?)configuration.GetValueOrNull<double>((ushort)32803);
-                    blobBox2.LoadWarningHigh = (float?)configuration.GetValueOrNull<double>((ushort)32774);
-                    blobBox2.LoadWarningCritical = (float?)configuration.GetValueOrNull<double>((ushort)32775);
-                    blobBox2.InCutRawValueThreshold = configuration.GetValueOrNull<double>((ushort)32796);
+                    blobBox2.LoadForceMaximum = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_LOAD_FORCE_MAXIMUM);
+                    blobBox2.LoadForceMaximumX = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_LOAD_FORCE_MAXIMUM_X);
+                    blobBox2.LoadForceMaximumY = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_LOAD_FORCE_MAXIMUM_Y);
+                    blobBox2.LoadWarningHigh = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_LOAD_WARNING_HIGH);
+                    blobBox2.LoadWarningCritical = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_LOAD_WARNING_CRITICAL);
+                    blobBox2.InCutRawValueThreshold = configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_IN_CUT_FORCE_AVERAGE_SHORT_THRESHOLD_IN);
                     blobBox2.ToolInformation = new ToolMetadata()
                     {
-                        MaxLoad = (float?)configuration.GetValueOrNull<double>((ushort)32809),
-                        MaxCoolantPressure = (float?)configuration.GetValueOrNull<double>((ushort)32810),
-                        CommonName = configuration.GetValueOrNull<string>((ushort)0x4000),
-                        AdapterName = configuration.GetValueOrNull<string>((ushort)0x4001),
+                        MaxLoad = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_TOOL_MAX_LOAD),
+                        MaxCoolantPressure = (float?)configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_TOOL_MAX_COOLANT_PRESSURE),
+                        CommonName = configuration.GetValueOrNull<string>(SilentToolsBlobSpecification.ID_TOOL_COMMON_NAME),
+                        AdapterName = configuration.GetValueOrNull<string>(SilentToolsBlobSpecification.ID_TOOL_ADAPTER_NAME),
                     };
-                    blobBox2.InCutThreshold = configuration.GetValueOrNull<double>((ushort)32808);
+                    blobBox2.InCutThreshold = configuration.GetValueOrNull<double>(SilentToolsBlobSpecification.ID_IN_CUT_THRESHOLD);
                     return true;
                 }
 
