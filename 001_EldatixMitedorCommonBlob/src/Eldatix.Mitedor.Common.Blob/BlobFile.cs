@@ -32,7 +32,7 @@ public class BlobFile
                 TypeInfo protoBufSerializerInfo = typeof(ProtoBuf.Serializer).GetTypeInfo();
                 const string methodName = "DeserializeWithLengthPrefix";
                 Type blobType = Type.GetType(Metadata.BlobSpecificationClassName, true);
-                var serializeWithLengthPrefixMethodInfo =
+                var deserializeWithLengthPrefixMethodInfo =
                     protoBufSerializerInfo.DeclaredMethods.Where(m => m.Name == methodName).First()
                         .MakeGenericMethod(blobType);
             }
@@ -73,10 +73,10 @@ public class BlobFile
     /// <returns></returns>
     public static BlobFile CreateFromStream(Stream inputStream)
     {
-        BlobFile bf = new BlobFile();
-        bf.ReadFromStream(inputStream);
+        BlobFile blobFile = new BlobFile();
+        blobFile.ReadFromStream(inputStream);
 
-        return bf;
+        return blobFile;
     }
 
     /// <summary>
@@ -111,10 +111,10 @@ public class BlobFile
     /// <returns></returns>
     public static BlobFile CreateFromCompressedStream(Stream inputStream)
     {
-        BlobFile bf = new BlobFile();
-        bf.ReadFromCompressedStream(inputStream);
+        BlobFile blobFile = new BlobFile();
+        blobFile.ReadFromCompressedStream(inputStream);
 
-        return bf;
+        return blobFile;
     }
 
     /// <summary>
