@@ -57,7 +57,7 @@ public static class OldBlobConverter
     {
         double inCutThreshold = blobCommon.InCutThreshold ?? 0.0;
         double inCutSensitivity = inCutThreshold == 0.0 ? 1 : Math.Min(1 / inCutThreshold, 1);
-        Eldatix.Mitedor.Common.Blob.CommonAppSettings accelerometerCommonAppSettings =
+        Eldatix.Mitedor.Common.Blob.CommonAppSettings commonAppSettings =
             new Eldatix.Mitedor.Common.Blob.CommonAppSettings
             {
                 InCutSensitivity = inCutSensitivity,
@@ -66,21 +66,21 @@ public static class OldBlobConverter
                 LoadMaximum = blobCommon.ToolInformation?.MaxLoad,
                 TemperatureMaximum = blobCommon.ToolInformation?.MaxTemperature
             };
-        if (accelerometerCommonAppSettings.LoadMaximum == null &&
+        if (commonAppSettings.LoadMaximum == null &&
             blobCommon is BlobSpecificationBox2 blobBox2)
         {
-            accelerometerCommonAppSettings.LoadMaximum = blobBox2.LoadForceMaximum;
+            commonAppSettings.LoadMaximum = blobBox2.LoadForceMaximum;
         }
 
-        if (accelerometerCommonAppSettings.TemperatureMaximum == null)
+        if (commonAppSettings.TemperatureMaximum == null)
         {
             if (blobCommon is BlobSpecificationBox1 blobBox1)
             {
-                accelerometerCommonAppSettings.TemperatureMaximum = blobBox1.TemperatureDisplayMaximum;
+                commonAppSettings.TemperatureMaximum = blobBox1.TemperatureDisplayMaximum;
             }
         }
 
-        return accelerometerCommonAppSettings;
+        return commonAppSettings;
     }
 
     private static List<double> ConvertToCalibrationValues(this BlobSpecificationBox1 blobBox1)
