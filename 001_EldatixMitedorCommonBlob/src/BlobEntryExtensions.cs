@@ -25,7 +25,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
             return ((MemoryStream)blobWriter.BaseStream).ToArray();
         }
 
-        public static byte[] GetBytes(this IBlobSpecification blobSpecification, uint fullBlobLength, byte defaultValue = (byte) 0xFF)
+        public static byte[] GetBytes(this IBlobSpecification blobSpecification, uint fullBlobLength, byte defaultValue = 0xFF)
         {
             var result = new byte[fullBlobLength];
             var bytes = blobSpecification.GetBytes();
