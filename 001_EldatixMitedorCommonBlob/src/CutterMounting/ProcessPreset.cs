@@ -2,7 +2,7 @@ using ProtoBuf;
 using Eldatix.Mitedor.Common.Math;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.Old;
 
-// In the namespace that its users (the old blob, 002's tool representations, 004's pages) all see.
+// In the namespace that its users (the old blob, the backend's tool representations, the pages) all see.
 namespace Eldatix.Mitedor.BrameNia.Tooling;
 
 [ProtoContract]
