@@ -235,7 +235,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
 
                     cleanupDisposable.Dispose();
                     if (result != null
-                        && (minVersion: (result?.Version < 3), metaFileInformation.Version < 1)
+                        && (minVersion: (result?.Version < BrameNiaDataModel.CurrentVersion), metaFileInformation.Version < CutFileInformation.CurrentVersion)
                         is (true, _)
                         or (_, true))
                     {
@@ -347,10 +347,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
 
             dataModel.FilePath = fileName;
             var version = dataModel.Version ?? 0;
-            if (version < 3)
+            if (version < BrameNiaDataModel.CurrentVersion)
             {
                 var upgradeTasks = DataModelUpgrade.GetDataModelUpgradeTasks(version);
-                for (var newVersion = (dataModel.Version ?? 0) + 1; newVersion <= 3; newVersion++)
+                for (var newVersion = (dataModel.Version ?? 0) + 1; newVersion <= BrameNiaDataModel.CurrentVersion; newVersion++)
                 {
                     if (upgradeTasks.TryGetValue(newVersion, out var upgradeTask))
                     {
@@ -413,8 +413,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
                     return null;
                 }
 
-                if (dataModel.Version < 3
-                    || cutFileInformation.Version < 1)
+                if (dataModel.Version < BrameNiaDataModel.CurrentVersion
+                    || cutFileInformation.Version < CutFileInformation.CurrentVersion)
                 {
                     dataModel.NeedsConverting = true;
                 }
@@ -695,8 +695,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
                     return Array.Empty<KeyValuePair<string, IEnumerable<KeyValuePair<TimeSpan, double>>>>();
                 }
 
-                if (dataModel.Version < 3
-                    || cutFileInformation.Version < 1)
+                if (dataModel.Version < BrameNiaDataModel.CurrentVersion
+                    || cutFileInformation.Version < CutFileInformation.CurrentVersion)
                 {
                     dataModel.NeedsConverting = true;
                 }
