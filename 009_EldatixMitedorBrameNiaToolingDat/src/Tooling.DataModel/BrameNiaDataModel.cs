@@ -249,9 +249,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
             {
                 var sourceId = dataDescription.ExternalServiceSourceId.ToString() + dataDescription.ExternalServiceSubSourceId;
 
-                if ((await TimeConvertFactors.Value).TryGetValue(sourceId, out var parameters2))
+                if ((await TimeConvertFactors.Value).TryGetValue(sourceId, out var externalServiceParameters))
                 {
-                    return ts => TimeSpan.FromMilliseconds((ts - parameters2.offset).TotalMilliseconds / parameters2.factor);
+                    return ts => TimeSpan.FromMilliseconds((ts - externalServiceParameters.offset).TotalMilliseconds / externalServiceParameters.factor);
                 }
             }
 
