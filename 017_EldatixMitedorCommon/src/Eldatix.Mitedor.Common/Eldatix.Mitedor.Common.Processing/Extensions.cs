@@ -83,8 +83,7 @@ public static class Extensions
         }
 
         var output = new DataSource<T>();
-        var dataSourceSubscribeDisposable = observable.Subscribe(output.AddData);
-        output.SetDisposable(dataSourceSubscribeDisposable);
+        output.SetDisposable(observable.Subscribe(output.AddData));
         return output;
     }
 }

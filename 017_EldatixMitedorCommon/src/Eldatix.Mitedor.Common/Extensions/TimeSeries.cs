@@ -61,8 +61,6 @@ public static class TimeSeries
 		var minValue = data[start];
 		var maxValue = data[end];
 
-		var value = minValue + (maxValue - minValue) * (time - minTime) / (maxTime - minTime);
-
-		return value;
+		return minValue + (maxValue - minValue) * (time - minTime) / (maxTime - minTime);
 	}
 }
