@@ -52,7 +52,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
                     uint bufferCount = 0;
                     while (bufferCount < diff.SubArray.Length)
                     {
-                        index = (uint)(diff.Index + bufferCount);
+                        index = diff.Index + bufferCount;
                         var bufferChunkSize = (uint)System.Math.Min(Information.BlobBufferSize, diff.SubArray.Length - bufferCount);
                         var bufferChunk = new byte[bufferChunkSize];
                         
