@@ -51,8 +51,8 @@ public static class StringExtensions
 
     public static byte[] ByteArrayFromHexString(this string input)
     {
-        var splitString1 = input.Split((string[])null, StringSplitOptions.RemoveEmptyEntries);
-        var inputString = string.Join("", splitString1);
+        var splitStrings = input.Split((string[])null, StringSplitOptions.RemoveEmptyEntries);
+        var inputString = string.Join("", splitStrings);
 
         if (inputString.Length < 2 || inputString.Length%2 == 1)
         {
