@@ -35,11 +35,11 @@ namespace Eldatix.Mitedor.Common.Math
             {
                 for (var s = 0; s < samples; s++)
                 {
-                    var outputIn = u * samples + s;
-                    output[outputIn] = 0;
+                    var outputIndex = u * samples + s;
+                    output[outputIndex] = 0;
                     for (var r = 0; r < rowCount; r++)
                     {
-                        output[outputIn] += m[r + (u * 3)] * input[r * samples + s];
+                        output[outputIndex] += m[r + (u * 3)] * input[r * samples + s];
                     }
                 }
             }
