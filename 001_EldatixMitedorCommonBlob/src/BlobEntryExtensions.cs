@@ -67,9 +67,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld
                 result.Add(blobEntry);
             }
 
-            while (blobReader.ReadBlobEntry(out var blobEntry2))
+            while (blobReader.ReadBlobEntry(out var nextBlobEntry))
             {
-                result.Add(blobEntry2);
+                result.Add(nextBlobEntry);
             }
 
             return result;
