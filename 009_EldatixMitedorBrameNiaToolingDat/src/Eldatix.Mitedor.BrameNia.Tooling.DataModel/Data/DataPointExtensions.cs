@@ -21,20 +21,20 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
         var samplePeriodValue = samplePeriod!.Value;
         var bufferSizeValue   = bufferSize!.Value;
         return dataPoints
-              .SelectMany( ds =>
+              .SelectMany( dp =>
                              {
                                var i = bufferSizeValue;
-                               return ds.Values.AsEnumerable()
+                               return dp.Values.AsEnumerable()
                                         .Select( v =>
                                                    new KeyValuePair<TimeSpan, T>(
-                                                     alignTimeFunction( ds.Timestamp - TimeSpan.FromTicks( ( --i ) * samplePeriodValue.Ticks ) ),
+                                                     alignTimeFunction( dp.Timestamp - TimeSpan.FromTicks( ( --i ) * samplePeriodValue.Ticks ) ),
                                                      (T)Convert.ChangeType( v, typeof( T ) ) ) );
                              } );
       }
 
       return dataPoints
-            .Select( ds =>
-                       new KeyValuePair<TimeSpan, T>( alignTimeFunction( ds.Timestamp ), (T)Convert.ChangeType( ds.Values.AsEnumerable().Single(), typeof( T ) ) ) );
+            .Select( dp =>
+                       new KeyValuePair<TimeSpan, T>( alignTimeFunction( dp.Timestamp ), (T)Convert.ChangeType( dp.Values.AsEnumerable().Single(), typeof( T ) ) ) );
     }
 
     public static IEnumerable<KeyValuePair<TimeSpan, double>> ConvertToDouble<TInput>(
