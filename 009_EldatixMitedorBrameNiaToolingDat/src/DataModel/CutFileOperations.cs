@@ -701,9 +701,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.DataModel
                     dataModel.NeedsConverting = true;
                 }
 
-                using (var entireFileDataStream = new ZipArchive(entireFileMemoryStream, ZipArchiveMode.Read, true))
+                using (var entireFileZipArchive = new ZipArchive(entireFileMemoryStream, ZipArchiveMode.Read, true))
                 {
-                    TrySetFirstTimestamps(dataModel, cutFileInformation, entireFileDataStream);
+                    TrySetFirstTimestamps(dataModel, cutFileInformation, entireFileZipArchive);
                 }
 
                 foreach (var clockDataDescription in dataModel.DataDescriptions.Where(dd => dd.Classification.GetValueOrDefault() == DataClassification.Clock))
