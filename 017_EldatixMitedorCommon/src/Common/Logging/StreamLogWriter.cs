@@ -34,13 +34,13 @@ public class StreamLogWriter : LogWriter
 
         _writeTask = Task.Factory.StartNew(() =>
             {
-                using var stream = new StreamWriter(logStream);
+                using var writer = new StreamWriter(logStream);
                 foreach (var message in _writeQueue.GetConsumingEnumerable())
                 {
-                    stream.WriteLine(message);
+                    writer.WriteLine(message);
                     if (_writeQueue.Count < 8)
                     {
-                        stream.Flush();
+                        writer.Flush();
                     }
                 }
             },
