@@ -65,7 +65,7 @@ namespace TORRELIO.AnybusNetBridge.Communication
                 throw new InvalidOperationException($"{nameof(this.CommandChannel)}");
             }
 
-            var responseMessage = this.CommandChannel.SendCommandReceiveResponse(new CommandMessage { Object = this.ObjectId, Instance = instanceNumber, Attribute = attributeNumber, IsRequest = true, CommandCode = 0x1 });
+            var responseMessage = this.CommandChannel.SendCommandReceiveResponse(new CommandMessage { Object = this.ObjectId, Instance = instanceNumber, Attribute = attributeNumber, IsRequest = true, CommandCode = CommandMessageStandardCommand.GetAttribute });
             if (responseMessage.IsError)
             {
                 throw new ErrorResponseException(responseMessage);
@@ -93,13 +93,13 @@ namespace TORRELIO.AnybusNetBridge.Communication
                 throw new InvalidOperationException($"{nameof(this.CommandChannel)}");
             }
 
-            var commandMessgae = new CommandMessage { Object = this.ObjectId, Instance = instanceNumber, Attribute = attributeNumber, IsRequest = true, CommandCode = 0x2 };
+            var commandMessage = new CommandMessage { Object = this.ObjectId, Instance = instanceNumber, Attribute = attributeNumber, IsRequest = true, CommandCode = CommandMessageStandardCommand.SetAttribute };
             foreach (var valueByte in valueByteSequence)
             {
-                commandMessgae.MessageData.Add(valueByte);
+                commandMessage.MessageData.Add(valueByte);
             }
 
-            var responseMessage = this.CommandChannel.SendCommandReceiveResponse(commandMessgae);
+            var responseMessage = this.CommandChannel.SendCommandReceiveResponse(commandMessage);
             if (responseMessage.IsError)
             {
                 throw new ErrorResponseException(responseMessage);
