@@ -116,12 +116,12 @@ public static class DataTypeConverter
 			{
 				if (BitConverter.IsLittleEndian != toLittleEndian)
 				{
-					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes((short)item)
+					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes(item)
 							.Reverse());
 				}
 				else
 				{
-					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes((short)item));
+					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes(item));
 				}
 			}
 
@@ -147,12 +147,12 @@ public static class DataTypeConverter
 			{
 				if (BitConverter.IsLittleEndian != toLittleEndian)
 				{
-					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes((int)item)
+					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes(item)
 							.Reverse());
 				}
 				else
 				{
-					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes((int)item));
+					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes(item));
 				}
 			}
 
@@ -178,12 +178,12 @@ public static class DataTypeConverter
 			{
 				if (BitConverter.IsLittleEndian != toLittleEndian)
 				{
-					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes((long)item)
+					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes(item)
 							.Reverse());
 				}
 				else
 				{
-					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes((long)item));
+					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes(item));
 				}
 			}
 
@@ -217,12 +217,12 @@ public static class DataTypeConverter
 			{
 				if (BitConverter.IsLittleEndian != toLittleEndian)
 				{
-					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes((ushort)item)
+					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes(item)
 							.Reverse());
 				}
 				else
 				{
-					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes((ushort)item));
+					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes(item));
 				}
 			}
 
@@ -248,12 +248,12 @@ public static class DataTypeConverter
 			{
 				if (BitConverter.IsLittleEndian != toLittleEndian)
 				{
-					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes((uint)item)
+					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes(item)
 							.Reverse());
 				}
 				else
 				{
-					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes((uint)item));
+					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes(item));
 				}
 			}
 
@@ -279,12 +279,12 @@ public static class DataTypeConverter
 			{
 				if (BitConverter.IsLittleEndian != toLittleEndian)
 				{
-					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes((ulong)item)
+					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes(item)
 							.Reverse());
 				}
 				else
 				{
-					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes((ulong)item));
+					dynamicResult = dynamicResult.Concat(BitConverter.GetBytes(item));
 				}
 			}
 

@@ -33,7 +33,7 @@ public static class Converter
 
 	public static int ToInt32(IReadOnlyList<byte> input, bool bigEndian) => (int)Read(input, 4, bigEndian);
 
-	public static uint ToUInt32(IReadOnlyList<byte> input, bool bigEndian) => (uint)Read(input, 4, bigEndian);
+	public static uint ToUInt32(IReadOnlyList<byte> input, bool bigEndian) => Read(input, 4, bigEndian);
 
 	/// <summary>
 	/// Decodes a string, which ends at the first zero byte or at the end of the input.

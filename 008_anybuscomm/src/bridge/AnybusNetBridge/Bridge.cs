@@ -589,7 +589,7 @@ namespace TORRELIO.AnybusNetBridge
 					case StatusFlagNoAction:
 						break;
 					case StatusFlagRequest: // Check validity of MessageContentId ADI
-						var messageTypeId = (UInt16)PlcToIt.MessageTypeId[0];
+						var messageTypeId = PlcToIt.MessageTypeId[0];
 						if (!this.receiveMessageIdTypeCountAndHandler.ContainsKey(messageTypeId))
 						{
 							var exception = new InvalidMessageTypeException(String.Format(Properties.Resources.InvalidMessageTypeIdReceived, messageTypeId), messageTypeId);
@@ -616,7 +616,7 @@ namespace TORRELIO.AnybusNetBridge
 						try
 						{
 							// Retrieve and check expected message type
-							var messageTypeId = (UInt16)PlcToIt.MessageTypeId[0];
+							var messageTypeId = PlcToIt.MessageTypeId[0];
 							if (!this.receiveMessageIdTypeCountAndHandler.TryGetValue(messageTypeId, out Tuple<IList<TypeAndCount>, EventHandler<MessageReceivedEventArgs>> typeAndCountAndHandler))
 							{
 								throw new InvalidMessageTypeException(String.Format(Properties.Resources.InvalidMessageTypeIdReceived, messageTypeId), messageTypeId);

@@ -212,7 +212,7 @@ namespace TORRELIO.AnybusNetBridge.Communication
 													response.IsError = true;
 													response.IsRequest = false;
 													response.CommandCode = message.CommandCode;
-													response.MessageData.Add((byte)CommandMessageStandardErrorCode.UnsupportedObject);
+													response.MessageData.Add(CommandMessageStandardErrorCode.UnsupportedObject);
 												}
 							                    else
 								                {

@@ -72,11 +72,11 @@ namespace TORRELIO.AnybusNetBridge.Communication
 							case InstanceAttributeAbccState:
 								if (command.DataSize < 1)
 								{
-									errorCode = (byte)(CommandMessageStandardErrorCode.NotEnoughData);
+									errorCode = CommandMessageStandardErrorCode.NotEnoughData;
 								}
 								else if (command.DataSize > 1)
 								{
-									errorCode = (byte)(CommandMessageStandardErrorCode.TooMuchData);
+									errorCode = CommandMessageStandardErrorCode.TooMuchData;
 								}
 								else
 								{
@@ -85,14 +85,14 @@ namespace TORRELIO.AnybusNetBridge.Communication
 
 								break;
 							default:
-								errorCode = (byte)(CommandMessageStandardErrorCode.UnsupportedAttribute);
+								errorCode = CommandMessageStandardErrorCode.UnsupportedAttribute;
 								break;
 						}
 
 						break;
 					}
 				default:
-					errorCode = (byte)(CommandMessageStandardErrorCode.UnsupportedCommand);
+					errorCode = CommandMessageStandardErrorCode.UnsupportedCommand;
 					break;
 			}
 

@@ -93,7 +93,7 @@ namespace TORRELIO.AnybusNetBridge.Communication
 							break;
 						default:
 							isError = true;
-							errorCode = (byte)(CommandMessageStandardErrorCode.UnsupportedAttribute);
+							errorCode = CommandMessageStandardErrorCode.UnsupportedAttribute;
 
 							break;
 					}
@@ -101,7 +101,7 @@ namespace TORRELIO.AnybusNetBridge.Communication
 				else
 				{
 					isError = true;
-					errorCode = (byte)(CommandMessageStandardErrorCode.UnsupportedCommand);
+					errorCode = CommandMessageStandardErrorCode.UnsupportedCommand;
 				}
 
 				// this is basically the same as what the instance will return
@@ -121,7 +121,7 @@ namespace TORRELIO.AnybusNetBridge.Communication
 					CommandMessage noInstance = (CommandMessage)command.Clone();
 					noInstance.IsRequest = false;
 					noInstance.IsError = true;
-					noInstance.MessageData.Add((byte)CommandMessageStandardErrorCode.UnsupportedInstance);
+					noInstance.MessageData.Add(CommandMessageStandardErrorCode.UnsupportedInstance);
 
 					return noInstance;
 				}
