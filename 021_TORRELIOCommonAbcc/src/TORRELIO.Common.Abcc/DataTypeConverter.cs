@@ -84,17 +84,17 @@ public static class DataTypeConverter
 		{
 			value = BitConverter.GetBytes((bool)abccValue);
 		}
-		else if (abccValue is IEnumerable<bool> item1)
+		else if (abccValue is IEnumerable<bool> boolValues)
 		{
-			value = item1.Select(item => (byte)(item ? 1 : 0));
+			value = boolValues.Select(item => (byte)(item ? 1 : 0));
 		}
 		else if (abccValue.GetType() == typeof(sbyte))
 		{
 			value = new byte[] { (byte)((sbyte)abccValue) };
 		}
-		else if (abccValue is IEnumerable<sbyte> item2)
+		else if (abccValue is IEnumerable<sbyte> sbyteValues)
 		{
-			value = item2.Select(item => (byte)item);
+			value = sbyteValues.Select(item => (byte)item);
 		}
 		else if (abccValue.GetType() == typeof(short))
 		{
@@ -108,11 +108,11 @@ public static class DataTypeConverter
 				value = BitConverter.GetBytes((short)abccValue);
 			}
 		}
-		else if (abccValue is IEnumerable<short> item3)
+		else if (abccValue is IEnumerable<short> shortValues)
 		{
 			IEnumerable<byte> dynamicResult = new byte[] { };
 
-			foreach (short item in item3)
+			foreach (short item in shortValues)
 			{
 				if (BitConverter.IsLittleEndian != toLittleEndian)
 				{
@@ -139,11 +139,11 @@ public static class DataTypeConverter
 				value = BitConverter.GetBytes((int)abccValue);
 			}
 		}
-		else if (abccValue is IEnumerable<int> item4)
+		else if (abccValue is IEnumerable<int> intValues)
 		{
 			IEnumerable<byte> dynamicResult = new byte[] { };
 
-			foreach (int item in item4)
+			foreach (int item in intValues)
 			{
 				if (BitConverter.IsLittleEndian != toLittleEndian)
 				{
@@ -170,11 +170,11 @@ public static class DataTypeConverter
 				value = BitConverter.GetBytes((long)abccValue);
 			}
 		}
-		else if (abccValue is IEnumerable<long> item5)
+		else if (abccValue is IEnumerable<long> longValues)
 		{
 			IEnumerable<byte> dynamicResult = new byte[] { };
 
-			foreach (long item in item5)
+			foreach (long item in longValues)
 			{
 				if (BitConverter.IsLittleEndian != toLittleEndian)
 				{
@@ -193,9 +193,9 @@ public static class DataTypeConverter
 		{
 			value = new[] { (byte)abccValue };
 		}
-		else if (abccValue is IEnumerable<byte> item6)
+		else if (abccValue is IEnumerable<byte> byteValues)
 		{
-			value = item6;
+			value = byteValues;
 		}
 		else if (abccValue.GetType() == typeof(ushort))
 		{
@@ -209,11 +209,11 @@ public static class DataTypeConverter
 				value = BitConverter.GetBytes((ushort)abccValue);
 			}
 		}
-		else if (abccValue is IEnumerable<ushort> item7)
+		else if (abccValue is IEnumerable<ushort> ushortValues)
 		{
 			IEnumerable<byte> dynamicResult = new byte[] { };
 
-			foreach (ushort item in item7)
+			foreach (ushort item in ushortValues)
 			{
 				if (BitConverter.IsLittleEndian != toLittleEndian)
 				{
@@ -240,11 +240,11 @@ public static class DataTypeConverter
 				value = BitConverter.GetBytes((uint)abccValue);
 			}
 		}
-		else if (abccValue is IEnumerable<uint> item8)
+		else if (abccValue is IEnumerable<uint> uintValues)
 		{
 			IEnumerable<byte> dynamicResult = new byte[] { };
 
-			foreach (uint item in item8)
+			foreach (uint item in uintValues)
 			{
 				if (BitConverter.IsLittleEndian != toLittleEndian)
 				{
@@ -271,11 +271,11 @@ public static class DataTypeConverter
 				value = BitConverter.GetBytes((ulong)abccValue);
 			}
 		}
-		else if (abccValue is IEnumerable<ulong> item9)
+		else if (abccValue is IEnumerable<ulong> ulongValues)
 		{
 			IEnumerable<byte> dynamicResult = new byte[] { };
 
-			foreach (ulong item in item9)
+			foreach (ulong item in ulongValues)
 			{
 				if (BitConverter.IsLittleEndian != toLittleEndian)
 				{
@@ -298,9 +298,9 @@ public static class DataTypeConverter
 		{
 			value = StringEncoding.GetBytes(new[] { (char)abccValue });
 		}
-		else if (abccValue is IEnumerable<char> item10)
+		else if (abccValue is IEnumerable<char> charValues)
 		{
-			value = StringEncoding.GetBytes(item10.ToArray());
+			value = StringEncoding.GetBytes(charValues.ToArray());
 		}
 		else if (abccValue.GetType() == typeof(float))
 		{
@@ -308,11 +308,11 @@ public static class DataTypeConverter
 				? BitConverter.GetBytes((float)abccValue).Reverse()
 				: BitConverter.GetBytes((float)abccValue);
 		}
-		else if (abccValue is IEnumerable<float> item11)
+		else if (abccValue is IEnumerable<float> floatValues)
 		{
 			IEnumerable<byte> dynamicResult = new byte[] { };
 
-			foreach (float item in item11)
+			foreach (float item in floatValues)
 			{
 				dynamicResult = dynamicResult.Concat(BitConverter.IsLittleEndian != toLittleEndian
 					? BitConverter.GetBytes(item).Reverse()
