@@ -554,7 +554,7 @@ public class Cpc2DataHandler : IDisposable
             {
                 Log.Write(LogLevel.Warning, $"Received unsupported action type: {actionRequest.ActionType} on channel {actionRequest.Channel}. Ignoring.");
             }
-            SendActionAcknowledgement(actionRequest.Channel, 0xFFFE);
+            SendActionAcknowledgement(actionRequest.Channel, Cpc2Actions.ActionUnsupportedErrorAck);
             await SendActionReturnValue(actionRequest, 0);
             return;
         }
@@ -567,7 +567,7 @@ public class Cpc2DataHandler : IDisposable
             {
                 Log.Write(LogLevel.Warning, $"Received action type: {actionRequest.ActionType} on channel {actionRequest.Channel} with no subscribers. Ignoring.");
             }
-            SendActionAcknowledgement(actionRequest.Channel, 0xFFFE);
+            SendActionAcknowledgement(actionRequest.Channel, Cpc2Actions.ActionUnsupportedErrorAck);
             await SendActionReturnValue(actionRequest, 0);
             supportedActions.TryRemove(actionRequest.ActionType, out _);
             return;
@@ -580,7 +580,7 @@ public class Cpc2DataHandler : IDisposable
             {
                 Log.Write(LogLevel.Warning, $"Received action type: {actionRequest.ActionType} on channel {actionRequest.Channel} with out-of-range value: {actionRequest.Value}. Ignoring.");
             }
-            SendActionAcknowledgement(actionRequest.Channel, 0xFFFF);
+            SendActionAcknowledgement(actionRequest.Channel, Cpc2Actions.ActionValueOutOfRangeErrorAck);
             await SendActionReturnValue(actionRequest, 0);
             return;
         }
