@@ -120,8 +120,8 @@ public class FromMachineData
 
             if (mode != null && signalConfiguration.OutputMode != PositionOrSpeedOutputMode.Dual)
             {
-                PositionOrSpeedOutputMode mode2 = signalConfiguration.OutputMode;
-                if (mode != mode2)
+                PositionOrSpeedOutputMode configuredMode = signalConfiguration.OutputMode;
+                if (mode != configuredMode)
                 {
                     mode = signalConfiguration.OutputMode;
                 }

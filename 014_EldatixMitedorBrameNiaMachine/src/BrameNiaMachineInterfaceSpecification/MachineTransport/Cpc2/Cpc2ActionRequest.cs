@@ -2,12 +2,12 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Cpc2;
 
 public class Cpc2ActionRequest
 {
-    public Cpc2ActionRequest(int channel, int actionType, int actionValue, Task? waitForMe = null)
+    public Cpc2ActionRequest(int channel, int actionType, int actionValue, Task? waitForReset = null)
     {
         Channel = channel;
         ActionType = actionType;
         Value = actionValue;
-        WaitForReset = waitForMe ?? Task.CompletedTask;
+        WaitForReset = waitForReset ?? Task.CompletedTask;
     }
 
     public int Channel { get; set; }
