@@ -219,8 +219,6 @@ public class Cpc2DataHandler : IDisposable
 
     private void WriteValueToOutputPacket(byte value, int offset)
     {
-        var isLittleEndianOut = machineConfiguration.MachineMetaData.ByteOrder == PlcCommunicationByteOrder.LittleEndian;
-
         lock (outputPacketLock)
         {
             var data = new byte[] { value };
