@@ -126,12 +126,12 @@ namespace TORRELIO.Abcc.Host.network
                 {
                     stream.WriteByte((byte)adi.DataType);
                     stream.WriteByte(adi.NumberOfElements);
-                    var ordId = BitConverter.GetBytes(Interlocked.Add(ref this.orderId, 1));
+                    var orderIdBytes = BitConverter.GetBytes(Interlocked.Add(ref this.orderId, 1));
                     if (!BitConverter.IsLittleEndian)
                     {
-                        ordId = ordId.Reverse().ToArray();
+                        orderIdBytes = orderIdBytes.Reverse().ToArray();
                     }
-                    stream.Write(ordId, 0, 2);
+                    stream.Write(orderIdBytes, 0, 2);
                     messageBuilder.SetData(stream.ToArray());
                 }
 
@@ -172,12 +172,12 @@ namespace TORRELIO.Abcc.Host.network
                 {
                     stream.WriteByte((byte)adi.DataType);
                     stream.WriteByte(adi.NumberOfElements);
-                    var orderid = BitConverter.GetBytes(Interlocked.Add(ref this.orderId, 1));
+                    var orderIdBytes = BitConverter.GetBytes(Interlocked.Add(ref this.orderId, 1));
                     if (!BitConverter.IsLittleEndian)
                     {
-                        orderid = orderid.Reverse().ToArray();
+                        orderIdBytes = orderIdBytes.Reverse().ToArray();
                     }
-                    stream.Write(orderid, 0, 2);
+                    stream.Write(orderIdBytes, 0, 2);
                     messageBuilder.SetData(stream.ToArray());
                 }
 
