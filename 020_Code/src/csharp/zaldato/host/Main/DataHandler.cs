@@ -346,7 +346,7 @@ namespace TORRELIO.Abcc.Host.abcc
             int transmitLength = eventArgs.ProcessData?.Count ?? (outputList.Any() ? outputList.Max(entry => entry.Offset + entry.Length) : 0);
 
             if (transmitLength > 0) {
-                using var rego = cancellationToken.Register(() => {
+                using var registration = cancellationToken.Register(() => {
                     dataSocket.Close();
                 });
 
@@ -400,7 +400,7 @@ namespace TORRELIO.Abcc.Host.abcc
 
             int messageLength = 2 /* need the leading additional bytes */ + (inputList.Any() ? inputList.Max(item => { return item.Offset + item.Length; }) : 0);
             byte[] receiveMessageBuffer = new byte[messageLength];
-            using var rego = cancellationToken.Register(() => {
+            using var registration = cancellationToken.Register(() => {
                 dataSocket.Close();
             });
 
