@@ -43,9 +43,9 @@ namespace BrameNia.Machine.MazakApiAdapter.ApiClient
                 macroVariables[(short)(macroStart + 2)] = random.Next(1000);
                 macroVariables[(short)(macroStart + 3)] = random.Next(100);
                 macroVariables[(short)(macroStart + 11)] = random.Next(1000);
-                for (int macroAdress = macroStart + 4; macroAdress <= macroStart + 10; macroAdress++)
+                for (int macroAddress = macroStart + 4; macroAddress <= macroStart + 10; macroAddress++)
                 {
-                    macroVariables[(short)(macroAdress)] = random.NextDouble()*1000;
+                    macroVariables[(short)(macroAddress)] = random.NextDouble()*1000;
                 }
                 foreach (var macroVariableRequest in heartbeatSetup.MonitoredMacroVariables)
                 {
