@@ -364,41 +364,41 @@ namespace TORRELIO.Abcc.Host.message
             using (var ms = new MemoryStream(buffer))
             {
                 var builder = new Builder();
-                var value1 = ms.ReadByte();
-                if (value1 < 0)
+                var sourceId = ms.ReadByte();
+                if (sourceId < 0)
                     throw new InvalidDataException(@"Cannot parse data: The message buffer is too short.");
-                builder.SetSourceId((byte)value1);
+                builder.SetSourceId((byte)sourceId);
 
-                var value2 = ms.ReadByte();
-                if (value2 < 0)
+                var destinationObjectId = ms.ReadByte();
+                if (destinationObjectId < 0)
                     throw new InvalidDataException(@"Cannot parse data: The message buffer is too short.");
-                builder.SetDestinationObjectId((byte)value2);
+                builder.SetDestinationObjectId((byte)destinationObjectId);
 
-                var instArray = new byte[2];
-                if (ms.Read(instArray, 0, 2) < 2)
+                var instanceIdBytes = new byte[2];
+                if (ms.Read(instanceIdBytes, 0, 2) < 2)
                     throw new InvalidDataException(@"Cannot parse data: The message buffer is too short.");
                 if (!BitConverter.IsLittleEndian)
-                    Array.Reverse(instArray);
-                builder.SetInstanceId(BitConverter.ToUInt16(instArray, 0));
+                    Array.Reverse(instanceIdBytes);
+                builder.SetInstanceId(BitConverter.ToUInt16(instanceIdBytes, 0));
 
-                var value3 = ms.ReadByte();
-                if (value3 < 0)
+                var flags = ms.ReadByte();
+                if (flags < 0)
                     throw new InvalidDataException(@"Cannot parse data: The message buffer is too short.");
-                builder.SetFlags((byte)value3);
+                builder.SetFlags((byte)flags);
 
                 // first read the data length
-                var value4 = ms.ReadByte();
-                if (value4 < 0)
+                var dataLength = ms.ReadByte();
+                if (dataLength < 0)
                     throw new InvalidDataException(@"Cannot parse data: The message buffer is too short.");
-                var dataLength = new byte[value4];
+                var dataBuffer = new byte[dataLength];
                 var cmdExtBuffer = new byte[2];
                 if (ms.Read(cmdExtBuffer, 0, cmdExtBuffer.Length) < cmdExtBuffer.Length)
                     throw new InvalidDataException(@"Cannot parse data: The message buffer is too short.");
                 builder.SetCmdExt(cmdExtBuffer);
 
-                if (ms.Read(dataLength, 0, dataLength.Length) < dataLength.Length)
+                if (ms.Read(dataBuffer, 0, dataBuffer.Length) < dataBuffer.Length)
                     throw new InvalidDataException(@"Cannot parse data: The message buffer is too short.");
-                builder.SetData(dataLength);
+                builder.SetData(dataBuffer);
 
                 return builder.Build();
             }
