@@ -463,7 +463,7 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Mock
                 SetFromMachineData(valueIndex, actionValue);
             }
 
-            await Task.Delay(IsFastModeEnabled ? 2 * FromMachineDataInterval : 250);
+            await Task.Delay(IsFastModeEnabled ? 2 * FromMachineDataInterval : Cpc1.ActionConstants.ActionHoldTime);
 
             using (fromMachinePacketLock.EnterScope())
             {
@@ -471,7 +471,7 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Mock
                 SetFromMachineData(valueIndex, 0);
             }
 
-            await Task.Delay(IsFastModeEnabled ? 2 * FromMachineDataInterval : 200);
+            await Task.Delay(IsFastModeEnabled ? 2 * FromMachineDataInterval : Cpc1.ActionConstants.ActionResetTime);
         }
 
         public async Task MockAcknowledgedActionAsync(int actionType, int actionValue, int? sendChannel = null)
