@@ -118,9 +118,9 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Data.Cpc2
 
                             resetEvent.Reset();
 
-                            var task = resetEvent.WaitAsync();
+                            var waitForReset = resetEvent.WaitAsync();
 
-                            _ActionSource?.AddData(new Cpc2ActionRequest(Index, actionType, actionValue, task), now);
+                            _ActionSource?.AddData(new Cpc2ActionRequest(Index, actionType, actionValue, waitForReset), now);
                         }
                     }
                 }
