@@ -67,33 +67,33 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Specification.Cpc2
             int readOffset = 10;
             int writeOffset = 2;
 
-            foreach (MachineChannelConfig machine in signalLayout.MachineChannelConfigurations ?? new List<MachineChannelConfig>())
+            foreach (MachineChannelConfig channelConfiguration in signalLayout.MachineChannelConfigurations ?? new List<MachineChannelConfig>())
             {
-                machine.FromMachineOffset = readOffset;
-                machine.ToMachineOffset = writeOffset;
+                channelConfiguration.FromMachineOffset = readOffset;
+                channelConfiguration.ToMachineOffset = writeOffset;
 
                 readOffset += 8;
                 writeOffset += 10;
             }
 
-            foreach (MachineSpindleConfiguration machine in signalLayout.MachineSpindleConfigurations ?? new List<MachineSpindleConfiguration>())
+            foreach (MachineSpindleConfiguration spindleConfiguration in signalLayout.MachineSpindleConfigurations ?? new List<MachineSpindleConfiguration>())
             {
-                machine.FromMachineOffset = readOffset;
+                spindleConfiguration.FromMachineOffset = readOffset;
                 readOffset += 2;
 
-                machine.ToMachineOffset = writeOffset;
+                spindleConfiguration.ToMachineOffset = writeOffset;
                 writeOffset += 2;
             }
 
-            foreach (FromMachineAxisConfiguration machine in signalLayout.FromMachineAxesConfigurations ?? new List<FromMachineAxisConfiguration>())
+            foreach (FromMachineAxisConfiguration axisConfiguration in signalLayout.FromMachineAxesConfigurations ?? new List<FromMachineAxisConfiguration>())
             {
-                machine.MemoryOffset = readOffset;
+                axisConfiguration.MemoryOffset = readOffset;
                 readOffset += 4;
             }
 
-            foreach (ToMachineAuxConfigurationCpc2 machine in signalLayout.ToMachineAuxConfigurations ?? new List<ToMachineAuxConfigurationCpc2>())
+            foreach (ToMachineAuxConfigurationCpc2 auxConfiguration in signalLayout.ToMachineAuxConfigurations ?? new List<ToMachineAuxConfigurationCpc2>())
             {
-                machine.MemoryOffset = writeOffset;
+                auxConfiguration.MemoryOffset = writeOffset;
                 writeOffset += 2;
             }
 
