@@ -152,9 +152,9 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Mock
                 SetFeedOverride(0);
                 var commonRandom = new Random();
 
-                foreach (var ackActionConfigs in Configuration.SignalLayout.ToMachineAcknowledgedActionConfigurations)
+                foreach (var ackActionConfig in Configuration.SignalLayout.ToMachineAcknowledgedActionConfigurations)
                 {
-                    acknowledgedActionChannels.Add(ackActionConfigs.Index, new ActionChannel(ackActionConfigs.Index, ackActionConfigs.AckMemoryOffset));
+                    acknowledgedActionChannels.Add(ackActionConfig.Index, new ActionChannel(ackActionConfig.Index, ackActionConfig.AckMemoryOffset));
                 }
 
                 foreach (var actionConfig in Configuration.SignalLayout.ToMachineActionConfigurations)
@@ -176,33 +176,33 @@ namespace Eldatix.Mitedor.BrameNia.Machine.Mock
                 ActivePositionMode = 0;
 
                 // Create separate collections for Position, Speed, and Mode
-                var positionConfigs = Configuration.SignalLayout.FromMachineActualPositionOrSpeedConfigurations
+                var positionIndices = Configuration.SignalLayout.FromMachineActualPositionOrSpeedConfigurations
                     .Where(c => c.OutputMode == PositionOrSpeedOutputMode.Position)
                     .Select(p => p.Index)
                     .OrderBy(p => p);
 
-                var speedConfigs = Configuration.SignalLayout.FromMachineActualPositionOrSpeedConfigurations
+                var speedIndices = Configuration.SignalLayout.FromMachineActualPositionOrSpeedConfigurations
                     .Where(c => c.OutputMode == PositionOrSpeedOutputMode.Speed)
                     .Select(p => p.Index)
                     .OrderBy(p => p);
 
-                var modeConfigs = Configuration.SignalLayout.FromMachineActualPositionOrSpeedConfigurations
+                var modeIndices = Configuration.SignalLayout.FromMachineActualPositionOrSpeedConfigurations
                     .Where(c => c.OutputMode == PositionOrSpeedOutputMode.Dual)
                     .Select(p => p.Index)
                     .OrderBy(p => p);
 
                 // Set ActivePositionMode based on configurations
-                foreach (var positionIndex in positionConfigs)
+                foreach (var positionIndex in positionIndices)
                 {
                     ActivePositionMode |= (1 << (positionIndex - 1));
                 }
 
-                foreach (var modeIndex in modeConfigs)
+                foreach (var modeIndex in modeIndices)
                 {
                     ActivePositionMode |= (1 << (modeIndex - 1));
                 }
 
-                foreach (var speedIndex in speedConfigs)
+                foreach (var speedIndex in speedIndices)
                 {
                     ActivePositionMode &= ~(1 << (speedIndex - 1));
                 }
