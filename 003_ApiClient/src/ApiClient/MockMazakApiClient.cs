@@ -93,8 +93,7 @@ namespace BrameNia.Machine.MazakApiAdapter.ApiClient
                 return null;
             }
 
-            MazakRRegister mazakRRegister;
-            var result = mazakRRegister = new MazakRRegister
+            var mazakRRegister = new MazakRRegister
             {
                 StartAddress = rRegisterRequest.StartAddress,
                 RRegisters = new short[rRegisterRequest.EndAddress.Value - rRegisterRequest.StartAddress.Value + 1]
@@ -103,7 +102,7 @@ namespace BrameNia.Machine.MazakApiAdapter.ApiClient
             {
                 mazakRRegister[address] = mockRRegister[address];
             }
-            return result;
+            return mazakRRegister;
         }
 
         public bool SetRRegister(MazakRRegister rRegister)
