@@ -13,25 +13,25 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Co
 {
     public partial class ReportCompareViewer
     {
-        private async Task DeleteLastDisplayed()
+        private async Task ExportSelectedDataModels()
         {
             if (_selectedDataModelIds.Any())
             {
-                var dataModelsToRemove = DataModels
+                var filePathsToExport = DataModels
                     .Where(dm => dm != null && _selectedDataModelIds.Contains(dm.Id.ToString()))
                     .Select(dm => dm.FilePath)
                     .Where(fp => !string.IsNullOrWhiteSpace(fp))
                     .ToList();
 
-                var numFilesToDelete = dataModelsToRemove.Count;
+                var numFilesToExport = filePathsToExport.Count;
 
-                if (numFilesToDelete == 0)
+                if (numFilesToExport == 0)
                     return;
 
-                if (numFilesToDelete == 1)
-                    await FileExporter.ExportFileAsync(dataModelsToRemove.First(), openFolder: false);
+                if (numFilesToExport == 1)
+                    await FileExporter.ExportFileAsync(filePathsToExport.First(), openFolder: false);
                 else
-                    await FileExporter.ExportFilesAsync(dataModelsToRemove);
+                    await FileExporter.ExportFilesAsync(filePathsToExport);
 
                 _selectedDataModelIds.Clear();
                 _lastSelectedDataModelId = null;

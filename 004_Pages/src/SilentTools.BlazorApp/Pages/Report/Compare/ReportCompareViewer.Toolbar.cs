@@ -18,7 +18,7 @@ public partial class ReportCompareViewer
             case "remove": await RemoveSelectedDataModels(); break;
             case "undo": await OnUndoClicked(); break;
             case "redo": await OnRedoClicked(); break;
-            case "export": await DeleteLastDisplayed(); break;
+            case "export": await ExportSelectedDataModels(); break;
             case "outlier": await RunClusteringAndDisplayAsync(); break;
             case "reference": await GenerateReferenceAsync(); break;
         }
