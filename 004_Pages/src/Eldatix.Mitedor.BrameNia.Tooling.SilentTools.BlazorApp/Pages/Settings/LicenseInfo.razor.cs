@@ -18,7 +18,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings
             builder.OpenComponent<Blazor.Components.Tile>(0);
             builder.AddComponentParameter(1, "CssClass", "place-settings-LicenseInformation");
             builder.AddComponentParameter(2, "Title", (string)R["Settings_WidgetLicense.Title"]);
-            builder.AddAttribute(3, "ChildContent", (RenderFragment)ask);
+            builder.AddAttribute(3, "ChildContent", (RenderFragment)BuildTileContent);
             builder.CloseComponent();
         }
 
@@ -35,7 +35,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings
 
         private string Unit => DaysLeftLicense <= 365 ? string.Empty : "+";
 
-        private void ask(RenderTreeBuilder builder)
+        private void BuildTileContent(RenderTreeBuilder builder)
         {
             if (License == null) { Not_ready(builder); return; }
             if (License.IsPerpetual) { Perpetual(builder); return; }
