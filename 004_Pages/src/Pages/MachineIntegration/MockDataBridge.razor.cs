@@ -66,7 +66,7 @@ public partial class MockDataBridge : SubscribingComponent
             return;
         }
 
-        var temp = 0;
+        var positionModeMask = 0;
 
         foreach (var kvp in axisModes)
         {
@@ -76,11 +76,11 @@ public partial class MockDataBridge : SubscribingComponent
                 {
                     if (mode == PositionOrSpeedOutputMode.Position)
                     {
-                        temp |= (1 << (kvp.Key - 1));
+                        positionModeMask |= (1 << (kvp.Key - 1));
                     }
                     else
                     {
-                        temp &= ~(1 << (kvp.Key - 1));
+                        positionModeMask &= ~(1 << (kvp.Key - 1));
                     }
                 }
             }
@@ -89,8 +89,8 @@ public partial class MockDataBridge : SubscribingComponent
         if (IsMockDataBridgeEnabled)
         {
             IsSendingUnacknowledgedAction = true;
-            MachineManagerCpc1.MockDataBridge.SetActivePositionMode(temp);
-            await MachineManagerCpc1.MockDataBridge.MockUnacknowledgedActionAsync(17, temp, sendChannel);
+            MachineManagerCpc1.MockDataBridge.SetActivePositionMode(positionModeMask);
+            await MachineManagerCpc1.MockDataBridge.MockUnacknowledgedActionAsync(17, positionModeMask, sendChannel);
             IsSendingUnacknowledgedAction = false;
         }
     }
