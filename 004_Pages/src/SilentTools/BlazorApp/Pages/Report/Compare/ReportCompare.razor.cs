@@ -213,9 +213,7 @@ public partial class ReportCompareViewer : SubscribingComponent, IAsyncDisposabl
                     .Where(tuple => tuple.dataModel != null)
                     .Select(async tuple =>
                     {
-                        var result = await ProcessDataModelAsync(Guid.Parse(dataTypeDisplayConfig.DataTypeId), baseTimeStamps, tuple.dataModel!, tuple.index, progressIncrement, progressLock, dataTypeDisplayConfig.IsDisplayAbsoluteValues);
-
-                        return result;
+                        return await ProcessDataModelAsync(Guid.Parse(dataTypeDisplayConfig.DataTypeId), baseTimeStamps, tuple.dataModel!, tuple.index, progressIncrement, progressLock, dataTypeDisplayConfig.IsDisplayAbsoluteValues);
                     })))
                 .Where(result => result.ResampledData is { Count: > 0 }
                               && result.MinValue.HasValue
