@@ -109,8 +109,8 @@ public partial class ReportCompareViewer : SubscribingComponent, IAsyncDisposabl
 
         // JS INIT (TimeLabels)
         var baseTimeStamps = new long[DefaultSampleCount];
-        var distants = (int)maxDuration / DefaultSampleCount;
-        for (int i = 0; i < baseTimeStamps.Length; i++) baseTimeStamps[i] = (long)i * distants;
+        var sampleInterval = (int)maxDuration / DefaultSampleCount;
+        for (int i = 0; i < baseTimeStamps.Length; i++) baseTimeStamps[i] = (long)i * sampleInterval;
 
         try { await _jsModule.InvokeVoidAsync("TimeManager.set", baseTimeStamps); } catch { }
 
