@@ -148,28 +148,28 @@ public partial class ReportViewer : SubscribingComponent, IAsyncDisposable
                 displayedDataSeries.Add(new ReportDataSerie((string)R["LiveView_WidgetTemperature.Title"], "41b00061-2d9e-4438-8f6a-1491d6f12611", new ReportColor(160, 140, 100, 1), UnitType.Temperature, true, 0, false));
 
 
-                int z = 0;
+                int dataSeriesIndex = 0;
 
                 foreach (var d in _dataModel.DataDescriptions.Where((DataDescription dd) => dd.DataTypeId is not null &&
                     dd.DataTypeId == Guid.Parse("ea9da2c8-ab55-4a3f-8d1e-b31e35105715"))
                 )
                 {
                     string name = d.Description is null ? string.Empty : d.Description;
-                    displayedDataSeries.Add(new ReportDataSerie(name, "ea9da2c8-ab55-4a3f-8d1e-b31e35105715", new ReportColor(255, 255, 255, 1), UnitType.Length, false, z++, false));
+                    displayedDataSeries.Add(new ReportDataSerie(name, "ea9da2c8-ab55-4a3f-8d1e-b31e35105715", new ReportColor(255, 255, 255, 1), UnitType.Length, false, dataSeriesIndex++, false));
                 }
-                z = 0;
+                dataSeriesIndex = 0;
                 foreach (var d in _dataModel.DataDescriptions.Where((DataDescription dd) => dd.DataTypeId is not null &&
                     dd.DataTypeId == Guid.Parse("9d5e1d78-827f-4902-ae2d-5775453987bb")))
                 {
                     string name = d.Description is null ? string.Empty : d.Description;
-                    displayedDataSeries.Add(new ReportDataSerie(name, "9d5e1d78-827f-4902-ae2d-5775453987bb", new ReportColor(255, 127, 127, 1), UnitType.Unknown, false, z++, false));
+                    displayedDataSeries.Add(new ReportDataSerie(name, "9d5e1d78-827f-4902-ae2d-5775453987bb", new ReportColor(255, 127, 127, 1), UnitType.Unknown, false, dataSeriesIndex++, false));
                 }
-                z = 0;
+                dataSeriesIndex = 0;
                 foreach (var d in _dataModel.DataDescriptions.Where((DataDescription dd) => dd.DataTypeId is not null &&
                     dd.DataTypeId == Guid.Parse("a6325034-1e18-4244-b06e-bd3b3eedbd32")))
                 {
                     string name = d.Description is null ? string.Empty : d.Description;
-                    displayedDataSeries.Add(new ReportDataSerie(name, "a6325034-1e18-4244-b06e-bd3b3eedbd32", new ReportColor(127, 255, 127, 1), UnitType.Unknown, false, z++, false));
+                    displayedDataSeries.Add(new ReportDataSerie(name, "a6325034-1e18-4244-b06e-bd3b3eedbd32", new ReportColor(127, 255, 127, 1), UnitType.Unknown, false, dataSeriesIndex++, false));
                 }
 
 
