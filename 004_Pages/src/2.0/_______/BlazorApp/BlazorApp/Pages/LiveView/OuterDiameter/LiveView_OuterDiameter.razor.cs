@@ -596,9 +596,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.LiveView.
             }
             currentPresetIndex = selectedPresetIndex;
 
-            if (CurrentTool is SilentToolsRepresentation cutColorsRepresentation && cutColorsRepresentation.GetCurrentProcessPresetIndex() != currentPresetIndex)
+            if (CurrentTool is SilentToolsRepresentation silentToolsRepresentation && silentToolsRepresentation.GetCurrentProcessPresetIndex() != currentPresetIndex)
             {
-                await cutColorsRepresentation.SaveCurrentProcessPresetIndexAsync(currentPresetIndex);
+                await silentToolsRepresentation.SaveCurrentProcessPresetIndexAsync(currentPresetIndex);
             }
             CurrentPresetName = CurrentPreset.Name;
 
