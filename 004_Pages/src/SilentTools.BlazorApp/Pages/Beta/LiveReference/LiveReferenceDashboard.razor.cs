@@ -216,9 +216,9 @@ public partial class LiveReferenceDashboard
             return;
         }
 
-        if (CurrentTool is JalvonoRepresentation wertnerRepresentation)
+        if (CurrentTool is JalvonoRepresentation jalvonoRepresentation)
         {
-            SubscribeJalvonoData(wertnerRepresentation);
+            SubscribeJalvonoData(jalvonoRepresentation);
 
             return;
         }
