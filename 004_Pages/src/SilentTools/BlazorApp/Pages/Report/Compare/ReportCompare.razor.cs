@@ -109,8 +109,8 @@ public partial class ReportCompareViewer : SubscribingComponent, IAsyncDisposabl
 
         // JS INIT (TimeLabels)
         var baseTimeStamps = new long[DefaultSampleCount];
-        var distants = (int)maxDuration / DefaultSampleCount;
-        for (int i = 0; i < baseTimeStamps.Length; i++) baseTimeStamps[i] = (long)i * distants;
+        var sampleInterval = (int)maxDuration / DefaultSampleCount;
+        for (int i = 0; i < baseTimeStamps.Length; i++) baseTimeStamps[i] = (long)i * sampleInterval;
 
         try { await _jsModule.InvokeVoidAsync("TimeManager.set", baseTimeStamps); } catch { }
 
@@ -213,9 +213,7 @@ public partial class ReportCompareViewer : SubscribingComponent, IAsyncDisposabl
                     .Where(tuple => tuple.dataModel != null)
                     .Select(async tuple =>
                     {
-                        var result = await ProcessDataModelAsync(Guid.Parse(dataTypeDisplayConfig.DataTypeId), baseTimeStamps, tuple.dataModel!, tuple.index, progressIncrement, progressLock, dataTypeDisplayConfig.IsDisplayAbsoluteValues);
-
-                        return result;
+                        return await ProcessDataModelAsync(Guid.Parse(dataTypeDisplayConfig.DataTypeId), baseTimeStamps, tuple.dataModel!, tuple.index, progressIncrement, progressLock, dataTypeDisplayConfig.IsDisplayAbsoluteValues);
                     })))
                 .Where(result => result.ResampledData is { Count: > 0 }
                               && result.MinValue.HasValue
