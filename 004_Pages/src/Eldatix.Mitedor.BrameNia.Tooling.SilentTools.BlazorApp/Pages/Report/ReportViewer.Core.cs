@@ -19,7 +19,7 @@ using Math = System.Math;
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report;
 
 // The parameters, state, life cycle, point-of-interest handling and the view of the report viewer, against the data model of
-// Eldatix.Mitedor.BrameNia.Tooling.DataModel (the copy in src/sources/… is written against another data model and stays out).
+// Eldatix.Mitedor.BrameNia.Tooling.DataModel (the copy in ReportViewer.SignalGroupModel.razor.cs is written against another data model and stays out).
 public partial class ReportViewer
 {
     [Inject]

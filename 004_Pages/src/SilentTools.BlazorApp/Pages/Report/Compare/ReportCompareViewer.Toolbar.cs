@@ -2,7 +2,7 @@ using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 
 namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report.Compare;
 
-// The toolbar and the display-field list of the compare view. The copy in src/Pages/Report/Compare/ReportCompareViewer.razor.cs
+// The toolbar and the display-field list of the compare view. The copy in ReportCompareViewer.GraphZoomToolbar.razor.cs
 // is written against another graph and cut data model (Graph, ZoomData, CutData, LoaderRegistry) and stays out.
 public partial class ReportCompareViewer
 {
