@@ -143,19 +143,19 @@ public class BluetoothLEDeviceWatcher : DeviceWatcher
             return;
 
         var name = eventArgs.Advertisement.LocalName;
-        var man = eventArgs.Advertisement.GetManufacturerDataByCompanyId(Convert.ToUInt16("0x07EF", 16));
+        var manufacturerData = eventArgs.Advertisement.GetManufacturerDataByCompanyId(Convert.ToUInt16("0x07EF", 16));
 
-        if (man == null || man.Count == 0)
+        if (manufacturerData == null || manufacturerData.Count == 0)
             return;
 
         // To compare default BT app values
-        var boardval = BitConverter.GetBytes(eventArgs.BluetoothAddress).Reverse().ToArray();
+        var bluetoothAddressBytes = BitConverter.GetBytes(eventArgs.BluetoothAddress).Reverse().ToArray();
         var value = eventArgs.RawSignalStrengthInDBm;
         var time = eventArgs.Timestamp;
         var servicecount = eventArgs.Advertisement.ServiceUuids.Count;
         var manf = eventArgs.Advertisement.ManufacturerData.Count;
         var datasec = eventArgs.Advertisement.DataSections;
-        Log.Write(LogLevel.Information, "{0}  BT: {1}", name, boardval.ToOutputString());
+        Log.Write(LogLevel.Information, "{0}  BT: {1}", name, bluetoothAddressBytes.ToOutputString());
     }
     
     protected override void StartImplemented()
