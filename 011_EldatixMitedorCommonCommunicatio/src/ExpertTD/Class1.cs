@@ -102,7 +102,7 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
         if (Log.CheckLogLevel(LogLevel.Information))
             Log.Write(LogLevel.Information, "Pairing with: {0} ({1}). Got {2} pinCodes as parm", Name, Id, pinCodes?.Length ?? 0);
 
-        int _pinCodeIndex = 0;
+        int pinCodeIndex = 0;
 
         if (pinCodes == null || pinCodes.Length == 0)
         {
@@ -131,7 +131,7 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
             cancellationToken.ThrowIfCancellationRequested();
             var pairResult = await device.DeviceInformation.Pairing.Custom.PairAsync(kinds, DevicePairingProtectionLevel.EncryptionAndAuthentication);
             if (Log.CheckLogLevel(LogLevel.Information))
-                Log.Write(LogLevel.Information, "Pairing result: {0} - _pinCodeIndex:{1}", pairResult.Status, _pinCodeIndex);
+                Log.Write(LogLevel.Information, "Pairing result: {0} - _pinCodeIndex:{1}", pairResult.Status, pinCodeIndex);
 
             if (Log.CheckLogLevel(LogLevel.Information))
                 Log.Write(LogLevel.Information, "Was secure connection used for pairing: {0}", device.WasSecureConnectionUsedForPairing);
@@ -147,7 +147,7 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
             {
                 await UnpairAsync();
             }
-        } while (!IsPaired && ++_pinCodeIndex < pinCodes.Length);
+        } while (!IsPaired && ++pinCodeIndex < pinCodes.Length);
 
         device.DeviceInformation.Pairing.Custom.PairingRequested -= PairingHandler;
 
@@ -172,8 +172,8 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
                 case DevicePairingKinds.ProvidePin:
                     Windows.Foundation.Deferral? deferral2 = args.GetDeferral();
                     if (Log.CheckLogLevel(LogLevel.Information))
-                        Log.Write(LogLevel.Information, "Try pairing with pin code #{0}", _pinCodeIndex);
-                    args.Accept(pinCodes[_pinCodeIndex]);
+                        Log.Write(LogLevel.Information, "Try pairing with pin code #{0}", pinCodeIndex);
+                    args.Accept(pinCodes[pinCodeIndex]);
                     deferral2.Complete();
                     break;
             }
@@ -477,10 +477,10 @@ public class BluetoothLEConnectableDevice : RadioConnectableDevice, IPairable, I
 
         if (deviceInformation.Properties.TryGetValue("System.Devices.Aep.SignalStrength", out var signalStrength))
         {
-            double abs_value;
-            if (signalStrength != null && double.TryParse(signalStrength.ToString(), out abs_value))
+            double signalStrengthValue;
+            if (signalStrength != null && double.TryParse(signalStrength.ToString(), out signalStrengthValue))
             {
-                SignalStrength = abs_value;
+                SignalStrength = signalStrengthValue;
             }
         }
 
