@@ -345,10 +345,10 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs
             return string.Empty;
         }
 
-        private bool Equals(double foo, double bar, int precision = 2)
+        private bool Equals(double value, double other, int precision = 2)
         {
-            var treshold = Math.Pow(10, -precision); // Allow precision of two decimals by default
-            return Math.Abs(foo - bar) < treshold;
+            var threshold = Math.Pow(10, -precision); // Allow precision of two decimals by default
+            return Math.Abs(value - other) < threshold;
         }
         private void SetNewPartitions()
         {
