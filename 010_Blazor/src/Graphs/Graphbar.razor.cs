@@ -293,14 +293,12 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs
                 if (clickedItemIndex == -1)
                 {
                     partition = GraphPartitions.Last();
-                    var newstart = Common.Math.NumberOperations.SetBetween(partition.Start + (prevYPosition - yPosition) / 10, 0, partition.End);
-                    partition.Start = newstart;
+                    partition.Start = Common.Math.NumberOperations.SetBetween(partition.Start + (prevYPosition - yPosition) / 10, 0, partition.End);
                 }
                 else if (clickedItemIndex == GraphPartitions.First().Index)
                 {
                     partition = GraphPartitions.First();
-                    var newstart = Common.Math.NumberOperations.SetBetween(partition.End + (prevYPosition - yPosition) / 10, partition.Start, 100);
-                    partition.End = newstart;
+                    partition.End = Common.Math.NumberOperations.SetBetween(partition.End + (prevYPosition - yPosition) / 10, partition.Start, 100);
                 }
                 else
                 {
