@@ -110,7 +110,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Navigation
                     Log.Write(LogLevel.Debug, "Number of top menu items: {0}", fitsLength);
                 }
 
-                var array = new List<INavMenuItem>();
+                var visibleItems = new List<INavMenuItem>();
                 if (fitsLength < topMenuItemsArray.Where(mi => mi.ItemType != NavMenuItemType.Separator).Count()) 
                 {
                     // 3. No fit: the last visible place is converted to a more group item
@@ -120,7 +120,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Navigation
                     int index = 0;
                     for (var separatorsNumber = 0; index < fitsLength + separatorsNumber; index++)
                     {
-                        array.Add(topMenuItemsArray[index]);
+                        visibleItems.Add(topMenuItemsArray[index]);
                         if (topMenuItemsArray[index].ItemType == NavMenuItemType.Separator)
                         {
                             separatorsNumber++;
@@ -128,35 +128,35 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Navigation
                     }
 
                     // Array that contains more group items
-                    var arrayMore = new List<INavMenuItem>();
+                    var moreItems = new List<INavMenuItem>();
 
                     // 3.3 Move remaining items to the more group items
                     for (; index < topMenuItemsArray.Length; index++)
                     {
                         var item = topMenuItemsArray[index];
-                        arrayMore.Add(item);
+                        moreItems.Add(item);
 
                         // If the item is the current or the recently visited item, try to add it in the visible area of the nav bar.
                         // If there is no space, it stays in the more group.
                         if (item is NavMenuLink link)
                         {
-                            var isLegacyMenuItem = navigationManager.ToBaseRelativePath(navigationManager.Uri) == link.HrefLink;
+                            var isCurrentMenuItem = navigationManager.ToBaseRelativePath(navigationManager.Uri) == link.HrefLink;
 
-                            var isLastMenuItem = !string.IsNullOrEmpty(lastUri) && navigationManager.ToBaseRelativePath(lastUri) == link.HrefLink;
+                            var isLastVisitedMenuItem = !string.IsNullOrEmpty(lastUri) && navigationManager.ToBaseRelativePath(lastUri) == link.HrefLink;
 
-                            if (array.Count > 0 && (isLegacyMenuItem || isLastMenuItem))
+                            if (visibleItems.Count > 0 && (isCurrentMenuItem || isLastVisitedMenuItem))
                             {
-                                var previousLastUriArrayMoreItem = array.Last();
+                                var lastVisibleItem = visibleItems.Last();
 
-                                if (previousLastUriArrayMoreItem is NavMenuLink previousLink && navigationManager.ToBaseRelativePath(navigationManager.Uri) != previousLink.HrefLink)
+                                if (lastVisibleItem is NavMenuLink previousLink && navigationManager.ToBaseRelativePath(navigationManager.Uri) != previousLink.HrefLink)
                                 {
-                                    arrayMore.Insert(0, previousLastUriArrayMoreItem);
-                                    array.Remove(previousLastUriArrayMoreItem);
+                                    moreItems.Insert(0, lastVisibleItem);
+                                    visibleItems.Remove(lastVisibleItem);
 
-                                    array.Add(item);
-                                    arrayMore.Remove(item);
+                                    visibleItems.Add(item);
+                                    moreItems.Remove(item);
 
-                                    if (!isLastMenuItem)
+                                    if (!isLastVisitedMenuItem)
                                     {
                                         // This is to prevent the resetting of the last uri when bootstrapping the page
                                         lastUri = navigationManager.Uri;
@@ -166,15 +166,15 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Navigation
                         }
                     }
 
-                    array.Add(new NavMenuGroup(string.Empty, "more_horiz", NavMenuGroupType.OverflowItems, arrayMore.ToArray()));
+                    visibleItems.Add(new NavMenuGroup(string.Empty, "more_horiz", NavMenuGroupType.OverflowItems, moreItems.ToArray()));
                 } 
                 else
                 {
-                    array.AddRange(topMenuItemsArray);
+                    visibleItems.AddRange(topMenuItemsArray);
                 }
 
                 int keyIndex = 0;
-                topMenuItems = array.ToDictionary(nmi => new SnakeIndex(keyIndex++));
+                topMenuItems = visibleItems.ToDictionary(nmi => new SnakeIndex(keyIndex++));
                 bottomMenuItems = bottomMenuItemsArray.ToDictionary(nmi => new SnakeIndex(keyIndex++));
 
                 ActiveSnakeId = topMenuItems.Concat(bottomMenuItems).ToDictionary(kv => kv.Key, kv => kv.Value).GetSnakeIndexFromRelativeUri(navigationManager.ToBaseRelativePath(navigationManager.Uri));
