@@ -45,7 +45,7 @@ public static class Color
 
     // HEX VALUES BASED ON VARIABLES
     public static string gray_100_HEX { get; } = "#f8f9fa";
-    public static string gray_200HEXR { get; } = "#f8f9fa";
+    public static string gray_200_HEX { get; } = "#f8f9fa";
     public static string gray_300_HEX { get; } = "#b1b0af";
     public static string gray_400_HEX { get; } = "#81807e";
     public static string gray_500_HEX { get; } = "#727170";
