@@ -37,8 +37,7 @@ public static class HelpslideMarkdownRazor
         }
 
         // Construct the final string
-        string constructedSection = part1 + cleanedCleanSection + part2 + images + part3;
-        return (MarkupString)constructedSection;
+        return (MarkupString)(part1 + cleanedCleanSection + part2 + images + part3);
     }
 
     private static (string, string) ImgExtractor(string Section, string Images = "")
