@@ -48,7 +48,7 @@ public class FormRadioEnum<TEnum> : ComponentBase where TEnum : struct, Enum
                     optionsBuilder.CloseComponent();
                     optionsBuilder.AddMarkupContent(19, "\r\n\t\t\t\t");
                     optionsBuilder.OpenElement(20, "label");
-                    optionsBuilder.AddAttribute(21, "for", (object)option);
+                    optionsBuilder.AddAttribute(21, "for", option);
                     optionsBuilder.AddAttribute(22, "class", "form-check-label");
                     optionsBuilder.AddContent(23, (string)R[EnumExtensions.GetDescription(option)]);
                     optionsBuilder.CloseElement();

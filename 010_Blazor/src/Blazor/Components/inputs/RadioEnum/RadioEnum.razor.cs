@@ -44,7 +44,7 @@ public class RadioEnum<TEnum> : ComponentBase where TEnum : struct, Enum
                 optionsBuilder.CloseComponent();
                 optionsBuilder.AddMarkupContent(16, "\r\n            ");
                 optionsBuilder.OpenElement(17, "label");
-                optionsBuilder.AddAttribute(18, "for", (object)option);
+                optionsBuilder.AddAttribute(18, "for", option);
                 optionsBuilder.AddAttribute(19, "class", "form-check-label");
                 optionsBuilder.AddContent(20, (string)R[EnumExtensions.GetDescription(option)]);
                 optionsBuilder.CloseElement();
