@@ -84,8 +84,8 @@ public partial class HelpSlideMarkdownRender : ComponentBase
         {
             value = InsertReferencedMarkdown(value, markdownFinder);
             value = InsertLanguageStrings(value, R);
-            var htmlTooltip = Markdig.Markdown.ToHtml(value, new MarkdownPipelineBuilder().UseAdvancedExtensions().Build());
-            return (MarkupString)HtmlSanitizer.Sanitize(htmlTooltip);
+            var html = Markdig.Markdown.ToHtml(value, new MarkdownPipelineBuilder().UseAdvancedExtensions().Build());
+            return (MarkupString)HtmlSanitizer.Sanitize(html);
         }
         else
         {
