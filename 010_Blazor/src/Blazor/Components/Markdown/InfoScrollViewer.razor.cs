@@ -40,10 +40,10 @@ public partial class InfoScrollViewer : SubscribingComponent
             potentialPaths.Add(rootDirectory + ".help." + assemblyFilePath + ".md");
         }
 
-        string[] resource = assembly.GetManifestResourceNames();
+        string[] resourceNames = assembly.GetManifestResourceNames();
         foreach (var path in potentialPaths)
         {
-            if (resource.Contains(path))
+            if (resourceNames.Contains(path))
             {
                 using var stream = assembly.GetManifestResourceStream(path);
                 if (stream != null)
