@@ -159,8 +159,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs
             {
                 _Value = Value;
                 cappedValue = Common.Math.NumberOperations.SetBetween(Value, 0, 1);
-                var map = Common.Math.NumberOperations.Map(Common.Math.NumberOperations.SetBetween(cappedValue * 100, minStart, maxEnd), minStart, maxEnd, 0, 100);
-                GraphBarValueString = map.ToString("F1", CultureInfo.InvariantCulture);
+                GraphBarValueString = Common.Math.NumberOperations.Map(Common.Math.NumberOperations.SetBetween(cappedValue * 100, minStart, maxEnd), minStart, maxEnd, 0, 100).ToString("F1", CultureInfo.InvariantCulture);
             }
 
             if (!Equals(MarkerPercentageValue, _MarkerPercentageValue, 4))
