@@ -159,8 +159,7 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs
             {
                 _Value = Value;
                 cappedValue = Common.Math.NumberOperations.SetBetween(Value, 0, 1);
-                var map = Common.Math.NumberOperations.Map(Common.Math.NumberOperations.SetBetween(cappedValue * 100, minStart, maxEnd), minStart, maxEnd, 0, 100);
-                GraphBarValueString = map.ToString("F1", CultureInfo.InvariantCulture);
+                GraphBarValueString = Common.Math.NumberOperations.Map(Common.Math.NumberOperations.SetBetween(cappedValue * 100, minStart, maxEnd), minStart, maxEnd, 0, 100).ToString("F1", CultureInfo.InvariantCulture);
             }
 
             if (!Equals(MarkerPercentageValue, _MarkerPercentageValue, 4))
@@ -293,14 +292,12 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs
                 if (clickedItemIndex == -1)
                 {
                     partition = GraphPartitions.Last();
-                    var newstart = Common.Math.NumberOperations.SetBetween(partition.Start + (prevYPosition - yPosition) / 10, 0, partition.End);
-                    partition.Start = newstart;
+                    partition.Start = Common.Math.NumberOperations.SetBetween(partition.Start + (prevYPosition - yPosition) / 10, 0, partition.End);
                 }
                 else if (clickedItemIndex == GraphPartitions.First().Index)
                 {
                     partition = GraphPartitions.First();
-                    var newstart = Common.Math.NumberOperations.SetBetween(partition.End + (prevYPosition - yPosition) / 10, partition.Start, 100);
-                    partition.End = newstart;
+                    partition.End = Common.Math.NumberOperations.SetBetween(partition.End + (prevYPosition - yPosition) / 10, partition.Start, 100);
                 }
                 else
                 {
@@ -345,10 +342,10 @@ namespace Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs
             return string.Empty;
         }
 
-        private bool Equals(double foo, double bar, int precision = 2)
+        private bool Equals(double value, double other, int precision = 2)
         {
-            var treshold = Math.Pow(10, -precision); // Allow precision of two decimals by default
-            return Math.Abs(foo - bar) < treshold;
+            var threshold = Math.Pow(10, -precision); // Allow precision of two decimals by default
+            return Math.Abs(value - other) < threshold;
         }
         private void SetNewPartitions()
         {
