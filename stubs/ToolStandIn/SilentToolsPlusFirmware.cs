@@ -132,10 +132,10 @@ internal class SilentToolsPlusFirmware
                     break;
 #pragma warning restore CS0618
                 case PacketType.ApplicationData:
-                    if (Find(packet.Header.Destination) is { } module2 && module2.Answer(packet.Data, Now) is { } answer)
+                    if (Find(packet.Header.Destination) is { } addressed && addressed.Answer(packet.Data, Now) is { } answer)
                     {
-                        Send(module2, packet.Header.Source, PacketType.ApplicationData, answer);
-                        if (module2 == root && answer is [(byte)DataType.Response, (byte)CommonCommand.Reboot, ..])
+                        Send(addressed, packet.Header.Source, PacketType.ApplicationData, answer);
+                        if (addressed == root && answer is [(byte)DataType.Response, (byte)CommonCommand.Reboot, ..])
                         {
                             root.Restart();
                             // Not on the link's own thread: ending the link waits for it.
