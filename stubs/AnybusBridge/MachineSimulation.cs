@@ -17,7 +17,7 @@ public sealed class MachineSimulation(MachineConfiguration configuration, TextWr
     private readonly Dictionary<int, int> acknowledgements = new();
     private readonly Dictionary<int, double> feedOverrides = new(), speedOverrides = new();
     // The machine's acknowledged action (a ping, action type 1): requested, acknowledged by the host, reset, acknowledgement reset.
-    private const int Ping = 1, ActiveToolId = 2, ActionPeriod = 20;
+    private const int ActionPeriod = 20;
     private bool isPingRequested;
     private double nextPing = ActionPeriod / 4;
 
@@ -72,7 +72,7 @@ public sealed class MachineSimulation(MachineConfiguration configuration, TextWr
         foreach (var action in layout.FromMachineActionConfigurations.Take(1))
         {
             bool isReporting = t % ActionPeriod is > ActionPeriod / 2 and < ActionPeriod / 2 + 0.5;
-            Put(area, action.TypeMemoryOffset, (isReporting ? ActiveToolId : 0).EnsureEndianness(isLittleEndian));
+            Put(area, action.TypeMemoryOffset, (isReporting ? PredefinedActions.ActiveToolId : 0).EnsureEndianness(isLittleEndian));
             Put(area, action.ValueMemoryOffset, (isReporting ? 1 + (int)(t / ActionPeriod) % 12 : 0).EnsureEndianness(isLittleEndian));
         }
 
@@ -86,7 +86,7 @@ public sealed class MachineSimulation(MachineConfiguration configuration, TextWr
                     (isPingRequested, nextPing) = (true, double.MaxValue);
                     output.WriteLine($"Machine pings the host on its acknowledged action channel {action.Index}.");
                 }
-                Put(area, action.TypeMemoryOffset, (isPingRequested ? Ping : 0).EnsureEndianness(isLittleEndian));
+                Put(area, action.TypeMemoryOffset, (isPingRequested ? PredefinedActions.Ping : 0).EnsureEndianness(isLittleEndian));
             }
         }
 
