@@ -1,5 +1,5 @@
 // Stands in for the Anybus NetBridge fieldbus bridge device (with the ABCC fieldbus module mounted on it), which can't be
-// had here. It answers the TORRELIO host library (008, 015, 020, 021) as the device does: the bridge command channel
+// had here. It answers the TORRELIO host library (TORRELIO.Abcc.Host) as the device does: the bridge command channel
 // (TCP, AbccBridgeBuilder.DefaultBridgeCommandChannelRemotePort 2000: the bridge, ABCC message, ABCC IO data, LED and
 // statistics objects, the heartbeat, and its own calls into the host's local ABCC object 0xFE), the ABCC message channel
 // (TCP, the port the host sets, 2001: the Anybus and network objects, the ADI mapping) and the process data (UDP, the

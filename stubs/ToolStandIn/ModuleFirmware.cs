@@ -1,5 +1,5 @@
 // Stand-in for the tool (README, "Stand-ins"): what the firmware of every sensor module of the tool answers (the common
-// commands of 019's Commands.cs, in the layouts SensorModule reads), and its blob memory, which keeps what the host
+// commands of the Electronics' Commands.cs, in the layouts SensorModule reads), and its blob memory, which keeps what the host
 // writes for as long as the program runs.
 using System.Security.Cryptography;
 using System.Text;

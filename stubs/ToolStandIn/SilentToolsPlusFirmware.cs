@@ -1,7 +1,7 @@
 // Stand-in for the tool (README, "Stand-ins"): a Silent Tools Plus tool's network of sensor modules as its firmware runs
 // it: the Box3 battery module at the root (0x0003) with the Box1 (0x0001) and Box2 (0x0002) modules on its ports, as
 // the product's ping fallback lays them out (BrameNiaNetworkClient). The root gives the host its address (0x0004, the
-// AddressRequest/AddressResponse of 022's NetworkClient), every module answers the network tree request with its
+// AddressRequest/AddressResponse of the Mivelin NetworkClient), every module answers the network tree request with its
 // children, the Ping with its data, and the application data sent to it (ModuleFirmware). Packets are framed by the
 // product's own StreamPacketHandler and PacketGenerator; the modules stream while the host has them streaming.
 using System.Diagnostics;

@@ -1,5 +1,5 @@
 // Stand-in for the BlazorWebView control of Microsoft.AspNetCore.Components.WebView.Wpf (not served by any registry
-// here): only the members that the WPF runner (007) calls or sets in its XAML (HostPage, Services, RootComponents).
+// here): only the members that the WPF runner calls or sets in its XAML (HostPage, Services, RootComponents).
 // It renders nothing: its WebView2 is made but never shown or navigated, and the host page, services and root
 // components are kept but not used. Once loaded it raises BlazorWebViewInitializing, then BlazorWebViewInitialized, as
 // the control does before and after it sets up its WebView2, so the windows' handlers run.

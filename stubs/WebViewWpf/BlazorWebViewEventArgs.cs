@@ -1,5 +1,5 @@
 // Stand-in for the BlazorWebView event arguments of Microsoft.AspNetCore.Components.WebView.Wpf (not served by any
-// registry here): only the members that the WPF runner (007) uses.
+// registry here): only the members that the WPF runner uses.
 using System;
 using Microsoft.Web.WebView2.Core;
 

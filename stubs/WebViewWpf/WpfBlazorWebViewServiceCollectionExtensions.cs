@@ -1,5 +1,5 @@
 // Stand-in for the service-collection extension of Microsoft.AspNetCore.Components.WebView.Wpf (not served by any
-// registry here) that the WPF runner (007) calls.
+// registry here) that the WPF runner calls.
 namespace Microsoft.Extensions.DependencyInjection;
 
 public static class WpfBlazorWebViewServiceCollectionExtensions

@@ -1,5 +1,5 @@
 // Stand-in for the connection class of the Mazak vendor library ymzAPICore (not served by any registry): only the
-// members that the Mazak API adapter (003) calls. No machine is reached: each host's R registers and macro variables
+// members that the Mazak API adapter calls. No machine is reached: each host's R registers and macro variables
 // live in this process, so values written are read back, and the heartbeat reports the monitored blocks that changed.
 using System.Collections.Concurrent;
 

@@ -1,5 +1,5 @@
 // Stand-in for the data types of the Mazak vendor library ymzAPICore (not served by any registry):
-// only the members that the Mazak API adapter (003) reads.
+// only the members that the Mazak API adapter reads.
 namespace ymzAPICore;
 
 public class YmzMacroVariableBlock
