@@ -11,7 +11,7 @@ public class LocalizationTests
     [Fact]
     public async Task TheProgramsLocalizerFormatsTheAppsTextWithItsArgument()
     {
-        // The program's own ILocalizer reads the app's texts (004's Resource.resx) as the connect page asks for them
+        // The program's own ILocalizer reads the app's texts (its Resource.resx) as the connect page asks for them
         await using var app = BlazorApp.CreateApp(["--urls=http://127.0.0.1:0", $"--StoragePath={Directory.CreateTempSubdirectory().FullName}"]);
         var localizer = app.Services.GetRequiredService<ILocalizer>();
 

@@ -12,7 +12,7 @@ using ymzAPICore;
 
 namespace Program.Tests.ClientBackend;
 
-/// <summary>The client backend's Mazak service talking to the adapter program of 003 over its named pipe.</summary>
+/// <summary>The client backend's Mazak service talking to the Mazak API adapter program over its named pipe.</summary>
 [Collection("Mazak adapter")]
 public class MazakApiAdapterClientTests
 {
