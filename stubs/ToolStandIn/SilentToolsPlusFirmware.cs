@@ -1,7 +1,7 @@
 // Stand-in for the tool (README, "Stand-ins"): a Silent Tools Plus tool's network of sensor modules as its firmware runs
 // it: the Box3 battery module at the root (0x0003) with the Box1 (0x0001) and Box2 (0x0002) modules on its ports, as
 // the product's ping fallback lays them out (BrameNiaNetworkClient). The root gives the host its address (0x0004, the
-// AddressRequest/AddressResponse of 022's NetworkClient), every module answers the network tree request with its
+// AddressRequest/AddressResponse of the Mivelin NetworkClient), every module answers the network tree request with its
 // children, the Ping with its data, and the application data sent to it (ModuleFirmware). Packets are framed by the
 // product's own StreamPacketHandler and PacketGenerator; the modules stream while the host has them streaming.
 using System.Diagnostics;
@@ -132,10 +132,10 @@ internal class SilentToolsPlusFirmware
                     break;
 #pragma warning restore CS0618
                 case PacketType.ApplicationData:
-                    if (Find(packet.Header.Destination) is { } module2 && module2.Answer(packet.Data, Now) is { } answer)
+                    if (Find(packet.Header.Destination) is { } addressed && addressed.Answer(packet.Data, Now) is { } answer)
                     {
-                        Send(module2, packet.Header.Source, PacketType.ApplicationData, answer);
-                        if (module2 == root && answer is [(byte)DataType.Response, (byte)CommonCommand.Reboot, ..])
+                        Send(addressed, packet.Header.Source, PacketType.ApplicationData, answer);
+                        if (addressed == root && answer is [(byte)DataType.Response, (byte)CommonCommand.Reboot, ..])
                         {
                             root.Restart();
                             // Not on the link's own thread: ending the link waits for it.
