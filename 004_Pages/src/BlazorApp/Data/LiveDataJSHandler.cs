@@ -234,64 +234,55 @@ internal class LiveDataJSHandler : IAsyncDisposable
 		{
 			Log.Write(LogLevel.Information, "Subscribing data on LiveDataJSHandler");
 		}
-		IStreamingData streamingData = silentToolsRepresentation.StreamingData;
-		ISingleDataSource<double> obj = streamingData?.Load;
-		if (obj != null)
+		ISingleDataSource<double> loadHistorySource = silentToolsRepresentation.StreamingData?.Load;
+		if (loadHistorySource != null)
 		{
-			Observable.ObserveOn(Observable.Select(obj.WithIndex(), (LongIndexedValue<double> input) => (input.Index, input.Value)), TaskPoolScheduler.Default).Subscribe(LoadHistory_OnNext, CancelSubscriptionToken);
+			Observable.ObserveOn(Observable.Select(loadHistorySource.WithIndex(), (LongIndexedValue<double> input) => (input.Index, input.Value)), TaskPoolScheduler.Default).Subscribe(LoadHistory_OnNext, CancelSubscriptionToken);
 		}
-		IStreamingData streamingData2 = silentToolsRepresentation.StreamingData;
-		ISingleDataSource<double> obj2 = streamingData2?.Load;
-		if (obj2 != null)
+		ISingleDataSource<double> loadSource = silentToolsRepresentation.StreamingData?.Load;
+		if (loadSource != null)
 		{
-			Observable.ObserveOn(obj2, TaskPoolScheduler.Default).Subscribe(Load_OnNext, CancelSubscriptionToken);
+			Observable.ObserveOn(loadSource, TaskPoolScheduler.Default).Subscribe(Load_OnNext, CancelSubscriptionToken);
 		}
 		InitiateNewDataStream("load", 233, 30, 99);
-		IStreamingData streamingData3 = silentToolsRepresentation.StreamingData;
-		ISingleDataSource<double> obj3 = streamingData3?.Temperature;
-		if (obj3 != null)
+		ISingleDataSource<double> temperatureSource = silentToolsRepresentation.StreamingData?.Temperature;
+		if (temperatureSource != null)
 		{
-			Observable.ObserveOn(obj3, TaskPoolScheduler.Default).Subscribe(Temperature_OnNext, CancelSubscriptionToken);
+			Observable.ObserveOn(temperatureSource, TaskPoolScheduler.Default).Subscribe(Temperature_OnNext, CancelSubscriptionToken);
 		}
 		InitiateNewDataStream("temperature", 160, 140, 100);
-		IStreamingData streamingData4 = silentToolsRepresentation.StreamingData;
-		ISingleDataSource<double> obj4 = streamingData4?.SurfaceFinish;
-		if (obj4 != null)
+		ISingleDataSource<double> surfaceFinishSource = silentToolsRepresentation.StreamingData?.SurfaceFinish;
+		if (surfaceFinishSource != null)
 		{
-			Observable.ObserveOn(obj4, TaskPoolScheduler.Default).Subscribe(SurfaceFinish_OnNext, CancelSubscriptionToken);
+			Observable.ObserveOn(surfaceFinishSource, TaskPoolScheduler.Default).Subscribe(SurfaceFinish_OnNext, CancelSubscriptionToken);
 		}
 		InitiateNewDataStream("surfaceFinish", 48, 206, 191);
-		IStreamingData streamingData5 = silentToolsRepresentation.StreamingData;
-		ISingleDataSource<double> obj5 = streamingData5?.Vibration;
-		if (obj5 != null)
+		ISingleDataSource<double> vibrationSource = silentToolsRepresentation.StreamingData?.Vibration;
+		if (vibrationSource != null)
 		{
-			Observable.ObserveOn(obj5, TaskPoolScheduler.Default).Subscribe(Vibration_OnNext, CancelSubscriptionToken);
+			Observable.ObserveOn(vibrationSource, TaskPoolScheduler.Default).Subscribe(Vibration_OnNext, CancelSubscriptionToken);
 		}
 		InitiateNewDataStream("vibration", 254, 128, 12);
-		IStreamingData streamingData6 = silentToolsRepresentation.StreamingData;
-		ISingleDataSource<double> obj6 = streamingData6?.Deflection;
-		if (obj6 != null)
+		ISingleDataSource<double> deflectionSource = silentToolsRepresentation.StreamingData?.Deflection;
+		if (deflectionSource != null)
 		{
-			Observable.ObserveOn(obj6, TaskPoolScheduler.Default).Subscribe(Deflection_OnNext, CancelSubscriptionToken);
+			Observable.ObserveOn(deflectionSource, TaskPoolScheduler.Default).Subscribe(Deflection_OnNext, CancelSubscriptionToken);
 		}
 		InitiateNewDataStream("deflection", 102, 16, 242);
-		IStreamingData streamingData7 = silentToolsRepresentation.StreamingData;
-		ISingleDataSource<WarningState> obj7 = streamingData7?.LoadWarning;
-		if (obj7 != null)
+		ISingleDataSource<WarningState> loadWarningSource = silentToolsRepresentation.StreamingData?.LoadWarning;
+		if (loadWarningSource != null)
 		{
-			Observable.ObserveOn(obj7, TaskPoolScheduler.Default).Subscribe(LoadWarning_OnNext, CancelSubscriptionToken);
+			Observable.ObserveOn(loadWarningSource, TaskPoolScheduler.Default).Subscribe(LoadWarning_OnNext, CancelSubscriptionToken);
 		}
-		IStreamingData streamingData8 = silentToolsRepresentation.StreamingData;
-		ISingleDataSource<WarningState> obj8 = streamingData8?.TemperatureWarning;
-		if (obj8 != null)
+		ISingleDataSource<WarningState> temperatureWarningSource = silentToolsRepresentation.StreamingData?.TemperatureWarning;
+		if (temperatureWarningSource != null)
 		{
-			Observable.ObserveOn(obj8, TaskPoolScheduler.Default).Subscribe(TemperatureWarning_OnNext, CancelSubscriptionToken);
+			Observable.ObserveOn(temperatureWarningSource, TaskPoolScheduler.Default).Subscribe(TemperatureWarning_OnNext, CancelSubscriptionToken);
 		}
-		IStreamingData streamingData9 = silentToolsRepresentation.StreamingData;
-		ISingleDataSource<WarningState> obj9 = streamingData9?.VibrationWarning;
-		if (obj9 != null)
+		ISingleDataSource<WarningState> vibrationWarningSource = silentToolsRepresentation.StreamingData?.VibrationWarning;
+		if (vibrationWarningSource != null)
 		{
-			Observable.ObserveOn(obj9, TaskPoolScheduler.Default).Subscribe(VibrationWarning_OnNext, CancelSubscriptionToken);
+			Observable.ObserveOn(vibrationWarningSource, TaskPoolScheduler.Default).Subscribe(VibrationWarning_OnNext, CancelSubscriptionToken);
 		}
 	}
 
@@ -305,8 +296,7 @@ internal class LiveDataJSHandler : IAsyncDisposable
 		{
 			try
 			{
-				IJSObjectReference jSObjectReference = await JSRuntimeExtensions.InvokeAsync<IJSObjectReference>(JS, "import", $"./_content/Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp/javascript/module/LiveDataHandler.js?v={DateTime.Now.Ticks}");
-				module = jSObjectReference;
+				module = await JSRuntimeExtensions.InvokeAsync<IJSObjectReference>(JS, "import", $"./_content/Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp/javascript/module/LiveDataHandler.js?v={DateTime.Now.Ticks}");
 				return;
 			}
 			catch (Exception)
