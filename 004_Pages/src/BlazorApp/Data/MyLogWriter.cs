@@ -52,12 +52,12 @@ public class MyLogWriter : LogWriter
 	{
 		if (_isLoggingCallingNamespace)
 		{
-			string text2 = new StackTrace().GetFrame(4).GetMethod().ReflectedType.Namespace;
-			if (text2.Length > 24)
+			string callingNamespace = new StackTrace().GetFrame(4).GetMethod().ReflectedType.Namespace;
+			if (callingNamespace.Length > 24)
 			{
-				text2 = (string.Format(new StringBuilder().Insert(0, "..").Append(text2.Substring(text2.Length - 22, text2.Length - (text2.Length - 22))).ToString(), Array.Empty<object>()) ?? "");
+				callingNamespace = (string.Format(new StringBuilder().Insert(0, "..").Append(callingNamespace.Substring(callingNamespace.Length - 22, callingNamespace.Length - (callingNamespace.Length - 22))).ToString(), Array.Empty<object>()) ?? "");
 			}
-			return string.Format("{0} L{1} ({2,2}) | {3,-24} | {4}", DateTime.Now.ToString("HH:mm:ss.fff"), (int)logLevel, Environment.CurrentManagedThreadId, text2, text);
+			return string.Format("{0} L{1} ({2,2}) | {3,-24} | {4}", DateTime.Now.ToString("HH:mm:ss.fff"), (int)logLevel, Environment.CurrentManagedThreadId, callingNamespace, text);
 		}
 		return string.Format("{0} - {1,-10} ({2,2}): {3}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), logLevel, Environment.CurrentManagedThreadId, text);
 	}
