@@ -70,10 +70,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Controllers
             ArgumentNullException.ThrowIfNull(source, nameof(source));
             ArgumentOutOfRangeException.ThrowIfLessThan(sampleCount, 1, nameof(sampleCount));
 
-            var taskList = ((IObservable<double>)source).Take(sampleCount).ToArray();
-            var values = await taskList;
-
-            return values;
+            return await ((IObservable<double>)source).Take(sampleCount).ToArray();
         }
     }
 }
