@@ -142,18 +142,18 @@ public class FftRecorderService : IDisposable
     {
         UnsubscribeData();
         CancelSubscriptionToken = ComponentCancellationSource.Token;
-        if (CurrentToolService.CurrentTool is IRDToolRepresentation<SilentToolsPlusTool> st)
+        if (CurrentToolService.CurrentTool is IRDToolRepresentation<SilentToolsPlusTool> silentToolsPlusTool)
         {
             var unitName = IsAccelerance ? "SurfaceQualityProcessing-xFinishBandpass" : "SurfaceQualityProcessing-xIntegrated2";
-            if (st.ConnectedTool.Processing.SurfaceQuality.ProcessingUnits.TryGetValue(unitName, out var movingFFTX))
+            if (silentToolsPlusTool.ConnectedTool.Processing.SurfaceQuality.ProcessingUnits.TryGetValue(unitName, out var movingFFTX))
             {
                 SubscribeToFFT(movingFFTX);
             }
         }
-        else if (CurrentToolService.CurrentTool is IRDToolRepresentation<JalvonoTool> wt)
+        else if (CurrentToolService.CurrentTool is IRDToolRepresentation<JalvonoTool> jalvonoTool)
         {
             var unitName = IsAccelerance ? "JalvonoSurfaceQualityProcessing-yFinishBandpass" : "JalvonoSurfaceQualityProcessing-yIntegrated2";
-            if (wt.ConnectedTool.Processing.SurfaceQuality.ProcessingUnits.TryGetValue(unitName, out var movingFFTX))
+            if (jalvonoTool.ConnectedTool.Processing.SurfaceQuality.ProcessingUnits.TryGetValue(unitName, out var movingFFTX))
             {
                 SubscribeToFFT(movingFFTX);
             }
@@ -170,16 +170,16 @@ public class FftRecorderService : IDisposable
 
     private void SubscribeToFFT(IDataSource movingFFTX)
     {
-        if (movingFFTX is IMultiProcessingUnit mdsx)
+        if (movingFFTX is IMultiProcessingUnit processingUnit)
         {
             try
             {
-                if (mdsx.Outputs[1] is ISingleDataSource<double[]> fftX)
+                if (processingUnit.Outputs[1] is ISingleDataSource<double[]> fftX)
                 {
                     fftX.Subscribe(FFT_OnNext, CancelSubscriptionToken);
                 }
 
-                if (mdsx.Outputs[0] is ISingleDataSource<double[]> bucketInformation)
+                if (processingUnit.Outputs[0] is ISingleDataSource<double[]> bucketInformation)
                 {
                     fftBucketsInformation = bucketInformation.Output;
                 }
