@@ -156,42 +156,42 @@ internal class ServerLiveDataController : IDisposable
             });
         resamplingSubscriptions.Add(subscription);
 
-        if (toolRep is SilentToolsRepresentation str)
+        if (toolRep is SilentToolsRepresentation silentToolsRep)
         {
-            var forceSub = str.StreamingData?.ForceY?
-                .Let(it => Observable.StartWith(it, str.StreamingData.ForceY.Output))?
+            var forceSub = silentToolsRep.StreamingData?.ForceY?
+                .Let(it => Observable.StartWith(it, silentToolsRep.StreamingData.ForceY.Output))?
                 .ObserveOn(TaskPoolScheduler.Default)
                 .Subscribe(force =>
                 {
                     latestValues["Load"] = Math.Abs(force);
                 });
 
-            var tempSub = str.StreamingData?.Temperature?
-                .Let(it => Observable.StartWith(it, str.StreamingData.Temperature.Output))?
+            var tempSub = silentToolsRep.StreamingData?.Temperature?
+                .Let(it => Observable.StartWith(it, silentToolsRep.StreamingData.Temperature.Output))?
                 .ObserveOn(TaskPoolScheduler.Default)
                 .Subscribe(value =>
                 {
                     latestValues["Temperature"] = value;
                 });
 
-            var vibSub = str.StreamingData?.Vibration?
-                .Let(it => Observable.StartWith(it, str.StreamingData.Vibration.Output))?
+            var vibSub = silentToolsRep.StreamingData?.Vibration?
+                .Let(it => Observable.StartWith(it, silentToolsRep.StreamingData.Vibration.Output))?
                 .ObserveOn(TaskPoolScheduler.Default)
                 .Subscribe(value =>
                 {
                     latestValues["Chatter"] = value;
                 });
 
-            var finishSub = str.StreamingData?.SurfaceFinish?
-                .Let(it => Observable.StartWith(it, str.StreamingData.SurfaceFinish.Output))?
+            var finishSub = silentToolsRep.StreamingData?.SurfaceFinish?
+                .Let(it => Observable.StartWith(it, silentToolsRep.StreamingData.SurfaceFinish.Output))?
                 .ObserveOn(TaskPoolScheduler.Default)
                 .Subscribe(value =>
                 {
                     latestValues["Finish"] = value;
                 });
 
-            var deflectionSub = str.StreamingData?.Deflection?
-                .Let(it => Observable.StartWith(it, str.StreamingData.Deflection.Output))?
+            var deflectionSub = silentToolsRep.StreamingData?.Deflection?
+                .Let(it => Observable.StartWith(it, silentToolsRep.StreamingData.Deflection.Output))?
                 .ObserveOn(TaskPoolScheduler.Default)
                 .Subscribe(value =>
                 {
@@ -204,43 +204,43 @@ internal class ServerLiveDataController : IDisposable
             if (finishSub != null) resamplingSubscriptions.Add(finishSub);
             if (deflectionSub != null) resamplingSubscriptions.Add(deflectionSub);
         }
-        else if (toolRep is JalvonoRepresentation wer)
+        else if (toolRep is JalvonoRepresentation jalvonoRep)
         {
-            var forceSub = wer.StreamingData?.ForceY?
-                .Let(it => Observable.StartWith(it, wer.StreamingData.ForceY.Output))?
+            var forceSub = jalvonoRep.StreamingData?.ForceY?
+                .Let(it => Observable.StartWith(it, jalvonoRep.StreamingData.ForceY.Output))?
                 .ObserveOn(TaskPoolScheduler.Default)
                 .Subscribe(force =>
                 {
                     latestValues["Force"] = Math.Abs(force);
                 });
 
-            var tempSub = wer.StreamingData?.Temperature?
-                .Let(it => Observable.StartWith(it, wer.StreamingData.Temperature.Output))?
+            var tempSub = jalvonoRep.StreamingData?.Temperature?
+                .Let(it => Observable.StartWith(it, jalvonoRep.StreamingData.Temperature.Output))?
                 .ObserveOn(TaskPoolScheduler.Default)
                 .Subscribe(value =>
                 {
                     latestValues["Temperature"] = value;
                 });
 
-            var vibSub = wer.StreamingData?.Vibration?
-                .Let(it => Observable.StartWith(it, wer.StreamingData.Vibration.Output))?
+            var vibSub = jalvonoRep.StreamingData?.Vibration?
+                .Let(it => Observable.StartWith(it, jalvonoRep.StreamingData.Vibration.Output))?
                 .ObserveOn(TaskPoolScheduler.Default)
                 .Subscribe(value =>
                 {
                     latestValues["Chatter"] = value;
                 });
 
-            var finishSub = (wer.StreamingData as JalvonoStreamingData)?.SurfaceFinishAcc?
-                .Let(it => Observable.StartWith(it, (wer.StreamingData as JalvonoStreamingData).SurfaceFinishAcc.Output))?
+            var finishSub = (jalvonoRep.StreamingData as JalvonoStreamingData)?.SurfaceFinishAcc?
+                .Let(it => Observable.StartWith(it, (jalvonoRep.StreamingData as JalvonoStreamingData).SurfaceFinishAcc.Output))?
                 .ObserveOn(TaskPoolScheduler.Default)
                 .Subscribe(value =>
                 {
                     latestValues["Intensity"] = value;
                 });
-            if (wer.IsDeflectionCalibrated)
+            if (jalvonoRep.IsDeflectionCalibrated)
             {
-                var deflectionSub = wer.StreamingData?.Deflection?
-                    .Let(it => Observable.StartWith(it, wer.StreamingData.Deflection.Output))?
+                var deflectionSub = jalvonoRep.StreamingData?.Deflection?
+                    .Let(it => Observable.StartWith(it, jalvonoRep.StreamingData.Deflection.Output))?
                     .ObserveOn(TaskPoolScheduler.Default)
                     .Subscribe(value =>
                     {
