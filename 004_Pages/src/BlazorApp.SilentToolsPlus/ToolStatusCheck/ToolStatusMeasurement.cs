@@ -71,8 +71,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
         {
             int ImpulseLength = ImpulseList[0].Item1.Length;
             var TimeArray = SigPack.BuildLinearArray(0, ImpulseLength, 1 / SampleRate);
-            var ImpuleAverage = SigPack.AverageTupleArrayList(ImpulseList);
-            return new Tuple<double[], double[], double[]>(TimeArray, ImpuleAverage.Item1, ImpuleAverage.Item2);
+            var impulseAverage = SigPack.AverageTupleArrayList(ImpulseList);
+            return new Tuple<double[], double[], double[]>(TimeArray, impulseAverage.Item1, impulseAverage.Item2);
         }
 
         //Returns the impulse median of the measurement
@@ -83,15 +83,14 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
 
 
 
-            double[] _1lefts = new double[ImpulseList[0].Item1.Length];
-            double[] _2rights = new double[ImpulseList[0].Item2.Length];
-            for (int i = 0; i < _1lefts.Length; i++)
+            double[] medianLeft = new double[ImpulseList[0].Item1.Length];
+            double[] medianRight = new double[ImpulseList[0].Item2.Length];
+            for (int i = 0; i < medianLeft.Length; i++)
             {
-                _1lefts[i] = _1lefts[i] = Statistics.Median(ImpulseList.Select(x => x.Item1[i]));
-                _2rights[i] = _2rights[i] = Statistics.Median(ImpulseList.Select(y => y.Item2[i]));
+                medianLeft[i] = medianLeft[i] = Statistics.Median(ImpulseList.Select(x => x.Item1[i]));
+                medianRight[i] = medianRight[i] = Statistics.Median(ImpulseList.Select(y => y.Item2[i]));
             }
-            var ImpulseMedian = new Tuple<double[], double[], double[]>(TimeArray, _1lefts, _2rights);
-            return ImpulseMedian;
+            return new Tuple<double[], double[], double[]>(TimeArray, medianLeft, medianRight);
         }
 
         //Returns the last impulse of the measurement
@@ -99,8 +98,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
         {
             int ImpulseLength = ImpulseList[0].Item1.Length;
             var TimeArray = SigPack.BuildLinearArray(0, ImpulseLength, 1 / SampleRate);
-            var ImpuleLast = ImpulseList.Last();
-            return new Tuple<double[], double[], double[]>(TimeArray, ImpuleLast.Item1, ImpuleLast.Item2);
+            var lastImpulse = ImpulseList.Last();
+            return new Tuple<double[], double[], double[]>(TimeArray, lastImpulse.Item1, lastImpulse.Item2);
         }
 
 
@@ -113,34 +112,33 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
                 return null;
             }
 
-            double[] _1lefts = new double[ImpulseList[0].Item1.Length];
-            double[] _2rights = new double[ImpulseList[0].Item2.Length];
-            for (int i = 0; i < _1lefts.Length; i++)
+            double[] medianLeft = new double[ImpulseList[0].Item1.Length];
+            double[] medianRight = new double[ImpulseList[0].Item2.Length];
+            for (int i = 0; i < medianLeft.Length; i++)
             {
-                _1lefts[i] = _1lefts[i] = Statistics.Median(ImpulseList.Select(x => x.Item1[i]));
-                _2rights[i] = _2rights[i] = Statistics.Median(ImpulseList.Select(y => y.Item2[i]));
+                medianLeft[i] = medianLeft[i] = Statistics.Median(ImpulseList.Select(x => x.Item1[i]));
+                medianRight[i] = medianRight[i] = Statistics.Median(ImpulseList.Select(y => y.Item2[i]));
             }
 
             int ImpulseLength = ImpulseList[0].Item1.Length;
-            double samplerate = SampleRate;
-            var TimeArray = SigPack.BuildLinearArray(0, ImpulseLength, 1 / samplerate);
+            var TimeArray = SigPack.BuildLinearArray(0, ImpulseLength, 1 / SampleRate);
 
             //The signal is resampled to the FFT size
 
             int N = 1024; //We pick 1024 as the biggest FFT that will cover all cases
-            double newsamplerate = 1 / TimeArray[TimeArray.Length - 1];
+            double frequencyResolution = 1 / TimeArray[TimeArray.Length - 1];
 
 
 
 
-            var _2FrequencyArray = SigPack.BuildLinearArray(0, N / 2, newsamplerate);//This is the new frequency axis for the FFT
+            var frequencyArray = SigPack.BuildLinearArray(0, N / 2, frequencyResolution);//This is the new frequency axis for the FFT
             var my_pseudo_time_array = SigPack.BuildLinearArray(0, N, (TimeArray[TimeArray.Length - 1]) / N);
 
-            double[] _2LeftMagnitude = new double[_2FrequencyArray.Length];
-            double[] _2RightMagnitude = new double[_2FrequencyArray.Length];
+            double[] leftMagnitude = new double[frequencyArray.Length];
+            double[] rightMagnitude = new double[frequencyArray.Length];
 
-            var resample_left = SigPack.ResampleArray(_1lefts, TimeArray, my_pseudo_time_array);
-            var resample_right = SigPack.ResampleArray(_2rights, TimeArray, my_pseudo_time_array);
+            var resample_left = SigPack.ResampleArray(medianLeft, TimeArray, my_pseudo_time_array);
+            var resample_right = SigPack.ResampleArray(medianRight, TimeArray, my_pseudo_time_array);
 
             double[] ShannonChannel_Left = new double[N];
             resample_left.CopyTo(ShannonChannel_Left, 0);
@@ -152,7 +150,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             {
                 var ampL = Math.Sqrt(Math.Pow(ShannonChannel_Left[2 * i], 2) + Math.Pow(ShannonChannel_Left[2 * i + 1], 2));
 
-                _2LeftMagnitude[i] = ampL;
+                leftMagnitude[i] = ampL;
             }
 
             double[] ShannonChannel_Right = new double[N];
@@ -165,14 +163,12 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             {
                 var ampL = Math.Sqrt(Math.Pow(ShannonChannel_Right[2 * i], 2) + Math.Pow(ShannonChannel_Right[2 * i + 1], 2));
 
-                _2RightMagnitude[i] = ampL;
+                rightMagnitude[i] = ampL;
             }
 
 
 
-            var returnTuple_2 = new Tuple<double[], double[], double[]>(_2FrequencyArray, _2LeftMagnitude, _2RightMagnitude);
-
-            return returnTuple_2;
+            return new Tuple<double[], double[], double[]>(frequencyArray, leftMagnitude, rightMagnitude);
 
         }
 
@@ -185,30 +181,29 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             }
 
             int ImpulseLength = ImpulseList[0].Item1.Length;
-            double samplerate = (SampleRate);
-            var TimeArray = SigPack.BuildLinearArray(0, ImpulseLength, 1 / samplerate);
+            var TimeArray = SigPack.BuildLinearArray(0, ImpulseLength, 1 / SampleRate);
 
             //The signal is resampled to the FFT size
 
             int N = 1024; //We pick 1024 as the biggest FFT that will cover all cases
-            double newsamplerate = 1 / TimeArray[TimeArray.Length - 1];
+            double frequencyResolution = 1 / TimeArray[TimeArray.Length - 1];
 
 
 
 
-            var _2FrequencyArray = SigPack.BuildLinearArray(0, N / 2, newsamplerate);//This is the new frequency axis for the FFT
+            var frequencyArray = SigPack.BuildLinearArray(0, N / 2, frequencyResolution);//This is the new frequency axis for the FFT
             var my_pseudo_time_array = SigPack.BuildLinearArray(0, N, (TimeArray[TimeArray.Length - 1]) / N);
-            double[] _2LeftMagnitude = new double[_2FrequencyArray.Length];
-            double[] _2RightMagnitude = new double[_2FrequencyArray.Length];
+            double[] leftMagnitude = new double[frequencyArray.Length];
+            double[] rightMagnitude = new double[frequencyArray.Length];
 
 
             //Every measurement is transformed and accumulated into the average FFT,
             //so every measurement contributes to the end result
-            foreach (var _Item in ImpulseList)
+            foreach (var impulse in ImpulseList)
             {
 
-                var resample_left = SigPack.ResampleArray(_Item.Item1, TimeArray, my_pseudo_time_array);
-                var resample_right = SigPack.ResampleArray(_Item.Item2, TimeArray, my_pseudo_time_array);
+                var resample_left = SigPack.ResampleArray(impulse.Item1, TimeArray, my_pseudo_time_array);
+                var resample_right = SigPack.ResampleArray(impulse.Item2, TimeArray, my_pseudo_time_array);
 
 
                 double[] ShannonChannel_Left = new double[N];
@@ -219,7 +214,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
 
                 for (int i = 0; i < N / 2; i++)
                 {
-                    _2LeftMagnitude[i] += Math.Sqrt(Math.Pow(ShannonChannel_Left[2 * i], 2) + Math.Pow(ShannonChannel_Left[2 * i + 1], 2)) / ImpulseList.Count;
+                    leftMagnitude[i] += Math.Sqrt(Math.Pow(ShannonChannel_Left[2 * i], 2) + Math.Pow(ShannonChannel_Left[2 * i + 1], 2)) / ImpulseList.Count;
                 }
 
                 double[] ShannonChannel_Right = new double[N];
@@ -230,21 +225,19 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
 
                 for (int i = 0; i < N / 2; i++)
                 {
-                    _2RightMagnitude[i] += Math.Sqrt(Math.Pow(ShannonChannel_Right[2 * i], 2) + Math.Pow(ShannonChannel_Right[2 * i + 1], 2)) / ImpulseList.Count;
+                    rightMagnitude[i] += Math.Sqrt(Math.Pow(ShannonChannel_Right[2 * i], 2) + Math.Pow(ShannonChannel_Right[2 * i + 1], 2)) / ImpulseList.Count;
                 }
             }
 
             if (isMobility)
             {
-                _2LeftMagnitude = SigPack.TwoArrayDivide(_2LeftMagnitude, _2FrequencyArray);
-                _2LeftMagnitude[0] = 0;
-                _2RightMagnitude = SigPack.TwoArrayDivide(_2RightMagnitude, _2FrequencyArray);
-                _2RightMagnitude[0] = 0;
+                leftMagnitude = SigPack.TwoArrayDivide(leftMagnitude, frequencyArray);
+                leftMagnitude[0] = 0;
+                rightMagnitude = SigPack.TwoArrayDivide(rightMagnitude, frequencyArray);
+                rightMagnitude[0] = 0;
             }
 
-            var returnTuple_2 = new Tuple<double[], double[], double[]>(_2FrequencyArray, _2LeftMagnitude, _2RightMagnitude);
-
-            return returnTuple_2;
+            return new Tuple<double[], double[], double[]>(frequencyArray, leftMagnitude, rightMagnitude);
 
         }
 
@@ -257,26 +250,25 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             }
 
             int ImpulseLength = ImpulseList[0].Item1.Length;
-            double samplerate = (SampleRate);
-            var TimeArray = SigPack.BuildLinearArray(0, ImpulseLength, 1 / samplerate);
+            var TimeArray = SigPack.BuildLinearArray(0, ImpulseLength, 1 / SampleRate);
 
             int N = 1024; //We pick 1024 as the biggest FFT that will cover all cases
-            double newsamplerate = 1 / TimeArray[TimeArray.Length - 1];
+            double frequencyResolution = 1 / TimeArray[TimeArray.Length - 1];
 
 
 
 
-            var _2FrequencyArray = SigPack.BuildLinearArray(0, N / 2, newsamplerate);//This is the new frequency axis for the FFT
+            var frequencyArray = SigPack.BuildLinearArray(0, N / 2, frequencyResolution);//This is the new frequency axis for the FFT
             var my_pseudo_time_array = SigPack.BuildLinearArray(0, N, (TimeArray[TimeArray.Length - 1]) / N);
-            double[] _2LeftMagnitude = new double[_2FrequencyArray.Length];
-            double[] _2RightMagnitude = new double[_2FrequencyArray.Length];
+            double[] leftMagnitude = new double[frequencyArray.Length];
+            double[] rightMagnitude = new double[frequencyArray.Length];
 
 
             var LastItem = ImpulseList[ImpulseList.Count - 1].Item1;
             var LastItemRight = ImpulseList[ImpulseList.Count - 1].Item2;
 
             var resample_left = SigPack.ResampleArray(LastItem, TimeArray, my_pseudo_time_array);
-            var ressample_right = SigPack.ResampleArray(LastItemRight, TimeArray, my_pseudo_time_array);
+            var resample_right = SigPack.ResampleArray(LastItemRight, TimeArray, my_pseudo_time_array);
 
 
             double[] ShannonChannel_Left = new double[N];
@@ -289,10 +281,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             {
                 var ampL = Math.Sqrt(Math.Pow(ShannonChannel_Left[2 * i], 2) + Math.Pow(ShannonChannel_Left[2 * i + 1], 2));
 
-                _2LeftMagnitude[i] = ampL;
+                leftMagnitude[i] = ampL;
             }
             double[] ShannonChannel_Right = new double[N];
-            ressample_right.CopyTo(ShannonChannel_Right, 0);
+            resample_right.CopyTo(ShannonChannel_Right, 0);
 
             var myFFTHandler_right = new SignalProcessingFunctionsDT.LomontFFT();
             myFFTHandler_right.RealFFT(ShannonChannel_Right, true);
@@ -301,20 +293,18 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             {
                 var ampL = Math.Sqrt(Math.Pow(ShannonChannel_Right[2 * i], 2) + Math.Pow(ShannonChannel_Right[2 * i + 1], 2));
 
-                _2RightMagnitude[i] = ampL;
+                rightMagnitude[i] = ampL;
             }
 
             if (isMobility)
             {
-                _2LeftMagnitude = SigPack.TwoArrayDivide(_2LeftMagnitude, _2FrequencyArray);
-                _2LeftMagnitude[0] = 0;
-                _2RightMagnitude = SigPack.TwoArrayDivide(_2RightMagnitude, _2FrequencyArray);
-                _2RightMagnitude[0] = 0;
+                leftMagnitude = SigPack.TwoArrayDivide(leftMagnitude, frequencyArray);
+                leftMagnitude[0] = 0;
+                rightMagnitude = SigPack.TwoArrayDivide(rightMagnitude, frequencyArray);
+                rightMagnitude[0] = 0;
             }
 
-            var returnTuple_2 = new Tuple<double[], double[], double[]>(_2FrequencyArray, _2LeftMagnitude, _2RightMagnitude);
-
-            return returnTuple_2;
+            return new Tuple<double[], double[], double[]>(frequencyArray, leftMagnitude, rightMagnitude);
 
         }
 
@@ -335,11 +325,11 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
 
 
 
-            var _valuez_left = 1 - SigPack.TwoArrayCompare(my_FFT_left, others_FFT_left);
-            var _valuez_right = 1 - SigPack.TwoArrayCompare(my_FFT_right, others_FFT_right);
+            var deviationLeft = 1 - SigPack.TwoArrayCompare(my_FFT_left, others_FFT_left);
+            var deviationRight = 1 - SigPack.TwoArrayCompare(my_FFT_right, others_FFT_right);
 
 
-            return (_valuez_left, _valuez_right);
+            return (deviationLeft, deviationRight);
 
 
         }
