@@ -36,16 +36,16 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
 
             absInput = SignalProcessingFunctionsDT.ArrayDivideByConstant(absInput, maxValue);
 
-            int ind2 = 1;
-            while ((ind2 < absInput.Length) && (absInput[ind2] < TriggerLevel / maxValue))
+            int triggerIndex = 1;
+            while ((triggerIndex < absInput.Length) && (absInput[triggerIndex] < TriggerLevel / maxValue))
             {
-                ind2 = ind2 + 1;
+                triggerIndex = triggerIndex + 1;
             }
-            if (ind2 >= absInput.Length)
+            if (triggerIndex >= absInput.Length)
             {
                 return hitNorm;
             }
-            double timeAtHit = times[ind2] - ((times[ind2] - times[ind2 - 1]) * (Math.Abs(absInput[ind2] - TriggerLevel / maxValue) / (absInput[ind2] - absInput[ind2 - 1])));
+            double timeAtHit = times[triggerIndex] - ((times[triggerIndex] - times[triggerIndex - 1]) * (Math.Abs(absInput[triggerIndex] - TriggerLevel / maxValue) / (absInput[triggerIndex] - absInput[triggerIndex - 1])));
 
             double[] timesNorm = SignalProcessingFunctionsDT.ArrayAddConstant(times, -timeAtHit + times[PreHitSampleCount]);
 
