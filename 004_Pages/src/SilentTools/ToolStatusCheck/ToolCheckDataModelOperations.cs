@@ -32,31 +32,31 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
 
         public static async Task<ToolStatusMeasurement?> GetToolCheckAsync(this BrameNiaDataModel dataModel)
         {
-            var dd = dataModel.DataDescriptions.FirstOrDefault(dd => dd.DataTypeId == Guid.Parse("609fcd1d-e694-420f-9c06-62b9af53533b"));
-            if (dd is null)
+            var xDataDescription = dataModel.DataDescriptions.FirstOrDefault(dd => dd.DataTypeId == Guid.Parse("609fcd1d-e694-420f-9c06-62b9af53533b"));
+            if (xDataDescription is null)
             {
                 return null;
             }
 
-            var kps = await dataModel.GetDataSeriesValuesByDataDescriptionAsync(dd);
-            var timeArray = kps.Item2.Select(kp => kp.Key).ToArray();
-            var dataArray = kps.Item2.Select(kp => kp.Value).ToArray();
+            var kps = await dataModel.GetDataSeriesValuesByDataDescriptionAsync(xDataDescription);
+            var xTimeArray = kps.Item2.Select(kp => kp.Key).ToArray();
+            var xDataArray = kps.Item2.Select(kp => kp.Value).ToArray();
 
-            var dc = dataModel.DataDescriptions.FirstOrDefault(dd => dd.DataTypeId == Guid.Parse("13046951-2b8f-4b37-b8be-398896878065"));
-            if (dc is null)
+            var yDataDescription = dataModel.DataDescriptions.FirstOrDefault(dd => dd.DataTypeId == Guid.Parse("13046951-2b8f-4b37-b8be-398896878065"));
+            if (yDataDescription is null)
             {
                 return null;
             }
 
-            kps = await dataModel.GetDataSeriesValuesByDataDescriptionAsync(dc);
-            var dcTimeArray = kps.Item2.Select(kp => kp.Key).ToArray();
-            var dcDataArray = kps.Item2.Select(kp => kp.Value).ToArray();
+            kps = await dataModel.GetDataSeriesValuesByDataDescriptionAsync(yDataDescription);
+            var yTimeArray = kps.Item2.Select(kp => kp.Key).ToArray();
+            var yDataArray = kps.Item2.Select(kp => kp.Value).ToArray();
 
-            if (dd.SamplePeriod.GetValueOrDefault() <= TimeSpan.Zero)
+            if (xDataDescription.SamplePeriod.GetValueOrDefault() <= TimeSpan.Zero)
             {
                 return null;
             }
-            double frequency = 1 / dd.SamplePeriod.GetValueOrDefault().TotalSeconds;
+            double frequency = 1 / xDataDescription.SamplePeriod.GetValueOrDefault().TotalSeconds;
             var toolStatus = new ToolStatusMeasurement(frequency);
 
             var disposables = new List<IDisposable>();
@@ -66,7 +66,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
             var sourceY = new DataSource<double>();
             disposables.Add(sourceY);
 
-            var dcEndValues = new List<IEnumerable<double>>() { dataArray.Take((int)frequency), dcDataArray.Take((int)frequency) };
+            var dcEndValues = new List<IEnumerable<double>>() { xDataArray.Take((int)frequency), yDataArray.Take((int)frequency) };
             double[] averages = dcEndValues.Select(buffer => buffer.AverageFallback()).ToArray();
             double[] standardDeviations = dcEndValues.Select(buffer => buffer.GetStandardDeviation(buffer.Count())).ToArray();
 
@@ -166,10 +166,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck
 
             var cd = new CompositeDisposable(disposables);
 
-            for (int i = 0; i < Math.Min(dataArray.Length, dcDataArray.Length); i++)
+            for (int i = 0; i < Math.Min(xDataArray.Length, yDataArray.Length); i++)
             {
-                sourceX.AddData(dataArray[i], timeArray[i].Ticks, true);
-                sourceY.AddData(dcDataArray[i], dcTimeArray[i].Ticks, true);
+                sourceX.AddData(xDataArray[i], xTimeArray[i].Ticks, true);
+                sourceY.AddData(yDataArray[i], yTimeArray[i].Ticks, true);
             }
             cd.Dispose();
 
