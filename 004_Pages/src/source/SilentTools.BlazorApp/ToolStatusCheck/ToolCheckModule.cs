@@ -171,12 +171,12 @@ public class ToolCheckModule
             // setup hit observer pipeline
             var xSource = toolCheckSource.AccelerometerSource.GetXFromSensorIndex(toolCheckSource.AccelerometerSensorIndex);
             var ySource = toolCheckSource.AccelerometerSource.GetYFromSensorIndex(toolCheckSource.AccelerometerSensorIndex);
-            var toList = new[]
+            var sampleTasks = new[]
             {
                 xSource.Take((int)(TotalSampleTime.TotalSeconds * toolCheckSource.AccelerometerSource.SampleRate)).ToList().ToTask(),
                 ySource.Take((int)(TotalSampleTime.TotalSeconds * toolCheckSource.AccelerometerSource.SampleRate)).ToList().ToTask()
             };
-            var levels = await Task.WhenAll(toList);
+            var levels = await Task.WhenAll(sampleTasks);
             double[] dcLevels = levels.Select(buffer => buffer.AverageFallback()).ToArray();
             double[] levelStds = levels.Select(buffer => buffer.GetStandardDeviation(buffer.Count)).ToArray();
             if (Log.CheckLogLevel(LogLevel.Information))
@@ -363,8 +363,7 @@ public class ToolCheckModule
             }));
 
             subscriptions.Reverse();
-            var composite = new CompositeDisposable(subscriptions);
-            accelerometerSubscription = composite;
+            accelerometerSubscription = new CompositeDisposable(subscriptions);
             HitStatus = ToolCheckHitStatus.Ready;
             StateChangedEvent?.Invoke(this, EventArgs.Empty);
         }
@@ -407,21 +406,21 @@ public class ToolCheckModule
             return 0;
         }
 
-        var firstOccurrenceIsNegative = 0d;
+        var firstOccurrenceSign = 0d;
         for (var i = 0; i < inputArray.Length; i++)
         {
-            if (firstOccurrenceIsNegative == 0 && Math.Abs(inputArray[i]) > TriggerLevel)
+            if (firstOccurrenceSign == 0 && Math.Abs(inputArray[i]) > TriggerLevel)
             {
-                firstOccurrenceIsNegative = inputArray[i] / Math.Abs(inputArray[i]);
+                firstOccurrenceSign = inputArray[i] / Math.Abs(inputArray[i]);
                 if (Log.CheckLogLevel(LogLevel.Debug))
                 {
-                    Log.Write(LogLevel.Debug, "Found first above threshold: {0}", firstOccurrenceIsNegative);
+                    Log.Write(LogLevel.Debug, "Found first above threshold: {0}", firstOccurrenceSign);
                 }
                 break;
             }
         }
 
-        return firstOccurrenceIsNegative * inputArray.Select(Math.Abs).Max();
+        return firstOccurrenceSign * inputArray.Select(Math.Abs).Max();
     }
 
     public void DisposeCurrentMeasurement()
