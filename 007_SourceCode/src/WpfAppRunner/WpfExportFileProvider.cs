@@ -138,7 +138,7 @@ internal class WpfExportFileProvider : IExportFileProvider
 			{
 				double total = sourcePaths.Count();
 				var copied = 0;
-				var xx = notificationService.NotifyProgressSingle(this, "Button_Export", "Common_Exporting", NotificationPriority.Info);
+				var progressNotification = notificationService.NotifyProgressSingle(this, "Button_Export", "Common_Exporting", NotificationPriority.Info);
 				foreach(var sourcePath in sourcePaths)
 				{
 					try
@@ -146,14 +146,14 @@ internal class WpfExportFileProvider : IExportFileProvider
 						var fileName = Path.GetFileName(sourcePath);
 						var targetFile = Path.Combine(targetPath, fileName);
 						File.Copy(sourcePath, targetFile);
-						xx.ProgressHandler?.Report(++copied / total);
+						progressNotification.ProgressHandler?.Report(++copied / total);
 					}
 					catch (Exception ex)
 					{
 						Log.Write(LogLevel.Error, "Export files failed: {0}", ex.Message);
 					}
 				}
-				xx.Notification.Close();
+				progressNotification.Notification.Close();
 
 				if (copied == (int)total)
 				{
