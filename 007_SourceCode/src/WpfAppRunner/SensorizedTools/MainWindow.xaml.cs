@@ -447,13 +447,13 @@ namespace WpfAppRunner
                 else
                 {
                     mainWindow.Visibility = Visibility.Collapsed;
-                    var toolService = GetServiceProvider().GetService<IBrameNiaBackendProvider>()?.BrameNiaBackends?.SelectMany(cb => cb.Tools)?.Where(t => t.State == ToolRepresentationState.Ready)?.ToList();
+                    var readyTools = GetServiceProvider().GetService<IBrameNiaBackendProvider>()?.BrameNiaBackends?.SelectMany(cb => cb.Tools)?.Where(t => t.State == ToolRepresentationState.Ready)?.ToList();
 
-                    if (toolService is not null && toolService.Count > 0)
+                    if (readyTools is not null && readyTools.Count > 0)
                     {
                         isClosing = true;
                         e.Cancel = true;
-                        foreach (var tool in toolService)
+                        foreach (var tool in readyTools)
                         {
                             if (Log.CheckLogLevel(LogLevel.Debug))
                             {
