@@ -118,7 +118,7 @@ public class VibrationLive : Eldatix.Mitedor.BrameNia.Blazor.Components.Subscrib
 				__builder3.AddMarkupContent(44, "\r\n            \r\n            ");
 				__builder3.OpenComponent<ToggleIcon>(45);
 				__builder3.AddComponentParameter(46, "IsActive", RuntimeHelpers.TypeCheck<bool>(isZeroFilterActive));
-				__builder3.AddComponentParameter(47, "IsBusy", RuntimeHelpers.TypeCheck<bool>(isSampelingForZero));
+				__builder3.AddComponentParameter(47, "IsBusy", RuntimeHelpers.TypeCheck<bool>(isSamplingForZero));
 				__builder3.AddComponentParameter(48, "Icon", "noise_control_off");
 				__builder3.AddComponentParameter(49, "Tooltip", "Noise sample filter");
 				__builder3.AddComponentParameter(50, "OnClick", RuntimeHelpers.TypeCheck<EventCallback>(EventCallback.Factory.Create(this, () => InvokeAsync(TriggerNoiseRecorder))));
@@ -291,7 +291,7 @@ public class VibrationLive : Eldatix.Mitedor.BrameNia.Blazor.Components.Subscrib
 	private bool useGaussianWeight = false;
 	private bool useDBScale = true;
 
-	private bool isSampelingForZero = false;
+	private bool isSamplingForZero = false;
 	private bool isZeroFilterActive = false;
 	private CancellationTokenSource cts = new CancellationTokenSource();
 	private DateTime lastSentDataTime = DateTime.UtcNow;
@@ -331,9 +331,8 @@ public class VibrationLive : Eldatix.Mitedor.BrameNia.Blazor.Components.Subscrib
 		{
 			if (JS != null)
 			{
-				IJSObjectReference module = await JS.InvokeAsync<IJSObjectReference>(
+				this.module = await JS.InvokeAsync<IJSObjectReference>(
 					"import", $"./_content/Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp/Shared/LocalGraph/Vibration/VibrationLive.razor.js?v={DateTime.Now.Ticks}");
-				this.module = module;
 
 				await InitiateRender();
 			}
@@ -376,7 +375,7 @@ public class VibrationLive : Eldatix.Mitedor.BrameNia.Blazor.Components.Subscrib
 				? "SurfaceQualityProcessing-xFinishBandpass"
 				: "SurfaceQualityProcessing-xIntegrated2";
 
-			if (((Eldatix.Mitedor.BrameNia.Tooling.Processing.SensorProcessing)silentTool.ConnectedTool.Processing.SurfaceQuality).ProcessingUnits.TryGetValue(vibrationFftSourceKey, out var vibrationFft))
+			if (silentTool.ConnectedTool.Processing.SurfaceQuality.ProcessingUnits.TryGetValue(vibrationFftSourceKey, out var vibrationFft))
 			{
 				SubscribeToFFT(vibrationFft);
 			}
@@ -387,7 +386,7 @@ public class VibrationLive : Eldatix.Mitedor.BrameNia.Blazor.Components.Subscrib
 				? "JalvonoSurfaceQualityProcessing-yFinishBandpass"
 				: "JalvonoSurfaceQualityProcessing-yIntegrated2";
 
-			if (((Eldatix.Mitedor.BrameNia.Tooling.Processing.SensorProcessing)jalvono.ConnectedTool.Processing.SurfaceQuality).ProcessingUnits.TryGetValue(vibrationFftSourceKey, out var vibrationFft))
+			if (jalvono.ConnectedTool.Processing.SurfaceQuality.ProcessingUnits.TryGetValue(vibrationFftSourceKey, out var vibrationFft))
 			{
 				SubscribeToFFT(vibrationFft);
 			}
@@ -591,11 +590,11 @@ public class VibrationLive : Eldatix.Mitedor.BrameNia.Blazor.Components.Subscrib
 			return;
 		}
 
-		this.isSampelingForZero = true;
+		this.isSamplingForZero = true;
 		await InvokeAsyncWithCulture(() => { this.StateHasChanged(); });
 		await Task.Delay(1000 * 10);
 		this.setZeroFilter();
-		this.isSampelingForZero = false;
+		this.isSamplingForZero = false;
 		this.isZeroFilterActive = true;
 		await InvokeAsyncWithCulture(() => { this.StateHasChanged(); });
 	}
@@ -631,7 +630,7 @@ public class VibrationLive : Eldatix.Mitedor.BrameNia.Blazor.Components.Subscrib
 			fftBucketData_averageCollection.RemoveAt(0);
 		}
 
-		if (isSampelingForZero)
+		if (isSamplingForZero)
         {
 			fftBucketData_zeroFilterAverageCollection.Add(data);
 		}
