@@ -80,7 +80,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGra
         bool holdPeak;
         bool useGaussianWeight = false;
 
-        bool isSampelingForZero;
+        bool isSamplingForZero;
         bool isZeroFilterActive;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -130,7 +130,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGra
 
                     graphBuilder.OpenComponent<ToggleIcon>(31);
                     graphBuilder.AddComponentParameter(32, "IsActive", isZeroFilterActive);
-                    graphBuilder.AddComponentParameter(33, "IsBusy", isSampelingForZero);
+                    graphBuilder.AddComponentParameter(33, "IsBusy", isSamplingForZero);
                     graphBuilder.AddComponentParameter(34, "Icon", "noise_control_off");
                     graphBuilder.AddComponentParameter(35, "Tooltip", "Noise sample filter");
                     graphBuilder.AddComponentParameter(36, "OnClick", EventCallback.Factory.Create(this, () => InvokeAsync(TriggerNoiseRecorder)));
@@ -288,9 +288,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGra
             {
                 try
                 {
-                    var vibrationGraphScaleDTO = !isAccelerance;
+                    var shouldFFTScaleBeInErms = !isAccelerance;
 
-                    await module.InvokeVoidAsync("initiate", graphName, areaGraphId, "0", "195", "122", fftBucketsInformation, vibrationGraphScaleDTO, 25, Enum.GetName(VibrationGraphScale), VibrationGraphScaleFactor);
+                    await module.InvokeVoidAsync("initiate", graphName, areaGraphId, "0", "195", "122", fftBucketsInformation, shouldFFTScaleBeInErms, 25, Enum.GetName(VibrationGraphScale), VibrationGraphScaleFactor);
                 }
                 catch (Exception)
                 {
@@ -327,7 +327,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGra
             if (CurrentToolService.CurrentTool is IRDToolRepresentation<SilentToolsPlusTool> tool)
             {
                 var processingUnit = isAccelerance ? "SurfaceQualityProcessing-xFinishBandpass" : "SurfaceQualityProcessing-xIntegrated2";
-                if (((SensorProcessing)tool.ConnectedTool.Processing.SurfaceQuality).ProcessingUnits.TryGetValue(processingUnit, out var movingFFTX))
+                if (tool.ConnectedTool.Processing.SurfaceQuality.ProcessingUnits.TryGetValue(processingUnit, out var movingFFTX))
                 {
                     SubscribeToFFT(movingFFTX);
                 }
@@ -335,7 +335,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGra
             else if (CurrentToolService.CurrentTool is IRDToolRepresentation<JalvonoTool> jalvonoTool)
             {
                 var processingUnit = isAccelerance ? "JalvonoSurfaceQualityProcessing-yFinishBandpass" : "JalvonoSurfaceQualityProcessing-yIntegrated2";
-                if (((SensorProcessing)jalvonoTool.ConnectedTool.Processing.SurfaceQuality).ProcessingUnits.TryGetValue(processingUnit, out var movingFFTX))
+                if (jalvonoTool.ConnectedTool.Processing.SurfaceQuality.ProcessingUnits.TryGetValue(processingUnit, out var movingFFTX))
                 {
                     SubscribeToFFT(movingFFTX);
                 }
@@ -422,11 +422,11 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGra
                 fftBucketData_zeroFilter = null;
                 return;
             }
-            isSampelingForZero = true;
+            isSamplingForZero = true;
             await InvokeAsyncWithCulture(base.StateHasChanged);
             await Task.Delay(10000);
             setZeroFilter();
-            isSampelingForZero = false;
+            isSamplingForZero = false;
             isZeroFilterActive = true;
             await InvokeAsyncWithCulture(base.StateHasChanged);
         }
@@ -572,7 +572,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGra
                 fftBucketData_averageCollection.RemoveAt(0);
             }
 
-            if (isSampelingForZero)
+            if (isSamplingForZero)
             {
                 fftBucketData_zeroFilterAverageCollection.Add(data);
             }
