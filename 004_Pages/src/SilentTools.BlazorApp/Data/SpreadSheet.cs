@@ -42,7 +42,7 @@ public class SpreadSheet
             throw new OpenXmlPackageException("Could not create first workbook in document");
         }
         workbookPart.Workbook = new Workbook();
-        WorkbookStylesPart wsp = document.WorkbookPart.AddNewPart<WorkbookStylesPart>();
+        WorkbookStylesPart workbookStylesPart = document.WorkbookPart.AddNewPart<WorkbookStylesPart>();
         Stylesheet stylesheet = new()
         {
             // Required
@@ -56,7 +56,7 @@ public class SpreadSheet
                                           )
         };
 
-        wsp.Stylesheet = stylesheet;
+        workbookStylesPart.Stylesheet = stylesheet;
         return document;
     }
 
@@ -83,7 +83,7 @@ public class SpreadSheet
             startRow = 1;
         if (startColumn < 1)
             startColumn = 1;
-        uint chordCell = 0;
+        uint columnIndex = 0;
         var columnNames = propInfo.Select((p, i) => SheetML.Column((uint)i + startColumn)).ToArray();
         var contentTypes = SheetML.GetValueTypes(propInfo);
         var formatStrings = GetDecimalFormats(propInfo);
@@ -95,7 +95,7 @@ public class SpreadSheet
             foreach (var col in columnHeaders)
             {
                 var c = NewCell(col, CellType.SharedString, null);
-                c.CellReference = columnNames[chordCell++] + startRow;
+                c.CellReference = columnNames[columnIndex++] + startRow;
                 cells.Add(c);
             }
         }
@@ -104,7 +104,7 @@ public class SpreadSheet
             foreach (var prop in propInfo)
             {
                 var c = NewCell(SheetML.GetName(prop), CellType.SharedString, null);
-                c.CellReference = columnNames[chordCell++] + startRow;
+                c.CellReference = columnNames[columnIndex++] + startRow;
                 cells.Add(c);
             }
         }
@@ -112,14 +112,14 @@ public class SpreadSheet
         sheetData.Append(new Row(cells) { RowIndex = startRow });
 
         int count = exportList.Count;
-        int c1 = 0;
+        int exportedRowCount = 0;
         int lastBlock = 0;
 
         foreach (var rowItem in exportList)
         {
-            c1++;
+            exportedRowCount++;
             startRow++;
-            chordCell = 0;
+            columnIndex = 0;
             cells.Clear();
             int i = 0;
             foreach (var property in propInfo)
@@ -128,25 +128,25 @@ public class SpreadSheet
                 if (propValue == null)
                 {
                     i++;
-                    chordCell ++;
+                    columnIndex ++;
                     continue;
                 }
                 string formatString = null;
                 if (contentTypes[i] == CellType.DecimalNumber)
                     formatStrings.TryGetValue(property, out formatString);
                 var c = NewCell(propValue, contentTypes[i++], formatString);
-                c.CellReference = columnNames[chordCell++] + startRow;
+                c.CellReference = columnNames[columnIndex++] + startRow;
                 cells.Add(c);
 
             }
 
             sheetData.Append(new Row(cells) { RowIndex = startRow });
 
-            var nextBlock = (int)(100 * ((c1) / ((double)count)));
+            var nextBlock = (int)(100 * ((exportedRowCount) / ((double)count)));
             if (nextBlock != lastBlock)
             {
                 if (progress != null)
-                    progress.Report((c1) / ((double)count));
+                    progress.Report((exportedRowCount) / ((double)count));
                 lastBlock = nextBlock;
             }
         }
@@ -171,14 +171,14 @@ public class SpreadSheet
             partialSheetName = Regex.Replace(sheetName, @"[^0-9A-Za-z_]", "");
             if (partialSheetName.Length == 0)
                 partialSheetName = "Sheet";
-            var maxNameLegth = Math.Min(partialSheetName.Length, 31);
-            proposedSheetName = partialSheetName.Substring(0, maxNameLegth);
+            var maxNameLength = Math.Min(partialSheetName.Length, 31);
+            proposedSheetName = partialSheetName.Substring(0, maxNameLength);
         }
         else if (type != null)
         {
             partialSheetName = Regex.Replace(type.Name, @"[^0-9A-Za-z_]", "");
-            var maxNameLegth = Math.Min(partialSheetName.Length, 31);
-            proposedSheetName = partialSheetName.Substring(0, maxNameLegth);
+            var maxNameLength = Math.Min(partialSheetName.Length, 31);
+            proposedSheetName = partialSheetName.Substring(0, maxNameLength);
         }
         else
         {
