@@ -57,9 +57,8 @@ public class ConfigurationExportImport
                     out var type))
             {
                 //when we hit this point the SpecificSettings property is of type JsonElement, so we need to deserialize the element into the known type
-                var obj = JsonSerializer.Deserialize(
-                    JsonSerializer.Serialize(clonedExportConfig.SpecificConfig), type);
-                clonedExportConfig.SpecificConfig = obj!;
+                clonedExportConfig.SpecificConfig = JsonSerializer.Deserialize(
+                    JsonSerializer.Serialize(clonedExportConfig.SpecificConfig), type)!;
             }
 
             //does the object have properties tagged secret with values set?
@@ -424,9 +423,9 @@ public class ConfigurationExportImport
             memoryStream.Position = 0;
 
             //Decrypt the stream before deserializing it
-            (byte[] IV, byte[] Key) encryptionParamaters = GetEncryptionParameters();
+            (byte[] IV, byte[] Key) encryptionParameters = GetEncryptionParameters();
             using var decryptStream =
-                EncryptedFile.ReadStream(memoryStream, encryptionParamaters.IV, encryptionParamaters.Key);
+                EncryptedFile.ReadStream(memoryStream, encryptionParameters.IV, encryptionParameters.Key);
             using var reader = new StreamReader(decryptStream);
             var data = (await reader.ReadToEndAsync()).Trim('\0');
 
@@ -486,9 +485,8 @@ public class ConfigurationExportImport
                     out var type))
             {
                 //when we hit this point the SpecificSettings property is of type JsonElement, so we need to deserialize the element into the known type
-                var obj = JsonSerializer.Deserialize(
-                    JsonSerializer.Serialize(importConfig.SpecificConfig), type);
-                importConfig.SpecificConfig = obj!;
+                importConfig.SpecificConfig = JsonSerializer.Deserialize(
+                    JsonSerializer.Serialize(importConfig.SpecificConfig), type)!;
 
                 //if it's a cpc1 setting and we have a map of cpc1 xml files and this service id is in it
                 //then we need to fix up the path to the xml file
@@ -533,12 +531,12 @@ public class ConfigurationExportImport
         var tempPath = storagePathProvider.GetTempPathForFile($"ISettingsContainer-{fileName}-configuration.json");
         await using var fs = File.Create(tempPath);
 
-        var customerInfo = settingsManager.GetSettings<T>();
-        (byte[] IV, byte[] Key) encryptionParamaters = GetEncryptionParameters();
+        var settings = settingsManager.GetSettings<T>();
+        (byte[] IV, byte[] Key) encryptionParameters = GetEncryptionParameters();
         using (CryptoStream cryptoStream =
-               EncryptedFile.OpenStreamForWrite(fs, encryptionParamaters.IV, encryptionParamaters.Key))
+               EncryptedFile.OpenStreamForWrite(fs, encryptionParameters.IV, encryptionParameters.Key))
         {
-            JsonSerializer.Serialize(cryptoStream, customerInfo);
+            JsonSerializer.Serialize(cryptoStream, settings);
             await cryptoStream.FlushAsync();
             cryptoStream.Close();
         }
