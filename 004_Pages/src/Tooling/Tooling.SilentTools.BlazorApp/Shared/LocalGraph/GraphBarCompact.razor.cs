@@ -239,22 +239,22 @@ public partial class GraphBarCompact : ComponentBase
         {
             if (clickedItemIndex == -1)
             {
-                var foo = GraphPartitions.Last();
-                var delta = NumberOperations.SetBetween(foo.Start + (prevYPosition - yPosition) / 10, 0, foo.End);
-                foo.Start = delta;
+                var lowestPartition = GraphPartitions.Last();
+                var boundary = NumberOperations.SetBetween(lowestPartition.Start + (prevYPosition - yPosition) / 10, 0, lowestPartition.End);
+                lowestPartition.Start = boundary;
             }
             else if (clickedItemIndex == GraphPartitions.First().Index)
             {
-                var foo = GraphPartitions.First();
-                var delta = NumberOperations.SetBetween(foo.End + (prevYPosition - yPosition) / 10, foo.Start, 100);
-                foo.End = delta;
+                var highestPartition = GraphPartitions.First();
+                var boundary = NumberOperations.SetBetween(highestPartition.End + (prevYPosition - yPosition) / 10, highestPartition.Start, 100);
+                highestPartition.End = boundary;
             }
             else
             {
                 var currentPartition = GraphPartitions[clickedItemIndex];
-                var delta = NumberOperations.SetBetween(currentPartition.End + (prevYPosition - yPosition) / 10, currentPartition.Start, GraphPartitions[currentPartition.Index - 1].End);
-                currentPartition.End = delta;
-                GraphPartitions[currentPartition.Index - 1].Start = delta;
+                var boundary = NumberOperations.SetBetween(currentPartition.End + (prevYPosition - yPosition) / 10, currentPartition.Start, GraphPartitions[currentPartition.Index - 1].End);
+                currentPartition.End = boundary;
+                GraphPartitions[currentPartition.Index - 1].Start = boundary;
             }
 
             prevYPosition = ClientY;
@@ -292,10 +292,10 @@ public partial class GraphBarCompact : ComponentBase
         return string.Empty;
     }
 
-    private bool Equals(double foo, double bar, int precision = 2)
+    private bool Equals(double value, double otherValue, int precision = 2)
     {
         var tolerance = Math.Pow(10, -precision);
-        return Math.Abs(foo - bar) < tolerance;
+        return Math.Abs(value - otherValue) < tolerance;
     }
 
     void SetNewPartitions()
