@@ -85,7 +85,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Camera
                 builder.AddAttribute(28, "class", "text-center mt-2");
                 builder.OpenComponent<Button>(30);
                 builder.AddComponentParameter(31, "Icon", "image_not_supported");
-                builder.AddComponentParameter(32, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ClearCapuredImgPreview));
+                builder.AddComponentParameter(32, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ClearCapturedImgPreview));
                 builder.AddAttribute(33, "ChildContent", (RenderFragment)(content => content.AddContent(34, "Take new photo")));
                 builder.CloseComponent();
                 builder.AddMarkupContent(35, "\n        ");
@@ -231,7 +231,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Camera
             cameraState = CameraState.PhotoInPreview;
         }
 
-        private async Task ClearCapuredImgPreview()
+        private async Task ClearCapturedImgPreview()
         {
             if (module is not null)
             {
@@ -285,7 +285,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Camera
 
                 IsPhotoUploadInProgress = false;
 
-                await ClearCapuredImgPreview();
+                await ClearCapturedImgPreview();
 
                 if (module is not null)
                 {
