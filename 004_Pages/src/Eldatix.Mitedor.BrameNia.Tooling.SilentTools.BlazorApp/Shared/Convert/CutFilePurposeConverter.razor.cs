@@ -120,8 +120,7 @@ public class CutFilePurposeConverter : SubscribingComponent
     {
         var allRecords = RecordDatabase.GetQuery();
 
-        int numRecords = 0;
-        numRecords = allRecords.Count();
+        int numRecords = allRecords.Count();
 
         var recordsPage = allRecords
                             .Skip(request.StartIndex)
