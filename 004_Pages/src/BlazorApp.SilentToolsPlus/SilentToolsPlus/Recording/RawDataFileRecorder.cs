@@ -68,15 +68,15 @@ public class RawDataFileRecorder(IStoragePathProvider storagePathProvider)
             samplePeriod = TimeSpan.FromMilliseconds(1000.0 / bufferSampling.SampleRate);
         }
 
-        MethodInfo subscribeMethodInfo1 = typeof(ObservableExtensions).GetMethods()
+        MethodInfo subscribeMethodInfo = typeof(ObservableExtensions).GetMethods()
             .Where(mi => mi.Name == nameof(ObservableExtensions.Subscribe) && mi.ReturnType == typeof(IDisposable) && mi.GetParameters().Length == 2)
             .Single()
             .MakeGenericMethod(sensorModule.RawDataType);
 
         var genericSubscribeFunc = typeof(RawDataFileRecorder).GetMethod(nameof(GetSubscribeMethod), BindingFlags.NonPublic | BindingFlags.Static)?.MakeGenericMethod(sensorModule.RawDataType);
-        var mySubscribeFunc = genericSubscribeFunc?.Invoke(null, [streamWriter, samplePeriod]);
+        var onNextAction = genericSubscribeFunc?.Invoke(null, [streamWriter, samplePeriod]);
 
-        return subscribeMethodInfo1.Invoke(null, [sensorModule.RawDataSource, mySubscribeFunc]) as IDisposable ?? Disposable.Create(() => { });
+        return subscribeMethodInfo.Invoke(null, [sensorModule.RawDataSource, onNextAction]) as IDisposable ?? Disposable.Create(() => { });
     }
 
     private static Action<T> GetSubscribeMethod<T>(StreamWriter streamWriter, TimeSpan samplePeriod) where T : IRawData
