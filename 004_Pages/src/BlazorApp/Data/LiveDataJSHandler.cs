@@ -77,7 +77,7 @@ internal class LiveDataJSHandler : IAsyncDisposable
 	public void InitiateGraph(string areaGraphId, string graphId)
 	{
 		InitiateToolWatcher();
-		DataStreamState dataStreamState = DataStreamStates.Find((DataStreamState InitiatedDataSources) => InitiatedDataSources.Name == graphId);
+		DataStreamState dataStreamState = DataStreamStates.Find((DataStreamState state) => state.Name == graphId);
 		if (dataStreamState == null)
 		{
 			dataStreamState = new DataStreamState(graphId);
@@ -107,7 +107,7 @@ internal class LiveDataJSHandler : IAsyncDisposable
 
 	public void DisposeRender(string graphId)
 	{
-		DataStreamState dataStreamState = DataStreamStates.Find((DataStreamState InitiatedDataSources) => InitiatedDataSources.Name == graphId);
+		DataStreamState dataStreamState = DataStreamStates.Find((DataStreamState state) => state.Name == graphId);
 		if (dataStreamState == null)
 		{
 			if (Log.CheckLogLevel(LogLevel.Error))
@@ -312,7 +312,7 @@ internal class LiveDataJSHandler : IAsyncDisposable
 
 	private async void InitiateNewDataStream(string dataSource, int R, int G, int B)
 	{
-		DataStreamState dataStream = DataStreamStates.Find((DataStreamState InitiatedDataSources) => InitiatedDataSources.Name == dataSource);
+		DataStreamState dataStream = DataStreamStates.Find((DataStreamState state) => state.Name == dataSource);
 		if (dataStream == null)
 		{
 			dataStream = new DataStreamState(dataSource);
