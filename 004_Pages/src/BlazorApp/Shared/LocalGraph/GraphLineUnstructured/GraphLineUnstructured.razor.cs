@@ -84,8 +84,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGra
 
             if (JS != null)
             {
-                var ticks = DateTime.Now.Ticks;
-                module = await JS.InvokeAsync<IJSObjectReference>("import", $"./_content/Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp/Shared/LocalGraph/GraphLineUnstructured/GraphLineUnstructured.razor.js?v={ticks}");
+                module = await JS.InvokeAsync<IJSObjectReference>("import", $"./_content/Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp/Shared/LocalGraph/GraphLineUnstructured/GraphLineUnstructured.razor.js?v={DateTime.Now.Ticks}");
                 await InitiateRender();
             }
 
