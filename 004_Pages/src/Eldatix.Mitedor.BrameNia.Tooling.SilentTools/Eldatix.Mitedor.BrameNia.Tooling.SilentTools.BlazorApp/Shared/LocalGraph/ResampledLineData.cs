@@ -8,9 +8,9 @@ public class ResampledLineData
         public ResampledPoint[] Dataset { get; private set; }
         public DataseriesMetadata[] Metadata { get; private set; }
 
-        public ResampledLineData(ResampledPoint[] dateseries, DataseriesMetadata[] metadata)
+        public ResampledLineData(ResampledPoint[] dataset, DataseriesMetadata[] metadata)
         {
-            Dataset = dateseries;
+            Dataset = dataset;
             Metadata = metadata;
         }
 
@@ -26,13 +26,13 @@ public class ResampledLineData
                 var maxColor = rng.Next(0, 255);
                 var middleColor = 255 - (minColor < maxColor ? minColor : maxColor);
 
-                var array = new List<int>(3) { minColor, maxColor, middleColor };
+                var colorComponents = new List<int>(3) { minColor, maxColor, middleColor };
                 var shuffle = new int[3];
                 for (var x=0; x<shuffle.Length;x++)
                 {
-                    var rand = rng.Next(0, (array.Count - 1));
-                    shuffle[x] = array[rand];
-                    array.RemoveAt(rand);
+                    var rand = rng.Next(0, (colorComponents.Count - 1));
+                    shuffle[x] = colorComponents[rand];
+                    colorComponents.RemoveAt(rand);
                 }
 
                 Metadata[i] = new DataseriesMetadata(i, $"Dataset_{i}", new ReportColor((byte)shuffle[0], (byte)shuffle[1], (byte)shuffle[2], 1), null);
@@ -49,9 +49,9 @@ public class ResampledLineData
             }
         }
 
-        public void ReplaceData(ResampledPoint[] dateseries, DataseriesMetadata[] metadata)
+        public void ReplaceData(ResampledPoint[] dataset, DataseriesMetadata[] metadata)
         {
-            Dataset = dateseries;
+            Dataset = dataset;
             Metadata = metadata;
         }
     }
