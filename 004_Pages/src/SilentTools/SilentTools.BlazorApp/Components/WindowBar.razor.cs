@@ -16,7 +16,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared
 
         [Inject] public required IWindowManager WindowManager { get; set; }
 
-        [Inject] public required ISettingsManager SM { get; set; }
+        [Inject] public required ISettingsManager SettingsManager { get; set; }
 
         bool VerifyClose = false;
 
@@ -27,10 +27,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared
 
         private void Maximize(bool full)
         {
-            Data.UserPreferences dataProvider = SM.GetSettings<Data.UserPreferences>();
+            Data.UserPreferences userPreferences = SettingsManager.GetSettings<Data.UserPreferences>();
 
-            dataProvider.IsWindowFullScreen = full;
-            SM.SaveSettings(dataProvider);
+            userPreferences.IsWindowFullScreen = full;
+            SettingsManager.SaveSettings(userPreferences);
             WindowManager.MaximizeWindow(full);
         }
 
