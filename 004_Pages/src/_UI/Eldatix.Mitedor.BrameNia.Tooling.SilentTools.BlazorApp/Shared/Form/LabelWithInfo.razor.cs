@@ -9,7 +9,7 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Form
 {
     public class LabelWithInfo : SubscribingComponent
     {
-        #region LocalVarialbes
+        #region Local variables
         ModalMoreInfo Info;
         #endregion
 
