@@ -46,21 +46,21 @@ namespace WpfAppRunner
 
             var architecture = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString();
 
-            var dependenciesPath = System.Reflection.Assembly.GetEntryAssembly()?.Location;
+            var entryAssemblyLocation = System.Reflection.Assembly.GetEntryAssembly()?.Location;
             string executingProcessPath;
-            if (!string.IsNullOrEmpty(dependenciesPath))
-                executingProcessPath = Path.GetDirectoryName(dependenciesPath) ?? string.Empty;
+            if (!string.IsNullOrEmpty(entryAssemblyLocation))
+                executingProcessPath = Path.GetDirectoryName(entryAssemblyLocation) ?? string.Empty;
             else
                 executingProcessPath = Environment.CurrentDirectory;
 
-            var pathLocalDepsDir = Path.Combine(executingProcessPath, "Dependencies",
+            var offlineInstaller = Path.Combine(executingProcessPath, "Dependencies",
             $"{webView2InstallerName}{architecture}.exe");
 
             if (Log.CheckLogLevel(LogLevel.Information))
-                Log.Write(LogLevel.Information, $"WebView2Helper: looking for offline installer for architecture {architecture} in {pathLocalDepsDir}.");
+                Log.Write(LogLevel.Information, $"WebView2Helper: looking for offline installer for architecture {architecture} in {offlineInstaller}.");
 
-            if (File.Exists(pathLocalDepsDir))
-                await TryRunInstallerAsync(pathLocalDepsDir, "/silent", "/install");
+            if (File.Exists(offlineInstaller))
+                await TryRunInstallerAsync(offlineInstaller, "/silent", "/install");
 
             return IsWebView2RuntimeAvailable;
         }
