@@ -344,7 +344,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
             }
 
             machineManager.SendActionAsync(RenvivanActions.SendTwinDiameterActionType,
-                (int)dia, ActionClass.Acknowledged, requireLicense: false);
+                dia, ActionClass.Acknowledged, requireLicense: false);
             if (Log.CheckLogLevel(LogLevel.Debug))
             {
                 Log.Write(LogLevel.Debug, "Twin Diameter sent");

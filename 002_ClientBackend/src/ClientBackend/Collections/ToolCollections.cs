@@ -30,9 +30,7 @@ public static class ToolCollectionFactory
             return null;
         }
 
-        var result = new ToolCollection<TTool>(name);
-
-        return result as ToolCollection<TTool>;
+        return new ToolCollection<TTool>(name);
     }
 
     private static bool IsNameTypeMatch(Type toolExType, string toolName)

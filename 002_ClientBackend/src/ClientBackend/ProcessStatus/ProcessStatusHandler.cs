@@ -134,7 +134,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ProcessStatus
             streamingData.LoadWarningInternal.AddData(loadWarnings);
             streamingData.VibrationWarningInternal.AddData(vibrationWarnings);
 
-            if (((IDataSource) streamingData.Temperature).IsDataAvailable)
+            if (streamingData.Temperature.IsDataAvailable)
             {
                 if (streamingData.Temperature.Output > CurrentCommonAppSettings.TemperatureMaximum)
                 {

@@ -50,7 +50,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
         /// Observe whether the recording service is currently recording, making it possible to respond to property change
         /// events
         /// </summary>
-        public IObservable<bool> IsRecordingObservable => ((IObservable<bool>)_IsRecordingSource).StartWith(_IsRecordingSource.Output)
+        public IObservable<bool> IsRecordingObservable => _IsRecordingSource.StartWith(_IsRecordingSource.Output)
                                                                                                 .DistinctUntilChanged();
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
         /// <summary>
         /// Observe whether the recording service is waiting for tool activation to begin auto recording
         /// </summary>
-        public IObservable<bool> IsAutoRecordPendingObservable => ((IObservable<bool>)_IsAutoRecordPendingSource).StartWith(_IsAutoRecordPendingSource.Output)
+        public IObservable<bool> IsAutoRecordPendingObservable => _IsAutoRecordPendingSource.StartWith(_IsAutoRecordPendingSource.Output)
                                                                                                                 .DistinctUntilChanged();
 
         /// <summary>

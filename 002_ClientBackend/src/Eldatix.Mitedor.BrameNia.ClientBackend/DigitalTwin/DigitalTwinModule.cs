@@ -420,7 +420,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
             isFirstStrain = true;
             if (strainSource!=null)
             {
-                ((IDataSource)this.strainSource.Channels[0]).Invalidated += StrainSource_Invalidated;
+                this.strainSource.Channels[0].Invalidated += StrainSource_Invalidated;
             }
             machine.Model.Axes[0].PositionSource.WithIndex().Subscribe(this.NewUPositionReceived, cts.Token);
         }
@@ -431,7 +431,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
             cts = new CancellationTokenSource();
             if (this.strainSource != null)
             {
-                ((IDataSource)this.strainSource.Channels[0]).Invalidated -= StrainSource_Invalidated;
+                this.strainSource.Channels[0].Invalidated -= StrainSource_Invalidated;
             }
         }
         private CancellationTokenSource cts = new CancellationTokenSource();

@@ -573,38 +573,38 @@ public class MachineManagerCpc2 :
             }));
         }
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.SetVibrationLimit, IsValueInRange(0, 100))
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived(Cpc2Actions.SetVibrationLimit, IsValueInRange(0, 100))
             .Subscribe(HandleSetVibrationLimit));
 
         SetDeflectionSubscription = cpcDataHandler
-            .ActionReceived((ushort)Cpc2Actions.SetDeflectionLimit, IsDeflectionInRange(0.01, 5, true))
+            .ActionReceived(Cpc2Actions.SetDeflectionLimit, IsDeflectionInRange(0.01, 5, true))
             .Subscribe(HandleSetDeflectionLimit);
         dataSubscriptions.Add(SetDeflectionSubscription);
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.SetTemperatureLimit, IsTemperatureInRange(10, 70))
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived(Cpc2Actions.SetTemperatureLimit, IsTemperatureInRange(10, 70))
             .Subscribe(HandleSetTemperatureLimit));
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.SetInCutSensitivity, IsValueInRange(0, 1000))
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived(Cpc2Actions.SetInCutSensitivity, IsValueInRange(0, 1000))
             .Subscribe(HandleSetInCutSensitivity));
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.SetLoadLimit, IsValueInRange(3, 100, true))
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived(Cpc2Actions.SetLoadLimit, IsValueInRange(3, 100, true))
             .Subscribe(HandleSetLoadLimit));
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.ResetLoadOffset)
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived(Cpc2Actions.ResetLoadOffset)
             .Subscribe(HandleResetLoadOffset));
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.StartRecording)
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived(Cpc2Actions.StartRecording)
             .Subscribe(HandleStartRecording));
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.StopRecording)
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived(Cpc2Actions.StopRecording)
             .Subscribe(HandleStopRecording));
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.GetBatteryLevel)
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived(Cpc2Actions.GetBatteryLevel)
             .Select(ar => Observable.FromAsync(() => HandleGetBatteryLevel(ar)))
             .Concat()
             .Subscribe());
 
-        dataSubscriptions.Add(cpcDataHandler.ActionReceived((ushort)Cpc2Actions.ReadyToMachine)
+        dataSubscriptions.Add(cpcDataHandler.ActionReceived(Cpc2Actions.ReadyToMachine)
             .Select(ar => Observable.FromAsync(() => HandleReadyToMachine(ar)))
             .Concat()
             .Subscribe());
