@@ -837,10 +837,8 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
                         rtnAccs.Add((y));
                     }
                     var tt = plotList.ToArray();
-                    var tes = rtnAccs;
 
-                    var rt = new Tuple<double[], List<double[]>>(tt, tes);
-                    return rt;
+                    return new Tuple<double[], List<double[]>>(tt, rtnAccs);
                 }
             }
             else

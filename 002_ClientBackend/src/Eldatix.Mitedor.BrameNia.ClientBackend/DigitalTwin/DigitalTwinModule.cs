@@ -338,8 +338,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
 
         public WorkpieceMaterial NewMaterial(string name, double kc1, double mc, double mu, double ktS, double krS )
         {
-            WorkpieceMaterial material = new WorkpieceMaterial( name,  kc1,  mc,  mu,  ktS,  krS );
-            return material;
+            return new WorkpieceMaterial( name,  kc1,  mc,  mu,  ktS,  krS );
         }
 
         public void NewOperation(string operationNameString, Tuple<double,double> toolOffset, Tuple<double, double> workPieceOffset, CuttingInsert insert)

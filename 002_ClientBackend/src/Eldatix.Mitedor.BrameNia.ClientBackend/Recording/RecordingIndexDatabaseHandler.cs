@@ -405,8 +405,7 @@ public class RecordingIndexDatabaseHandler : IDisposable, IRecordDatabase
     {
         if (Log.CheckLogLevel(LogLevel.Information)) Log.Write(LogLevel.Information, "Get preview from database: {0}", id.Increment);
 
-        var preview = PreviewCollection.FindById(id);
-        return preview;
+        return PreviewCollection.FindById(id);
     }
 
     public bool SavePreview(RecordingPreview preview)
