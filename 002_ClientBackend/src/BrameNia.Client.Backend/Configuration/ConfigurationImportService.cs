@@ -359,7 +359,7 @@ public class ConfigurationImportService: IConfigurationImportService
                     //Change External Connectivity Settings.
                     var externalConnectivitySettings = settingsManager.GetSettings<ExternalConnectivity.Configuration.ExternalConnectivitySettings>();
 
-                    var serviceConfigs = externalConnectivitySettings.ServiceConfigs.Values.Where(static sc => sc.ServiceType == Guid.Parse("c477384a-7fd2-456f-ab0e-dd0ed3827b73")).ToList();
+                    var serviceConfigs = externalConnectivitySettings.ServiceConfigs.Values.Where(static sc => sc.ServiceType == Guid.Parse(MachineManagerCpc1.ServiceTypeGuidString)).ToList();
                     foreach (var serviceConfig in serviceConfigs)
                     {
                         var minUpdate = TimeSpan.FromMilliseconds(50);
@@ -379,7 +379,7 @@ public class ConfigurationImportService: IConfigurationImportService
                         serviceConfig.EnabledFunctions[nameof(ISendStatus.ToolConnectedAndReady)] = silentToolsConfig.IsAuxSignalExportEnabled.Value;
                     }
                     
-                    var sendDataStreams = externalConnectivity.SendDataStreams.Where(static sds => sds is IExternalService externalService && externalService.ServiceType == Guid.Parse("c477384a-7fd2-456f-ab0e-dd0ed3827b73")).ToList();
+                    var sendDataStreams = externalConnectivity.SendDataStreams.Where(static sds => sds is IExternalService externalService && externalService.ServiceType == Guid.Parse(MachineManagerCpc1.ServiceTypeGuidString)).ToList();
                     foreach (var extService in sendDataStreams)
                     {
                         (extService.Temperature as ICanSetEnabled)?.SetIsEnabled(silentToolsConfig.IsAuxSignalExportEnabled.Value);
@@ -388,7 +388,7 @@ public class ConfigurationImportService: IConfigurationImportService
                         (extService.Vibration as ICanSetEnabled)?.SetIsEnabled(silentToolsConfig.IsAuxSignalExportEnabled.Value);
                     }
 
-                    var sendStatuses = externalConnectivity.SendStatuses.Where(static sds => sds is IExternalService externalService && externalService.ServiceType == Guid.Parse("c477384a-7fd2-456f-ab0e-dd0ed3827b73")).ToList();
+                    var sendStatuses = externalConnectivity.SendStatuses.Where(static sds => sds is IExternalService externalService && externalService.ServiceType == Guid.Parse(MachineManagerCpc1.ServiceTypeGuidString)).ToList();
                     foreach (var extService in sendStatuses)
                     {
                         (extService.ToolConnectedAndReady as ICanSetEnabled)?.SetIsEnabled(silentToolsConfig.IsAuxSignalExportEnabled.Value);

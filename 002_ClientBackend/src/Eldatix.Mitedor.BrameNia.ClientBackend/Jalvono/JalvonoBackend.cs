@@ -107,7 +107,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono
 
             if (!machineChannelChangedTriggered)
             {
-                if (externalConnectivity.ExternalServices.Any(d => d.ServiceType == Guid.Parse("c477384a-7fd2-456f-ab0e-dd0ed3827b73")))
+                if (externalConnectivity.ExternalServices.Any(d => d.ServiceType == Guid.Parse(MachineManagerCpc1.ServiceTypeGuidString)))
                 {
                     var machineManager = externalConnectivity.ExternalServices.OfType<MachineManagerCpc1>().FirstOrDefault();
                     if (machineManager != null)

@@ -82,12 +82,12 @@ public static class SpecificServiceConfigMap
 {
   public static readonly Dictionary<Guid, Type> ServiceConfigTypeMap = new()
   {
-    { Guid.Parse("2fc89455-edc9-4927-9d2b-6aa76898de40"), typeof(MqttClientSettings) },
-    { Guid.Parse("c477384a-7fd2-456f-ab0e-dd0ed3827b73"), typeof(MachineManagerCpc1Settings) },
-    { Guid.Parse("22458c24-b1af-4dda-a79e-dab0fd21b687"), typeof(Cpc2Settings) },
-    { Guid.Parse("62b65c79-a4ad-4682-9209-b5e9e40a437a"), typeof(MazakApiSettings) },
-    { Guid.Parse("c0d7c958-9e9b-408e-a804-c60c99d7b472"), typeof(MazakMachineManagerPmsSettings) },
-    { Guid.Parse("9b07f81e-34eb-41a4-b2cf-61ce676f7b44"), typeof(MockExternalServiceSettings) },
-    { Guid.Parse("b4fe61b7-b9dc-47e0-8b51-908e80d049b7"), typeof(RemoteApiSettings) },
+    { Guid.Parse(MqttClient.ServiceTypeGuidString), typeof(MqttClientSettings) },
+    { Guid.Parse(MachineManagerCpc1.ServiceTypeGuidString), typeof(MachineManagerCpc1Settings) },
+    { Guid.Parse(MachineManagerCpc2.ServiceTypeGuidString), typeof(Cpc2Settings) },
+    { Guid.Parse(MazakApiAdapterClient.ServiceTypeGuidString), typeof(MazakApiSettings) },
+    { Guid.Parse(MazakMachineManagerPms.ServiceTypeGuidString), typeof(MazakMachineManagerPmsSettings) },
+    { Guid.Parse(MockExternalService.ServiceTypeGuidString), typeof(MockExternalServiceSettings) },
+    { Guid.Parse(RemoteApiClient.ServiceTypeGuidString), typeof(RemoteApiSettings) },
   };
 }

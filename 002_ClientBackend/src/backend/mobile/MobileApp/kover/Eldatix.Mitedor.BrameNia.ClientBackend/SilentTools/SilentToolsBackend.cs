@@ -426,7 +426,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
             if (!machineChannelChangedTriggered)
             {
                 // Only the current selected tool in MachineManagerCpc1 is allowed to send cutting data
-                var hasCpc1 = externalConnectivity.ExternalServices.Any(d => d.ServiceType == Guid.Parse("c477384a-7fd2-456f-ab0e-dd0ed3827b73"));
+                var hasCpc1 = externalConnectivity.ExternalServices.Any(d => d.ServiceType == Guid.Parse(MachineManagerCpc1.ServiceTypeGuidString));
                 if (hasCpc1)
                 {
                     var mgr = externalConnectivity.ExternalServices.OfType<MachineManagerCpc1>().FirstOrDefault();
