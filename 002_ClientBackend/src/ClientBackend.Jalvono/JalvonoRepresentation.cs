@@ -67,7 +67,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono
         private bool showsInCut = false;
 
 
-        private (DateTime timestamp, IEnumerable<Guid> status) lastActiveProcessStatusFromBeforeBuffer = (DateTime.UtcNow, new Guid[] { Guid.Parse("b6c25a69-76b2-42d8-b0d6-f5fa1806474c") });
+        private (DateTime timestamp, IEnumerable<Guid> status) lastActiveProcessStatusFromBeforeBuffer = (DateTime.UtcNow, new Guid[] { Guid.Parse(StatusPointOfInterestGuids.Ready) });
 
         private bool isBatteryCriticalNotified = false;
         private INotification batteryCriticalNotification = null;
@@ -541,7 +541,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Jalvono
             var poi = new PointOfInterest
             {
                 Source = PointOfInterestSource.DetectedAutomaticallyLive,
-                TypeId = Guid.Parse(tuple.inCut ? "399dbd91-fe46-4a22-b58f-046cf603dae7" : "ac8c218b-bc86-4bd3-8ead-5aa23500cff8"),
+                TypeId = Guid.Parse(tuple.inCut ? ToolingPointOfInterestGuids.InCutGuid : ToolingPointOfInterestGuids.OutOfCutGuid),
                 StorageTimestamp = tuple.timestamp - RecordingSource.GlobalReferenceTime
             };
 

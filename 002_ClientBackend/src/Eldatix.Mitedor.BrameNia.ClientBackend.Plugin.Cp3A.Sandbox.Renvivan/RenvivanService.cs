@@ -131,7 +131,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
 
         public Task StartRecordingAsync()
         {
-            return recorderService.StartRecordingAsync(currentToolService.CurrentTool, "39ff70e3-2a5d-401c-b695-dbf450909640");
+            return recorderService.StartRecordingAsync(currentToolService.CurrentTool, BrameNiaDataModelPurposeIds.MachiningProcessRecordingGuid);
         }
             
         async Task<BrameNiaDataModel> StopRecordingAsync()

@@ -945,7 +945,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Recording
 
                 if (settings != null && settings.IsAutoRecordEnabled)
                 {
-                    Task.Run(async () => { await StartRecordingAsync(tool, "39ff70e3-2a5d-401c-b695-dbf450909640"); });
+                    Task.Run(async () => { await StartRecordingAsync(tool, BrameNiaDataModelPurposeIds.MachiningProcessRecordingGuid); });
                 }
             }
 

@@ -328,7 +328,7 @@ public class RecordingIndexDatabaseHandler : IDisposable, IRecordDatabase
             item.Duration = dataModel.Process.EndTime.Value - dataModel.Process.StartTime.Value;
         }
 
-        if (dataModel.PurposeId == Guid.Parse("39ff70e3-2a5d-401c-b695-dbf450909640") || dataModel.PurposeId == null)
+        if (dataModel.PurposeId == Guid.Parse(BrameNiaDataModelPurposeIds.MachiningProcessRecordingGuid) || dataModel.PurposeId == null)
         {
             if (Log.CheckLogLevel(LogLevel.Information)) Log.Write(LogLevel.Information, "Creating preview for data model: {0}", dataModel?.ShortFileName);
 

@@ -756,7 +756,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
         /// </summary>
         System.Threading.Timer? inCutAddPoiTimer = null;
 
-        private (DateTime Time, IEnumerable<Guid> ProcessStatus) lastActiveProcessStatusFromBeforeBuffer = (DateTime.UtcNow, [new Guid( "b6c25a69-76b2-42d8-b0d6-f5fa1806474c" )]);
+        private (DateTime Time, IEnumerable<Guid> ProcessStatus) lastActiveProcessStatusFromBeforeBuffer = (DateTime.UtcNow, [new Guid( StatusPointOfInterestGuids.Ready )]);
 
         private void DelayedStatus_OnNext( (DateTime TimeStamp, IEnumerable<Guid> Status) processStatus ) => lastActiveProcessStatusFromBeforeBuffer = processStatus;
 
@@ -765,7 +765,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
             var poi = new PointOfInterest
             {
                 Source = PointOfInterestSource.DetectedAutomaticallyLive,
-                TypeId = Guid.Parse( tuple.InCut ? "399dbd91-fe46-4a22-b58f-046cf603dae7" : "ac8c218b-bc86-4bd3-8ead-5aa23500cff8" ),
+                TypeId = Guid.Parse( tuple.InCut ? ToolingPointOfInterestGuids.InCutGuid : ToolingPointOfInterestGuids.OutOfCutGuid ),
                 StorageTimestamp = tuple.TimeStamp - RecordingSource.GlobalReferenceTime
             };
             this.dataModelRecorderService?.AddPointOfInterest( poi );

@@ -315,20 +315,20 @@ public class ExternalServiceRecorderService: IDisposable
                 dataDescription.Description = dataSource.Name;
                 dataDescription.DataTypeId = dataSource.StreamDataType switch
                 {
-                    ReceiveDataStreamType.GenericUnknown => new Guid("d56a5ba1-1928-4e05-b13e-36f50aaa92d1"),
-                    ReceiveDataStreamType.MachineLinearPosition => new Guid("ea9da2c8-ab55-4a3f-8d1e-b31e35105715"),
-                    ReceiveDataStreamType.MachineLinearSpeed => new Guid("dca9020e-71c3-4d6c-947e-f7c221f071ce"),
-                    ReceiveDataStreamType.MachineRotaryPosition => new Guid("a6325034-1e18-4244-b06e-bd3b3eedbd32"),
-                    ReceiveDataStreamType.MachineRotarySpeed => new Guid("9d5e1d78-827f-4902-ae2d-5775453987bb"),
-                    ReceiveDataStreamType.MachineFeedRate => new Guid("2e8ec1a7-ca1d-4d90-a25d-20b28e63a438"),
-                    ReceiveDataStreamType.MachineFeedRatePercent => new Guid("9eb85177-ef00-460c-a3ba-1748f0d609db"),
-                    ReceiveDataStreamType.MachineLoad => new Guid("b1c0a2ce-8165-45bb-b273-2ba5118f2695"),
-                    ReceiveDataStreamType.MachineSpeedOverridePercent => new Guid("fc214cff-d138-4424-b9ba-58a6088ef2aa"),
-                    ReceiveDataStreamType.MachinePower => new Guid("a0d5d9f1-1aae-4e1d-870d-6edb170a58ee"),
-                    ReceiveDataStreamType.MachineCurrent => new Guid("274577e1-ec59-4e27-9ad1-91b45c2b367a"),
-                    ReceiveDataStreamType.MachineTorque => new Guid("879fb1b2-7314-41bf-968f-96fe94f60444"),
-                    ReceiveDataStreamType.MachineTemperature => new Guid("9474c547-d252-4bc0-91e0-949243dafda4"),
-                    _ => new Guid("d56a5ba1-1928-4e05-b13e-36f50aaa92d1"),
+                    ReceiveDataStreamType.GenericUnknown => new Guid(ExternalServiceDataTypeIds.GenericUnknownGuid),
+                    ReceiveDataStreamType.MachineLinearPosition => new Guid(ExternalServiceDataTypeIds.MachineLinearPositionGuid),
+                    ReceiveDataStreamType.MachineLinearSpeed => new Guid(ExternalServiceDataTypeIds.MachineLinearSpeedGuid),
+                    ReceiveDataStreamType.MachineRotaryPosition => new Guid(ExternalServiceDataTypeIds.MachineRotaryPositionGuid),
+                    ReceiveDataStreamType.MachineRotarySpeed => new Guid(ExternalServiceDataTypeIds.MachineRotarySpeedGuid),
+                    ReceiveDataStreamType.MachineFeedRate => new Guid(ExternalServiceDataTypeIds.MachineFeedRateGuid),
+                    ReceiveDataStreamType.MachineFeedRatePercent => new Guid(ExternalServiceDataTypeIds.MachineFeedRatePercentGuid),
+                    ReceiveDataStreamType.MachineLoad => new Guid(ExternalServiceDataTypeIds.MachineLoadGuid),
+                    ReceiveDataStreamType.MachineSpeedOverridePercent => new Guid(ExternalServiceDataTypeIds.MachineSpeedOverridePercentGuid),
+                    ReceiveDataStreamType.MachinePower => new Guid(ExternalServiceDataTypeIds.MachinePowerGuid),
+                    ReceiveDataStreamType.MachineCurrent => new Guid(ExternalServiceDataTypeIds.MachineCurrentGuid),
+                    ReceiveDataStreamType.MachineTorque => new Guid(ExternalServiceDataTypeIds.MachineTorqueGuid),
+                    ReceiveDataStreamType.MachineTemperature => new Guid(ExternalServiceDataTypeIds.MachineTemperatureGuid),
+                    _ => new Guid(ExternalServiceDataTypeIds.GenericUnknownGuid),
                 };
                 dataDescription.Classification = DataClassification.Raw;
                 dataDescription.UnitOfMeasurement = dataSource.Unit;
@@ -427,17 +427,17 @@ public class ExternalServiceRecorderService: IDisposable
                     channelMapping.Axes.Add(new AxisMapping()
                     {
                         DataSourceId = channelConfig.Value.XdirectionAxisId,
-                        AxisFunctionId = Guid.Parse("0a5f5759-4fc1-468a-adc9-86d68ce6452d")
+                        AxisFunctionId = Guid.Parse(AxisFunctionIds.XDirectionGuid)
                     });
                     channelMapping.Axes.Add(new AxisMapping()
                     {
                         DataSourceId = channelConfig.Value.ZdirectionAxisId,
-                        AxisFunctionId = Guid.Parse("fad821ba-1208-47df-ae3c-a9968c52cf4d")
+                        AxisFunctionId = Guid.Parse(AxisFunctionIds.ZDirectionGuid)
                     });
                     channelMapping.Axes.Add(new AxisMapping()
                     {
                         DataSourceId = channelConfig.Value.SpindleId,
-                        AxisFunctionId = Guid.Parse("d860eeb2-342e-4f4e-9dc5-5175cb2e7a61")
+                        AxisFunctionId = Guid.Parse(AxisFunctionIds.MainSpindle)
                     });
                     externalServiceDescription.ChannelMappings.Add(channelMapping);
                 }

@@ -271,7 +271,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools
                 });
             }
 
-            await DataModelRecorder.StartRecordingAsync(CurrentToolService.CurrentTool, "39ff70e3-2a5d-401c-b695-dbf450909640");
+            await DataModelRecorder.StartRecordingAsync(CurrentToolService.CurrentTool, BrameNiaDataModelPurposeIds.MachiningProcessRecordingGuid);
         }
 
         public void HandleMachineReset(Unit? _)
