@@ -1,4 +1,5 @@
 using Eldatix.Mitedor.BrameNia.ClientBackend.Localization;
+using Eldatix.Mitedor.BrameNia.Tooling.Processing;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend;
 
@@ -22,11 +23,11 @@ public static class ToolingPointOfInterestGuids
         IDictionary<Guid, Guid> 
         DataTypeToMaxValuePointOfInterestMap = new Dictionary<Guid, Guid>
         {
-            {Guid.Parse("ef45eeef-d42c-47a2-abf9-111f337904c2"), Guid.Parse(MaxLoadGuid)},
-            {Guid.Parse("1b96900f-70d3-4e32-b843-44029f8133a9"), Guid.Parse(MaxDeflectionGuid)},
-            {Guid.Parse("1ac34e66-f39d-43a8-b4b9-6459eb3ebc63"), Guid.Parse(MaxVibrationGuid)},
-            {Guid.Parse("0a579244-3b90-41db-a99d-f8e049c76f19"), Guid.Parse(MaxSurfaceFinishGuid)},
-            {Guid.Parse("41b00061-2d9e-4438-8f6a-1491d6f12611"), Guid.Parse(MaxTemperatureGuid)}
+            {Guid.Parse(ToolingDataTypeIds.LoadProcessedGuid), Guid.Parse(MaxLoadGuid)},
+            {Guid.Parse(ToolingDataTypeIds.DeflectionProcessedGuid), Guid.Parse(MaxDeflectionGuid)},
+            {Guid.Parse(ToolingDataTypeIds.VibrationProcessedGuid), Guid.Parse(MaxVibrationGuid)},
+            {Guid.Parse(ToolingDataTypeIds.SurfaceFinishProcessedGuid), Guid.Parse(MaxSurfaceFinishGuid)},
+            {Guid.Parse(ToolingDataTypeIds.TemperatureProcessedGuid), Guid.Parse(MaxTemperatureGuid)}
         };
     
     #endregion

@@ -74,7 +74,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Bobben
             var blacklist = await this.GetBlacklistIdsAsync();
             if (bobbenCandidates.Except(blacklist).Contains(serialConnectableDevice.Id))
             {
-                var bti = this.ToolInformationDatabaseService.FetchAllItems<ToolInformation>(Guid.Parse("53eb5615-ab92-409a-8812-c04c9622cebc")).FirstOrDefault(bti => bti.Id == serialConnectableDevice.Id);
+                var bti = this.ToolInformationDatabaseService.FetchAllItems<ToolInformation>(Guid.Parse(BobbenTool.ToolTypeIdString)).FirstOrDefault(bti => bti.Id == serialConnectableDevice.Id);
                 if (bti != null)
                 {
                     serialConnectableDevice.Name = bti.ToolName ?? serialConnectableDevice.Name;

@@ -15,13 +15,13 @@ public interface IReceiveAction : ICanSetServiceEnabled
     ReceiveAction<Unit> StopRecording { get; }
     ReceiveFunction<Unit, bool> ReadyToMachine { get; }
     ReceiveFunction<Unit, double?> GetBatteryLevel { get; }
-    [PointOfInterestRecording("888a2189-1586-4ff9-b450-d7de65029246")]
+    [PointOfInterestRecording(ExternalServicePointOfInterestGuids.ReceiveSetLoadLimitGuid)]
     ReceiveAction<double?> SetLoadLimit { get; }
-    [PointOfInterestRecording("d19df0af-4b9a-4910-8137-e97b7684d829")]
+    [PointOfInterestRecording(ExternalServicePointOfInterestGuids.ReceiveSetDeflectionLimit)]
     ReceiveAction<double?> SetDeflectionLimit { get; }
-    [PointOfInterestRecording("8272d4b4-6d8c-447f-ac5b-103e5a61c694")]
+    [PointOfInterestRecording(ExternalServicePointOfInterestGuids.ReceiveSetVibrationLimit)]
     ReceiveAction<double?> SetVibrationLimit { get; }
-    [PointOfInterestRecording("ff11d580-3a69-44e3-ab78-2fbce1d343b5")]
+    [PointOfInterestRecording(ExternalServicePointOfInterestGuids.ReceiveSetTemperatureLimit)]
     ReceiveAction<double?> SetTemperatureLimit { get; }
     ReceiveAction<double?> SetInCutSensitivity { get; }
     ReceiveAction<Unit> ResetLoadOffset { get; }

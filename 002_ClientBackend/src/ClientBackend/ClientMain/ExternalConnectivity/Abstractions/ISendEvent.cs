@@ -6,7 +6,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractio
 
 public interface ISendEvent : ICanSetServiceEnabled
 {
-    [PointOfInterestRecording("d8232201-febe-4dc1-a20a-b7ae9275fa98")]
+    [PointOfInterestRecording(ExternalServicePointOfInterestGuids.SendLoadOutsideOfLimit)]
     SendEventFunction LoadOutsideOfLimit { get; }
     SendEventFunction VibrationOutsideOfLimit { get; }
     SendEventFunction DeflectionOutsideOfLimit { get; }

@@ -12,6 +12,7 @@ using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Abstractions;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
+using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
 
 namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services;
 
@@ -371,7 +372,7 @@ public class ExternalServiceRecorderService: IDisposable
             clockDataDescription.Description = externalService.Name  + "Clock" + clockSource.Value.Description;
             clockDataDescription.Classification = DataClassification.Clock;
             clockDataDescription.UnitOfMeasurement = "ticks";
-            clockDataDescription.DataTypeId = new Guid("1c11e712-c7b1-4557-9858-a0e43e6854ec");
+            clockDataDescription.DataTypeId = new Guid(SensorDataTypeIds.ClockGuid);
             clockDataDescription.ClockSourceType = ClockType.DateTime;
             clockDataDescription.ExternalServiceSourceId = externalService.Id;
             clockDataDescription.ExternalServiceSubSourceId = clockSource.Key;
