@@ -349,7 +349,7 @@ public class ConfigurationImportService: IConfigurationImportService
         {
             if (silentToolsConfig.IsAuxSignalExportEnabled != null)
             {
-                if (receiveMachineInformationService.ManufacturerName?.ReceivedValue == MachineToolMakers.GetName(3))
+                if (receiveMachineInformationService.ManufacturerName?.ReceivedValue == MachineToolMakers.GetName(MachineToolMakers.WflId))
                 {
                     //Change in local settings.
                     var toolsMachineSettings = settingsManager.GetSettings<ExternalConnectivity.Configuration.ToolsMachineSettings>();
