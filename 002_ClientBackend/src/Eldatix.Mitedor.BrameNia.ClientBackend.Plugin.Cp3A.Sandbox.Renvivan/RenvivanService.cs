@@ -354,17 +354,17 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
         private void AddRenvivanActions()
         {
             /* ComTest */
-            var action = 0x55555555;
+            var action = RenvivanActions.ComTestToMachine;
             KnownActions.KnownActionsMetadata.TryAdd(ActionId.Get(action, ActionClass.Acknowledged),
                 new ActionMetadata("ComTest", "desc", "renvivan", (logEntry => { return "ComTest"; }), action, ActionClass.Acknowledged,
                     ActionDirection.ToMachine, true));
 
-            action = 0x4000087E;
+            action = RenvivanActions.SetResultActionType;
             KnownActions.KnownActionsMetadata.TryAdd(ActionId.Get(action, ActionClass.Acknowledged),
                 new ActionMetadata("Set Result", "Send a value to the machine", "renvivan", (logEntry => { return "Set Result"; }), action, ActionClass.Acknowledged,
                 ActionDirection.ToMachine, true, int.MaxValue, int.MinValue));
 
-            action = 0x20000863;
+            action = RenvivanActions.ToolOffsetUActionType;
             KnownActions.KnownActionsMetadata.TryAdd(ActionId.Get(action, ActionClass.Acknowledged),
                 new ActionMetadata("Tool offset U axis", "Send tool offset in μm", "renvivan", (logEntry => { return "Tool offset U axis"; }), action, ActionClass.Acknowledged,
                      ActionDirection.FromMachine, true, int.MaxValue, int.MinValue));

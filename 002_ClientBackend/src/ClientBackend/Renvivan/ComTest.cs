@@ -74,7 +74,7 @@ public class ComTest : ViewModelBase
 
         int receivedValue;
 
-        if (actionType == 715827882)
+        if (actionType == RenvivanActions.ComTestFromMachine)
         {
             ComTestActionsReceived++;
         }
@@ -112,9 +112,9 @@ public class ComTest : ViewModelBase
         await deferral.ToAsyncDisposable().DisposeAsync();
 
         var sendRequest = wasExpected
-            ? await machineManager.SendActionAsync(1431655765, LastReceivedValue,
+            ? await machineManager.SendActionAsync(RenvivanActions.ComTestToMachine, LastReceivedValue,
                 ActionClass.Acknowledged, autoReconnect:true)
-            : await machineManager.SendActionAsync(1431655766, int.MaxValue,
+            : await machineManager.SendActionAsync(RenvivanActions.ComTestUnexpectedValueToMachine, int.MaxValue,
                 ActionClass.Acknowledged, autoReconnect:true);
 
         await sendRequest.WaitAsync();
