@@ -5,9 +5,9 @@ public interface ICanSetServiceEnabled
   public IReadOnlyList<ICanSetEnabled> GetAllSetServiceEnabled()
   {
     var properties = this.GetType().GetProperties();
-    var themap = properties.Where(p => typeof(ICanSetEnabled).IsAssignableFrom(p.PropertyType));
+    var canSetEnabledProperties = properties.Where(p => typeof(ICanSetEnabled).IsAssignableFrom(p.PropertyType));
 
-    return themap.Select(p => p.GetValue(this)).OfType<ICanSetEnabled>().ToList().AsReadOnly();
+    return canSetEnabledProperties.Select(p => p.GetValue(this)).OfType<ICanSetEnabled>().ToList().AsReadOnly();
   }
 
   public void SetAllServiceEnabled(bool isEnabled)
@@ -15,9 +15,9 @@ public interface ICanSetServiceEnabled
     // Get all properties implementing ICanSetEnabled and set IsServiceEnabled on them
     var properties = GetAllSetServiceEnabled();
 
-    foreach (var themap in properties)
+    foreach (var canSetEnabled in properties)
     {
-      themap.IsServiceEnabled = isEnabled;
+      canSetEnabled.IsServiceEnabled = isEnabled;
     }
   }
 
@@ -27,9 +27,9 @@ public interface ICanSetServiceEnabled
     // Get all properties implementing ICanSetEnabled and set IsEnabled on them
     var properties = GetAllSetServiceEnabled();
 
-    foreach (var themap in properties)
+    foreach (var canSetEnabled in properties)
     {
-      themap.IsEnabled = isEnabled;
+      canSetEnabled.IsEnabled = isEnabled;
     }
   }
 }
