@@ -734,13 +734,13 @@ public class MachineManagerCpc2 :
             if (retValues.Length > 0 && retValues[0].Result == ActionResult.Ok)
             {
                 //CPC2 Only takes integer value for battery level
-                var value1 = (short)Math.Round(retValues[0].Value.GetValueOrDefault(), 0);
+                var batteryLevel = (short)Math.Round(retValues[0].Value.GetValueOrDefault(), 0);
                 if (Log.CheckLogLevel(LogLevel.Information))
                 {
-                    Log.Write(LogLevel.Information, "** Battery level: {0}", value1);
+                    Log.Write(LogLevel.Information, "** Battery level: {0}", batteryLevel);
                 }
 
-                cpcDataHandler?.SendActionReturnValue(request, (ushort)value1);
+                cpcDataHandler?.SendActionReturnValue(request, (ushort)batteryLevel);
                 return;
             }
         }
