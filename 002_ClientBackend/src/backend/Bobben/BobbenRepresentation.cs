@@ -218,8 +218,8 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Bobben
                 }
                 else
                 {
-                    (byte Red, byte Green, byte Blue) dts = GetRgbColors(color);
-                    await this.SetLedRGBColorAsync(Convert.ToByte(((double)dts.Red).Map(0, 255, 0, 255 * a)), Convert.ToByte(((double)dts.Green).Map(0, 255, 0, 255 * a)), Convert.ToByte(((double)dts.Blue).Map(0, 255, 0, 255 * a)));
+                    (byte Red, byte Green, byte Blue) rgb = GetRgbColors(color);
+                    await this.SetLedRGBColorAsync(Convert.ToByte(((double)rgb.Red).Map(0, 255, 0, 255 * a)), Convert.ToByte(((double)rgb.Green).Map(0, 255, 0, 255 * a)), Convert.ToByte(((double)rgb.Blue).Map(0, 255, 0, 255 * a)));
                 }
         }
 
