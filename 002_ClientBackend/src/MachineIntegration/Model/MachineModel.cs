@@ -1,3 +1,4 @@
+using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Localization;
 using Eldatix.Mitedor.BrameNia.Machine;
 using Eldatix.Mitedor.BrameNia.Machine.Data.Cpc1;
@@ -210,7 +211,7 @@ public class MachineModel : IDisposable {
                     dataDescription.UnitOfMeasurement = "degrees";
                 }
                 dataDescription.DataTypeId =
-                    Guid.Parse("ea9da2c8-ab55-4a3f-8d1e-b31e35105715");
+                    Guid.Parse(ExternalServiceDataTypeIds.MachineLinearPositionGuid);
 
                 dataSourceBundle.DataSource = new Lazy<RecordingSource>(() =>
                 {
@@ -230,7 +231,7 @@ public class MachineModel : IDisposable {
                     dataDescription.UnitOfMeasurement = "1/min";
                 }
                 dataDescription.DataTypeId =
-                    Guid.Parse("dca9020e-71c3-4d6c-947e-f7c221f071ce");
+                    Guid.Parse(ExternalServiceDataTypeIds.MachineLinearSpeedGuid);
 
                 dataSourceBundle.DataSource = new Lazy<RecordingSource>(() =>
                 {
