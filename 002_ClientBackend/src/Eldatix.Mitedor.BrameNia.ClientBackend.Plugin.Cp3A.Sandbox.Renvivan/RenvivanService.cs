@@ -131,7 +131,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
 
         public Task StartRecordingAsync()
         {
-            return recorderService.StartRecordingAsync(currentToolService.CurrentTool, "39ff70e3-2a5d-401c-b695-dbf450909640");
+            return recorderService.StartRecordingAsync(currentToolService.CurrentTool, BrameNiaDataModelPurposeIds.MachiningProcessRecordingGuid);
         }
             
         async Task<BrameNiaDataModel> StopRecordingAsync()
@@ -344,7 +344,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
             }
 
             machineManager.SendActionAsync(RenvivanActions.SendTwinDiameterActionType,
-                (int)dia, ActionClass.Acknowledged, requireLicense: false);
+                dia, ActionClass.Acknowledged, requireLicense: false);
             if (Log.CheckLogLevel(LogLevel.Debug))
             {
                 Log.Write(LogLevel.Debug, "Twin Diameter sent");
@@ -354,17 +354,17 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.Renvivan
         private void AddRenvivanActions()
         {
             /* ComTest */
-            var action = 0x55555555;
+            var action = RenvivanActions.ComTestToMachine;
             KnownActions.KnownActionsMetadata.TryAdd(ActionId.Get(action, ActionClass.Acknowledged),
                 new ActionMetadata("ComTest", "desc", "renvivan", (logEntry => { return "ComTest"; }), action, ActionClass.Acknowledged,
                     ActionDirection.ToMachine, true));
 
-            action = 0x4000087E;
+            action = RenvivanActions.SetResultActionType;
             KnownActions.KnownActionsMetadata.TryAdd(ActionId.Get(action, ActionClass.Acknowledged),
                 new ActionMetadata("Set Result", "Send a value to the machine", "renvivan", (logEntry => { return "Set Result"; }), action, ActionClass.Acknowledged,
                 ActionDirection.ToMachine, true, int.MaxValue, int.MinValue));
 
-            action = 0x20000863;
+            action = RenvivanActions.ToolOffsetUActionType;
             KnownActions.KnownActionsMetadata.TryAdd(ActionId.Get(action, ActionClass.Acknowledged),
                 new ActionMetadata("Tool offset U axis", "Send tool offset in μm", "renvivan", (logEntry => { return "Tool offset U axis"; }), action, ActionClass.Acknowledged,
                      ActionDirection.FromMachine, true, int.MaxValue, int.MinValue));

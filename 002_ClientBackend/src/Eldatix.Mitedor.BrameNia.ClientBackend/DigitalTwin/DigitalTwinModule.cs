@@ -338,8 +338,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
 
         public WorkpieceMaterial NewMaterial(string name, double kc1, double mc, double mu, double ktS, double krS )
         {
-            WorkpieceMaterial material = new WorkpieceMaterial( name,  kc1,  mc,  mu,  ktS,  krS );
-            return material;
+            return new WorkpieceMaterial( name,  kc1,  mc,  mu,  ktS,  krS );
         }
 
         public void NewOperation(string operationNameString, Tuple<double,double> toolOffset, Tuple<double, double> workPieceOffset, CuttingInsert insert)
@@ -420,7 +419,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
             isFirstStrain = true;
             if (strainSource!=null)
             {
-                ((IDataSource)this.strainSource.Channels[0]).Invalidated += StrainSource_Invalidated;
+                this.strainSource.Channels[0].Invalidated += StrainSource_Invalidated;
             }
             machine.Model.Axes[0].PositionSource.WithIndex().Subscribe(this.NewUPositionReceived, cts.Token);
         }
@@ -431,7 +430,7 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
             cts = new CancellationTokenSource();
             if (this.strainSource != null)
             {
-                ((IDataSource)this.strainSource.Channels[0]).Invalidated -= StrainSource_Invalidated;
+                this.strainSource.Channels[0].Invalidated -= StrainSource_Invalidated;
             }
         }
         private CancellationTokenSource cts = new CancellationTokenSource();

@@ -328,7 +328,7 @@ public class RecordingIndexDatabaseHandler : IDisposable, IRecordDatabase
             item.Duration = dataModel.Process.EndTime.Value - dataModel.Process.StartTime.Value;
         }
 
-        if (dataModel.PurposeId == Guid.Parse("39ff70e3-2a5d-401c-b695-dbf450909640") || dataModel.PurposeId == null)
+        if (dataModel.PurposeId == Guid.Parse(BrameNiaDataModelPurposeIds.MachiningProcessRecordingGuid) || dataModel.PurposeId == null)
         {
             if (Log.CheckLogLevel(LogLevel.Information)) Log.Write(LogLevel.Information, "Creating preview for data model: {0}", dataModel?.ShortFileName);
 
@@ -405,8 +405,7 @@ public class RecordingIndexDatabaseHandler : IDisposable, IRecordDatabase
     {
         if (Log.CheckLogLevel(LogLevel.Information)) Log.Write(LogLevel.Information, "Get preview from database: {0}", id.Increment);
 
-        var preview = PreviewCollection.FindById(id);
-        return preview;
+        return PreviewCollection.FindById(id);
     }
 
     public bool SavePreview(RecordingPreview preview)
