@@ -630,7 +630,7 @@ public class NetworkClient
 		// This is only a temporary measure, NOT good enough for reliable iteration through the devices
 		var highestAddress = DiscoveredNetworkNodes.Count == 0 ? 0 : DiscoveredNetworkNodes.Keys.Max();
 
-		var biggestAddress = (int)Math.Max(highestAddress, Address);
+		var biggestAddress = Math.Max(highestAddress, Address);
 
 		var nextAddress = unchecked(biggestAddress + 1);
 

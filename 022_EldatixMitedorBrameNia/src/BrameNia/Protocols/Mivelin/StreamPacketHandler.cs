@@ -266,7 +266,7 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                             if (!ReservedAddresses.CheckIfAddressReserved(incomingPacket.Header.Destination))
                             {
                                 if (incomingPacket.Header.PacketType != PacketType.ApplicationData ||
-                                    (incomingPacket.Data.Length > 0 && (byte)incomingPacket.Data[0] != 99))
+                                    (incomingPacket.Data.Length > 0 && incomingPacket.Data[0] != 99))
                                 {
                                     if (PacketCounterReceived.TryGetValue(incomingPacket.Header.Source, out ushort lastReceivedPacketCount))
                                     {
