@@ -491,7 +491,7 @@ public class SensorModule : ISensorModule
                 var dataPacket = new double[dataToRead];
                 for (var i = 0; i < dataPacket.Length; i++)
                 {
-                    dataPacket[i] = (double)(ushort)binaryReader.ReadUInt16();
+                    dataPacket[i] = (double)binaryReader.ReadUInt16();
                 }
 
                 _testSignalDataSource?.AddData(dataPacket);

@@ -603,9 +603,7 @@ namespace Eldatix.Mitedor.BrameNia.Electronics
                     }
                 }
 
-                var taskResults = await Task.WhenAll(readBlobTaskList);
-
-                var results = taskResults;
+                var results = await Task.WhenAll(readBlobTaskList);
 
                 progress?.Report(0.9);
 
