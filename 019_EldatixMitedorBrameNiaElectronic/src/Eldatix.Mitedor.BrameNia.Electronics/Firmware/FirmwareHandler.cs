@@ -321,11 +321,11 @@ public static class FirmwareHandler
     {
       if (TryGetMetadata(releaseInformation, out var metadata))
       {
-        byte[] numArray1;
+        byte[] iv;
         try
         {
-          byte[] numArray2 = HexStringToByteArray(metadata.BinaryHash);
-          numArray1 = numArray2.SubArray<byte>(0, 16);
+          byte[] binaryHash = HexStringToByteArray(metadata.BinaryHash);
+          iv = binaryHash.SubArray<byte>(0, 16);
         }
         catch (Exception ex) when (ex is ArgumentException or FormatException)
         {
@@ -335,27 +335,27 @@ public static class FirmwareHandler
 
         using Stream stream = GetResourceStream(releaseInformation.FileName);
         using ZipArchive zipArchive = new ZipArchive(stream, ZipArchiveMode.Read);
-        using SHA512 shA512 = SHA512.Create();
-        ZipArchiveEntry entry1 = zipArchive.GetEntry("metadata.json");
-        ZipArchiveEntry entry2 = zipArchive.GetEntry(fileName);
-        if (entry1 != null && entry2 != null)
+        using SHA512 sha512 = SHA512.Create();
+        ZipArchiveEntry metadataEntry = zipArchive.GetEntry("metadata.json");
+        ZipArchiveEntry binaryEntry = zipArchive.GetEntry(fileName);
+        if (metadataEntry != null && binaryEntry != null)
         {
-          byte[] numArray2;
-          using (Stream inputStream = entry1.Open())
-            numArray2 = shA512.ComputeHash(inputStream).SubArray<byte>(0, 32);
+          byte[] key;
+          using (Stream inputStream = metadataEntry.Open())
+            key = sha512.ComputeHash(inputStream).SubArray<byte>(0, 32);
 
           using Aes aes = Aes.Create();
           {
-            using var decryptor = aes.CreateDecryptor(numArray2, numArray1);
+            using var decryptor = aes.CreateDecryptor(key, iv);
 
             if (fileName == BinaryEntryName)
             {
               // Check first
-              using Stream inputStream = entry2.Open();
+              using Stream inputStream = binaryEntry.Open();
               using var cryptStream = new CryptoStream(inputStream, decryptor, CryptoStreamMode.Read);
               
               
-              var hash = shA512.ComputeHash(cryptStream);
+              var hash = sha512.ComputeHash(cryptStream);
               var firmwareHashByteArray = HexStringToByteArray(metadata.BinaryHash);
               if (hash.Length == firmwareHashByteArray.Length)
               {
@@ -375,7 +375,7 @@ public static class FirmwareHandler
               }
             }
 
-            using Stream inputStream2 = entry2.Open();
+            using Stream inputStream2 = binaryEntry.Open();
             using (var cryptoStream = new CryptoStream(inputStream2, decryptor, CryptoStreamMode.Read))
             {
               var memStream = new MemoryStream();
@@ -402,9 +402,9 @@ public static class FirmwareHandler
     {
       if (hex.Length != 128)
         throw new ArgumentException("Hex string must be 128 characters long", nameof (hex));
-      byte[] numArray = new byte[64];
-      for (int index = 0; index < numArray.Length; ++index)
-        numArray[index] = Convert.ToByte(hex.Substring(index * 2, 2), 16);
-      return numArray;
+      byte[] bytes = new byte[64];
+      for (int index = 0; index < bytes.Length; ++index)
+        bytes[index] = Convert.ToByte(hex.Substring(index * 2, 2), 16);
+      return bytes;
     }
 }
