@@ -3,8 +3,8 @@ namespace Eldatix.Mitedor.BrameNia.Electronics;
 // The application data of a Mivelin packet starts with one byte: from the host, the command (or 0x64 when the host
 // answers a packet of the sensor module, SensorModule.SendCommandResponse); from the sensor module, the DataType.
 // A response reads: DataType.Response, the command, its values, the request id (ushort) that the host appended.
-// Fixed by the first commit: 0x64, the Zelda/Box3 commands (ZeldaCommand, which Box3 shares), the Jalvono commands
-// (0x84-0x9B) and 0x08 (the peripheral ISP mode of Box3 firmware before 0.41.0). The other values are this project's:
+// Given by the sensor modules: 0x64, the Zelda/Box3 commands (ZeldaCommand, which Box3 shares), the Jalvono commands
+// (0x84-0x9B) and 0x08 (the peripheral ISP mode of Box3 firmware before 0.41.0). The other values are chosen here:
 // the common commands avoid all of these, and the family commands share one range, the tool identification and
 // expected devices commands having the same value in every family (their handlers read them as one enum).
 

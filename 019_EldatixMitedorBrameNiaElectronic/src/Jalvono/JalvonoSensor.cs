@@ -44,7 +44,7 @@ public class JalvonoSensor : SensorModuleType<JalvonoRawData, JalvonoStartStream
     private SensorFile receivingFile;
     private ushort receivingFileCrc;
 
-    // The first commit names no device type id of the Jalvono: this one is this project's.
+    // No device type id of the Jalvono is given elsewhere: this one is chosen so that it collides with no other family's.
     public static IReadOnlyDictionary<string, string> CompatibleDevicesDictionary { get; } =
         new ReadOnlyDictionary<string, string>(new Dictionary<string, string> { { "185000", "Jalvono" } });
 
