@@ -1058,10 +1058,10 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools
             {
                 foreach (var sm in this.Client.ConnectedSensorModules.Values)
                 {
-                    var smsm = sm.SpecificSensorModule as IParentNode;
-                    if (smsm != null)
+                    var parentNode = sm.SpecificSensorModule as IParentNode;
+                    if (parentNode != null)
                     {
-                        var response = await smsm.GetClockPeripheralsAsync();
+                        var response = await parentNode.GetClockPeripheralsAsync();
                         if (Log.CheckLogLevel(LogLevel.Verbose))
                         {
                             Log.Write(LogLevel.Verbose, "Watchdog job: Get clock from peripherals: Success: {0}, Result: {1}", response.IsSuccessful, string.Concat(response.Value?.Select((v) => $"{v.Key}-{v.Value}, ") ?? new[] { string.Empty }).TrimEnd(", ".ToCharArray()));
