@@ -302,8 +302,7 @@ public class Box1Sensor : SensorModuleType<Box1RawData, Box1StartStreamParameter
         // Iterate over the input, and increment it with square of (inp[count] - avg) 
         foreach (ushort t in input)
         {
-            var test = (double)t;
-            temp += Math.Pow(test - average, 2);
+            temp += Math.Pow(t - average, 2);
         }
 
         // Return the RMS value by dividing temp with the length of the passed array
