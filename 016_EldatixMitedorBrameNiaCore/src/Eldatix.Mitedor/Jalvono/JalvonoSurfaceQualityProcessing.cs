@@ -75,17 +75,17 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Jalvono
             this.AddProcessingUnit("yVibrationAverage", yVibrationAverage);
             var yAccelerationMaximum = new Maximum(vibrationBandPass.Values);
             this.AddProcessingUnit("yVibrationMaximum", yAccelerationMaximum);
-            var multiProcessingUnitN1 = new SingleProcessingUnit<double, double>(
+            var yVibrationAverageCapped = new SingleProcessingUnit<double, double>(
                 yVibrationAverage,
                 (inputValue) => { return Math.Max(inputValue, 12); });
-            this.AddProcessingUnit("yVibrationAverageCapped", multiProcessingUnitN1);
-            var multiProcessingUnitN2 = new SingleProcessingUnit<double, double>(
+            this.AddProcessingUnit("yVibrationAverageCapped", yVibrationAverageCapped);
+            var yVibrationMaximumCapped = new SingleProcessingUnit<double, double>(
                 yAccelerationMaximum,
                 (inputValue) => { return Math.Max(inputValue, 100); });
-            this.AddProcessingUnit("yVibrationMaximumCapped", multiProcessingUnitN2);
-            this.OutputVibAvg = multiProcessingUnitN1;
-            this.OutputVibMax = multiProcessingUnitN2;
-            var vibrationLevelDivision = new Divide(multiProcessingUnitN2, multiProcessingUnitN1, true);
+            this.AddProcessingUnit("yVibrationMaximumCapped", yVibrationMaximumCapped);
+            this.OutputVibAvg = yVibrationAverageCapped;
+            this.OutputVibMax = yVibrationMaximumCapped;
+            var vibrationLevelDivision = new Divide(yVibrationMaximumCapped, yVibrationAverageCapped, true);
             this.AddProcessingUnit("vibrationLevelDivision", vibrationLevelDivision);
             var vibrationLevelLogarithm = new Logarithm(vibrationLevelDivision);
             this.AddProcessingUnit("vibrationLevelLogarithm", vibrationLevelLogarithm);
