@@ -181,7 +181,7 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                             continue;
                         }
 
-                        Statistics.IncrementBytesReceived(incomingPacket.Data.Length + 11/*header+checksum*/);
+                        Statistics.IncrementBytesReceived(incomingPacket.Data.Length + PacketHeader.HeaderLength);
 
                         PacketStatistics packetStatistics = null;
 
@@ -197,7 +197,7 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                         {
                             packetStatistics.LastPacketReceived = incomingPacket.ReceivedTime;
                             packetStatistics.IncrementPacketsReceived();
-                            packetStatistics.IncrementBytesReceived(Packet.PacketPrefixPattern.Length + incomingPacket.Data.Length + 11/*header+checksum*/);
+                            packetStatistics.IncrementBytesReceived(Packet.PacketPrefixPattern.Length + incomingPacket.Data.Length + PacketHeader.HeaderLength);
                         }
 
                         if (Log.CheckLogLevel(LogLevel.Trace))
@@ -387,7 +387,7 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                     {
                         OutputWriter?.Write(outgoingPacket);
 
-                        int totalPacketLength = Packet.PacketPrefixPattern.Length + 11 + outgoingPacket.Data.Length;
+                        int totalPacketLength = Packet.PacketPrefixPattern.Length + PacketHeader.HeaderLength + outgoingPacket.Data.Length;
                         Statistics.IncrementBytesSent(totalPacketLength);
                         Statistics.IncrementPacketsSent();
                         if (Statistics.NetworkNodesStatistics.TryGetValue(outgoingPacket.Header.Destination, out PacketStatistics packetStatistics))
