@@ -242,9 +242,9 @@ public static class FirmwareHandler
       string deviceTypeId,
       out List<FirmwareReleaseInformation> releaseInformation)
     {
-      if (Releases.TryGetValue(deviceTypeId, out var releaseInformation1))
+      if (Releases.TryGetValue(deviceTypeId, out var firmwareReleaseInformationList))
       {
-        releaseInformation = releaseInformation1;
+        releaseInformation = firmwareReleaseInformationList;
         return true;
       }
 

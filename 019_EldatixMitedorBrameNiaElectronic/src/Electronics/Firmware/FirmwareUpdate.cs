@@ -89,8 +89,8 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Firmware
         public static async Task<IspFirmwareUpdateResult> UpdateFirmwareIspPeripheralNodeAsync(this ISensorModule parentSensorModule, ISensorModule sensorModule, byte[] firmwareBytes, IProgress<double> progressReporter, CancellationToken cancellationToken, Action<byte[]> sendBytesAction = null, bool isAdditionalNewLineRequired = false)
         {
             byte isp_protocol = 1;
-            if (sensorModule.SpecificSensorModule is IFirmwareUpdateIsp firmwareUpdater1)
-                isp_protocol = firmwareUpdater1.IspProtocol;
+            if (sensorModule.SpecificSensorModule is IFirmwareUpdateIsp firmwareUpdater)
+                isp_protocol = firmwareUpdater.IspProtocol;
 
             if (Log.CheckLogLevel(LogLevel.Trace)) Log.Write(LogLevel.Trace, "Start {0} with sensor module {1} ({2})", nameof(UpdateFirmwareIspPeripheralNodeAsync), sensorModule.Name, sensorModule.NetworkAddress);
 
