@@ -304,12 +304,12 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Snapshot
 
     public static NetworkClientSnapshot ReadNetworkClientSnapshotFromStream(Stream snapshotStream)
     {
-      NetworkClientSnapshot networkNetworkClientSnapshot = null;
+      NetworkClientSnapshot networkClientSnapshot = null;
 
       var failed = false;
       try
       {
-        networkNetworkClientSnapshot =
+        networkClientSnapshot =
           Serializer.DeserializeWithLengthPrefix<NetworkClientSnapshot>(snapshotStream, PrefixStyle.Fixed32);
       }
       catch (ProtoException)
@@ -321,12 +321,12 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Snapshot
         failed = true;
       }
 
-      if (failed || (networkNetworkClientSnapshot == null))
+      if (failed || (networkClientSnapshot == null))
       {
         try
         {
           snapshotStream.Position = 0;
-          networkNetworkClientSnapshot =
+          networkClientSnapshot =
             Serializer.Deserialize<NetworkClientSnapshot>(snapshotStream);
         }
         catch (ProtoException)
@@ -334,9 +334,9 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Snapshot
         }
       }
 
-      networkNetworkClientSnapshot?.Upgrade();
+      networkClientSnapshot?.Upgrade();
 
-      return networkNetworkClientSnapshot;
+      return networkClientSnapshot;
     }
 
     public static Task WriteNetworkClientSnapshotToFileAsync(string basePath, string identifier, NetworkClientSnapshot networkClientSnapshot, bool isAutoGenerateFileName = false)
