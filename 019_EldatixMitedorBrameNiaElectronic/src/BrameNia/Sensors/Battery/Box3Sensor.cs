@@ -852,11 +852,11 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Box3
 
             for (byte i = 0; i < guidResults.Length; i++)
             {
-                var guidButtonResult = await GetGuidFromPortAsync(i, timeoutMilliseconds);
+                var valueResponse = await GetGuidFromPortAsync(i, timeoutMilliseconds);
 
-                if (guidButtonResult.IsSuccessful)
+                if (valueResponse.IsSuccessful)
                 {
-                    guidResults[i] = guidButtonResult.Value;
+                    guidResults[i] = valueResponse.Value;
                 }
             }
                 
