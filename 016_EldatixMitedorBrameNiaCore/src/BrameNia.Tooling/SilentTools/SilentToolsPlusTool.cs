@@ -505,8 +505,8 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools
 
                     if (DataSourceValidTypes.InCutDetectionSensorTypes.Contains(type) && Deflection != null)
                     {
-                        var imfProcessingSource = Deflection.PreProcessing;
-                        inCutCertaintySources.Add(new InCutCertaintyStrain(imfProcessingSource, 800, 1.0));
+                        var strainPreProcessing = Deflection.PreProcessing;
+                        inCutCertaintySources.Add(new InCutCertaintyStrain(strainPreProcessing, 800, 1.0));
                     }
                 }
 
