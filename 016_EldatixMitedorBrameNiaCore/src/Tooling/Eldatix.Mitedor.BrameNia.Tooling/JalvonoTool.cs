@@ -333,9 +333,9 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.Jalvono
 										CalibrationValuesHelperStrain.GetCalibrationForceY(sensorModule),
 										CalibrationValuesHelperStrain.GetCalibrationForceZ(sensorModule));
 
-				var templowSensorSource = jalvonoSensor.Sources.Where(t => t.Position == TemperatureSensorPosition.Top).First();
+				var topTemperatureSensorSource = jalvonoSensor.Sources.Where(t => t.Position == TemperatureSensorPosition.Top).First();
 
-				Processing.Temperature = new TemperatureProcessing(jalvonoSensor, templowSensorSource, 1, 1, 1);
+				Processing.Temperature = new TemperatureProcessing(jalvonoSensor, topTemperatureSensorSource, 1, 1, 1);
 
 				Processing.Power = new PowerProcessing(jalvonoSensor);
 			}
