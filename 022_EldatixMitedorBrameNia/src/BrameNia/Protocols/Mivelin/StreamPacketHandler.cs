@@ -181,7 +181,7 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                             continue;
                         }
 
-                        Statistics.IncrementBytesReceived(incomingPacket.Data.Length + 11/*header+checksum*/);
+                        Statistics.IncrementBytesReceived(incomingPacket.Data.Length + PacketHeader.HeaderLength);
 
                         PacketStatistics packetStatistics = null;
 
@@ -197,7 +197,7 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                         {
                             packetStatistics.LastPacketReceived = incomingPacket.ReceivedTime;
                             packetStatistics.IncrementPacketsReceived();
-                            packetStatistics.IncrementBytesReceived(Packet.PacketPrefixPattern.Length + incomingPacket.Data.Length + 11/*header+checksum*/);
+                            packetStatistics.IncrementBytesReceived(Packet.PacketPrefixPattern.Length + incomingPacket.Data.Length + PacketHeader.HeaderLength);
                         }
 
                         if (Log.CheckLogLevel(LogLevel.Trace))
@@ -266,7 +266,7 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                             if (!ReservedAddresses.CheckIfAddressReserved(incomingPacket.Header.Destination))
                             {
                                 if (incomingPacket.Header.PacketType != PacketType.ApplicationData ||
-                                    (incomingPacket.Data.Length > 0 && (byte)incomingPacket.Data[0] != 99))
+                                    (incomingPacket.Data.Length > 0 && incomingPacket.Data[0] != 99))
                                 {
                                     if (PacketCounterReceived.TryGetValue(incomingPacket.Header.Source, out ushort lastReceivedPacketCount))
                                     {
@@ -387,7 +387,7 @@ namespace Eldatix.Mitedor.BrameNia.Protocols.Mivelin
                     {
                         OutputWriter?.Write(outgoingPacket);
 
-                        int totalPacketLength = Packet.PacketPrefixPattern.Length + 11 + outgoingPacket.Data.Length;
+                        int totalPacketLength = Packet.PacketPrefixPattern.Length + PacketHeader.HeaderLength + outgoingPacket.Data.Length;
                         Statistics.IncrementBytesSent(totalPacketLength);
                         Statistics.IncrementPacketsSent();
                         if (Statistics.NetworkNodesStatistics.TryGetValue(outgoingPacket.Header.Destination, out PacketStatistics packetStatistics))
