@@ -78,7 +78,7 @@ public class ExternalServiceRecordingTests
         // A recording of 30 s after the pre-recording buffer, stopped as the page's RecordingController does
         var recorder = app.Services.GetRequiredService<IDataModelRecorderService>();
         await Task.Delay(TimeSpan.FromSeconds(10));
-        await recorder.StartRecordingAsync(tool, BrameNiaDataModelPurposeIds.MachiningProcessRecordingGuid);
+        await recorder.StartRecordingAsync(tool, "39ff70e3-2a5d-401c-b695-dbf450909640");
         await Task.Delay(TimeSpan.FromSeconds(30));
         var recording = await recorder.StopRecordingAsync(Guid.NewGuid(), true, false);
         publishing.Cancel();

@@ -20,7 +20,7 @@ public class RecordingTests
         // points map the tool's time to the host's)
         var recorder = app.Services.GetRequiredService<IDataModelRecorderService>();
         await Task.Delay(TimeSpan.FromSeconds(10));
-        await recorder.StartRecordingAsync(tool, BrameNiaDataModelPurposeIds.MachiningProcessRecordingGuid);
+        await recorder.StartRecordingAsync(tool, "39ff70e3-2a5d-401c-b695-dbf450909640");
         await Task.Delay(TimeSpan.FromSeconds(55));
         // The page's save dialog takes the stopped recording from the pending queue and, when a dialog is already open,
         // writes it at once: the recorder's own writes of the file are done by then

@@ -49,7 +49,7 @@ public class ReportImportTests
     [Fact]
     public async Task ClickingTheActivePurposeAgainKeepsThePartNumber()
     {
-        var product = Guid.Parse(BrameNiaDataModelPurposeIds.MachiningProcessRecordingGuid);
+        var product = Guid.Parse("39ff70e3-2a5d-401c-b695-dbf450909640");
         var cut = BrameNiaDataModel.CreateNew();
         cut.PurposeId = product;
         cut.Process.PartNumber = "P-4711";

@@ -88,10 +88,10 @@ public class SensorModuleTests
         Assert.Equal(request.Header.Crc, request.CalculateChecksum());
         // The GetTemperature command (0x15), then the request id that the response must carry back
         Assert.Equal(3, request.Data.Length);
-        Assert.Equal((byte)ZeldaCommand.GetTemperature, request.Data[0]);
+        Assert.Equal(0x15, request.Data[0]);
 
         // Response (0x64), command, 200 (raw, 0.125 °C each), request id
-        link.Reply([(byte)DataType.Response, (byte)ZeldaCommand.GetTemperature, 200, 0, .. request.Data[1..]]);
+        link.Reply([0x64, 0x15, 200, 0, .. request.Data[1..]]);
 
         var result = await response;
         Assert.True(result.IsSuccessful);
@@ -126,7 +126,7 @@ public class SensorModuleTests
         var response = box3.GetBatteryVoltageAsync();
         var request = link.ReadRequest();
         // GetLastVoltages (0x11): index 0 the most recent, 800 and 750 counts of 4.88 mV
-        link.Reply([(byte)DataType.Response, (byte)ZeldaCommand.GetLastVoltages, .. BitConverter.GetBytes((ushort)800), .. BitConverter.GetBytes((ushort)750), .. request.Data[1..]]);
+        link.Reply([0x64, 0x11, .. BitConverter.GetBytes((ushort)800), .. BitConverter.GetBytes((ushort)750), .. request.Data[1..]]);
 
         var result = await response;
         Assert.True(result.IsSuccessful);
@@ -261,15 +261,15 @@ public class SensorModuleTests
 
         // The IAP command (0x39) with the firmware length, confirmed; then the one packet, echoed back
         var request = link.ReadRequest();
-        link.Reply([(byte)DataType.Response, (byte)CommonCommand.IapMode, 0, .. request.Data[^2..]]);
+        link.Reply([0x64, 0x39, 0, .. request.Data[^2..]]);
         request = link.ReadRequest();
         Assert.Equal(513, request.Data.Length);
-        link.Reply([(byte)DataType.Response, (byte)CommonCommand.IapMode, 0, .. request.Data[1..]]);
+        link.Reply([0x64, 0x39, 0, .. request.Data[1..]]);
 
         // Next comes the CRC with its request id, not a packet beyond the firmware
         request = link.ReadRequest();
         Assert.Equal(5, request.Data.Length);
-        link.Reply([(byte)DataType.Response, (byte)CommonCommand.IapMode, 0, .. request.Data[^2..]]);
+        link.Reply([0x64, 0x39, 0, .. request.Data[^2..]]);
         Assert.Equal(IapFirmwareUpdateResult.Ok, await update);
     }
 
@@ -283,7 +283,7 @@ public class SensorModuleTests
         var response = zelda.GetBlobBytesAsync(0, 256);
         var request = link.ReadRequest();
         // Response (0x64), GetBlob (0x01), error 1, request id
-        link.Reply([(byte)DataType.Response, (byte)CommonCommand.GetBlob, 1, .. request.Data[^2..]]);
+        link.Reply([0x64, 0x01, 1, .. request.Data[^2..]]);
 
         var result = await response;
         Assert.False(result.IsTimeout);

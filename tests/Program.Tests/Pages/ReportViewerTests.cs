@@ -10,7 +10,6 @@ using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
-using Eldatix.Mitedor.BrameNia.Tooling.Processing;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Data;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Localization;
@@ -23,8 +22,8 @@ namespace Program.Tests.Pages;
 
 public class ReportViewerTests : IAsyncDisposable
 {
-    private const string Deflection = ToolingDataTypeIds.DeflectionProcessedGuid;
-    private const string Chatter = ToolingDataTypeIds.VibrationProcessedGuid;
+    private const string Deflection = "1b96900f-70d3-4e32-b843-44029f8133a9";
+    private const string Chatter = "1ac34e66-f39d-43a8-b4b9-6459eb3ebc63";
     private readonly string storage = Directory.CreateTempSubdirectory("report").FullName;
     private readonly BunitContext context = new();
     private readonly BunitJSModuleInterop graph;

@@ -1,4 +1,3 @@
-using Eldatix.Mitedor.BrameNia.Electronics.Sensors;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
 using Eldatix.Mitedor.Common.Processing;
@@ -54,7 +53,7 @@ public class ToolStatusCheckTests : IDisposable
 
         var recorder = new DataModelRecorder();
         await recorder.StartRecordAsync(folder, "toolcheck", dataModel,
-            Bundle(sourceX, SensorDataTypeIds.AccelerometerXNormalizedGuid), Bundle(sourceY, SensorDataTypeIds.AccelerometerYNormalizedGuid));
+            Bundle(sourceX, "609fcd1d-e694-420f-9c06-62b9af53533b"), Bundle(sourceY, "13046951-2b8f-4b37-b8be-398896878065"));
         for (var i = 0; i < x.Length; i++)
         {
             var index = TimeSpan.FromSeconds(i / SampleRate).Ticks;
