@@ -65,14 +65,20 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors.Blob.OldOld
         protected override void WriteImplemented(BlobWriter blobWriter)
         {
             blobWriter.Write((byte)Value.Channels.Count);
-            blobWriter.Write(Value.MaxG.GetValueOrDefault());
+            blobWriter.Write((double)Value.MaxG.GetValueOrDefault());
             blobWriter.Write((Value.RotationAngles != null && Value.RotationAngles.Length > 2 ? Value.RotationAngles[0] : 0));
             blobWriter.Write(Value.IsEnabled.GetValueOrDefault());
 
+            double[] calibrationFactors = Value.CalibrationFactors[Value.CurrentCalibrationFactorsIndex.GetValueOrDefault()].CalibrationValues;
             int channelIndex = 0;
             foreach (SensorChannelSpecification channel in Value.Channels)
             {
+                byte direction = (byte)Enumerable.Range(1, Math.Min(3, Value.Channels.Count)).FirstOrDefault(d => OldOldBlobEntriesHelper.GetCalibrationFactor(calibrationFactors, channelIndex, Value.Channels.Count, (byte)d) != 0);
+                double calibrationFactor = OldOldBlobEntriesHelper.GetCalibrationFactor(calibrationFactors, channelIndex, Value.Channels.Count, direction);
+
                 blobWriter.Write(channel.Offset.GetValueOrDefault());
+                blobWriter.Write(direction is 1 or 2 ? -calibrationFactor : calibrationFactor);
+                blobWriter.Write(direction);
                 blobWriter.Write(channel.IsEnabled.GetValueOrDefault());
 
                 channelIndex++;

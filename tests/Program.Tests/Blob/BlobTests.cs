@@ -1,5 +1,7 @@
+using Eldatix.Mitedor.BrameNia.Electronics.Sensors.Blob.OldOld;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.Old;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.Old.Sensors;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.Blob.OldOld;
 using Eldatix.Mitedor.Common.Blob;
 using Eldatix.Mitedor.Common.DataIntegrity.Crc;
@@ -37,6 +39,25 @@ public class BlobTests
         Assert.Equal(65.5, read[1].GetValue<double>());
         Assert.Equal("Adapter A", read[2].GetValue<string>());
         Assert.Equal(2, BlobEntryExtensions.GetBlobVersion(bytes));
+    }
+
+    [Fact]
+    public void AccelerometerEntryWithChannelsIsReadBackAsWritten()
+    {
+        var accelerometer = new AccelerometerSpecification
+        {
+            MaxG = 2, IsEnabled = true, RotationAngles = new double[3],
+            Channels = [new() { Offset = 2048, IsEnabled = true }, new() { Offset = 2049, IsEnabled = true }, new() { Offset = 2050, IsEnabled = true }],
+            CalibrationFactors = [new CalibrationSetting { CalibrationValues = [0.5, 0, 0, 0, 0, -0.5, 0, 0, 0, 0, 0.25, 0] }],
+        };
+        var bytes = Write(writer => writer.Write(new IBlobEntry[] { new BlobEntryAccelerometer { Id = ID_ACCELEROMETER, Value = accelerometer }, new BlobEntryInt { Id = ID_FFT_WINDOW_SIZE, Value = 7 } }));
+
+        var read = new BlobReader(bytes).ReadBlobEntries();
+
+        var back = read[0].GetValue<AccelerometerSpecification>();
+        Assert.Equal((2f, 2050.0), (back.MaxG!.Value, back.Channels[2].Offset!.Value));
+        Assert.Equal(accelerometer.CalibrationFactors[0].CalibrationValues, back.CalibrationFactors[0].CalibrationValues);
+        Assert.Equal(7, read[1].GetValue<int>());
     }
 
     [Fact]
