@@ -94,10 +94,20 @@ namespace Eldatix.Mitedor.BrameNia.Electronics.Sensors.Blob.OldOld
             blobWriter.Write(Value.DacRegisterByte.GetValueOrDefault());
             blobWriter.Write(Value.IsEnabled.GetValueOrDefault());
 
+            double[] calibrationFactorsForce = Value.CalibrationFactorsForce[Value.CurrentForceCalibrationFactorsIndex.GetValueOrDefault()].CalibrationValues;
+            double[] calibrationFactorsDeflection = Value.CalibrationFactorsDeflection[Value.CurrentDeflectionCalibrationFactorsIndex.GetValueOrDefault()].CalibrationValues;
             int channelIndex = 0;
             foreach (SensorChannelSpecification channel in Value.Channels)
             {
+                byte direction = (byte)Enumerable.Range(1, Math.Min(3, Value.Channels.Count)).FirstOrDefault(d =>
+                    OldOldBlobEntriesHelper.GetCalibrationFactor(calibrationFactorsForce, channelIndex, Value.Channels.Count, (byte)d) != 0 ||
+                    OldOldBlobEntriesHelper.GetCalibrationFactor(calibrationFactorsDeflection, channelIndex, Value.Channels.Count, (byte)d) != 0);
+
                 blobWriter.Write(channel.Offset.GetValueOrDefault());
+                blobWriter.Write(OldOldBlobEntriesHelper.GetCalibrationFactor(calibrationFactorsForce, channelIndex, Value.Channels.Count, direction));
+                blobWriter.Write(OldOldBlobEntriesHelper.GetCalibrationFactor(calibrationFactorsDeflection, channelIndex, Value.Channels.Count, direction));
+                blobWriter.Write((uint)0); // placement code, not kept in StrainGaugeSpecification
+                blobWriter.Write(direction);
                 blobWriter.Write(channel.IsEnabled.GetValueOrDefault());
 
                 channelIndex++;

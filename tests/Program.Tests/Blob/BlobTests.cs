@@ -61,6 +61,27 @@ public class BlobTests
     }
 
     [Fact]
+    public void StrainGaugeEntryWithChannelsIsReadBackAsWritten()
+    {
+        var strainGauge = new StrainGaugeSpecification
+        {
+            BufferSize = 32, IsEnabled = true, DacRegisterByte = 0, FilterRegisterBytes = [0x00, 0x02, 0x1E], ModeRegisterBytes = [0x80, 0x21],
+            Channels = [new() { Offset = 4096, IsEnabled = true }, new() { Offset = 4097, IsEnabled = true }],
+            CalibrationFactorsForce = [new CalibrationSetting { CalibrationValues = [0.1, 0, 0, 0, -0.2, 0] }],
+            CalibrationFactorsDeflection = [new CalibrationSetting { CalibrationValues = [0.01, 0, 0, 0, -0.02, 0] }],
+        };
+        var bytes = Write(writer => writer.Write(new IBlobEntry[] { new BlobEntryStrainGauge { Id = ID_STRAIN_GAUGE, Value = strainGauge }, new BlobEntryInt { Id = ID_FFT_WINDOW_SIZE, Value = 7 } }));
+
+        var read = new BlobReader(bytes).ReadBlobEntries();
+
+        var back = read[0].GetValue<StrainGaugeSpecification>();
+        Assert.Equal(4097.0, back.Channels![1].Offset);
+        Assert.Equal(strainGauge.CalibrationFactorsForce[0].CalibrationValues, back.CalibrationFactorsForce![0].CalibrationValues);
+        Assert.Equal(strainGauge.CalibrationFactorsDeflection[0].CalibrationValues, back.CalibrationFactorsDeflection![0].CalibrationValues);
+        Assert.Equal(7, read[1].GetValue<int>());
+    }
+
+    [Fact]
     public void EntryBlobOfABox1ToolConvertsToTheCurrentContainer()
     {
         var bytes = Write(writer =>
