@@ -204,8 +204,11 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.DigitalTwin
                 sw.WriteLine("ToolName");
                 sw.WriteLine(mOp.tool.ToolName);
                 sw.WriteLine("StrainToForce");
-
-
+                sw.WriteLine(string.Join(";", mOp.tool.StrainCalibration.StrainToForce));
+                sw.WriteLine("StrainToDeflection");
+                sw.WriteLine(string.Join(";", mOp.tool.StrainCalibration.StrainToDeflection));
+                sw.WriteLine("StrainToHoledev");
+                sw.WriteLine(string.Join(";", mOp.tool.StrainCalibration.StrainToHoledev));
                 sw.WriteLine("AccSens");           
 
                 string accString = "";
