@@ -2,6 +2,7 @@ using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Configuration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.Api;
+using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.Pms;
 using Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Services;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration;
 using Eldatix.Mitedor.BrameNia.ClientBackend.MachineIntegration.Logging;
@@ -84,6 +85,28 @@ public class MachineManagerCpc1Tests
         await machine.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(60));
 
         Assert.Equal((MachineStatus.InvalidLicense, ExternalServiceStatus.Connected), (machine.Status, machine.ConnectionStatus));
+    }
+
+    [Fact]
+    public async Task AMazakPmsMachineWhoseHostIsUnreachableEndsItsConnectWithAnError()
+    {
+        using var settingsManager = new SettingsManager(new MockStoragePathProvider(Directory.CreateTempSubdirectory().FullName), new MockSystemInfoService());
+        var id = Guid.NewGuid();
+        var services = settingsManager.GetSettings<ExternalConnectivitySettings>();
+        services.ServiceConfigs[id.ToString()] = new ServiceConfig { ServiceId = id, ServiceType = Guid.Parse(MazakMachineManagerPms.ServiceTypeGuidString), SpecificConfig = new MazakMachineManagerPmsSettings { HostName = "unreachable.invalid" } };
+        settingsManager.SaveSettings(services);
+        var machine = new MazakMachineManagerPms(settingsManager, new ServiceCollection().BuildServiceProvider(), id);
+        try
+        {
+            // Once all attempts failed the connect returns and lets the next connect in.
+            await machine.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            await machine.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.Equal(ExternalServiceStatus.Error, machine.ConnectionStatus);
+        }
+        finally
+        {
+            await machine.DisconnectAsync();
+        }
     }
 
     // A Cpc1 machine on the mock data bridge in the settings, as the machine page saves it

@@ -246,6 +246,12 @@ namespace Eldatix.Mitedor.BrameNia.ClientBackend.ExternalConnectivity.Pelvavel.P
                         operationalSemaphore.Dispose();
                     }
                 }
+
+                if (isConnecting)
+                {
+                    connectSemaphore.Release();
+                    return;
+                }
             }
 
             dataSubscriptions = new();
