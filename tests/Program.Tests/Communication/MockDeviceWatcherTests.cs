@@ -32,4 +32,29 @@ public class MockDeviceWatcherTests
         Assert.Equal(WatcherState.Stopped, watcher.State);
         Assert.Equal(["Mock1", "Mock2"], reported.Order());
     }
+
+    [Fact]
+    public async Task RadioMockWatcherReportsItsOwnMockDevices()
+    {
+        var watcher = new MockRadioDeviceWatcher { MockDelay = TimeSpan.FromMilliseconds(5), MockRandomDelayMilliseconds = 5 };
+        var reported = new HashSet<string>();
+        var handler = new ConnectableDeviceHandler();
+        handler.DeviceWatchers.Add(watcher);
+        handler.DevicesAvailable.CollectionChanged += (_, e) =>
+        {
+            foreach (var pair in e.NewItems?.OfType<KeyValuePair<string, ConnectableDevice>>() ?? [])
+            {
+                lock (reported) reported.Add(pair.Value.Name);
+            }
+        };
+
+        watcher.Start();
+        for (var i = 0; i < 100 && reported.Count < 2; i++)
+        {
+            await Task.Delay(50);
+        }
+
+        handler.StopWatchers();
+        Assert.Equal(["Mock1", "Mock2"], reported.Order());
+    }
 }
