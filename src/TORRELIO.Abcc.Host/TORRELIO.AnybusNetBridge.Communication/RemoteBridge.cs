@@ -212,9 +212,9 @@ namespace TORRELIO.AnybusNetBridge.Communication
         /// Corresponds to the Heartbeat Timeout attribute in the Anybus NetBridge Protocol Specification (HM165 rev B).
         /// </summary>
         /// <returns>The Heartbeat Timeout.</returns>
-        public byte GetHeartbeatTimeout()
+        public uint GetHeartbeatTimeout()
         {
-            return this.GetByteAttribute(StaticInstanceNumber, ObjectAttributeHeartbeatTimeout);
+            return this.GetUInt32Attribute(StaticInstanceNumber, ObjectAttributeHeartbeatTimeout);
         }
 
         /// <summary>

@@ -169,4 +169,38 @@ public class AbccHostTests
         Assert.Equal(new byte[] { 0x3F, 0xC0, 0, 0 }, 1.5f.ConvertToBytes(false));
         Assert.Equal(1.5f, ((IList<byte>)new byte[] { 0x3F, 0xC0, 0, 0 }).ConvertFromBytes(typeof(float), false));
     }
+
+    [Fact]
+    public async Task HeartbeatTimeoutSetInMillisecondsIsReadBack()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var channel = new CommandChannel(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, 5000);
+        using var client = await listener.AcceptTcpClientAsync();
+        var device = Task.Run(async () =>
+        {
+            // The bridge keeps the attribute as the host set it, and answers a get with it.
+            var stream = client.GetStream();
+            var value = new List<byte>();
+            for (var i = 0; i < 2; i++)
+            {
+                var header = new byte[CommandMessage.MessageHeaderLength];
+                await stream.ReadExactlyAsync(header);
+                var data = new byte[CommandMessage.GetDataSizeFromHeader(header)];
+                await stream.ReadExactlyAsync(data);
+                var response = CommandMessage.FromBytes(header.Concat(data));
+                response.IsRequest = false;
+                if (response.CommandCode == 2) value = [.. response.MessageData];
+                response.MessageData.Clear();
+                if (response.CommandCode == 1) value.ForEach(response.MessageData.Add);
+                await stream.WriteAsync(response.ToBytes().ToArray());
+            }
+        });
+        var bridge = new RemoteBridge(channel);
+
+        bridge.SetHeartbeatTimeout(1500);
+
+        Assert.Equal(1500u, bridge.GetHeartbeatTimeout());
+        await device.WaitAsync(TimeSpan.FromSeconds(5));
+    }
 }
