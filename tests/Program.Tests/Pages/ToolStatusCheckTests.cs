@@ -1,4 +1,5 @@
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.LocalGraph;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.ToolStatusCheck;
 using Eldatix.Mitedor.Common.Processing;
 
@@ -96,4 +97,8 @@ public class ToolStatusCheckTests : IDisposable
 
         Assert.Empty(measurement!.ImpulseList);
     }
+
+    [Fact]
+    public void AGraphPointAfterHalfAnHourKeepsItsTime() =>
+        Assert.Equal(2_400_000_000L, new ResampledPoint(TimeSpan.FromMinutes(40), 1).Time);
 }

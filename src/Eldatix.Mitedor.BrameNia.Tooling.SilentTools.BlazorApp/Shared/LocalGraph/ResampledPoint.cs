@@ -8,7 +8,7 @@ public class ResampledPoint
         Data = new double?[dataSeriesCount];
     }
 
-    public int Time => (int)TimeSpan.TotalMicroseconds; //Microseconds: 1/1,000,000
+    public long Time => (long)TimeSpan.TotalMicroseconds; //Microseconds: 1/1,000,000
     private TimeSpan TimeSpan;
     public double?[] Data { get; private set; }
 
