@@ -131,4 +131,16 @@ public class ReportViewerTests : IAsyncDisposable
         selector.WaitForAssertion(() => Assert.Null(cut.ReferenceDataModelId), TimeSpan.FromSeconds(10));
         Assert.Null(selector.Find("input").GetAttribute("value"));
     }
+
+    [Fact]
+    public async Task AReferenceLeavesTheProcessOfItsSourceCutAsItWas()
+    {
+        var cut = (await CutFileOperations.ReadAllFromFileAsync(await RecordAsync()))!;
+        cut.Process.PartNumber = "Part 7";
+        var path = await context.Services.GetRequiredService<ReferenceCutProcessor>().GenerateReferenceCutFileFromDataModelsAsync([cut], storage);
+
+        Assert.Equal("Part 7", cut.Process.PartNumber);
+        Assert.Null(cut.Process.ComponentName);
+        Assert.Equal("Ref Part 7", (await CutFileOperations.ReadAllFromFileAsync(path))!.Process.PartNumber);
+    }
 }

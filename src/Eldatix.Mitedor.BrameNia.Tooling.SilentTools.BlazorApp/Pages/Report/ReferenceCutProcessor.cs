@@ -164,7 +164,7 @@ public class ReferenceCutProcessor(IRecordDatabase recordDatabase)
 
         newDataModel.System = referenceModel.System;
         newDataModel.Tool = referenceModel.Tool;
-        newDataModel.Process = referenceModel.Process;
+        newDataModel.Process = ProtoBuf.Serializer.DeepClone(referenceModel.Process);
         newDataModel.Process.ComponentName = "Ref " + referenceModel.Process.PartNumber + " and " + referenceModel.Process.OperationId;
         newDataModel.Process.PartNumber = "Ref " + referenceModel.Process.PartNumber;
 
