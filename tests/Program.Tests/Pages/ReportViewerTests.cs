@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Localization;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
@@ -142,5 +143,24 @@ public class ReportViewerTests : IAsyncDisposable
         Assert.Equal("Part 7", cut.Process.PartNumber);
         Assert.Null(cut.Process.ComponentName);
         Assert.Equal("Ref Part 7", (await CutFileOperations.ReadAllFromFileAsync(path))!.Process.PartNumber);
+    }
+
+    [Fact]
+    public async Task ACropThatCannotBeSavedShowsTheReportAgainAndSaysSo()
+    {
+        var path = await RecordAsync();
+        var messages = new List<string>();
+        context.Services.GetRequiredService<INotificationService>().NotificationEvent += (_, e) => messages.Add(e.NotificationInstance.Message);
+        var report = context.Render<ReportModalLoader>(parameters => parameters.Add(p => p.ReportURL, path));
+        report.WaitForAssertion(() => graph.VerifyInvoke("finalizeIncrementalInitialization"), TimeSpan.FromSeconds(10));
+
+        // A folder where the cut file was: the cropped cut file cannot be written
+        File.Delete(path);
+        Directory.CreateDirectory(path);
+        var viewer = report.FindComponent<ReportViewer>();
+        await report.InvokeAsync(() => viewer.Instance.CropEvent.InvokeAsync((TimeSpan.Zero, TimeSpan.FromMilliseconds(15))));
+
+        report.WaitForAssertion(() => Assert.Contains(messages, m => m.StartsWith("Report cropping")), TimeSpan.FromSeconds(10));
+        report.WaitForAssertion(() => Assert.Single(report.FindComponents<ReportViewer>()), TimeSpan.FromSeconds(10));
     }
 }

@@ -69,16 +69,27 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Report
                 InvokeAsyncWithCulture(StateHasChanged);
             });
 
-            var result = await CurrentDataModel.TrimAndRecreateAutoPointsOfInterestsAsync(startTime, endTime, CropProgress);
-
-            if (Log.CheckLogLevel(LogLevel.Information))
+            try
             {
-                Log.Write(LogLevel.Information, "Finish trimming. Save result: {0}", result);
+                var result = await CurrentDataModel.TrimAndRecreateAutoPointsOfInterestsAsync(startTime, endTime, CropProgress);
+
+                if (Log.CheckLogLevel(LogLevel.Information))
+                {
+                    Log.Write(LogLevel.Information, "Finish trimming. Save result: {0}", result);
+                }
+
+                if (RecordDatabase.Contains(CurrentDataModel))  // Will not be true for imported reports until they have been saved the first time
+                {
+                    await RecordDatabase.UpsertDataModelAsync(CurrentDataModel);
+                }
             }
-
-            if (RecordDatabase.Contains(CurrentDataModel))  // Will not be true for imported reports until they have been saved the first time
+            catch (Exception exc)
             {
-                await RecordDatabase.UpsertDataModelAsync(CurrentDataModel);
+                if (Log.CheckLogLevel(LogLevel.Error))
+                {
+                    Log.Write(LogLevel.Error, "Report cropping from path = \"{0}\". {1}", FilePath, exc);
+                }
+                NotificationService.Notify(this, "Error", $"Report cropping from path = \"{FilePath}\". Exception: {exc}");
             }
             isCropping = false;
             await InvokeAsyncWithCulture(StateHasChanged);
