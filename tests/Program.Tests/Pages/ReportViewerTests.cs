@@ -163,4 +163,18 @@ public class ReportViewerTests : IAsyncDisposable
         report.WaitForAssertion(() => Assert.Contains(messages, m => m.StartsWith("Report cropping")), TimeSpan.FromSeconds(10));
         report.WaitForAssertion(() => Assert.Single(report.FindComponents<ReportViewer>()), TimeSpan.FromSeconds(10));
     }
+
+    [Fact]
+    public async Task AReferenceOfACutWithRawChannelsHoldsItsProcessedSeries()
+    {
+        // The chatter series as a raw channel of the deflection's type, as a tool's raw channels share one type id
+        var cut = (await CutFileOperations.ReadAllFromFileAsync(await RecordAsync()))!;
+        var raw = cut.DataDescriptions.Single(d => d.Description == "Chatter");
+        raw.Classification = DataClassification.Raw;
+        raw.DataTypeId = Guid.Parse(Deflection);
+        var path = await context.Services.GetRequiredService<ReferenceCutProcessor>().GenerateReferenceCutFileFromDataModelsAsync([cut], storage);
+
+        var reference = (await CutFileOperations.ReadAllFromFileAsync(path))!;
+        Assert.Equal(["Deflection_Mean", "Deflection_Std"], reference.DataDescriptions.Select(d => d.Description).Where(d => d!.EndsWith("_Mean") || d.EndsWith("_Std")));
+    }
 }

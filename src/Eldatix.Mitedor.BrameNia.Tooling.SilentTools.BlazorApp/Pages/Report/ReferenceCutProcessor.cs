@@ -327,6 +327,7 @@ public class ReferenceCutProcessor(IRecordDatabase recordDatabase)
     // Helper methods
     private bool IsRelevantDataDescription(DataDescription dataDescription) =>
         (dataDescription.Classification != DataClassification.Clock) &&
+        (dataDescription.Classification != DataClassification.Raw) && // Raw channels share their type id, by which the reference keeps its series
         (dataDescription.DataTypeId != Guid.Parse("a29bd1dd-aef4-4bc1-a4de-9b4873bd9994")) && // Time
         (!dataDescription.ExternalServiceSourceId.HasValue);
 
