@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Localization;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
+using Eldatix.Mitedor.BrameNia.ClientBackend.Notifications;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Recording;
 using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools.Mock;
 using Eldatix.Mitedor.BrameNia.Tooling.DataModel;
@@ -130,5 +131,50 @@ public class ReportViewerTests : IAsyncDisposable
         selector.FindAll("button")[0].Click();
         selector.WaitForAssertion(() => Assert.Null(cut.ReferenceDataModelId), TimeSpan.FromSeconds(10));
         Assert.Null(selector.Find("input").GetAttribute("value"));
+    }
+
+    [Fact]
+    public async Task AReferenceLeavesTheProcessOfItsSourceCutAsItWas()
+    {
+        var cut = (await CutFileOperations.ReadAllFromFileAsync(await RecordAsync()))!;
+        cut.Process.PartNumber = "Part 7";
+        var path = await context.Services.GetRequiredService<ReferenceCutProcessor>().GenerateReferenceCutFileFromDataModelsAsync([cut], storage);
+
+        Assert.Equal("Part 7", cut.Process.PartNumber);
+        Assert.Null(cut.Process.ComponentName);
+        Assert.Equal("Ref Part 7", (await CutFileOperations.ReadAllFromFileAsync(path))!.Process.PartNumber);
+    }
+
+    [Fact]
+    public async Task ACropThatCannotBeSavedShowsTheReportAgainAndSaysSo()
+    {
+        var path = await RecordAsync();
+        var messages = new List<string>();
+        context.Services.GetRequiredService<INotificationService>().NotificationEvent += (_, e) => messages.Add(e.NotificationInstance.Message);
+        var report = context.Render<ReportModalLoader>(parameters => parameters.Add(p => p.ReportURL, path));
+        report.WaitForAssertion(() => graph.VerifyInvoke("finalizeIncrementalInitialization"), TimeSpan.FromSeconds(10));
+
+        // A folder where the cut file was: the cropped cut file cannot be written
+        File.Delete(path);
+        Directory.CreateDirectory(path);
+        var viewer = report.FindComponent<ReportViewer>();
+        await report.InvokeAsync(() => viewer.Instance.CropEvent.InvokeAsync((TimeSpan.Zero, TimeSpan.FromMilliseconds(15))));
+
+        report.WaitForAssertion(() => Assert.Contains(messages, m => m.StartsWith("Report cropping")), TimeSpan.FromSeconds(10));
+        report.WaitForAssertion(() => Assert.Single(report.FindComponents<ReportViewer>()), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task AReferenceOfACutWithRawChannelsHoldsItsProcessedSeries()
+    {
+        // The chatter series as a raw channel of the deflection's type, as a tool's raw channels share one type id
+        var cut = (await CutFileOperations.ReadAllFromFileAsync(await RecordAsync()))!;
+        var raw = cut.DataDescriptions.Single(d => d.Description == "Chatter");
+        raw.Classification = DataClassification.Raw;
+        raw.DataTypeId = Guid.Parse(Deflection);
+        var path = await context.Services.GetRequiredService<ReferenceCutProcessor>().GenerateReferenceCutFileFromDataModelsAsync([cut], storage);
+
+        var reference = (await CutFileOperations.ReadAllFromFileAsync(path))!;
+        Assert.Equal(["Deflection_Mean", "Deflection_Std"], reference.DataDescriptions.Select(d => d.Description).Where(d => d!.EndsWith("_Mean") || d.EndsWith("_Std")));
     }
 }

@@ -164,7 +164,7 @@ public class ReferenceCutProcessor(IRecordDatabase recordDatabase)
 
         newDataModel.System = referenceModel.System;
         newDataModel.Tool = referenceModel.Tool;
-        newDataModel.Process = referenceModel.Process;
+        newDataModel.Process = ProtoBuf.Serializer.DeepClone(referenceModel.Process);
         newDataModel.Process.ComponentName = "Ref " + referenceModel.Process.PartNumber + " and " + referenceModel.Process.OperationId;
         newDataModel.Process.PartNumber = "Ref " + referenceModel.Process.PartNumber;
 
@@ -327,6 +327,7 @@ public class ReferenceCutProcessor(IRecordDatabase recordDatabase)
     // Helper methods
     private bool IsRelevantDataDescription(DataDescription dataDescription) =>
         (dataDescription.Classification != DataClassification.Clock) &&
+        (dataDescription.Classification != DataClassification.Raw) && // Raw channels share their type id, by which the reference keeps its series
         (dataDescription.DataTypeId != Guid.Parse("a29bd1dd-aef4-4bc1-a4de-9b4873bd9994")) && // Time
         (!dataDescription.ExternalServiceSourceId.HasValue);
 
