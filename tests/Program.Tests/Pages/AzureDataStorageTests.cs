@@ -19,4 +19,16 @@ public class AzureDataStorageTests
         Assert.Equal((both, "local", "remote", ConflictResolution.Pending), (conflict.CutId, conflict.LocalRecording!.Name, conflict.RemoteRecording!.Name, conflict.Resolution));
         Assert.False(conflicts.ExistsInLocal(remoteOnly));
     }
+
+    [Fact]
+    public async Task UploadAndDownloadConflictDetectionCanRunSideBySide()
+    {
+        var conflicts = new ConflictManagementService();
+        List<Guid> cutIds = [Guid.NewGuid()];
+
+        var upload = Task.Run(() => { for (var i = 0; i < 200_000; i++) conflicts.DetectUploadConflicts(cutIds); });
+        var download = Task.Run(() => { for (var i = 0; i < 200_000; i++) conflicts.DetectDownloadConflicts(cutIds); });
+
+        await Task.WhenAll(upload, download).WaitAsync(TimeSpan.FromSeconds(10));
+    }
 }

@@ -159,9 +159,9 @@ public class ConflictManagementService
     {
         var conflicts = new List<ConflictItem>();
 
-        lock (_localLock)
+        lock (_remoteLock)
         {
-            lock (_remoteLock)
+            lock (_localLock)
             {
                 foreach (var cutId in cutIdsToDownload)
                 {
