@@ -83,7 +83,23 @@ public static class NoiseGenerationService
         newModel.Description = description + $" {source.Id}";
         newModel.System = source.System;
         newModel.ProcessStatuses = source.ProcessStatuses;
-        newModel.PointsOfInterests = source.PointsOfInterests.Where(poi => poi.Source != PointOfInterestSource.ExternalServiceEvents).ToList();
+        newModel.PointsOfInterests = source.PointsOfInterests.Where(poi => poi.Source != PointOfInterestSource.ExternalServiceEvents)
+            .Select(poi => new PointOfInterest
+            {
+                StorageTimestamp = poi.StorageTimestamp,
+                Timestamp = poi.Timestamp,
+                Name = poi.Name,
+                Source = poi.Source,
+                Description = poi.Description,
+                TypeId = poi.TypeId,
+                DataSeriesId = poi.DataSeriesId,
+                Comments = poi.Comments.ToList(),
+                ValueNumber = poi.ValueNumber,
+                ValueString = poi.ValueString,
+                ExternalServiceInstanceId = poi.ExternalServiceInstanceId,
+                ExternalServiceInstanceName = poi.ExternalServiceInstanceName,
+                ExternalServiceTypeId = poi.ExternalServiceTypeId
+            }).ToList();
         newModel.Process = source.Process;
         newModel.Tags = (source.Tags ?? new List<string>()).Concat(["Generated", "Noise"]).ToList();
         newModel.Tool = source.Tool;
