@@ -1,7 +1,14 @@
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass.Data;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.SilentToolsPlus;
+using Program.Tests.App;
 
 namespace Program.Tests.Pages;
 
+// The page test starts the program's services, which share static state: one test at a time.
+[Collection("The program")]
 public class NPassTests
 {
     [Fact]
@@ -56,5 +63,20 @@ public class NPassTests
             npass.TriggerNextPass();
         }
         Assert.Equal(NPassProgressState.Finish, npass.ProgressState);
+    }
+
+    [Fact]
+    public async Task AResetSetupDropsTheMeasuredDiameterKeptFromTheLastVisit()
+    {
+        var app = TheProgram.CreateApp(Directory.CreateTempSubdirectory().FullName);
+        await using var _ = app;
+        app.Services.GetRequiredService<AppState>().NPassMeasuredDiameter = 40;
+        using var context = TheProgram.CreateContext(app);
+
+        var page = context.Render<NPass>();
+        page.WaitForAssertion(() => Assert.Equal(40, page.FindComponent<NPass_InputField>().Instance.InputValue));
+
+        await page.InvokeAsync(page.Instance.NPassData_ResetNPassEvent);
+        page.WaitForAssertion(() => Assert.Equal(0, page.FindComponent<NPass_InputField>().Instance.InputValue));
     }
 }

@@ -227,22 +227,22 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.NPass
         {
             NPassData = null;
 
+            appState.NPassMeasuredDiameter = 0;
+
             Setup = new NPassSetup(InitiateNPassSettings());
 
             StoreData();
-
-            appState.NPassMeasuredDiameter = 0;
         }
 
         public void NPassData_RestartNPassEvent()
         {
+            appState.NPassMeasuredDiameter = 0;
+
             Setup = new NPassSetup(NPassData.Setup, InitiateNPassSettings());
 
             NPassData = null;
 
             StoreData();
-
-            appState.NPassMeasuredDiameter = 0;
         }
 
         public void NPassData_UpdateCutsideOrWorkflow()
