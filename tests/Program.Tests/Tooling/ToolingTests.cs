@@ -1,16 +1,22 @@
 using System.IO.Pipes;
+using Bunit;
 using Eldatix.Mitedor.BrameNia.Electronics;
 using Eldatix.Mitedor.BrameNia.Electronics.Bender;
 using Eldatix.Mitedor.BrameNia.Protocols.Mivelin;
 using Eldatix.Mitedor.BrameNia.Tooling.BlobUpgrades;
 using Eldatix.Mitedor.BrameNia.Tooling.Calibration;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.DeflectionCalibration;
+using Eldatix.Mitedor.BrameNia.ClientBackend.SilentTools;
 using Eldatix.Mitedor.Common.Blob;
 using Eldatix.Mitedor.Common.DataIntegrity.Crc;
 using ProtoBuf;
+using Program.Tests.App;
 
 namespace Program.Tests.Tooling;
 
+// The finish step of the deflection calibration is shown with the program's services, which share static state: one test at a time.
+[Collection("The program")]
 public class ToolingTests
 {
     private const ushort HostAddress = 0x0004;
@@ -165,5 +171,55 @@ public class ToolingTests
         Assert.True(calibrator.CalculateResultsAsync());
         // The factors now calibrate the tool's deflection: 3 mm of strain on channel 0 reads 3 mm.
         Assert.Equal(3, tool.Processing.Deflection.OutputDeflection.Output, 9);
+    }
+
+    [Fact]
+    public async Task AnApprovedDeflectionCalibrationThatTheModuleFailsToSaveDoesNotFinish()
+    {
+        // The Bender on a pipe link, its memory holding another blob than the host's: the save fails on the CRC
+        using var hostOut = new AnonymousPipeServerStream(PipeDirection.Out);
+        using var moduleOut = new AnonymousPipeServerStream(PipeDirection.Out);
+        var client = new BrameNiaNetworkClient
+        {
+            Address = HostAddress,
+            PacketHandler = new StreamPacketHandler(new AnonymousPipeClientStream(PipeDirection.In, moduleOut.ClientSafePipeHandle), hostOut),
+        };
+        await client.PacketHandler.StartAsync();
+        var module = new SensorModule(client.ForceDiscoverNetworkNode(ModuleAddress, true));
+        client.ConnectedSensorModules.Add(ModuleAddress, module);
+        module.SpecificSensorModule = new BenderSensor(module);
+        module.IsSendingAckOnStreamingEnabled = false;
+        module.Blob.Information = new BlobInformation { StorageType = BlobStorageType.Eeprom, BlobSize = 512, BlobBufferSize = 64 };
+        module.Blob.Container = new BlobContainer();
+        module.Blob.Container.SetCommonAppSettings(new CommonAppSettings { LoadMaximum = 500 });
+        module.Blob.SetUnmodifiedBytes(module.Blob.GetBytesEntireBlob());
+        _ = Task.Run(() => PlayBlobMemory(
+            new PacketStreamReader(new AnonymousPipeClientStream(PipeDirection.In, hostOut.ClientSafePipeHandle)), new PacketStreamWriter(moduleOut), new byte[512]));
+        var tool = new SilentToolsPlusTool(new BrameNiaNetworkClient());
+        tool.SetupProcessing([module]);
+
+        Stream(module, Rest, Rest);
+        var calibrator = tool.StartDeflectionCalibration(2, 10, 0.999);
+        Stream(module, Rest, Rest, 4);
+        var reference = calibrator.AddReferenceStepAsync();
+        Stream(module, Rest, Rest, 2);
+        await reference;
+        for (var millimetres = 1; millimetres <= 3; millimetres++)
+        {
+            Stream(module, Rest + millimetres * 1000, Rest, 4);
+            var step = calibrator.AddMeasureStepAsync(millimetres);
+            Stream(module, Rest + millimetres * 1000, Rest, 2);
+            await step;
+        }
+
+        await using var app = TheProgram.CreateApp(Directory.CreateTempSubdirectory().FullName);
+        using var context = TheProgram.CreateContext(app);
+        var finished = false;
+        var finish = context.Render<Finish>(parameters => parameters
+            .Add(f => f.Calibrator, calibrator).Add(f => f.Tool, new SilentToolsRepresentation()).Add(f => f.FinishEvent, () => finished = true));
+        await finish.FindAll("button").Single(button => button.TextContent.EndsWith("Save")).ClickAsync(new());
+        client.PacketHandler.Dispose();
+
+        Assert.False(finished);
     }
 }

@@ -184,7 +184,7 @@ public partial class Finish : SubscribingComponent
     }
 
     /// <summary>
-    /// Saves the calibration results and invokes the finish event if calibration is approved.
+    /// Saves the calibration results and invokes the finish event if calibration is approved and saved.
     /// </summary>
     /// <returns>A task representing the asynchronous operation.</returns>
     private Task SaveCalibration()
@@ -219,6 +219,8 @@ public partial class Finish : SubscribingComponent
                 if (!await Calibrator.TrySaveAsync(stBackend.FileStorageBasePath, stBackend.SystemId))
                 {
                     Log.Write(LogLevel.Warning, "Could not save new calibration values to tool");
+                    isSaving = false;
+                    return;
                 }
 
                 await FinishEvent.InvokeAsync();
