@@ -1,12 +1,15 @@
+using System.Reflection;
 using Bunit;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Graphs;
 using Eldatix.Mitedor.BrameNia.Blazor.Components.Markdown;
 using Eldatix.Mitedor.BrameNia.ClientBackend;
 using Eldatix.Mitedor.BrameNia.ClientBackend.Processing;
+using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Beta;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Settings.Tools;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.ToolSetup;
 using Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Shared.Input;
+using Microsoft.Extensions.DependencyInjection;
 using static Program.Tests.App.TheProgram;
 
 namespace Program.Tests.App;
@@ -103,5 +106,23 @@ public class LiveToolTests
         Assert.Empty(Restart());
 
         await tool.DisconnectAsync();
+    }
+
+    [Fact]
+    public async Task TheSurfaceQualityViewStopsFollowingToolChangesWhenClosed()
+    {
+        var app = CreateApp(Directory.CreateTempSubdirectory().FullName);
+        await using var _ = app;
+        var tools = app.Services.GetRequiredService<ICurrentToolService>();
+        var handlers = typeof(CurrentToolService).GetField(nameof(ICurrentToolService.CurrentToolChanged), BindingFlags.Instance | BindingFlags.NonPublic)!;
+        int Followers() => ((Delegate?)handlers.GetValue(tools))?.GetInvocationList().Length ?? 0;
+        var before = Followers();
+
+        using var context = CreateContext(app);
+        context.Render<SurfaceQuality>();
+        Assert.True(Followers() > before);
+        await context.DisposeComponentsAsync();
+
+        Assert.Equal(before, Followers());
     }
 }

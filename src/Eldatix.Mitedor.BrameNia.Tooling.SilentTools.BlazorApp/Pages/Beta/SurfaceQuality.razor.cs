@@ -162,6 +162,12 @@ namespace Eldatix.Mitedor.BrameNia.Tooling.SilentTools.BlazorApp.Pages.Beta
             InvokeAsyncWithCulture(StateHasChanged);
         }
 
+        public override void Dispose()
+        {
+            CurrentToolService.CurrentToolChanged -= OnToolChanged;
+            base.Dispose();
+        }
+
         private void FinishAccelerance_OnNext(double finishAccelerance)
         {
             if (FinishAccelerance != finishAccelerance)
