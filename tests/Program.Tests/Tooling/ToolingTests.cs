@@ -62,16 +62,7 @@ public class ToolingTests
     {
         using var hostOut = new AnonymousPipeServerStream(PipeDirection.Out);
         using var moduleOut = new AnonymousPipeServerStream(PipeDirection.Out);
-        var client = new BrameNiaNetworkClient
-        {
-            Address = HostAddress,
-            PacketHandler = new StreamPacketHandler(new AnonymousPipeClientStream(PipeDirection.In, moduleOut.ClientSafePipeHandle), hostOut),
-        };
-        await client.PacketHandler.StartAsync();
-        var module = new SensorModule(client.ForceDiscoverNetworkNode(ModuleAddress, true));
-        client.ConnectedSensorModules.Add(ModuleAddress, module);
-        module.SpecificSensorModule = new BenderSensor(module);
-        module.Blob.Information = new BlobInformation { StorageType = BlobStorageType.Eeprom, BlobSize = 512, BlobBufferSize = 64 };
+        var (client, module) = await ConnectBenderModuleAsync(hostOut, moduleOut);
         // A version 1 blob keeps its strain calibration as a flat list: cutting side, then back side.
         module.Blob.Container = new BlobContainer { Version = 1, OldCalibrationValues = [1, 2, 3, 4, 5, 6] };
         var memory = module.Blob.GetBytesEntireBlob();
@@ -93,6 +84,24 @@ public class ToolingTests
                 container.Calibration.Select(set => (set.CalibrationTypeId.GetValueOrDefault(), set.Calibration)));
             Assert.All(container.Calibration, set => Assert.Equal((int)Placement.InsertExtended, set.CalibrationSensorTypeId));
         }
+    }
+
+    /// <summary>
+    /// A Bender module on a pipe link to the host, its blob in a 512 byte EEPROM: the host writes to <paramref name="hostOut"/>, the module to <paramref name="moduleOut"/>.
+    /// </summary>
+    private static async Task<(BrameNiaNetworkClient Client, SensorModule Module)> ConnectBenderModuleAsync(AnonymousPipeServerStream hostOut, AnonymousPipeServerStream moduleOut)
+    {
+        var client = new BrameNiaNetworkClient
+        {
+            Address = HostAddress,
+            PacketHandler = new StreamPacketHandler(new AnonymousPipeClientStream(PipeDirection.In, moduleOut.ClientSafePipeHandle), hostOut),
+        };
+        await client.PacketHandler.StartAsync();
+        var module = new SensorModule(client.ForceDiscoverNetworkNode(ModuleAddress, true));
+        client.ConnectedSensorModules.Add(ModuleAddress, module);
+        module.SpecificSensorModule = new BenderSensor(module);
+        module.Blob.Information = new BlobInformation { StorageType = BlobStorageType.Eeprom, BlobSize = 512, BlobBufferSize = 64 };
+        return (client, module);
     }
 
     /// <summary>
@@ -179,17 +188,8 @@ public class ToolingTests
         // The Bender on a pipe link, its memory holding another blob than the host's: the save fails on the CRC
         using var hostOut = new AnonymousPipeServerStream(PipeDirection.Out);
         using var moduleOut = new AnonymousPipeServerStream(PipeDirection.Out);
-        var client = new BrameNiaNetworkClient
-        {
-            Address = HostAddress,
-            PacketHandler = new StreamPacketHandler(new AnonymousPipeClientStream(PipeDirection.In, moduleOut.ClientSafePipeHandle), hostOut),
-        };
-        await client.PacketHandler.StartAsync();
-        var module = new SensorModule(client.ForceDiscoverNetworkNode(ModuleAddress, true));
-        client.ConnectedSensorModules.Add(ModuleAddress, module);
-        module.SpecificSensorModule = new BenderSensor(module);
+        var (client, module) = await ConnectBenderModuleAsync(hostOut, moduleOut);
         module.IsSendingAckOnStreamingEnabled = false;
-        module.Blob.Information = new BlobInformation { StorageType = BlobStorageType.Eeprom, BlobSize = 512, BlobBufferSize = 64 };
         module.Blob.Container = new BlobContainer();
         module.Blob.Container.SetCommonAppSettings(new CommonAppSettings { LoadMaximum = 500 });
         module.Blob.SetUnmodifiedBytes(module.Blob.GetBytesEntireBlob());
